@@ -1,0 +1,8 @@
+namespace TalteRex.Plugin.Authentication.Identity.Models
+{
+    public class ChangeUserPasswordModel
+    {
+        public Guid Id { get; set; }
+        public string? Password { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalteRex.Plugin.Authentication.Identity.Models
+{
+    public class CreateRoleModel
+    {
+        public Dictionary<string, object>? Data { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalteRex.Plugin.Authentication.Identity.Models
+{
+    public class CreateUserModel
+    {
+        public IdentityAuthenticationPluginUser User { get; set; } = null!;
+    }
+}

@@ -1,0 +1,11 @@
+/*
+ * Paging and text-filter parameters for reading the authentication audit log.
+ */
+namespace TalteRex.Plugin.Authentication.Identity.Models;
+
+public class GetAuthAuditLogModel
+{
+    public string? FilterText { get; set; }
+    public int PageSize { get; set; }
+    public int Page { get; set; }
+}

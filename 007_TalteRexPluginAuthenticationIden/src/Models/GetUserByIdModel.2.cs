@@ -1,0 +1,7 @@
+namespace TalteRex.Plugin.Authentication.Identity.Models
+{
+    public class GetUserByIdModel
+    {
+        public Guid Id { get; set; }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace TalteRex.Plugin.Authentication.Identity.Models
+{
+    public class InsertEmailTemplatesModel
+    {
+        [JsonPropertyName("Order")]
+        public int Order { get; set; }
+
+        [JsonPropertyName("Records")]
+        public List<Dictionary<string, object>> Records { get; set; } = null!;
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalteRex.Plugin.Authentication.Identity.Models
+{
+    public class MfaConfirmSetupModel
+    {
+        public string Code { get; set; } = "";
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalteRex.Plugin.Authentication.Identity.Models
+{
+    public class SendVerificationEmailModel
+    {
+        public Guid Id { get; set; }
+    }
+}

@@ -1,0 +1,18 @@
+/*
+ * Kinds of result returned by guarded writes and by inserts.
+ */
+namespace TalteRex.App.Captain.Password.Services;
+
+internal enum CaptainPasswordCasOutcome
+{
+    Applied,
+    NoRows,
+    Error
+}
+
+internal enum CaptainPasswordInsertOutcome
+{
+    Inserted,
+    Duplicate,
+    Error
+}

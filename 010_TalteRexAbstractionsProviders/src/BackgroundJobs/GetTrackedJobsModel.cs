@@ -1,0 +1,12 @@
+/*
+ * Criteria for listing tracked jobs; tag, user and status are all optional.
+ */
+namespace TalteRex.Abstractions.Providers.BackgroundJobs
+{
+    public class GetTrackedJobsModel
+    {
+        public string? Tag { get; set; }
+        public Guid? UserId { get; set; }
+        public string? Status { get; set; }
+    }
+}

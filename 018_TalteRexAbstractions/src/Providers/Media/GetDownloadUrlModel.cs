@@ -1,0 +1,9 @@
+/*
+ * Carries one Media string, empty by default, for a download URL lookup.
+ */
+namespace TalteRex.Abstractions.Providers.Media;
+
+public class GetDownloadUrlModel
+{
+    public string Media { get; set; } = "";
+}

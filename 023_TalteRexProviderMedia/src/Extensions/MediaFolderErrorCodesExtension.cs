@@ -1,0 +1,94 @@
+using TalteRex.Abstractions.Core;
+
+namespace TalteRex.Provider.Media.Extensions;
+
+public class MediaFolderErrorCodes
+{
+    public readonly ErrorCode FOLDER_NOT_FOUND = new ErrorCode
+    {
+        Code = "FOLDER_NOT_FOUND",
+        Message = "OBROVIK_PROVIDER_MEDIA_FOLDER_NOT_FOUND",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode FOLDER_NAME_REQUIRED = new ErrorCode
+    {
+        Code = "FOLDER_NAME_REQUIRED",
+        Message = "OBROVIK_PROVIDER_MEDIA_FOLDER_NAME_REQUIRED",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode FOLDER_NAME_TOO_LONG = new ErrorCode
+    {
+        Code = "FOLDER_NAME_TOO_LONG",
+        Message = "OBROVIK_PROVIDER_MEDIA_FOLDER_NAME_TOO_LONG",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode FOLDER_NAME_ALREADY_EXISTS = new ErrorCode
+    {
+        Code = "FOLDER_NAME_ALREADY_EXISTS",
+        Message = "OBROVIK_PROVIDER_MEDIA_FOLDER_NAME_ALREADY_EXISTS",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode FOLDER_NOT_EMPTY = new ErrorCode
+    {
+        Code = "FOLDER_NOT_EMPTY",
+        Message = "OBROVIK_PROVIDER_MEDIA_FOLDER_NOT_EMPTY",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode FOLDER_MOVE_NOT_ALLOWED = new ErrorCode
+    {
+        Code = "FOLDER_MOVE_NOT_ALLOWED",
+        Message = "OBROVIK_PROVIDER_MEDIA_FOLDER_MOVE_NOT_ALLOWED",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode NO_MEDIA_SELECTED = new ErrorCode
+    {
+        Code = "NO_MEDIA_SELECTED",
+        Message = "OBROVIK_PROVIDER_MEDIA_NO_MEDIA_SELECTED",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode MEDIA_MOVE_FAILED = new ErrorCode
+    {
+        Code = "MEDIA_MOVE_FAILED",
+        Message = "OBROVIK_PROVIDER_MEDIA_MEDIA_MOVE_FAILED",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode FOLDER_COLOR_NOT_VALID = new ErrorCode
+    {
+        Code = "FOLDER_COLOR_NOT_VALID",
+        Message = "OBROVIK_PROVIDER_MEDIA_FOLDER_COLOR_NOT_VALID",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+
+    public readonly ErrorCode FAVORITE_USER_REQUIRED = new ErrorCode
+    {
+        Code = "FAVORITE_USER_REQUIRED",
+        Message = "OBROVIK_PROVIDER_MEDIA_FAVORITE_USER_REQUIRED",
+        AdditionalErrorInformation = null!,
+        Type = "Media"
+    };
+}
+
+public static class MediaFolderErrorCodesExtension
+{
+    public static MediaFolderErrorCodes MediaFolders(this ErrorCodes ec)
+    {
+        return new MediaFolderErrorCodes();
+    }
+}

@@ -1,0 +1,8 @@
+namespace TalteRex.Provider.Media.Models
+{
+    public class CreateFolderModel
+    {
+        public string? Name { get; set; }
+        public Guid? ParentId { get; set; }
+    }
+}

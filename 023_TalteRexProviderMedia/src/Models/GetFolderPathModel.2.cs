@@ -1,0 +1,7 @@
+namespace TalteRex.Provider.Media.Models
+{
+    public class GetFolderPathModel
+    {
+        public Guid Id { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace TalteRex.Provider.Media.Models
+{
+    public interface IFolderScopedRequest
+    {
+        Guid? FolderId { get; set; }
+        bool ScopeToFolder { get; set; }
+    }
+}

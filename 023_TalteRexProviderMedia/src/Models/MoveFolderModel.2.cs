@@ -1,0 +1,8 @@
+namespace TalteRex.Provider.Media.Models
+{
+    public class MoveFolderModel
+    {
+        public Guid Id { get; set; }
+        public Guid? ParentId { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+namespace TalteRex.App.Nexus.Constants;
+
+public enum NexusTier
+{
+    NONE,
+    BASIC,
+    ADVANCED,
+    PREMIUM,
+}

@@ -1,0 +1,16 @@
+namespace TalteRex.App.Digital.Wallet.Models;
+
+public class DepositCreditsModel
+{
+    public Guid UserId { get; set; }
+    public decimal Amount { get; set; }
+    public Guid? Wallet { get; set; }
+    public string? WalletCode { get; set; }
+    public Guid? CreditType { get; set; }
+    public string? CreditTypeCode { get; set; }
+
+    public string TransactionType { get; set; } = "TopUp";
+
+    public string IdempotencyKey { get; set; } = "";
+    public string? ExternalReferenceId { get; set; }
+}

@@ -1,0 +1,16 @@
+using TalteRex.Abstractions.Core;
+
+namespace TalteRex.App.Digital.Wallet.Models;
+
+public class GetCreditLedgerModel
+{
+    public Guid? UserId { get; set; }
+
+    public Guid? Wallet { get; set; }
+    public string? WalletCode { get; set; }
+
+    public Guid? CreditType { get; set; }
+    public string? CreditTypeCode { get; set; }
+
+    public SelectSettings? SelectSettings { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace TalteRex.Provider.Email.Constants;
+
+public class EmailProviderCollections
+{
+    public const string EmailTemplates = "OBROVIK_PROVIDER_EMAIL_TEMPLATES";
+}

@@ -1,0 +1,6 @@
+namespace TalteRex.App.WorkspaceManager.Models;
+
+public class GetConfigurationOptionsModel
+{
+    public string OptionsSource { get; set; } = string.Empty;
+}

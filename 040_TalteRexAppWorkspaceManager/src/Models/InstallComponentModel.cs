@@ -1,0 +1,8 @@
+namespace TalteRex.App.WorkspaceManager.Models;
+
+public class InstallComponentModel
+{
+    public string Code { get; set; } = string.Empty;
+    public string Version { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
+}

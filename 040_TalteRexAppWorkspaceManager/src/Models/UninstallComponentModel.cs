@@ -1,0 +1,7 @@
+namespace TalteRex.App.WorkspaceManager.Models;
+
+public class UninstallComponentModel
+{
+    public string Code { get; set; } = string.Empty;
+    public string Type { get; set; } = string.Empty;
+}

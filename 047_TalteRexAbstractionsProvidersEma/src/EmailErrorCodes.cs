@@ -1,0 +1,74 @@
+/*
+ * Defines the email-specific error codes that providers return, reached through the Email()
+ * extension on ErrorCodes. Each code pairs a Code string with a Message equal to that code behind
+ * the OBROVIK_PROVIDER_EMAIL_ prefix. Its Type separates missing input ("Validation") from sending and
+ * setup faults ("Email").
+ */
+using TalteRex.Abstractions.Core;
+
+namespace TalteRex.Abstractions.Providers.Email
+{
+    /// <summary>
+    /// Fields are instance members with initializers, so every new EmailErrorCodes builds its own
+    /// ErrorCode objects; readonly only fixes which object each field holds.
+    /// </summary>
+    public class EmailErrorCodes
+    {
+        public readonly ErrorCode MUST_PROVIDE_RECEIVER_EMAIL = new()
+        {
+            Code = "MUST_PROVIDE_RECEIVER_EMAIL",
+            Message = "OBROVIK_PROVIDER_EMAIL_MUST_PROVIDE_RECEIVER_EMAIL",
+            AdditionalErrorInformation = null,
+            Type = "Validation"
+        };
+        public readonly ErrorCode SENDER_EMAIL_NOT_APPROVED = new()
+        {
+            Code = "SENDER_EMAIL_NOT_APPROVED",
+            Message = "OBROVIK_PROVIDER_EMAIL_SENDER_EMAIL_NOT_APPROVED",
+            AdditionalErrorInformation = null,
+            Type = "Email"
+        };
+        public readonly ErrorCode MUST_PROVIDE_EMAIL_SUBJECT = new()
+        {
+            Code = "MUST_PROVIDE_EMAIL_SUBJECT",
+            Message = "OBROVIK_PROVIDER_EMAIL_MUST_PROVIDE_EMAIL_SUBJECT",
+            AdditionalErrorInformation = null,
+            Type = "Validation"
+        };
+        public readonly ErrorCode MUST_PROVIDE_EMAIL_BODY = new()
+        {
+            Code = "MUST_PROVIDE_EMAIL_BODY",
+            Message = "OBROVIK_PROVIDER_EMAIL_MUST_PROVIDE_EMAIL_BODY",
+            AdditionalErrorInformation = null,
+            Type = "Validation"
+        };
+        public readonly ErrorCode IDENTITY_NOT_APPROVED = new()
+        {
+            Code = "IDENTITY_NOT_APPROVED",
+            Message = "OBROVIK_PROVIDER_EMAIL_IDENTITY_NOT_APPROVED",
+            AdditionalErrorInformation = null,
+            Type = "Email"
+        };
+        /// <summary>
+        /// Providers return this code for an operation they do not carry out.
+        /// </summary>
+        public readonly ErrorCode NOT_IMPLEMENTED_YET = new()
+        {
+            Code = "NOT_IMPLEMENTED_YET",
+            Message = "OBROVIK_PROVIDER_EMAIL_NOT_IMPLEMENTED_YET",
+            AdditionalErrorInformation = null,
+            Type = "Email"
+        };
+        /// <summary>
+        /// The prefix is added to the whole code, so this Message repeats EMAIL:
+        /// OBROVIK_PROVIDER_EMAIL_EMAIL_CONFIGURATION_MISSING.
+        /// </summary>
+        public readonly ErrorCode EMAIL_CONFIGURATION_MISSING = new()
+        {
+            Code = "EMAIL_CONFIGURATION_MISSING",
+            Message = "OBROVIK_PROVIDER_EMAIL_EMAIL_CONFIGURATION_MISSING",
+            AdditionalErrorInformation = null,
+            Type = "Validation"
+        };
+    }
+}

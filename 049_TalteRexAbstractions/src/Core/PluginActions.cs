@@ -1,0 +1,11 @@
+/*
+ * Holder returned by Plugin(); it declares only an empty constructor.
+ */
+namespace TalteRex.Abstractions.Core;
+
+public class PluginActions
+{
+    public PluginActions()
+    {
+    }
+}

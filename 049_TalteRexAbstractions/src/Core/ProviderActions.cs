@@ -1,0 +1,11 @@
+/*
+ * Holder returned by Provider(); it declares only an empty constructor.
+ */
+namespace TalteRex.Abstractions.Core;
+
+public class ProviderActions
+{
+    public ProviderActions()
+    {
+    }
+}

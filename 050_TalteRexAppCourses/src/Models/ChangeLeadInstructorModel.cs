@@ -1,0 +1,10 @@
+using System;
+
+namespace TalteRex.App.Courses.Models
+{
+    public class ChangeLeadInstructorModel
+    {
+        public Guid Course { get; set; }
+        public Guid Instructor { get; set; }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace TalteRex.App.Courses.Models
+{
+    /// <summary>
+    /// Totals are optional and not computed from the section's lessons here.
+    /// </summary>
+    public class CreateSectionModel
+    {
+        public Guid Course { get; set; }
+        public string Title { get; set; }
+        public string? Description { get; set; }
+        public int? SortOrder { get; set; }
+        public string? ContentStatus { get; set; }
+        public int? TotalDurationMinutes { get; set; }
+        public int? TotalLessons { get; set; }
+        public bool? IsPreview { get; set; }
+        public bool? IsRequired { get; set; }
+    }
+}

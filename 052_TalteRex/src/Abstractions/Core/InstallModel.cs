@@ -1,0 +1,13 @@
+/*
+ * Plain data holder for a component's code, version, type and function.
+ */
+namespace TalteRex.Abstractions.Core
+{
+    public class InstallModel
+    {
+        public string Code { get; set; }
+        public string Version { get; set; }
+        public string Type { get; set; }
+        public string Function { get; set; }
+    }
+}

@@ -1,0 +1,15 @@
+using TalteRex.Abstractions.Core;
+
+namespace TalteRex.Core.Extensions {
+    public static class Extensions
+    {
+        /// <summary>
+        /// Joins the items with the separator. For example, ["a","b"] with ", " gives "a, b".
+        /// </summary>
+        public static String ToString(this IEnumerable<string> list, string separator)
+        {
+            string result = string.Join(separator, list);
+            return result;
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace TalteRex.Provider.OAuth2.Constants
+{
+    public class OAuth2ProviderCollections
+    {
+        public const string Clients = "OBROVIK_PROVIDER_OAUTH2_CLIENTS";
+        public const string Scopes = "OBROVIK_PROVIDER_OAUTH2_SCOPES";
+        public const string Forms = "OBROVIK_PROVIDER_OAUTH2_FORMS";
+        public const string Settings = "OBROVIK_PROVIDER_DATABASE_SETTINGS";
+    }
+}

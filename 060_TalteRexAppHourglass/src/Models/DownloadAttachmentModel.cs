@@ -1,0 +1,9 @@
+/*
+ * Carries one Guid Id, which stays Guid.Empty when not supplied.
+ */
+namespace TalteRex.App.Hourglass.Models;
+
+public class DownloadAttachmentModel
+{
+    public Guid Id { get; set; }
+}

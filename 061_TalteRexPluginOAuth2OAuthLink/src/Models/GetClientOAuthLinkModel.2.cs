@@ -1,0 +1,7 @@
+namespace TalteRex.Plugin.OAuth2.OAuthLink.Models
+{
+    public class GetClientOAuthLinkModel
+    {
+        public string? ClientId { get; set; }
+    }
+}

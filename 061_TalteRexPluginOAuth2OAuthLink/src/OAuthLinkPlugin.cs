@@ -1,0 +1,237 @@
+/*
+ * Manages the configuration and branding of an OAuth2 provider plugin. SaveConfiguration resolves
+ * each setting in a fixed order: the submitted value, then the value already stored, then a
+ * fallback. The issuer falls back to a configured default, and the signing secret to a freshly
+ * generated one. It writes the result back on every save. GetSettings reads the provider's display
+ * name and logo from provider-level keys and substitutes defaults. It also persists a default logo
+ * whenever the stored one is missing or outdated. Every store call blocks synchronously on its
+ * task.
+ */
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Claims;
+using System.Security.Cryptography;
+using System.Text.Json;
+using System.Threading.Tasks;
+using TalteRex.Abstractions.Core;
+using TalteRex.Abstractions.Entities;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Logging;
+using Microsoft.IdentityModel.Tokens;
+using TalteRex.Abstractions.Providers.OAuth2;
+using TalteRex.Plugin.OAuth2.OAuthLink.Extensions;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
+
+namespace TalteRex.Plugin.OAuth2.OAuthLink
+{
+    public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
+    {
+        /// <summary>Allowed characters for random generation.</summary>
+        private const string Chars = "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789!@#$%^&*()_-+=<>?";
+
+        private readonly IHttpContextAccessor _httpContextAccessor;
+        private readonly ILogger<OAuthLinkPlugin> _logger;
+        private readonly IActionContextAccessor _actionContextAccessor;
+        private readonly IHWSEntitlements _obrovikEntitlements;
+        /// <summary>
+        /// Its Config store backs every read and write below, addressed by a component code plus a
+        /// setting key.
+        /// </summary>
+        private readonly IComponentContext _componentContext;
+
+        private const string AccessManagerGetPolicyData = "OBROVIK_PLUGIN_AUTHORIZATION_ACCESS_MANAGER_GET_POLICY_DATA";
+
+        /// <summary>
+        /// Reserved client_name prefix for dynamically-registered clients.
+        /// </summary>
+        public const string DynamicClientNamePrefix = "dcr-";
+
+        /// <summary>Maximum number of dynamically-registered clients.</summary>
+        private const int MaxDynamicClients = 1000;
+
+        /// <summary>Maximum redirect_uris per client.</summary>
+        private const int MaxRedirectUris = 10;
+
+        /// <summary>Maximum length of a single redirect URI string.</summary>
+        private const int MaxRedirectUriLength = 2000;
+
+        /// <summary>Maximum length of client_name.</summary>
+        private const int MaxClientNameLength = 80;
+
+		/// <summary>
+		/// SaveConfiguration uses this code as the component key for the issuer, the secret and the
+		/// service clients.
+		/// </summary>
+		public override string GetCode()
+		{
+			return "OBROVIK_PLUGIN_OAUTH2_OAUTHLINK";
+		}
+
+		/// <summary>
+		/// GetSettings reads branding under this same literal string, not under GetCode().
+		/// </summary>
+		public override string GetProvider()
+		{
+			return "OBROVIK_PROVIDER_OAUTH2";
+		}
+
+		/// <summary>
+		/// Only marks the component as loaded; no configuration is read here.
+		/// </summary>
+		public override void Load()
+		{
+			this.Status = SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult();
+		}
+
+		/// <summary>
+		/// Always reports a passed test; configs is not inspected, so null or incomplete input
+		/// still passes.
+		/// </summary>
+		public override async Task<APIResult> TestConfiguration(Dictionary<string, object>? configs)
+		{
+			APIResult result = new APIResult();
+
+			result.IsSuccess = true;
+			result.SuccessCode = SuccessCodes.Get().COMPONENT_TEST_PASSED.CoreExtensions().SuccessCode;
+
+			return result;
+		}
+
+		/// <summary>
+		/// Issuer and secret are always written back, so the first save persists a usable pair even
+		/// from an empty form.
+		/// </summary>
+		public override APIResult SaveConfiguration(Dictionary<string, object>? configs)
+		{
+
+			// Null is treated like an empty form, so every lookup below falls through to stored or
+			// fallback values.
+			if (configs == null)
+			{
+				configs = new Dictionary<string, object>();
+			}
+
+
+			// Setting key names come from this configuration object rather than literals, so the
+			// same keys must be used wherever these settings are read.
+			var obrovikConfiguration = OBROVIKConfiguration.Get().Plugin().OAuthlinkPlugin();
+
+
+			string jwtTokenIssuerKey = obrovikConfiguration.JwtTokenIssuer;
+
+			// GetValueOrDefault yields null for an absent key, and the null-conditional ToString
+			// keeps that null.
+			string? jwtTokenIssuerValue = configs.GetValueOrDefault(jwtTokenIssuerKey)?.ToString();
+
+			// Whitespace-only input counts as missing, so it can never overwrite a stored issuer.
+			if (string.IsNullOrWhiteSpace(jwtTokenIssuerValue))
+			{
+				jwtTokenIssuerValue = this._componentContext.Config.GetConfig(this.GetCode(), jwtTokenIssuerKey).ConfigureAwait(false).GetAwaiter().GetResult()?.ToString();
+
+				// Example: submitted "  " with nothing stored gives DefaultJwtTokenIssuer, while a
+				// stored issuer is kept as is.
+				jwtTokenIssuerValue = string.IsNullOrWhiteSpace(jwtTokenIssuerValue) ? obrovikConfiguration.DefaultJwtTokenIssuer : jwtTokenIssuerValue;
+			}
+
+			// Written even when unchanged, which is how the default issuer first reaches the
+			// store.
+			this._componentContext.Config.SetConfig(this.GetCode(), jwtTokenIssuerKey, jwtTokenIssuerValue).ConfigureAwait(false).GetAwaiter().GetResult();
+
+			string jwtTokenSecretKeyKey = obrovikConfiguration.JwtTokenSecretKey;
+
+			string? jwtTokenSecretKeyValue = configs.GetValueOrDefault(jwtTokenSecretKeyKey)?.ToString();
+
+			if (string.IsNullOrWhiteSpace(jwtTokenSecretKeyValue))
+			{
+				// The secret lives in the secret store via GetSecret/SetSecret, separate from
+				// ordinary config.
+				jwtTokenSecretKeyValue = this._componentContext.Config.GetSecret(this.GetCode(), jwtTokenSecretKeyKey).ConfigureAwait(false).GetAwaiter().GetResult()?.ToString();
+
+				// An existing secret is kept, so resaving without one does not rotate it. A new
+				// one comes from GenerateRandomSecret(32) only when nothing is stored.
+				jwtTokenSecretKeyValue = string.IsNullOrWhiteSpace(jwtTokenSecretKeyValue) ? this.GenerateRandomSecret(32) : jwtTokenSecretKeyValue;
+			}
+
+			this._componentContext.Config.SetSecret(this.GetCode(), jwtTokenSecretKeyKey, jwtTokenSecretKeyValue).ConfigureAwait(false).GetAwaiter().GetResult();
+
+			// Persist authorised service clients.
+			string serviceClientsKey = obrovikConfiguration.ServiceClients;
+			// An absent key leaves the stored client list untouched, while a present key with a
+			// null value clears it to an empty string.
+			if (configs.TryGetValue(serviceClientsKey, out object? serviceClientsRaw))
+			{
+				// Surrounding whitespace is trimmed before storing; the content itself is stored
+				// as submitted text without parsing.
+				this._componentContext.Config.SetConfig(this.GetCode(), serviceClientsKey, serviceClientsRaw?.ToString()?.Trim() ?? "").ConfigureAwait(false).GetAwaiter().GetResult();
+			}
+
+			// Success is returned unconditionally; any failure from the store calls surfaces as an
+			// exception instead.
+			return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
+		}
+
+		/// <summary>
+		/// Does all its work synchronously and wraps the result in a completed task.
+		/// </summary>
+		public Task<APIResult> GetSettings()
+		{
+			// Provider branding is stored under OBROVIK_PROVIDER_OAUTH2.
+			// Read it from the config store; when no logo is set, write
+			// the default so the settings page always shows something.
+
+			string displayName = "";
+			string logo = "";
+			// Only UnauthorizedAccessException is absorbed; any other exception propagates to the
+			// caller. If the display-name read throws, both values stay empty. If only the logo
+			// read throws, the name already read is kept.
+			try
+			{
+				displayName = this._componentContext.Config.GetConfig("OBROVIK_PROVIDER_OAUTH2", "OBROVIK_PROVIDER_OAUTH2_DISPLAY_NAME")
+					.ConfigureAwait(false).GetAwaiter().GetResult()?.ToString() ?? "";
+				logo = this._componentContext.Config.GetConfig("OBROVIK_PROVIDER_OAUTH2", "OBROVIK_PROVIDER_OAUTH2_LOGO")
+					.ConfigureAwait(false).GetAwaiter().GetResult()?.ToString() ?? "";
+			}
+			catch (UnauthorizedAccessException)
+			{
+				// Tenant context unavailable — fall through to defaults.
+			}
+
+			// An empty or whitespace name is replaced in the response only and is not saved.
+			if (string.IsNullOrWhiteSpace(displayName))
+			{
+				displayName = "Dorravel Workspace";
+			}
+
+			// The logo is replaced both when empty and when IsLegacyDefaultLogo matches the stored
+			// value, so an outdated default gets upgraded.
+			if (string.IsNullOrWhiteSpace(logo) || this.IsLegacyDefaultLogo(logo))
+			{
+				// Built-in default logo as an inline PNG data URI, usable directly as an image
+				// source.
+				logo = "data:image/png;base64,iVBORw0KGgoAAAANSUhEUgAAAIAAAACACAYAAADDPmHLAAAACXBIWXMAAAIVAAACFQEa0KbfAAAAGXRFWHRTb2Z0d2FyZQB3d3cuaW5rc2NhcGUub3Jnm+48GgAAEOFJREFUeJztnXlwVMedx7+/fm8OIQ5JgG4ZAxIgLMAcAWSwwcFVMTZJ1rWgPSrZVOyNYZ3YYIOEOGwsG9sCe0nWRxKytmvLqWw5kGzVJsHe1HqT+AAEFoeBcEkWYBAYg+ULLGlmXv/2DxAeSXO8N/PU80YzH6lLo3n9+v3m/X7z6193v+4mZkaa1EUkWoA0iSVtAClO2gBSnLQBpDhpA0hx0gaQ4qQNIMVJG0CKkzaAFCdtACmOrvqCRESF1z06jxnThZCdDLGz9eS6HarlcAJly/2TNYgbCGiXrDUc24RW1TKQyrGAkpKHyyTo1yBM7naAsY+JVp39oO6PyoRJIGMeNO4UROsBvjHo7QAI/+ER2rL3nsZlVbIoM4CSkrocicBeEEZEyPY/kozl5049eViJUIoZU+2fIaTYAGBOhGxvFgzWbvvzOgRUyKQsBjDI/yATj2CE+pFglmCWt5Okg4Ula1/JG7UmT5Vsfc34GpSNW2FsFVLsRGTlA8Ccs5/Je1XIBagMAplvBzO+SjIoMYBrSQDyu7qfjxWUrKkuK3vAo0xGm5mwDHnjVhgvSGn8FcBCEAgERE2Cv6tKRmUGQOAiQOKrxL1SD58wBDA2XuoYcLigeOVCVXLaQcUPMXBstVzndxnNINwHgsuU4q8mIoxRJauyVoBkKUAhDvQKQXq9MQrA1oLi2l2S8dD51nrHthimLYbr8iD5fR7AjxJQEEdRGbYJFQWF/QDB7j8ogRHNM1zNM0OQfKewZOWL+fnVmerkNse4lYFbL2XJQyywGUQFoCtf5ZiTItQaQDd3L4OSmR8JhiTJxj2syddp2mKXOtkjM7YWkwDxOoAxUV28w1BmAFfU/pXSQ3qDXqlHoHg1EXBz3rnMf1Ile3TkPQDMBatmYwFFKGwFGCFcfy83j1DVQWh/gG8rkz0KBCq0EuQ5yQCUBYHcO7i7dsRCIdfyE1AUr0xplI4FcNAfq72PIfM7ZyDLgXW7WdQZAEtz2UK8ipYz4QiYF8dBYgOOqAK65zL9tsNupGkc5i0UegAbYoCg/I7Tv8MUaxb1MUDQa/NKdJy6+w2KqwAriuQo2R1kFEn67QccFwSGVqrjQ4B0EBid0EGgLc1BR2BasjDeIlFOJAExgIlbxWH/cS5xajBRn9JhVYBjY/x+i4P6AZK4OkgHgWYwEQNE1amDlB5MOgg0AYeOAaLfD4fdsXgx4y3642ighLTwuZJQ6UlaDSieGRRCsRzhWMQzk9BIHIjSVoBV59+jAPtksZsk/fYDyoNAm5QeS1F9iRUDcJLcUGoAPfoBwt4IcwPHSYvDvIW6foCIcxD7QXXgMMWaJYH9ADEo3YF6T3bUxwCW+n6SROMCSFYXoLAKMDcWkDRKDyYdBJohjhigl+Pgq9NskxCHia3OACTAZGFIuBfxxhB9jMMUaxaFo4GG7WVOvPmdbPbRPzNRac9j5icNRNdcqLIkcycEDvo0fhV33GT6ak5D+SJRNsGujMLz7BdHQcjt6y9fKF9DRAADngCt91/8bLuRO4Rhnx9Q5k+SzgAIWsuwwm9+PmBg6TcSLctVcl07jtwlCnL2+6eXZUHQ9RFzO6zmcs70qui0Zw4e+2ZJ6QNFAwaW3hg9u1q0c203ev7wbp443/YmEKG+Mzc5NO0BgtH0jH25xVVZbvfwOYmWJRJkyAz3juNzOGfgcd/scsm6Ni7WomwVLALONgCi89k5s5sHD50xK9GiWIHaLo3x/L4x4J88+k3j+mEzYXbtgATgVAMIeDJKduQV/c1kEp6kUv41mHXX3uY5WsuHzf455R2saxUWzk5dD0DCfSSv+C72eItvSdrGdRDi00ulnt81ykBF8duBMYVTADKzvlEqGgB9Nihr0ns5uV+fDVAyBafRYQj94JmbtZMfn/bNLT/GHteURIvUhSNutMuVvbNo1BJ/du68W/qd8oOgL9pLvH/YO9l16Mx2MD6JlFWVTAn1AETiZE7+grbMQWWViZRDKQzSj7bO0k9e+Kjz1vENMtMzM0Sufm8A7ZmDx+7OyZ0/k4R2fYJkSCwdvlzP6/tzjdKCnb5JJWNANDQRYig3AE0f+G5uSVW+y5Xt6Da9KrTmc5UZpy9+6rtl3G5jyIDpV9/2q7q+MgMgXW8aMvSWo4OzJqcV35NOf5b7fw9ON64bvsc/fVQhAztVXVpZwFU04v6qQVlT3kevp0MTymcALiVaiC60Dy5M9G7b/5+uAfQ9VddUumMIAIyvfHuKkNomEIf0BBThPytEPpP2MBkrDu6c/RciiIrpO+YT0TMAQnbdxh+RUYhX3WAAvzY0ufbg9pvej/tyFlBuAF1UVL7zTUj6MQijuwmE8P9ZIcyZbQR6bOx1Z57fsmVRtwGbadP2uPy67z4GHgcwyB4pepfQsywG3mBQ7YGGGXvivkwMJMwAgCs3vVNvv49BdQCGAH1mAAEAL7sDvjWNjXMvRjpvyuzthUZA1DNwbdOGPjEAwiGS/Ni+XZVb4y4+DhJqAF1MmLkrjzmwHoS7qVtcEr8BEPBnFrT0wI7Kg1bOn1jZcBuYnwMwzl4D4BZmrD2wu/JVdsAcGEcYQBcTKhvKSRqbmHD7lXfiMoBWYlp9YHflL2O90V3VAkJUC5alAS6B8K9fZn/yVNNr8ztjL8te1O0atto/QxJ+CgKTxEutHte/c5idsSbMeOcugJ4G0ehQx6PQweCnvQFvfWPj1C/jFBsAMGnmrmIiuYkZi2I43WCIF3W37+G9b918IVymiqrDbu/loQtBGAohX2r8XYEtskdDmQEUr/HtAxD8JM8hCLn0zOPeP4XKX3bH6x7vx4MfANEaXI0PosHAfwspHzqwe3aLDSL3YmJlw210tVowecobLPBQpOqHCDTtjvN/z+D1uLI9DgB+sXFbwQ/iFtgESgyACFS0yudD6I6n30ghV5xd7z0V6tzyGbuH6hR4BMAPAWhhLtFE4GUHGma9ZpPIYTFXLfBxZlp7IEqAN2X++XlC8AYAU3sc2te4LV/JiKEaA6iDKOr0RXouvJ0Jz/rd7vUfrQvdMTNh5q6JTMYmYswLevtzAI95Ap5nGxunKus+BcJWC20grnP5PT+LJM+UOz4cLwiPAuGqFNrfuC1vcuhj9qLMAIo7Os1MDDjDzGvO1HtfCZdhwoydC0hgIYNb2XA9d2j31z60UVTLTJy+4xYQvk1E5wyBlw/tqGwLl3f6N86WsKatZeJ7EN6bIZUNoIu/QNDS00+4D/SZUAq56fYzOT6h14CwFIA3+hnqDEDhEjGWcs+FwXtKVna+LA3fmtZnBkXsvHEqVyP7f4HmehTgrETLEwqVO4daTToR36vprmMjajuXUlUkl+ksqA5i2oIPF3kv5xwF+CdOVT6gdNewmFMOM/+keGTnuyNqO2YrkzdGpi/46Lap757bC2ALgJGJlica6p4HiPt8ngzGWyNqOn7l0wMPnXtyYNhOlUQw+c4LN5KQPybC3GvfK7LwuRPUIeuALWMsQQC+4wloE6kKU3hLH0w5joFp37owW+j8fwC5ex6L/LGDDgZZisKdY53xVLBVGJh43agOxzxIygI1ILhDzvMTkRL1TqR250h1VYDNLk76ZY69JcYOC1wXVWlmP7+VasMGkq0KuIYQ5JxWAZlw2ha0KhXGAw6aGWQNlg6S3dQqYdztT0T642rhdlcBxPH3C4za4J8EAC0rXe/FUw6bUhh1+2MqrwIcskqYdYg4ZtlL6/1TQXhGgOcCQOkGXwOkWNG8St8eU4HCYiztnGdwktcDcMTBlNCUbWwvZoiHQdRzMGYmEb9dVh/4DTRjVVO1x9qTuYLMrnp/hV6BntWdU+zDOfWoRQhkWvay5zBYtnfUAmIZMWWELRK8CIb4Vlm9/3kfXE+cqo04gTPozOBGPGB6H5Rr2Xq4/P4YA9jdCgBxVA9wax300wM672ZGHUD5Jkv2AFjuhv/usnraEOjU/+3EOnREPKNXDUCOC/bCoXAwyN4kouxAM/rpzgWnMzoPMGMzALPKDyabGPUut3F4zJPGP1Jd+HslicA9k7CQQpyvimQYDAqdwlC2wXfDyKc7tjH49wyU2yD4SBD/qswdOFBWb4R+gkeI8L16vRLM9RYqImlbAT39Z+mm9hJp0HoIfIf65hbeQMxbyp4K/ImYlx9f7drfdSBsMzBkr16EyWEJIGlbAV03LP8ZZGbI9h+RoLUABtp8lV4Q8HUQ7Rn7VOC3AaGveH8lPojUEdQ92Itc8Fcv1VlDErcCIEZu7FwygPhREOUp/gYJBhZpMjB/TD02egVF1pmVMWE7F5w1gUIPYK+GeLjrb4l4XvScfcpAMB7zFboPuc752wD0GKCy2r6nq7/9MQi0GSaj19h7opBeUeErcn8CwvnuAV6PADBUoBgiSdEfDcBSlM/Rk8NgN432FXt9EHQ6ooJDtgxCJEU49KHQ6P0AscK2R6NBZetc0lnkdrMQzaHa9t37BxAxqcKhHsBk6muRYzEWDXn+Am0YBP01shWnmAdIOu3HAWuU5SvUr4fAvkTLEg11VQDbmxwPIdNX4BoPDbsTLUokkrYVYAOtYDxOQD2APplODoLHl++aLHU09En5NqAwBjAR2VtJsXOZCBt0cpc317ofaVrpXpWV7R7HwGIA9s81ILgC+a4Z0kPK1v6zQtKOBsaAn4FfSAqUNtW4a4/W4IuuA433wt9c6/qFx+MaB/AGAHYv4UKBYXqlzKBdNpcbN8nbCrB27TdI0JSWGs/iE9WZYaeTH3oQbU217lqpyQkA2bt6FwGBofoMI1Nsh4OiWIVTwxLxmXk3M6pbVnrfsnLW+9WeJgBVZRv9M2FgEwDbJqEY2dosEtQgvjCmwwExmFOnh8fLKQCPtNR4f8lxXLmpxtVAwKzSemMhMTYCfL0dwgWGiJlCQ6P+qTEJgMuOMmMl4RZoM23MXKt5vWNbqr2vxKP8Lhjgplpt62WfdgMTanFlWZq4kQPFtECOdhhAux3lxUp/MQAfmJ9lV8foEzUZG5rutz2IQ+s6fNlUq28gtz4awLOItDegSeQAMck/TD/JRLYYVSwkuwFIgLZKwriWmoylJ5ZlfdrXFzy2HBePr9KXQpMTQNgWb3nspfLAcHGBgY/tkM8qSWsA5OPDkNqUlmpP1ckV3hOqr3+8xn3keK2+gEB3gnEknrLYLUYH8t2fM+GsXfKZJRkN4DAzqpofH7gk3ilddnBslfZak1+vIKbvATgfazms88hAngYQTtkoXlSSyQDOgPj7RwtyJhzdnJPQFbZ7wusgj63WXnH79FJi1AFR5hGEK0cXhf58PRM6TtssYliULRU7bknbJwTEsljSJQa/oGty/aEXhjtmd49IjHoCI3Thrwfo7xBDxyUxGo+t1r/WB6L1Ql1XMLFVd+0H0/MBn3vU0Z8PrU0W5QNAyxqcOr7K9Q8AVzJgfcIpcd8MToVAmQGwpBcsZP8vSFlxZHP2/U0vO2sxKCscX+Xa1bxKv5mJqgAyrVRmEXalVLtRul/A+MVtLzHh7ghZdjJR9dGfZcc2TdvBlD0Hj/gi8CMmrEXEqpBfveI91KDUAIhA5UvaljGjFkDuV0d4H4OePLY557dO2EWjLyl/CkMNGOsA/gG6LxvrB+Gn7k695tA6+FTJk5AdQ8oegEcPXKwgKXIA4+Thnw9vUi5EgqmoQ47fZSyA4CIp+bxg1x+PrUGrajkctWVMGvUkUz9Amj4gbQApTtoAUpy0AaQ4aQNIcdIGkOKkDSDFSRtAipM2gBQnbQApzv8DbecMDkmQRo0AAAAASUVORK5CYII=";
+				try
+				{
+					// Persisting means later calls read this value back and skip this branch,
+					// unless IsLegacyDefaultLogo matches it.
+					this._componentContext.Config.SetConfig("OBROVIK_PROVIDER_OAUTH2", "OBROVIK_PROVIDER_OAUTH2_LOGO", logo)
+						.ConfigureAwait(false).GetAwaiter().GetResult();
+				}
+				catch (UnauthorizedAccessException)
+				{
+					// Tenant context unavailable — skip logo persistence.
+				}
+			}
+
+			// Response keys match the config keys, so a client can send them back unchanged.
+			var response = new Dictionary<string, object>()
+			{
+				{ "OBROVIK_PROVIDER_OAUTH2_DISPLAY_NAME", displayName },
+				{ "OBROVIK_PROVIDER_OAUTH2_LOGO", logo }
+			};
+
+			// Always a success result, even when both values are defaults because the store was
+			// inaccessible.
+			return Task.FromResult(SuccessCodes.Get().OAuth2().DATA_LOADED_SUCCESSFULLY.GetAPIResult(response));
+		}
+	}
+}

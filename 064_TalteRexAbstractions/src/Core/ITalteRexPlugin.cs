@@ -1,0 +1,7 @@
+namespace TalteRex.Abstractions.Core
+{
+    public interface ITalteRexPlugin : ITalteRexComponent
+    {
+        string GetProvider();
+    }
+}

@@ -1,0 +1,10 @@
+namespace TalteRex.Abstractions.Core
+{
+    public enum ResourceType
+    {
+        Collection,
+        Plugin,
+        Provider,
+        App
+    }
+}

@@ -1,0 +1,15 @@
+namespace TalteRex.Abstractions.Models;
+
+using System.Collections.Generic;
+
+public class PackageVersionsResponse
+{
+    public bool Success { get; set; }
+    public List<PackageVersion>? Data { get; set; }
+}
+
+public class PackageVersion
+{
+    public string? Id { get; set; }
+    public string? Version { get; set; }
+}

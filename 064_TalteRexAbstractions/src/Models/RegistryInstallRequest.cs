@@ -1,0 +1,20 @@
+namespace TalteRex.Abstractions.Models;
+
+using System.Collections.Generic;
+
+public class RegistryInstallRequest
+{
+    public string Code { get; set; } = string.Empty;
+
+    public string Version { get; set; } = string.Empty;
+
+    public string Type { get; set; } = string.Empty;
+
+    public string? OrganizationSlug { get; set; }
+
+    public string? Channel { get; set; }
+
+    public string? FileHash { get; set; }
+
+    public IReadOnlyDictionary<string, string>? ProviderPlugins { get; set; }
+}

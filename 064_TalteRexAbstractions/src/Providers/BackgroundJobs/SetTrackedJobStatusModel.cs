@@ -1,0 +1,7 @@
+namespace TalteRex.Abstractions.Providers.BackgroundJobs;
+
+public class SetTrackedJobStatusModel
+{
+  public Guid Id { get; set; }
+  public string Status { get; set; } = "";
+}

@@ -1,0 +1,9 @@
+/*
+ * Carries language fields as a name-to-value map, empty by default.
+ */
+namespace TalteRex.Abstractions.Providers.Internationalization;
+
+public class InsertLanguageRequest
+{
+    public Dictionary<string, object> Data { get; set; } = new();
+}

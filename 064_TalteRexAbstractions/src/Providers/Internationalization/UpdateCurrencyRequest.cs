@@ -1,0 +1,10 @@
+/*
+ * Pairs the currency's Guid with a map of the fields to change.
+ */
+namespace TalteRex.Abstractions.Providers.Internationalization;
+
+public class UpdateCurrencyRequest
+{
+    public Guid Id { get; set; }
+    public Dictionary<string, object> Data { get; set; } = new();
+}

@@ -1,0 +1,8 @@
+namespace TalteRex.Abstractions.Providers.Object.Storage
+{
+    public class DeleteBucketRequestModel
+    {
+        public string Plugin { get; set; }
+        public string Bucket { get; set; } = "";
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalteRex.Abstractions.Providers.Object.Storage
+{
+    public class ListBucketsRequestModel
+    {
+        public string Plugin { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+namespace TalteRex.Abstractions.Providers.Object.Storage
+{
+    public class UploadObjectsRequestModel
+    {
+        public string Path { get; set; }
+        public string Plugin { get; set; }
+        public string ContentType { get; set; }
+        public string Bucket { get; set; } = "";
+        public string ObjectKey { get; set; } = "";
+    }
+}

@@ -1,0 +1,8 @@
+namespace TalteRex.Plugin.Authorization.AccessManager.Models;
+
+
+public class DeletePolicyRecordModel
+{
+    public string Collection { get; set; }
+    public Guid Id { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace TalteRex.Plugin.Authorization.AccessManager.Models;
+
+public class GetCollectionRecords
+{
+    public string Collection { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace TalteRex.Plugin.Authorization.AccessManager.Models;
+
+public class GetPolicyDataModel
+{
+    public string Collection { get; set; }
+}

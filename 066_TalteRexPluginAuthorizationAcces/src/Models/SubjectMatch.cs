@@ -1,0 +1,7 @@
+namespace TalteRex.Plugin.Authorization.AccessManager.Models;
+
+public sealed class SubjectMatch
+{
+    public string Id { get; init; } = string.Empty;
+    public string Subject { get; init; } = string.Empty;
+}

@@ -1,0 +1,10 @@
+using System;
+using System.Collections.Generic;
+
+namespace TalteRex.Plugin.Courses.Models
+{
+    public class DeleteSectionsModel
+    {
+        public List<Guid> Ids { get; set; } = new List<Guid>();
+    }
+}
