@@ -96,7 +96,7 @@ namespace TalteRex.Plugin.Logger.Database
                 {
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKInstallationPhase.SchemaInstall)
+                else if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     // Each definition file becomes one create action. The first failed result is
                     // returned as it is, so any later collections are not created.
@@ -122,7 +122,7 @@ namespace TalteRex.Plugin.Logger.Database
                     }
                     return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKInstallationPhase.DataInstall)
+                else if (phase == OBROVIKInstallationPhase.Data)
                 {
                     // The data phase reads the same definition file again, so the file must still
                     // be present in installation storage at this point.
@@ -167,11 +167,11 @@ namespace TalteRex.Plugin.Logger.Database
 
                 string pluginCode = this.GetCode();
 
-                if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKUnInstallationPhase.DataUnInstall)
+                else if (phase == OBROVIKUnInstallationPhase.Data)
                 {
                     foreach (string collection in collections)
                     {
@@ -197,7 +197,7 @@ namespace TalteRex.Plugin.Logger.Database
 
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKUnInstallationPhase.SchemaUnInstall)
+                else if (phase == OBROVIKUnInstallationPhase.Schema)
                 {
                     foreach (string collection in collections)
                     {

@@ -260,18 +260,18 @@ public class SecretsProvider : TalteRexProviderBase, ISecretsProvider
     /// </summary>
     private Task<APIResult>? OwnerCheck(string? componentCode)
     {
-        // A Platform caller passes for any component. A Provider caller passes only when its
+        // A platform (user) caller passes for any component. A component caller passes only when its
         // ComponentCode equals the requested code exactly (ordinal, case-sensitive), so "ABC"
         // asking for "abc" is refused. A null context or any other caller type is refused.
         var caller = ActionCallerContextAccessor.CurrentContext;
 
-        if (caller?.Type == CallerType.Platform)
+        if (caller?.Type == CallerType.User)
         {
             return null;
         }
 
         // A blank requested code is refused even when the caller's own code is also blank.
-        if (caller?.Type == CallerType.Provider && !string.IsNullOrWhiteSpace(componentCode)
+        if (caller?.Type == CallerType.Component && !string.IsNullOrWhiteSpace(componentCode)
             && string.Equals(caller.ComponentCode, componentCode, StringComparison.Ordinal))
         {
             return null;

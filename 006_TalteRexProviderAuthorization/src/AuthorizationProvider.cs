@@ -13,6 +13,7 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.Abstractions.Providers.OAuth2;
+using TalteRex.Provider.Authorization.Extensions;
 using Microsoft.AspNetCore.Http;
 
 namespace TalteRex.Provider.Authorization
@@ -360,6 +361,17 @@ namespace TalteRex.Provider.Authorization
         }
 
         /// <summary>
+        /// The plugin's permission map (Read, Write, Update, Delete, Execute, Access) for every
+        /// resource of the requested type, as the current caller holds them.
+        /// </summary>
+        public async Task<APIResult> GetAuthorizationByResourceType(object obj)
+        {
+            var request = obj.DeserializeSingleValue<GetAuthorizationByResourceTypeModel>();
+            return await CallPlugin(async plugin =>
+                SuccessCodes.Get().Authorization().DATA_LOADED.GetAPIResult(await plugin.GetAuthorizationByResourceType(request?.ResourceType ?? ResourceType.Collection)));
+        }
+
+        /// <summary>
         /// Root answer: a single "*" key listing "*". A new dictionary is built on every call, so
         /// changing one result affects no other.
         /// </summary>
@@ -403,7 +415,7 @@ namespace TalteRex.Provider.Authorization
         {
             var userIdClaim = _httpContextAccessor.HttpContext?.User?
                 .Claims
-                .FirstOrDefault(c => c.Type == JWTClaimTypes.UserID.ToString())?
+                .FirstOrDefault(c => c.Type == JWTClaimTypes.UserId.ToString())?
                 .Value;
 
             return Guid.TryParse(userIdClaim, out var userId)

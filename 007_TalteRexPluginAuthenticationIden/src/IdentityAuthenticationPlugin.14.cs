@@ -10,8 +10,6 @@ using Microsoft.Extensions.Logging;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Security;
-using TalteRex.Abstractions.Email;
 
 namespace TalteRex.Plugin.Authentication.Identity;
 

@@ -10,11 +10,8 @@
  * neutral defaults instead of throwing.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Security;
 using TalteRex.Plugin.Authentication.Identity.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;

@@ -2,7 +2,6 @@ using System.Net.Mail;
 using System.Security.Cryptography;
 using System.Text.Json;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Plugin.Authentication.Identity.Helpers;
 using Microsoft.AspNetCore.Http;

@@ -15,7 +15,7 @@ namespace TalteRex.Plugin.Authentication.Identity;
 
 public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthenticationProviderPlugin
 {
-    public async Task<APIResult> CreateOrganizationForCurrentUserAsync(CreateOrganizationModel? request)
+    public async Task<APIResult> CreateOrganization(CreateOrganizationModel? request)
     {
         try
         {

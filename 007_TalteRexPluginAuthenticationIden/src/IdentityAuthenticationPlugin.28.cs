@@ -17,7 +17,7 @@ namespace TalteRex.Plugin.Authentication.Identity;
 
 public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthenticationProviderPlugin
 {
-    public async Task<APIResult> RevokeInvitationAsync(
+    public async Task<APIResult> RevokeOrganizationInvitation(
         OrganizationInvitationIdModel request
     )
     {

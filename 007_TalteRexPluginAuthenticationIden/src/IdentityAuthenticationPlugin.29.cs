@@ -13,9 +13,7 @@ using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Email;
 using TalteRex.Abstractions.Providers.Hash;
-using TalteRex.Abstractions.Providers.Session;
 using TalteRex.Plugin.Authentication.Identity.Helpers;
-using TalteRex.Abstractions.Security;
 using TalteRex.Plugin.Authentication.Identity.Extensions;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
@@ -25,7 +23,7 @@ namespace TalteRex.Plugin.Authentication.Identity;
 
 public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthenticationProviderPlugin
 {
-    public async Task<APIResult> SignupAsync(SignupModel user)
+    public async Task<APIResult> Signup(SignupModel user)
     {
         try
         {

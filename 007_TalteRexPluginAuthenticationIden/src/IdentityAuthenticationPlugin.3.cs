@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Plugin.Authentication.Identity.Helpers;
 using TalteRex.Abstractions.Providers.Email;
-using TalteRex.Abstractions.Providers.Password;
 using TalteRex.Abstractions.Providers.Authentication;
 using System.Net.Mail;
 using TalteRex.Abstractions.Providers.Branding;

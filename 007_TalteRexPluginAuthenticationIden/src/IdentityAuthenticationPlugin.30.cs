@@ -20,26 +20,15 @@ using System.Security.Claims;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading.Tasks;
-using TalteRex.Plugin.Authentication.Identity.Migrations;
 using Newtonsoft.Json;
-using TalteRex.Abstractions.Providers.Authentication.Models;
-using TalteRex.Abstractions.Core.Interfaces;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Core;
 using TalteRex.Plugin.Authentication.Identity.Models;
-using TalteRex.Abstractions.Providers.Authentication.Models.Identity;
-using TalteRex.Abstractions.Platform.Providers.Storage.Models;
-using TalteRex.Abstractions.Version;
 using TalteRex.Plugin.Authentication.Identity.Extensions;
 using TalteRex.Plugin.Authentication.Identity.Helpers;
 using System.Collections.Concurrent;
-using TalteRex.Abstractions.Core.Interfaces.Providers;
 using System.Runtime.CompilerServices;
-using TalteRex.Abstractions.Platform.Providers.Authentication.Models;
-using TalteRex.Abstractions.Platform.Providers.Email.Models;
-using TalteRex.Abstractions.Security;
 using Microsoft.AspNetCore.Mvc;
-using TalteRex.Plugin.Authentication.Identity.Services;
 
 namespace TalteRex.Plugin.Authentication.Identity
 {

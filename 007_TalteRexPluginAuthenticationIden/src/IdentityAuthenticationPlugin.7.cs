@@ -15,14 +15,8 @@ using TalteRex.Plugin.Authentication.Identity.Helpers;
 using TalteRex.Plugin.Authentication.Identity.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using TalteRex.Abstractions.Security;
-using TalteRex.Abstractions.Email;
-using TalteRex.Abstractions.Providers.Email.Extensions;
 using TalteRex.Abstractions.Providers.Branding;
 using TalteRex.Abstractions.Providers.Media;
-using TalteRex.Abstractions.Providers.Authentication.Extensions;
-using TalteRex.Abstractions.Providers.Branding.Extensions;
-using TalteRex.Abstractions.Providers.Media.Extensions;
 namespace TalteRex.Plugin.Authentication.Identity;
 
 public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthenticationProviderPlugin

@@ -12,7 +12,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.BackgroundJobs;
 using TalteRex.Abstractions.Providers.Database;

@@ -38,15 +38,9 @@ global using global::Microsoft.IdentityModel.Tokens;
 global using global::Newtonsoft.Json;
 global using global::TalteRex.Abstractions;
 global using global::TalteRex.Abstractions.Core;
-global using global::TalteRex.Abstractions.Email;
-global using global::TalteRex.Abstractions.Platform;
 global using global::TalteRex.Abstractions.Providers;
 global using global::TalteRex.Abstractions.Providers.AI;
 global using global::TalteRex.Abstractions.Providers.Authentication;
 global using global::TalteRex.Abstractions.Providers.Database;
 global using global::TalteRex.Abstractions.Providers.Encryption;
-global using global::TalteRex.Abstractions.Providers.IO;
-global using global::TalteRex.Abstractions.Providers.Pipeline;
-global using global::TalteRex.Abstractions.Security;
-global using global::TalteRex.Abstractions.Webserver;
 #pragma warning restore

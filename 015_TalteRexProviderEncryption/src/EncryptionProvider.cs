@@ -6,7 +6,6 @@ namespace TalteRex.Provider.Encryption;
 
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Encryption;
-using TalteRex.Abstractions.Security.Encryption;
 using TalteRex.Provider.Encryption.Extensions;
 
 public class EncryptionProvider : TalteRexProviderBase, IEncryptionProvider

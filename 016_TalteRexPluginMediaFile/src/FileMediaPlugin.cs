@@ -114,10 +114,10 @@ namespace TalteRex.Plugin.Media.File
                 // Overwrite only matters if the name already exists, which the fresh GUID prefix
                 // makes practically impossible.
                 bool Saved = await _componentContext.Storage.SaveFileInStorage(
-                    storageLocation: "media",
-                    relativePath: filePath,
-                    contents: bytes,
-                    writeMode: FileWriteMode.Overwrite
+                    subfolder: "media",
+                    filename: filePath,
+                    bytes: bytes,
+                    fileWriteMode: FileWriteMode.Overwrite
                 );
 
                 if (!Saved)
@@ -150,7 +150,7 @@ namespace TalteRex.Plugin.Media.File
 
                 if (!string.IsNullOrWhiteSpace(filePath))
                 {
-                    byte[]? bytes = await _componentContext.Storage.ReadFileFromStorage(storageLocation: "media", relativePath: filePath);
+                    byte[]? bytes = await _componentContext.Storage.ReadFileFromStorage(code: GetCode(), subfolder: "media", filename: filePath);
                     if (bytes == null)
                     {
                         return ErrorCodes.Get().Media().MEDIA_NOT_FOUND.GetAPIResult();
@@ -180,7 +180,7 @@ namespace TalteRex.Plugin.Media.File
             {
                 // True means only that the storage call returned without throwing; any exception
                 // it raises gives false.
-                await _componentContext.Storage.DeleteFileFromStorage(storageLocation: "media", relativePath: filePath);
+                await _componentContext.Storage.DeleteFileFromStorage(subfolder: "media", filename: filePath);
                 return true;
             }
             catch (Exception ex)
@@ -212,8 +212,9 @@ namespace TalteRex.Plugin.Media.File
             {
                 // 1. Read the file from storage
                 byte[]? bytes = await _componentContext.Storage.ReadFileFromStorage(
-                    storageLocation: "media",
-                    relativePath: filePath
+                    code: GetCode(),
+                    subfolder: "media",
+                    filename: filePath
                 );
 
                 if (bytes == null)

@@ -85,8 +85,7 @@ public partial class MediaProvider
     {
         var getAllMediaItemsActionRequest = new TalteRexComponentActionRequest()
         {
-            Action = Dorravel
-                .Workspace
+            Action = TalteRex
                 .Abstractions
                 .Core
                 .Actions
@@ -212,8 +211,7 @@ public partial class MediaProvider
         var origin = _httpContextAccessor.HttpContext?.Request?.Headers["Origin"].ToString() ?? "";
         var mediaPath = origin + "/media/" + media;
 
-        return Dorravel
-            .Workspace
+        return TalteRex
             .Abstractions
             .Core
             .SuccessCodes
@@ -249,7 +247,7 @@ public partial class MediaProvider
             {
                 Name = "Id",
                 CaseSensitive = false,
-                Condition = AttributeCondition.And,
+                Condition = AttributeCondition.Equal,
                 Value = id,
             },
         };
@@ -315,8 +313,7 @@ public partial class MediaProvider
                 response = downloadResult.Data is FileContentResult result ? result : new FileContentResult();
             }
         }
-        return Dorravel
-            .Workspace
+        return TalteRex
             .Abstractions
             .Core
             .SuccessCodes

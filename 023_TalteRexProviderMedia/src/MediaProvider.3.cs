@@ -13,7 +13,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Media;
-using TalteRex.Abstractions.Providers.Storage;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Provider.Media.Extensions;
 using TalteRex.Provider.Media.Models;
@@ -419,7 +418,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
                         new DatabaseQuerySearchItem
                         {
                             Name = "Id",
-                            Condition = AttributeCondition.EQUAL,
+                            Condition = AttributeCondition.Equal,
                             CaseSensitive = false,
                             Value = id
                         }

@@ -106,7 +106,7 @@ namespace TalteRex.Provider.Media
                 .ToHashSet();
         }
 
-        private async Task<APIResult> DeleteFolderFavorites(Guid folderId, Guid? userId)
+        private async Task<APIResult> DeleteFolderFavorites(Guid folderId, Guid? userId = null)
         {
             // The same conditions serve both the lookup and the delete, so the delete removes
             // exactly the rows that were found. With a null userId only FolderId is matched, which
@@ -272,7 +272,7 @@ namespace TalteRex.Provider.Media
             return false;
         }
 
-        private static bool IsFolderNameTaken(List<Dictionary<string, object?>> folders, Guid? parentId, string name, Guid? excludeId)
+        private static bool IsFolderNameTaken(List<Dictionary<string, object?>> folders, Guid? parentId, string name, Guid? excludeId = null)
         {
             // Only siblings count: folders under the same parent, where null means top level. The
             // folder named by excludeId is ignored so a rename to its own name passes. Stored
@@ -378,7 +378,7 @@ namespace TalteRex.Provider.Media
             try
             {
                 APIResult visibilityResult = await AddAttributeIfMissing(_componentContext, "OBROVIK_PROVIDER_MEDIA_MEDIA",
-                    new AttributeInfo { Name = VisibilityAttribute, Datatype = AttributeDataType.Text, IsRequired = false });
+                    new AttributeInfo { Name = VisibilityAttribute, Datatype = AttributeDataType.ShortText, IsRequired = false });
                 // Failures are only written to the console and never thrown, so application
                 // startup goes on without the attribute.
                 if (!visibilityResult.Success)
@@ -440,7 +440,7 @@ namespace TalteRex.Provider.Media
         private bool IsOwnerOrTrusted(Dictionary<string, object?> media)
         {
             // Explicit provider calls (no HTTP request, e.g. internal bootstrap) are trusted.
-            if (ActionCallerContextAccessor.CurrentContext?.Type == CallerType.Provider)
+            if (ActionCallerContextAccessor.CurrentContext?.Type == CallerType.Component)
             {
                 return true;
             }

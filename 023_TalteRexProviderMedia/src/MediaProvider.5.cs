@@ -135,13 +135,13 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
                 return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(mediaTypesResult.Message);
             }
 
-            // A type matches when the requested names contain either its MediaType or its optional
-            // SecondaryType. A record without a MediaType or Id key makes the dictionary indexer
+            // A type matches when the requested names contain either its Name or its optional
+            // SecondaryType. A record without a Name or Id key makes the dictionary indexer
             // throw, and the outer catch turns that into a GENERIC error.
             var mediaTypeIds = allMediaTypes
                 .Where(mt =>
                 {
-                    var mtName = mt["MediaType"]?.ToString()?.Trim().ToLowerInvariant() ?? "";
+                    var mtName = mt["Name"]?.ToString()?.Trim().ToLowerInvariant() ?? "";
                     var secondary = mt.TryGetValue("SecondaryType", out var sv) ? sv?.ToString()?.Trim().ToLowerInvariant() ?? "" : "";
                     return requestedTypes.Contains(mtName) || requestedTypes.Contains(secondary);
                 })
@@ -162,7 +162,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
                 new DatabaseQuerySearchItem {
                     Name = "MediaType",
                     CaseSensitive = false,
-                    Condition = AttributeCondition.BetweenIncluding,
+                    Condition = AttributeCondition.Includes,
                     Value = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(mediaTypeIds))
                 }
             };

@@ -1,11 +1,8 @@
 using Microsoft.AspNetCore.Http;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Media;
-using TalteRex.Abstractions.Providers.Events;
-using TalteRex.Abstractions.Providers.Webhook;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Authentication;
-using TalteRex.Abstractions.Providers.UserPermissions;
 using TalteRex.Provider.Media.Extensions;
 using TalteRex.Provider.Media.Models;
 
@@ -13,7 +10,7 @@ namespace TalteRex.Provider.Media;
 
 public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
 {
-    public async Task<APIResult> UploadFile(object obj, IFormFile? formFile, List<IFormFile> formFiles)
+    public async Task<APIResult> UploadMedia(object obj, IFormFile? formFile, List<IFormFile> formFiles)
     {
         try
         {

@@ -8,7 +8,6 @@
  * media source.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Extensions;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Media;
 using TalteRex.Provider.Media.Extensions;
@@ -137,7 +136,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
             {
                 return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
             }
-            else if (phase == OBROVIKInstallationPhase.SchemaInstall)
+            else if (phase == OBROVIKInstallationPhase.Schema)
             {
                 // Creation stops at the first failing table and returns its result. Tables created
                 // before it are not removed.
@@ -148,7 +147,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
                         Action = Actions.Get().Provider().Database().CreateCollectionUsingDefinitionFileObject,
                         Data = new CreateCollectionUsingDefinitionFileObjectModel
                         {
-                            CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(fileName: collection)
+                            CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(filename: collection)
                         }
                     };
                     APIResult ddlResult = await componentContext.Actions.RunAction(createReq);
@@ -160,7 +159,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
                 }
                 return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
             }
-            else if (phase == OBROVIKInstallationPhase.DataInstall)
+            else if (phase == OBROVIKInstallationPhase.Data)
             {
                 // The same definition files are read again and registered as collection
                 // information, before any rows are seeded into them.
@@ -171,7 +170,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
                         Action = Actions.Get().Provider().Database().InsertCollectionInformation,
                         Data = new InsertCollectionInformationModel
                         {
-                            CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(fileName: collection)
+                            CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(filename: collection)
                         }
                     };
                     APIResult insertResult = await componentContext.Actions.RunAction(insertReq);
@@ -302,11 +301,11 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
             // may reference.
             List<string> collections = new() { "OBROVIK_PROVIDER_MEDIA_MEDIA", "OBROVIK_PROVIDER_MEDIA_FOLDER_FAVORITES", "OBROVIK_PROVIDER_MEDIA_FOLDERS", "OBROVIK_PROVIDER_MEDIA_MEDIA_TYPES" };
             string code = GetCode();
-            if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
             }
-            else if (phase == OBROVIKUnInstallationPhase.DataUnInstall)
+            else if (phase == OBROVIKUnInstallationPhase.Data)
             {
                 foreach (string collection in collections)
                 {
@@ -327,7 +326,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
                 }
                 return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
             }
-            else if (phase == OBROVIKUnInstallationPhase.SchemaUnInstall)
+            else if (phase == OBROVIKUnInstallationPhase.Schema)
             {
                 foreach (string collection in collections)
                 {
@@ -417,7 +416,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
             result = await AddAttributeIfMissing(componentContext, "OBROVIK_PROVIDER_MEDIA_FOLDERS", new AttributeInfo
             {
                 Name = "Color",
-                Datatype = AttributeDataType.String,
+                Datatype = AttributeDataType.ShortText,
                 IsRequired = false,
                 IsUnique = false
             });
@@ -430,7 +429,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
             result = await AddAttributeIfMissing(componentContext, "OBROVIK_PROVIDER_MEDIA_MEDIA", new AttributeInfo
             {
                 Name = "FolderId",
-                Datatype = AttributeDataType.Guid,
+                Datatype = AttributeDataType.UniqueIdentifier,
                 IsRequired = false,
                 IsUnique = false,
                 IsForeignKey = true,
@@ -469,7 +468,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
             Action = Actions.Get().Provider().Database().CreateCollectionUsingDefinitionFileObject,
             Data = new CreateCollectionUsingDefinitionFileObjectModel
             {
-                CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(fileName: fileName)
+                CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(filename: fileName)
             }
         });
         if (!ddlResult.Success) return ddlResult;
@@ -479,7 +478,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
             Action = Actions.Get().Provider().Database().InsertCollectionInformation,
             Data = new InsertCollectionInformationModel
             {
-                CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(fileName: fileName)
+                CollectionDefinition = componentContext.Storage.ReadFileFromInstallation(filename: fileName)
             }
         });
     }

@@ -1,7 +1,6 @@
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Encryption;
 using TalteRex.Abstractions.Providers.Key.Store;
-using TalteRex.Abstractions.Security;
 using TalteRex.Plugin.Encryption.AESRSA.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;

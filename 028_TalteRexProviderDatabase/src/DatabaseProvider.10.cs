@@ -7,15 +7,11 @@
  */
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Database.Helpers;
 using Microsoft.AspNetCore.Http;
-using TalteRex.Provider.Database.DatabaseSerializer;
 using TalteRex.Provider.Database.Helpers;
 using System.Collections.Concurrent;
 using System.Security.Claims;
 using System.Text.Json;
-using TalteRex.Abstractions.Caching;
-using BCrypt.Net;
 
 namespace TalteRex.Provider.Database;
 

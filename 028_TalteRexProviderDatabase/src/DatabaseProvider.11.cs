@@ -16,10 +16,7 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using TalteRex.Abstractions.Interfaces;
-using TalteRex.Abstractions.Attributes;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Caching;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Provider.Database.Helpers;
 
@@ -86,7 +83,7 @@ namespace TalteRex.Provider.Database
                 // Only a Module caller whose ComponentCode equals a non-empty owner, ignoring
                 // case, qualifies as owner; anyone else must pass MayChangeIsolation.
                 var ownerMaySet = callerContext != null
-                    && callerContext.Type == CallerType.Module
+                    && callerContext.Type == CallerType.Component
                     && !string.IsNullOrEmpty(owner)
                     && string.Equals(callerContext.ComponentCode, owner, StringComparison.OrdinalIgnoreCase);
                 if (!ownerMaySet && !MayChangeIsolation())
@@ -127,7 +124,7 @@ namespace TalteRex.Provider.Database
                                 // trimmed name, compared case-sensitively.
                                 Name = "Collection",
                                 Value = collection,
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 CaseSensitive = true
                             }
                         }

@@ -15,13 +15,11 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Text.Json;
 using System.Threading.Tasks;
-using TalteRex.Abstractions.Caching;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Provider.Database.Helpers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using NPOI.XSSF.UserModel;
 
 namespace TalteRex.Provider.Database
 {
@@ -111,7 +109,7 @@ namespace TalteRex.Provider.Database
                 // insertionValue is the same dictionary instance, so the audit attributes appended
                 // next also land in collectionInformation and therefore in updateFields.
                 var insertionValue = collectionInformation;
-                var auditActor = await AuditActorAsync(userId);
+                var auditActor = await ResolveActorIdAsync(userId);
                 insertionValue.AppendDefaultAttributes(auditActor, true);
 
                 // Both conditions must match case-insensitively, so the same collection name under
@@ -131,7 +129,7 @@ namespace TalteRex.Provider.Database
                 // whatever AppendDefaultAttributes put in.
                 updateFields["LastUpdatedOn"] = DateTime.UtcNow;
 
-                var result = await CallPlugin<APIResult>(async (IDatabaseProviderPlugin plugin) =>
+                var result = await CallPlugin(async (IDatabaseProviderPlugin plugin) =>
                 {
                     // The owning schema is resolved once and reused for the lookup, update and
                     // insert, so all three target the same table.
@@ -184,10 +182,10 @@ namespace TalteRex.Provider.Database
                     // The detail text is taken from AdditionalErrorInformation, then Message, then
                     // an empty string. Updates and inserts both report COLLECTION_CREATED on
                     // success.
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).COLLECTION_CREATION_FAILED.GetAPIResult(result.AdditionalErrorInformation ?? result.Message ?? "");
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).COLLECTION_CREATION_FAILED.GetAPIResult(result.AdditionalErrorInformation ?? result.Message ?? "");
                 }
 
-                return DatabaseSuccessCode.Database(SuccessCodes.Get()).COLLECTION_CREATED.GetAPIResult();
+                return DatabaseSuccessCodeExtension.Database(SuccessCodes.Get()).COLLECTION_CREATED.GetAPIResult();
             }
             catch (TalteRexException err)
             {
@@ -199,7 +197,7 @@ namespace TalteRex.Provider.Database
             catch (Exception err)
             {
                 _logger.LogError(err.Message);
-                return GenericErrorCodes.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
+                return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
             }
         }
 
@@ -220,7 +218,7 @@ namespace TalteRex.Provider.Database
                 }
                 else
                 {
-                    ownerCheck = await CheckDeclaredOwnerAsync(code);
+                    ownerCheck = await CheckDeclaredOwnerAsync(code, null);
                 }
                 if (ownerCheck != null)
                 {
@@ -266,7 +264,7 @@ namespace TalteRex.Provider.Database
             catch (Exception err)
             {
                 _logger.LogError(err.Message);
-                return GenericErrorCodes.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
+                return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
             }
         }
 
@@ -293,7 +291,7 @@ namespace TalteRex.Provider.Database
                 // bindings.
                 var rows = rowsResult.Data as List<Dictionary<string, object>> ?? new List<Dictionary<string, object>>();
                 var bindings = rows.Select(DatabaseBindingRecord.FromDictionary).ToList();
-                return DatabaseSuccessCode.Database(SuccessCodes.Get()).BINDINGS_LOADED.GetAPIResult(bindings);
+                return DatabaseSuccessCodeExtension.Database(SuccessCodes.Get()).BINDINGS_LOADED.GetAPIResult(bindings);
             }
             catch (TalteRexException err)
             {
@@ -303,7 +301,7 @@ namespace TalteRex.Provider.Database
             catch (Exception err)
             {
                 _logger.LogError(err.Message);
-                return GenericErrorCodes.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
+                return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
             }
         }
 
@@ -319,7 +317,7 @@ namespace TalteRex.Provider.Database
                 // Null requests and blank or whitespace names are rejected before any lookup.
                 if (request == null || string.IsNullOrWhiteSpace(request.Name))
                 {
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult("Name is required.");
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult("Name is required.");
                 }
 
                 var name = request.Name.Trim();
@@ -328,7 +326,7 @@ namespace TalteRex.Provider.Database
                 if (string.Equals(name, "system", StringComparison.OrdinalIgnoreCase)
                     || string.Equals(name, "default", StringComparison.OrdinalIgnoreCase))
                 {
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
                         "'" + name + "' is a reserved binding name.");
                 }
 
@@ -356,14 +354,14 @@ namespace TalteRex.Provider.Database
                     var userBindingCount = known.Count(b => !string.Equals(b.Name, "system", StringComparison.OrdinalIgnoreCase));
                     if (userBindingCount >= maxBindings)
                     {
-                        return DatabaseErrorCodes.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
+                        return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
                             $"Binding limit reached ({userBindingCount}/{maxBindings}).");
                     }
                 }
 
                 // The schema is created before the row is written, so no binding row is stored for
                 // a schema whose creation failed.
-                var schemaResult = await CallPlugin<APIResult>(async (IDatabaseProviderPlugin plugin) =>
+                var schemaResult = await CallPlugin(async (IDatabaseProviderPlugin plugin) =>
                 {
                     return await plugin.DatabaseStatements.CreateSchema(schema);
                 });
@@ -380,10 +378,10 @@ namespace TalteRex.Provider.Database
                     { "SchemaName", schema },
                     { "IsSystem", false }
                 };
-                var auditActor = await AuditActorAsync(userId);
+                var auditActor = await ResolveActorIdAsync(userId);
                 row.AppendDefaultAttributes(auditActor, true);
 
-                var insert = await CallPlugin<APIResult>(async (IDatabaseProviderPlugin plugin) =>
+                var insert = await CallPlugin(async (IDatabaseProviderPlugin plugin) =>
                 {
                     return await plugin.DatabaseStatements.InsertSingleRecord(
                         plugin.DatabaseConstants.ResolveSchema("OBROVIK_PROVIDER_DATABASE_BINDINGS", null),
@@ -394,10 +392,10 @@ namespace TalteRex.Provider.Database
                 if (!insert.Success)
                 {
                     // A failed insert does not drop the schema that was just created.
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).RECORD_INSERTION_FAILED.GetAPIResult("");
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).RECORD_INSERTION_FAILED.GetAPIResult("");
                 }
 
-                return DatabaseSuccessCode.Database(SuccessCodes.Get()).BINDING_CREATED.GetAPIResult();
+                return DatabaseSuccessCodeExtension.Database(SuccessCodes.Get()).BINDING_CREATED.GetAPIResult();
             }
             catch (TalteRexException err)
             {
@@ -407,7 +405,7 @@ namespace TalteRex.Provider.Database
             catch (Exception err)
             {
                 _logger.LogError(err.Message);
-                return GenericErrorCodes.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
+                return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
             }
         }
 
@@ -423,7 +421,7 @@ namespace TalteRex.Provider.Database
                 var request = ActionHelper.DeserializeSingleValue<DeleteBindingModel>(obj);
                 if (request == null || string.IsNullOrWhiteSpace(request.Name))
                 {
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult("Name is required.");
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult("Name is required.");
                 }
 
                 // Trimmed but not lowercased; every comparison below on this name ignores case.
@@ -441,7 +439,7 @@ namespace TalteRex.Provider.Database
                     ?? new List<Dictionary<string, object>>();
                 if (rows.Count == 0)
                 {
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).NO_DATA_FOUND.GetAPIResult("");
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).NO_DATA_FOUND.GetAPIResult("");
                 }
 
                 // Only the first matching row is inspected; the final delete removes every row
@@ -450,13 +448,13 @@ namespace TalteRex.Provider.Database
                 // Seeded rows carry IsSystem true, so "system" and "default" always stop here.
                 if (binding.IsSystem)
                 {
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
                         "Binding '" + name + "' is system-managed and cannot be deleted.");
                 }
 
                 // The check uses the stored SchemaName, not the binding name. If the listing
                 // fails, this guard does not block the delete.
-                var collectionsResult = await CallPlugin<APIResult>(async (IDatabaseProviderPlugin plugin) =>
+                var collectionsResult = await CallPlugin(async (IDatabaseProviderPlugin plugin) =>
                 {
                     return await plugin.DatabaseStatements.GetCollectionsList(new[] { binding.SchemaName });
                 });
@@ -464,7 +462,7 @@ namespace TalteRex.Provider.Database
                     && collectionsResult.Data is List<string> ownedCollections
                     && ownedCollections.Count > 0)
                 {
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
                         $"Binding '{name}' still contains {ownedCollections.Count} collection(s) and cannot be deleted.");
                 }
 
@@ -475,7 +473,7 @@ namespace TalteRex.Provider.Database
                     string.Equals(row.GetValueOrDefault("Binding")?.ToString(), name, StringComparison.OrdinalIgnoreCase));
                 if (stillReferenced)
                 {
-                    return DatabaseErrorCodes.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
+                    return DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult(
                         "Binding '" + name + "' is still referenced by collection metadata.");
                 }
 
@@ -497,7 +495,7 @@ namespace TalteRex.Provider.Database
             catch (Exception err)
             {
                 _logger.LogError(err.Message);
-                return GenericErrorCodes.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
+                return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(err.Message);
             }
         }
 
@@ -537,12 +535,12 @@ namespace TalteRex.Provider.Database
                     { "SchemaName", seed.SchemaName },
                     { "IsSystem", true }
                 };
-                var auditActor = await AuditActorAsync(userId);
+                var auditActor = await ResolveActorIdAsync(userId);
                 row.AppendDefaultAttributes(auditActor, true);
 
                 // The insert result is discarded, so a failure for one seed does not stop the next
                 // one.
-                await CallPlugin<APIResult>(async (IDatabaseProviderPlugin plugin) =>
+                await CallPlugin(async (IDatabaseProviderPlugin plugin) =>
                 {
                     return await plugin.DatabaseStatements.InsertSingleRecord(targetSchema, "OBROVIK_PROVIDER_DATABASE_BINDINGS", row);
                 });

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Caching;
 using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.Provider.Database.Helpers;
 using Microsoft.AspNetCore.Http;
@@ -445,7 +444,7 @@ namespace TalteRex.Provider.Database
                     {
                         Collection = "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION",
                         Data = new Dictionary<string, object> { { UserAccessAttribute, userAccess } },
-                        Parameters = [new DatabaseQuerySearchItem { Name = "Collection", Condition = AttributeCondition.Equals, Value = collection, CaseSensitive = false }]
+                        Parameters = [new DatabaseQuerySearchItem { Name = "Collection", Condition = AttributeCondition.Equal, Value = collection, CaseSensitive = false }]
                     });
                 }
                 finally

@@ -9,10 +9,9 @@
  * letting them escape.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Caching;
 using TalteRex.Abstractions.Providers;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Database.Attributes;
+using static TalteRex.Abstractions.Providers.Database.Attributes;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Provider.Database.Helpers;
 using Microsoft.AspNetCore.Http;
@@ -37,7 +36,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         // differs and the result is true. A null newOwner or Component counts as empty text.
         return rows
             .Where(row => (parameters ?? []).All(p =>
-                p.Condition != AttributeCondition.Equals
+                p.Condition != AttributeCondition.Equal
                 || string.Equals(row.GetValueOrDefault(p.Name ?? "")?.ToString(), p.Value?.ToString(), StringComparison.OrdinalIgnoreCase)))
             .Any(row => !string.Equals(row.GetValueOrDefault("Component")?.ToString() ?? "", newOwner ?? "", StringComparison.Ordinal));
     }
@@ -171,7 +170,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             // The schema is looked up by collection name, so the plugin drops the attribute in the
             // schema where that collection lives.
             string deleteAttributeSchema = await GetSchema(collection)!;
-            APIResult result = await CallPlugin(async plugin => await plugin.DatabaseStatements!.DeleteAttribute(deleteAttributeSchema, collection, attribute));
+            APIResult result = await CallPlugin(async plugin => await plugin.DatabaseStatements!.DeleteAttribute(deleteAttributeSchema, collection, attribute, false));
             if (result.Success)
             {
                 // Cached schema metadata and this collection's cached records are cleared only
@@ -218,7 +217,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             // The access flags already recorded for this collection name are passed to binding
             // resolution. Resolution yields either a target or an error, and an error ends the
             // call before anything is created.
-            BindingAccessFlags existing = await FlagsForCollectionAsync(collection);
+            BindingAccessFlags existing = await GetCurrentCallerFlagsAsync(null, collection);
             (BindingTarget? target, APIResult? createError) = await ResolveBindingTargetAsync(createCollectionModel.Connection, bindingName, existing);
             if (createError is not null) return createError;
             var resolvedTarget = target!.Value;
@@ -290,7 +289,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
     /// Resolves which schemas to list, reads their collection names through a shared cache, and
     /// filters by read access only when the request carries an HttpContext.
     /// </summary>
-    public async Task<APIResult> GetCollectionsList(object obj)
+    public async Task<APIResult> GetCollectionsList(object obj = null!)
     {
         try
         {
@@ -338,7 +337,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                     {
                         // A schema whose plugin call fails or returns no string list contributes
                         // nothing, and the other schemas are still listed.
-                        APIResult r = await CallPlugin(async plugin => await plugin.DatabaseStatements!.GetCollectionsList(s));
+                        APIResult r = await CallPlugin(async plugin => await plugin.DatabaseStatements!.GetCollectionsList(new[] { s }));
                         if (r.Success && r.Data is List<string> names) list.AddRange(names);
                     }
                     return list;

@@ -325,7 +325,7 @@ namespace TalteRex.Provider.Database
 
                     // The access flags depend on the collection name and its component. They are
                     // used to resolve where the collection is physically created.
-                    BindingAccessFlags flags = await FlagsForCollectionAsync(
+                    BindingAccessFlags flags = await GetCurrentCallerFlagsAsync(null, 
                         collectionDefinition.Name, collectionDefinition.Information?.Component);
 
                     // When resolution fails, its error result is returned before anything is
@@ -363,7 +363,7 @@ namespace TalteRex.Provider.Database
 
                     // Make every new collection isolation-aware and ensure the undo/redo audit keys once.
                     string isolationSchema = await IsolationSchemaAsync(collectionDefinition.Name);
-                    await EnsureAuditKeysAsync(isolationSchema);
+                    await EnsureAuditKeysAsync([isolationSchema]);
                     await ApplyIsolationOnCreateAsync(collectionDefinition);
 
                     // The success result carries the collection name as it appeared in the
@@ -424,7 +424,7 @@ namespace TalteRex.Provider.Database
                 // The isolation declaration gets the row before the default attributes are
                 // appended. The actor is resolved from the supplied user id.
                 AddIsolationDeclaration(collectionInformation, collectionDefinition);
-                Guid actor = await AuditActorAsync(userId);
+                Guid actor = await ResolveActorIdAsync(userId);
                 Attributes.AppendDefaultAttributes(collectionInformation, actor, true);
 
                 // The schema of the information collection is resolved by the plugin's own
@@ -534,10 +534,8 @@ namespace TalteRex.Provider.Database
                 string collection = requestData?.Collection ?? "";
                 // The unscoped-read log runs before the empty-name check below, so it also sees an
                 // empty collection name.
-                await LogIfUnscopedAsync(collection, "GET_RECORDS");
+                await WarnIfUnscopedQueryAsync(collection, "GET_RECORDS");
                 SelectSettings? selectSettings = requestData?.SelectSettings ?? new SelectSettings();
-
-                GroupSettings? groupSettings = selectSettings.Group;
 
                 if (string.IsNullOrWhiteSpace(collection))
                 {
@@ -584,12 +582,10 @@ namespace TalteRex.Provider.Database
                         {
                             // The scope marks permissions as already checked for the duration of
                             // the database read inside the factory.
-                            using (PermissionsAlreadyChecked())
+                            using (BeginOwnInternalAccess())
                             {
-                                APIResult dbResult = await DataHelper.GetRecords(
-                                    DATABASE_NAME, collection, parameters,
-                                    CallPlugin, GetCollectionAttributes,
-                                    groupSettings, selectSettings, excludeAttributes);
+                                APIResult dbResult = await FetchRecordsFromDbAsync(
+                                    DATABASE_NAME, collection, parameters, selectSettings, excludeAttributes);
                                 return dbResult.Success
                                     ? new CachedQueryPayload(dbResult.Data, dbResult.Meta)
                                     : null;

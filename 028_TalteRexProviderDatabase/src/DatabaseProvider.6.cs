@@ -128,9 +128,9 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             // A missing collection becomes an empty string, so logging and the write guard still
             // run before the emptiness check further down.
             string? collection = requestData?.Collection ?? "";
-            await LogIfUnscopedAsync(collection ?? string.Empty, "INSERT_RECORD");
+            await WarnIfUnscopedQueryAsync(collection ?? string.Empty, "INSERT_RECORD");
             // Any non-null result from the guard ends the insert and is returned as is.
-            APIResult? writableResult = await GuardCollectionRegistryWriteAsync(collection, allowSystemRework: true, updateRecord: null, newRecord: null, checkCreate: true);
+            APIResult? writableResult = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: true, data: null, parameters: null, isInsert: true);
             if (writableResult != null) return writableResult;
 
             Dictionary<string, object>? data = requestData?.Data ?? new Dictionary<string, object>();
@@ -159,7 +159,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             var collectionAttributesResult = await GetCollectionAttributes(new GetCollectionAttributesModel { Collection = collection });
             if (!collectionAttributesResult.Success || collectionAttributesResult.Data == null) return (DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).COLLECTION_NOT_VALID).GetAPIResult("");
             var collectionAttributes = collectionAttributesResult.Data as List<AttributeInfo>;
-            Guid auditActor = await AuditActorAsync(userId);
+            Guid auditActor = await ResolveActorIdAsync(userId);
             // Audit fields are appended before the required-attribute check, and default
             // attributes are also exempted from that check through the list built next.
             Attributes.AppendDefaultAttributes(data!, auditActor, true);
@@ -242,7 +242,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                 });
             });
 
-            QueryDesigner designer = QueryDesigner.CreateDesigner(schema!, DatabaseQueryAction.INSERT, collection)
+            QueryDesigner designer = QueryDesigner.CreateDesigner(schema!, DatabaseQueryAction.InsertMultipleRecords, collection)
                 .AddAttributeDefinitions(attributes)
                 .SetRecords(data!);
             return await CallPlugin(async (IDatabaseProviderPlugin plugin) =>
@@ -285,7 +285,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
     /// </summary>
     private async Task<int> GetMaxBindingsLimitAsync()
     {
-        EntitlementValue? entitlement = await _obrovikEntitlements.GetInstanceEntitlementByCode("OBROVIK_DATABASE_MAX_BINDINGS");
+        OBROVIKEntitlementItem? entitlement = await _obrovikEntitlements.GetInstanceEntitlementByCode("OBROVIK_DATABASE_MAX_BINDINGS");
         int limit = entitlement?.GetInt(0) ?? 0;
         return limit > 0 ? limit : 0;
     }
@@ -325,7 +325,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             };
         }
 
-        QueryDesigner designer = QueryDesigner.CreateDesigner("system", DatabaseQueryAction.SELECT, "OBROVIK_PROVIDER_DATABASE_BINDINGS")
+        QueryDesigner designer = QueryDesigner.CreateDesigner("system", DatabaseQueryAction.GetMultipleRecords, "OBROVIK_PROVIDER_DATABASE_BINDINGS")
             .WhereEquals("Name", normalized, false);
 
         APIResult listResult = await CallPlugin(async plugin =>
@@ -356,7 +356,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
     /// </summary>
     private async Task<(string? bindingName, APIResult? unauthorizedResult)> ResolveOperationBindingAsync(string? collection, string? connection, string? binding)
     {
-        BindingAccessFlags callerFlags = await FlagsForCollectionAsync(collection, null);
+        BindingAccessFlags callerFlags = await GetCurrentCallerFlagsAsync(null, collection, null);
         APIResult? ownershipResult = await CheckCollectionOwnershipAsync(collection, callerFlags);
         if (ownershipResult != null) return (null, ownershipResult);
         if (!string.IsNullOrWhiteSpace(binding) || !string.IsNullOrWhiteSpace(connection))
@@ -419,7 +419,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
     {
         // Checks the schema name against the caller's flags for the collection and returns the
         // denial result, or null if access is allowed.
-        BindingAccessFlags callerFlags = await FlagsForCollectionAsync(collection, null);
+        BindingAccessFlags callerFlags = await GetCurrentCallerFlagsAsync(null, collection, null);
         return BindingAccessHelper.DenyIfSystemSchema(callerFlags, schemaName);
     }
 

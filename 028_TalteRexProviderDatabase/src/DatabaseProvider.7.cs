@@ -84,10 +84,10 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         {
             var requestData = obj.DeserializeSingleValue<InsertMutipleRecordsModel>();
             var collection = requestData.Collection;
-            await LogIfUnscopedAsync(collection, "INSERT_MULTIPLE_RECORDS");
+            await WarnIfUnscopedQueryAsync(collection, "INSERT_MULTIPLE_RECORDS");
             // The guard runs before the blank-collection and empty-data checks, so a non-null
             // guard result is returned first even for a blank collection name.
-            var guard = await GuardCollectionRegistryWriteAsync(collection, requireSys: true, null, null, true);
+            var guard = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: true, null, null, true);
             if (guard != null) return guard;
             var data = requestData.Data;
             var userId = requestData.UserId;
@@ -115,7 +115,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                 });
                 // The actor comes from the request's UserId, not from the HTTP context, and is
                 // resolved again for every record.
-                var actorUserId = await AuditActorAsync(userId);
+                var actorUserId = await ResolveActorIdAsync(userId);
                 data[i].AppendDefaultAttributes(actorUserId, isCreate: true);
             }
 
@@ -144,7 +144,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         var requestData = obj.DeserializeSingleValue<DeleteRecordByIdModel>();
         var collection = requestData.Collection;
         // DeleteRecordsByConditions runs the same guard again on the model built below.
-        var guard = await GuardCollectionRegistryWriteAsync(collection, requireSys: true);
+        var guard = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: true);
         if (guard != null) return guard;
         var id = requestData.Id;
 
@@ -154,7 +154,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         // delete.
         List<DatabaseQuerySearchItem> parameters =
         [
-            new DatabaseQuerySearchItem() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equals, Value = id }
+            new DatabaseQuerySearchItem() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = id }
         ];
         // The model carries no Connection or Binding, so the schema lookup downstream gets
         // neither.
@@ -173,8 +173,8 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         {
             var requestData = obj.DeserializeSingleValue<DeleteRecordsByConditionsModel>();
             var collection = requestData.Collection;
-            await LogIfUnscopedAsync(collection, "DELETE_RECORDS");
-            var guard = await GuardCollectionRegistryWriteAsync(collection, requireSys: true);
+            await WarnIfUnscopedQueryAsync(collection, "DELETE_RECORDS");
+            var guard = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: true);
             if (guard != null) return guard;
             var parameters = requestData.Parameters;
             var httpContext = _httpContextAccessor.HttpContext;
@@ -248,8 +248,8 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         {
             var requestData = obj.DeserializeSingleValue<DeleteRecordsByIdsModel>();
             var collection = requestData.Collection;
-            await LogIfUnscopedAsync(collection, "DELETE_RECORDS_BY_IDS");
-            var guard = await GuardCollectionRegistryWriteAsync(collection, requireSys: true);
+            await WarnIfUnscopedQueryAsync(collection, "DELETE_RECORDS_BY_IDS");
+            var guard = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: true);
             if (guard != null) return guard;
             var ids = requestData.Ids;
             var httpContext = _httpContextAccessor.HttpContext;
@@ -297,7 +297,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
 
             List<DatabaseQuerySearchItem> parameters =
             [
-                new DatabaseQuerySearchItem() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equals, Value = id }
+                new DatabaseQuerySearchItem() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = id }
             ];
             var updateModel = new UpdateRecordsByConditionsModel()
             {
@@ -329,7 +329,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         {
             var requestData = obj.DeserializeSingleValue<UpdateRecordsByConditionsModel>();
             var collection = requestData.Collection;
-            await LogIfUnscopedAsync(collection, "UPDATE_RECORDS");
+            await WarnIfUnscopedQueryAsync(collection, "UPDATE_RECORDS");
             var parameters = requestData.Parameters;
             var httpContext = _httpContextAccessor.HttpContext;
             var data = requestData.Data;
@@ -344,7 +344,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             if (WritesUserAccess(collection, data))
                 return ErrorCodes.Get().Database().NOT_AUTHORIZED.GetAPIResult(UserAccessAttribute);
 
-            var guard = await GuardCollectionRegistryWriteAsync(collection, requireSys: false, data, parameters);
+            var guard = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: false, data, parameters);
             if (guard != null) return guard;
 
             var attributesResult = await GetCollectionAttributes(
@@ -380,7 +380,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             if (userIdResult.Success && userIdResult.Data != null)
                 userId = (Guid)userIdResult.Data;
 
-            var actorUserId = await AuditActorAsync(userId);
+            var actorUserId = await ResolveActorIdAsync(userId);
             // isCreate false stamps the update-side audit fields on the same dictionary that is
             // sent to the plugin.
             data.AppendDefaultAttributes(actorUserId, isCreate: false);

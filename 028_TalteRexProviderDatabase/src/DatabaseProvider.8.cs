@@ -15,10 +15,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using VSharpException = System.Exception;
 using System.Security.Claims;
-using AbstractionPermission = TalteRex.Abstractions.Core.ActionEndpointPermission;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using NPOI.Util;
 using System.Linq.Expressions;
 using System.Collections.Concurrent;
 using System.Text.Json;
@@ -109,7 +107,7 @@ namespace TalteRex.Provider.Database
                                 : string.Equals(recordStr, paramStr, StringComparison.OrdinalIgnoreCase);
                         }
                     }
-                    else if (parameter.Condition == AttributeCondition.Greater || parameter.Condition == AttributeCondition.Less)
+                    else if (parameter.Condition == AttributeCondition.GreaterThan || parameter.Condition == AttributeCondition.LessThan)
                     {
                         // Handle numeric comparison
                         if (IsNumeric(recordValue) && IsNumeric(parameter.Value))
@@ -119,7 +117,7 @@ namespace TalteRex.Provider.Database
                             // decimal 5.0 compare as equal.
                             double recordNum = Convert.ToDouble(recordValue);
                             double paramNum = Convert.ToDouble(parameter.Value);
-                            conditionResult = parameter.Condition == AttributeCondition.Greater
+                            conditionResult = parameter.Condition == AttributeCondition.GreaterThan
                                 ? recordNum > paramNum
                                 : recordNum < paramNum;
                         }
@@ -130,7 +128,7 @@ namespace TalteRex.Provider.Database
                             // the other side is parsed from its text.
                             DateTime recordDate = DateTime.Parse(recordValue.ToString());
                             DateTime paramDate = DateTime.Parse(parameter.Value.ToString());
-                            conditionResult = parameter.Condition == AttributeCondition.Greater
+                            conditionResult = parameter.Condition == AttributeCondition.GreaterThan
                                 ? recordDate > paramDate
                                 : recordDate < paramDate;
                         }
@@ -146,12 +144,12 @@ namespace TalteRex.Provider.Database
                                 ? string.Compare(recordStr, paramStr, StringComparison.Ordinal)
                                 : string.Compare(recordStr, paramStr, StringComparison.OrdinalIgnoreCase);
 
-                            conditionResult = parameter.Condition == AttributeCondition.Greater
+                            conditionResult = parameter.Condition == AttributeCondition.GreaterThan
                                 ? comparison > 0
                                 : comparison < 0;
                         }
                     }
-                    else if (parameter.Condition == AttributeCondition.Contains)
+                    else if (parameter.Condition == AttributeCondition.Includes)
                     {
                         // Handle string comparison with case sensitivity
                         string valueStr = recordValue?.ToString() ?? "";
@@ -216,7 +214,7 @@ namespace TalteRex.Provider.Database
         /// </summary>
         private static bool IsNumeric(object value)
         {
-            return value is int || value is double || value is float || value is decimal || value is Number;
+            return value is int || value is double || value is float || value is decimal;
         }
 
         // Count records of a collection matching a set of conditions.
@@ -244,8 +242,8 @@ namespace TalteRex.Provider.Database
                 // A binding resolution error returns before the cache is touched; the resolved
                 // binding, joined with the collection, keys the cache entries.
                 var resolution = await ResolveOperationBindingAsync(collection, model.Connection, model.Binding);
-                var operationBindingName = resolution.BindingName;
-                if (resolution.Error != null) return resolution.Error;
+                var operationBindingName = resolution.bindingName;
+                if (resolution.unauthorizedResult != null) return resolution.unauthorizedResult;
                 var binding = DatabaseSchemaNames.Resolve(collection, operationBindingName);
 
                 // Hot path: profiled collections cache the count. The query fingerprint folds in
@@ -253,24 +251,14 @@ namespace TalteRex.Provider.Database
                 // Every miss and every bypass falls through to the live query.
                 var profile = await _collectionCache.ResolveCollectionProfileAsync(collection, LoadCollectionInformationRowsAsync);
                 var permDigest = DatabaseCollectionCache.BuildPermDigest(httpContext);
-                var queryFingerprint = DatabaseCollectionCache.BuildQueryFingerprint("count", parameters, selectSettings);
+                var queryFingerprint = DatabaseCollectionCache.BuildQueryFingerprint("count", parameters, selectSettings, null);
                 // The cache is used only when the collection has a profile and at least one tier
                 // is available; otherwise the request goes straight to the live count.
                 if (profile != CacheProfile.None && _collectionCache.HasAnyTier)
                 {
                     var cachedCount = await _collectionCache.GetOrCreateQueryAsync(binding, collection, profile, queryFingerprint, permDigest, async () =>
                     {
-                        // The with-copy keeps the caller's settings but forces the Count action
-                        // and no pagination, so the plugin counts every match rather than one
-                        // page.
-                        var countSettings = selectSettings with { RecordAction = RecordActionMethod.Count, Paginate = false };
-                        var countDesigner = QueryDesigner.CreateDesigner(parameters, await GetSchema(collection), DatabaseQueryAction.GetCollectionRecords, collection, countSettings);
-
-                        var countResult = await CallPlugin(async plugin =>
-                        {
-                            var recordCounts = await plugin.GetCollectionRecordsCountAsync(countDesigner);
-                            return SuccessCodes.Get().Database().RECORDS_COUNT_FETCHED.GetAPIResult(recordCounts);
-                        });
+                        var countResult = await LiveCountAsync(collection, parameters, selectSettings);
                         // Only an int Data is stored, as a single row {"count": n}; any other
                         // shape makes the factory return null, which the check below treats as a
                         // miss.
@@ -348,7 +336,7 @@ namespace TalteRex.Provider.Database
             // the schema read, the query and the metadata refresh.
             using var internalRead = BeginOwnInternalAccess();
             var schema = await GetSchema("OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", null);
-            var designer = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GetCollectionRecords, "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", null);
+            var designer = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GetMultipleRecords, "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", null);
             // A plugin result whose Data is not a dictionary list becomes an empty list, so the
             // metadata refresh then runs on zero rows.
             var rows = (await CallPlugin(async plugin =>
@@ -538,7 +526,7 @@ namespace TalteRex.Provider.Database
             // Only service callers with one of these two component codes pass as services; any
             // other service caller falls through to the root-user check.
             var caller = ActionCallerContextAccessor.CurrentContext;
-            if (caller?.Type == CallerType.Service
+            if (caller?.Type == CallerType.Component
                 && (caller.ComponentCode == "OBROVIK_CORE" || caller.ComponentCode == "OBROVIK_PROVIDER_DATABASE"))
             {
                 return true;
@@ -553,7 +541,7 @@ namespace TalteRex.Provider.Database
             var caller = ActionCallerContextAccessor.CurrentContext;
             // Used only for logging: service callers appear by component code, everyone else as
             // "user" plus the caller id.
-            return caller?.Type == CallerType.Service ? caller.ComponentCode : $"user {GetCallerUserId()}";
+            return caller?.Type == CallerType.Component ? caller.ComponentCode : $"user {GetCallerUserId()}";
         }
 
         // The master switch: "on", "true" or "1".

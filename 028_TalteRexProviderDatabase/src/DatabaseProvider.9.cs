@@ -68,7 +68,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider 
         List<AttributeInfo> present = attributes.Data as List<AttributeInfo> ?? [];
         // Isolation holds a short declared value as VARCHAR and IsolationReason holds free text as
         // TEXT; both are optional so existing rows stay valid.
-        foreach ((string name, AttributeDataType dataType) in new[] { (IsolationColumn, AttributeDataType.VARCHAR), (IsolationReasonColumn, AttributeDataType.TEXT) }) {
+        foreach ((string name, AttributeDataType dataType) in new[] { (IsolationColumn, AttributeDataType.ShortText), (IsolationReasonColumn, AttributeDataType.LongText) }) {
           if (!present.Any(a => string.Equals(a.Name, name, StringComparison.OrdinalIgnoreCase))) {
             APIResult added = await plugin.DatabaseStatements.AddAttribute(schema, "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", new AttributeInfo { Name = name, Datatype = dataType, IsRequired = false });
             _logger.LogInformation("[Isolation] Collection Information column {Column} added: {Outcome}", name, added.Success ? "ok" : $"{added.ErrorCode} {added.AdditionalErrorInformation}");
@@ -167,7 +167,9 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider 
   // collection and every registration under a component's prefix is checked
   // against the owner declared in Collection Information; a mismatch is
   // recorded and logged, and in enforce mode it is refused.
+#if false // repeat: the build takes OwnershipFinding from DatabaseProvider.10.cs
   private sealed record OwnershipFinding(string Caller, string Collection, string Owner, bool HasSystemBinding, bool Refused, long Count, DateTime FirstSeen, DateTime LastSeen);
+#endif
 
   /// <summary>
   /// Sets OwnInternalAccess and passes the earlier value to the returned scope, which callers wrap
@@ -187,7 +189,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider 
   /// </summary>
   private async Task<APIResult?> CheckCollectionOwnershipAsync(string collection, BindingAccessFlags callerFlags) {
     ActionCallerContext? caller = ActionCallerContextAccessor.CurrentContext;
-    if (string.IsNullOrWhiteSpace(collection) || OwnInternalAccess.Value || caller is null || caller.Type != CallerType.PLUGIN || OwnershipExemptCallers.Contains(caller.ComponentCode)) return null;
+    if (string.IsNullOrWhiteSpace(collection) || OwnInternalAccess.Value || caller is null || caller.Type != CallerType.Component || OwnershipExemptCallers.Contains(caller.ComponentCode)) return null;
     // The mode is read before the owner lookup, so in off mode no lookup happens.
     string mode = await GetOwnershipModeAsync();
     if (mode == OwnershipModeOff) return null;
@@ -236,7 +238,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider 
   private async Task<APIResult?> CheckDeclaredOwnerAsync(string? declaredOwner, string? collection) {
     ActionCallerContext? caller = ActionCallerContextAccessor.CurrentContext;
     // Unlike the use check, this check does not consult OwnInternalAccess.
-    if (caller is null || caller.Type != CallerType.PLUGIN || OwnershipExemptCallers.Contains(caller.ComponentCode)) return null;
+    if (caller is null || caller.Type != CallerType.Component || OwnershipExemptCallers.Contains(caller.ComponentCode)) return null;
     string mode = await GetOwnershipModeAsync();
     if (mode == OwnershipModeOff) return null;
     // A blank collection means the whole prefix of declaredOwner is being registered, so the
@@ -325,12 +327,12 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider 
       if (!string.IsNullOrEmpty(row.GetValueOrDefault("Component")?.ToString())) continue;
       // The first KnownCollectionOwners entry whose prefix matches, ignoring case, wins, so list
       // order decides between overlapping prefixes. With no match the row stays empty.
-      string? owner = KnownCollectionOwners.Where(k => collection.StartsWith(k.Prefix, StringComparison.OrdinalIgnoreCase)).Select(k => k.Component).FirstOrDefault();
+      string? owner = KnownCollectionOwners.Where(k => collection.StartsWith(k.Prefix, StringComparison.OrdinalIgnoreCase)).Select(k => k.Owner).FirstOrDefault();
       if (owner is null) continue;
       // Marks the write as the provider's own, so CheckCollectionOwnershipAsync neither records
       // nor refuses it.
       using (BeginOwnInternalAccess()) {
-        APIResult result = await UpdateRecordsByConditions(new UpdateRecordsByConditionsModel { Collection = "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", Data = new Dictionary<string, object> { { "Component", owner } }, Parameters = [new DatabaseQuerySearchItem { CaseSensitive = false, Condition = AttributeCondition.EQUALS, Name = "Collection", Value = collection }] });
+        APIResult result = await UpdateRecordsByConditions(new UpdateRecordsByConditionsModel { Collection = "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", Data = new Dictionary<string, object> { { "Component", owner } }, Parameters = [new DatabaseQuerySearchItem { CaseSensitive = false, Condition = AttributeCondition.Equal, Name = "Collection", Value = collection }] });
         // Throwing stops the loop. Rows already written stay filled, the final reload and
         // invalidation are skipped, and InstallUpdate turns the exception into a GENERIC error
         // result.

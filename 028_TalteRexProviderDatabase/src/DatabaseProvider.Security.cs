@@ -109,7 +109,7 @@ public partial class DatabaseProvider
             string key = $"{callerName}|{collection}|{action}";
             DateTime now = DateTime.UtcNow;
             UnscopedQuery entry = UnscopedQueries.GetOrAdd(key,
-                _ => new UnscopedQuery(now));
+                _ => new UnscopedQuery { Caller = callerName, Collection = collection, Action = action, FirstSeen = now });
             entry.LastSeen = now;
             // Only the first increment for a key logs a warning. Later hits, including concurrent
             // ones, only raise `Count` and update `LastSeen`.

@@ -85,7 +85,7 @@ namespace TalteRex.Provider.Database
                 using (BeginOwnInternalAccess())
                 {
                     // The actors collection's schema is resolved with no connection name.
-                    var designer = QueryDesigner.CreateDesigner(DatabaseSchemaNames.Resolve(ActorsCollection,null), DatabaseQueryAction.SELECT, ActorsCollection);
+                    var designer = QueryDesigner.CreateDesigner(DatabaseSchemaNames.Resolve(ActorsCollection,null), DatabaseQueryAction.GetMultipleRecords, ActorsCollection);
                     var query = await CallPlugin(async plugin =>
                     {
                         var code = DatabaseSuccessCodeExtension.Database(SuccessCodes.Get()).DATA_LOADED;
@@ -301,9 +301,9 @@ namespace TalteRex.Provider.Database
                 switch (phase)
                 {
                     // Preliminary only creates the schema; collections come in the next phase.
-                    case OBROVIKInstallationPhase.Preliminary:
+                    case OBROVIKInstallationPhase.PreInstall:
                         return await CreateSchemaAction();
-                    case OBROVIKInstallationPhase.SchemaDeployment:
+                    case OBROVIKInstallationPhase.Schema:
                         // The first collection that fails to create stops the loop, and its result
                         // is returned, so later files are not attempted.
                         foreach (var collectionFile in collectionFiles)
@@ -319,7 +319,7 @@ namespace TalteRex.Provider.Database
                             }
                         }
                         return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
-                    case OBROVIKInstallationPhase.DataSeed:
+                    case OBROVIKInstallationPhase.Data:
                         // Records each collection's information in the registry from the same
                         // definition files; default bindings are seeded only after both inserts
                         // succeed.
@@ -336,7 +336,7 @@ namespace TalteRex.Provider.Database
                         }
                         await SeedDefaultBindingsAsync();
                         return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
-                    case OBROVIKInstallationPhase.PostInstallation:
+                    case OBROVIKInstallationPhase.PostInstall:
                         return SuccessCodes.Get().TalteRex().POST_INSTALLED.GetAPIResult();
                 }
 
@@ -368,11 +368,11 @@ namespace TalteRex.Provider.Database
 
                 switch (phase)
                 {
-                    case OBROVIKUnInstallationPhase.Preliminary:
+                    case OBROVIKUnInstallationPhase.PreUninstall:
                         return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                     // Registry records are deleted first, under this provider's code; the
                     // collections themselves are dropped in SchemaUnInstall.
-                    case OBROVIKUnInstallationPhase.DataUnInstall:
+                    case OBROVIKUnInstallationPhase.Data:
                         foreach (var collectionFile in collectionFiles)
                         {
                             var deleteActionRequest = new TalteRexComponentActionRequest()
@@ -392,7 +392,7 @@ namespace TalteRex.Provider.Database
                             }
                         }
                         return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
-                    case OBROVIKUnInstallationPhase.SchemaUnInstall:
+                    case OBROVIKUnInstallationPhase.Schema:
 
                         foreach (var collectionFile in collectionFiles)
                         {
@@ -438,7 +438,7 @@ namespace TalteRex.Provider.Database
                 {
                     try
                     {
-                        var designer = QueryDesigner.CreateDesigner(plugin.DatabaseConstants.ResolveSchema("OBROVIK_PROVIDER_AUTHENTICATION_USERS", null), DatabaseQueryAction.SELECT, "OBROVIK_PROVIDER_AUTHENTICATION_USERS");
+                        var designer = QueryDesigner.CreateDesigner(plugin.DatabaseConstants.ResolveSchema("OBROVIK_PROVIDER_AUTHENTICATION_USERS", null), DatabaseQueryAction.GetMultipleRecords, "OBROVIK_PROVIDER_AUTHENTICATION_USERS");
                         var data = (await plugin.BuildAndQueryDictionaryAsync(designer)).ToList();
                         if (data == null || data.Count == 0)
                         {

@@ -133,7 +133,7 @@ public class SHA512HashPlugin : TalteRexPluginBase, IHashProviderPlugin
             // Base64 never contains a dollar sign, so ValidatePbkdf2 can split this back into
             // exactly three fields.
             var encoded = string.Concat(Pbkdf2Prefix, Pbkdf2Iterations.ToString(), "$", Convert.ToBase64String(salt), "$", Convert.ToBase64String(hash));
-            return SuccessCodes.Get().Hash().HASH_CREATED.GetAPIResult(response: encoded);
+            return SuccessCodes.Get().Hash().HASH_CREATED.GetAPIResult(data: encoded);
         }
         catch (Exception ex)
         {
@@ -163,7 +163,7 @@ public class SHA512HashPlugin : TalteRexPluginBase, IHashProviderPlugin
                 : ValidateLegacySha512(text ?? string.Empty, hash);
 
             return result
-                ? SuccessCodes.Get().Hash().HASH_VALIDATED.GetAPIResult(response:$"Hash validation succeeded. The provided text matches the hash.")
+                ? SuccessCodes.Get().Hash().HASH_VALIDATED.GetAPIResult(data:$"Hash validation succeeded. The provided text matches the hash.")
                 : ErrorCodes.Get().Hash().INVALID_HASH.GetAPIResult("Hash validation failed. The provided text does not match the hash.");
         }
         catch (Exception ex)

@@ -350,10 +350,10 @@ public static class ApplicationBuilderExtensions
     private static bool IsRootUser(Microsoft.AspNetCore.Http.HttpContext context)
     {
         var userId = context.User?
-            .FindFirst(TalteRex.Abstractions.Providers.Authentication.JWTClaimTypes.ActorId.ToString())?
+            .FindFirst(TalteRex.Abstractions.Providers.Authentication.JWTClaimTypes.UserId.ToString())?
             .Value;
         var ctx = context.RequestServices.GetService<ITalteRexContext>();
-        // Requires an ITalteRexContext service, an ActorId claim that parses to a non-empty Guid,
+        // Requires an ITalteRexContext service, a UserId claim (the actor id of a user) that parses to a non-empty Guid,
         // and IsRoot to return true. An unauthenticated request has no claim, so TryParse fails
         // and the gate returns 404.
         return ctx != null && System.Guid.TryParse(userId, out var actorId)

@@ -141,8 +141,8 @@ namespace TalteRex
 
             // services is reassigned from each call, so later registrations go to whatever
             // collection these calls return.
-            services = TalteRex.ConfigureTalteRexServices(services);
-            services = TalteRex.AddTalteRex(services, mvcBuilder);
+            services = TalteRexHost.ConfigureTalteRexServices(services);
+            services = TalteRexHost.AddTalteRex(services, mvcBuilder);
 
             // A null naming policy keeps C# property names unchanged in JSON (PascalCase).
             // MaxDepth 128 doubles the default nesting limit of 64.

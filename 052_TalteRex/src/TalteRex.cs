@@ -27,7 +27,7 @@ using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 namespace TalteRex;
-public static class TalteRex
+public static class TalteRexHost
 {
   /// <summary>
   /// Order matters here: the shared singletons are registered before any component, and the
@@ -653,11 +653,11 @@ public static class TalteRex
       // Try to find and invoke the static ConfigureServices method
       if (componentType != null)
       {
-        // Only a public static ConfigureServices(IServiceCollection, bool) qualifies. Other
-        // overloads and instance methods are reported as not found.
+        // A public ConfigureServices(IServiceCollection, bool) qualifies, static or the instance
+        // form the component base classes declare. Other overloads are reported as not found.
         MethodInfo? configureServicesMethod = componentType.GetMethod(
             "ConfigureServices",
-            BindingFlags.Public | BindingFlags.Static,
+            BindingFlags.Public | BindingFlags.Static | BindingFlags.Instance,
             null,
             [typeof(IServiceCollection), typeof(bool)],
             null);
@@ -679,7 +679,9 @@ public static class TalteRex
         Console.WriteLine($"[INVOKE] Calling ConfigureServices for {component.Code}");
         // Invoke wraps exceptions thrown inside ConfigureServices in TargetInvocationException.
         // Those reach the general handler below, are logged, and do not stop other components.
-        configureServicesMethod.Invoke(null, [services, isProduction]);
+        // The instance form runs on an instance made without a constructor: the component's
+        // context does not exist before the service provider is built.
+        configureServicesMethod.Invoke(configureServicesMethod.IsStatic ? null : System.Runtime.CompilerServices.RuntimeHelpers.GetUninitializedObject(componentType), [services, isProduction]);
         Console.WriteLine($"[SUCCESS] ConfigureServices completed for {component.Code}");
         return services;
       }

@@ -116,7 +116,7 @@ internal sealed class SanctumSession
 
     private async Task MintAsync()
     {
-        var response = await _componentContext.Http.PostAsync(TokenUrl).ConfigureAwait(false);
+        var response = await _componentContext.Http.PostAsync(TokenUrl, null).ConfigureAwait(false);
 
         if (!response.IsSuccessStatusCode)
         {

@@ -18,7 +18,7 @@ using TalteRex.Abstractions.Providers.BackgroundJobs;
 
 namespace TalteRex.Provider.Authentication;
 
-public class AuthenticationProvider : TalteRexProviderBase, IAuthenticationProvider
+public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticationProvider
 {
     /// <summary>
     /// Supplies the plugins, configuration, environment variables and action runner that every
@@ -429,7 +429,7 @@ public class AuthenticationProvider : TalteRexProviderBase, IAuthenticationProvi
         RefreshTokenModel requestData = obj.DeserializeSingleValue<RefreshTokenModel>();
         // Declared as returning object, so callers receive the APIResult boxed and must cast to
         // read it.
-        return await CallPlugin(async (plugin) => await plugin.RefreshToken(requestData ?? new RefreshTokenModel()));
+        return await CallPlugin(async (plugin) => (APIResult)await plugin.RefreshToken(requestData ?? new RefreshTokenModel()));
     }
 
     // PASSWORD

@@ -12,7 +12,6 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Security;
 using TalteRex.Provider.Authentication.Extensions;
 using Microsoft.Extensions.Logging;
 
@@ -212,9 +211,9 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
             // migration stay valid without backfilling.
             foreach (var (collection, name, datatype) in new[]
             {
-                ("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", "Organization", AttributeDataType.UUID),
-                ("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", "IsStandard", AttributeDataType.BOOLEAN),
-                ("OBROVIK_PROVIDER_AUTHENTICATION_ORGANIZATION_INVITATIONS", "RoleIds", AttributeDataType.JSON)
+                ("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", "Organization", AttributeDataType.UniqueIdentifier),
+                ("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", "IsStandard", AttributeDataType.Boolean),
+                ("OBROVIK_PROVIDER_AUTHENTICATION_ORGANIZATION_INVITATIONS", "RoleIds", AttributeDataType.Json)
             })
             {
                 var addColumn = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
@@ -301,7 +300,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 // If the id produced for the organization and role name does not parse as a Guid,
                 // the result is Guid.Empty, which AssignIfMissing then ignores.
                 Guid RoleIdFor(string roleName) =>
-                    Guid.TryParse(MemberRoleRowId(organizationId, roleName), out var roleRowId) ? roleRowId : Guid.Empty;
+                    Guid.TryParse(StandardRoleId(roles, organizationId, roleName).ToString(), out var roleRowId) ? roleRowId : Guid.Empty;
 
                 var memberRole = OrganizationRoles.Normalize(member.GetValueOrDefault("Role")?.ToString());
                 // The role is normalized before comparison, and both Owner and Admin count as

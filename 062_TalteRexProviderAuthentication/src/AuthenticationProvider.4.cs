@@ -213,7 +213,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 AttributeInfo = new AttributeInfo
                 {
                     Name = "Scope",
-                    Datatype = AttributeDataType.String,
+                    Datatype = AttributeDataType.ShortText,
                     IsRequired = false,
                     IsUnique = false,
                     IsForeignKey = false
@@ -338,7 +338,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 AttributeInfo = new AttributeInfo
                 {
                     Name = "RestrictedMembers",
-                    Datatype = AttributeDataType.LongString,
+                    Datatype = AttributeDataType.LongText,
                     IsRequired = false,
                     IsUnique = false,
                     IsForeignKey = false
@@ -365,7 +365,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 AttributeInfo = new AttributeInfo
                 {
                     Name = "PlanStatus",
-                    Datatype = AttributeDataType.String,
+                    Datatype = AttributeDataType.ShortText,
                     IsRequired = false,
                     IsUnique = false,
                     IsForeignKey = false
@@ -393,7 +393,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 AttributeInfo = new AttributeInfo
                 {
                     Name = "Plan",
-                    Datatype = AttributeDataType.String,
+                    Datatype = AttributeDataType.ShortText,
                     IsRequired = false,
                     IsUnique = false,
                     IsForeignKey = false

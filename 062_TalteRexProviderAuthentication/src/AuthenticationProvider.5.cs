@@ -8,8 +8,6 @@
  * MoveDefaultOrganizationFlagAsync.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform;
-using TalteRex.Abstractions.Platform.ActionRequirements;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Authorization;
 
@@ -19,7 +17,7 @@ namespace TalteRex.Provider.Authentication;
 public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticationProvider
 {
     // Blueprint Q20: the Authentication data stays outside isolation.
-    private static readonly (string Component, string Access, string Reason)[] IsolationDeclarations =
+    private static readonly (string collection, string isolation, string reason)[] IsolationDeclarations =
     [
         ("OBROVIK_PROVIDER_AUTHENTICATION_AUTH_AUDIT_LOG", "None", "Authentication data, read before an organization is open (sign-in, organization switch, invitations); stays outside isolation (blueprint Q20)."),
         ("OBROVIK_PROVIDER_AUTHENTICATION_ORGANIZATION_INVITATIONS", "None", "Authentication data, read before an organization is open (sign-in, organization switch, invitations); stays outside isolation (blueprint Q20)."),
@@ -39,16 +37,16 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
     /// <inheritdoc />
     public async Task<APIResult> SetDefaultOrganization(object? obj, ActionCallerContext caller)
     {
-        // Only a caller of type Action whose ComponentCode parses as a GUID yields a component id.
+        // Only a user caller, whose ComponentCode carries the user's GUID, yields an id to check.
         // A null caller, another caller type, or a code such as "abc" that fails TryParse all give
         // Guid.Empty, which the next check treats as having no component to verify.
-        var callerComponentId = caller?.Type == CallerType.Action && Guid.TryParse(caller.ComponentCode, out var callerId)
+        var callerComponentId = caller?.Type == CallerType.User && Guid.TryParse(caller.ComponentCode, out var callerId)
             ? callerId
             : Guid.Empty;
         // The lookup asks whether the calling component holds the set-default permission code
         // under the authentication provider code. When the id is Guid.Empty, the && short-circuits
         // and HasAsync is never called, so the request goes straight on to deserialization.
-        if (callerComponentId != Guid.Empty && !await _componentContext.HasAsync(callerComponentId, "OBROVIK_PROVIDER_AUTHENTICATION_SET_DEFAULT_ORGANIZATION", "OBROVIK_PROVIDER_AUTHENTICATION"))
+        if (callerComponentId != Guid.Empty && !await InstanceAccess.HasAsync(_componentContext, callerComponentId, "OBROVIK_PROVIDER_AUTHENTICATION_SET_DEFAULT_ORGANIZATION", "OBROVIK_PROVIDER_AUTHENTICATION"))
         {
             // Returning here leaves the payload unread and the default flag untouched. The denial
             // is reported as an APIResult built from the authentication error-code set, not as an

@@ -20,9 +20,9 @@ namespace TalteRex.Provider.Authentication
 			bool isPlatformCaller = caller is { Type: CallerType.Component }
 				&& BillingComponents.Contains(caller.ComponentCode ?? "");
 
-			// An organization caller is accepted only when its ComponentCode parses as a Guid that
-			// the environment reports as root.
-			bool isRootOrg = caller is { Type: CallerType.Organization }
+			// A user caller is accepted only when its ComponentCode parses as a Guid that the
+			// environment reports as root.
+			bool isRootOrg = caller is { Type: CallerType.User }
 				&& Guid.TryParse(caller.ComponentCode, out Guid orgId)
 				&& _componentContext.Environment.IsRoot(orgId);
 
@@ -49,9 +49,9 @@ namespace TalteRex.Provider.Authentication
 
 		public async Task<APIResult> MigrateOrganizations(ActionCallerContext? caller)
 		{
-			// A non-organization caller or an unparsable code becomes Guid.Empty, and Guid.Empty
-			// is always refused.
-			Guid orgId = caller?.Type == CallerType.Organization && Guid.TryParse(caller.ComponentCode, out Guid parsed) ? parsed : Guid.Empty;
+			// A non-user caller or an unparsable code becomes Guid.Empty, and Guid.Empty is always
+			// refused.
+			Guid orgId = caller?.Type == CallerType.User && Guid.TryParse(caller.ComponentCode, out Guid parsed) ? parsed : Guid.Empty;
 
 			if (orgId == Guid.Empty || !await TalteRex.Abstractions.Providers.Authorization.InstanceAccess.HasAsync(_componentContext, orgId, "OBROVIK_PROVIDER_AUTHENTICATION_SETUP_ORGANIZATIONS", "OBROVIK_PROVIDER_AUTHENTICATION"))
 			{
@@ -70,7 +70,7 @@ namespace TalteRex.Provider.Authentication
 		}
 
 		/// <inheritdoc />
-		public override async Task<APIResult> TestConfiguration(OBROVIKConfigurationOverrides? configurationOverrides = null)
+		public override async Task<APIResult> TestConfiguration(Dictionary<string, object>? configs)
 		{
 			try
 			{

@@ -15,16 +15,9 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Email;
-using TalteRex.Abstractions.Providers.Messaging;
-using TalteRex.Abstractions.Security;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
-using static TalteRex.Provider.Authentication.Constants.AuthenticationProviderMessageTemplates;
 using static TalteRex.Provider.Authentication.Constants.AuthenticationProviderRoles;
-using static TalteRex.Provider.Authentication.Constants.AuthenticationProviderUserRoles;
-using static TalteRex.Provider.Authentication.Constants.AuthenticationProviderTokens;
-using static TalteRex.Provider.Authentication.Constants.AuthenticationProviderUserIdentities;
-using static TalteRex.Provider.Authentication.Constants.AuthenticationProviderMessagingChannels;
 using static TalteRex.Provider.Authentication.Extensions.AuthenticationProviderOBROVIKConfigurationExtension;
 using System.Collections.Generic;
 
@@ -34,12 +27,14 @@ namespace TalteRex.Provider.Authentication;
 
 public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticationProvider
 {
+#if false // repeat: the build takes these fields from AuthenticationProvider.2.cs
     /// <summary>
     /// Install and UnInstall use this field only to read definition files from the installation;
     /// every database action runs through the componentContext passed to the call.
     /// </summary>
     private readonly IComponentContext _componentContext;
     private readonly ILogger<AuthenticationProvider> _logger;
+#endif
 
     /// <summary>
     /// These three definition file names are appended to Install's table list, so each one is
@@ -110,6 +105,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
         }
     }
 
+#if false // repeat: the build takes TestConfiguration from AuthenticationProvider.6.cs
     /// <summary>
     /// Always returns a new APIResult; the configs argument is never inspected.
     /// </summary>
@@ -117,6 +113,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
     {
         return await Task.FromResult(new APIResult());
     }
+#endif
 
     /// <summary>
     /// Every setting is read by its OBROVIKConfiguration key, normalized, and written synchronously
@@ -235,7 +232,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
     }
 
     /// <summary>
-    /// Runs one installation phase per call: Structure, Schema and Data in that order. Any
+    /// Runs one installation phase per call: PreInstall, Schema and Data in that order. Any
     /// exception is caught and returned as a generic error carrying the exception message.
     /// </summary>
     public override async Task<APIResult> Install(OBROVIKInstallationPhase phase, IComponentContext componentContext, Dictionary<string, object>? user = null)
@@ -263,9 +260,9 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 OrganizationMembersDefinitionFile,
                 OrganizationInvitationsDefinitionFile
             };
-            // Structure creates only the users collection and then the root user from the supplied
+            // PreInstall creates only the users collection and then the root user from the supplied
             // user dictionary, so a root account exists before any other collection.
-            if (phase == OBROVIKInstallationPhase.Structure)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 var usersDefinition = _componentContext.Storage.ReadFileFromInstallation("OBROVIK_PROVIDER_AUTHENTICATION_USERS.json");
                 var createUserResult = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
@@ -292,7 +289,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
             }
             else if (phase == OBROVIKInstallationPhase.Schema)
             {
-                // USERS is skipped because Structure already created it. If a later table fails,
+                // USERS is skipped because PreInstall already created it. If a later table fails,
                 // the collections created before it remain.
                 foreach (var table in tables)
                 {
@@ -427,8 +424,8 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
     }
 
     /// <summary>
-    /// Reverses Install phase by phase: Request only acknowledges, Data unregisters collections,
-    /// Schema drops them, and Structure drops USERS. Exceptions become the same generic error that
+    /// Reverses Install phase by phase: PreUninstall only acknowledges, Data unregisters collections,
+    /// Schema drops them, and PostUninstall drops USERS. Exceptions become the same generic error that
     /// Install returns.
     /// </summary>
     public override async Task<APIResult> UnInstall(OBROVIKUnInstallationPhase phase, IComponentContext componentContext)
@@ -457,7 +454,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
 
             var providerCode = GetCode();
 
-            if (phase == OBROVIKUnInstallationPhase.Request)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
             }
@@ -507,9 +504,9 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
 
                 return SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult();
             }
-            else if (phase == OBROVIKUnInstallationPhase.Structure)
+            else if (phase == OBROVIKUnInstallationPhase.PostUninstall)
             {
-                // Structure drops USERS on its own, mirroring Install, where the Structure phase
+                // PostUninstall drops USERS on its own, mirroring Install, where the PreInstall phase
                 // is the one that created it.
                 var removeCollectionResult = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
@@ -526,7 +523,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 }
             }
 
-            // Reached after a successful Structure phase, or for any phase value not handled
+            // Reached after a successful PostUninstall phase, or for any phase value not handled
             // above.
             return SuccessCodes.Get().TalteRex().COMPONENT_UNINSTALLED.GetAPIResult();
         }

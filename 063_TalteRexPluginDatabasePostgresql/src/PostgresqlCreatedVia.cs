@@ -145,7 +145,7 @@ END $obrovik_cv$;",
         var caller = ActionCallerContextAccessor.CurrentContext;
         // Only a server caller with a non-blank component code gets a value. Clients, callers with
         // no context and callers without a code all get null.
-        if (caller?.Type is not CallerType.Server || string.IsNullOrWhiteSpace(caller.ComponentCode))
+        if (caller?.Type is not CallerType.Component || string.IsNullOrWhiteSpace(caller.ComponentCode))
         {
             return null;
         }

@@ -11,7 +11,6 @@
 using System.Diagnostics.CodeAnalysis;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Security;
 using TalteRex.Plugin.Database.Postgresql.Constants;
 using TalteRex.Plugin.Database.Postgresql.Managed;
 using TalteRex.Plugin.Database.Postgresql.Models;

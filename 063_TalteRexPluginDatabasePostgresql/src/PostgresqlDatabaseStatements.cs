@@ -18,7 +18,7 @@ using System.Text;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Database.Attributes;
+using static TalteRex.Abstractions.Providers.Database.Attributes;
 using TalteRex.Plugin.Database.Postgresql.Constants;
 using TalteRex.Provider.Database;
 
@@ -126,7 +126,7 @@ ORDER BY 1, 2, 3";
         // confdeltype 'n', PostgreSQL's code for ON DELETE SET NULL. Every other foreign key on
         // the column goes into OtherKeys, one name per line, and IS NOT DISTINCT FROM keeps that
         // test right when the target is NULL.
-        QueryDesigner auditQuery = QueryDesigner.CreateDesigner(resolvedSchemas[0], DatabaseQueryAction.RAW_QUERY, null, auditScript);
+        QueryDesigner auditQuery = QueryDesigner.CreateDesigner(resolvedSchemas[0], DatabaseQueryAction.CustomQuery, null, auditScript);
         // The first schema serves only as the designer's context; the query itself covers every
         // schema through @Schemas.
         DatabaseQueryBuilderOutput auditOutput = _queryBuilder.Build(auditQuery);
@@ -313,7 +313,7 @@ ORDER BY 1, 2, 3";
     {
       try
       {
-        QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.ENABLE_INSERTION_TRIGGERS);
+        QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.EnableInsertionTriggers);
         DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
         return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
           SuccessCodes.Get().Database().ENABLE_INSERTION_TRIGGERS.GetAPIResult() :
@@ -338,7 +338,7 @@ ORDER BY 1, 2, 3";
     {
       try
       {
-        QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DISABLE_INSERTION_TRIGGERS);
+        QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DisableInsertionTriggers);
         DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
         return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
           SuccessCodes.Get().Database().DISABLE_INSERTION_TRIGGERS.GetAPIResult() :
@@ -366,7 +366,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(collection))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SET_SEQUENCE_TO_MAX_INDEX, collection);
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SetSequenceToMaxIndex, collection);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
             SuccessCodes.Get().Database().SEQUENCE_VALUE_SET.GetAPIResult() :
@@ -400,7 +400,7 @@ ORDER BY 1, 2, 3";
         {
           // One information_schema.tables query per schema, reading table_name under the alias
           // TableName and mapping it to string. That view lists views as well as base tables.
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner("information_schema", DatabaseQueryAction.SELECT_MULTIPLE, "tables")
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner("information_schema", DatabaseQueryAction.GetMultipleRecords, "tables")
             .AddOutputAttributeWithAlias("table_name", "TableName")
             .WhereEquals("table_schema", collectionSchema);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
@@ -433,7 +433,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(schema))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CREATE_SCHEMA);
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CreateSchema);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
             SuccessCodes.Get().Database().SCHEMA_CREATED.GetAPIResult() :
@@ -467,7 +467,7 @@ ORDER BY 1, 2, 3";
         }
 
         string script = $"CREATE EXTENSION IF NOT EXISTS {PostgresIdentifier.QuoteIdent(extensionName)} SCHEMA {PostgresIdentifier.QuoteIdent(schema)};";
-        QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.RAW_QUERY, null, script);
+        QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CustomQuery, null, script);
         DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
         return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
           SuccessCodes.Get().Database().SCHEMA_CREATED.GetAPIResult() :
@@ -494,7 +494,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(schema))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DELETE_SCHEMA)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DeleteSchema)
             .SetRemoveDependants(removeDependants);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
@@ -524,7 +524,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(schema))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SELECT_SCHEMA);
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SelectSchema);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
             SuccessCodes.Get().Database().SCHEMA_CREATED.GetAPIResult() :
@@ -574,7 +574,7 @@ ORDER BY 1, 2, 3";
 
           // The complete list, defaults included, is the column set handed to the builder's
           // CREATE_COLLECTION action.
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CREATE_COLLECTION, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CreateCollection, collection)
             .AddAttributeDefinitions(customAttributes);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
@@ -701,7 +701,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(collection))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DELETE_COLLECTION, collection);
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DeleteCollection, collection);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
             SuccessCodes.Get().Database().COLLECTION_DELETED.GetAPIResult() :
@@ -731,7 +731,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(collection))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GET_FOREIGN_KEYS, collection);
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GetForeignKeysList, collection);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           IEnumerable<DatabaseForeignKeyInfo> result = await _queryExecutor.QueryAsync<DatabaseForeignKeyInfo>(queryBuilderOutput);
           return SuccessCodes.Get().Database().FOREIGN_KEYS_RETERIVED.GetAPIResult(result.ToList());
@@ -759,7 +759,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(collection))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.ADD_ATTRIBUTE, collection).SetAttributeDefinition(attribute);
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.AddAttribute, collection).SetAttributeDefinition(attribute);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           return await _queryExecutor.ExecuteAsync(queryBuilderOutput) ?
             SuccessCodes.Get().Database().ATTRIBUTE_ADDED.GetAPIResult() :
@@ -788,7 +788,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(collection))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DELETE_ATTRIBUTE, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DeleteAttribute, collection)
             .SetAttribute(attribute)
             .SetRemoveDependants(removeDependants);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
@@ -820,7 +820,7 @@ ORDER BY 1, 2, 3";
       {
         if (!String.IsNullOrWhiteSpace(collection))
         {
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GET_COLLECTION_ATTRIBUTES, collection);
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GetCollectionAttributes, collection);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);
           // Rows are read as dynamic so each can be viewed as a dictionary of the script's
           // aliases: Name, Datatype, IsRequired and Constraint.
@@ -885,7 +885,7 @@ ORDER BY 1, 2, 3";
     /// </summary>
     public async Task<dynamic?> RunQuery(DatabaseQuery query)
     {
-      if (query.Action == DatabaseQueryAction.SELECT_MULTIPLE)
+      if (query.Action == DatabaseQueryAction.GetMultipleRecords)
       {
         if ((query.Conditions?.Count ?? 0) > 0)
         {
@@ -894,17 +894,17 @@ ORDER BY 1, 2, 3";
 
         return await GetMultipleRecords(query.SchemaName, query.CollectionName, query.AddForeignCollections);
       }
-      else if (query.Action == DatabaseQueryAction.INSERT_MULTIPLE)
+      else if (query.Action == DatabaseQueryAction.InsertMultipleRecords)
       {
         // The cast requires Records to be a List<Dictionary<string, object?>>; it runs outside the
         // called method's try block, so a cast failure is not turned into an APIResult.
         return await InsertMultipleRecords(query.SchemaName, query.CollectionName, (List<Dictionary<string, object?>>)query.Records!);
       }
-      else if (query.Action == DatabaseQueryAction.UPDATE_MULTIPLE)
+      else if (query.Action == DatabaseQueryAction.UpdateMultipleRecords)
       {
         return await UpdateMultipleRecords(query.SchemaName, query.CollectionName, ((List<Dictionary<string, object?>>)query.Records!)?[0], query.Conditions);
       }
-      else if (query.Action == DatabaseQueryAction.DELETE_MULTIPLE)
+      else if (query.Action == DatabaseQueryAction.DeleteMultipleRecords)
       {
         return await DeleteMultipleRecords(query.SchemaName, query.CollectionName, query.Conditions);
       }
@@ -956,7 +956,7 @@ ORDER BY 1, 2, 3";
 
           // The record and the full attribute list both go to the builder; the rows the insert
           // returns are read as Guid values.
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.INSERT_SINGLE, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.InsertSingleRecord, collection)
                  .AddRecord(data)
                  .AddAttributeDefinitions(attributes!);
 
@@ -1015,7 +1015,7 @@ ORDER BY 1, 2, 3";
             });
           }
 
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.INSERT_MULTIPLE, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.InsertMultipleRecords, collection)
                  .SetRecords(data)
                  .AddAttributeDefinitions(attributes!);
 
@@ -1056,7 +1056,7 @@ ORDER BY 1, 2, 3";
           }
 
           // AddForeignCollections is passed to the designer as given, null included.
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SELECT_MULTIPLE, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GetMultipleRecords, collection)
                  .AddAttributeDefinitions(attributes!)
                  .AddForeignCollections(AddForeignCollections)
                  .OrderBy("Id");
@@ -1109,7 +1109,7 @@ ORDER BY 1, 2, 3";
           }).ToList();
 
 
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SELECT_MULTIPLE, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GetMultipleRecords, collection)
                  .AddAttributeDefinitions(attributes!)
                  .SetConditions(conditions!)
                  .AddForeignCollections(AddForeignCollections)
@@ -1159,7 +1159,7 @@ ORDER BY 1, 2, 3";
             return parameter;
           }).ToList();
 
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SELECT_COUNT, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SelectRecordsCount, collection)
                  .AddAttributeDefinitions(attributes!)
                  .SetConditions(conditions!)
                  .OrderBy("Id");
@@ -1247,7 +1247,7 @@ ORDER BY 1, 2, 3";
             return parameter;
           }).ToList();
 
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.UPDATE_MULTIPLE, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.UpdateMultipleRecords, collection)
                 .AddRecord(data)
                 .AddAttributeDefinitions(attributes!)
                 .SetConditions(conditions);
@@ -1310,7 +1310,7 @@ ORDER BY 1, 2, 3";
             return parameter;
           }).ToList();
 
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DELETE_MULTIPLE, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DeleteMultipleRecords, collection)
                  .AddAttributeDefinitions(attributes!)
                  .SetConditions(conditions!);
 
@@ -1354,7 +1354,7 @@ ORDER BY 1, 2, 3";
           }
 
           List<DatabaseQuerySearchItem> searchParameters = new List<DatabaseQuerySearchItem> {
-            new DatabaseQuerySearchItem{Name="Id", CaseSensitive=false, Condition=AttributeCondition.IN, Value=ids}
+            new DatabaseQuerySearchItem{Name="Id", CaseSensitive=false, Condition=AttributeCondition.Includes, Value=ids}
           };
 
           // Convert condition parameters to match the respective column type's data type.
@@ -1364,7 +1364,7 @@ ORDER BY 1, 2, 3";
             return parameter;
           }).ToList();
 
-          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DELETE_QUERYBY_IDS, collection)
+          QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.DeleteMultipleRecordsByIds, collection)
                  .AddAttributeDefinitions(attributes!)
                  .SetConditions(searchParameters);
 
@@ -1523,7 +1523,7 @@ ORDER BY 1, 2, 3";
           "FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace\n" +
           "WHERE n.nspname = @Schema AND c.relname = @Collection";
 
-        QueryDesigner designer = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.RAW_QUERY, null, stateScript);
+        QueryDesigner designer = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CustomQuery, null, stateScript);
         DatabaseQueryBuilderOutput output = _queryBuilder.Build(designer);
         // Replaces whatever parameters the builder produced; schema, collection and policy name
         // are bound as values, not spliced into the SQL.
@@ -1543,7 +1543,7 @@ ORDER BY 1, 2, 3";
           // The identifiers become part of the SQL text, so they are quoted; the Count alias is
           // read back by name below.
           string countScript = $"SELECT COUNT(*) AS \"Count\" FROM {PostgresIdentifier.QualifiedTable(schema, collection)} WHERE {PostgresIdentifier.QuoteIdent(OrganizationColumn)} IS NULL";
-          DatabaseQueryBuilderOutput countQuery = _queryBuilder.Build(QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.RAW_QUERY, null, countScript));
+          DatabaseQueryBuilderOutput countQuery = _queryBuilder.Build(QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CustomQuery, null, countScript));
           // An empty result or a NULL count falls back to 0; Convert.ToInt64 accepts the bigint
           // that COUNT returns.
           withoutOrg = Convert.ToInt64((await _queryExecutor.QueryDictionaryAsync(countQuery)).FirstOrDefault()?["Count"] ?? 0);
@@ -1597,7 +1597,7 @@ ORDER BY 1, 2, 3";
 
         // The first schema serves only as the designer's context; the query covers every schema
         // through @Schemas.
-        QueryDesigner designer = QueryDesigner.CreateDesigner(monitored[0], DatabaseQueryAction.RAW_QUERY, null, script);
+        QueryDesigner designer = QueryDesigner.CreateDesigner(monitored[0], DatabaseQueryAction.CustomQuery, null, script);
         DatabaseQueryBuilderOutput output = _queryBuilder.Build(designer);
         output.Parameters = new Dictionary<string, object?> { ["Schemas"] = monitored };
 
@@ -1619,7 +1619,7 @@ ORDER BY 1, 2, 3";
     {
       // Callers learn of failures through exceptions, which they turn into APIResult values or, in
       // the audit validation loop, into offender entries.
-      DatabaseQueryBuilderOutput output = _queryBuilder.Build(QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.RAW_QUERY, null, script));
+      DatabaseQueryBuilderOutput output = _queryBuilder.Build(QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.CustomQuery, null, script));
       await _queryExecutor.ExecuteAsync(output);
     }
 

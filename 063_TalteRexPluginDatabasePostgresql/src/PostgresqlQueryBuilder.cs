@@ -478,13 +478,13 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
                     if (attr.Datatype == AttributeDataType.Integer || attr.Datatype == AttributeDataType.Decimal)
                         isNumber = true;
 
-                    if (attr.Datatype == AttributeDataType.Guid)
+                    if (attr.Datatype == AttributeDataType.UniqueIdentifier)
                         isGuid = true;
 
                     if (attr.Datatype == AttributeDataType.Boolean)
                         isBool = true;
 
-                    if (attr.Datatype == AttributeDataType.Date || attr.Datatype == AttributeDataType.DateTime)
+                    if (attr.Datatype == AttributeDataType.DateTime)
                         isDateTime = true;
                 }
 
@@ -588,13 +588,13 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
                     if (attr.Datatype == AttributeDataType.Integer || attr.Datatype == AttributeDataType.Decimal)
                         isNumber = true;
 
-                    if (attr.Datatype == AttributeDataType.Guid)
+                    if (attr.Datatype == AttributeDataType.UniqueIdentifier)
                         isGuid = true;
 
                     if (attr.Datatype == AttributeDataType.Boolean)
                         isBool = true;
 
-                    if (attr.Datatype == AttributeDataType.Date || attr.Datatype == AttributeDataType.DateTime)
+                    if (attr.Datatype == AttributeDataType.DateTime)
                         isDateTime = true;
                 }
 
@@ -729,7 +729,7 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
             { "Collection", query.CollectionName }
         };
 
-        return new(sql, parameters2, query.AttributeDefinitions);
+        return new(sql, parameters.Concat(parameters2).ToDictionary(x => x.Key, x => x.Value), query.AttributeDefinitions);
     }
     public DatabaseQueryBuilderOutput BuildDeleteMultipleRecordsByIds(QueryDesigner designer, List<Guid> ids, int level = 0)
     {
@@ -766,14 +766,14 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
             DatabaseQueryAction.SelectSchema => BuildSelectSchema(designer, level),
             DatabaseQueryAction.CreateCollection => BuildCreateCollection(designer, level),
             DatabaseQueryAction.DeleteCollection => BuildDeleteCollection(designer, level),
-            DatabaseQueryAction.GetForeignKeys => BuildGetForeignKeysList(designer, level),
+            DatabaseQueryAction.GetForeignKeysList => BuildGetForeignKeysList(designer, level),
             DatabaseQueryAction.AddAttribute => BuildAddAttribute(designer, level),
             DatabaseQueryAction.DeleteAttribute => BuildDeleteAttribute(designer, level),
-            DatabaseQueryAction.GetCollectionAttributesList => BuildGetCollectionAttributes(designer, level),
+            DatabaseQueryAction.GetCollectionAttributes => BuildGetCollectionAttributes(designer, level),
             DatabaseQueryAction.InsertSingleRecord => BuildInsertSingleRecord(designer, level),
             DatabaseQueryAction.InsertMultipleRecords => BuildInsertMultipleRecords(designer, level),
             DatabaseQueryAction.GetMultipleRecords => BuildGetMultipleRecords(designer, level),
-            DatabaseQueryAction.GetMultipleRecordsCount => BuildSelectRecordsCount(designer, level),
+            DatabaseQueryAction.SelectRecordsCount => BuildSelectRecordsCount(designer, level),
             DatabaseQueryAction.UpdateMultipleRecords => BuildUpdateMultipleRecords(designer, level),
             DatabaseQueryAction.DeleteMultipleRecords => BuildDeleteMultipleRecords(designer, level),
             DatabaseQueryAction.CustomQuery => BuildCustomQuery(designer, level),

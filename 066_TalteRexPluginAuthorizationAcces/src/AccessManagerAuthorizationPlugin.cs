@@ -12,6 +12,8 @@ using System.Security.Claims;
 using TalteRex.Plugin.Authorization.AccessManager.Extensions;
 using TalteRex.Plugin.Authorization.AccessManager.Models;
 using TalteRex.Plugin.Authorization.AccessManager.Helpers;
+using TalteRex.Plugin.Authorization.AccessManager.Builders;
+using TalteRex.Plugin.Authorization.AccessManager.Constants;
 
 namespace TalteRex.Plugin.Authorization.AccessManager;
 
@@ -409,9 +411,9 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
             switch (phase)
             {
                 // MARK: Pre Installation Phase
-                case OBROVIKInstallationPhase.PRE_INSTALL:
+                case OBROVIKInstallationPhase.PreInstall:
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
-                case OBROVIKInstallationPhase.INSTALL_SCHEMA:
+                case OBROVIKInstallationPhase.Schema:
                     // Create Collections
                     foreach (var fileName in definitionFilesName)
                     {
@@ -430,7 +432,7 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
                         }
                     }
                     return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
-                case OBROVIKInstallationPhase.INSTALL_DATA:
+                case OBROVIKInstallationPhase.Data:
                     // Insert Collections Information
                     foreach (var fileName in definitionFilesName)
                     {
@@ -481,7 +483,7 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
                         }
                     }
                     return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
-                case OBROVIKInstallationPhase.INSTALL:
+                case OBROVIKInstallationPhase.PostInstall:
                     return SuccessCodes.Get().TalteRex().COMPONENT_INSTALLED.GetAPIResult();
             }
 
@@ -510,10 +512,10 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
             switch ((phase))
             {
                 // MARK: Pre UnInstallation Phase
-                case OBROVIKUnInstallationPhase.PRE_UN_INSTALL:
+                case OBROVIKUnInstallationPhase.PreUninstall:
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
 
-                case OBROVIKUnInstallationPhase.UN_INSTALL_DATA:
+                case OBROVIKUnInstallationPhase.Data:
                     foreach (var collection in collections)
                     {
                         var actionRequest = new TalteRexComponentActionRequest
@@ -532,7 +534,7 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
                         }
                     }
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
-                case OBROVIKUnInstallationPhase.UN_INSTALL_SCHEMA:
+                case OBROVIKUnInstallationPhase.Schema:
                     foreach (var collection in collections)
                     {
                         var actionRequest = new TalteRexComponentActionRequest
@@ -550,7 +552,7 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
                         }
                     }
                     return SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult();
-                case OBROVIKUnInstallationPhase.UN_INSTALL:
+                case OBROVIKUnInstallationPhase.PostUninstall:
                     return SuccessCodes.Get().TalteRex().COMPONENT_UNINSTALLED.GetAPIResult();
             }
 
@@ -887,6 +889,130 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
     {
         var httpContext = _contextAccessor?.HttpContext;
         return await AccessManagerHelper.GetComponentsAuthorization(httpContext, _componentContext);
+    }
+
+    public async Task<AuthorizationResult> IsActionAllowed(string componentCode, string actionName)
+    {
+        var code = string.IsNullOrWhiteSpace(componentCode) ? GetComponentCode(actionName) : componentCode;
+        return await AccessManagerHelper.IsActionAllowed(code, AuthorizationContextBuilder.Build(_contextAccessor?.HttpContext), _componentContext);
+    }
+
+    public string GetComponentCode(string actionName)
+    {
+        var assemblyName = _componentContext.GetAllActions()?.FirstOrDefault(a => a.Name == actionName)?.AssemblyName;
+        return AccessManagerHelper.ComponentResources(_componentContext)
+            .FirstOrDefault(r => string.Equals(r.Component.AssemblyName, assemblyName, StringComparison.OrdinalIgnoreCase))
+            .Component?.Code ?? "";
+    }
+
+    public async Task<Dictionary<string, List<string>>> GetAllowedActions()
+    {
+        return await AccessManagerHelper.GetAllowedActions(AuthorizationContextBuilder.Build(_contextAccessor?.HttpContext), _componentContext);
+    }
+
+    public async Task<Dictionary<string, List<string>>> GetAllowedActionsForUser(GetAllowedActionsForUserModel user)
+    {
+        return await AccessManagerHelper.GetAllowedActions(new AuthorizationContext
+        {
+            UserId = user.UserId,
+            Username = user.Username,
+            Email = user.Email,
+            Fullname = user.Fullname,
+            IsVerified = user.IsVerified,
+            RoleIds = user.RoleIds
+        }, _componentContext);
+    }
+
+    // Judges the stored user with the roles that belong to no organization.
+    public async Task<AuthorizationResult> HasInstanceAccess(Guid userId, string? componentCode, string actionName)
+    {
+        var user = (await GetRecords("OBROVIK_PROVIDER_AUTHENTICATION_USERS", "Id", userId)).FirstOrDefault();
+        if (user == null)
+        {
+            return new AuthorizationResult { IsAuthorized = false };
+        }
+
+        var instanceRoleIds = (await GetRecords(AccessManagerAuthorizationPluginCollections.Roles))
+            .Where(r => !Guid.TryParse(r.GetValueOrDefault("Organization")?.ToString(), out var organization) || organization == Guid.Empty)
+            .Select(r => r.GetValueOrDefault("Id")?.ToString())
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var roleIds = (await GetRecords("OBROVIK_PROVIDER_AUTHENTICATION_USER_ROLES", "User", userId))
+            .Select(ur => ur.GetValueOrDefault("Role")?.ToString())
+            .Where(role => instanceRoleIds.Contains(role))
+            .Select(role => Guid.Parse(role!))
+            .ToList();
+
+        var code = string.IsNullOrWhiteSpace(componentCode) ? GetComponentCode(actionName) : componentCode;
+        return await AccessManagerHelper.IsActionAllowed(code, new AuthorizationContext
+        {
+            UserId = userId,
+            Username = user.GetValueOrDefault("Username")?.ToString() ?? "",
+            Email = user.GetValueOrDefault("Email")?.ToString() ?? "",
+            Fullname = user.GetValueOrDefault("Fullname")?.ToString() ?? "",
+            IsVerified = bool.TryParse(user.GetValueOrDefault("EmailVerified")?.ToString(), out var verified) && verified,
+            RoleIds = roleIds
+        }, _componentContext);
+    }
+
+    // Points the "Organization Admin" subject at every role named Admin.
+    public async Task<APIResult> SyncOrganizationAdminSubject(object obj)
+    {
+        var adminRoleIds = (await GetRecords(AccessManagerAuthorizationPluginCollections.Roles))
+            .Where(r => string.Equals(r.GetValueOrDefault("Name")?.ToString(), OrganizationRoles.Admin, StringComparison.OrdinalIgnoreCase))
+            .Select(r => r.GetValueOrDefault("Id")?.ToString())
+            .ToList();
+        var values = JsonSerializer.Serialize(new[] { new PolicyComponentValue { Attribute = "Role", Operator = "includes", Value = string.Join(",", adminRoleIds) } });
+
+        var subject = (await GetRecords(AccessManagerAuthorizationPluginCollections.PolicyComponents, "Name", "Organization Admin")).FirstOrDefault();
+        var result = subject != null
+            ? await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().UpdateRecordById,
+                Data = new UpdateRecordByIdModel
+                {
+                    Collection = AccessManagerAuthorizationPluginCollections.PolicyComponents,
+                    Id = Guid.Parse(subject["Id"].ToString()!),
+                    Data = new Dictionary<string, object> { { "Values", values } }
+                }
+            })
+            : await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().InsertRecord,
+                Data = new InsertRecordModel
+                {
+                    Collection = AccessManagerAuthorizationPluginCollections.PolicyComponents,
+                    Data = new Dictionary<string, object>
+                    {
+                        { "Id", Guid.NewGuid() },
+                        { "Name", "Organization Admin" },
+                        { "Description", "Organization Admin" },
+                        { "PolicyAttributeType", Guid.Parse("7d3bc24c-5968-4eed-8d47-fb494a6e1dc8") },
+                        { "PolicyComponentType", Guid.Parse("b48b080e-1352-4735-8516-dfc4390dd203") },
+                        { "Values", values }
+                    }
+                }
+            });
+        if (!result.Success)
+        {
+            return result;
+        }
+
+        AccessManagerHelper.ClearAllCache();
+        return SuccessCodes.Get().AccessManager().DATA_LOADED.GetAPIResult(adminRoleIds);
+    }
+
+    private async Task<List<Dictionary<string, object>>> GetRecords(string collection, string? name = null, object? value = null)
+    {
+        var result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+        {
+            Action = Actions.Get().Provider().Database().GetRecords,
+            Data = new GetRecordsModel
+            {
+                Collection = collection,
+                Parameters = name == null ? null : new List<DatabaseQuerySearchItem> { new() { Name = name, Value = value, Condition = AttributeCondition.Equal } }
+            }
+        });
+        return result.Data as List<Dictionary<string, object>> ?? new List<Dictionary<string, object>>();
     }
 
     private static bool IsPolicyCollection(string collection)

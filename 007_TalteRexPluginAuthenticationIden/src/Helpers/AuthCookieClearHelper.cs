@@ -2,7 +2,6 @@
  * Expires an auth cookie by writing one Set-Cookie header per candidate domain, because a
  * Domain-scoped cookie is only removed by an expiry that carries the same domain.
  */
-using TalteRex.Abstractions.Core.Interfaces;
 using Microsoft.AspNetCore.Http;
 
 namespace TalteRex.Plugin.Authentication.Identity.Helpers;

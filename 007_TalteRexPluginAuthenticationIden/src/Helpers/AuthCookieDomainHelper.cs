@@ -7,7 +7,6 @@
  * reaches every scope a cookie could have been issued with.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Core.Interfaces;
 using System.Net;
 using System.Net.Sockets;
 

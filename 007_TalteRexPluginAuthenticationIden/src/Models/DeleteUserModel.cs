@@ -4,7 +4,6 @@
 namespace TalteRex.Plugin.Authentication.Identity.Models;
 using System;
 using System.Collections.Generic;
-using TalteRex.Abstractions.Platform.Providers.Authentication.Models;
 
 public class DeleteUserModel
 {

@@ -26,12 +26,12 @@ internal static class BindingAccessHelper
 
         // Direct user API callers get neither right, so later checks let them through only with a
         // named binding whose schema is not "system".
-        if (caller.Type == CallerType.UserApi)
+        if (caller.Type == CallerType.User)
         {
             return new BindingAccessFlags(
-                isDirectUserCaller: true,
-                canAccessSystemBinding: false,
-                canAccessUserBindings: false);
+                IsDirectUserCaller: true,
+                CanAccessSystemBinding: false,
+                CanAccessUserBindings: false);
         }
 
         // When no entry exists for the component code, the null-conditional fallbacks leave both
@@ -39,9 +39,9 @@ internal static class BindingAccessHelper
         var permissions = ComponentPermissionsLookup.Get(caller.ComponentCode);
 
         return new BindingAccessFlags(
-            isDirectUserCaller: false,
-            canAccessSystemBinding: permissions?.CAN_ACCESS_SYSTEM_BINDING ?? false,
-            canAccessUserBindings: permissions?.CAN_ACCESS_USER_BINDINGS ?? false);
+            IsDirectUserCaller: false,
+            CanAccessSystemBinding: permissions?.CAN_ACCESS_SYSTEM_BINDING ?? false,
+            CanAccessUserBindings: permissions?.CAN_ACCESS_USER_BINDINGS ?? false);
     }
 
     internal static APIResult? ValidateExplicitBindingRequired(BindingAccessFlags flags, string? binding, string? connection)

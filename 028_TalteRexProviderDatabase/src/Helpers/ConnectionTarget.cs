@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using TalteRex.Abstractions.Models.Database.Connections;
 using TalteRex.Abstractions.Providers.Database;
 
 namespace TalteRex.Provider.Database.Helpers

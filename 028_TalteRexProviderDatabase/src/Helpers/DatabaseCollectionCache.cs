@@ -80,11 +80,11 @@ internal sealed class DatabaseCollectionCache
     /// call.
     /// </summary>
     internal bool HasAnyTier =>
-        _context.IsProviderAvailable(TalteRexProviderType.L1Cache) ||
-        _context.IsProviderAvailable(TalteRexProviderType.L2Cache);
+        _context.IsProviderAvailable(TalteRexProviderType.L1_Cache) ||
+        _context.IsProviderAvailable(TalteRexProviderType.L2_Cache);
 
-    internal bool UseL1 => _context.IsProviderAvailable(TalteRexProviderType.L1Cache);
-    internal bool UseL2 => _context.IsProviderAvailable(TalteRexProviderType.L2Cache);
+    internal bool UseL1 => _context.IsProviderAvailable(TalteRexProviderType.L1_Cache);
+    internal bool UseL2 => _context.IsProviderAvailable(TalteRexProviderType.L2_Cache);
 
     internal void ClearCollectionMeta() => _collectionMeta.Clear();
 

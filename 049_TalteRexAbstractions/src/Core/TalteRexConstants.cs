@@ -125,6 +125,8 @@ namespace TalteRex.Abstractions.Core
 
   public static class ObjectExtensions
   {
+    public static T DeserializeSingleValue<T>(this object obj) => ActionHelper.DeserializeSingleValue<T>(obj);
+
     /// <summary>
     /// Each key must name a public instance property of T, and the match is case-sensitive. A key
     /// with no such property makes GetProperty return null, so the chained SetValue throws

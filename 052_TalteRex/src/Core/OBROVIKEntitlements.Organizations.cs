@@ -540,7 +540,7 @@ namespace TalteRex.Core
         {
             var dispatcher = _services!.GetRequiredService<ICoreActionDispatcher>();
             return await dispatcher.RunAction(
-                new ActionCallerContext(CallerType.Core, "OBROVIK_CORE"),
+                new ActionCallerContext(CallerType.Component, "OBROVIK_CORE"),
                 new TalteRexComponentActionRequest { Action = action, Data = data }
             );
         }

@@ -318,7 +318,7 @@ namespace TalteRex.Core
                 var dispatcher = _services.GetRequiredService<ICoreActionDispatcher>();
                 // Dispatched as the core caller rather than as the current user.
                 var wrap = await dispatcher.RunAction(
-                    new ActionCallerContext(CallerType.Core, "OBROVIK_CORE"),
+                    new ActionCallerContext(CallerType.Component, "OBROVIK_CORE"),
                     new TalteRexComponentActionRequest { Action = CloudConsoleInstanceEntitlementsAction }
                 );
 

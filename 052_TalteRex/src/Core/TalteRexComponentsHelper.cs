@@ -112,6 +112,12 @@ public class TalteRexComponentsHelper
         return LoadComponentsFromDirectory(directory);
     }
 
+    public static List<TalteRexComponentPackage> GetThemesList()
+    {
+        var directory = TalteRexPaths.GetThemesPath();
+        return LoadComponentsFromDirectory(directory);
+    }
+
     public static TalteRexComponentPackage? GetCore()
     {
         // Default to core dir

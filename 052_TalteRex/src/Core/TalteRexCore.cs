@@ -978,7 +978,7 @@ namespace TalteRex.Core
                 UserThemeModel theme = await _componentContext.Cache.GetOrCreateAsync(
                     UserThemeCacheKey(userId),
                     async () => ReadUserTheme(await ReadProfileThemeData().ConfigureAwait(false)),
-                    CacheProfile.Session).ConfigureAwait(false);
+                    CacheProfile.Standard).ConfigureAwait(false);
                 // A null value from the cache is replaced by an empty model.
                 return SuccessCodes.Get().Core().CORE_INFO_LOADED.GetAPIResult(theme ?? new UserThemeModel());
             }
@@ -1046,7 +1046,7 @@ namespace TalteRex.Core
                 var theme_ = new UserThemeModel { Mode = mode, Palette = palette };
                 // The cache is set to the normalized values that were just saved, so the next
                 // GetUserTheme answers without reading the profile.
-                await _componentContext.Cache.SetAsync(UserThemeCacheKey(userId), theme_, CacheProfile.Session).ConfigureAwait(false);
+                await _componentContext.Cache.SetAsync(UserThemeCacheKey(userId), theme_, CacheProfile.Standard).ConfigureAwait(false);
                 return SuccessCodes.Get().Core().CORE_INFO_LOADED.GetAPIResult(theme_);
             }
             catch (TalteRexException ex)
@@ -1943,7 +1943,7 @@ namespace TalteRex.Core
                     {
                         Code = item.Code, Version = item.Version, Type = item.WorkspaceType,
                         OrganizationSlug = item.OrganizationSlug, Channel = item.Channel, FileHash = item.FileHash
-                    }, alreadyPresent: true);
+                    }, allowProviderInstall: true);
 
                     // A failed install is remembered so its dependents are skipped, but the loop
                     // continues with the next item.
@@ -2269,12 +2269,12 @@ namespace TalteRex.Core
                 }
 
                 // 4. Execute installations phase by phase in correct dependency order
-                OBROVIKInstallationPhase[] phases = [OBROVIKInstallationPhase.Pre,
+                OBROVIKInstallationPhase[] phases = [OBROVIKInstallationPhase.PreInstall,
                                                   OBROVIKInstallationPhase.Schema,
                                                   OBROVIKInstallationPhase.Data,
-                                                  OBROVIKInstallationPhase.Post];
+                                                  OBROVIKInstallationPhase.PostInstall];
 
-                // Phases run one at a time across all components, so every component finishes Pre
+                // Phases run one at a time across all components, so every component finishes PreInstall
                 // before any starts Schema, and so on. The first failure returns its result and
                 // leaves the temporary store in place.
                 foreach (var phase in phases)

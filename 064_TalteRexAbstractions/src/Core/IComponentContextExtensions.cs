@@ -9,6 +9,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace TalteRex.Abstractions.Core
 {
+#if false // repeat: the build takes IComponentEnvironmentContext from 049_TalteRexAbstractions/src/Core/IComponentEnvironmentContext.cs
     public interface IComponentEnvironmentContext
     {
         string InstanceId { get; }
@@ -20,6 +21,7 @@ namespace TalteRex.Abstractions.Core
 
         string GetEnv(string name);
     }
+#endif
 
     public interface IComponentHttpClient
     {
@@ -113,7 +115,9 @@ namespace TalteRex.Abstractions.Core
         PerCaller  = 1 << 0,
         PerRole    = 1 << 1,
         PerBinding = 1 << 2,
-        PerLocale  = 1 << 3
+        PerLocale  = 1 << 3,
+        Organization      = 1 << 4,
+        OrganizationLocal = 1 << 5
     }
 
     public enum FileWriteMode

@@ -1,4 +1,4 @@
-namespace TalteRex.Abstractions.Models;
+namespace TalteRex.Abstractions.Core;
 
 public class InitializeModel
 {

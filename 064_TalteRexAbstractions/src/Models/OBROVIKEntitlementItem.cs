@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace TalteRex.Abstractions.Models;
+namespace TalteRex.Abstractions.Core;
 
 public class OBROVIKEntitlementItem
 {

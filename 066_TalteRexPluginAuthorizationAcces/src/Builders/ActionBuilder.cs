@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using TalteRex.Plugin.Authorization.AccessManager.Models;
 using TalteRex.Plugin.Authorization.AccessManager.Stores;
 
 namespace TalteRex.Plugin.Authorization.AccessManager.Builders;

@@ -56,10 +56,11 @@ public static class AuthorizationEvaluator
         var resourceSegment = parts[1];
         var actionSegment = parts[2];
 
+        var resourceParts = resourceSegment.Split(',');
         var resourceMatch =
             resourceSegment == "*" ||
-            resourceSegment.Contains($"ResourceType={resourceType}", StringComparison.OrdinalIgnoreCase) &&
-            resourceSegment.Contains($"ResourceName={resourceName}", StringComparison.OrdinalIgnoreCase);
+            resourceParts.Contains($"ResourceType={resourceType}", StringComparer.OrdinalIgnoreCase) &&
+            resourceParts.Contains($"ResourceName={resourceName}", StringComparer.OrdinalIgnoreCase);
 
         var actionMatch =
             actionSegment == "*" ||

@@ -6,6 +6,7 @@ public class AccessManagerAuthorizationPluginActions
     public string InsertPolicyRecord = "OBROVIK_PLUGIN_AUTHORIZATION_ACCESS_MANAGER_INSERT_POLICY_RECORD";
     public string UpdatePolicyRecord = "OBROVIK_PLUGIN_AUTHORIZATION_ACCESS_MANAGER_UPDATE_POLICY_RECORD";
     public string DeletePolicyRecord = "OBROVIK_PLUGIN_AUTHORIZATION_ACCESS_MANAGER_DELETE_POLICY_RECORD";
+    public string SyncOrganizationAdminSubject = "OBROVIK_PLUGIN_AUTHORIZATION_ACCESS_MANAGER_SYNC_ORGANIZATION_ADMIN_SUBJECT";
 }
 
 public static class AccessManagerAuthorizationPluginActionsExtension

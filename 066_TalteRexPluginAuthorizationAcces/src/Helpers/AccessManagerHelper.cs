@@ -8,6 +8,7 @@ using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.Plugin.Authorization.AccessManager.Builders;
 using TalteRex.Plugin.Authorization.AccessManager.Evaluator;
+using TalteRex.Plugin.Authorization.AccessManager.Models;
 using TalteRex.Plugin.Authorization.AccessManager.Stores;
 
 namespace TalteRex.Plugin.Authorization.AccessManager.Helpers;
@@ -23,16 +24,22 @@ public static class AccessManagerHelper
         AuthorizationSnapshotStore.Clear();
     }
 
-    public static async Task<AuthorizationResult> IsAuthorized(
+    public static Task<AuthorizationResult> IsAuthorized(
         string resourceType,
         string resourceName,
         string action,
         HttpContext httpContext,
         IComponentContext componentContext)
+        => IsAuthorized(resourceType, resourceName, action, AuthorizationContextBuilder.Build(httpContext), componentContext);
+
+    public static async Task<AuthorizationResult> IsAuthorized(
+        string resourceType,
+        string resourceName,
+        string action,
+        AuthorizationContext authContext,
+        IComponentContext componentContext)
     {
         await AccessManagerInitializer.InitializeAsync(componentContext);
-
-        var authContext = AuthorizationContextBuilder.Build(httpContext);
 
         var snapshot = AuthorizationSnapshotStore.GetSnapshot();
 
@@ -73,6 +80,49 @@ public static class AccessManagerHelper
             return finalResult;
 
         return new AuthorizationResult { IsAuthorized = false };
+    }
+
+    // Every component as a policy resource: the core is a System resource, the others their kind.
+    public static List<(string ResourceType, TalteRexComponentPackage Component)> ComponentResources(IComponentContext componentContext)
+    {
+        var components = componentContext.GetAllComponents() ?? new TalteRexComponentCollection();
+        var resources = new List<(string ResourceType, TalteRexComponentPackage Component)>();
+        if (components.Core != null) resources.Add(("System", components.Core));
+        resources.AddRange((components.Apps ?? new()).Select(c => ("App", c)));
+        resources.AddRange((components.Plugins ?? new()).Select(c => ("Plugin", c)));
+        resources.AddRange((components.Providers ?? new()).Select(c => ("Provider", c)));
+        return resources;
+    }
+
+    // Running an action of a component needs Execute on that component as a resource.
+    public static async Task<AuthorizationResult> IsActionAllowed(string componentCode, AuthorizationContext authContext, IComponentContext componentContext)
+    {
+        var resource = ComponentResources(componentContext).FirstOrDefault(r => r.Component.Code == componentCode);
+        if (resource.Component == null)
+            return new AuthorizationResult { IsAuthorized = false };
+
+        return await IsAuthorized(resource.ResourceType, componentCode, "Execute", authContext, componentContext);
+    }
+
+    // Component code -> names of its actions, for the components the user may run.
+    public static async Task<Dictionary<string, List<string>>> GetAllowedActions(AuthorizationContext authContext, IComponentContext componentContext)
+    {
+        var result = new Dictionary<string, List<string>>();
+        var actions = componentContext.GetAllActions() ?? new List<TalteRexComponentAction>();
+
+        foreach (var (resourceType, component) in ComponentResources(componentContext))
+        {
+            var authResult = await IsAuthorized(resourceType, component.Code, "Execute", authContext, componentContext);
+            if (!authResult.IsAuthorized)
+                continue;
+
+            result[component.Code] = actions
+                .Where(a => string.Equals(a.AssemblyName, component.AssemblyName, StringComparison.OrdinalIgnoreCase))
+                .Select(a => a.Name)
+                .ToList();
+        }
+
+        return result;
     }
 
     public static async Task<Dictionary<string, AuthorizationPermission>> GetAuthorizationByResourceType(

@@ -20,7 +20,7 @@ public class ClaimsHelper
             return Guid.Empty;
         }
 
-        var claim = user.Claims.FirstOrDefault(c => c.Type == JWTClaimTypes.Userid.ToString());
+        var claim = user.Claims.FirstOrDefault(c => c.Type == JWTClaimTypes.UserId.ToString());
 
         return Guid.TryParse(claim?.Value, out var id) ? id : Guid.Empty;
     }
@@ -32,7 +32,7 @@ public class ClaimsHelper
     /// <returns></returns>
     public static bool GetIsRootUser(ClaimsPrincipal user)
     {
-        var claim = user.Claims.FirstOrDefault(c => c.Type == JWTClaimTypes.Isroot.ToString());
+        var claim = user.Claims.FirstOrDefault(c => c.Type == JWTClaimTypes.IsRoot.ToString());
 
         return claim != null && bool.TryParse(claim.Value, out var isRoot) && isRoot;
     }

@@ -1,9 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using TalteRex.Plugin.Authorization.AccessManager.Models;
 
 namespace TalteRex.Plugin.Authorization.AccessManager.Helpers;
 public static class PolicyHelper
 {
+    // True when the component has conditions and each one holds for the named values.
+    public static bool Matches(List<PolicyComponentValue> attributes, Dictionary<string, string> values)
+    {
+        return attributes.Count > 0 && attributes.All(a =>
+            values.TryGetValue(a.Attribute, out var actual) && Compare(actual, a.Operator, a.Value));
+    }
+
     public static bool Compare(string val1, string op, string val2)
     {
         if (val1 == null || val2 == null)

@@ -1,5 +1,4 @@
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Exception;
 using TalteRex.Abstractions.Providers.L1Cache;
 
 namespace TalteRex.Provider.L1Cache.Extensions;

@@ -14,6 +14,7 @@ namespace TalteRex.Abstractions.Providers.Authorization
         public string GetAllowedActions = "OBROVIK_PROVIDER_AUTHORIZATION_GET_ALLOWED_ACTIONS";
         public string GetAllowedActionsForUser = "OBROVIK_PROVIDER_AUTHORIZATION_GET_ALLOWED_ACTIONS_FOR_USER";
         public string HasInstanceAccess = "OBROVIK_PROVIDER_AUTHORIZATION_HAS_INSTANCE_ACCESS";
+        public string GetAuthorizationByResourceType = "OBROVIK_PROVIDER_AUTHORIZATION_GET_AUTHORIZATION_BY_RESOURCE_TYPE";
     }
 
     public static class AuthorizationProviderActionsExtension

@@ -17,6 +17,7 @@ namespace TalteRex.Abstractions.Providers.Authorization
         string GetComponentCode(string actionName);
         Task<Dictionary<string, List<string>>> GetAllowedActions();
         Task<Dictionary<string, List<string>>> GetAllowedActionsForUser(GetAllowedActionsForUserModel user);
+        Task<Dictionary<string, AuthorizationPermission>> GetAuthorizationByResourceType(ResourceType resourceType);
         /// <summary>
         /// The default denies, so a plugin that does not override it refuses every instance-wide
         /// check.

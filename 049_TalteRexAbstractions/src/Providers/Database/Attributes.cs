@@ -17,7 +17,7 @@ public class Attributes
     /// Matching ignores case, so a client key such as "createdon" is stripped too. Id, DeletedOn
     /// and DeletedBy are not listed, so client values for them pass the strip step unchanged.
     /// </summary>
-    private static readonly HashSet<string> ServerOnlyAttributes = new(StringComparer.OrdinalIgnoreCase)
+    internal static readonly HashSet<string> ServerOnlyAttributes = new(StringComparer.OrdinalIgnoreCase)
     {
         "CreatedBy",
         "CreatedOn",
@@ -207,6 +207,22 @@ public class Attributes
                     attributes.Add(column.Name, value);
                 }
             }
+        }
+    }
+}
+
+/// <summary>The extension form of the audit-column helpers, for a record's column-to-value dictionary.</summary>
+public static class AttributesExtension
+{
+    public static void AppendDefaultAttributes(this Dictionary<string, object?> attributes, Guid? userId, bool isCreate = false)
+        => Attributes.AppendDefaultAttributes(attributes, userId, isCreate);
+
+    /// <summary>Drops client values for the server-owned audit columns (any case).</summary>
+    public static void RemoveReservedAttributes(this Dictionary<string, object?> attributes)
+    {
+        foreach (string key in attributes.Keys.Where(Attributes.ServerOnlyAttributes.Contains).ToList())
+        {
+            attributes.Remove(key);
         }
     }
 }

@@ -44,7 +44,7 @@ public class TalteRexCoreController : ControllerBase
                 Healthy = failures.Count == 0,
                 ComponentLoadErrors = failures,
             },
-            message: failures.Count == 0
+            additionalInformation: failures.Count == 0
                 ? "Core is healthy and running"
                 : $"{failures.Count} component(s) failed to load");
     }
@@ -58,7 +58,7 @@ public class TalteRexCoreController : ControllerBase
                 { "TalteRex Version", "5.0.0-dev.1" },
                 { ".Net Version", "net6" },
                 { "Build date", "2025-04-09" },
-        }, message: "");
+        }, additionalInformation: "");
     }
 
     [HttpPost("RunFormAction")]

@@ -124,6 +124,21 @@ internal static class ComponentCompatibilityHelper
     }
 
     /// <summary>
+    /// Compares two versions: positive when left is newer, negative when older, 0 when equal, and
+    /// null when either cannot be parsed.
+    /// </summary>
+    public static int? CompareVersions(string left, string right)
+    {
+        if (!NuGetVersion.TryParse(NormalizeVersion(left), out var leftVersion)
+            || !NuGetVersion.TryParse(NormalizeVersion(right), out var rightVersion))
+        {
+            return null;
+        }
+
+        return leftVersion.CompareTo(rightVersion);
+    }
+
+    /// <summary>
     /// Checks whether the installed version satisfies the dependency's VersionRange.
     /// </summary>
     public static bool IsUpgradeNeeded(string? installedVersion, string? versionRange)

@@ -1,6 +1,5 @@
 using System.Text.Json;
 
-using TalteRex.Abstractions.Stores;
 using TalteRex.Core.Stores;
 using Microsoft.Extensions.DependencyInjection;
 

@@ -18,7 +18,6 @@ using System.Text;
 using System.Threading.Tasks;
 
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Identity;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.L1Cache;
 using TalteRex.Abstractions.Providers.L2Cache;
@@ -74,7 +73,7 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 		this._logger = logger ?? Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance;
 	}
 
-	public async Task<T> GetOrCreateAsync<T>(string key, Func<Task<T>> factory, CacheProfile profile = CacheProfile.Context, CacheScope scope = CacheScope.User) where T : class
+	public async Task<T> GetOrCreateAsync<T>(string key, Func<Task<T>> factory, CacheProfile profile = CacheProfile.Standard, CacheScope scope = CacheScope.PerCaller) where T : class
 	{
 		this._verifyContext();
 
@@ -90,8 +89,8 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 
 		// A tier is used only when the profile defines it and its provider is present. When
 		// neither applies, the factory result is returned without being stored.
-		bool useL1 = definition.L1 is not null && this._isProviderAvailable(TalteRexProviderType.L1Cache);
-		bool useL2 = definition.L2 is not null && this._isProviderAvailable(TalteRexProviderType.L2Cache);
+		bool useL1 = definition.L1 is not null && this._isProviderAvailable(TalteRexProviderType.L1_Cache);
+		bool useL2 = definition.L2 is not null && this._isProviderAvailable(TalteRexProviderType.L2_Cache);
 
 		if (!useL1 && !useL2)
 		{
@@ -132,19 +131,19 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 	/// Ignores profiles and reads whichever tiers are present. An L2 hit found here is returned
 	/// without being copied into L1.
 	/// </summary>
-	public async Task<T> GetAsync<T>(string key, CacheScope scope = CacheScope.User) where T : class
+	public async Task<T> GetAsync<T>(string key, CacheScope scope = CacheScope.PerCaller) where T : class
 	{
 		this._verifyContext();
 
 		string namespacedKey = this.BuildKey(key, scope);
 
-		if (this._isProviderAvailable(TalteRexProviderType.L1Cache))
+		if (this._isProviderAvailable(TalteRexProviderType.L1_Cache))
 		{
 			T l1Hit = await this.TryGetL1Async<T>(namespacedKey);
 			if (l1Hit is not null) return l1Hit;
 		}
 
-		if (this._isProviderAvailable(TalteRexProviderType.L2Cache))
+		if (this._isProviderAvailable(TalteRexProviderType.L2_Cache))
 		{
 			return await this.TryGetL2Async<T>(namespacedKey);
 		}
@@ -152,7 +151,7 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 		return null;
 	}
 
-	public async Task SetAsync<T>(string key, T value, CacheProfile profile = CacheProfile.Context, CacheScope scope = CacheScope.User, TimeSpan? l2TtlOverride = null) where T : class
+	public async Task SetAsync<T>(string key, T value, CacheProfile profile = CacheProfile.Standard, CacheScope scope = CacheScope.PerCaller, TimeSpan? l2TtlOverride = null) where T : class
 	{
 		this._verifyContext();
 
@@ -163,12 +162,12 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 
 		string namespacedKey = this.BuildKey(key, scope);
 
-		if (definition.L1 is not null && this._isProviderAvailable(TalteRexProviderType.L1Cache))
+		if (definition.L1 is not null && this._isProviderAvailable(TalteRexProviderType.L1_Cache))
 		{
 			await this.TrySetL1Async<T>(namespacedKey, value, definition.L1);
 		}
 
-		if (definition.L2 is not null && this._isProviderAvailable(TalteRexProviderType.L2Cache))
+		if (definition.L2 is not null && this._isProviderAvailable(TalteRexProviderType.L2_Cache))
 		{
 			// The override affects only L2, and TrySetL2Async ignores it for tiers that use
 			// version invalidation.
@@ -185,13 +184,13 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 	/// Clears both tiers whenever their providers exist, whatever profile wrote the entry. Each
 	/// removal is attempted independently and failures are only logged.
 	/// </summary>
-	public async Task RemoveAsync(string key, CacheScope scope = CacheScope.User)
+	public async Task RemoveAsync(string key, CacheScope scope = CacheScope.PerCaller)
 	{
 		this._verifyContext();
 
 		string namespacedKey = this.BuildKey(key, scope);
 
-		if (this._isProviderAvailable(TalteRexProviderType.L1Cache))
+		if (this._isProviderAvailable(TalteRexProviderType.L1_Cache))
 		{
 			try
 			{
@@ -207,7 +206,7 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 			}
 		}
 
-		if (this._isProviderAvailable(TalteRexProviderType.L2Cache))
+		if (this._isProviderAvailable(TalteRexProviderType.L2_Cache))
 		{
 			try
 			{
@@ -224,7 +223,7 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 		}
 	}
 
-	public async Task<T> GetAndRemoveAsync<T>(string key, CacheScope scope = CacheScope.User) where T : class
+	public async Task<T> GetAndRemoveAsync<T>(string key, CacheScope scope = CacheScope.PerCaller) where T : class
 	{
 		this._verifyContext();
 
@@ -232,7 +231,7 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 
 		// L2 is the one operation that needs an atomic verb: a
 		// check-then-delete would double-resume on concurrent OTPs.
-		if (this._isProviderAvailable(TalteRexProviderType.L2Cache))
+		if (this._isProviderAvailable(TalteRexProviderType.L2_Cache))
 		{
 			try
 			{
@@ -327,12 +326,12 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 
 		HttpContext http = this._httpContextAccessor.HttpContext;
 
-		if (scope.HasFlag(CacheScope.User))
+		if (scope.HasFlag(CacheScope.PerCaller))
 		{
 			parts.Add("u:" + (ResolveUserId(http) ?? "anon"));
 		}
 
-		if (scope.HasFlag(CacheScope.Roles))
+		if (scope.HasFlag(CacheScope.PerRole))
 		{
 			parts.Add("r:" + ResolveRoleDigest(http));
 		}
@@ -344,12 +343,12 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 			parts.Add("o:" + ResolveOrganization(http));
 		}
 
-		if (scope.HasFlag(CacheScope.Environment))
+		if (scope.HasFlag(CacheScope.PerBinding))
 		{
 			parts.Add("b:" + ResolveBinding(http));
 		}
 
-		if (scope.HasFlag(CacheScope.Locale))
+		if (scope.HasFlag(CacheScope.PerLocale))
 		{
 			parts.Add("l:" + ResolveLocale(http));
 		}

@@ -80,7 +80,7 @@ internal sealed class ComponentContext : IComponentContext
         _globalServiceProvider = globalServiceProvider;
         _permissions = permissions;
         _talteRexContext = talteRexContext;
-        _currentCallerContext = new ActionCallerContext(CallerType.ComponentAction, componentCode);
+        _currentCallerContext = new ActionCallerContext(CallerType.Component, componentCode);
 
         // Register so any forged context will fail VerifyContext() on use
         ComponentContextRegistry.Register(this);

@@ -59,7 +59,7 @@ internal sealed class ComponentDataScopeContext : IComponentDataScopeContext
         using var scope = DataAccessScope.Enter(
             CoreDataScope.Authority,
             organizationId,
-            asSystem: false,
+            isSystem: false,
             componentCode: _componentCode,
             reason: "");
 
@@ -98,7 +98,7 @@ internal sealed class ComponentDataScopeContext : IComponentDataScopeContext
         // throws.
         SystemAccessLogStore.Record(_services, _componentCode, reason.Trim(), userId, organizationId);
 
-        using var scope = DataAccessScope.Enter(CoreDataScope.Authority, null, asSystem: true, componentCode: _componentCode, reason: reason.Trim());
+        using var scope = DataAccessScope.Enter(CoreDataScope.Authority, null, isSystem: true, componentCode: _componentCode, reason: reason.Trim());
 
         return await work();
     }
@@ -118,8 +118,8 @@ internal sealed class ComponentDataScopeContext : IComponentDataScopeContext
         var principal = _httpContextAccessor.HttpContext?.User;
 
         return (
-            ParseGuid(principal?.FindFirst(JWTClaimTypes.USER_ID.ToString())?.Value),
-            ParseGuid(principal?.FindFirst(JWTClaimTypes.ORGANIZATION_ID.ToString())?.Value));
+            ParseGuid(principal?.FindFirst(JWTClaimTypes.UserId.ToString())?.Value),
+            ParseGuid(principal?.FindFirst(JWTClaimTypes.OrganizationId.ToString())?.Value));
     }
 
     internal static Guid? ParseGuid(string? v)

@@ -48,7 +48,7 @@ internal sealed class ComponentRealtimeContext(
     private Guid? CallerOrganization()
     {
         string? claim = _httpContextAccessor.HttpContext?.User?
-            .FindFirst(JWTClaimTypes.ORGANIZATION_ID.ToString())?.Value;
+            .FindFirst(JWTClaimTypes.OrganizationId.ToString())?.Value;
         return Guid.TryParse(claim, out Guid organizationId) && organizationId != Guid.Empty
             ? organizationId
             : null;

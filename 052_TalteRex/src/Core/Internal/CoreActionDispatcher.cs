@@ -66,7 +66,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
         if (actionCallerContext == null)
             throw new TalteRexException(ErrorCodes.Get().Core().CONTEXT_NOT_FOUND);
 
-        if (actionCallerContext.Type == CallerType.Core)
+        if (actionCallerContext.Type == CallerType.User)
         {
             // Core-initiated calls run through the interceptor pipeline.
             return await ExecuteRunActionWithInterceptors(actionCallerContext, action, previousActionResult);
@@ -171,7 +171,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
             }
 
         // Phase 2: PRIORITY interceptors
-        List<TalteRexComponentActionRequest>? priorityInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.PRIORITY.ToString());
+        List<TalteRexComponentActionRequest>? priorityInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.BEFORE.ToString());
         if (priorityInterceptorActions?.Count > 0)
             foreach (var priorityInterceptor in priorityInterceptorActions)
             {
@@ -188,7 +188,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
         // Phase 4: POST_SUCCESS or POST_FAILURE interceptors
         if (targetActionResult.Success)
         {
-            List<TalteRexComponentActionRequest>? postSuccessInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.POST_SUCCESS.ToString());
+            List<TalteRexComponentActionRequest>? postSuccessInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.ON_SUCCESS.ToString());
             if (postSuccessInterceptorActions?.Count > 0)
                 foreach (var postSuccessInterceptor in postSuccessInterceptorActions)
                 {
@@ -202,7 +202,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
         {
             // The branch was chosen from the main action's own result, so a POST_SUCCESS
             // interceptor that returns a failure does not trigger the POST_FAILURE interceptors.
-            List<TalteRexComponentActionRequest>? postFailureInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.POST_FAILURE.ToString());
+            List<TalteRexComponentActionRequest>? postFailureInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.ON_ERROR.ToString());
             if (postFailureInterceptorActions?.Count > 0)
                 foreach (var postFailureInterceptor in postFailureInterceptorActions)
                 {
@@ -211,7 +211,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
         }
 
         // Phase 5: FINAL interceptors
-        List<TalteRexComponentActionRequest>? finalInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.FINAL.ToString());
+        List<TalteRexComponentActionRequest>? finalInterceptorActions = await GetActionInterceptors(targetAction.Name, ExecutionPhase.FINALIZE.ToString());
         if (finalInterceptorActions?.Count > 0)
             foreach (var finalInterceptor in finalInterceptorActions)
             {
@@ -301,7 +301,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
                 
                 // An inactive component, or one without an instance, falls through to the
                 // service-provider lookups instead of failing.
-                if (ownerComponent.Status == TalteRexComponentStatus.Active && ownerComponent.ComponentInstance != null)
+                if (ownerComponent.Status == Enums.ComponentStatus.Active && ownerComponent.ComponentInstance != null)
                 {
                     instance = ownerComponent.ComponentInstance;
                 }
@@ -390,9 +390,9 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
             if (result is Task task)
             {
                 await task;
-                // When IsVoidTask reports the task type, a fixed success result is returned, since
+                // When IsVoidTask reports the task type as valueless, a fixed success result is returned, since
                 // there is no value to read.
-                if (task.GetType().IsVoidTask())
+                if (RoslynHelper.IsVoidTask(task.GetType()))
                 {
                     return new APIResult()
                     {
@@ -461,7 +461,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
         if (actionCallerContext == null)
             throw new TalteRexException(ErrorCodes.Get().Core().CONTEXT_NOT_FOUND);
 
-        if (actionCallerContext.Type == CallerType.Core)
+        if (actionCallerContext.Type == CallerType.User)
         {
             // Run INITIAL/PRIORITY guards before the form action
             var interceptorError = await RunPreActionInterceptors(actionCallerContext, action?.Action);
@@ -488,7 +488,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
         var targetAction = allActions.FirstOrDefault(x => x.Name.Equals(actionName, StringComparison.InvariantCulture));
         if (targetAction == null) return ErrorCodes.Get().Core().ACTION_NOT_FOUND.GetAPIResult("");
 
-        foreach (var phase in new[] { "INITIAL", ExecutionPhase.PRIORITY.ToString() })
+        foreach (var phase in new[] { "INITIAL", ExecutionPhase.BEFORE.ToString() })
         {
             var interceptors = await GetActionInterceptors(targetAction.Name, phase);
             foreach (var interceptor in interceptors)
@@ -518,7 +518,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
 
             // An active registry instance wins; otherwise the core-service and assembly fallbacks
             // are tried in that order.
-            if (ownerComponent?.ComponentInstance != null && ownerComponent.Status == TalteRexComponentStatus.Active)
+            if (ownerComponent?.ComponentInstance != null && ownerComponent.Status == Enums.ComponentStatus.Active)
             {
                 instance = ownerComponent.ComponentInstance;
             }
@@ -587,7 +587,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
             if (result is Task task)
             {
                 await task;
-                if (task.GetType().IsVoidTask())
+                if (RoslynHelper.IsVoidTask(task.GetType()))
                     return new APIResult { Success = true, Message = "Form action completed without any result" };
                 return (APIResult)task.GetType().GetProperty("Result")!.GetValue(task)!;
             }

@@ -97,6 +97,6 @@ internal static class CoreDataScope
         SystemAccessLogStore.Record(services, "OBROVIK_CORE", reason, null, null);
 
         // Passes no organization. The caller must dispose the returned scope to leave system mode.
-        return DataAccessScope.Enter(Authority, null, asSystem: true, componentCode: "OBROVIK_CORE", reason: reason);
+        return DataAccessScope.Enter(Authority, null, isSystem: true, componentCode: "OBROVIK_CORE", reason: reason);
     }
 }

@@ -10,10 +10,7 @@
  */
 using TalteRex.Abstractions;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Media;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Authorization;
-using TalteRex.Abstractions.Providers.DataAccess;
 using TalteRex.Core;
 using TalteRex.Core.Constants;
 using TalteRex.Core.Enums;
@@ -1412,10 +1409,10 @@ internal sealed class ManageWorkspace : IManageWorkspace
 
         var unInstallPhases = new[]
         {
-            OBROVIKUnInstallationPhase.AfterUninstall,
-            OBROVIKUnInstallationPhase.AfterExecute,
-            OBROVIKUnInstallationPhase.BeforeUninstall,
-            OBROVIKUnInstallationPhase.BeforeExecute,
+            OBROVIKUnInstallationPhase.PreUninstall,
+            OBROVIKUnInstallationPhase.Data,
+            OBROVIKUnInstallationPhase.Schema,
+            OBROVIKUnInstallationPhase.PostUninstall,
         };
 
         foreach (var phase in unInstallPhases)

@@ -84,7 +84,7 @@ internal static class ActorsStore
         // Throws InvalidOperationException when no dispatcher is registered. This method has no
         // catch, so that exception and any exception from the dispatcher reach the caller.
         var dispatcher = RequireDispatcher(services);
-        var caller = new ActionCallerContext(CallerType.Core, "OBROVIK_CORE");
+        var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
         // Both conditions must match, so an actor of another type that shares the id is left in
         // place.
         var request = new TalteRexComponentActionRequest
@@ -95,8 +95,8 @@ internal static class ActorsStore
                 Collection = "OBROVIK_CORE_ACTORS",
                 Parameters = new List<DatabaseQuerySearchItem>
                 {
-                    new() { Name = "Id", CaseSensitive = true, Condition = AttributeCondition.EqualTo, Value = userId },
-                    new() { Name = "Type", CaseSensitive = true, Condition = AttributeCondition.EqualTo, Value = ActorTypeUser }
+                    new() { Name = "Id", CaseSensitive = true, Condition = AttributeCondition.Equal, Value = userId },
+                    new() { Name = "Type", CaseSensitive = true, Condition = AttributeCondition.Equal, Value = ActorTypeUser }
                 }
             }
         };
@@ -122,12 +122,12 @@ internal static class ActorsStore
             }
             var systemSchema = SystemSchema(plugin);
             // Straight at the database rather than through the action pipeline.
-            var users = QueryDesigner.CreateDesigner(systemSchema, DatabaseQueryAction.Query, UsersCollection);
+            var users = QueryDesigner.CreateDesigner(systemSchema, DatabaseQueryAction.GetMultipleRecords, UsersCollection);
             users.AddOutputAttribute("Id");
             var userIds = ReadIds(plugin, users);
             // With no users there is nothing to add, so the actor collection is not queried.
             if (userIds.Count == 0) return;
-            var actors = QueryDesigner.CreateDesigner(systemSchema, DatabaseQueryAction.Query, "OBROVIK_CORE_ACTORS");
+            var actors = QueryDesigner.CreateDesigner(systemSchema, DatabaseQueryAction.GetMultipleRecords, "OBROVIK_CORE_ACTORS");
             actors.AddOutputAttribute("Id");
             // Actor ids of every type are collected, so a user whose id already belongs to any
             // actor is not treated as missing.
@@ -175,7 +175,7 @@ internal static class ActorsStore
             var systemSchema = SystemSchema(plugin);
             var installed = QueryDesigner.CreateDesigner(
                 systemSchema,
-                DatabaseQueryAction.Query,
+                DatabaseQueryAction.GetMultipleRecords,
                 "OBROVIK_CORE_INSTALLED_COMPONENTS");
             // Every column of every installed-component row is read, but only ComponentCode is
             // used.
@@ -237,7 +237,7 @@ internal static class ActorsStore
             }
 
             var dispatcher = RequireDispatcher(services);
-            var caller = new ActionCallerContext(CallerType.Core, "OBROVIK_CORE");
+            var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
             var row = new Dictionary<string, object?>
             {
                 ["Id"] = id,
@@ -288,7 +288,7 @@ internal static class ActorsStore
             return false;
         }
         var systemSchema = SystemSchema(plugin);
-        var query = QueryDesigner.CreateDesigner(systemSchema, DatabaseQueryAction.Query, "OBROVIK_CORE_ACTORS");
+        var query = QueryDesigner.CreateDesigner(systemSchema, DatabaseQueryAction.GetMultipleRecords, "OBROVIK_CORE_ACTORS");
         query.WhereEquals("Id", id, true);
         var dataset = plugin.BuildAndQueryDictionaryAsync(query, 0).GetAwaiter().GetResult()
             ?? Enumerable.Empty<Dictionary<string, object?>>();
@@ -304,7 +304,7 @@ internal static class ActorsStore
     internal static async Task<bool> EnsureCollectionExistsAsync(IServiceProvider services, string collection)
     {
         var dispatcher = RequireDispatcher(services);
-        var caller = new ActionCallerContext(CallerType.Core, "OBROVIK_CORE");
+        var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
 
         // An existing collection skips creation but still has its collection information inserted.
         if (await CollectionListedAsync(dispatcher, caller, collection).ConfigureAwait(false))

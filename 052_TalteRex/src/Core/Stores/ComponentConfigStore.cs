@@ -209,7 +209,7 @@ internal class ComponentConfigStore
             return;
         }
 
-        var caller = new ActionCallerContext(CallerType.INTERNAL, "OBROVIK_CORE");
+        var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
         var request = new TalteRexComponentActionRequest
         {
             Action = Actions.Get().Provider().Database().InsertMultipleRecords,
@@ -416,12 +416,12 @@ internal class ComponentConfigStore
                 {
                     Name = "ComponentCode",
                     Value = code,
-                    Condition = AttributeCondition.EQUALS,
+                    Condition = AttributeCondition.Equal,
                     CaseSensitive = false,
                 });
             }
 
-            var caller = new ActionCallerContext(CallerType.INTERNAL, "OBROVIK_CORE");
+            var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
             var request = new TalteRexComponentActionRequest
             {
                 Action = Actions.Get().Provider().Database().GetRecords,
@@ -548,7 +548,7 @@ internal class ComponentConfigStore
         // into the hydrate.
         try
         {
-            var caller = new ActionCallerContext(CallerType.INTERNAL, "OBROVIK_CORE");
+            var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
             var request = new TalteRexComponentActionRequest
             {
                 Action = Actions.Get().Provider().Database().GetCollectionsList,
@@ -590,7 +590,7 @@ internal class ComponentConfigStore
         }
 
         var serialized = SerializeValue(value);
-        var caller = new ActionCallerContext(CallerType.INTERNAL, "OBROVIK_CORE");
+        var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
 
         // The delete removes earlier rows with the same code and key, matched case-insensitively,
         // so the later insert leaves a single row. With deleteFirst false, earlier rows remain
@@ -609,14 +609,14 @@ internal class ComponentConfigStore
                         {
                             Name = "ComponentCode",
                             Value = code,
-                            Condition = AttributeCondition.EQUALS,
+                            Condition = AttributeCondition.Equal,
                             CaseSensitive = false,
                         },
                         new DatabaseQuerySearchItem
                         {
                             Name = "Key",
                             Value = key,
-                            Condition = AttributeCondition.EQUALS,
+                            Condition = AttributeCondition.Equal,
                             CaseSensitive = false,
                         },
                     }

@@ -32,7 +32,7 @@ internal static class InstalledComponentsStore
         type = string.IsNullOrWhiteSpace(type) ? InferType(code) : type.Trim();
 
         var dispatcher = RequireDispatcher(services);
-        var caller = new ActionCallerContext(CallerType.System, "OBROVIK_CORE");
+        var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
         // Deleting first keeps at most one row per code; a failed delete is only logged, and the
         // insert still runs.
         DeleteByComponentCode(dispatcher, caller, code);
@@ -72,7 +72,7 @@ internal static class InstalledComponentsStore
         }
 
         var dispatcher = RequireDispatcher(services);
-        var caller = new ActionCallerContext(CallerType.System, "OBROVIK_CORE");
+        var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
         // Cleared before the rows are built; a failed clear is only logged, like a failed delete.
         ClearCollection(dispatcher, caller, CorePersistenceCollections.InstalledComponents);
 
@@ -124,7 +124,7 @@ internal static class InstalledComponentsStore
     {
         code = Normalize(code);
         var dispatcher = RequireDispatcher(services);
-        var caller = new ActionCallerContext(CallerType.System, "OBROVIK_CORE");
+        var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
         DeleteByComponentCode(dispatcher, caller, code);
     }
 
@@ -143,7 +143,7 @@ internal static class InstalledComponentsStore
         }
 
         var schema = SystemSchema(plugin);
-        var design = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.ReadRecordsByConditions, CorePersistenceCollections.InstalledComponents);
+        var design = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.GetMultipleRecords, CorePersistenceCollections.InstalledComponents);
         // Case-insensitive matching mirrors the delete condition used by the write paths.
         design.WhereEquals(nameof(CoreDefinitions.ComponentCode), code, caseSensitive: false);
 
@@ -189,7 +189,7 @@ internal static class InstalledComponentsStore
                     {
                         Name = nameof(CoreDefinitions.ComponentCode),
                         Value = code,
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         CaseSensitive = false
                     }
                 }

@@ -132,7 +132,7 @@ internal static class SystemAccessLogStore
             try
             {
                 var dispatcher = services.GetRequiredService<ICoreActionDispatcher>();
-                var context = new ActionCallerContext(CallerType.Core, "OBROVIK_CORE");
+                var context = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
 
                 // Anonymous entries are stored with Guid.Empty as the record user and empty
                 // strings in the id fields. The reason is cut to 2000 characters.
@@ -194,7 +194,7 @@ internal static class SystemAccessLogStore
             var cutoff = DateTime.UtcNow.AddDays(-retentionDays);
 
             var dispatcher = services.GetRequiredService<ICoreActionDispatcher>();
-            var result = dispatcher.RunAction(new ActionCallerContext(CallerType.Core, "OBROVIK_CORE"), new TalteRexComponentActionRequest
+            var result = dispatcher.RunAction(new ActionCallerContext(CallerType.Component, "OBROVIK_CORE"), new TalteRexComponentActionRequest
             {
                 Action = Actions.Get().Provider().Database().DeleteRecordsByConditions,
                 Data = new DeleteRecordsByConditionsModel

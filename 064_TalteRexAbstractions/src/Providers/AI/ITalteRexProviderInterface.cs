@@ -74,6 +74,7 @@ namespace TalteRex.Abstractions.Providers.Authentication
     using System.Threading.Tasks;
     using global::TalteRex.Abstractions.Core;
 
+#if false // repeat: the build takes IAuthenticationProvider from 049_TalteRexAbstractions/src/Providers/Authentication/IAuthenticationProvider.cs
     public interface IAuthenticationProvider
     {
         Task<APIResult> GetSettings();
@@ -111,6 +112,7 @@ namespace TalteRex.Abstractions.Providers.Authentication
         APIResult GetScopes(object obj);
         Task<APIResult> VerifyToken();
     }
+#endif
 
     public enum JWTTokenTypes
     {
@@ -153,7 +155,13 @@ namespace TalteRex.Abstractions.Providers.Authentication
         Sub,
         IsRoot,
         EmailVerified,
-        Entitlements
+        Entitlements,
+        UserId,
+        OrganizationId,
+        Id,
+        Jti,
+        UniqueString,
+        Audience
     }
 
     public enum JWTClaimIncludeTypes
@@ -170,13 +178,16 @@ namespace TalteRex.Abstractions.Providers.Authorization
     using System.Threading.Tasks;
     using global::TalteRex.Abstractions.Core;
 
+#if false // repeat: the build takes IAuthorizationProvider from 049_TalteRexAbstractions/src/Providers/Authorization/IAuthorizationProvider.cs
     public interface IAuthorizationProvider
     {
         Task<APIResult> IsActionAllowed(object obj);
         Task<APIResult> GetAllowedActions();
         Task<APIResult> GetAllowedActionsForUser(object obj);
     }
+#endif
 
+#if false // repeat: the build takes IAuthorizationProviderPlugin from 049_TalteRexAbstractions/src/Providers/Authorization/PolicyComponents.cs
     public interface IAuthorizationProviderPlugin
     {
         Task<AuthorizationResult> IsActionAllowed(string componentCode, string actionName);
@@ -184,6 +195,7 @@ namespace TalteRex.Abstractions.Providers.Authorization
         Task<Dictionary<string, List<string>>> GetAllowedActions();
         Task<Dictionary<string, List<string>>> GetAllowedActionsForUser(GetAllowedActionsForUserModel user);
     }
+#endif
 }
 
 namespace TalteRex.Abstractions.Providers.BackgroundJobs

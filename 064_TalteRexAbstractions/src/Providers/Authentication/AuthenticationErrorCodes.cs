@@ -11,6 +11,7 @@ using TalteRex.Abstractions.Core;
 
 namespace TalteRex.Abstractions.Providers.Authentication;
 
+#if false // repeat: the build takes AuthenticationErrorCodes from 049_TalteRexAbstractions/src/Providers/Authentication/AuthenticationErrorCodes.cs
 /// <summary>
 /// Holds its codes as public readonly instance fields, not static ones, so each instance owns its
 /// own 46 ErrorCode objects, all created by the field initializers when the instance is
@@ -105,6 +106,7 @@ public class AuthenticationErrorCodes
     public readonly ErrorCode IDENTITY_ALREADY_LINKED_TO_ANOTHER_ACCOUNT = new ErrorCode(null, null, null, null) { Code = "IDENTITY_ALREADY_LINKED_TO_ANOTHER_ACCOUNT", Message = "OBROVIK_PROVIDER_AUTHENTICATION_IDENTITY_ALREADY_LINKED_TO_ANOTHER_ACCOUNT", AdditionalErrorInformation = null, Type = "Authentication" };
     public readonly ErrorCode STEP_UP_VERIFICATION_FAILED = new ErrorCode(null, null, null, null) { Code = "STEP_UP_VERIFICATION_FAILED", Message = "OBROVIK_PROVIDER_AUTHENTICATION_STEP_UP_VERIFICATION_FAILED", AdditionalErrorInformation = null, Type = "Authentication" };
 }
+#endif
 
 /// <summary>
 /// Attaches the error group to ErrorCodes as an extension method, so it can be reached through any

@@ -151,5 +151,35 @@ namespace TalteRex.Abstractions.Providers.Authentication
         Task<APIResult> CreateLinkIntent(CreateLinkIntentModel request);
 
         Task<APIResult> LinkExternalIdentity(LinkExternalIdentityModel request, ActionCallerContext context);
+
+        Task<APIResult> GetMyOrganizations();
+        Task<APIResult> GetActiveOrganization();
+        Task<APIResult> GetDefaultOrganization();
+        Task<APIResult> IsOrganizationMember(IsOrganizationMemberModel request);
+        Task<APIResult> GetUserOrganizations(GetUserOrganizationsModel request);
+        Task<APIResult> SwitchOrganization(SwitchOrganizationModel request);
+        Task<APIResult> CreateOrganization(CreateOrganizationModel request);
+        Task<APIResult> UpdateOrganization(UpdateOrganizationModel request);
+        Task<APIResult> GetOrganizationMembers();
+        Task<APIResult> UpdateOrganizationMemberRole(UpdateOrganizationMemberRoleModel request);
+        Task<APIResult> UpdateOrganizationMemberRoles(UpdateOrganizationMemberRolesModel request);
+        Task<APIResult> SetOrganizationOwner(SetOrganizationOwnerModel request);
+        Task<APIResult> RemoveOrganizationMember(OrganizationMembershipModel request);
+        Task<APIResult> LeaveOrganization();
+        Task<APIResult> InviteToOrganization(InviteToOrganizationModel request);
+        Task<APIResult> GetOrganizationInvitations();
+        Task<APIResult> RevokeOrganizationInvitation(OrganizationInvitationIdModel request);
+        Task<APIResult> GetMyOrganizationInvitations();
+        Task<APIResult> GetOrganizationInvitation(OrganizationInvitationTokenModel request);
+        Task<APIResult> AcceptOrganizationInvitation(RespondToOrganizationInvitationModel request);
+        Task<APIResult> DeclineOrganizationInvitation(RespondToOrganizationInvitationModel request);
+        Task<APIResult> GetAllOrganizations();
+        Task<APIResult> GetOrganizationPlan(GetOrganizationPlanModel request);
+        Task<APIResult> SetOrganizationPlan(SetOrganizationPlanModel request);
+        Task<APIResult> SetOrganizationBilling(SetOrganizationBillingModel request);
+        Task<APIResult> CreateShadowOrganization(CreateShadowOrganizationModel request);
+        Task<APIResult> ImportOrganizationMember(ImportOrganizationMemberModel request);
+        Task<APIResult> GetSystemAdministrators();
+        Task<APIResult> SetSystemAdministrator(SetSystemAdministratorModel request);
      }
 }

@@ -12,6 +12,7 @@ namespace TalteRex.Abstractions.Providers.Crypto;
 
 #region Error codes
 
+#if false // repeat: the build takes CryptoErrorCodes from 041_TalteRexAbstractionsProviders/src/Crypto/_CryptoErrorCodes.cs
 /// <summary>
 /// Error codes for the Crypto provider, containing all error codes related to crypto operations.
 /// </summary>
@@ -31,7 +32,9 @@ public class CryptoErrorCodes
     public readonly ErrorCode INVALID_HASH = new() { Code = nameof(INVALID_HASH), Message = nameof(INVALID_HASH), Type = "Crypto" };
     public readonly ErrorCode INVALID_OPERATION = new() { Code = nameof(INVALID_OPERATION), Message = nameof(INVALID_OPERATION), Type = "Crypto" };
 }
+#endif
 
+#if false // repeat: the build takes CryptoErrorCodeExtension from 041_TalteRexAbstractionsProviders/src/Crypto/_CryptoErrorCodes.cs
 public static class CryptoErrorCodeExtension
 {
     /// <summary>
@@ -43,6 +46,7 @@ public static class CryptoErrorCodeExtension
         return new CryptoErrorCodes();
     }
 }
+#endif
 
 #endregion
 
@@ -78,6 +82,7 @@ public static class CryptoProviderActionsExtension
 
 #region Success codes
 
+#if false // repeat: the build takes CryptoSuccessCodes from 041_TalteRexAbstractionsProviders/src/Crypto/_CryptoSuccessCodes.cs
 /// <summary>
 /// Success codes for the Crypto provider, containing all success codes related to crypto operations.
 /// </summary>
@@ -100,7 +105,9 @@ public class CryptoSuccessCodes
     public readonly SuccessCode HASH_CREATED = new() { Code = nameof(HASH_CREATED), Message = nameof(HASH_CREATED), Type = "Crypto" };
     public readonly SuccessCode HASH_VALIDATED = new() { Code = nameof(HASH_VALIDATED), Message = nameof(HASH_VALIDATED), Type = "Crypto" };
 }
+#endif
 
+#if false // repeat: the build takes CryptoSuccessCodeExtension from 041_TalteRexAbstractionsProviders/src/Crypto/_CryptoSuccessCodes.cs
 public static class CryptoSuccessCodeExtension
 {
     public static CryptoSuccessCodes Crypto(this SuccessCodes sc)
@@ -108,5 +115,6 @@ public static class CryptoSuccessCodeExtension
         return new CryptoSuccessCodes();
     }
 }
+#endif
 
 #endregion

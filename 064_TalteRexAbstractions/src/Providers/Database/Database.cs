@@ -66,6 +66,7 @@ public interface IDatabaseProvider
 
 }
 
+#if false // repeat: the build takes IDatabaseStatements from 049_TalteRexAbstractions/src/Providers/Database/IDatabaseStatements.cs
 /// <summary>
 /// Almost every operation names its schema explicitly and most also name a collection.
 /// GetCollectionsList is the exception: its schema set is nullable and defaults to null.
@@ -115,6 +116,7 @@ public interface IDatabaseStatements
     /// </summary>
     public Task<APIResult> DeleteMultipleRecordsByIds(string schema, string collection, List<Guid> ids);
 }
+#endif
 
 /// <summary>
 /// Maps either a raw error message or a TalteRexException to an ErrorCode, so a failure

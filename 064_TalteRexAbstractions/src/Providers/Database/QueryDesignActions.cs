@@ -48,9 +48,11 @@ namespace TalteRex.Abstractions.Providers.Database
         public List<string> Attributes { get; set; } = [];
     }
 
+#if false // repeat: the build takes SetCollectionUserAccessModel from 049_TalteRexAbstractions/src/Providers/Database/KnownModels.cs
     public class SetCollectionUserAccessModel
     {
         public string Collection { get; set; } = string.Empty;
         public string UserAccess { get; set; } = "None";
     }
+#endif
 }

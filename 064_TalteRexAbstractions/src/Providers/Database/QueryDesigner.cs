@@ -29,7 +29,7 @@ namespace TalteRex.Abstractions.Providers.Database
             {
                 design.Query!.SchemaName = schema;
             }
-            if (action != DatabaseQueryAction.None)
+            if (action != DatabaseQueryAction.Null)
             {
                 design.Query!.Action = action;
             }

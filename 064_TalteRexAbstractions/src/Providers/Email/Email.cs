@@ -4,12 +4,14 @@
  */
 using TalteRex.Abstractions.Core;
 namespace TalteRex.Abstractions.Providers.Email;
+#if false // repeat: the build takes IEmailProvider from 047_TalteRexAbstractionsProvidersEma/src/IEmailProvider.cs
 public interface IEmailProvider
 {
     Task<APIResult> SendEmailAsync(object obj);
     APIResult AreParametersValid(object obj);
     Task<APIResult> GetEmailTemplates(object obj);
 }
+#endif
 
 public interface IEmailProviderPlugin
 {

@@ -9,15 +9,19 @@ public class EmailProviderActions
     public string GetEmailTemplates = "OBROVIK_PROVIDER_EMAIL_GET_EMAIL_TEMPLATES";
 }
 
+#if false // repeat: the build takes AreParametersValidModel from 047_TalteRexAbstractionsProvidersEma/src/IEmailProvider.cs
 public class AreParametersValidModel
 {
     public EmailRequest? EmailRequest { get; set; }
 }
+#endif
 
+#if false // repeat: the build takes SendEmailAsyncModel from 047_TalteRexAbstractionsProvidersEma/src/IEmailProvider.cs
 public class SendEmailAsyncModel
 {
     public EmailRequest? EmailRequest { get; set; }
 }
+#endif
 
 public static class EmailProviderActionsExtension
 {

@@ -10,5 +10,8 @@ public enum CacheProfile
     None,
     Volatile,
     Standard,
-    Reference
+    Reference,
+    Disabled,
+    Meta,
+    Version
 }

@@ -17,7 +17,7 @@ namespace TalteRex.Abstractions.Providers.OAuth2
             return $"{resourceName.Trim()}:{actionName.Trim()}".ToLowerInvariant();
         }
 
-        public static bool IsOAuth2Principal(ClaimsPrincipal user)
+        public static bool IsOAuth2Principal(this ClaimsPrincipal user)
         {
             if (user?.Identity == null || !user.Identity.IsAuthenticated)
             {

@@ -38,7 +38,7 @@ public class RoslynDatabaseHelper
                 // string and then to a CLR type name, and that name is written into the source.
                 var typeName = dataTypeHandler.GetSystemDataTypeString(dataTypeHandler.GetDataTypeString(field.Datatype));
                 var nullableSuffix = !field.IsRequired &&
-                                     (field.Datatype != AttributeDataType.String || field.Datatype != AttributeDataType.Json)
+                                     (field.Datatype != AttributeDataType.ShortText || field.Datatype != AttributeDataType.Json)
                     ? "?"
                     : "";
                 // A property line looks like "public int? Age  {get; set;}". Names are inserted

@@ -1,0 +1,6 @@
+namespace TalteRex.Abstractions.Core
+{
+    public interface ITalteRexCore : ITalteRexComponent
+    {
+    }
+}

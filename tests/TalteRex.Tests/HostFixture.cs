@@ -1,0 +1,145 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using Npgsql;
+
+namespace TalteRex.Tests;
+
+/// <summary>
+/// Starts the built host once for all tests: its own data root (the build's components, linked),
+/// a fresh database, standalone mode, and a free localhost port.
+/// </summary>
+public sealed class HostFixture : IAsyncLifetime
+{
+    public const string DatabaseName = "talterex_tests";
+
+    private Process _host;
+    private readonly List<string> _log = [];
+
+    public string RepositoryRoot { get; } = FindRepositoryRoot();
+    public string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "talterex-tests-" + Guid.NewGuid().ToString("N"));
+    public string ConnectionString { get; } = Environment.GetEnvironmentVariable("TALTEREX_TEST_CONNECTION_STRING")
+        ?? $"Host=localhost;Port=5432;Database={DatabaseName};Username=talterex;Password=talterex";
+    public Uri BaseAddress { get; private set; }
+    public HttpClient Client { get; private set; }
+
+    public string Log
+    {
+        get { lock (_log) return string.Join('\n', _log); }
+    }
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(DataRoot);
+        Directory.CreateSymbolicLink(Path.Combine(DataRoot, "components"), Path.Combine(RepositoryRoot, ".data", "components"));
+        await RecreateDatabaseAsync();
+
+        int port = FreePort();
+        BaseAddress = new Uri($"http://localhost:{port}/");
+        string hostDirectory = Path.Combine(RepositoryRoot, "052_TalteRex");
+        string hostDll = Directory.GetFiles(Path.Combine(hostDirectory, "bin"), "TalteRex.Core.dll", SearchOption.AllDirectories)
+            .OrderByDescending(File.GetLastWriteTimeUtc).First();
+
+        var start = new ProcessStartInfo("dotnet", [hostDll])
+        {
+            WorkingDirectory = hostDirectory,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        start.Environment["OBROVIK_DATA_ROOT"] = DataRoot;
+        start.Environment["OBROVIK_STANDALONE"] = "true";
+        start.Environment["OBROVIK_INSTANCE_PLATFORM_CONNECTION_STRING"] = ConnectionString;
+        start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
+        start.Environment["Kestrel__Endpoints__Http__Url"] = BaseAddress.ToString().TrimEnd('/');
+        _host = Process.Start(start)!;
+        _host.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Add(e.Data); };
+        _host.ErrorDataReceived += (_, e) => { if (e.Data != null) lock (_log) _log.Add(e.Data); };
+        _host.BeginOutputReadLine();
+        _host.BeginErrorReadLine();
+
+        Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
+        for (var waited = Stopwatch.StartNew(); ; await Task.Delay(500))
+        {
+            try
+            {
+                if ((await Client.GetAsync("core/HealthCheck")).IsSuccessStatusCode) break;
+            }
+            catch (HttpRequestException) when (waited.Elapsed < TimeSpan.FromMinutes(3) && !_host.HasExited)
+            {
+            }
+        }
+    }
+
+    /// <summary>POST /core/RunAction as the caller the cookie or token header names (anonymous without one).</summary>
+    public async Task<JsonElement> RunAction(string action, object data = null, string accessToken = null)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, "core/RunAction")
+        {
+            Content = JsonContent.Create(new { Action = action, Data = data }),
+        };
+        if (accessToken != null)
+        {
+            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+        }
+        using var response = await Client.SendAsync(request);
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    public async Task DisposeAsync()
+    {
+        Client?.Dispose();
+        if (_host is { HasExited: false })
+        {
+            _host.Kill(entireProcessTree: true);
+            await _host.WaitForExitAsync();
+        }
+        try
+        {
+            Directory.Delete(DataRoot, recursive: true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+
+    private async Task RecreateDatabaseAsync()
+    {
+        var admin = new NpgsqlConnectionStringBuilder(ConnectionString) { Database = "postgres", Pooling = false };
+        await using var connection = new NpgsqlConnection(admin.ConnectionString);
+        await connection.OpenAsync();
+        foreach (string sql in new[] { $"DROP DATABASE IF EXISTS {DatabaseName} WITH (FORCE)", $"CREATE DATABASE {DatabaseName}" })
+        {
+            await using var command = new NpgsqlCommand(sql, connection);
+            await command.ExecuteNonQueryAsync();
+        }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static string FindRepositoryRoot()
+    {
+        for (var directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent)
+        {
+            if (File.Exists(Path.Combine(directory.FullName, "TalteRex.slnx")))
+            {
+                return directory.FullName;
+            }
+        }
+        throw new InvalidOperationException("TalteRex.slnx not found above " + AppContext.BaseDirectory);
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class HostCollection : ICollectionFixture<HostFixture>
+{
+    public const string Name = "host";
+}
