@@ -119,7 +119,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             // a current TOTP code.
             if (!await VerifyStepUpCredentialAsync(userId, requestData?.Password, requestData?.Code))
             {
-                await RecordAuthEventAsync("STEP_UP_FAILED", success: false, userId: userId, reason: "disable_mfa", httpContext: httpContext);
+                await RecordAuthEventAsync("STEP_UP_FAILED", success: false, userId: userId, additionalInfo: "disable_mfa", httpContext: httpContext);
                 return ErrorCodes.Get().Authentication().STEP_UP_VERIFICATION_FAILED.GetAPIResult();
             }
 
@@ -205,7 +205,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             // The token must be a valid JWT of the MFA challenge type, so other token types such
             // as access tokens are refused here.
             if (!JWT.IsJWTValid(challengeToken, _componentContext)
-                || JWT.GetTokenType(challengeToken) != JWTTokenTypes.MfaChallengeToken.ToString())
+                || JWT.GetTokenType(challengeToken) != JWTTokenTypes.mfa_challenge_token.ToString())
                 return ErrorCodes.Get().IdentityAuthentication().MFA_CHALLENGE_INVALID.GetAPIResult();
 
             Guid userId = JWT.GetUserId(challengeToken);

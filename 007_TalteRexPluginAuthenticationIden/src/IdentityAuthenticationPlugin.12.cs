@@ -55,8 +55,8 @@ namespace TalteRex.Plugin.Authentication.Identity
             // Load the user's unused recovery codes.
             var codeParameters = new List<DatabaseQuerySearchItem>
             {
-                new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId },
-                new DatabaseQuerySearchItem { Name = "Used", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = false }
+                new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId },
+                new DatabaseQuerySearchItem { Name = "Used", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = false }
             };
             // Only rows still marked unused are loaded, so a code that was already spent cannot
             // match again.
@@ -83,7 +83,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                         "OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA_RECOVERY_CODES",
                         new List<DatabaseQuerySearchItem>
                         {
-                            new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = id }
+                            new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = id }
                         },
                         new Dictionary<string, object?>
                         {
@@ -129,7 +129,7 @@ namespace TalteRex.Plugin.Authentication.Identity
         {
             var parameters = new List<DatabaseQuerySearchItem>
             {
-                new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId }
+                new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId }
             };
             var request = new TalteRexComponentActionRequest
             {
@@ -186,7 +186,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 // Load up to last 5 history entries.
                 var historyParameters = new List<DatabaseQuerySearchItem>
                 {
-                    new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId }
+                    new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId }
                 };
                 // Fetches only the first page of five rows ordered by CreatedOn descending, so the
                 // check covers the current password plus at most the five newest history entries.
@@ -239,7 +239,7 @@ namespace TalteRex.Plugin.Authentication.Identity
             {
                 var userParameters = new List<DatabaseQuerySearchItem>
                 {
-                    new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId }
+                    new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId }
                 };
                 // Looks up the user row by Id; when the read fails or finds nothing, the hash
                 // stays empty and the password branch cannot succeed.
@@ -267,7 +267,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     "OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA",
                     new List<DatabaseQuerySearchItem>
                     {
-                        new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId }
+                        new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId }
                     });
                 // Codes are considered only when MFA is enabled; a missing or unparsable Enabled
                 // value counts as false. So with MFA disabled, recovery codes are never checked
@@ -336,7 +336,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 // Prune history older than the most recent 5.
                 var historyParameters = new List<DatabaseQuerySearchItem>
                 {
-                    new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId }
+                    new DatabaseQuerySearchItem { Name = UserRoleName, CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId }
                 };
                 // Loads all of the user's history rows so the ones beyond the newest five can be
                 // found.
@@ -370,7 +370,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         var ps = new List<DatabaseQuerySearchItem>
                         {
-                            new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = Guid.Parse(id) }
+                            new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = Guid.Parse(id) }
                         };
                         var del = new TalteRexComponentActionRequest
                         {

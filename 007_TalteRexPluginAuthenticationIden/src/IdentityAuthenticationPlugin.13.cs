@@ -112,7 +112,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
         // MayHandleRoleLevelsAsync before it is added.
         if (int.TryParse(rawData.GetValueOrDefault("Level")?.ToString(), out int level))
         {
-            if (!await MayHandleRoleLevelsAsync(callerId, organizationId, level))
+            if (!await MayHandleRoleLevelsAsync(callerId, organizationId, new[] { level }))
             {
                 return AuthenticationErrorCodesExtension
                     .Authentication(ErrorCodes.Get())
@@ -198,7 +198,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             new DatabaseQuerySearchItem
             {
                 Name = "User",
-                Condition = AttributeCondition.EqualsTo,
+                Condition = AttributeCondition.Equal,
                 Value = userId,
                 CaseSensitive = false
             }
@@ -328,7 +328,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             new DatabaseQuerySearchItem
             {
                 Name = name,
-                Condition = AttributeCondition.EqualsTo,
+                Condition = AttributeCondition.Equal,
                 Value = value,
                 CaseSensitive = false
             }
@@ -363,7 +363,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
             APIResult result = await GetRecordsActionResult(
                 "OBROVIK_PROVIDER_AUTHENTICATION_USERS",
-                EqualsCondition(nameof(UserRecordModel.Id), userId));
+                EqualsCondition(nameof(IdentityAuthenticationPluginUser.Id), userId));
 
             Dictionary<string, object?>? account = FirstRecord(result);
             // A failed lookup is returned as it is. A successful lookup with no row becomes
@@ -378,7 +378,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             // The lookup result is reused with its success and code intact. Only its Data is
             // replaced by a copy of the first row without the Password key, matched in any casing.
             result.Data = account
-                .Where(pair => !string.Equals(pair.Key, nameof(UserRecordModel.Password), StringComparison.OrdinalIgnoreCase))
+                .Where(pair => !string.Equals(pair.Key, nameof(IdentityAuthenticationPluginUser.Password), StringComparison.OrdinalIgnoreCase))
                 .ToDictionary(pair => pair.Key, pair => pair.Value);
 
             return result;
@@ -422,7 +422,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult("Nothing to update");
             }
 
-            if (data.TryGetValue(nameof(UserRecordModel.Username), out object? username))
+            if (data.TryGetValue(nameof(IdentityAuthenticationPluginUser.Username), out object? username))
             {
                 string name = username?.ToString()?.Trim() ?? string.Empty;
                 // A blank or whitespace-only username is rejected with the same code used for a
@@ -430,12 +430,12 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 if (name.Length == 0)
                 {
                     return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get())
-                        .USERNAME_ALREADY_IN_USE.GetAPIResult(nameof(UserRecordModel.Username));
+                        .USERNAME_ALREADY_IN_USE.GetAPIResult(nameof(IdentityAuthenticationPluginUser.Username));
                 }
 
                 APIResult taken = await GetRecordsActionResult(
                     "OBROVIK_PROVIDER_AUTHENTICATION_USERS",
-                    EqualsCondition(nameof(UserRecordModel.Username), name));
+                    EqualsCondition(nameof(IdentityAuthenticationPluginUser.Username), name));
 
                 // A matching row counts as another user's when it lacks an Id, has an Id that is
                 // not a Guid, or has a different Id. Keeping one's own username therefore passes.
@@ -443,19 +443,19 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 bool isTakenByAnother = taken.Success
                     && taken.Data is IEnumerable records
                     && records.OfType<Dictionary<string, object?>>().Any(row =>
-                        !row.TryGetValue(nameof(UserRecordModel.Id), out object? id)
+                        !row.TryGetValue(nameof(IdentityAuthenticationPluginUser.Id), out object? id)
                         || !Guid.TryParse(id?.ToString(), out Guid recordId)
                         || recordId != userId);
 
                 if (isTakenByAnother)
                 {
                     return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get())
-                        .USERNAME_ALREADY_IN_USE.GetAPIResult(nameof(UserRecordModel.Username));
+                        .USERNAME_ALREADY_IN_USE.GetAPIResult(nameof(IdentityAuthenticationPluginUser.Username));
                 }
 
                 // The trimmed name replaces the converted value, so stored usernames carry no
                 // surrounding spaces.
-                data[nameof(UserRecordModel.Username)] = name;
+                data[nameof(IdentityAuthenticationPluginUser.Username)] = name;
             }
 
             // The update is limited by an Id equality condition, so only the caller's row is
@@ -468,7 +468,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 Data = new UpdateRecordsByConditionsModel
                 {
                     Collection = "OBROVIK_PROVIDER_AUTHENTICATION_USERS",
-                    Parameters = EqualsCondition(nameof(UserRecordModel.Id), userId),
+                    Parameters = EqualsCondition(nameof(IdentityAuthenticationPluginUser.Id), userId),
                     Data = data
                 }
             };
@@ -510,7 +510,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
         }
 
         // Every column except Photo is stored as text. A null value stays null.
-        if (!string.Equals(column, nameof(UserRecordModel.Photo), StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(column, nameof(IdentityAuthenticationPluginUser.Photo), StringComparison.OrdinalIgnoreCase))
         {
             return value?.ToString();
         }

@@ -293,7 +293,7 @@ namespace TalteRex.Plugin.Authentication.Identity
         {
             // Local accounts are registered under the local provider, with the user's own id as
             // the provider-side key.
-            await EnsureIdentityAsync(userId, LocalIdentityProvider, userId.ToString());
+            await EnsureIdentityRowAsync(userId, LocalIdentityProvider, userId.ToString());
         }
 
         /// <summary>
@@ -344,7 +344,7 @@ namespace TalteRex.Plugin.Authentication.Identity
             }
 
             // Otherwise resolve the user's organization.
-            var org = await ResolveOrganizationAsync(user);
+            var org = await ResolveOrganizationAsync(user, Guid.Empty);
             // Uses the "Id" value of the resolved organization, or Guid.Empty when the lookup
             // finds none.
             return org.HasValue ? IdOf(org.Value.Organization, "Id") : Guid.Empty;

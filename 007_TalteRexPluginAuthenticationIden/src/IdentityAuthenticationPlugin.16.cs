@@ -93,7 +93,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         var logoIdStr = l?.ToString();
                         if (!string.IsNullOrWhiteSpace(logoIdStr) && Guid.TryParse(logoIdStr, out var logoId))
-                            brandingLogo = await FetchLogo(logoId);
+                            brandingLogo = await FetchBrandingLogo(logoId);
                     }
                 }
 
@@ -240,7 +240,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     // The second source is the user cookie. An expired token ends the check at
                     // once with SESSION_EXPIRED, so in that case the refresh-token cookie is never
                     // consulted.
-                    if (httpContext.Request.Cookies.TryGetValue(TalteRexCookie.User.ToString(), out var userAccessToken) && !string.IsNullOrWhiteSpace(userAccessToken))
+                    if (httpContext.Request.Cookies.TryGetValue(TalteRexCookie.AccessToken.ToString(), out var userAccessToken) && !string.IsNullOrWhiteSpace(userAccessToken))
                     {
                         if (JWT.IsJWTExpired(userAccessToken))
                             return ErrorCodes.Get().Authentication().SESSION_EXPIRED.GetAPIResult();
@@ -282,11 +282,11 @@ namespace TalteRex.Plugin.Authentication.Identity
                 {
                     // The third source is the refresh-token cookie, used only when the key exists
                     // and holds a non-blank value.
-                    if (httpContext.Request.Cookies.Keys.Contains(TalteRexCookie.UserRefreshToken.ToString()))
+                    if (httpContext.Request.Cookies.Keys.Contains(TalteRexCookie.RefreshToken.ToString()))
                     {
-                        if ((!string.IsNullOrWhiteSpace(httpContext.Request.Cookies[TalteRexCookie.UserRefreshToken.ToString()])))
+                        if ((!string.IsNullOrWhiteSpace(httpContext.Request.Cookies[TalteRexCookie.RefreshToken.ToString()])))
                         {
-                            var rt = httpContext.Request.Cookies[TalteRexCookie.UserRefreshToken.ToString()];
+                            var rt = httpContext.Request.Cookies[TalteRexCookie.RefreshToken.ToString()];
                             // An expired refresh token returns before any lookup; an unexpired one
                             // is resolved to a user id by GetUserIdFromRefreshToken.
                             if (!string.IsNullOrWhiteSpace(rt) && JWT.IsJWTExpired(rt))

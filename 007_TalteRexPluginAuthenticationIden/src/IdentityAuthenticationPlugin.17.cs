@@ -373,7 +373,7 @@ namespace TalteRex.Plugin.Authentication.Identity
         {
             // Every condition is an equality test. Case sensitivity is set only for string values,
             // so Guid and other values compare as given.
-            return conditions.Select(c => new DatabaseQuerySearchItem { Name = c.Name, Condition = AttributeCondition.EqualTo, Value = c.Value, CaseSensitive = c.Value is string }).ToList();
+            return conditions.Select(c => new DatabaseQuerySearchItem { Name = c.Name, Condition = AttributeCondition.Equal, Value = c.Value, CaseSensitive = c.Value is string }).ToList();
         }
 
         private static Guid IdOf(Dictionary<string, object> row, string column = "Id")

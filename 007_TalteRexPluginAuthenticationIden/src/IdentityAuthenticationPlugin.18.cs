@@ -111,7 +111,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
     /// joined last week but never active give A, because LastActiveOn is compared first, then
     /// JoinedOn, then DateTime.MinValue.
     /// </summary>
-    private async Task<(Dictionary<string, object?> organization, Dictionary<string, object?> membership)?>
+    private async Task<(Dictionary<string, object?> Organization, Dictionary<string, object?> Membership)?>
         ResolveOrganizationAsync(Guid userId, Guid preferredOrganizationId)
     {
         var memberships = await MembershipsOfUserAsync(userId);

@@ -331,7 +331,7 @@ namespace TalteRex.Plugin.Authentication.Identity
             string? brandingLogoId = brandingLogoObj?.ToString();
             if (!string.IsNullOrWhiteSpace(brandingLogoId) && Guid.TryParse(brandingLogoId, out Guid brandingLogoGuid))
             {
-              brandingLogo = await FetchLogo(brandingLogoGuid);
+              brandingLogo = await FetchBrandingLogo(brandingLogoGuid);
             }
           }
         }

@@ -265,8 +265,8 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             }
             // GetUserInfo creates the session bound to the chosen organizationId, and its result
             // is returned unchanged.
-            return await GetUserInfo(updated, _contextAccessor.HttpContext, createSession: true,
-                updateLastActiveOn: true, rememberMe: null, organizationId: organizationId);
+            return await GetUserInfo(updated, _contextAccessor.HttpContext, isAppendAuthTokens: true,
+                isAppendAuthCookies: true, requestedOrganizationId: organizationId);
         }
         catch (TalteRexException ex)
         {

@@ -64,7 +64,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 var roleIds = (request?.RoleIds ?? []).Distinct().ToList();
 
                 var organizationRoleIds = (await RolesOfOrganizationAsync(organizationId))
-                    .Select(r => IdOf(r, nameof(OrganizationRole.Id))).ToHashSet();
+                    .Select(r => IdOf(r, nameof(Role.Id))).ToHashSet();
                 // Every requested id must belong to this organization's roles; one foreign id
                 // refuses the whole request and nothing is inserted.
                 if (roleIds.Any(id => !organizationRoleIds.Contains(id)))
@@ -292,10 +292,10 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 {
                     administrators.Add(new
                     {
-                        UserId = IdOf(user, nameof(User.Id)),
-                        Username = TextOf(user, nameof(User.Username)),
-                        Email = TextOf(user, nameof(User.Email)),
-                        Fullname = TextOf(user, nameof(User.Fullname))
+                        UserId = IdOf(user, nameof(IdentityAuthenticationPluginUser.Id)),
+                        Username = TextOf(user, nameof(IdentityAuthenticationPluginUser.Username)),
+                        Email = TextOf(user, nameof(IdentityAuthenticationPluginUser.Email)),
+                        Fullname = TextOf(user, nameof(IdentityAuthenticationPluginUser.Fullname))
                     });
                 }
             }
@@ -360,7 +360,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
             // The event is recorded whenever the checks pass, even when nothing changed, and it
             // carries the user's email as its subject.
-            await RecordAuthEventAsync(request.IsAdministrator ? "SYSTEM_ADMINISTRATOR_ADDED" : "SYSTEM_ADMINISTRATOR_REMOVED", true, callerId, TextOf(user, nameof(User.Email)), _contextAccessor.HttpContext);
+            await RecordAuthEventAsync(request.IsAdministrator ? "SYSTEM_ADMINISTRATOR_ADDED" : "SYSTEM_ADMINISTRATOR_REMOVED", true, callerId, TextOf(user, nameof(IdentityAuthenticationPluginUser.Email)), _contextAccessor.HttpContext);
             return new APIResult { Success = true, Data = new { UserId = userId, IsAdministrator = request.IsAdministrator } };
         }
         catch (Exception ex)
@@ -380,14 +380,14 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
         var users = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USERS",
             new List<DatabaseQuerySearchItem>
             {
-                new() { Name = nameof(User.Email), Condition = AttributeCondition.Equal, Value = wanted, CaseSensitive = false },
+                new() { Name = nameof(IdentityAuthenticationPluginUser.Email), Condition = AttributeCondition.Equal, Value = wanted, CaseSensitive = false },
             });
         // Stored emails are trimmed too, so a stored value with a trailing space still matches. A
         // failed query, data of another shape or no match all yield Guid.Empty, and only the first
         // match is used.
         return users.Success && users.Data is List<Dictionary<string, object>> rows
-            ? rows.Where(r => string.Equals(TextOf(r, nameof(User.Email)).Trim(), wanted, StringComparison.OrdinalIgnoreCase))
-                .Select(r => IdOf(r, nameof(User.Id)))
+            ? rows.Where(r => string.Equals(TextOf(r, nameof(IdentityAuthenticationPluginUser.Email)).Trim(), wanted, StringComparison.OrdinalIgnoreCase))
+                .Select(r => IdOf(r, nameof(IdentityAuthenticationPluginUser.Id)))
                 .FirstOrDefault()
             : Guid.Empty;
     }
@@ -410,9 +410,9 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
         {
             var administrator = await GetUserFromDatabase(administratorId);
             // The full name is used when it is non-empty; otherwise the username is used.
-            var who = TextOf(administrator, nameof(User.Fullname)) is { Length: > 0 } name
+            var who = TextOf(administrator, nameof(IdentityAuthenticationPluginUser.Fullname)) is { Length: > 0 } name
                 ? name
-                : TextOf(administrator, nameof(User.Username));
+                : TextOf(administrator, nameof(IdentityAuthenticationPluginUser.Username));
             var organizationName = TextOf(organization, nameof(Organization.Name));
 
             // The audit event is written before any mail is sent, so it is recorded even when
@@ -427,7 +427,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
             foreach (var owner in owners)
             {
-                var address = TextOf(await GetUserFromDatabase(IdOf(owner, nameof(OrganizationMember.User))), nameof(User.Email));
+                var address = TextOf(await GetUserFromDatabase(IdOf(owner, nameof(OrganizationMember.User))), nameof(IdentityAuthenticationPluginUser.Email));
                 // Owners without an email address are skipped.
                 if (address.Length == 0) continue;
 
@@ -460,8 +460,8 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
         }
     }
 
-    private static readonly string[] SearchableUserColumns = [nameof(User.Username), nameof(User.Fullname), nameof(User.Email), nameof(User.Phone)];
-    private static readonly string[] CurrentAccountWritableColumns = [nameof(User.Username), nameof(User.Fullname), nameof(User.Photo)];
+    private static readonly string[] SearchableUserColumns = [nameof(IdentityAuthenticationPluginUser.Username), nameof(IdentityAuthenticationPluginUser.Fullname), nameof(IdentityAuthenticationPluginUser.Email), nameof(IdentityAuthenticationPluginUser.Phone)];
+    private static readonly string[] CurrentAccountWritableColumns = [nameof(IdentityAuthenticationPluginUser.Username), nameof(IdentityAuthenticationPluginUser.Fullname), nameof(IdentityAuthenticationPluginUser.Photo)];
     private static readonly string[] CurrentUserProfileWritableColumns =
     [
         nameof(UserProfile.ThemeData), nameof(UserProfile.Shortcuts), nameof(UserProfile.CoverPhoto),

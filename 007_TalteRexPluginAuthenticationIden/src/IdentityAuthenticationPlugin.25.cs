@@ -28,7 +28,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             // A standalone, unmanaged instance skips the permission lookup entirely; otherwise the
             // user needs the create-organization permission under this provider's code.
             bool canCreateNewOrganizationForAccount = _componentContext.Environment.IsStandalone && !_componentContext.Environment.IsManaged;
-            if (!canCreateNewOrganizationForAccount && !await _componentContext.HasAsync(userId, "OBROVIK_PROVIDER_AUTHENTICATION_CREATE_ORGANIZATION", AuthenticationProviderCode))
+            if (!canCreateNewOrganizationForAccount && !await InstanceAccess.HasAsync(_componentContext, userId, "OBROVIK_PROVIDER_AUTHENTICATION_CREATE_ORGANIZATION", AuthenticationProviderCode))
             {
                 return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get()).ORGANIZATION_CREATION_DISABLED.GetAPIResult();
             }

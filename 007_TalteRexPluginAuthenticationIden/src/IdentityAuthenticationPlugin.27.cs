@@ -91,7 +91,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 "OBROVIK_PROVIDER_AUTHENTICATION_USER_IDENTITIES",
                 new List<DatabaseQuerySearchItem>
                 {
-                    new DatabaseQuerySearchItem { Name = "ProviderSubjectKey", Condition = AttributeCondition.EqualTo, Value = providerSubjectKey, CaseSensitive = false }
+                    new DatabaseQuerySearchItem { Name = "ProviderSubjectKey", Condition = AttributeCondition.Equal, Value = providerSubjectKey, CaseSensitive = false }
                 });
 
             // Only a successful lookup with at least one row stops the insert; a failed lookup
@@ -130,7 +130,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
         // link.
         var filters = new List<DatabaseQuerySearchItem>
         {
-            new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = mediaId }
+            new DatabaseQuerySearchItem { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = mediaId }
         };
 
         var response = await GetRecordsActionResult("OBROVIK_PROVIDER_MEDIA_MEDIA", filters);

@@ -80,7 +80,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
 
             var databaseQuerySearchItems = new List<DatabaseQuerySearchItem> {
-                new DatabaseQuerySearchItem { Name = "Username", Condition = AttributeCondition.EqualTo, Value = user.Username, CaseSensitive = false },
+                new DatabaseQuerySearchItem { Name = "Username", Condition = AttributeCondition.Equal, Value = user.Username, CaseSensitive = false },
             };
 
 
@@ -93,7 +93,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             }
 
             databaseQuerySearchItems = new List<DatabaseQuerySearchItem> {
-                new DatabaseQuerySearchItem { Name = "Email", Condition = AttributeCondition.EqualTo, Value = user.Email, CaseSensitive = false },
+                new DatabaseQuerySearchItem { Name = "Email", Condition = AttributeCondition.Equal, Value = user.Email, CaseSensitive = false },
             };
             userCheck = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USERS", databaseQuerySearchItems);
             users = userCheck.Data as List<Dictionary<string, object>>;
@@ -203,7 +203,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             if (isExternalAuth && !string.IsNullOrWhiteSpace(user.ExternalProvider) &&
                 !string.IsNullOrWhiteSpace(user.ExternalSubject))
             {
-                await EnsureIdentityAsync(userId.Value, user.ExternalProvider, user.ExternalSubject);
+                await EnsureIdentityRowAsync(userId.Value, user.ExternalProvider, user.ExternalSubject);
             }
             else
             {
@@ -211,7 +211,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             }
 
             await RecordAuthEventAsync("SIGNUP", success: true, userId: userId,
-                usernameAttempted: user.Email ?? user.Username, context: _contextAccessor.HttpContext);
+                identifier: user.Email ?? user.Username, httpContext: _contextAccessor.HttpContext);
 
             return await Login(user.Username, user.Email ?? "", user.Password);
 

@@ -117,7 +117,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                                 if (!string.IsNullOrWhiteSpace(logoIdAsString)
                                     && Guid.TryParse(logoIdAsString, out var logoId))
                                 {
-                                    brandingLogo = await FetchLogo(logoId);
+                                    brandingLogo = await FetchBrandingLogo(logoId);
                                 }
                             }
                         }
@@ -410,7 +410,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     if (!string.IsNullOrWhiteSpace(logoIdAsString)
                         && Guid.TryParse(logoIdAsString, out var logoId))
                     {
-                        brandingLogo = await FetchLogo(logoId);
+                        brandingLogo = await FetchBrandingLogo(logoId);
                     }
                 }
             }

@@ -1,7 +1,5 @@
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
-using TalteRex.Abstractions.Providers.Graph;
-using TalteRex.Plugin.Authentication.Identity.Configuration;
 using TalteRex.Plugin.Authentication.Identity.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;

@@ -45,11 +45,11 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
             // Claim types are matched by substring, so the first claim whose type contains the
             // configured token-type name is the one read below.
-            if (!token.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])))
+            if (!token.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])))
                 return false;
 
-            var tokenType = token.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
-            if (tokenType != JWTTokenTypes.RefreshToken.ToString())
+            var tokenType = token.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
+            if (tokenType != JWTTokenTypes.refresh_token.ToString())
                 return false;
 
             if (TalteRex.Plugin.Authentication.Identity.Helpers.JWT.IsJWTExpired(refreshToken))
@@ -117,10 +117,10 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                     if (token != null && token.Claims != null
                         && token.Claims.Any(c => c.Type.Contains("sid"))
                         && token.Claims.Any(c => c.Type.Contains(JWTClaimTypes.UserId.ToString()))
-                        && token.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType]))
+                        && token.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType]))
                     )
                     {
-                        var jwtTokenType = token.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
+                        var jwtTokenType = token.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
                         var jwtTokenId = token.Claims.First(c => c.Type.Contains("sid")).Value;
                         // Guid.Parse throws on non-GUID claim text; that lands in the general
                         // catch and returns a GENERIC error carrying the exception message.
@@ -132,7 +132,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                         {
                             // Only refresh tokens are deleted; any other token type falls through
                             // to the REFRESH_TOKEN_NOT_VALID result.
-                            if (jwtTokenType == JWTTokenTypes.RefreshToken.ToString())
+                            if (jwtTokenType == JWTTokenTypes.refresh_token.ToString())
                             {
                                 // These three conditions mirror the lookup in IsRefreshTokenValid,
                                 // so the deleted row is exactly the one that check would find.
@@ -259,10 +259,10 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 if (token != null && token.Claims != null
                     && token.Claims.Any(c => c.Type.Contains("sid"))
                     && token.Claims.Any(c => c.Type.Contains(JWTClaimTypes.UserId.ToString()))
-                    && token.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType]))
+                    && token.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType]))
                 )
                 {
-                    var jwtTokenType = token.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
+                    var jwtTokenType = token.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
                     var jwtTokenId = token.Claims.First(c => c.Type.Contains("sid")).Value;
                     var jwtTokenIdGuid = string.IsNullOrWhiteSpace(jwtTokenId) ? Guid.Empty : Guid.Parse(jwtTokenId);
                     var jwtUserId = token.Claims.First(c => c.Type.Contains(JWTClaimTypes.UserId.ToString())).Value;
@@ -270,7 +270,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
                     if (jwtUserIdGuid != Guid.Empty && jwtTokenIdGuid != Guid.Empty && !string.IsNullOrWhiteSpace(jwtTokenType))
                     {
-                        if (jwtTokenType == JWTTokenTypes.RefreshToken.ToString())
+                        if (jwtTokenType == JWTTokenTypes.refresh_token.ToString())
                         {
                             var searchParameters = new List<DatabaseQuerySearchItem> {
                                 new() {

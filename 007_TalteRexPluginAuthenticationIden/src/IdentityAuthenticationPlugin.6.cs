@@ -65,7 +65,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                             {
                                 Name = "ProviderSubjectKey",
                                 CaseSensitive = false,
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = providerSubjectKey,
                             },
                         });
@@ -88,7 +88,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                                     {
                                         Name = "Id",
                                         CaseSensitive = false,
-                                        Condition = AttributeCondition.Equals,
+                                        Condition = AttributeCondition.Equal,
                                         Value = resolvedUserId,
                                     },
                                 });
@@ -116,7 +116,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 searchFields.Add(new DatabaseQuerySearchItem
                 {
                     Name = "Email",
-                    Condition = AttributeCondition.Equals,
+                    Condition = AttributeCondition.Equal,
                     Value = email,
                     CaseSensitive = false
                 });
@@ -145,7 +145,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                         && Guid.TryParse(dataModels[0].TryGetValue("Id", out object userIdForIdentity) ? userIdForIdentity?.ToString() : null,
                             out Guid resolvedUserId))
                     {
-                        await EnsureIdentityAsync(resolvedUserId, provider, subjectId);
+                        await EnsureIdentityRowAsync(resolvedUserId, provider, subjectId);
                     }
 
                     // CompleteLoginOrChallengeForMfaAsync decides whether a session is issued or
@@ -255,14 +255,14 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         Name = "Token",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = linkToken,
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name = "TokenType",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = TalteRexTokenTypesConstant.LinkIdentityToken,
                     },
                 };
@@ -300,7 +300,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                         {
                             Name = "ProviderSubjectKey",
                             CaseSensitive = false,
-                            Condition = AttributeCondition.Equals,
+                            Condition = AttributeCondition.Equal,
                             Value = providerSubjectKey,
                         },
                     });
@@ -529,10 +529,10 @@ namespace TalteRex.Plugin.Authentication.Identity
                     // jwtData and sessionSid. The sign-in persists until the 30-minute access
                     // expiry.
                     await httpContext.SignInAsync(
-                        TalteRexCookie.AccessTokenCookie.ToString(),
+                        TalteRexCookie.AccessToken.ToString(),
                         new ClaimsPrincipal(
                             new ClaimsIdentity(
-                                JWT.GenerateAccessJWTClaims(jwtData, sessionSid), TalteRexCookie.AccessTokenCookie.ToString()
+                                JWT.GenerateAccessJWTClaims(jwtData, sessionSid), TalteRexCookie.AccessToken.ToString()
                             )
                         ),
                         new AuthenticationProperties
@@ -547,7 +547,7 @@ namespace TalteRex.Plugin.Authentication.Identity
 
                     // The expiry cookie holds the access expiry as a ticks string. It is HttpOnly
                     // and Secure, and shares its domain and SameSite mode with the refresh cookie.
-                    httpContext.Response.Cookies.Append(TalteRexCookie.AccessTokenExpireCookie.ToString(), accessTokenExpireOn.Ticks.ToString(), new CookieOptions
+                    httpContext.Response.Cookies.Append(TalteRexCookie.AccessTokenExpiry.ToString(), accessTokenExpireOn.Ticks.ToString(), new CookieOptions
                     {
                         Domain = domain,
                         Secure = true,
@@ -559,7 +559,7 @@ namespace TalteRex.Plugin.Authentication.Identity
 
                     // The refresh cookie lasts 7 days, against 30 minutes for the access cookie.
                     // It holds the empty string when no tokens were issued.
-                    httpContext.Response.Cookies.Append(TalteRexCookie.RefreshTokenCookie.ToString(), refreshToken, new CookieOptions
+                    httpContext.Response.Cookies.Append(TalteRexCookie.RefreshToken.ToString(), refreshToken, new CookieOptions
                     {
                         Domain = domain,
                         Secure = true,
@@ -576,7 +576,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 {
                     // CheckAndRecordDeviceAsync runs for every user whose Id is a Guid. The auth
                     // event and the email follow only when it reports a new device.
-                    if (await CheckAndRecordDeviceAsync(signedInUserId, httpContext))
+                    if (await TrackKnownDeviceAsync(httpContext, signedInUserId))
                     {
                         // A missing or null Email is passed on as an empty string.
                         string signedInEmail = result.TryGetValue("Email", out var em) ? em?.ToString() ?? "" : "";

@@ -113,7 +113,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 new DatabaseQuerySearchItem
                 {
                     Name = UserRoleName,
-                    Condition = AttributeCondition.Equals,
+                    Condition = AttributeCondition.Equal,
                     Value = id
                 }
             };
@@ -233,7 +233,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                     {
                         var logoRaw = brandLogoValue?.ToString();
                         if (!string.IsNullOrWhiteSpace(logoRaw) && Guid.TryParse(logoRaw, out var mediaId))
-                            brandingLogo = await FetchLogo(mediaId);
+                            brandingLogo = await FetchBrandingLogo(mediaId);
                     }
                 }
                 else
@@ -294,7 +294,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             new DatabaseQuerySearchItem
             {
                 Name = "Id",
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = mediaId,
                 CaseSensitive = false
             }

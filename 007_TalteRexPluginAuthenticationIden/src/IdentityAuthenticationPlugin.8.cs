@@ -138,7 +138,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 new Abstractions.Providers.Database.DatabaseQuerySearchItem
                 {
                     Name = "Id",
-                    Condition = Abstractions.Providers.Database.AttributeCondition.EQUALS,
+                    Condition = Abstractions.Providers.Database.AttributeCondition.Equal,
                     Value = objId,
                     CaseSensitive= false
                 }
@@ -203,7 +203,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                     new Abstractions.Providers.Database.DatabaseQuerySearchItem
                     {
                         Name = "Identifier",
-                        Condition = Abstractions.Providers.Database.AttributeCondition.CONTAINS,
+                        Condition = Abstractions.Providers.Database.AttributeCondition.Includes,
                         Value = filterText,
                         CaseSensitive = false
                     }
@@ -224,7 +224,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 parameters.Add(new Abstractions.Providers.Database.DatabaseQuerySearchItem
                 {
                     Name = "Organization",
-                    Condition = Abstractions.Providers.Database.AttributeCondition.EQUALS,
+                    Condition = Abstractions.Providers.Database.AttributeCondition.Equal,
                     Value = organization
                 });
             }
@@ -290,7 +290,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
             // Only callers with instance access see every user; everyone else
             // sees the members of their directory.
-            HashSet<System.Guid>? visibleUsers = await Abstractions.Providers.Authorization.InstanceAccess.HasAsync(_componentContext, CurrentUserId(), "OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_GET_USERS", GetCode()) ? null : await DirectoryMemberIdsAsync();
+            HashSet<System.Guid>? visibleUsers = await Abstractions.Providers.Authorization.InstanceAccess.HasAsync(_componentContext, CurrentUserId(), "OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_GET_USERS", GetCode()) ? null : await DirectoryMemberIdsAsync(null);
 
             List<Dictionary<string, object>>? users;
             Dictionary<System.Guid, List<System.Guid>> userRolesMapping;
@@ -505,7 +505,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
             // Only callers with instance access see every user; everyone else
             // sees the members of their directory.
-            HashSet<System.Guid>? visibleUsers = await Abstractions.Providers.Authorization.InstanceAccess.HasAsync(_componentContext, CurrentUserId(), "OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_GET_USERS", GetCode()) ? null : await DirectoryMemberIdsAsync();
+            HashSet<System.Guid>? visibleUsers = await Abstractions.Providers.Authorization.InstanceAccess.HasAsync(_componentContext, CurrentUserId(), "OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_GET_USERS", GetCode()) ? null : await DirectoryMemberIdsAsync(null);
             // An id outside the caller's directory gets the same USER_NOT_FOUND as an id that does
             // not exist.
             if (visibleUsers is not null && !visibleUsers.Contains(id))

@@ -76,7 +76,7 @@ public partial class IdentityAuthenticationPlugin
             {
                 string? cookie;
                 context.Request.Cookies.TryGetValue(
-                    TalteRexCookie.TalteRexAuthCookie.ToString(),
+                    TalteRexCookie.RefreshToken.ToString(),
                     out cookie
                 );
                 if (!string.IsNullOrWhiteSpace(cookie))
@@ -111,7 +111,7 @@ public partial class IdentityAuthenticationPlugin
                     {
                         Name = "Id",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                     },
                 };
@@ -185,7 +185,7 @@ public partial class IdentityAuthenticationPlugin
                     .NEW_PASSWORD_MUST_BE_DIFFERENT.GetAPIResult("Password");
             }
 
-            APIResult changeResult = await SetUserPasswordAsync(userId, request.Password);
+            APIResult changeResult = await ChangePasswordAsync(userId, request.Password);
 
             if (changeResult.Success)
             {
@@ -230,7 +230,7 @@ public partial class IdentityAuthenticationPlugin
                     {
                         Name = "Id",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                     },
                 };
@@ -313,7 +313,7 @@ public partial class IdentityAuthenticationPlugin
                 return strengthError;
             }
 
-            return await SetUserPasswordAsync(model.Id, model.Password);
+            return await ChangePasswordAsync(model.Id, model.Password);
         }
         catch (TalteRexException ase)
         {
@@ -345,7 +345,7 @@ public partial class IdentityAuthenticationPlugin
                 {
                     Name = "User",
                     CaseSensitive = false,
-                    Condition = AttributeCondition.Equals,
+                    Condition = AttributeCondition.Equal,
                     Value = userId,
                 },
             }
@@ -403,7 +403,7 @@ public partial class IdentityAuthenticationPlugin
         if (userId == Guid.Empty)
         {
             httpContext.Request.Cookies.TryGetValue(
-                TalteRexCookie.TalteRexAuthCookie.ToString(),
+                TalteRexCookie.RefreshToken.ToString(),
                 out string? cookie
             );
             if (
@@ -439,7 +439,7 @@ public partial class IdentityAuthenticationPlugin
                     {
                         Name = "User",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                     },
                 }
@@ -541,7 +541,7 @@ public partial class IdentityAuthenticationPlugin
                     {
                         Name = "Id",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                     },
                 };

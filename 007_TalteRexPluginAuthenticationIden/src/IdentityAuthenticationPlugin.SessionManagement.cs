@@ -52,15 +52,15 @@ namespace TalteRex.Plugin.Authentication.Identity
                 {
                     if (jwtToken.Claims.Any(c => c.Type.Contains(JWTClaimTypes.Id.ToString())))
                     {
-                        if (jwtToken.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])))
+                        if (jwtToken.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])))
                         {
                             if (jwtToken.Claims.Any(c => c.Type.Contains(JWTClaimTypes.Jti.ToString())))
                             {
 
-                                string? tokenTypeClaimValue = jwtToken.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
+                                string? tokenTypeClaimValue = jwtToken.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
                                 if (!string.IsNullOrWhiteSpace(tokenTypeClaimValue))
                                 {
-                                    if (tokenTypeClaimValue == JWTTokenTypes.BearerPasswordReset.ToString())
+                                    if (tokenTypeClaimValue == JWTTokenTypes.reset_password_token.ToString())
                                     {
                                         string? idClaimValue = jwtToken.Claims.First(c => c.Type.Contains(JWTClaimTypes.Id.ToString())).Value;
                                         Guid userId = string.IsNullOrWhiteSpace(idClaimValue) ? Guid.Empty : Guid.Parse(idClaimValue);
@@ -71,9 +71,9 @@ namespace TalteRex.Plugin.Authentication.Identity
                                             {
                                                 List<DatabaseQuerySearchItem> searchParams =
                                                 [
-                                                    new() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = userId },
-                                                    new() { Name = "Token", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = jti },
-                                                    new() { Name = "TokenType", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = TalteRexTokenTypesConstant.ResetPasswordToken },
+                                                    new() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId },
+                                                    new() { Name = "Token", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = jti },
+                                                    new() { Name = "TokenType", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = TalteRexTokenTypesConstant.ResetPasswordToken },
                                                 ];
                                                 APIResult oldTokenCheckResult = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_TOKENS", searchParams);
                                                 if (oldTokenCheckResult.Success && oldTokenCheckResult.Data != null)
@@ -81,7 +81,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                                                     List<Dictionary<string, object?>>? oldTokenCheckResultData = oldTokenCheckResult.Data as List<Dictionary<string, object?>>;
                                                     if (oldTokenCheckResultData != null && oldTokenCheckResultData.Count > 0)
                                                     {
-                                                        APIResult? updatePasswordResult = await SetUserPasswordAsync(userId, password);
+                                                        APIResult? updatePasswordResult = await ChangePasswordAsync(userId, password);
                                                         if (updatePasswordResult != null && updatePasswordResult.Success)
                                                         {
                                                             TalteRexComponentActionRequest deleteRequest = new()
@@ -151,14 +151,14 @@ namespace TalteRex.Plugin.Authentication.Identity
                 {
                     if (jwtToken.Claims.Any(c => c.Type.Contains(JWTClaimTypes.Id.ToString())))
                     {
-                        if (jwtToken.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])))
+                        if (jwtToken.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])))
                         {
                             if (jwtToken.Claims.Any(c => c.Type.Contains(JWTClaimTypes.Jti.ToString())))
                             {
-                                string? tokenTypeClaimValue = jwtToken.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
+                                string? tokenTypeClaimValue = jwtToken.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
                                 if (!string.IsNullOrWhiteSpace(tokenTypeClaimValue))
                                 {
-                                    if (tokenTypeClaimValue == JWTTokenTypes.BearerChangeEmailToken.ToString())
+                                    if (tokenTypeClaimValue == JWTTokenTypes.change_email_token.ToString())
                                     {
                                         string? idClaimValue = jwtToken.Claims.First(c => c.Type.Contains(JWTClaimTypes.Id.ToString())).Value;
                                         Guid userId = string.IsNullOrWhiteSpace(idClaimValue) ? Guid.Empty : Guid.Parse(idClaimValue);
@@ -168,9 +168,9 @@ namespace TalteRex.Plugin.Authentication.Identity
                                             if (!string.IsNullOrWhiteSpace(jti))
                                             {
                                                 List<DatabaseQuerySearchItem> searchParams = [
-                                                    new() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = userId },
-                                                    new() { Name = "Token", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = jti },
-                                                    new() { Name = "TokenType", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = TalteRexTokenTypesConstant.ChangeEmailToken },
+                                                    new() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId },
+                                                    new() { Name = "Token", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = jti },
+                                                    new() { Name = "TokenType", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = TalteRexTokenTypesConstant.ChangeEmailToken },
                                                 ];
                                                 APIResult oldTokenCheckResult = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_TOKENS", searchParams);
                                                 if (oldTokenCheckResult.Success && oldTokenCheckResult.Data != null)
@@ -179,7 +179,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                                                     if (oldTokenCheckResultData != null && oldTokenCheckResultData.Count > 0)
                                                     {
                                                         // Check Id is valid or exists in system
-                                                        User? user = await GetUserFromDatabase(userId);
+                                                        var user = await GetUserFromDatabase(userId);
                                                         if (user == null)
                                                         {
                                                             return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get()).USER_NOT_FOUND.GetAPIResult();
@@ -190,7 +190,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                                                             new()
                                                             {
                                                                 Name = "Email",
-                                                                Condition = AttributeCondition.EqualTo,
+                                                                Condition = AttributeCondition.Equal,
                                                                 Value = email,
                                                                 CaseSensitive = true,
                                                             },
@@ -211,8 +211,8 @@ namespace TalteRex.Plugin.Authentication.Identity
                                                             }
                                                         }
 
-                                                        Dictionary<string, object?> updateData = new() { { nameof(Models.User.Email), email } };
-                                                        List<DatabaseQuerySearchItem> updateParams = [new() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.EqualTo, Value = userId }];
+                                                        Dictionary<string, object?> updateData = new() { { nameof(Models.IdentityAuthenticationPluginUser.Email), email } };
+                                                        List<DatabaseQuerySearchItem> updateParams = [new() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId }];
                                                         TalteRexComponentActionRequest updateRequest = new()
                                                         {
                                                             Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get())).UpdateRecordsByConditions,
@@ -284,14 +284,14 @@ namespace TalteRex.Plugin.Authentication.Identity
                         var jwtToken = handler.ReadJwtToken(accessToken);
                         if (jwtToken != null && jwtToken.Claims != null)
                         {
-                            if (!jwtToken.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])))
+                            if (!jwtToken.Claims.Any(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])))
                             {
                                 return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get()).ACCESS_TOKEN_NOT_VALID.GetAPIResult();
                             }
 
-                            string tokenTypeClaimValue = jwtToken.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
+                            string tokenTypeClaimValue = jwtToken.Claims.First(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
 
-                            if (tokenTypeClaimValue != JWTTokenTypes.BearerAccessToken.ToString())
+                            if (tokenTypeClaimValue != JWTTokenTypes.access_token.ToString())
                             {
                                 return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get()).ACCESS_TOKEN_NOT_VALID.GetAPIResult();
                             }
@@ -317,16 +317,16 @@ namespace TalteRex.Plugin.Authentication.Identity
 
                     string refreshTokenCookieValue = "";
 
-                    if (!context.Request.Cookies.Keys.Contains(TalteRexCookie.TalteRexRefreshToken.ToString()))
+                    if (!context.Request.Cookies.Keys.Contains(TalteRexCookie.RefreshToken.ToString()))
                     {
                         return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get()).REFRESH_TOKEN_NOT_VALID.GetAPIResult();
                     }
 
                     if (userid != Guid.Empty)
                     {
-                        if (context.Request.Cookies.Keys.Contains(TalteRexCookie.TalteRexRefreshTokenTime.ToString()))
+                        if (context.Request.Cookies.Keys.Contains(TalteRexCookie.AccessTokenExpiry.ToString()))
                         {
-                            DateTime refreshTokenTime = new(long.Parse(context.Request.Cookies[TalteRexCookie.TalteRexRefreshTokenTime.ToString()]!));
+                            DateTime refreshTokenTime = new(long.Parse(context.Request.Cookies[TalteRexCookie.AccessTokenExpiry.ToString()]!));
                             DateTime now = DateTime.UtcNow;
                             TimeSpan difference = refreshTokenTime - now;
                             if (difference.TotalMinutes > 5)
@@ -338,9 +338,9 @@ namespace TalteRex.Plugin.Authentication.Identity
 
                     if (context != null)
                     {
-                        if (context.Request.Cookies.Keys.Contains(TalteRexCookie.TalteRexRefreshToken.ToString()))
+                        if (context.Request.Cookies.Keys.Contains(TalteRexCookie.RefreshToken.ToString()))
                         {
-                            refreshTokenCookieValue = context.Request.Cookies[TalteRexCookie.TalteRexRefreshToken.ToString()]!;
+                            refreshTokenCookieValue = context.Request.Cookies[TalteRexCookie.RefreshToken.ToString()]!;
                         }
                     }
 

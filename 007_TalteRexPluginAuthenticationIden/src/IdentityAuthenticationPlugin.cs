@@ -69,11 +69,11 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 // token order.
                 if (jwtSecurityToken.Claims.Any((Claim c) => c.Type.Contains(JWTClaimTypes.Audience.ToString())))
                 {
-                    var tokenTypeFound = jwtSecurityToken.Claims.Any((Claim c) => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType]));
+                    var tokenTypeFound = jwtSecurityToken.Claims.Any((Claim c) => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType]));
                     if (tokenTypeFound && jwtSecurityToken.Claims.Any((Claim c) => c.Type.Contains(JWTClaimTypes.UniqueString.ToString())))
                     {
-                        var tokenType = jwtSecurityToken.Claims.First((Claim c) => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
-                        if (!string.IsNullOrWhiteSpace(tokenType) && tokenType == JWTTokenTypes.Verification.ToString())
+                        var tokenType = jwtSecurityToken.Claims.First((Claim c) => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
+                        if (!string.IsNullOrWhiteSpace(tokenType) && tokenType == JWTTokenTypes.verify_token.ToString())
                         {
                             var audience = jwtSecurityToken.Claims.First((Claim c) => c.Type.Contains(JWTClaimTypes.Audience.ToString())).Value;
                             // Guid.Parse throws on a non-GUID audience; the general catch turns
@@ -244,7 +244,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             var ctx = _contextAccessor.HttpContext;
             if (ctx is not null)
             {
-                AuthCookieClearHelper.ClearAuthCookie(ctx, TalteRexCookie.Authentication.ToString(), _componentContext.Environment);
+                AuthCookieClearHelper.ClearAuthCookie(ctx, TalteRexCookie.AccessToken.ToString(), _componentContext.Environment);
                 AuthCookieClearHelper.ClearAuthCookie(ctx, TalteRexCookie.AccessToken.ToString(), _componentContext.Environment);
                 AuthCookieClearHelper.ClearAuthCookie(ctx, TalteRexCookie.RefreshToken.ToString(), _componentContext.Environment);
 
@@ -253,7 +253,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 // cookies; for a cookie named X, this clears XC1 and XC2.
                 foreach (var cookieName in ctx.Request.Cookies.Keys)
                 {
-                    if (cookieName.StartsWith(TalteRexCookie.Authentication.ToString() + "C", StringComparison.Ordinal))
+                    if (cookieName.StartsWith(TalteRexCookie.AccessToken.ToString() + "C", StringComparison.Ordinal))
                     {
                         AuthCookieClearHelper.ClearAuthCookie(ctx, cookieName, _componentContext.Environment);
                     }
@@ -495,14 +495,14 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
     }
 
     /// <summary>
-    /// Runs as the scheduled purge. It refuses calls with no caller context or with
-    /// CallerType.None, then acts only when a pending tracked row still exists for the user.
+    /// Runs as the scheduled purge. It refuses calls with no caller context or from a user
+    /// (CallerType.User), then acts only when a pending tracked row still exists for the user.
     /// </summary>
     public async Task<APIResult> PurgeUserAccount(object obj, ActionCallerContext actionCallerContext)
     {
         try
         {
-            if(actionCallerContext is null || actionCallerContext.Type == CallerType.None)
+            if(actionCallerContext is null || actionCallerContext.Type == CallerType.User)
             {
                 _logger.LogWarning("Blocked a direct end-user call to PurgeUserAccount — this action is internal-only.");
                 return ErrorCodes.Get().Core().COMPONENT_ACTION_NOT_ALLOWED.GetAPIResult();

@@ -47,7 +47,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         Name = UserRoleName,
                         CaseSensitive = false,
-                        Condition = AttributeCondition.EQUALS,
+                        Condition = AttributeCondition.Equal,
                         Value = id,
                     }
                 };
@@ -146,7 +146,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         Name = "Id",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.EQUALS,
+                        Condition = AttributeCondition.Equal,
                         Value = id,
                     }
                 };
@@ -226,7 +226,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         Name = "Username",
                         Value = userModel.Username,
-                        Condition = AttributeCondition.EQUALS,
+                        Condition = AttributeCondition.Equal,
                         CaseSensitive = false,
                     }
                 };
@@ -254,7 +254,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         Name = "Email",
                         Value = userModel.Email,
-                        Condition = AttributeCondition.EQUALS,
+                        Condition = AttributeCondition.Equal,
                         CaseSensitive = false,
                     }
                 };
@@ -312,7 +312,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     {
                         Name = "Id",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.EQUALS,
+                        Condition = AttributeCondition.Equal,
                         Value = userModel.Id
                     }
                 };
@@ -335,7 +335,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     // the root user.
                     Guid targetUserId = userModel.Id ?? Guid.Empty;
                     Guid? organizationId = CallerOrganizationId();
-                    List<Guid> requestedRoleIds = (user.RoleIds ?? new List<Guid>()).Distinct().ToList();
+                    List<Guid> requestedRoleIds = (userModel.RoleIds ?? new List<Guid>()).Distinct().ToList();
                     var systemAdministratorRole = await SystemAdministratorRoleAsync();
                     Guid systemAdministratorRoleId = systemAdministratorRole == null
                         ? Guid.Empty

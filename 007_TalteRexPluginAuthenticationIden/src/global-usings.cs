@@ -35,12 +35,12 @@ global using global::Microsoft.Extensions.Logging;
 global using global::Microsoft.Extensions.Options;
 global using global::Microsoft.Extensions.Primitives;
 global using global::Microsoft.IdentityModel.Tokens;
-global using global::Newtonsoft.Json;
 global using global::TalteRex.Abstractions;
 global using global::TalteRex.Abstractions.Core;
 global using global::TalteRex.Abstractions.Providers;
 global using global::TalteRex.Abstractions.Providers.AI;
 global using global::TalteRex.Abstractions.Providers.Authentication;
 global using global::TalteRex.Abstractions.Providers.Database;
+global using global::TalteRex.Plugin.Authentication.Identity.Models;
 global using global::TalteRex.Abstractions.Providers.Encryption;
 #pragma warning restore

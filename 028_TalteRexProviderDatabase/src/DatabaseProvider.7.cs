@@ -156,12 +156,13 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         [
             new DatabaseQuerySearchItem() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = id }
         ];
-        // The model carries no Connection or Binding, so the schema lookup downstream gets
-        // neither.
+        // Connection and Binding are handed on, so the schema lookup downstream gets both.
         var deleteModel = new DeleteRecordsByConditionsModel()
         {
             Collection = collection,
             Parameters = parameters,
+            Connection = requestData.Connection,
+            Binding = requestData.Binding,
         };
 
         return await DeleteRecordsByConditions(deleteModel);
@@ -304,6 +305,8 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                 Parameters = parameters,
                 Collection = collection,
                 Data = data,
+                Connection = requestData.Connection,
+                Binding = requestData.Binding,
             };
 
             return await UpdateRecordsByConditions(updateModel);

@@ -47,13 +47,13 @@ public partial class DatabaseProvider
     /// <summary>The number of rows matching the conditions, read from the database.</summary>
     private async Task<APIResult> LiveCountAsync(string collection, List<DatabaseQuerySearchItem>? parameters, SelectSettings? selectSettings)
     {
-        var (schema, schemaError) = await TryGetSchemaForRequestAsync(collection);
-        if (schemaError is not null)
+        string? schema = await GetSchema(collection);
+        if (string.IsNullOrWhiteSpace(schema))
         {
-            return schemaError;
+            return ErrorCodes.Get().Database().NOT_AUTHORIZED.GetAPIResult("");
         }
 
-        APIResult result = await CallPlugin(plugin => plugin.DatabaseStatements.SelectRecordsCountByConditions(schema!, collection, parameters ?? []));
+        APIResult result = await CallPlugin(plugin => plugin.DatabaseStatements.SelectRecordsCountByConditions(schema, collection, parameters ?? []));
         if (!result.Success)
         {
             return result;

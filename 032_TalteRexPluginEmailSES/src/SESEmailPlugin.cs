@@ -60,7 +60,7 @@ public partial class SESEmailPlugin : TalteRexPluginBase, IEmailProviderPlugin
 
         Status = isValid
             ? SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult()
-            : ErrorCodes.Get().ComponentErrorCodes().TalteRex().COMPONENT_NOT_LOADED.GetAPIResult();
+            : ErrorCodes.Get().TalteRex().COMPONENT_NOT_LOADED.GetAPIResult();
     }
     /// <summary>
     /// Checks the values passed in, not the stored ones; nothing is read from or written to the

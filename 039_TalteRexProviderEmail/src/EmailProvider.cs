@@ -17,6 +17,7 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Email;
+using TalteRex.Provider.Email.Constants;
 using TalteRex.Provider.Email.Extensions;
 
 namespace TalteRex.Provider.Email;
@@ -214,7 +215,7 @@ public class EmailProvider : TalteRexProviderBase, IEmailProvider
         var callerComponentId = caller?.Type == CallerType.Component && Guid.TryParse(caller.ComponentCode, out var callerComponentGuid)
             ? callerComponentGuid
             : Guid.Empty;
-        if (callerComponentId == Guid.Empty || !await _componentContext.HasAsync(callerComponentId, "OBROVIK_PROVIDER_EMAIL_SETUP_TEMPLATES", "OBROVIK_PROVIDER_EMAIL"))
+        if (callerComponentId == Guid.Empty || !await InstanceAccess.HasAsync(_componentContext, callerComponentId, "OBROVIK_PROVIDER_EMAIL_SETUP_TEMPLATES", "OBROVIK_PROVIDER_EMAIL"))
             return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Only root or a system administrator with an instance policy can do this");
 
         // Uses this instance's context rather than a context passed in, unlike the install path.
@@ -397,21 +398,21 @@ a{color:#4f46e5}
     {
         try
         {
-            // nameof gives the identifier text, so the entry is
+            // The collection name gives the file name, so the entry is
             // "OBROVIK_PROVIDER_EMAIL_TEMPLATES.json". This matches the collection name used in the
             // seed data.
             var fullPath = new List<string> {
-                $"{nameof(OBROVIK_PROVIDER_EMAIL_TEMPLATES)}.json",
+                $"{EmailProviderCollections.EmailTemplates}.json",
             };
 
             string code = GetCode();
 
-            if (phase == OBROVIKInstallationPhase.PRE_INSTALL)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKInstallationPhase.INSTALL)
+            if (phase == OBROVIKInstallationPhase.Schema)
             {
                 foreach (var def in fullPath)
                 {
@@ -432,7 +433,7 @@ a{color:#4f46e5}
                 return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKInstallationPhase.DATA_INSTALL)
+            if (phase == OBROVIKInstallationPhase.Data)
             {
                 foreach (var def in fullPath)
                 {
@@ -500,17 +501,17 @@ a{color:#4f46e5}
             // These are bare collection names with no .json suffix, because the delete actions
             // take names rather than definition files.
             var collected = new List<string>{
-                $"{nameof(OBROVIK_PROVIDER_EMAIL_TEMPLATES)}",
+                $"{EmailProviderCollections.EmailTemplates}",
             };
 
             string code = GetCode();
 
-            if (phase == OBROVIKUnInstallationPhase.PRE_UN_INSTALL)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKUnInstallationPhase.DATA_UN_INSTALL)
+            if (phase == OBROVIKUnInstallationPhase.Data)
             {
                 foreach (var col in collected)
                 {
@@ -529,7 +530,7 @@ a{color:#4f46e5}
                 return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKUnInstallationPhase.UN_INSTALL)
+            if (phase == OBROVIKUnInstallationPhase.Schema)
             {
                 foreach (var col in collected)
                 {
@@ -569,7 +570,7 @@ a{color:#4f46e5}
                 Action = Actions.Get().Provider().Database().GetRecords,
                 Data = new GetRecordsModel
                 {
-                    Collection = nameof(OBROVIK_PROVIDER_EMAIL_TEMPLATES)
+                    Collection = EmailProviderCollections.EmailTemplates
                 }
             };
 

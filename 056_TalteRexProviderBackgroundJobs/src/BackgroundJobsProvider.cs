@@ -2,6 +2,7 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.BackgroundJobs;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Provider.Background.Jobs.Extensions;
+using TalteRex.Provider.Background.Jobs.Hangfire.Actions;
 using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Generic;
 using System.Linq;
@@ -85,15 +86,15 @@ namespace TalteRex.Provider.Background.Jobs
             List<DatabaseQuerySearchItem> parameters = new();
             if (!string.IsNullOrWhiteSpace(model.Tag))
             {
-                parameters.Add(new DatabaseQuerySearchItem { Name = "Tag", Condition = AttributeCondition.EQUAL, Value = model.Tag, CaseSensitive = false });
+                parameters.Add(new DatabaseQuerySearchItem { Name = "Tag", Condition = AttributeCondition.Equal, Value = model.Tag, CaseSensitive = false });
             }
             if (model.UserId.HasValue && model.UserId.Value != Guid.Empty)
             {
-                parameters.Add(new DatabaseQuerySearchItem { Name = "UserId", Condition = AttributeCondition.EQUAL, Value = model.UserId.Value });
+                parameters.Add(new DatabaseQuerySearchItem { Name = "UserId", Condition = AttributeCondition.Equal, Value = model.UserId.Value });
             }
             if (!string.IsNullOrWhiteSpace(model.Status))
             {
-                parameters.Add(new DatabaseQuerySearchItem { Name = "Status", Condition = AttributeCondition.EQUAL, Value = model.Status, CaseSensitive = false });
+                parameters.Add(new DatabaseQuerySearchItem { Name = "Status", Condition = AttributeCondition.Equal, Value = model.Status, CaseSensitive = false });
             }
 
             APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
@@ -204,8 +205,8 @@ namespace TalteRex.Provider.Background.Jobs
         {
             try
             {
-                var schema = await Install(OBROVIKInstallationPhase.SCHEMA, _componentContext, null);
-                var registration = await Install(OBROVIKInstallationPhase.DATA, _componentContext, null);
+                var schema = await Install(OBROVIKInstallationPhase.Schema, _componentContext, null);
+                var registration = await Install(OBROVIKInstallationPhase.Data, _componentContext, null);
                 Console.WriteLine($"[BackgroundJobs] Ensure {BackgroundJobsCollections.JOBS}: schema {(schema.Success ? "ok" : schema.ErrorCode)}, registration {(registration.Success ? "ok" : registration.ErrorCode)}");
             }
             catch (Exception ex)
@@ -218,7 +219,7 @@ namespace TalteRex.Provider.Background.Jobs
         {
             try
             {
-                if (phase == OBROVIKInstallationPhase.SCHEMA)
+                if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     TalteRexComponentActionRequest createCollectionRequest = new()
                     {
@@ -238,7 +239,7 @@ namespace TalteRex.Provider.Background.Jobs
                     return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
                 }
 
-                if (phase == OBROVIKInstallationPhase.DATA)
+                if (phase == OBROVIKInstallationPhase.Data)
                 {
                     TalteRexComponentActionRequest insertCollectionInformationRequest = new()
                     {

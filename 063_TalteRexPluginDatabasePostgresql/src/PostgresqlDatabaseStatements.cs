@@ -1161,8 +1161,7 @@ ORDER BY 1, 2, 3";
 
           QueryDesigner queryDesigner = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.SelectRecordsCount, collection)
                  .AddAttributeDefinitions(attributes!)
-                 .SetConditions(conditions!)
-                 .OrderBy("Id");
+                 .SetConditions(conditions!);
 
           Type collectionClass = RoslynDatabaseHelper.CreateClass(_queryHelper.DataType, collection, attributes!);
           DatabaseQueryBuilderOutput queryBuilderOutput = _queryBuilder.Build(queryDesigner);

@@ -482,6 +482,7 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
                             return result;
                         }
                     }
+                    AccessManagerHelper.ClearAllCache();
                     return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
                 case OBROVIKInstallationPhase.PostInstall:
                     return SuccessCodes.Get().TalteRex().COMPONENT_INSTALLED.GetAPIResult();

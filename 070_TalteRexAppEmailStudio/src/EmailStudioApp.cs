@@ -45,12 +45,12 @@ namespace TalteRex.App.EmailStudio
         {
             try
             {
-                if (phase == OBROVIKInstallationPhase.PRE_INSTALLED)
+                if (phase == OBROVIKInstallationPhase.PreInstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
 
-                if (phase == OBROVIKInstallationPhase.DATA_INSTALLED)
+                if (phase == OBROVIKInstallationPhase.Data)
                 {
                     string contactEmailKey = OBROVIKConfiguration.Get().EmailStudio().ContactEmail;
                     if (await componentContext.Config.GetConfig(GetCode(), contactEmailKey) is null)
@@ -71,7 +71,7 @@ namespace TalteRex.App.EmailStudio
 
         public override async Task<APIResult> UnInstall(OBROVIKUnInstallationPhase phase, IComponentContext componentContext)
         {
-            if (phase == OBROVIKUnInstallationPhase.PRE_UN_INSTALLED)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
             }

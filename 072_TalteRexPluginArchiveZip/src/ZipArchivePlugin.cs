@@ -23,7 +23,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
     {
         bool loaded = true;
         
-        string? outputPath = (string?)_componentContext.GetConfig(GetCode(), OBROVIKConfiguration.Get().Plugin().ZipArchive().OutputDirectory);
+        string? outputPath = _componentContext.Config.GetConfig(GetCode(), OBROVIKConfiguration.Get().Plugin().ZipArchive().OutputDirectory).GetAwaiter().GetResult()?.ToString();
         if (string.IsNullOrWhiteSpace(outputPath))
         {
             loaded = false;
@@ -72,7 +72,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
                 destinationFileName += ".zip";
             }
             
-            string? outputDirectory = (string?)_componentContext.GetConfig(GetCode(), OBROVIKConfiguration.Get().Plugin().ZipArchive().OutputDirectory);
+            string? outputDirectory = _componentContext.Config.GetConfig(GetCode(), OBROVIKConfiguration.Get().Plugin().ZipArchive().OutputDirectory).GetAwaiter().GetResult()?.ToString();
             
             if (!System.IO.Directory.Exists(outputDirectory))
             {
@@ -108,7 +108,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
             }
 
 
-            if (request.OutputPathPrefix.HasValue && request.OutputPathPrefix != OutputPathPrefix.TemporaryFilesDirectory && request.OutputPathPrefix != OutputPathPrefix.WebsiteRoot && request.OutputPathPrefix != OutputPathPrefix.WorkingDirectory)
+            if (request.OutputPathPrefix.HasValue && request.OutputPathPrefix != OutputPathPrefix.TemporaryDirectory && request.OutputPathPrefix != OutputPathPrefix.WebsiteRoot && request.OutputPathPrefix != OutputPathPrefix.WorkingDirectory)
             {
                 return ErrorCodes.Get().ZipArchive().INVALID_OUTPUT_PATH_PREFIX.GetAPIResult();
             }
@@ -118,7 +118,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
             string subFolder = Path.Combine("zips", request.OutputPathName);
 
             // Extract using ComponentContext
-            bool result = await _componentContext.ExtractZipInStorgae(subFolder, zipBytes, request.OverwriteFiles ? FileWriteMode.Overwrite : FileWriteMode.Create);
+            bool result = await _componentContext.Storage.ExtractZipInStorgae(subFolder, zipBytes, request.OverwriteFiles ? FileWriteMode.Overwrite : FileWriteMode.Append);
             if (!result)
             {
                 return ErrorCodes.Get().ZipArchive().ZIP_EXTRACTION_FAILED.GetAPIResult();
@@ -147,7 +147,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
             {
                 return ErrorCodes.Get().ZipArchive().OUTPUT_PATH_CANNOT_BE_NULL_OR_EMPTY.GetAPIResult("OutputPathName");
             }
-            if (request.OutputPathPrefix.HasValue && request.OutputPathPrefix != OutputPathPrefix.TemporaryFilesDirectory && request.OutputPathPrefix != OutputPathPrefix.WebsiteRoot && request.OutputPathPrefix != OutputPathPrefix.WorkingDirectory)
+            if (request.OutputPathPrefix.HasValue && request.OutputPathPrefix != OutputPathPrefix.TemporaryDirectory && request.OutputPathPrefix != OutputPathPrefix.WebsiteRoot && request.OutputPathPrefix != OutputPathPrefix.WorkingDirectory)
             {
                 return ErrorCodes.Get().ZipArchive().INVALID_OUTPUT_PATH_PREFIX.GetAPIResult();
             }
@@ -156,7 +156,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
 
 
             string subFolder = Path.Combine("zips", request.OutputPathName);
-            bool result = await _componentContext.ExtractZipInStorgae(subFolder, zipBytes, request.OverwriteFiles ? FileWriteMode.Overwrite : FileWriteMode.Create);
+            bool result = await _componentContext.Storage.ExtractZipInStorgae(subFolder, zipBytes, request.OverwriteFiles ? FileWriteMode.Overwrite : FileWriteMode.Append);
             if (!result)
             {
                 return ErrorCodes.Get().ZipArchive().ZIP_EXTRACTION_FAILED.GetAPIResult();
@@ -186,12 +186,12 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
             {
                 return ErrorCodes.Get().ZipArchive().OUTPUT_PATH_CANNOT_BE_NULL_OR_EMPTY.GetAPIResult();
             }
-            if (request.OutputPathPrefix.HasValue && request.OutputPathPrefix != OutputPathPrefix.TemporaryFilesDirectory && request.OutputPathPrefix != OutputPathPrefix.WebsiteRoot && request.OutputPathPrefix != OutputPathPrefix.WorkingDirectory)
+            if (request.OutputPathPrefix.HasValue && request.OutputPathPrefix != OutputPathPrefix.TemporaryDirectory && request.OutputPathPrefix != OutputPathPrefix.WebsiteRoot && request.OutputPathPrefix != OutputPathPrefix.WorkingDirectory)
             {
                 return ErrorCodes.Get().ZipArchive().INVALID_OUTPUT_PATH_PREFIX.GetAPIResult();
             }
             string subFolder = Path.Combine("zips", request.OutputPathName);
-            bool result = await _componentContext.ExtractZipInStorgae(subFolder, request.Bytes, request.OverwriteFiles ? FileWriteMode.Overwrite : FileWriteMode.Create);
+            bool result = await _componentContext.Storage.ExtractZipInStorgae(subFolder, request.Bytes, request.OverwriteFiles ? FileWriteMode.Overwrite : FileWriteMode.Append);
             if (!result)
             {
                 return ErrorCodes.Get().ZipArchive().ZIP_EXTRACTION_FAILED.GetAPIResult();
@@ -221,7 +221,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
                     Name = "Id",
                     Value = mediaId ?? Guid.Empty,
                     CaseSensitive = false,
-                    Condition = AttributeCondition.EqualTo
+                    Condition = AttributeCondition.Equal
                 }
             };
 
@@ -235,7 +235,7 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
                     {
                         Name = condtion.Key,
                         Value = condtion.Value,
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         CaseSensitive = false
                     });
                 }
@@ -251,24 +251,24 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
                 },
 
             };
-            var mediaResult = await _componentContext.RunAction(actionRequest);
+            var mediaResult = await _componentContext.Actions.RunAction(actionRequest);
             var media = ((List<Dictionary<string, object>>)mediaResult.Data).FirstOrDefault();
             if (media != null)
             {
-                string? storageSource = media["StorageSource"]?.ToString();
-                if (storageSource == "OBROVIK_PLUGIN_STORAGE_BUNNY")
+                string? storageSource = media["MediaSource"]?.ToString();
+                if (storageSource == "OBROVIK_PLUGIN_MEDIA_BUNNY")
                 {
                     string? url = media["URL"].ToString();
                     return await ExtractByUrl(new ArchiveExtractRequestModel { OutputPathName = request.OutputPathName, OutputPathPrefix = request.OutputPathPrefix, Url = url ?? "" });
                 }
-                else if (storageSource == "OBROVIK_PLUGIN_STORAGE_DATABASE")
+                else if (storageSource == "OBROVIK_PLUGIN_MEDIA_DATABASE")
                 {
                     uint[] uintStorage = (uint[])media["Data"];
                     byte[] storageBytes = uintStorage.Select(x => (byte)x).ToArray();
                     return await ExtractByBytes(new ArchiveExtractRequestModel { OutputPathName = request.OutputPathName, OutputPathPrefix = request.OutputPathPrefix, Bytes = storageBytes });
 
                 }
-                else if (storageSource == "OBROVIK_PLUGIN_STORAGE_LOCAL")
+                else if (storageSource == "OBROVIK_PLUGIN_MEDIA_FILE")
                 {
                     string? path = media["URL"].ToString();
                     return await ExtractByPath(new ArchiveExtractRequestModel { OutputPathName = request.OutputPathName, OutputPathPrefix = request.OutputPathPrefix, ArchivePath = path ?? "" });

@@ -30,9 +30,9 @@ public class SourceControlProvider : TalteRexProviderBase, ISourceControlProvide
     {
         APIResult result = phase switch
         {
-            OBROVIKInstallationPhase.PRE => SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult(),
-            OBROVIKInstallationPhase.SCHEMA => SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult(),
-            OBROVIKInstallationPhase.LOAD => SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult(),
+            OBROVIKInstallationPhase.PreInstall => SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult(),
+            OBROVIKInstallationPhase.Schema => SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult(),
+            OBROVIKInstallationPhase.Data => SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult(),
             _ => SuccessCodes.Get().TalteRex().COMPONENT_INSTALLED.GetAPIResult(),
         };
         return Task.FromResult(result);
@@ -42,9 +42,9 @@ public class SourceControlProvider : TalteRexProviderBase, ISourceControlProvide
     {
         APIResult result = phase switch
         {
-            OBROVIKUnInstallationPhase.PRE => SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult(),
-            OBROVIKUnInstallationPhase.LOAD => SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult(),
-            OBROVIKUnInstallationPhase.SCHEMA => SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult(),
+            OBROVIKUnInstallationPhase.PreUninstall => SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult(),
+            OBROVIKUnInstallationPhase.Data => SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult(),
+            OBROVIKUnInstallationPhase.Schema => SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult(),
             _ => SuccessCodes.Get().TalteRex().COMPONENT_UNINSTALLED.GetAPIResult(),
         };
         return Task.FromResult(result);

@@ -8,7 +8,8 @@ using TalteRex.Abstractions.Providers.L1Cache;
 
 namespace TalteRex.Plugin.L1Cache.Memory;
 
-public class MemoryL1CachePlugin : TalteRexPluginBase, IL1CacheProviderPlugin
+/// <summary>The host builds every component with its context; this plugin keeps nothing from it.</summary>
+public class MemoryL1CachePlugin(IComponentContext componentContext) : TalteRexPluginBase, IL1CacheProviderPlugin
 {
     private readonly MemoryCache _cache = new(new MemoryCacheOptions());
     private long _hits;

@@ -38,7 +38,7 @@ internal static class AuthCookieDomainHelper
 
     public static async Task<bool> IsCustomCookieDomainAllowedAsync(IHWSEntitlements entitlements)
     {
-        IKeyValue? entitlement = await entitlements.GetInstanceEntitlementByCode("OBROVIK_CUSTOM_COOKIE_DOMAIN_ALLOWED").ConfigureAwait(false);
+        var entitlement = await entitlements.GetInstanceEntitlementByCode("OBROVIK_CUSTOM_COOKIE_DOMAIN_ALLOWED").ConfigureAwait(false);
         // A missing entitlement gives a null value, which IsTruthy treats as false.
         return IsTruthy(entitlement?.Value);
     }

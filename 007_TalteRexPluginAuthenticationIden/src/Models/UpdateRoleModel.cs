@@ -10,5 +10,6 @@ using TalteRex.Plugin.Authentication.Identity;
 public class UpdateRoleModel
 {
     public Guid Id { get; set; }
+    public string? Name { get; set; }
     public Dictionary<string, object>? Data { get; set; }
 }

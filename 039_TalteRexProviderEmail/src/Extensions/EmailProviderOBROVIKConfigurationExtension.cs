@@ -8,7 +8,7 @@ namespace TalteRex.Provider.Email.Extensions;
 
 public class EmailProviderOBROVIKConfiguration
 {
-    public string EmailProviderDefaultPlugin = "OBROVIK_PROVIDER_EMAIL_DEAFULT_PLUGIN";
+    public string EmailProviderDefaultPlugin = "OBROVIK_PROVIDER_EMAIL_DEFAULT_PLUGIN";
 }
 
 

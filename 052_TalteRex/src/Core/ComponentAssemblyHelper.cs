@@ -101,6 +101,15 @@ public static class ComponentAssemblyHelper
             return cached;
         }
 
+        // The core component is this host assembly itself: loading it again would give its
+        // types a second identity, so the running one is handed back.
+        var hostAssembly = typeof(ComponentAssemblyHelper).Assembly;
+        if (AssemblyName.GetAssemblyName(fullAssemblyPath).Name == hostAssembly.GetName().Name)
+        {
+            _loadedAssemblies[fullAssemblyPath] = hostAssembly;
+            return hostAssembly;
+        }
+
         var code = ComponentLoadContext.GetComponentCodeFromPath(fullAssemblyPath);
         if (code is not null && ComponentLoadContext.IsIsolated(code))
         {

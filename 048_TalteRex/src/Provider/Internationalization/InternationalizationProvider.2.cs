@@ -104,11 +104,11 @@ namespace TalteRex.Provider.Internationalization
                     "OBROVIK_PROVIDER_INTERNATIONALIZATION_LANGUAGES.json"
                 };
 
-                if (phase == OBROVIKInstallationPhase.BeforePlugin)
+                if (phase == OBROVIKInstallationPhase.PreInstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKInstallationPhase.Plugin)
+                else if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     foreach (string fileName in definitionFilesName)
                     {
@@ -173,11 +173,11 @@ namespace TalteRex.Provider.Internationalization
                     "OBROVIK_PROVIDER_INTERNATIONALIZATION_CURRENCIES"
                 };
                 var code = GetCode();
-                if (phase == OBROVIKUnInstallationPhase.BeforeUnPlugin)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKUnInstallationPhase.UnPlugin)
+                else if (phase == OBROVIKUnInstallationPhase.Data)
                 {
                     foreach (string collection in collections)
                     {
@@ -198,7 +198,7 @@ namespace TalteRex.Provider.Internationalization
                     }
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKUnInstallationPhase.Data)
+                else if (phase == OBROVIKUnInstallationPhase.Schema)
                 {
                     foreach (string collection in collections)
                     {

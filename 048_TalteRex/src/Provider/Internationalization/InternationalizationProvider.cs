@@ -97,7 +97,7 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
     }
 
     /// <summary>
-    /// Each call handles one phase: STARTED does nothing, SCHEMA creates the five collections from
+    /// Each call handles one phase: PreInstall does nothing, SCHEMA creates the five collections from
     /// their definition files, and DATA inserts collection information from the same files. Any
     /// other phase reports COMPONENT_INSTALLED. Any exception becomes a GENERIC error that carries
     /// the exception message.
@@ -122,14 +122,14 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
                 "OBROVIK_PROVIDER_INTERNATIONALIZATION_LANGUAGES.json"
             };
 
-            if (phase == OBROVIKInstallationPhase.STARTED)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 return SuccessCodesExtensions.GetAPIResult(
                     SuccessCodes.Get().TalteRex().PRE_INSTALLED
                 );
             }
 
-            if (phase == OBROVIKInstallationPhase.SCHEMA)
+            if (phase == OBROVIKInstallationPhase.Schema)
             {
                 foreach (var file in files)
                 {
@@ -165,7 +165,7 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
                     SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED
                 );
             }
-            else if (phase == OBROVIKInstallationPhase.DATA)
+            else if (phase == OBROVIKInstallationPhase.Data)
             {
                 // This reads the same definition files again, this time for
                 // InsertCollectionInformation, so the SCHEMA phase must have created the
@@ -220,7 +220,7 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
     }
 
     /// <summary>
-    /// This mirrors Install: STARTED does nothing, DATA deletes the collection information entries,
+    /// This mirrors Install: PreUninstall does nothing, DATA deletes the collection information entries,
     /// and SCHEMA drops the collections. Any other phase reports COMPONENT_UNINSTALLED, and
     /// exceptions become GENERIC errors with the exception message.
     /// </summary>
@@ -244,14 +244,14 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
 
             };
             var _code = GetCode();
-            if (phase == OBROVIKUnInstallationPhase.STARTED)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return SuccessCodesExtensions.GetAPIResult(
                     SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED
                 );
             }
             ;
-            if (phase == OBROVIKUnInstallationPhase.DATA)
+            if (phase == OBROVIKUnInstallationPhase.Data)
             {
                 foreach (var file in files)
                 {
@@ -288,7 +288,7 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
                     SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED
                 );
             }
-            else if (phase == OBROVIKUnInstallationPhase.SCHEMA)
+            else if (phase == OBROVIKUnInstallationPhase.Schema)
             {
                 foreach (var file in files)
                 {

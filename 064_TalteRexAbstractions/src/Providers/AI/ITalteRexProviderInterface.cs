@@ -46,6 +46,8 @@ namespace TalteRex.Abstractions.Providers.Archive
         None,
         TemporaryDirectory,
         ArchiveOutputDirectory,
+        WebsiteRoot,
+        WorkingDirectory,
     }
 
     public interface IArchiveProvider

@@ -67,6 +67,7 @@ namespace TalteRex.Abstractions.Providers.Authentication
         public string Query { get; set; } = "";
         public int Skip { get; set; } = 0;
         public int Take { get; set; } = 500;
+        public Guid? OrganizationId { get; set; }
     }
 
     public class LoginSSOModel
@@ -91,6 +92,7 @@ namespace TalteRex.Abstractions.Providers.Authentication
     {
         public string Query { get; set; } = "";
         public int Limit { get; set; } = 20;
+        public Guid? OrganizationId { get; set; }
     }
 
     public class UpdateCurrentAccountModel
@@ -111,6 +113,7 @@ namespace TalteRex.Abstractions.Providers.Authentication
     public class FindUserIdByEmailModel
     {
         public string Email { get; set; } = "";
+        public Guid? OrganizationId { get; set; }
     }
 
     public class ChangeEmailRequest

@@ -27,6 +27,12 @@ public class BackgroundJobsErrorCodes
         Type = "BackgrounJobs"
     };
 
+    public readonly ErrorCode JOB_NOT_FOUND = new()
+    {
+        Code = nameof(JOB_NOT_FOUND),
+        Message = "OBROVIK_PROVIDER_BACKGROUND_JOBS_" + nameof(JOB_NOT_FOUND),
+        Type = "BackgrounJobs"
+    };
 }
 
 public static class BackgroundJobsErrorCodeExtension

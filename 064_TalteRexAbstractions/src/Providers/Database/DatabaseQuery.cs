@@ -8,7 +8,7 @@ namespace TalteRex.Abstractions.Providers.Database
         public string? CollectionName { get; set; }
         public string? AttributeName { get; set; }
         public AttributeInfo? AttributeDefinition { get; set; }
-        public List<AttributeInfo> AttributeDefinitions { get; set; } = new();
+        public List<AttributeInfo>? AttributeDefinitions { get; set; }
         public List<AddForeignCollections> AddForeignCollections { get; set; } = new();
         public bool RemoveDependants { get; set; }
         public string? CustomQuery { get; set; }
