@@ -199,7 +199,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     new(){Name = "TokenType", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = tokenType},
                 ];
                 APIResult result = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_TOKENS", searchParams);
-                if (result != null && result.Success && result.Data != null)
+                if (result != null && result.Success && result.Data is System.Collections.IList { Count: > 0 })
                 {
                     Dictionary<string, dynamic?> data = new()
                     {

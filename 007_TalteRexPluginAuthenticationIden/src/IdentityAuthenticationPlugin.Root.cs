@@ -74,8 +74,8 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
     /// <summary>
     /// Registers the cookie scheme GetUserInfo signs in with, as the default scheme, so the
-    /// session cookie becomes the request's user (with its Sub, UserId and OrganizationId claims).
-    /// Runs before the plugin is constructed.
+    /// session cookie becomes the request's user (with its Sub, UserId and OrganizationId claims)
+    /// for as long as its session exists. Runs before the plugin is constructed.
     /// </summary>
     public override IServiceCollection ConfigureServices(IServiceCollection services, bool isProduction)
     {
@@ -86,6 +86,19 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             options.Cookie.HttpOnly = true;
             options.Cookie.SameSite = SameSiteMode.Lax;
             options.SlidingExpiration = false;
+            // A session ended by logout or revocation no longer has its refresh-token row, so its
+            // cookie stops counting as a signed-in user.
+            options.Events.OnValidatePrincipal = async context =>
+            {
+                var plugin = context.HttpContext.RequestServices.GetServices<ITalteRexPlugin>()
+                    .OfType<IdentityAuthenticationPlugin>().FirstOrDefault();
+                Guid.TryParse(context.Principal?.FindFirst(JWTClaimTypes.UserId.ToString())?.Value, out Guid userId);
+                Guid.TryParse(context.Principal?.FindFirst(ClaimTypes.Sid)?.Value, out Guid sid);
+                if (plugin != null && await plugin.IsSessionRevokedAsync(userId, sid))
+                {
+                    context.RejectPrincipal();
+                }
+            };
             options.Events.OnRedirectToLogin = context =>
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;

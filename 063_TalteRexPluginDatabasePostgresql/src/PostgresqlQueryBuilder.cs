@@ -729,7 +729,7 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
             { "Collection", query.CollectionName }
         };
 
-        return new(sql, parameters.Concat(parameters2).ToDictionary(x => x.Key, x => x.Value), query.AttributeDefinitions);
+        return new(sql, parameters, query.AttributeDefinitions);
     }
     public DatabaseQueryBuilderOutput BuildDeleteMultipleRecordsByIds(QueryDesigner designer, List<Guid> ids, int level = 0)
     {

@@ -18,14 +18,10 @@ public class HangfireBackgroundJobsPlugin : TalteRexPluginBase, IBackgroundJobsP
     private const string PlatformConnectionStringKey = "OBROVIK_INSTANCE_PLATFORM_CONNECTION_STRING";
 
     private readonly IComponentContext _componentContext;
-    private readonly IBackgroundJobClient _backgroundJobClient;
-    private readonly IRecurringJobManager _recurringJobManager;
 
-    public HangfireBackgroundJobsPlugin(IComponentContext componentContext, IBackgroundJobClient backgroundJobClient, IRecurringJobManager recurringJobManager)
+    public HangfireBackgroundJobsPlugin(IComponentContext componentContext)
     {
         _componentContext = componentContext ?? throw new InvalidOperationException("ComponentContext must be provided via factory in HangfireBackgroundJobsPlugin");
-        _backgroundJobClient = backgroundJobClient;
-        _recurringJobManager = recurringJobManager;
     }
 
     public override string GetCode() => "OBROVIK_PLUGIN_BACKGROUND_JOBS_HANGFIRE";
@@ -39,7 +35,8 @@ public class HangfireBackgroundJobsPlugin : TalteRexPluginBase, IBackgroundJobsP
 
     /// <summary>
     /// Runs before the component contexts exist, so the platform connection string is read from the
-    /// process environment.
+    /// process environment. The server starts with the host and sets Hangfire's current storage,
+    /// which the static job API below uses (components get their own service container).
     /// </summary>
     public override IServiceCollection ConfigureServices(IServiceCollection services, bool isProduction)
     {
@@ -52,7 +49,7 @@ public class HangfireBackgroundJobsPlugin : TalteRexPluginBase, IBackgroundJobsP
 
     public APIResult Enqueue<T>(Expression<Action<T>> expression)
     {
-        string jobId = _backgroundJobClient.Enqueue(expression);
+        string jobId = BackgroundJob.Enqueue(expression);
         return SuccessCodes.Get().BackgroundJobs().JOB_ENQUEUED_SUCCESSFULLY.GetAPIResult(jobId);
     }
 
@@ -67,13 +64,13 @@ public class HangfireBackgroundJobsPlugin : TalteRexPluginBase, IBackgroundJobsP
             return ErrorCodes.Get().BackgroundJobs().INVALID_DELAY_FORMAT.GetAPIResult(delay);
         }
 
-        string jobId = _backgroundJobClient.Schedule(expression, timeSpan);
+        string jobId = BackgroundJob.Schedule(expression, timeSpan);
         return SuccessCodes.Get().BackgroundJobs().JOB_SCHEDULED_SUCCESSFULLY.GetAPIResult(jobId);
     }
 
     public APIResult Recurring<T>(string jobName, Expression<Action<T>> expression, string cron)
     {
-        _recurringJobManager.AddOrUpdate(jobName, expression, cron);
+        RecurringJob.AddOrUpdate(jobName, expression, cron);
         return SuccessCodes.Get().BackgroundJobs().RECURRING_JOB_SCHEDULED_SUCCESSFULLY.GetAPIResult(jobName);
     }
 
@@ -82,7 +79,7 @@ public class HangfireBackgroundJobsPlugin : TalteRexPluginBase, IBackgroundJobsP
     /// </summary>
     public APIResult Delete(string jobId)
     {
-        return _backgroundJobClient.Delete(jobId)
+        return BackgroundJob.Delete(jobId)
             ? SuccessCodes.Get().BackgroundJobs().JOB_DELETED_SUCCESSFULLY.GetAPIResult(jobId)
             : ErrorCodes.Get().BackgroundJobs().JOB_NOT_FOUND.GetAPIResult(jobId);
     }

@@ -15,6 +15,9 @@ public sealed class HostFixture : IAsyncLifetime
 {
     public const string DatabaseName = "talterex_tests";
 
+    /// <summary>The Redis database the shared cache tier uses during the tests; emptied at start.</summary>
+    public const int RedisDatabase = 9;
+
     private Process _host;
     private readonly List<string> _log = [];
 
@@ -35,6 +38,7 @@ public sealed class HostFixture : IAsyncLifetime
         Directory.CreateDirectory(DataRoot);
         Directory.CreateSymbolicLink(Path.Combine(DataRoot, "components"), Path.Combine(RepositoryRoot, ".data", "components"));
         await RecreateDatabaseAsync();
+        await EmptyRedisAsync();
 
         int port = FreePort();
         BaseAddress = new Uri($"http://localhost:{port}/");
@@ -51,6 +55,7 @@ public sealed class HostFixture : IAsyncLifetime
         start.Environment["OBROVIK_DATA_ROOT"] = DataRoot;
         start.Environment["OBROVIK_STANDALONE"] = "true";
         start.Environment["OBROVIK_INSTANCE_PLATFORM_CONNECTION_STRING"] = ConnectionString;
+        start.Environment["OBROVIK_PLUGIN_L2_CACHE_HMS_CONNECTION_STRING"] = $"localhost:6379,defaultDatabase={RedisDatabase}";
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
         start.Environment["Kestrel__Endpoints__Http__Url"] = BaseAddress.ToString().TrimEnd('/');
         _host = Process.Start(start)!;
@@ -106,14 +111,21 @@ public sealed class HostFixture : IAsyncLifetime
 
     private async Task RecreateDatabaseAsync()
     {
+        var target = new NpgsqlConnectionStringBuilder(ConnectionString);
         var admin = new NpgsqlConnectionStringBuilder(ConnectionString) { Database = "postgres", Pooling = false };
         await using var connection = new NpgsqlConnection(admin.ConnectionString);
         await connection.OpenAsync();
-        foreach (string sql in new[] { $"DROP DATABASE IF EXISTS {DatabaseName} WITH (FORCE)", $"CREATE DATABASE {DatabaseName}" })
+        foreach (string sql in new[] { $"DROP DATABASE IF EXISTS \"{target.Database}\" WITH (FORCE)", $"CREATE DATABASE \"{target.Database}\"" })
         {
             await using var command = new NpgsqlCommand(sql, connection);
             await command.ExecuteNonQueryAsync();
         }
+    }
+
+    private static async Task EmptyRedisAsync()
+    {
+        using var flush = Process.Start(new ProcessStartInfo("redis-cli", ["-n", RedisDatabase.ToString(), "flushdb"]) { RedirectStandardOutput = true })!;
+        await flush.WaitForExitAsync();
     }
 
     private static int FreePort()

@@ -34,8 +34,8 @@ public static class JWT
 
     /// <summary>
     /// The claims of a signed-in session, used both in the access token and for the cookie
-    /// principal: the user id (as Sub, UserId and Id), name, email, role ids, session id, token kind,
-    /// root flag, entitlements and the active organization.
+    /// principal: the user id (as Sub, UserId, Id and name identifier), name, email, the role ids
+    /// joined by commas, session id, token kind, root flag, entitlements and the active organization.
     /// </summary>
     public static List<Claim> GenerateAccessJWTClaims(Dictionary<string, object> jwtData, Guid sid)
     {
@@ -46,17 +46,19 @@ public static class JWT
             new(JWTClaimTypes.Sub.ToString(), userId),
             new(JWTClaimTypes.UserId.ToString(), userId),
             new(JWTClaimTypes.Id.ToString(), userId),
-            new(JWTClaimTypes.Name.ToString(), user.GetValueOrDefault("Username")?.ToString() ?? ""),
-            new(JWTClaimTypes.Email.ToString(), user.GetValueOrDefault("Email")?.ToString() ?? ""),
+            new(ClaimTypes.NameIdentifier, userId),
+            new(ClaimTypes.Name, user.GetValueOrDefault("Username")?.ToString() ?? ""),
+            new(ClaimTypes.Email, user.GetValueOrDefault("Email")?.ToString() ?? ""),
             new(JWTClaimTypes.EmailVerified.ToString(), user.GetValueOrDefault("EmailVerified")?.ToString() ?? "False"),
-            new(JWTClaimTypes.Sid.ToString(), sid.ToString()),
+            new(ClaimTypes.Sid, sid.ToString()),
             new(TypeClaim, JWTTokenTypes.access_token.ToString()),
             new(JWTClaimTypes.IsRoot.ToString(), jwtData.GetValueOrDefault("IsRoot")?.ToString() ?? "False"),
             new(JWTClaimTypes.Entitlements.ToString(), jwtData.GetValueOrDefault("Entitlements")?.ToString() ?? ""),
         };
-        foreach (var roleId in RoleIds(jwtData))
+        string roleIds = string.Join(",", RoleIds(jwtData));
+        if (roleIds.Length > 0)
         {
-            claims.Add(new Claim(JWTClaimTypes.Role.ToString(), roleId));
+            claims.Add(new Claim(ClaimTypes.Role, roleIds));
         }
         if (jwtData.GetValueOrDefault("Organization") is { } organization)
         {
@@ -77,7 +79,7 @@ public static class JWT
         {
             new(JWTClaimTypes.Sub.ToString(), userId),
             new(JWTClaimTypes.UserId.ToString(), userId),
-            new(JWTClaimTypes.Sid.ToString(), sid.ToString()),
+            new(ClaimTypes.Sid, sid.ToString()),
             new(TypeClaim, JWTTokenTypes.refresh_token.ToString()),
         };
         if (jwtData.GetValueOrDefault("Organization") is { } organization)
@@ -119,7 +121,7 @@ public static class JWT
         => GenerateToken(new List<Claim>
         {
             new(JWTClaimTypes.UserId.ToString(), userId.ToString()),
-            new(JWTClaimTypes.Sid.ToString(), sid.ToString()),
+            new(ClaimTypes.Sid, sid.ToString()),
             new(TypeClaim, JWTTokenTypes.mfa_challenge_token.ToString()),
         }, DateTime.UtcNow.Add(MfaChallengeLifetime), componentContext);
 
@@ -181,7 +183,7 @@ public static class JWT
     }
 
     public static Guid GetSid(string token)
-        => Guid.TryParse(ClaimOf(token, JWTClaimTypes.Sid.ToString()), out var sid) ? sid : Guid.Empty;
+        => Guid.TryParse(ClaimOf(token, ClaimTypes.Sid), out var sid) ? sid : Guid.Empty;
 
     private static string GenerateToken(List<Claim> claims, DateTime expires, IComponentContext componentContext)
     {

@@ -1,3 +1,4 @@
+#nullable disable
 using Microsoft.AspNetCore.Http;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;

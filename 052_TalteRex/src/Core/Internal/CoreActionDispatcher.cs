@@ -671,13 +671,20 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
                     else
                     {
                         // A Dictionary<string, object> is round-tripped through JSON into the
-                        // parameter type, matching names ignoring case. Anything else goes to
+                        // parameter type, matching names ignoring case, and a JsonElement is read
+                        // into it the same way. Anything else goes to
                         // Convert.ChangeType, which needs IConvertible data; for example, the
                         // string "42" becomes 42 for an int parameter.
                         if (action.Data is Dictionary<string, object> objDict)
                         {
                             var json = JsonSerializer.Serialize(objDict);
                             args[i] = JsonSerializer.Deserialize(json, param.ParameterType, 
+                                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+                        }
+                        else if (action.Data is JsonElement je)
+                        {
+                            // Data posted over HTTP arrives as a JsonElement.
+                            args[i] = JsonSerializer.Deserialize(je, param.ParameterType,
                                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                         }
                         else
