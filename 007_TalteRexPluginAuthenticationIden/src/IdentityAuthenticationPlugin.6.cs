@@ -486,7 +486,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     result.Add("AccessTokenExpireOn", accessTokenExpireOn.Ticks.ToString());
 
                     Guid refreshTokenSid = sessionSid;
-                    DateTime refreshTokenExpireOn = DateTime.UtcNow;
+                    DateTime refreshTokenExpireOn = DateTime.UtcNow.AddDays(7);
                     // Guid.Parse throws here if Id isn't a Guid, which ends in the GENERIC error.
                     // The parsed id is passed to the insert as its third argument.
                     Guid sso = Guid.Parse(result["Id"]?.ToString());

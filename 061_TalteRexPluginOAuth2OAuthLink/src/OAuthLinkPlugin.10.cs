@@ -4,8 +4,6 @@ using System.Linq.Expressions;
 using System.Text.Json;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Identity;
-using TalteRex.Abstractions.Media;
 using TalteRex.Abstractions.Providers.Branding;
 using TalteRex.Abstractions.Providers.OAuth2;
 using Microsoft.AspNetCore.Authentication;

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Runtime.Intrinsics.X86;
 using System.Security.Claims;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Identity;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Plugin.OAuth2.OAuthLink.Enums;
@@ -141,7 +140,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             }
 
             string tokenType = OAuth2JWTHelper.GetTokenTypeFromToken(token);
-            if (!string.Equals(tokenType, JWTTokenTypes.AccessToken.ToString(), StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(tokenType, JWTTokenTypes.access_token.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 return OAuth2ErrorCodeExtension.OAuth2(ErrorCodes.Get()).TOKEN_NOT_VALID.GetAPIResult("Token");
             }

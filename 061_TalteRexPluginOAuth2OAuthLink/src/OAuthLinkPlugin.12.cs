@@ -15,12 +15,9 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.OAuth2;
 using TalteRex.Abstractions.Providers.Authentication;
-using TalteRex.Abstractions.Identity;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Plugin.OAuth2.OAuthLink.Constants;
 using TalteRex.Plugin.OAuth2.OAuthLink.Enums;
 using TalteRex.Plugin.OAuth2.OAuthLink.Helpers;
-using TalteRex.Plugin.OAuth2.OAuthLink.Records;
 
 namespace TalteRex.Plugin.OAuth2.OAuthLink;
 
@@ -31,7 +28,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     /// several groups can be gathered into one result. When packages is null it logs and leaves the
     /// list unchanged.
     /// </summary>
-    private static void GetScopeComponents(
+    private static void AddComponentBag(
         string group,
         IEnumerable<TalteRexComponentPackage>? packages,
         List<object> result)
@@ -88,12 +85,12 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     private async Task<string> GenerateToken(Guid userId, string client_id, string? scope, IComponentContext componentContext)
     {
         var claims = new List<Claim>();
-        claims.Add(new Claim(JWTClaimTypes.User.ToString(), userId.ToString()));
+        claims.Add(new Claim(JWTClaimTypes.UserId.ToString(), userId.ToString()));
         // The value is the UTC time's digits run together from year to second, read as one number,
         // so it is not a count of seconds since the Unix epoch.
         claims.Add(new Claim("Iat", long.Parse(DateTime.UtcNow.ToString("yyyyMMddHHmmss")).ToString()));
         claims.Add(new Claim("Azp", client_id));
-        claims.Add(new Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.Type], JWTTokenTypes.AccessToken.ToString()));
+        claims.Add(new Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], JWTTokenTypes.access_token.ToString()));
 
         // With no scope, the token carries only the four base claims and no user data is read.
         if (!string.IsNullOrWhiteSpace(scope))
@@ -103,7 +100,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                 new DatabaseQuerySearchItem
                 {
                     Name = nameof(OAuth2User.Id),
-                    Condition = Abstractions.Providers.Database.AttributeCondition.EqualsTo,
+                    Condition = Abstractions.Providers.Database.AttributeCondition.Equal,
                     Value = userId
                 }
             };
@@ -185,7 +182,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         return OAuth2JWTHelper.GenerateToken(claims, dateTime, componentContext);
     }
 
-    private async Task<APIResult> GetUserInfo()
+    public async Task<APIResult> GetUserInfo()
     {
         try
         {
@@ -239,7 +236,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                     {
                         Name = nameof(OAuth2User.Id),
                         CaseSensitive = false,
-                        Condition = Abstractions.Providers.Database.AttributeCondition.EqualsTo,
+                        Condition = Abstractions.Providers.Database.AttributeCondition.Equal,
                         Value = identityId
                     }
                 };

@@ -1,6 +1,6 @@
 /*
  * Validates OAuth2 authorization requests and the plugin's JWT signing settings, reports uninstall
- * as successful, and updates scope records. ValidateRequest runs its checks in a fixed order and
+ * as successful, and updates scope records. ParamsValidation runs its checks in a fixed order and
  * returns at the first failure: client id, client lookup, redirect URI against the client's
  * registered list, scopes against the catalogue, PKCE parameters for code flows, then response
  * types. Client and scope data live in database collections reached through the inherited record
@@ -15,7 +15,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Identity;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.OAuth2;
 using TalteRex.Plugin.OAuth2.OAuthLink.Enums;
@@ -25,12 +24,10 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
-using TalteRex.Abstractions.Core.Organizations;
-using TalteRex.Abstractions.Platform;
 
 namespace TalteRex.Plugin.OAuth2.OAuthLink;
 
-public partial class OAuthLinkPlugin() : TalteRexPluginBase(), IOAuth2ProviderPlugin
+public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 {
 
     #region Installation
@@ -39,7 +36,7 @@ public partial class OAuthLinkPlugin() : TalteRexPluginBase(), IOAuth2ProviderPl
     /// Both settings are optional. An absent or blank issuer or key skips its checks, so only a
     /// value that is actually provided can fail validation.
     /// </summary>
-    public override async Task<APIResult> ValidatePluginConfigurations(Dictionary<string, object>? configs)
+    public async Task<APIResult> ValidatePluginConfigurations(Dictionary<string, object>? configs)
     {
         try
         {
@@ -107,7 +104,7 @@ public partial class OAuthLinkPlugin() : TalteRexPluginBase(), IOAuth2ProviderPl
     /// <summary>
     /// Nothing is released here, and the call always reports the component as uninstalled.
     /// </summary>
-    public override async Task<APIResult> ForceUninstall(object? obj)
+    public async Task<APIResult> ForceUninstall(object? obj)
     {
         try
         {
@@ -125,7 +122,7 @@ public partial class OAuthLinkPlugin() : TalteRexPluginBase(), IOAuth2ProviderPl
     /// Returns PARAMS_NOT_VALID carrying the first failing check, or PARAMS_ARE_VALID when every
     /// check passes. Most failures wrap an OAuth2Error built from the request parameters.
     /// </summary>
-    public async Task<APIResult> ValidateRequest(OAuth2AuthorizationRequest parameters)
+    public async Task<APIResult> ParamsValidation(OAuth2AuthorizationRequest parameters)
     {
         var _httpContext = _httpContextAccessor.HttpContext;
 
@@ -144,7 +141,7 @@ public partial class OAuthLinkPlugin() : TalteRexPluginBase(), IOAuth2ProviderPl
                 {
                     Name = "ClientId",
                     CaseSensitive = false,
-                    Condition = AttributeCondition.Equals,
+                    Condition = AttributeCondition.Equal,
                     Value = parameters.client_id,
                 }
             });

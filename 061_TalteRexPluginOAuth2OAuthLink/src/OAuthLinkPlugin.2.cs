@@ -97,7 +97,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
         }
 
         /// <summary>
-        /// Only the DataInstallation phase does any work. The issuer and signing secret are written
+        /// Only the Data phase does any work. The issuer and signing secret are written
         /// only when they are blank, so running install again keeps values an administrator has
         /// already set.
         /// </summary>
@@ -107,7 +107,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             {
                 switch (phase)
                 {
-                    case OBROVIKInstallationPhase.DataInstallation:
+                    case OBROVIKInstallationPhase.Data:
                         // Holds the key names and the default issuer used below. Both values are
                         // read and written under this plugin's GetCode() group.
                         var oauthLinkConfig = OBROVIKConfiguration.Get().Plugin().OAuthlinkPlugin();
@@ -312,7 +312,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             // unchanged.
             APIResult validationResult = await this.ParamsValidation(parameters);
 
-            if (!this.IsParamsValid(validationResult))
+            if (!IsParamsValid(validationResult))
             {
                 return validationResult;
             }

@@ -146,7 +146,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             .Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .ToList<string>();
         string cancelUrl = "";
-        if (this.IsRedirectUriAllowed(parameters.redirect_uri, redirectUrlsList))
+        if (IsRedirectUriAllowed(parameters.redirect_uri, redirectUrlsList))
         {
             cancelUrl = parameters.redirect_uri + (parameters.redirect_uri.Contains('?', StringComparison.Ordinal) ? "&" : "?")
                 + "error=access_denied"
@@ -245,7 +245,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         }
         List<DatabaseQuerySearchItem> searchItems = new()
         {
-            new() { Name = "ClientId", CaseSensitive = false, Condition = AttributeCondition.Equals, Value = clientId },
+            new() { Name = "ClientId", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = clientId },
         };
         APIResult result = await this.GetRecordsActionResult("OBROVIK_PROVIDER_OAUTH2_CLIENTS", searchItems);
         return (result.Data as List<Dictionary<string, object?>>)?.FirstOrDefault();
@@ -366,7 +366,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                 .Split(' ', StringSplitOptions.RemoveEmptyEntries)
                 .ToList<string>();
             if (parameters is not null && !string.IsNullOrEmpty(parameters.redirect_uri)
-                && this.IsRedirectUriAllowed(parameters.redirect_uri, redirectUrlsList))
+                && IsRedirectUriAllowed(parameters.redirect_uri, redirectUrlsList))
             {
                 return parameters.redirect_uri + errorQuery;
             }

@@ -24,16 +24,8 @@ using System.Timers;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 
-using TalteRex.Abstractions.Control;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Core.Base;
-using TalteRex.Abstractions.Core.Base.Route;
-using TalteRex.Abstractions.Core.Helpers;
-using TalteRex.Abstractions.Media;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Database.Helpers;
-using TalteRex.Abstractions.Providers.Json;
 using TalteRex.Abstractions.Providers.OAuth2;
 using TalteRex.Plugin.OAuth2.OAuthLink.Enums;
 using TalteRex.Plugin.OAuth2.OAuthLink.Extensions;
@@ -79,7 +71,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                     {
                         Name = "ClientId",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = clientId,
                     }
                 };
@@ -149,7 +141,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                     {
                         Name = "ClientId",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = client?.ClientId ?? "",
                     }
                 };
@@ -168,7 +160,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                         {
                             Name = conditionItem.Key,
                             Value = conditionItem.Value,
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             CaseSensitive = false,
                         });
                     }
@@ -254,7 +246,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                     {
                         Name = "ClientId",
                         CaseSensitive = false,
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = clientId,
                     }
                 };
@@ -271,7 +263,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                         {
                             Name = conditionItem.Key,
                             Value = conditionItem.Value,
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             CaseSensitive = false,
                         });
                     }

@@ -68,7 +68,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             // Each filter narrows the list left by the one before, so several filters combine as
             // AND.
             foreach (var filter in (filters ?? new List<DatabaseQuerySearchItem>())
-                .Where(f => f.Condition == AttributeCondition.Equality
+                .Where(f => f.Condition == AttributeCondition.Equal
                             && !string.IsNullOrWhiteSpace(f.Name)))
             {
                 // A null filter value is compared as the empty string, so it matches rows where
@@ -211,7 +211,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             {
                 // GetAndRemoveAsync removes the entry as it reads it, so a code can be redeemed
                 // only once, and a request that fails any later check has still used up its code.
-                codeConfig = await _componentContext.Cache.GetAndRemoveAsync<OAuthLinkCodeConfig>(lookupKey!, CacheScope.Application);
+                codeConfig = await _componentContext.Cache.GetAndRemoveAsync<OAuthLinkCodeConfig>(lookupKey!, CacheScope.Global);
                 if (codeConfig != null)
                 {
                     break;
@@ -373,6 +373,11 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
         /// </summary>
         private static string FormatActionSelection(Dictionary<string, List<string>> selection) =>
             string.Join(" ", selection.Select(e => e.Key + "=" + string.Join(",", e.Value)));
+
+        /// <summary>
+        /// A refused consent selection, carrying its message as PARAMS_NOT_VALID.
+        /// </summary>
+        private static APIResult Error(string message) => ErrorCodes.Get().OAuth2().PARAMS_NOT_VALID.GetAPIResult(message);
 
         /// <summary>
         /// Veritabanı sağlayıcısının InsertRecord aksiyonunu çağırır.

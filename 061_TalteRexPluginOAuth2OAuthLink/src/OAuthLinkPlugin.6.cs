@@ -158,7 +158,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             {
                 // Base64 that cannot be decoded ends the request as a client authentication
                 // failure rather than falling back to the form credentials.
-                return ClientAuthenticationFailed();
+                return OAuth2ClientAuthenticationFailedResult();
             }
         }
 
@@ -167,7 +167,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         if (String.IsNullOrWhiteSpace(clientId) || String.IsNullOrWhiteSpace(clientSecret))
         {
             Console.WriteLine($"[OAuth2][client_credentials] REFUSE invalid_client: credentials missing remote={remote}");
-            return ClientAuthenticationFailed();
+            return OAuth2ClientAuthenticationFailedResult();
         }
 
         // Authenticate the client by its client id and secret.
@@ -180,14 +180,14 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             {
                 Name = "ClientId",
                 CaseSensitive = false,
-                Condition = AttributeCondition.EqualTo,
+                Condition = AttributeCondition.Equal,
                 Value = clientId
             },
             new DatabaseQuerySearchItem
             {
                 Name = "ClientSecret",
                 CaseSensitive = true,
-                Condition = AttributeCondition.EqualTo,
+                Condition = AttributeCondition.Equal,
                 Value = clientSecret
             }
         };
@@ -198,7 +198,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         if (rows == null || rows.Count <= 0)
         {
             Console.WriteLine($"[OAuth2][client_credentials] REFUSE invalid_client: client={clientId} remote={remote}");
-            return ClientAuthenticationFailed();
+            return OAuth2ClientAuthenticationFailedResult();
         }
 
         // The client id maps to a dedicated service user which carries its
@@ -294,7 +294,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         // type and the granted scopes.
         Dictionary<string, object> tokenResponse = new Dictionary<string, object>
         {
-            { JWTTokenTypes.AccessToken.ToString(), OAuth2JWTHelper.GenerateAccessToken(serviceUserId, await TokenScopesAsync(scopes), sid, _componentContext) },
+            { JWTTokenTypes.access_token.ToString(), OAuth2JWTHelper.GenerateAccessToken(serviceUserId, await TokenScopesAsync(scopes), sid, _componentContext) },
             { "expires_in", 3600 - 1 },
             { "token_type", "Bearer" },
             { "scope", scopes }

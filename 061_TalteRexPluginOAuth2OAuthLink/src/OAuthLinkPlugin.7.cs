@@ -179,17 +179,17 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
         var response = new Dictionary<string, object>();
         var access_token = OAuth2JWTHelper.GenerateAccessToken(userId, await TokenScopesAsync(scopes, actionSelection), sid, _componentContext, organizationId);
-        response.Add(JWTTokenTypes.Access.ToString(), access_token);
+        response.Add(JWTTokenTypes.access_token.ToString(), access_token);
 
         // The id token is added only when the scopes contain "openid" as a case-insensitive
         // substring.
         if (!string.IsNullOrWhiteSpace(scopes) && scopes.ToLower().Contains("openid"))
         {
             var id_token = await GenerateIDToken(userId, clientId, scopes, _componentContext);
-            response.Add(JWTTokenTypes.Id.ToString(), id_token);
+            response.Add(JWTTokenTypes.id_token.ToString(), id_token);
         }
 
-        response.Add(JWTTokenTypes.Refresh.ToString(), refreshToken);
+        response.Add(JWTTokenTypes.refresh_token.ToString(), refreshToken);
         // expires_in is a fixed 3599 seconds and is not read from the generated token.
         response.Add("expires_in", 3599);
         response.Add("token_type", "Bearer");
@@ -229,13 +229,13 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
         // The type claim is matched with Contains on the claim type, so any claim whose type
         // includes that key text can match.
-        var jwtType = jwt.Claims.FirstOrDefault(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.Type], StringComparison.OrdinalIgnoreCase))?.Value ?? "";
-        if (!string.Equals(jwtType, JWTTokenTypes.Refresh.ToString(), StringComparison.OrdinalIgnoreCase))
+        var jwtType = jwt.Claims.FirstOrDefault(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], StringComparison.OrdinalIgnoreCase))?.Value ?? "";
+        if (!string.Equals(jwtType, JWTTokenTypes.refresh_token.ToString(), StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
 
-        var uid = jwt.Claims.FirstOrDefault(c => c.Type.Contains(JWTClaimTypes.UserID.ToString(), StringComparison.OrdinalIgnoreCase))?.Value ?? "";
+        var uid = jwt.Claims.FirstOrDefault(c => c.Type.Contains(JWTClaimTypes.UserId.ToString(), StringComparison.OrdinalIgnoreCase))?.Value ?? "";
         // Reads the "Sid" claim that BuildRefreshTokenJwt writes, in any casing.
         var sessionId = jwt.Claims.FirstOrDefault(c => string.Equals(c.Type, "Sid", StringComparison.OrdinalIgnoreCase) || string.Equals(c.Type, "sid", StringComparison.OrdinalIgnoreCase))?.Value ?? "";
 
@@ -264,8 +264,8 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     {
         var query = new List<DatabaseQuerySearchItem>()
         {
-            new DatabaseQuerySearchItem() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId },
-            new DatabaseQuerySearchItem() { Name = "SessionId", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = sid }
+            new DatabaseQuerySearchItem() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId },
+            new DatabaseQuerySearchItem() { Name = "SessionId", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = sid }
         };
 
         var tokenResult = await GetRecordsActionResult("OBROVIK_PROVIDER_OAUTH2_SESSIONS", query);
@@ -280,8 +280,8 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     {
         var query = new List<DatabaseQuerySearchItem>()
         {
-            new DatabaseQuerySearchItem() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = userId },
-            new DatabaseQuerySearchItem() { Name = "SessionId", CaseSensitive = false, Condition = AttributeCondition.EqualsTo, Value = sid }
+            new DatabaseQuerySearchItem() { Name = "User", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = userId },
+            new DatabaseQuerySearchItem() { Name = "SessionId", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = sid }
         };
 
         await DeleteRecordsActionResult("OBROVIK_PROVIDER_OAUTH2_SESSIONS", query);
@@ -306,7 +306,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             var (refreshToken, grantedSid) = await IssueRefreshTokenGrant(
                 codeConfig.UserID, codeConfig.Scopes ?? "", codeConfig.ClientID, organizationId, actionSelection);
             sid = grantedSid;
-            response.Add(JWTTokenTypes.Refresh.ToString(), refreshToken);
+            response.Add(JWTTokenTypes.refresh_token.ToString(), refreshToken);
         }
         else
         {
@@ -328,26 +328,26 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             // GenerateRefreshTokenResponse does it.
             if (codeConfig.Scopes.ToLower().Contains("openid"))
             {
-                response.Add(JWTTokenTypes.Access.ToString(), access_token);
-                response.Add(JWTTokenTypes.Id.ToString(), id_token);
+                response.Add(JWTTokenTypes.access_token.ToString(), access_token);
+                response.Add(JWTTokenTypes.id_token.ToString(), id_token);
             }
             else
             {
-                response.Add(JWTTokenTypes.Access.ToString(), access_token);
+                response.Add(JWTTokenTypes.access_token.ToString(), access_token);
             }
         }
         if (codeConfig.ResponseType.ToLower().Contains("token"))
         {
-            if (!response.ContainsKey(JWTTokenTypes.Access.ToString()))
+            if (!response.ContainsKey(JWTTokenTypes.access_token.ToString()))
             {
-                response.Add(JWTTokenTypes.Access.ToString(), access_token);
+                response.Add(JWTTokenTypes.access_token.ToString(), access_token);
             }
         }
         if (codeConfig.ResponseType.ToLower().Contains("id_token"))
         {
-            if (!response.ContainsKey(JWTTokenTypes.Id.ToString()))
+            if (!response.ContainsKey(JWTTokenTypes.id_token.ToString()))
             {
-                response.Add(JWTTokenTypes.Id.ToString(), id_token);
+                response.Add(JWTTokenTypes.id_token.ToString(), id_token);
             }
         }
 
@@ -421,8 +421,8 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     {
         var claims = new List<Claim>()
         {
-            new Claim(JWTClaimTypes.UserID.ToString(), userId.ToString()),
-            new Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.Type], JWTTokenTypes.Refresh.ToString()),
+            new Claim(JWTClaimTypes.UserId.ToString(), userId.ToString()),
+            new Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], JWTTokenTypes.refresh_token.ToString()),
             new Claim("Sid", sid.ToString()),
             new Claim("Scope", scopes ?? "")
         };
@@ -463,7 +463,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                 {
                     // A sign-out failure is only logged, so cookie clearing and session revocation
                     // still run.
-                    await httpContext.SignOutAsync(TalteRexCookie.Browser.ToString());
+                    await httpContext.SignOutAsync(TalteRexCookie.AccessToken.ToString());
                 }
                 catch (Exception exception)
                 {
@@ -513,7 +513,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
         // The same blank value and options are written for the browser cookie and both grant
         // cookies.
-        foreach (var cookieName in new[] { TalteRexCookie.Browser.ToString(), TalteRexCookie.OAuthLink.ToString(), TalteRexCookie.OAuthLinkRefresh.ToString() })
+        foreach (var cookieName in new[] { TalteRexCookie.AccessToken.ToString(), TalteRexCookie.AccessTokenExpiry.ToString(), TalteRexCookie.RefreshToken.ToString() })
         {
             httpContext.Response.Cookies.Append(cookieName, "", options);
         }

@@ -67,8 +67,8 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         // first one that carries a sid is returned.
         string[] cookieNames =
         [
-            TalteRexCookie.OBROVIK_PROVIDER_AUTHENTICATION_OAUTH2_ACCESS_TOKEN.ToString(),
-            TalteRexCookie.OBROVIK_PROVIDER_AUTHENTICATION_AUTH.ToString(),
+            TalteRexCookie.AccessToken.ToString(),
+            TalteRexCookie.RefreshToken.ToString(),
         ];
 
         foreach (string cookieName in cookieNames)
@@ -111,7 +111,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             {
                 Name = "SessionId",
                 CaseSensitive = false,
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = sid,
             },
         ];
@@ -122,7 +122,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             {
                 Name = "User",
                 CaseSensitive = false,
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = userId,
             });
         }
@@ -143,7 +143,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             {
                 Name = "User",
                 CaseSensitive = false,
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = userId,
             },
         ];
@@ -264,7 +264,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
         // Whoever redeems the code must look up this record within ten minutes; the record is
         // global and distributed, so any node can find it.
-        await _componentContext.Cache.SetAsync(OAuthLinkCode, oAuth2CodeConfig, CacheProfile.Distributed, CacheScope.Global, TimeSpan.FromMinutes(10));
+        await _componentContext.Cache.SetAsync(OAuthLinkCode, oAuth2CodeConfig, CacheProfile.Standard, CacheScope.Global, TimeSpan.FromMinutes(10));
 
         string responseUrl = parameters.redirect_uri;
         // Starting from redirect_uri means redirect_uri itself is not appended again; client_id,

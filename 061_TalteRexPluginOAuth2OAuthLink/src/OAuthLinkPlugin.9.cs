@@ -11,7 +11,6 @@
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.OAuth2;
-using TalteRex.Abstractions.Platform.Security;
 using TalteRex.Plugin.OAuth2.OAuthLink.Helpers;
 using TalteRex.Plugin.OAuth2.OAuthLink.Models;
 using Microsoft.AspNetCore.Http;
@@ -19,8 +18,6 @@ using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Net.Http.Headers;
 using Microsoft.AspNetCore.Mvc;
 using TalteRex.Abstractions.Providers.Authentication;
-using TalteRex.Abstractions.Platform.Diagnostics;
-using TalteRex.Abstractions.Platform.Text;
 using System.IdentityModel.Tokens.Jwt;
 using System.Security.Claims;
 using System.Text.Json;
@@ -234,14 +231,14 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             if (jwtSecurityToken?.Claims != null
                 && jwtSecurityToken.Claims.Any(c => c.Type.Contains(JWTClaimTypes.UserId.ToString()))
                 && jwtSecurityToken.Claims.Any(c =>
-                       c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])))
+                       c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])))
             {
                 var tokenClaimType = jwtSecurityToken.Claims.First(c =>
-                    c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType])).Value;
-                // The check passes only when the type claim equals JWTTokenTypes.Token and the
+                    c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType])).Value;
+                // The check passes only when the type claim equals JWTTokenTypes.request_token and the
                 // user-id claim equals the Guid's string form, ignoring case.
                 return !string.IsNullOrWhiteSpace(tokenClaimType)
-                       && tokenClaimType == JWTTokenTypes.Token.ToString()
+                       && tokenClaimType == JWTTokenTypes.request_token.ToString()
                        && string.Equals(
                            userId.ToString(),
                            jwtSecurityToken.Claims.First(c => c.Type.Contains(JWTClaimTypes.UserId.ToString()))

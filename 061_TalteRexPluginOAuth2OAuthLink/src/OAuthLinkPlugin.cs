@@ -14,7 +14,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Entities;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Microsoft.IdentityModel.Tokens;
@@ -91,8 +90,8 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 		{
 			APIResult result = new APIResult();
 
-			result.IsSuccess = true;
-			result.SuccessCode = SuccessCodes.Get().COMPONENT_TEST_PASSED.CoreExtensions().SuccessCode;
+			result.Success = true;
+			result.SuccessCode = SuccessCodes.Get().Core().CONFIGURATION_VALIDATION_SUCCESS.Code;
 
 			return result;
 		}
@@ -149,7 +148,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 
 				// An existing secret is kept, so resaving without one does not rotate it. A new
 				// one comes from GenerateRandomSecret(32) only when nothing is stored.
-				jwtTokenSecretKeyValue = string.IsNullOrWhiteSpace(jwtTokenSecretKeyValue) ? this.GenerateRandomSecret(32) : jwtTokenSecretKeyValue;
+				jwtTokenSecretKeyValue = string.IsNullOrWhiteSpace(jwtTokenSecretKeyValue) ? GenerateRandomSecret(32) : jwtTokenSecretKeyValue;
 			}
 
 			this._componentContext.Config.SetSecret(this.GetCode(), jwtTokenSecretKeyKey, jwtTokenSecretKeyValue).ConfigureAwait(false).GetAwaiter().GetResult();
@@ -204,7 +203,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 
 			// The logo is replaced both when empty and when IsLegacyDefaultLogo matches the stored
 			// value, so an outdated default gets upgraded.
-			if (string.IsNullOrWhiteSpace(logo) || this.IsLegacyDefaultLogo(logo))
+			if (string.IsNullOrWhiteSpace(logo) || IsLegacyDefaultLogo(logo))
 			{
 				// Built-in default logo as an inline PNG data URI, usable directly as an image
 				// source.

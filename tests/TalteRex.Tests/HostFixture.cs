@@ -21,11 +21,28 @@ public sealed class HostFixture : IAsyncLifetime
     private Process _host;
     private readonly List<string> _log = [];
 
+    public const string RootEmail = "root@example.com";
+    public const string RootPassword = "Root#Password1";
+
+    /// <summary>The settings the workspace setup gives the components (ConfigureComponents), by parameter name.</summary>
+    public static readonly Dictionary<string, object> SetupConfigs = new()
+    {
+        ["OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_JWT_TOKEN_ISSUER"] = "talterex-tests",
+        ["OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_JWT_TOKEN_SECRET_KEY"] = "tests-signing-key-0123456789abcdef0123456789abcdef",
+        ["OBROVIK_PLUGIN_LOGGER_DATABASE_DEFAULT_LOG_LEVEL"] = "information",
+        ["OBROVIK_PLUGIN_LOGGER_FILE_DEFAULT_LOG_LEVEL"] = "information",
+        ["OBROVIK_PLUGIN_LOGGER_CONSOLE_DEFAULT_LOG_LEVEL"] = "warning",
+    };
+
     public string RepositoryRoot { get; } = FindRepositoryRoot();
     public string DataRoot { get; } = Path.Combine(Path.GetTempPath(), "talterex-tests-" + Guid.NewGuid().ToString("N"));
     public string ConnectionString { get; } = Environment.GetEnvironmentVariable("TALTEREX_TEST_CONNECTION_STRING")
         ?? $"Host=localhost;Port=5432;Database={DatabaseName};Username=talterex;Password=talterex";
     public Uri BaseAddress { get; private set; }
+
+    /// <summary>The root user's cookie header value ("AccessToken=..."), signed in after setup.</summary>
+    public string RootCookie { get; private set; }
+    public string RootUserId { get; private set; }
     public HttpClient Client { get; private set; }
 
     public string Log
@@ -75,18 +92,48 @@ public sealed class HostFixture : IAsyncLifetime
             {
             }
         }
+
+        // Workspace setup as a client drives it, then the root login.
+        await Expect("OBROVIK_CORE_CONFIGURE_COMPONENTS", new { Configs = SetupConfigs });
+        var initialized = await Expect("OBROVIK_CORE_INITIALIZE", new { Username = "root", Fullname = "Root User", Email = RootEmail, Password = RootPassword });
+        RootUserId = initialized.GetProperty("Data").GetProperty("Id").GetString();
+        RootCookie = await Login(RootEmail, RootPassword);
     }
 
-    /// <summary>POST /core/RunAction as the caller the cookie or token header names (anonymous without one).</summary>
-    public async Task<JsonElement> RunAction(string action, object data = null, string accessToken = null)
+    /// <summary>Signs in and answers the cookie header value the host reads the caller from.</summary>
+    public async Task<string> Login(string email, string password)
+    {
+        using var response = await Client.PostAsJsonAsync("core/RunAction",
+            new { Action = "OBROVIK_PROVIDER_AUTHENTICATION_LOGIN", Data = new { Email = email, Password = password } });
+        string cookie = response.Headers.TryGetValues("Set-Cookie", out var values)
+            ? values.Select(v => v.Split(';')[0]).FirstOrDefault(v => v.StartsWith("AccessToken="))
+            : null;
+        return cookie ?? throw new InvalidOperationException("Login failed: " + await response.Content.ReadAsStringAsync());
+    }
+
+    private async Task<JsonElement> Expect(string action, object data)
+    {
+        var result = await RunAction(action, data);
+        if (!result.GetProperty("Success").GetBoolean())
+        {
+            throw new InvalidOperationException(action + ": " + result + "\n" + Log);
+        }
+        return result;
+    }
+
+    /// <summary>POST /core/RunAction as root.</summary>
+    public Task<JsonElement> RunAsRoot(string action, object data = null) => RunAction(action, data, RootCookie);
+
+    /// <summary>POST /core/RunAction as the caller the cookie names (anonymous without one).</summary>
+    public async Task<JsonElement> RunAction(string action, object data = null, string cookie = null)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "core/RunAction")
         {
             Content = JsonContent.Create(new { Action = action, Data = data }),
         };
-        if (accessToken != null)
+        if (cookie != null)
         {
-            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+            request.Headers.Add("Cookie", cookie);
         }
         using var response = await Client.SendAsync(request);
         return await response.Content.ReadFromJsonAsync<JsonElement>();

@@ -1,8 +1,8 @@
 /*
  * Issues and checks the identity plugin's HMAC-SHA256 signed tokens: access, refresh,
  * verification, password-reset, change-email and MFA challenge tokens. Every token carries its kind
- * in the claim named by TalteRexJWTClaims (Typ) and a lifetime counted from the time the caller
- * passes. The issuer and signing key come from the plugin's configuration; a blank value is
+ * in the claim named by TalteRexJWTClaims (Typ); a refresh token expires with its session row, the
+ * others a fixed lifetime after the time the caller passes. The issuer and signing key come from the plugin's configuration; a blank value is
  * generated once and stored, so tokens stay valid across restarts. The readers (GetUserId,
  * GetSid, GetTokenType, IsJWTExpired) only decode a token; IsJWTValid is the signature check.
  */
@@ -24,7 +24,6 @@ public static class JWT
     private const string RolesKey = "OBROVIK_PROVIDER_AUTHENTICATION_ROLES";
 
     private static readonly TimeSpan AccessLifetime = TimeSpan.FromMinutes(30);
-    private static readonly TimeSpan RefreshLifetime = TimeSpan.FromDays(7);
     private static readonly TimeSpan VerifyLifetime = TimeSpan.FromDays(1);
     private static readonly TimeSpan ForgotPasswordLifetime = TimeSpan.FromMinutes(60);
     private static readonly TimeSpan ChangeEmailLifetime = TimeSpan.FromMinutes(60);
@@ -70,9 +69,9 @@ public static class JWT
     public static string GenerateAccessJWT(Dictionary<string, object> jwtData, Guid sid, IComponentContext componentContext)
         => GenerateToken(GenerateAccessJWTClaims(jwtData, sid), DateTime.UtcNow.Add(AccessLifetime), componentContext);
 
-    /// <summary>The refresh token names the user, the session and the organization; it expires
-    /// RefreshLifetime after issuedOn.</summary>
-    public static string GenerateRefreshJWT(Dictionary<string, object> jwtData, Guid sid, DateTime issuedOn, IComponentContext componentContext)
+    /// <summary>The refresh token names the user, the session and the organization; it expires when
+    /// its stored session row does.</summary>
+    public static string GenerateRefreshJWT(Dictionary<string, object> jwtData, Guid sid, DateTime expiresOn, IComponentContext componentContext)
     {
         string userId = UserIdOf(jwtData);
         var claims = new List<Claim>
@@ -86,7 +85,7 @@ public static class JWT
         {
             claims.Add(new Claim(JWTClaimTypes.OrganizationId.ToString(), organization.ToString()!));
         }
-        return GenerateToken(claims, issuedOn.Add(RefreshLifetime), componentContext);
+        return GenerateToken(claims, expiresOn, componentContext);
     }
 
     /// <summary>The verification token names the user as its audience and carries the unique

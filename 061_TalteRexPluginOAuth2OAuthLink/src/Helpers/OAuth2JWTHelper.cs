@@ -34,27 +34,27 @@ public static class OAuth2JWTHelper
         AccessJWTExpirationTime = new JWTExpirationTime
         {
             Value = 30,
-            TimeType = JWTExpirationTimeTypes.minutes
+            TimeType = JWTExpirationTimeTypes.Minutes
         },
         RefreshJWTExpirationTime = new JWTExpirationTime
         {
             Value = 7,
-            TimeType = JWTExpirationTimeTypes.days
+            TimeType = JWTExpirationTimeTypes.Days
         },
         VerifyJWTExpirationTime = new JWTExpirationTime
         {
             Value = 30,
-            TimeType = JWTExpirationTimeTypes.minutes
+            TimeType = JWTExpirationTimeTypes.Minutes
         },
         ForgotPasswordJWTExpirationTime = new JWTExpirationTime
         {
             Value = 60,
-            TimeType = JWTExpirationTimeTypes.minutes
+            TimeType = JWTExpirationTimeTypes.Minutes
         },
         ChangeEmailJWTExpirationTime = new JWTExpirationTime
         {
             Value = 60,
-            TimeType = JWTExpirationTimeTypes.minutes
+            TimeType = JWTExpirationTimeTypes.Minutes
         },
         AccessJWTClaims =
         [
@@ -62,13 +62,13 @@ public static class OAuth2JWTHelper
             {
                 Collection = "Users",
                 Attribute = "Username",
-                ClaimType = JWTClaimTypes.Username
+                ClaimType = JWTClaimTypes.Name
             },
             new JWTClaim
             {
                 Collection = "Users",
                 Attribute = "Fullname",
-                ClaimType = JWTClaimTypes.Fullname
+                ClaimType = JWTClaimTypes.Name
             },
             new JWTClaim
             {
@@ -87,7 +87,7 @@ public static class OAuth2JWTHelper
                 Collection = "Roles",
                 Attribute = "Id",
                 ClaimType = JWTClaimTypes.Role,
-                IncludeAs = JWTClaimIncludeTypes.Array
+                IncludeAs = JWTClaimIncludeTypes.MultipleValues
             }
         ],
         RefreshJWTClaims =
@@ -158,12 +158,12 @@ public static class OAuth2JWTHelper
         {
             nDateTime = jwtExpirationTime.TimeType switch
             {
-                JWTExpirationTimeTypes.seconds => nDateTime.AddSeconds(jwtExpirationTime.Value),
-                JWTExpirationTimeTypes.minutes => nDateTime.AddMinutes(jwtExpirationTime.Value),
-                JWTExpirationTimeTypes.hours => nDateTime.AddHours(jwtExpirationTime.Value),
-                JWTExpirationTimeTypes.days => nDateTime.AddDays(jwtExpirationTime.Value),
-                JWTExpirationTimeTypes.months => nDateTime.AddMonths((int)jwtExpirationTime.Value),
-                JWTExpirationTimeTypes.years => nDateTime.AddYears((int)jwtExpirationTime.Value),
+                JWTExpirationTimeTypes.Seconds => nDateTime.AddSeconds(jwtExpirationTime.Value),
+                JWTExpirationTimeTypes.Minutes => nDateTime.AddMinutes(jwtExpirationTime.Value),
+                JWTExpirationTimeTypes.Hours => nDateTime.AddHours(jwtExpirationTime.Value),
+                JWTExpirationTimeTypes.Days => nDateTime.AddDays(jwtExpirationTime.Value),
+                JWTExpirationTimeTypes.Months => nDateTime.AddMonths((int)jwtExpirationTime.Value),
+                JWTExpirationTimeTypes.Years => nDateTime.AddYears((int)jwtExpirationTime.Value),
                 _ => nDateTime.AddHours(jwtExpirationTime.Value),
             };
         }
@@ -406,7 +406,7 @@ public static class OAuth2JWTHelper
 
         // Marks the token as an access token, so GetTokenTypeFromToken can tell it apart from a
         // request token signed with the same key.
-        claims.Add(new System.Security.Claims.Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.JWTType], JWTTokenTypes.Access.ToString()));
+        claims.Add(new System.Security.Claims.Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], JWTTokenTypes.access_token.ToString()));
 
         AddOrganizationClaim(claims, organizationId);
 
@@ -462,7 +462,7 @@ public static class OAuth2JWTHelper
             new System.Security.Claims.Claim(JWTClaimTypes.Id.ToString(), userId.ToString())
         ];
 
-        claims.Add(new System.Security.Claims.Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.JWTType], JWTTokenTypes.Request.ToString()));
+        claims.Add(new System.Security.Claims.Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], JWTTokenTypes.request_token.ToString()));
 
         DateTime tokenExpirationTime = DateTime.UtcNow;
         // Request tokens expire 5 minutes after they are issued.
@@ -586,7 +586,7 @@ public static class OAuth2JWTHelper
             // and returns its value, such as the Access or Request text written when the token was
             // issued. Without such a claim the result is an empty string.
             System.Security.Claims.Claim? tokenTypeClaim = GetClaimsFromToken(token)
-                .FirstOrDefault(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.JWTType], StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(c => c.Type.Contains(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], StringComparison.OrdinalIgnoreCase));
 
             return tokenTypeClaim?.Value ?? "";
         }

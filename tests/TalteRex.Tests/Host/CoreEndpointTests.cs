@@ -51,10 +51,15 @@ public class CoreEndpointTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Swagger_document_is_hidden_from_a_caller_who_is_not_root()
+    public async Task Swagger_document_is_served_to_root_and_hidden_from_anyone_else()
     {
-        var response = await host.Client.GetAsync("swagger/v4/swagger.json");
+        var anonymous = await host.Client.GetAsync("swagger/v4/swagger.json");
+        using var asRoot = new HttpRequestMessage(HttpMethod.Get, "swagger/v4/swagger.json");
+        asRoot.Headers.Add("Cookie", host.RootCookie);
+        var root = await host.Client.SendAsync(asRoot);
 
-        Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, anonymous.StatusCode);
+        Assert.Equal(HttpStatusCode.OK, root.StatusCode);
+        Assert.Contains("\"openapi\"", await root.Content.ReadAsStringAsync());
     }
 }
