@@ -26,8 +26,8 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
     private const string SystemAdministratorRoleName = "System Administrator";
     private const string InstanceRoleScope = "Instance";
 
-    /// <summary>The identity provider name of a password account.</summary>
-    private const string LocalIdentityProvider = "local";
+    /// <summary>The identity provider name the provider records for a password account.</summary>
+    private const string LocalIdentityProvider = "dorravel";
     private const string MfaSecretEncryptionKeyName = "OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_MFA_SECRET";
 
     // Organization invitations.

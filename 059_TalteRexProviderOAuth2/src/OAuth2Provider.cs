@@ -20,6 +20,7 @@ using TalteRex.Abstractions.Providers.OAuth2;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Provider.OAuth2.Extensions;
+using TalteRex.Provider.OAuth2.Constants;
 using Microsoft.AspNetCore.Http;
 
 namespace TalteRex.Provider.OAuth2
@@ -227,7 +228,7 @@ namespace TalteRex.Provider.OAuth2
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
 
-                else if (phase == OBROVIKInstallationPhase.InstallSchema)
+                else if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     // Each definition file is read through the injected context, but the action is
                     // run through the componentContext argument. The first failing result is
@@ -256,7 +257,7 @@ namespace TalteRex.Provider.OAuth2
                     return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
                 }
 
-                else if (phase == OBROVIKInstallationPhase.InstallData)
+                else if (phase == OBROVIKInstallationPhase.Data)
                 {
                     // The same definition files are sent again, this time to register collection
                     // information rather than to create storage. This phase assumes InstallSchema
@@ -385,7 +386,8 @@ namespace TalteRex.Provider.OAuth2
 
                 if (!hasActionList)
                 {
-                    // The column is added as an array type, with no default value given for
+                    // The column is added as a long text column, holding the space separated
+                    // action names, with no default value given for
                     // existing scope rows.
                     var addResult = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                     {
@@ -396,7 +398,7 @@ namespace TalteRex.Provider.OAuth2
                             AttributeInfo = new AttributeInfo
                             {
                                 Name = actionListAttribute,
-                                Datatype = AttributeDataType.Array
+                                Datatype = AttributeDataType.LongText
                             }
                         }
                     });
@@ -446,12 +448,12 @@ namespace TalteRex.Provider.OAuth2
 
                 var code = this.GetCode();
 
-                if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
 
-                else if (phase == OBROVIKUnInstallationPhase.UnInstallData)
+                else if (phase == OBROVIKUnInstallationPhase.Data)
                 {
                     // Information is deleted under this provider's code. A failure on, say, the
                     // scopes entry leaves the forms and sessions entries in place.
@@ -478,7 +480,7 @@ namespace TalteRex.Provider.OAuth2
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
 
-                else if (phase == OBROVIKUnInstallationPhase.UnInstallSchema)
+                else if (phase == OBROVIKUnInstallationPhase.Schema)
                 {
                     // The schema phase deletes the collections in the same order. It does not
                     // check whether the data phase ran before it.
@@ -932,10 +934,10 @@ namespace TalteRex.Provider.OAuth2
             // A token that carries no type claim is accepted. A token whose type claim is present
             // must equal "Access", ignoring case, which stops refresh and other token types from
             // signing in a user.
-            var tokenTypeClaim = jwtToken.Claims.FirstOrDefault(c => c.Type.Equals(TalteRexJWTClaims.Claims[JWTClaimTypes.TokenType], StringComparison.OrdinalIgnoreCase))?.Value;
+            var tokenTypeClaim = jwtToken.Claims.FirstOrDefault(c => c.Type.Equals(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], StringComparison.OrdinalIgnoreCase))?.Value;
             if (!string.IsNullOrWhiteSpace(tokenTypeClaim))
             {
-                if (!string.Equals(tokenTypeClaim, nameof(JWTTokenTypes.Access), StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(tokenTypeClaim, nameof(JWTTokenTypes.access_token), StringComparison.OrdinalIgnoreCase))
                 {
                     Console.WriteLine($"[OAuth2][AttachBearerPrincipal] SKIP — token type '{tokenTypeClaim}' is not access_token");
                     return SuccessCodes.Get().Core().ACTION_OPEN.GetAPIResult();

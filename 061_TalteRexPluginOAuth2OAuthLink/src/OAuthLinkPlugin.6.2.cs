@@ -10,8 +10,6 @@ using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Email;
 using TalteRex.Abstractions.Providers.OAuth2;
-using TalteRex.Abstractions.Providers.OAuth2.OAuth.Helpers;
-using TalteRex.Abstractions.Providers.OAuth2.OAuth.Helpers.Constraints;
 using TalteRex.Plugin.OAuth2.OAuthLink.Helpers;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
@@ -23,6 +21,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 {
     public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     {
+#if false // repeat: the build takes the members above GenerateIDToken from OAuthLinkPlugin.8.cs and .9.cs
         /// <summary>
         /// Returns scopes allowed for the authenticated user (PBAC filtering for OAuth).
         /// Client requests scope list via Get-OAuth-Authorization; we filter by action authorization.
@@ -354,6 +353,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             }
         }
 
+#endif
         private async Task<string> GenerateIDToken(Guid userId, string client_id, string scope, IComponentContext componentContext)
         {
             var claims = new List<Claim>
@@ -361,7 +361,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                 new Claim(JWTClaimTypes.Sub.ToString(), userId.ToString()),
                 new Claim("Iat", Int64.Parse(DateTime.UtcNow.ToString("yyyyMMddHHmmss")).ToString()),
                 new Claim("Azp", client_id),
-                new Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.ComponentContextTokenType], JWTTokenTypes.IDToken.ToString()),
+                new Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], JWTTokenTypes.id_token.ToString()),
             };
 
             if (!string.IsNullOrWhiteSpace(scope))
@@ -432,6 +432,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             return OAuth2JWTHelper.GenerateToken(claims, tokenExpiryDate, componentContext);
         }
 
+#if false // repeat: the build takes GetUserRoleNames and IsLegacyDefaultLogo from OAuthLinkPlugin.9.cs
         private async Task<List<string>> GetUserRoleNames(Guid userId)
         {
             if (_componentContext.Environment.IsRoot(userId))
@@ -492,5 +493,6 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             return !string.IsNullOrWhiteSpace(logo) &&
                    logo.Contains("EUgAAAEAAAABACAY", StringComparison.Ordinal);
         }
+#endif
     }
 }

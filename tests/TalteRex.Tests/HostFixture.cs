@@ -129,7 +129,8 @@ public sealed class HostFixture : IAsyncLifetime
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "core/RunAction")
         {
-            Content = JsonContent.Create(new { Action = action, Data = data }),
+            // Property names as declared (PascalCase), as the host writes them.
+            Content = JsonContent.Create(new { Action = action, Data = data }, options: new JsonSerializerOptions()),
         };
         if (cookie != null)
         {

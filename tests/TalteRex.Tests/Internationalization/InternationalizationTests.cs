@@ -13,9 +13,9 @@ public class InternationalizationTests(HostFixture host)
     {
         string suffix = Guid.NewGuid().ToString("N")[..6];
         string locale = "tt-" + suffix;
-        Guid localeId = await Inserted("INSERT_LOCALE", new { Data = new { Locale = locale, Name = "Test" } });
-        Guid languageId = await Inserted("INSERT_LANGUAGE", new { Data = new { Code = "tt" + suffix, Name = "Test language" } });
-        Guid currencyId = await Inserted("INSERT_CURRENCY", new { Data = new { Code = "T" + suffix, Name = "Test money" } });
+        Guid localeId = await Inserted("INSERT_LOCALE", new { Data = Fields(("Locale", locale), ("Name", "Test")) });
+        Guid languageId = await Inserted("INSERT_LANGUAGE", new { Data = Fields(("Code", "tt" + suffix), ("Name", "Test language")) });
+        Guid currencyId = await Inserted("INSERT_CURRENCY", new { Data = Fields(("Code", "T" + suffix), ("Name", "Test money")) });
         string label = "label-" + suffix;
         Guid i18nId = await Inserted("ADD_I18N", new { Label = label });
 
@@ -30,11 +30,11 @@ public class InternationalizationTests(HostFixture host)
         Assert.Equal("Hi", (await Translations(locale)).GetProperty(label).GetString());
 
         // A locale that is not stored falls back to the default locale of the language it starts with.
-        await Succeeds("UPDATE_LANGUAGE", new { Id = languageId, Data = new { DefaultLocale = localeId } });
+        await Succeeds("UPDATE_LANGUAGE", new { Id = languageId, Data = Fields(("DefaultLocale", localeId)) });
         var userLocale = await host.RunAction(Prefix + "GET_USER_LOCALE", new { Locale = "tt" + suffix + "-ZZ" });
         Assert.Equal(locale, userLocale.GetProperty("Data").GetProperty("Locale").GetString());
-        await Succeeds("UPDATE_CURRENCY", new { Id = currencyId, Data = new { Name = "Renamed money" } });
-        await Succeeds("UPDATE_LOCALE", new { Id = localeId, Data = new { Name = "Renamed" } });
+        await Succeeds("UPDATE_CURRENCY", new { Id = currencyId, Data = Fields(("Name", "Renamed money")) });
+        await Succeeds("UPDATE_LOCALE", new { Id = localeId, Data = Fields(("Name", "Renamed")) });
         var data = (await host.RunAction(Prefix + "GET_DATA")).GetProperty("Data");
         Assert.Contains(data.GetProperty(Prefix + "CURRENCIES").EnumerateArray(), c => c.GetProperty("Name").GetString() == "Renamed money");
 
@@ -55,6 +55,10 @@ public class InternationalizationTests(HostFixture host)
         var unknown = await host.RunAction(Prefix + "GET_USER_LOCALE", new { Locale = "zz-" + Guid.NewGuid().ToString("N")[..6] });
         Assert.Equal("USER_LOCALE_NOT_LOADED", unknown.GetProperty("ErrorCode").GetString());
     }
+
+    /// <summary>Record fields go to the database by name, so they keep their case (the request body is camel-cased).</summary>
+    private static Dictionary<string, object> Fields(params (string Name, object Value)[] fields) =>
+        fields.ToDictionary(field => field.Name, field => field.Value);
 
     private async Task<Guid> Inserted(string action, object data)
     {

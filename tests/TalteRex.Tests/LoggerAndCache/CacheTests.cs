@@ -15,7 +15,7 @@ public class CacheTests(HostFixture host)
         string prefix = "l1test:" + Guid.NewGuid().ToString("N") + ":";
         foreach (var (key, seconds) in new[] { ("a", 300), ("b", 300), ("short", 1) })
         {
-            var set = await host.RunAction("OBROVIK_PROVIDER_L1_CACHE_SET", new
+            var set = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_SET", new
             {
                 Key = prefix + key,
                 Entry = new { Name = key },
@@ -24,23 +24,23 @@ public class CacheTests(HostFixture host)
             Assert.Equal("CACHE_ENTRY_SET", set.GetProperty("SuccessCode").GetString());
         }
 
-        var hit = await host.RunAction("OBROVIK_PROVIDER_L1_CACHE_GET", new { Key = prefix + "a" });
+        var hit = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_GET", new { Key = prefix + "a" });
         Assert.Equal("CACHE_HIT", hit.GetProperty("SuccessCode").GetString());
         Assert.Equal("a", hit.GetProperty("Data").GetProperty("Name").GetString());
 
-        var keys = await host.RunAction("OBROVIK_PROVIDER_L1_CACHE_LIST_CACHE_KEYS");
+        var keys = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_LIST_CACHE_KEYS");
         Assert.Contains(prefix + "b", keys.GetProperty("Data").EnumerateArray().Select(k => k.GetString()));
-        var stats = (await host.RunAction("OBROVIK_PROVIDER_L1_CACHE_GET_CACHE_STATS")).GetProperty("Data");
+        var stats = (await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_GET_CACHE_STATS")).GetProperty("Data");
         Assert.True(stats.GetProperty("Hits").GetInt64() >= 1);
         Assert.True(stats.GetProperty("KeyCount").GetInt32() >= 2);
 
         await Task.Delay(1500);
-        var expired = await host.RunAction("OBROVIK_PROVIDER_L1_CACHE_GET", new { Key = prefix + "short" });
+        var expired = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_GET", new { Key = prefix + "short" });
         Assert.Equal("CACHE_MISS", expired.GetProperty("ErrorCode").GetString());
 
-        var removed = await host.RunAction("OBROVIK_PROVIDER_L1_CACHE_REMOVE", new { Key = prefix, IsPrefix = true });
+        var removed = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_REMOVE", new { Key = prefix, IsPrefix = true });
         Assert.Equal(2, removed.GetProperty("Data").GetInt32());
-        var gone = await host.RunAction("OBROVIK_PROVIDER_L1_CACHE_GET", new { Key = prefix + "b" });
+        var gone = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_GET", new { Key = prefix + "b" });
         Assert.Equal("CACHE_MISS", gone.GetProperty("ErrorCode").GetString());
     }
 
@@ -52,34 +52,34 @@ public class CacheTests(HostFixture host)
         await L2Set(prefix + "short", "short value", Absolute, 1);
         await L2Set(prefix + "slide", "slide value", Sliding, 1);
 
-        var hit = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "kept" });
+        var hit = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "kept" });
         Assert.Equal("kept value", hit.GetProperty("Data").GetString());
-        var renewed = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "slide", SlidingRefresh = TimeSpan.FromSeconds(30) });
+        var renewed = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "slide", SlidingRefresh = TimeSpan.FromSeconds(30) });
         Assert.Equal("CACHE_HIT", renewed.GetProperty("SuccessCode").GetString());
 
         await Task.Delay(1500);
-        var expired = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "short" });
+        var expired = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "short" });
         Assert.Equal("CACHE_MISS", expired.GetProperty("ErrorCode").GetString());
-        var slid = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "slide" });
+        var slid = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "slide" });
         Assert.Equal("slide value", slid.GetProperty("Data").GetString());
 
-        await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_INCREMENT", new { Key = prefix + "count", By = 5 });
-        var incremented = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_INCREMENT", new { Key = prefix + "count" });
+        await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_INCREMENT", new { Key = prefix + "count", By = 5 });
+        var incremented = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_INCREMENT", new { Key = prefix + "count" });
         Assert.Equal(6, incremented.GetProperty("Data").GetInt64());
-        var taken = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET_AND_DELETE", new { Key = prefix + "count" });
+        var taken = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET_AND_DELETE", new { Key = prefix + "count" });
         Assert.Equal("6", taken.GetProperty("Data").GetString());
-        var takenAgain = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET_AND_DELETE", new { Key = prefix + "count" });
+        var takenAgain = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET_AND_DELETE", new { Key = prefix + "count" });
         Assert.Equal("CACHE_MISS", takenAgain.GetProperty("ErrorCode").GetString());
 
-        var keys = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_LIST_CACHE_KEYS");
+        var keys = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_LIST_CACHE_KEYS");
         Assert.Contains(prefix + "kept", keys.GetProperty("Data").EnumerateArray().Select(k => k.GetString()));
-        var stats = (await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET_CACHE_STATS")).GetProperty("Data");
+        var stats = (await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET_CACHE_STATS")).GetProperty("Data");
         Assert.True(stats.GetProperty("IsConnected").GetBoolean());
         Assert.True(stats.GetProperty("Misses").GetInt64() >= 2);
 
-        var removed = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_REMOVE", new { Key = prefix, IsPrefix = true });
+        var removed = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_REMOVE", new { Key = prefix, IsPrefix = true });
         Assert.Equal(2, removed.GetProperty("Data").GetInt64());
-        var gone = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "kept" });
+        var gone = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_GET", new { Key = prefix + "kept" });
         Assert.Equal("CACHE_MISS", gone.GetProperty("ErrorCode").GetString());
     }
 
@@ -88,14 +88,14 @@ public class CacheTests(HostFixture host)
     {
         foreach (string action in new[] { "OBROVIK_PROVIDER_L1_CACHE_SET", "OBROVIK_PROVIDER_L2_CACHE_INCREMENT" })
         {
-            JsonElement refused = await host.RunAction(action, new { Key = " " });
+            JsonElement refused = await host.RunAsRoot(action, new { Key = " " });
             Assert.Equal("PLEASE_PROVIDE_CACHE_KEY", refused.GetProperty("ErrorCode").GetString());
         }
     }
 
     private async Task L2Set(string key, string value, int type, int seconds)
     {
-        var set = await host.RunAction("OBROVIK_PROVIDER_L2_CACHE_SET", new
+        var set = await host.RunAsRoot("OBROVIK_PROVIDER_L2_CACHE_SET", new
         {
             Key = key,
             Value = value,

@@ -17,17 +17,17 @@ public class LoggerTests(HostFixture host)
     {
         string marker = await LoggedRequest();
 
-        JsonElement logs = await Eventually(() => host.RunAction("OBROVIK_PLUGIN_LOGGER_DATABASE_GET_LOGS", new { FilterText = marker, Page = 1, PageSize = 10 }));
+        JsonElement logs = await Eventually(() => host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_DATABASE_GET_LOGS", new { FilterText = marker, Page = 1, PageSize = 10 }));
         var entries = logs.GetProperty("Data").EnumerateArray().ToList();
         Assert.All(entries, e => Assert.Equal("INFORMATION", e.GetProperty("Level").GetString()));
         var ids = entries.Select(e => e.GetProperty("Id").GetString()).ToList();
 
-        var one = await host.RunAction("OBROVIK_PLUGIN_LOGGER_DATABASE_DELETE_LOG", new { Id = ids[0] });
+        var one = await host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_DATABASE_DELETE_LOG", new { Id = ids[0] });
         Assert.True(one.GetProperty("Success").GetBoolean(), one.ToString());
-        var rest = await host.RunAction("OBROVIK_PLUGIN_LOGGER_DATABASE_DELETE_LOGS_BY_IDS", new { Ids = ids.Skip(1) });
+        var rest = await host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_DATABASE_DELETE_LOGS_BY_IDS", new { Ids = ids.Skip(1) });
         Assert.True(rest.GetProperty("Success").GetBoolean(), rest.ToString());
 
-        var after = await host.RunAction("OBROVIK_PLUGIN_LOGGER_DATABASE_GET_LOGS", new { FilterText = marker });
+        var after = await host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_DATABASE_GET_LOGS", new { FilterText = marker });
         Assert.Equal("DATA_NOT_FOUND", after.GetProperty("ErrorCode").GetString());
     }
 
@@ -39,7 +39,7 @@ public class LoggerTests(HostFixture host)
         string fileName = null;
         await Eventually(async () =>
         {
-            var files = await host.RunAction("OBROVIK_PLUGIN_LOGGER_FILE_GET_LOG_FILES", new { });
+            var files = await host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_FILE_GET_LOG_FILES", new { });
             if (!files.GetProperty("Success").GetBoolean()) return default;
             foreach (var file in files.GetProperty("Data").EnumerateArray())
             {
@@ -51,11 +51,11 @@ public class LoggerTests(HostFixture host)
         });
         Assert.Matches(@"^log_\w+\.log$", fileName);
 
-        var deleted = await host.RunAction("OBROVIK_PLUGIN_LOGGER_FILE_DELETE_LOG_FILE", new { FileName = fileName });
+        var deleted = await host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_FILE_DELETE_LOG_FILE", new { FileName = fileName });
         Assert.True(deleted.GetProperty("Success").GetBoolean(), deleted.ToString());
         Assert.DoesNotContain(marker, await Content(fileName, marker));
 
-        var outside = await host.RunAction("OBROVIK_PLUGIN_LOGGER_FILE_GET_LOG_FILE_CONTENT", new { FileName = "../manifest.json" });
+        var outside = await host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_FILE_GET_LOG_FILE_CONTENT", new { FileName = "../manifest.json" });
         Assert.Equal("INVALID_CONFIGURATION", outside.GetProperty("ErrorCode").GetString());
     }
 
@@ -63,7 +63,7 @@ public class LoggerTests(HostFixture host)
     public async Task Console_log_prints_entries_at_or_above_its_level_only()
     {
         string marker = await LoggedRequest();
-        await Eventually(() => host.RunAction("OBROVIK_PLUGIN_LOGGER_DATABASE_GET_LOGS", new { FilterText = marker }));
+        await Eventually(() => host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_DATABASE_GET_LOGS", new { FilterText = marker }));
 
         // The console logger's own line form is "[timestamp] Level Category: message".
         Assert.DoesNotContain(host.Log.Split('\n'), line => line.Contains("] Information Microsoft.AspNetCore.Hosting.Diagnostics: ") && line.Contains(marker));
@@ -79,7 +79,7 @@ public class LoggerTests(HostFixture host)
 
     private async Task<string> Content(string fileName, string filterText)
     {
-        var result = await host.RunAction("OBROVIK_PLUGIN_LOGGER_FILE_GET_LOG_FILE_CONTENT", new { FileName = fileName, FilterText = filterText });
+        var result = await host.RunAsRoot("OBROVIK_PLUGIN_LOGGER_FILE_GET_LOG_FILE_CONTENT", new { FileName = fileName, FilterText = filterText });
         return result.GetProperty("Success").GetBoolean() ? result.GetProperty("Data").GetProperty("Content").GetString() : "";
     }
 
