@@ -525,7 +525,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 // still returned, just without cookies.
                 if (isAppendAuthCookies && httpContext is not null)
                 {
-                    // Signs in under the scheme named by AccessTokenCookie, with claims built from
+                    // Signs in under the scheme named by AccessToken, with claims built from
                     // jwtData and sessionSid. The sign-in persists until the 30-minute access
                     // expiry.
                     await httpContext.SignInAsync(
@@ -574,7 +574,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 if (Guid.TryParse(result.TryGetValue("Id", out object signedInUserIdObj)
                     ? signedInUserIdObj?.ToString() : null, out Guid signedInUserId))
                 {
-                    // CheckAndRecordDeviceAsync runs for every user whose Id is a Guid. The auth
+                    // TrackKnownDeviceAsync runs for every user whose Id is a Guid. The auth
                     // event and the email follow only when it reports a new device.
                     if (await TrackKnownDeviceAsync(httpContext, signedInUserId))
                     {

@@ -1,11 +1,10 @@
 /*
  * The identity plugin's root: its code and provider, the services it is built with, the
- * constants and small helpers the other parts share, the sign-in schemes that turn the session
- * cookie and access token it issues into the request's user, and the session actions ResumeLastSession,
+ * constants and small helpers the other parts share, the cookie sign-in scheme that turns the
+ * session cookie it issues into the request's user, and the session actions ResumeLastSession,
  * GetUserInformation and LoadSessionUsingJwt.
  */
 using Microsoft.AspNetCore.Authentication.Cookies;
-using TalteRex.Plugin.Authentication.Identity.Helpers;
 using TalteRex.Abstractions.Providers.Email;
 using TalteRex.Abstractions.Providers.Hash;
 using TalteRex.Plugin.Authentication.Identity.Extensions;
@@ -74,78 +73,44 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
     }
 
     /// <summary>
-    /// Registers how the tokens this plugin issues become the request's user: the session cookie
-    /// GetUserInfo signs in with, or the access token sent as a Bearer header. Either counts for as
+    /// Registers the cookie scheme GetUserInfo signs in with, as the default scheme, so the session
+    /// cookie becomes the request's user (with its Sub, UserId and OrganizationId claims) for as
     /// long as its session exists. Runs before the plugin is constructed.
     /// </summary>
     public override IServiceCollection ConfigureServices(IServiceCollection services, bool isProduction)
     {
-        string cookieScheme = TalteRexCookie.AccessToken.ToString();
-        services.AddAuthentication(PluginCode)
-            .AddPolicyScheme(PluginCode, null, options => options.ForwardDefaultSelector = context =>
-                context.Request.Headers.Authorization.ToString().StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase)
-                    ? JwtBearerDefaults.AuthenticationScheme
-                    : cookieScheme)
-            .AddCookie(cookieScheme, options =>
-            {
-                options.Cookie.Name = cookieScheme;
-                options.Cookie.HttpOnly = true;
-                options.Cookie.SameSite = SameSiteMode.Lax;
-                options.SlidingExpiration = false;
-                // A session ended by logout or revocation no longer has its refresh-token row, so
-                // its cookie stops counting as a signed-in user.
-                options.Events.OnValidatePrincipal = async context =>
-                {
-                    Guid.TryParse(context.Principal?.FindFirst(JWTClaimTypes.UserId.ToString())?.Value, out Guid userId);
-                    Guid.TryParse(context.Principal?.FindFirst(ClaimTypes.Sid)?.Value, out Guid sid);
-                    if (Resolve(context.HttpContext) is not { } plugin || await plugin.IsSessionRevokedAsync(userId, sid))
-                    {
-                        context.RejectPrincipal();
-                    }
-                };
-                options.Events.OnRedirectToLogin = context =>
-                {
-                    context.Response.StatusCode = StatusCodes.Status401Unauthorized;
-                    return Task.CompletedTask;
-                };
-                options.Events.OnRedirectToAccessDenied = context =>
-                {
-                    context.Response.StatusCode = StatusCodes.Status403Forbidden;
-                    return Task.CompletedTask;
-                };
-            })
-            .AddJwtBearer(options => options.Events = new JwtBearerEvents
-            {
-                OnMessageReceived = async context =>
-                {
-                    string token = context.Request.Headers.Authorization.ToString()["Bearer ".Length..].Trim();
-                    if (Resolve(context.HttpContext) is { } plugin && await plugin.BearerPrincipalAsync(token) is { } principal)
-                    {
-                        context.Principal = principal;
-                        context.Success();
-                    }
-                    else
-                    {
-                        context.NoResult();
-                    }
-                },
-            });
-        return services;
-    }
-
-    private static IdentityAuthenticationPlugin? Resolve(HttpContext httpContext)
-        => httpContext.RequestServices.GetServices<ITalteRexPlugin>().OfType<IdentityAuthenticationPlugin>().FirstOrDefault();
-
-    /// <summary>The user a valid access token names, or null when the token or its session is not.</summary>
-    private async Task<ClaimsPrincipal?> BearerPrincipalAsync(string token)
-    {
-        if (!JWT.IsJWTValid(token, _componentContext) || JWT.GetTokenType(token) != JWTTokenTypes.access_token.ToString()
-            || await IsSessionRevokedAsync(JWT.GetUserId(token), JWT.GetSid(token)))
+        string scheme = TalteRexCookie.AccessToken.ToString();
+        services.AddAuthentication(scheme).AddCookie(scheme, options =>
         {
-            return null;
-        }
-        var claims = new JwtSecurityTokenHandler().ReadJwtToken(token).Claims;
-        return new ClaimsPrincipal(new ClaimsIdentity(claims, JwtBearerDefaults.AuthenticationScheme));
+            options.Cookie.Name = scheme;
+            options.Cookie.HttpOnly = true;
+            options.Cookie.SameSite = SameSiteMode.Lax;
+            options.SlidingExpiration = false;
+            // A session ended by logout or revocation no longer has its refresh-token row, so its
+            // cookie stops counting as a signed-in user.
+            options.Events.OnValidatePrincipal = async context =>
+            {
+                var plugin = context.HttpContext.RequestServices.GetServices<ITalteRexPlugin>()
+                    .OfType<IdentityAuthenticationPlugin>().FirstOrDefault();
+                Guid.TryParse(context.Principal?.FindFirst(JWTClaimTypes.UserId.ToString())?.Value, out Guid userId);
+                Guid.TryParse(context.Principal?.FindFirst(ClaimTypes.Sid)?.Value, out Guid sid);
+                if (plugin == null || await plugin.IsSessionRevokedAsync(userId, sid))
+                {
+                    context.RejectPrincipal();
+                }
+            };
+            options.Events.OnRedirectToLogin = context =>
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return Task.CompletedTask;
+            };
+            options.Events.OnRedirectToAccessDenied = context =>
+            {
+                context.Response.StatusCode = StatusCodes.Status403Forbidden;
+                return Task.CompletedTask;
+            };
+        });
+        return services;
     }
 
     /// <summary>

@@ -3,7 +3,7 @@
  * the context captured at construction to find plugins and store the default plugin. Install,
  * UnInstall and InstallUpdate run database actions through the context passed to each call, one
  * phase or version at a time, and return the first failed result. Tables are created in
- * SchemaInstall, then registered and filled with six media types in DataInstall. Uninstall walks
+ * the Schema phase, then registered and filled with six media types in the Data phase. Uninstall walks
  * the tables in reverse order. GetMedia forwards to a plugin and removes the URL from rows of one
  * media source.
  */
@@ -26,7 +26,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
     public override bool IsRequired => true;
 
     /// <summary>
-    /// Pairs one collection name with the rows seeded into it during DataInstall. Each Id is parsed
+    /// Pairs one collection name with the rows seeded into it during the Data phase. Each Id is parsed
     /// from a fixed literal, so every installation gives a media type the same Id.
     /// </summary>
     private readonly List<(string collection, List<Dictionary<string, object>> data)> MediaInstallData = [
@@ -119,7 +119,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
     }
 
     /// <summary>
-    /// Each call handles one phase. DataInstall inserts into the tables that SchemaInstall created.
+    /// Each call handles one phase. The Data phase inserts into the tables that the Schema phase created.
     /// A phase not handled below returns COMPONENT_INSTALLED, and any exception becomes a GENERIC
     /// result carrying the exception message.
     /// </summary>
@@ -289,8 +289,8 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
     }
 
     /// <summary>
-    /// DataUnInstall removes the collection information registered under this component's code.
-    /// SchemaUnInstall then drops the tables themselves. Both stop at the first failure, and
+    /// The Data phase removes the collection information registered under this component's code.
+    /// The Schema phase then drops the tables themselves. Both stop at the first failure, and
     /// exceptions become a GENERIC result.
     /// </summary>
     public override async Task<APIResult> UnInstall(OBROVIKUnInstallationPhase phase, IComponentContext componentContext)

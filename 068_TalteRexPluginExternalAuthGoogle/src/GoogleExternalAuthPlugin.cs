@@ -106,28 +106,28 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
         var clientId = configs.GetValueOrDefault(clientIdKey)?.ToString();
         if (!string.IsNullOrWhiteSpace(clientId))
         {
-            _componentContext.SetConfig(GetCode(), clientIdKey, clientId);
+            _componentContext.Config.SetConfig(GetCode(), clientIdKey, clientId).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         var clientSecretKey = OBROVIKConfiguration.Get().Google().ClientSecret;
         var clientSecret = configs.GetValueOrDefault(clientSecretKey)?.ToString() ?? "";
         if (!string.IsNullOrWhiteSpace(clientSecret))
         {
-            _componentContext.SetSecret(GetCode(), OBROVIKConfiguration.Get().Google().ClientSecret, clientSecret);
+            _componentContext.Config.SetSecret(GetCode(), OBROVIKConfiguration.Get().Google().ClientSecret, clientSecret).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         var redirectUriKey = OBROVIKConfiguration.Get().Google().RedirectUri;
         var redirectUri = configs.GetValueOrDefault(redirectUriKey)?.ToString();
         if (!string.IsNullOrWhiteSpace(redirectUri))
         {
-            _componentContext.SetConfig(GetCode(), redirectUriKey, redirectUri);
+            _componentContext.Config.SetConfig(GetCode(), redirectUriKey, redirectUri).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         var signupRoleKey = OBROVIKConfiguration.Get().Google().DefaultSignupRole;
         var signupRole = configs.GetValueOrDefault(signupRoleKey)?.ToString();
         if (!string.IsNullOrWhiteSpace(signupRole))
         {
-            _componentContext.SetConfig(GetCode(), signupRoleKey, signupRole);
+            _componentContext.Config.SetConfig(GetCode(), signupRoleKey, signupRole).ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
         return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
@@ -137,9 +137,8 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
 
 
 
-    public static Microsoft.Extensions.DependencyInjection.IServiceCollection ConfigureServices(
+    public override Microsoft.Extensions.DependencyInjection.IServiceCollection ConfigureServices(
         Microsoft.Extensions.DependencyInjection.IServiceCollection services,
-        Dictionary<string, object> allowedConfigs,
         bool isProduction)
     {
         return services;
@@ -191,8 +190,8 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
     {
         try
         {
-            var clientId = _componentContext.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().ClientId)?.ToString() ?? "";
-            var redirectUri = _componentContext.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().RedirectUri)?.ToString() ?? "";
+            var clientId = (await _componentContext.Config.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().ClientId))?.ToString() ?? "";
+            var redirectUri = (await _componentContext.Config.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().RedirectUri))?.ToString() ?? "";
 
             if (string.IsNullOrWhiteSpace(clientId))
             {
@@ -204,7 +203,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
             }
 
             var scope = "openid email profile";
-            var googleUrl = "https://accounts.google.com/o/oauth2/auth"
+            var googleUrl = GoogleUrl("https://accounts.google.com/o/oauth2/auth")
                 + "?client_id=" + Uri.EscapeDataString(clientId)
                 + "&redirect_uri=" + Uri.EscapeDataString(redirectUri)
                 + "&response_type=code"
@@ -221,13 +220,67 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
         }
     }
 
-    public async Task<APIResult> Authenticate(string? code, string? idToken)
+    /// <summary>
+    /// Starts linking a Google account to the signed-in user: the authentication provider re-checks the password or
+    /// code and issues a link intent, which goes to Google as the state of the consent URL.
+    /// </summary>
+    public async Task<APIResult> Link(string? password, string? code)
+    {
+        var intentResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
+        {
+            Action = Actions.Get().Provider().Authentication().CreateLinkIntent,
+            Data = new CreateLinkIntentModel() { Password = password, Code = code }
+        });
+        if (!intentResult.Success)
+        {
+            return intentResult;
+        }
+        var loginResult = await Login();
+        if (!loginResult.Success)
+        {
+            return loginResult;
+        }
+        var linkIntentToken = (intentResult.Data as Dictionary<string, object>)?.GetValueOrDefault("LinkIntentToken")?.ToString() ?? "";
+        return SuccessCodes.Get().GoogleExternalAuth().REDIRECT_URL_CREATED.GetAPIResult(loginResult.Data + "&state=" + Uri.EscapeDataString(linkIntentToken));
+    }
+
+    public string GetDisplayName() => "Google";
+
+    public string GetLogoUrl() => "";
+
+    // Set on a machine without Google (a stand-in answering Google's paths), this base URL replaces Google's hosts;
+    // unset, Google's own URLs are used.
+    private const string GoogleBaseUrlKey = "OBROVIK_PLUGIN_EXTERNAL_AUTH_GOOGLE_BASE_URL";
+
+    private string GoogleBaseUrl() => _componentContext.Environment.GetEnv(GoogleBaseUrlKey) ?? "";
+
+    private string GoogleUrl(string url) =>
+        string.IsNullOrWhiteSpace(GoogleBaseUrl()) ? url : GoogleBaseUrl().TrimEnd('/') + new Uri(url).PathAndQuery;
+
+    // The ID token check downloads Google's signing keys itself; this sends that download through GoogleUrl too.
+    private sealed class GoogleBaseUrlClientFactory(GoogleExternalAuthPlugin plugin) : global::Google.Apis.Http.HttpClientFactory
+    {
+        protected override System.Net.Http.HttpMessageHandler CreateHandler(global::Google.Apis.Http.CreateHttpClientArgs args) => new GoogleBaseUrlHandler(plugin);
+    }
+
+    private sealed class GoogleBaseUrlHandler(GoogleExternalAuthPlugin plugin) : System.Net.Http.DelegatingHandler(new System.Net.Http.HttpClientHandler())
+    {
+        protected override Task<System.Net.Http.HttpResponseMessage> SendAsync(System.Net.Http.HttpRequestMessage request, System.Threading.CancellationToken cancellationToken)
+        {
+            request.RequestUri = new Uri(plugin.GoogleUrl(request.RequestUri!.ToString()));
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    private const string IdentityProvider = "google";
+
+    public async Task<APIResult> Authenticate(string? code, string? idToken, string? state)
     {
         try
         {
-            var clientSecret = _componentContext.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().ClientSecret)?.ToString() ?? "";
-            var clientId = _componentContext.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().ClientId)?.ToString() ?? "";
-            var redirectUri = _componentContext.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().RedirectUri)?.ToString() ?? "";
+            var clientSecret = await _componentContext.Config.GetSecret(GetCode(), OBROVIKConfiguration.Get().Google().ClientSecret) ?? "";
+            var clientId = (await _componentContext.Config.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().ClientId))?.ToString() ?? "";
+            var redirectUri = (await _componentContext.Config.GetConfig(GetCode(), OBROVIKConfiguration.Get().Google().RedirectUri))?.ToString() ?? "";
 
             if (string.IsNullOrWhiteSpace(clientId))
             {
@@ -257,7 +310,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                     { "grant_type", "authorization_code" }
                 };
                 var client = new System.Net.Http.HttpClient();
-                var response = await client.PostAsync("https://oauth2.googleapis.com/token",
+                var response = await client.PostAsync(GoogleUrl("https://oauth2.googleapis.com/token"),
                     new System.Net.Http.FormUrlEncodedContent(tokenRequest));
                 var json = await response.Content.ReadAsStringAsync();
                 dynamic? tokenResult = JsonConvert.DeserializeObject(json) ?? "";
@@ -270,15 +323,25 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
             }
             var validationSettings = new GoogleJsonWebSignature.ValidationSettings
             {
-                Audience = new[] { clientId }
+                Audience = new[] { clientId },
+                HttpClientFactory = string.IsNullOrWhiteSpace(GoogleBaseUrl()) ? null : new GoogleBaseUrlClientFactory(this)
             };
             var payload = await GoogleJsonWebSignature.ValidateAsync(idToken, validationSettings);
             var email = payload.Email;
             var googleId = payload.Subject;
             var fullname = payload.Name;
+            // A state is the link intent that Link sent through Google: the Google account is bound to that user.
+            if (!string.IsNullOrWhiteSpace(state))
+            {
+                return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
+                {
+                    Action = Actions.Get().Provider().Authentication().LinkExternalIdentity,
+                    Data = new LinkExternalIdentityModel() { Provider = IdentityProvider, Subject = googleId, Email = email, LinkIntentToken = state }
+                });
+            }
             List<DatabaseQuerySearchItem> queryParams = new List<DatabaseQuerySearchItem>()
             {
-                    new DatabaseQuerySearchItem(){Name = "Email", CaseSensitive = false, Condition = AttributeCondition.IsEqual, Value = email}
+                    new DatabaseQuerySearchItem(){Name = "Email", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = email}
             };
 
             var getUserRequest = new TalteRexComponentActionRequest()
@@ -291,7 +354,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                 }
             };
 
-            var userResult = await _componentContext.RunAction(getUserRequest);
+            var userResult = await _componentContext.Actions.RunAction(getUserRequest);
             if (userResult.Success)
             {
                 var loginRequest = new TalteRexComponentActionRequest()
@@ -300,10 +363,12 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                     Data = new LoginSSOModel()
                     {
                         Email = email,
+                        Provider = IdentityProvider,
+                        SubjectId = googleId,
                     }
                 };
 
-                var loginResponse = await _componentContext.RunAction(loginRequest);
+                var loginResponse = await _componentContext.Actions.RunAction(loginRequest);
                 return loginResponse;
             }
             else
@@ -323,7 +388,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                     }
                 };
 
-                var signupResponse = await _componentContext.RunAction(signupRequest);
+                var signupResponse = await _componentContext.Actions.RunAction(signupRequest);
                 return signupResponse;
             }
 
@@ -359,7 +424,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
     {
         var queryParams = new List<DatabaseQuerySearchItem>()
         {
-            new DatabaseQuerySearchItem(){Name = "Username", CaseSensitive = false, Condition = AttributeCondition.IsEqual, Value = username}
+            new DatabaseQuerySearchItem(){Name = "Username", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = username}
         };
         var request = new TalteRexComponentActionRequest()
         {
@@ -370,7 +435,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                 Parameters = queryParams
             }
         };
-        var result = await _componentContext.RunAction(request);
+        var result = await _componentContext.Actions.RunAction(request);
         if (!result.Success)
         {
             return false;

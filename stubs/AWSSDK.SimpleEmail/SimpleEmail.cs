@@ -2,7 +2,7 @@
  * Stand-in for the SES client library (AWSSDK.SimpleEmail, which is not served), holding only the
  * members the SES e-mail plugin calls. Credentials and regions come from the served AWSSDK.Core.
  * Instead of reaching the cloud service it does the work on this machine, one folder per region
- * under SES_STUB_OUTBOX (defaults to a temp folder):
+ * under SES_STUB_OUTBOX (defaults to ses-outbox in the host's OBROVIK_DATA_ROOT, else in the temp folder):
  *   SendEmailAsync          writes the whole message as a .eml file (MIME, with an X-Receiver line
  *                           for every To, Cc and Bcc address) through System.Net.Mail's pickup folder
  *   GetSendQuotaAsync       counts the messages written in the last 24 hours
@@ -30,7 +30,8 @@ namespace Amazon.SimpleEmail
             var keys = credentials.GetCredentials();
             if (string.IsNullOrWhiteSpace(keys.AccessKey) || string.IsNullOrWhiteSpace(keys.SecretKey))
                 throw new AmazonSimpleEmailServiceException("The security token included in the request is invalid.");
-            string root = Environment.GetEnvironmentVariable("SES_STUB_OUTBOX") ?? Path.Combine(Path.GetTempPath(), "ses-outbox");
+            string root = Environment.GetEnvironmentVariable("SES_STUB_OUTBOX")
+                ?? Path.Combine(Environment.GetEnvironmentVariable("OBROVIK_DATA_ROOT") ?? Path.GetTempPath(), "ses-outbox");
             _folder = Directory.CreateDirectory(Path.Combine(root, region.SystemName)).FullName;
         }
 

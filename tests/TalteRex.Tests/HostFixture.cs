@@ -32,6 +32,18 @@ public sealed class HostFixture : IAsyncLifetime
         ["OBROVIK_PLUGIN_LOGGER_DATABASE_DEFAULT_LOG_LEVEL"] = "information",
         ["OBROVIK_PLUGIN_LOGGER_FILE_DEFAULT_LOG_LEVEL"] = "information",
         ["OBROVIK_PLUGIN_LOGGER_CONSOLE_DEFAULT_LOG_LEVEL"] = "warning",
+        ["OBROVIK_HUB_CHANNEL"] = "stable",
+        ["OBROVIK_THEME_DEFAULT_MODE"] = "dark",
+        ["OBROVIK_THEME_DEFAULT_PALETTE"] = "ocean-blue",
+        ["OBROVIK_PROVIDER_EMAIL_DEFAULT_PLUGIN"] = "OBROVIK_PLUGIN_EMAIL_SES",
+        ["OBROVIK_PLUGIN_EMAIL_SES_REGION"] = "eu-west-1",
+        ["OBROVIK_PLUGIN_EMAIL_SES_ACCESS_KEY"] = "tests-access-key",
+        ["OBROVIK_PLUGIN_EMAIL_SES_SECRET_KEY"] = "tests-secret-key",
+        ["OBROVIK_PLUGIN_EMAIL_SES_FROM_EMAIL"] = "noreply@example.org",
+        ["OBROVIK_PLUGIN_EMAIL_SES_FROM_NAME"] = "Talte Rex",
+        ["OBROVIK_PLUGIN_EMAIL_DORRAVEL_FROM_EMAIL"] = "noreply@example.org",
+        ["OBROVIK_APP_EMAIL_STUDIO_CONTACT_EMAIL"] = "contact@example.org",
+        ["OBROVIK_PLUGIN_ARCHIVE_ZIP_OUTPUT_DIR"] = Path.Combine(Path.GetTempPath(), "talterex-tests-archives"),
     };
 
     public string RepositoryRoot { get; } = FindRepositoryRoot();
@@ -59,6 +71,30 @@ public sealed class HostFixture : IAsyncLifetime
 
         int port = FreePort();
         BaseAddress = new Uri($"http://localhost:{port}/");
+        Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
+        await StartHostAsync();
+
+        // Workspace setup as a client drives it, then the root login.
+        await Expect("OBROVIK_CORE_CONFIGURE_COMPONENTS", new { Configs = SetupConfigs });
+        var initialized = await Expect("OBROVIK_CORE_INITIALIZE", new { Username = "root", Fullname = "Root User", Email = RootEmail, Password = RootPassword });
+        RootUserId = initialized.GetProperty("Data").GetProperty("Id").GetString();
+        RootCookie = await Login(RootEmail, RootPassword);
+    }
+
+    /// <summary>Stops the host and starts it again on the same data root and database.</summary>
+    public async Task RestartAsync()
+    {
+        _host.Kill(entireProcessTree: true);
+        await _host.WaitForExitAsync();
+        lock (_log) _log.Clear();
+        // Connections to the stopped process are dead; a new client opens fresh ones.
+        Client.Dispose();
+        Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
+        await StartHostAsync();
+    }
+
+    private async Task StartHostAsync()
+    {
         string hostDirectory = Path.Combine(RepositoryRoot, "052_TalteRex");
         string hostDll = Directory.GetFiles(Path.Combine(hostDirectory, "bin"), "TalteRex.Core.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
@@ -81,7 +117,6 @@ public sealed class HostFixture : IAsyncLifetime
         _host.BeginOutputReadLine();
         _host.BeginErrorReadLine();
 
-        Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
         for (var waited = Stopwatch.StartNew(); ; await Task.Delay(500))
         {
             try
@@ -92,12 +127,6 @@ public sealed class HostFixture : IAsyncLifetime
             {
             }
         }
-
-        // Workspace setup as a client drives it, then the root login.
-        await Expect("OBROVIK_CORE_CONFIGURE_COMPONENTS", new { Configs = SetupConfigs });
-        var initialized = await Expect("OBROVIK_CORE_INITIALIZE", new { Username = "root", Fullname = "Root User", Email = RootEmail, Password = RootPassword });
-        RootUserId = initialized.GetProperty("Data").GetProperty("Id").GetString();
-        RootCookie = await Login(RootEmail, RootPassword);
     }
 
     /// <summary>Signs in and answers the cookie header value the host reads the caller from.</summary>
@@ -113,7 +142,15 @@ public sealed class HostFixture : IAsyncLifetime
 
     private async Task<JsonElement> Expect(string action, object data)
     {
-        var result = await RunAction(action, data);
+        JsonElement result;
+        try
+        {
+            result = await RunAction(action, data);
+        }
+        catch (HttpRequestException exception)
+        {
+            throw new InvalidOperationException(action + ": the host did not answer\n" + Log, exception);
+        }
         if (!result.GetProperty("Success").GetBoolean())
         {
             throw new InvalidOperationException(action + ": " + result + "\n" + Log);

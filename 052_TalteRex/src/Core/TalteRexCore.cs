@@ -2303,6 +2303,14 @@ namespace TalteRex.Core
                     }
                 }
 
+                // A standalone instance downloads nothing, so the versions the download step
+                // would have queued are those of the packages just installed from the data root.
+                if (StandaloneMode.IsActive)
+                {
+                    foreach (var component in orderedComponents)
+                        SaveComponentVersion(component.Code, component.Version ?? "", component.Info?.Type);
+                }
+
                 Console.WriteLine("[Initialization] Install phases done — deferred SaveConfiguration → temp, then Commit");
                 // The flat payload captured by ConfigureComponents is replayed through every
                 // component's SaveConfiguration.

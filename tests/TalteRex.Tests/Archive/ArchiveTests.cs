@@ -22,7 +22,7 @@ public class ArchiveTests(HostFixture host)
         await File.WriteAllTextAsync(Path.Combine(source, "readme.txt"), "hello archive");
         await File.WriteAllBytesAsync(Path.Combine(source, "nested", "data.bin"), RandomNumberGenerator.GetBytes(4096));
 
-        var created = await host.RunAction(Prefix + "CREATE_ARCHIVE", new { Path = source, FileName = "pack-" + Guid.NewGuid().ToString("N") });
+        var created = await host.RunAsRoot(Prefix + "CREATE_ARCHIVE", new { Path = source, FileName = "pack-" + Guid.NewGuid().ToString("N") });
         Assert.True(created.GetProperty("Success").GetBoolean(), created.ToString());
         string zip = created.GetProperty("Data").GetString();
         Assert.EndsWith(".zip", zip);
@@ -58,15 +58,15 @@ public class ArchiveTests(HostFixture host)
     [Fact]
     public async Task Requests_without_a_destination_or_output_name_are_refused()
     {
-        var noFileName = await host.RunAction(Prefix + "CREATE_ARCHIVE", new { Path = Path.GetTempPath() });
+        var noFileName = await host.RunAsRoot(Prefix + "CREATE_ARCHIVE", new { Path = Path.GetTempPath() });
         Assert.Equal("DESTINATION_CANNOT_BE_NULL_OR_EMPTY", noFileName.GetProperty("ErrorCode").GetString());
-        var noOutput = await host.RunAction(Prefix + "EXTRACT_BY_BYTES", new { Bytes = new byte[] { 1 } });
+        var noOutput = await host.RunAsRoot(Prefix + "EXTRACT_BY_BYTES", new { Bytes = new byte[] { 1 } });
         Assert.Equal("OUTPUT_PATH_CANNOT_BE_NULL_OR_EMPTY", noOutput.GetProperty("ErrorCode").GetString());
     }
 
     private async Task Extract(string action, object data)
     {
-        JsonElement result = await host.RunAction(Prefix + action, data);
+        JsonElement result = await host.RunAsRoot(Prefix + action, data);
         Assert.True(result.GetProperty("Success").GetBoolean(), action + ": " + result);
     }
 

@@ -30,9 +30,9 @@ public class BackgroundJobsTests(HostFixture host)
         Assert.True((DateTime)scheduled["ScheduledOn"] >= requested.AddSeconds(3));
         Assert.Equal("Deleted", await Scalar("SELECT statename FROM hangfire.job WHERE id = @id", ("id", long.Parse(deleted))));
 
-        var badDelay = await host.RunAction(Prefix + "RUN_SCHEDULE_BACKGOUND_JOB", new { Delay = "soon", ActionRequest = TrackJob(tag, Prefix + "TEST") });
+        var badDelay = await host.RunAsRoot(Prefix + "RUN_SCHEDULE_BACKGOUND_JOB", new { Delay = "soon", ActionRequest = TrackJob(tag, Prefix + "TEST") });
         Assert.Equal("INVALID_DELAY_FORMAT", badDelay.GetProperty("ErrorCode").GetString());
-        var unknown = await host.RunAction(Prefix + "RUN_DELETE_BACKGOUND_JOB", new { JobId = "0" });
+        var unknown = await host.RunAsRoot(Prefix + "RUN_DELETE_BACKGOUND_JOB", new { JobId = "0" });
         Assert.Equal("JOB_NOT_FOUND", unknown.GetProperty("ErrorCode").GetString());
     }
 
@@ -62,7 +62,7 @@ public class BackgroundJobsTests(HostFixture host)
 
         foreach (string action in new[] { "TRACK_JOB", "GET_TRACKED_JOBS", "SET_TRACKED_JOB_STATUS" })
         {
-            var refused = await host.RunAction(Prefix + action, new { Id = id, Tag = tag, Action = Prefix + "TEST", Status = "Cancelled" });
+            var refused = await host.RunAsRoot(Prefix + action, new { Id = id, Tag = tag, Action = Prefix + "TEST", Status = "Cancelled" });
             Assert.Equal("COMPONENT_ACTION_NOT_ALLOWED", refused.GetProperty("ErrorCode").GetString());
         }
     }
@@ -72,7 +72,7 @@ public class BackgroundJobsTests(HostFixture host)
 
     private async Task<JsonElement> Succeeds(string action, object data)
     {
-        JsonElement result = await host.RunAction(Prefix + action, data);
+        JsonElement result = await host.RunAsRoot(Prefix + action, data);
         Assert.True(result.GetProperty("Success").GetBoolean(), action + ": " + result);
         return result;
     }

@@ -13,9 +13,9 @@ public class InternationalizationTests(HostFixture host)
     {
         string suffix = Guid.NewGuid().ToString("N")[..6];
         string locale = "tt-" + suffix;
-        Guid localeId = await Inserted("INSERT_LOCALE", new { Data = Fields(("Locale", locale), ("Name", "Test")) });
-        Guid languageId = await Inserted("INSERT_LANGUAGE", new { Data = Fields(("Code", "tt" + suffix), ("Name", "Test language")) });
-        Guid currencyId = await Inserted("INSERT_CURRENCY", new { Data = Fields(("Code", "T" + suffix), ("Name", "Test money")) });
+        Guid localeId = await Inserted("INSERT_LOCALE", new { Data = new { Locale = locale, Name = "Test" } });
+        Guid languageId = await Inserted("INSERT_LANGUAGE", new { Data = new { Code = "tt" + suffix, Name = "Test language" } });
+        Guid currencyId = await Inserted("INSERT_CURRENCY", new { Data = new { Code = "T" + suffix, Name = "Test money" } });
         string label = "label-" + suffix;
         Guid i18nId = await Inserted("ADD_I18N", new { Label = label });
 
@@ -23,19 +23,19 @@ public class InternationalizationTests(HostFixture host)
         // The locale is matched without regard to case.
         Assert.Equal("Hello", (await Translations(locale.ToUpperInvariant())).GetProperty(label).GetString());
 
-        var table = await host.RunAction(Prefix + "GET_TRANSLATIONS", new { FilterText = label, PageSize = 10, Page = 1 });
+        var table = await host.RunAsRoot(Prefix + "GET_TRANSLATIONS", new { FilterText = label, PageSize = 10, Page = 1 });
         var cell = Assert.Single(table.GetProperty("Data").EnumerateArray()).GetProperty("Locale").GetProperty(localeId.ToString());
         string translationId = cell.GetProperty("TranslationId").GetString();
         await Succeeds("ADD_UPDATE_TRANSLATION", new { I18nId = i18nId, Locales = new Dictionary<Guid, object> { [localeId] = new { Translation = "Hi", TranslationId = translationId } } });
         Assert.Equal("Hi", (await Translations(locale)).GetProperty(label).GetString());
 
         // A locale that is not stored falls back to the default locale of the language it starts with.
-        await Succeeds("UPDATE_LANGUAGE", new { Id = languageId, Data = Fields(("DefaultLocale", localeId)) });
-        var userLocale = await host.RunAction(Prefix + "GET_USER_LOCALE", new { Locale = "tt" + suffix + "-ZZ" });
+        await Succeeds("UPDATE_LANGUAGE", new { Id = languageId, Data = new { DefaultLocale = localeId } });
+        var userLocale = await host.RunAsRoot(Prefix + "GET_USER_LOCALE", new { Locale = "tt" + suffix + "-ZZ" });
         Assert.Equal(locale, userLocale.GetProperty("Data").GetProperty("Locale").GetString());
-        await Succeeds("UPDATE_CURRENCY", new { Id = currencyId, Data = Fields(("Name", "Renamed money")) });
-        await Succeeds("UPDATE_LOCALE", new { Id = localeId, Data = Fields(("Name", "Renamed")) });
-        var data = (await host.RunAction(Prefix + "GET_DATA")).GetProperty("Data");
+        await Succeeds("UPDATE_CURRENCY", new { Id = currencyId, Data = new { Name = "Renamed money" } });
+        await Succeeds("UPDATE_LOCALE", new { Id = localeId, Data = new { Name = "Renamed" } });
+        var data = (await host.RunAsRoot(Prefix + "GET_DATA")).GetProperty("Data");
         Assert.Contains(data.GetProperty(Prefix + "CURRENCIES").EnumerateArray(), c => c.GetProperty("Name").GetString() == "Renamed money");
 
         await Succeeds("DELETE_TRANSLATIONS", new { TranslationIds = new[] { translationId }, I18nId = i18nId });
@@ -43,22 +43,18 @@ public class InternationalizationTests(HostFixture host)
         await Succeeds("DELETE_CURRENCY", new { Id = currencyId });
         await Succeeds("DELETE_LANGUAGE", new { Id = languageId });
         await Succeeds("DELETE_LOCALE", new { Id = localeId });
-        data = (await host.RunAction(Prefix + "GET_DATA")).GetProperty("Data");
+        data = (await host.RunAsRoot(Prefix + "GET_DATA")).GetProperty("Data");
         Assert.DoesNotContain(data.GetProperty(Prefix + "LOCALES").EnumerateArray(), l => l.GetProperty("Id").GetGuid() == localeId);
     }
 
     [Fact]
     public async Task Blank_labels_and_unknown_locales_without_a_default_are_refused()
     {
-        var blank = await host.RunAction(Prefix + "ADD_I18N", new { Label = " " });
+        var blank = await host.RunAsRoot(Prefix + "ADD_I18N", new { Label = " " });
         Assert.Equal("LABEL_CANNOT_BE_NULL_EMPTY", blank.GetProperty("ErrorCode").GetString());
-        var unknown = await host.RunAction(Prefix + "GET_USER_LOCALE", new { Locale = "zz-" + Guid.NewGuid().ToString("N")[..6] });
+        var unknown = await host.RunAsRoot(Prefix + "GET_USER_LOCALE", new { Locale = "zz-" + Guid.NewGuid().ToString("N")[..6] });
         Assert.Equal("USER_LOCALE_NOT_LOADED", unknown.GetProperty("ErrorCode").GetString());
     }
-
-    /// <summary>Record fields go to the database by name, so they keep their case (the request body is camel-cased).</summary>
-    private static Dictionary<string, object> Fields(params (string Name, object Value)[] fields) =>
-        fields.ToDictionary(field => field.Name, field => field.Value);
 
     private async Task<Guid> Inserted(string action, object data)
     {
@@ -68,7 +64,7 @@ public class InternationalizationTests(HostFixture host)
 
     private async Task<JsonElement> Succeeds(string action, object data)
     {
-        JsonElement result = await host.RunAction(Prefix + action, data);
+        JsonElement result = await host.RunAsRoot(Prefix + action, data);
         Assert.True(result.GetProperty("Success").GetBoolean(), action + ": " + result);
         return result;
     }

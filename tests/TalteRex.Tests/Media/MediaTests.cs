@@ -89,17 +89,19 @@ public class MediaTests(HostFixture host)
     public async Task Private_media_are_refused_to_another_user_and_to_anonymous_callers()
     {
         var upload = await Expect(Form(Media + "UPLOAD_MEDIA", new { FileName = "secret.txt", MediaSource = FilePlugin, Visibility = "Private" }, "secret.txt", Second, "text/plain"));
-        Guid id = upload.GetProperty("Data").GetGuid();
+        Guid hidden = upload.GetProperty("Data").GetGuid();
+        Guid shown = await Upload(FilePlugin, "shown.txt", First, "text/plain");
         string name = "media" + Guid.NewGuid().ToString("N")[..8];
         await host.RunAction("OBROVIK_PROVIDER_AUTHENTICATION_SIGNUP", new { Username = name, Email = name + "@example.com", Password = "Other#Password1", Fullname = "Other User" });
         string other = await host.Login(name + "@example.com", "Other#Password1");
 
+        await Expect(host.RunAction(Media + "GET_MEDIA_BY_ID", new { Id = shown }, other));
         foreach (string caller in new[] { other, null })
         {
-            Assert.Equal("MEDIA_NOT_FOUND", (await host.RunAction(Media + "GET_MEDIA_BY_ID", new { Id = id }, caller)).GetProperty("ErrorCode").GetString());
-            Assert.Equal("MEDIA_NOT_FOUND", (await host.RunAction(Media + "DOWNLOAD", new { Id = id }, caller)).GetProperty("ErrorCode").GetString());
+            Assert.Equal("MEDIA_NOT_FOUND", (await host.RunAction(Media + "GET_MEDIA_BY_ID", new { Id = hidden }, caller)).GetProperty("ErrorCode").GetString());
+            Assert.Equal("MEDIA_NOT_FOUND", (await host.RunAction(Media + "DOWNLOAD", new { Id = hidden }, caller)).GetProperty("ErrorCode").GetString());
         }
-        Assert.Equal(Second, await Download(id));
+        Assert.Equal(Second, await Download(hidden));
     }
 
     [Fact]

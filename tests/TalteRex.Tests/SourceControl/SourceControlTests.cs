@@ -35,9 +35,9 @@ public class SourceControlTests(HostFixture host)
         Assert.Equal("Fix OBROVIK#1", commits[0].GetProperty("Message").GetString());
         Assert.False(commits[1].GetProperty("Distinct").GetBoolean());
 
-        var reported = await host.RunAction(Prefix + "REPORT_DELIVERY", new { Site = "GitHub", ConnectionId = push.GetProperty("ConnectionId").GetGuid(), Status = "Push: 2 commit(s)" });
+        var reported = await host.RunAsRoot(Prefix + "REPORT_DELIVERY", new { Site = "GitHub", ConnectionId = push.GetProperty("ConnectionId").GetGuid(), Status = "Push: 2 commit(s)" });
         Assert.True(reported.GetProperty("Success").GetBoolean(), reported.ToString());
-        var noConnection = await host.RunAction(Prefix + "REPORT_DELIVERY", new { Site = "GitHub", ConnectionId = Guid.Empty, Status = "x" });
+        var noConnection = await host.RunAsRoot(Prefix + "REPORT_DELIVERY", new { Site = "GitHub", ConnectionId = Guid.Empty, Status = "x" });
         Assert.Equal("SOURCE_CONTROL_CONNECTION_INVALID", noConnection.GetProperty("ErrorCode").GetString());
     }
 
@@ -51,7 +51,7 @@ public class SourceControlTests(HostFixture host)
         var ping = await ReadWebhook("ping", payload, Sign(payload, GitHubStandIn.WebhookSecret));
         Assert.Equal(0, ping.GetProperty("Data").GetProperty("Kind").GetInt32());
 
-        var unknown = await host.RunAction(Prefix + "READ_WEBHOOK", new { Site = "Gitea", Payload = payload });
+        var unknown = await host.RunAsRoot(Prefix + "READ_WEBHOOK", new { Site = "Gitea", Payload = payload });
         Assert.Equal("WEBHOOK_EVENT_PAYLOAD_INVALID", unknown.GetProperty("ErrorCode").GetString());
     }
 
@@ -61,14 +61,14 @@ public class SourceControlTests(HostFixture host)
         string name = "repo-" + Guid.NewGuid().ToString("N")[..8];
         Directory.CreateDirectory(Path.Combine(GitHubStandIn.Root, GitHubStandIn.Account, name));
 
-        var sites = await host.RunAction(Prefix + "GET_SITES");
+        var sites = await host.RunAsRoot(Prefix + "GET_SITES");
         Assert.Contains("GitHub", sites.GetProperty("Data").EnumerateArray().Select(s => s.GetString()));
 
-        var account = Assert.Single((await host.RunAction(Prefix + "GET_ACCOUNTS")).GetProperty("Data").EnumerateArray());
+        var account = Assert.Single((await host.RunAsRoot(Prefix + "GET_ACCOUNTS")).GetProperty("Data").EnumerateArray());
         Assert.Equal(GitHubStandIn.Account, account.GetProperty("Account").GetString());
         Assert.True(account.GetProperty("HasSecret").GetBoolean());
 
-        var repositories = (await host.RunAction(Prefix + "GET_REPOSITORIES")).GetProperty("Data").EnumerateArray();
+        var repositories = (await host.RunAsRoot(Prefix + "GET_REPOSITORIES")).GetProperty("Data").EnumerateArray();
         Assert.Contains($"{GitHubStandIn.Account}/{name}", repositories.Select(r => r.GetProperty("FullName").GetString()));
     }
 
@@ -79,7 +79,7 @@ public class SourceControlTests(HostFixture host)
         {
             headers["X-Hub-Signature-256"] = signature;
         }
-        return host.RunAction(Prefix + "READ_WEBHOOK", new { Site = "GitHub", Payload = payload, Headers = headers });
+        return host.RunAsRoot(Prefix + "READ_WEBHOOK", new { Site = "GitHub", Payload = payload, Headers = headers });
     }
 
     private static string Sign(string payload, string secret) =>

@@ -6,6 +6,7 @@
 using System;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
+using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.BackgroundJobs;
 using Microsoft.AspNetCore.Http;
 
@@ -56,7 +57,7 @@ public sealed class BackgroundActionExecutor(IBackgroundJobComponentContextResol
 
         // A new accessor still sees the current request's context, and outside a request this
         // yields null. A claim that is not a non-empty GUID also returns null.
-        var claim = new HttpContextAccessor().HttpContext?.User?.FindFirst("Organization")?.Value;
+        var claim = new HttpContextAccessor().HttpContext?.User?.FindFirst(JWTClaimTypes.OrganizationId.ToString())?.Value;
         return Guid.TryParse(claim, out var org) && org != Guid.Empty ? org.ToString("D") : null;
     }
 }
