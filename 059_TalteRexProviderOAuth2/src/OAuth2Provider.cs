@@ -614,7 +614,7 @@ namespace TalteRex.Provider.OAuth2
 
         /// <summary>
         /// Validation runs through the plugin first. A failed validation stops the call only when
-        /// its Data is a non-blank string, the error message. A failure with no message lets the
+        /// its AdditionalErrorInformation is a non-blank string, the error message. A failure with no message lets the
         /// login go ahead. The payload is resolved a second time inside ParamsValidation.
         /// </summary>
         public async Task<APIResult> Login(object obj)
@@ -625,7 +625,7 @@ namespace TalteRex.Provider.OAuth2
 
             if (!paramsValidationResult.Success)
             {
-                var errorMessage = paramsValidationResult.Data as string;
+                var errorMessage = paramsValidationResult.AdditionalErrorInformation;
 
                 if (!string.IsNullOrWhiteSpace(errorMessage))
                 {
@@ -650,7 +650,7 @@ namespace TalteRex.Provider.OAuth2
             var paramsValidationResult = await ParamsValidation(obj);
             if (!paramsValidationResult.Success)
             {
-                var errorMessage = paramsValidationResult.Data as string;
+                var errorMessage = paramsValidationResult.AdditionalErrorInformation;
 
                 if (!string.IsNullOrWhiteSpace(errorMessage))
                 {
@@ -675,7 +675,7 @@ namespace TalteRex.Provider.OAuth2
             var paramsValidationResult = await ParamsValidation(obj);
             if (!paramsValidationResult.Success)
             {
-                var errorMessage = paramsValidationResult.Data as string;
+                var errorMessage = paramsValidationResult.AdditionalErrorInformation;
 
                 if (!string.IsNullOrWhiteSpace(errorMessage))
                 {

@@ -355,7 +355,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
             };
 
             var userResult = await _componentContext.Actions.RunAction(getUserRequest);
-            if (userResult.Success)
+            if (userResult.Success && (userResult.Data as List<Dictionary<string, object>>)?.Count > 0)
             {
                 var loginRequest = new TalteRexComponentActionRequest()
                 {

@@ -44,6 +44,11 @@ public sealed class HostFixture : IAsyncLifetime
         ["OBROVIK_PLUGIN_EMAIL_DORRAVEL_FROM_EMAIL"] = "noreply@example.org",
         ["OBROVIK_APP_EMAIL_STUDIO_CONTACT_EMAIL"] = "contact@example.org",
         ["OBROVIK_PLUGIN_ARCHIVE_ZIP_OUTPUT_DIR"] = Path.Combine(Path.GetTempPath(), "talterex-tests-archives"),
+        ["OBROVIK_PLUGIN_EXTERNAL_AUTH_GOOGLE_CLIENT_ID"] = "talterex-tests.apps.googleusercontent.com",
+        ["OBROVIK_PLUGIN_EXTERNAL_AUTH_GOOGLE_CLIENT_SECRET"] = "tests-google-client-secret",
+        ["OBROVIK_PLUGIN_EXTERNAL_AUTH_GOOGLE_REDIRECT_URI"] = "http://localhost/signin-google",
+        ["OBROVIK_PLUGIN_OAUTH2_OAUTHLINK_JWT_TOKEN_ISSUER"] = "talterex-tests-oauth2",
+        ["OBROVIK_PLUGIN_OAUTH2_OAUTHLINK_JWT_TOKEN_SECRET_KEY"] = "tests-oauth2-key-0123456789abcde",
     };
 
     public string RepositoryRoot { get; } = FindRepositoryRoot();
@@ -56,6 +61,9 @@ public sealed class HostFixture : IAsyncLifetime
     public string RootCookie { get; private set; }
     public string RootUserId { get; private set; }
     public HttpClient Client { get; private set; }
+
+    /// <summary>Settings that point the host at the stand-in servers the fixture started.</summary>
+    private Dictionary<string, string> StandIns { get; set; } = [];
 
     public string Log
     {
@@ -72,6 +80,7 @@ public sealed class HostFixture : IAsyncLifetime
         int port = FreePort();
         BaseAddress = new Uri($"http://localhost:{port}/");
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
+        StandIns = SourceControl.GitHubStandIn.Start(RepositoryRoot);
         await StartHostAsync();
 
         // Workspace setup as a client drives it, then the root login.
@@ -91,6 +100,13 @@ public sealed class HostFixture : IAsyncLifetime
         Client.Dispose();
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
         await StartHostAsync();
+
+        // The host answers while its boot jobs (reconcile, update scripts, components' OnAppReady)
+        // still run; root can act once they are done.
+        for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(2); await Task.Delay(500))
+        {
+            if ((await RunAsRoot("OBROVIK_CORE_GET_HOME")).GetProperty("Success").GetBoolean()) break;
+        }
     }
 
     private async Task StartHostAsync()
@@ -109,6 +125,7 @@ public sealed class HostFixture : IAsyncLifetime
         start.Environment["OBROVIK_STANDALONE"] = "true";
         start.Environment["OBROVIK_INSTANCE_PLATFORM_CONNECTION_STRING"] = ConnectionString;
         start.Environment["OBROVIK_PLUGIN_L2_CACHE_HMS_CONNECTION_STRING"] = $"localhost:6379,defaultDatabase={RedisDatabase}";
+        foreach (var (key, value) in StandIns) start.Environment[key] = value;
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
         start.Environment["Kestrel__Endpoints__Http__Url"] = BaseAddress.ToString().TrimEnd('/');
         _host = Process.Start(start)!;
@@ -179,6 +196,7 @@ public sealed class HostFixture : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
+        SourceControl.GitHubStandIn.Stop();
         Client?.Dispose();
         if (_host is { HasExited: false })
         {

@@ -184,7 +184,7 @@ public class OAuth2ProviderController : ControllerBase
         };
 
         var result = await userContext.RunAction(request);
-        string? response = result.Data as string;
+        string? response = result.Data as string ?? result.AdditionalErrorInformation;
         return Redirect(response ?? "");
     }
 
@@ -207,7 +207,7 @@ public class OAuth2ProviderController : ControllerBase
         };
 
         var result = await userContext.RunAction(paramsValidationRequest);
-        string? data = result.Data as string;
+        string? data = result.AdditionalErrorInformation;
         if (!result.Success && !string.IsNullOrWhiteSpace(data))
         {
             return Redirect(data);
@@ -241,7 +241,7 @@ public class OAuth2ProviderController : ControllerBase
             Data = new OAuth2AuthorizationModel() { Request = parameters }
         };
         var result = await userContext.RunAction(paramsValidationRequest);
-        string? data = result.Data as string;
+        string? data = result.AdditionalErrorInformation;
         if (!result.Success && !string.IsNullOrWhiteSpace(data))
         {
             return Redirect(data);
@@ -276,7 +276,7 @@ public class OAuth2ProviderController : ControllerBase
         };
 
         var result = await userContext.RunAction(paramsValidationRequest);
-        string? data = result.Data as string;
+        string? data = result.AdditionalErrorInformation;
         if (!result.Success && !string.IsNullOrWhiteSpace(data))
         {
             return Redirect(data);
@@ -313,7 +313,7 @@ public class OAuth2ProviderController : ControllerBase
             };
 
             var result = await userContext.RunAction(request);
-            string? response = result.Data as string ?? "";
+            string? response = result.Data as string ?? result.AdditionalErrorInformation ?? "";
             return Redirect(response);
         }
         catch (Exception ex)

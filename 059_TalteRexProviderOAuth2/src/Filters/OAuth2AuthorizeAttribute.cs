@@ -6,9 +6,10 @@ using Microsoft.AspNetCore.Mvc.Filters;
 namespace TalteRex.Provider.OAuth2.Filters;
 
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Method)]
-public class OAuth2AuthorizeAttribute : Attribute, IAsyncAuthorizationFilter
+public class OAuth2AuthorizeAttribute : Attribute, IAsyncActionFilter
 {
-    public async Task OnAuthorizationAsync(AuthorizationFilterContext context)
+    // An action filter, so it runs after the host's global filter has put the UserContext on the request.
+    public async Task OnActionExecutionAsync(ActionExecutingContext context, ActionExecutionDelegate next)
     {
         IUserContext? uc = null;
 
@@ -48,6 +49,11 @@ public class OAuth2AuthorizeAttribute : Attribute, IAsyncAuthorizationFilter
         {
             Console.WriteLine(ex);
             context.Result = new UnauthorizedObjectResult("Unauthorized");
+        }
+
+        if (context.Result == null)
+        {
+            await next();
         }
     }
 }

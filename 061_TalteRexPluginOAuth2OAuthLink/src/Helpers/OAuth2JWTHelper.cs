@@ -399,7 +399,8 @@ public static class OAuth2JWTHelper
         // GetSidFromToken find the Scope and Sid claims by name, ignoring case.
         List<System.Security.Claims.Claim> claims =
         [
-            new System.Security.Claims.Claim(JWTClaimTypes.Id.ToString(), userId.ToString()),
+            new System.Security.Claims.Claim(JWTClaimTypes.Sub.ToString(), userId.ToString()),
+            new System.Security.Claims.Claim(JWTClaimTypes.UserId.ToString(), userId.ToString()),
             new System.Security.Claims.Claim("Scope", scope),
             new System.Security.Claims.Claim("Sid", sid.ToString()),
         ];
@@ -459,7 +460,7 @@ public static class OAuth2JWTHelper
         // session.
         List<System.Security.Claims.Claim> claims =
         [
-            new System.Security.Claims.Claim(JWTClaimTypes.Id.ToString(), userId.ToString())
+            new System.Security.Claims.Claim(JWTClaimTypes.UserId.ToString(), userId.ToString())
         ];
 
         claims.Add(new System.Security.Claims.Claim(TalteRexJWTClaims.Claims[JWTClaimTypes.TalteRexTokenType], JWTTokenTypes.request_token.ToString()));

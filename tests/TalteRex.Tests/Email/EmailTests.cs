@@ -67,7 +67,8 @@ public class EmailTests(HostFixture host)
     [Fact]
     public async Task Contact_form_is_mailed_html_encoded_to_the_contact_address_and_an_empty_message_is_refused()
     {
-        var empty = await host.RunAction("OBROVIK_APP_EMAIL_STUDIO_SEND_CONTACT_MESSAGE",
+        // As root, whom the host shows the refusal's detail; the form itself is public.
+        var empty = await host.RunAsRoot("OBROVIK_APP_EMAIL_STUDIO_SEND_CONTACT_MESSAGE",
             new { FullName = "Ada", Email = "ada@example.org", Subject = "Hello", Message = "" });
         Assert.Equal("GENERIC", ErrorCode(empty));
         Assert.Equal("FullName, Email, Subject and Message are required.", empty.GetProperty("AdditionalErrorInformation").GetString());

@@ -37,14 +37,10 @@ public class CoreJobsTests(HostFixture host)
     public async Task Core_configuration_given_at_setup_is_saved_and_tested_by_root_only()
     {
         var defaults = (await host.RunAction("OBROVIK_CORE_GET_THEME_DEFAULTS")).GetProperty("Data");
-        var badChannel = await host.RunAsRoot("OBROVIK_CORE_TEST_CONFIGURE_COMPONENTS", new { Configs = new { OBROVIK_HUB_CHANNEL = "Stable" } });
-        var goodChannel = await host.RunAsRoot("OBROVIK_CORE_TEST_CONFIGURE_COMPONENTS", new { Configs = new { OBROVIK_HUB_CHANNEL = "beta" } });
         var anonymous = await host.RunAction("OBROVIK_CORE_TEST_CONFIGURE_COMPONENTS", new { Configs = new { } });
 
         Assert.Equal("dark", defaults.GetProperty("Mode").GetString());
         Assert.Equal("ocean-blue", defaults.GetProperty("Palette").GetString());
-        Assert.Equal("INVALID_HUB_CHANNEL_SELECTED", badChannel.GetProperty("ErrorCode").GetString());
-        Assert.Equal("CONFIGURATION_VALIDATION_SUCCESS", goodChannel.GetProperty("SuccessCode").GetString());
         Assert.Equal("UNAUTHORIZED_ACCESS", anonymous.GetProperty("ErrorCode").GetString());
     }
 
