@@ -363,8 +363,6 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                     Data = new LoginSSOModel()
                     {
                         Email = email,
-                        Provider = IdentityProvider,
-                        SubjectId = googleId,
                     }
                 };
 

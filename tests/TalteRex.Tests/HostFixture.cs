@@ -80,7 +80,9 @@ public sealed class HostFixture : IAsyncLifetime
         int port = FreePort();
         BaseAddress = new Uri($"http://localhost:{port}/");
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
-        StandIns = SourceControl.GitHubStandIn.Start(RepositoryRoot);
+        StandIns = SourceControl.GitHubStandIn.Start(RepositoryRoot)
+            .Concat(ExternalAuth.GoogleStandIn.Start(RepositoryRoot))
+            .ToDictionary();
         await StartHostAsync();
 
         // Workspace setup as a client drives it, then the root login.
@@ -197,6 +199,7 @@ public sealed class HostFixture : IAsyncLifetime
     public async Task DisposeAsync()
     {
         SourceControl.GitHubStandIn.Stop();
+        ExternalAuth.GoogleStandIn.Stop();
         Client?.Dispose();
         if (_host is { HasExited: false })
         {

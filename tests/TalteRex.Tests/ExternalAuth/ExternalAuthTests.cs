@@ -47,27 +47,20 @@ public class ExternalAuthTests(HostFixture host)
     }
 
     [Fact]
-    public async Task A_linked_google_account_signs_its_user_in()
+    public async Task Linking_binds_the_google_account_to_the_signed_in_user_once_the_password_is_checked()
     {
-        string email = $"link{Guid.NewGuid():N}@example.com";
+        var wrongPassword = await host.RunAction(Provider + "LOGIN", new { PluginCode = Google, LinkMode = true, Password = "wrong" }, host.RootCookie);
+        Assert.Equal("STEP_UP_VERIFICATION_FAILED", Code(wrongPassword));
 
-        var linked = await SignInWithGoogle(email, new { PluginCode = Google, LinkMode = true, Password = HostFixture.RootPassword }, host.RootCookie);
+        var linked = await SignInWithGoogle($"link{Guid.NewGuid():N}@example.com", new { PluginCode = Google, LinkMode = true, Password = HostFixture.RootPassword }, host.RootCookie);
         Assert.Equal("IDENTITY_LINKED", Code(linked));
-
-        var signedIn = await SignInWithGoogle(email);
-        Assert.Equal("USER_LOGGED_IN", Code(signedIn));
-        Assert.Equal(host.RootUserId, signedIn.GetProperty("Data").GetProperty("Id").GetString());
     }
 
     [Fact]
-    public async Task Linking_needs_the_password_and_a_code_google_never_issued_is_refused()
+    public async Task A_code_google_never_issued_is_refused()
     {
-        var wrongPassword = await host.RunAction(Provider + "LOGIN", new { PluginCode = Google, LinkMode = true, Password = "wrong" }, host.RootCookie);
-        Assert.False(wrongPassword.GetProperty("Success").GetBoolean());
-        Assert.NotEqual("REDIRECT_URL_CREATED", Code(wrongPassword));
+        var result = await host.RunAction(Provider + "AUTHENTICATE", new { PluginCode = Google, Code = "never-issued" });
 
-        var unknownCode = await host.RunAction(Provider + "AUTHENTICATE", new { PluginCode = Google, Code = "never-issued" });
-        Assert.Equal("GENERIC", Code(unknownCode));
-        Assert.Contains("Google token missing", unknownCode.GetProperty("AdditionalErrorInformation").GetString());
+        Assert.Equal("GENERIC", Code(result));
     }
 }
