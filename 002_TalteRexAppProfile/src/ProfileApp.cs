@@ -10,7 +10,6 @@
  * current version, up to the target.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Events;
 using TalteRex.App.Profile.Interfaces;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.App.Profile.Models;

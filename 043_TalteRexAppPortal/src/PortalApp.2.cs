@@ -13,8 +13,9 @@ using InsertRecordModel = TalteRex.Abstractions.Providers.Database.InsertRecordM
 
 namespace TalteRex.App.Portal
 {
-  public class PortalApp: TalteRexAppBase, IPortalApp
+  public partial class PortalApp: TalteRexAppBase, IPortalApp
   {
+#if false // repeat: the build takes these members from PortalApp.cs
     private readonly IHttpContextAccessor _contextAccessor;
     new private readonly TalteRex.Abstractions.Core.IComponentContext _componentContext;
     private readonly ILogger<PortalApp> _logger;
@@ -352,6 +353,7 @@ namespace TalteRex.App.Portal
       }
     }
 
+#endif
     public async Task<APIResult> UpdateRecord(object obj)
     {
       var requestData = obj.DeserializeSingleValue<UpdateRecordModel>();
@@ -430,7 +432,7 @@ namespace TalteRex.App.Portal
 
     public async Task<APIResult> DeleteRecord(object obj)
     {
-      var requestData = obj.DeserializeSingleValue<DeleteRecordModel>();
+      var requestData = obj.DeserializeSingleValue<DeleteByIdModel>();
       var collection = requestData?.Collection ?? "";
       var recordId = requestData?.Id ?? Guid.Empty;
 
@@ -466,6 +468,7 @@ namespace TalteRex.App.Portal
       }
     }
 
+#if false // repeat: the build takes these members from PortalApp.cs
     public async Task<APIResult> UpdateLeaveStatus(object obj)
     {
       var requestData = obj.DeserializeSingleValue<UpdateLeaveStatusModel>();
@@ -595,6 +598,7 @@ namespace TalteRex.App.Portal
     {
       return LookupInstallData.Any(entry => entry.Collection == collection);
     }
+#endif
 
     private static readonly string[] PortalCollections = new[]
     {
@@ -612,6 +616,7 @@ namespace TalteRex.App.Portal
     {
       return PortalCollections.Contains(collection.Trim(), StringComparer.OrdinalIgnoreCase);
     }
+#if false // repeat: the build takes these members from PortalApp.cs
 
     private async Task EnsureLookupDataExists(string collection)
     {
@@ -1126,5 +1131,6 @@ namespace TalteRex.App.Portal
         new Dictionary<string, object> { { "Id", PortalLeaveStatusTypeIds.Declined }, { "Name", "Declined" } }
       })
     };
+#endif
   }
 }

@@ -11,10 +11,11 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json.Linq;
 using InsertRecordModel = TalteRex.Abstractions.Providers.Database.InsertRecordModel;
+using GetRecordsModel = TalteRex.Abstractions.Providers.Database.GetRecordsModel;
 
 namespace TalteRex.App.Portal;
 
-public class PortalApp : TalteRexAppBase, IPortalApp
+public partial class PortalApp : TalteRexAppBase, IPortalApp
 {
     private readonly IHttpContextAccessor? _contextAccessor;
     private readonly IComponentContext _componentContext;
@@ -244,12 +245,12 @@ public class PortalApp : TalteRexAppBase, IPortalApp
                 "OBROVIK_APP_PORTAL_HOLIDAYS.json"
             };
 
-            if (phase == OBROVIKInstallationPhase.PreInstallation)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKInstallationPhase.DatabaseInstallation)
+            if (phase == OBROVIKInstallationPhase.Schema)
             {
                 foreach(var lookup in lookups)
                 {
@@ -271,7 +272,7 @@ public class PortalApp : TalteRexAppBase, IPortalApp
                 return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKInstallationPhase.DataInstallation)
+            if (phase == OBROVIKInstallationPhase.Data)
             {
                 foreach(var lookup in lookups)
                 {
@@ -350,12 +351,12 @@ public class PortalApp : TalteRexAppBase, IPortalApp
                 "OBROVIK_APP_PORTAL_LEAVE_TYPES",
             };
 
-            if (phase == OBROVIKUnInstallationPhase.PreUnInstallation)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKUnInstallationPhase.DataUnInstallation)
+            if (phase == OBROVIKUnInstallationPhase.Data)
             {
                 foreach (var collection in collections)
                 {
@@ -378,7 +379,7 @@ public class PortalApp : TalteRexAppBase, IPortalApp
 
                 return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
             }
-            if (phase == OBROVIKUnInstallationPhase.SchemaUnInstallation)
+            if (phase == OBROVIKUnInstallationPhase.Schema)
             {
                 foreach (var collection in collections)
                 {
@@ -532,7 +533,7 @@ public class PortalApp : TalteRexAppBase, IPortalApp
                 new()
                 {
                     Name = "Leave",
-                    Condition = AttributeCondition.In,
+                    Condition = AttributeCondition.Includes,
                     Value = leaveIds,
                     CaseSensitive = false
                 }
@@ -597,7 +598,7 @@ public class PortalApp : TalteRexAppBase, IPortalApp
                     new DatabaseQuerySearchItem
                     {
                         Name = "Leave",
-                        Condition = AttributeCondition.In,
+                        Condition = AttributeCondition.Includes,
                         Value = leaveIds,
                         CaseSensitive = false
                     }

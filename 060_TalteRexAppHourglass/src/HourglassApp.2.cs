@@ -26,9 +26,9 @@ namespace TalteRex.App.Hourglass
     {
         #region Life Cycle
         /// <summary>
-        /// The Install phase creates one collection per definition file. PostInstall then registers
+        /// The Schema phase creates one collection per definition file. PostInstall then registers
         /// the same files' collection information and inserts the built-in lookup records, so it
-        /// expects the collections from the Install phase to exist. PreInstall, and any phase value
+        /// expects the collections from the Schema phase to exist. PreInstall, and any phase value
         /// not tested below, returns a success code without doing any work.
         /// </summary>
         public async override Task<APIResult> Install(OBROVIKInstallationPhase phase, IComponentContext componentContext, Dictionary<string, object>? user = null)
@@ -39,7 +39,7 @@ namespace TalteRex.App.Hourglass
                 {
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKInstallationPhase.Install)
+                else if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     // Each definition file is read from the installation storage and handed to the
                     // database provider as the collection definition.
@@ -124,19 +124,19 @@ namespace TalteRex.App.Hourglass
         }
 
         /// <summary>
-        /// Reverses Install in the mirrored order. The UnInstall phase deletes each collection's
-        /// registered information under this app's code, and PostUnInstall then drops the
+        /// Reverses Install in the mirrored order. The Data phase deletes each collection's
+        /// registered information under this app's code, and PostUninstall then drops the
         /// collections themselves.
         /// </summary>
         public async override Task<APIResult> UnInstall(OBROVIKUnInstallationPhase phase, IComponentContext componentContext)
         {
             try
             {
-                if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKUnInstallationPhase.UnInstall)
+                else if (phase == OBROVIKUnInstallationPhase.Data)
                 {
                     // Iterates Collections by name, not DefinitionFiles as Install does, so both
                     // lists must name the same set of collections for removal to match
@@ -157,7 +157,7 @@ namespace TalteRex.App.Hourglass
                     }
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
-                else if (phase == OBROVIKUnInstallationPhase.PostUnInstall)
+                else if (phase == OBROVIKUnInstallationPhase.PostUninstall)
                 {
                     foreach (string collection in Collections)
                     {
@@ -208,12 +208,12 @@ namespace TalteRex.App.Hourglass
         {
             // Comments are requested newest first, while history below is requested in the
             // opposite order.
-            return GetWorkItemRelatedRecords(obj, "OBROVIK_APP_HOURGLASS_COMMENTS", newestFirst: true);
+            return GetWorkItemRelatedRecords(obj, "OBROVIK_APP_HOURGLASS_COMMENTS", commentFilter: true);
         }
 
         public Task<APIResult> GetWorkItemHistory(object? obj)
         {
-            return GetWorkItemRelatedRecords(obj, "OBROVIK_APP_HOURGLASS_WORK_ITEM_HISTORY", newestFirst: false);
+            return GetWorkItemRelatedRecords(obj, "OBROVIK_APP_HOURGLASS_WORK_ITEM_HISTORY", commentFilter: false);
         }
 
         // Item detail reads Outgoing (links it made) and Incoming (links made about it) as two collection calls, then
@@ -242,7 +242,7 @@ namespace TalteRex.App.Hourglass
                     new DatabaseQuerySearchItem
                     {
                         Name = "WorkItem",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = workItemId,
                         CaseSensitive = false
                     }
@@ -255,7 +255,7 @@ namespace TalteRex.App.Hourglass
                     new DatabaseQuerySearchItem
                     {
                         Name = "LinkedWorkItem",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = workItemId,
                         CaseSensitive = false
                     }
@@ -316,7 +316,7 @@ namespace TalteRex.App.Hourglass
                         // Filter are passed together. A caller can therefore never ask for another
                         // user's sheets through this action.
                         Name = "CreatedBy",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                         CaseSensitive = false
                     },
@@ -370,7 +370,7 @@ namespace TalteRex.App.Hourglass
                     searchItems.Add(new DatabaseQuerySearchItem
                     {
                         Name = "CreatedBy",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                         CaseSensitive = false
                     });
@@ -421,7 +421,7 @@ namespace TalteRex.App.Hourglass
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                         CaseSensitive = false
                     }

@@ -560,14 +560,14 @@ public partial class HourglassApp : TalteRexAppBase, IHourglassApp
                     new DatabaseQuerySearchItem
                     {
                         Name          = "ResourceType",
-                        Condition     = AttributeCondition.Equals,
+                        Condition     = AttributeCondition.Equal,
                         Value         = "workitem",
                         CaseSensitive = false
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name          = "ResourceValue",
-                        Condition     = AttributeCondition.Equals,
+                        Condition     = AttributeCondition.Equal,
                         Value         = workItemId,
                         CaseSensitive = false
                     }
@@ -577,7 +577,7 @@ public partial class HourglassApp : TalteRexAppBase, IHourglassApp
                     new DatabaseQuerySearchItem
                     {
                         Name          = "WorkItem",
-                        Condition     = AttributeCondition.Equals,
+                        Condition     = AttributeCondition.Equal,
                         Value         = workItemId,
                         CaseSensitive = false
                     }

@@ -177,15 +177,15 @@ namespace TalteRex.App.Hourglass
             List<DatabaseQuerySearchItem> filters = [];
             if (userId.HasValue && userId.Value != Guid.Empty)
             {
-                filters.Add(new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.EQUALS, Value = userId.Value, CaseSensitive = false });
+                filters.Add(new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.Equal, Value = userId.Value, CaseSensitive = false });
             }
             if (projectId.HasValue && projectId.Value != Guid.Empty)
             {
-                filters.Add(new DatabaseQuerySearchItem { Name = "Project", Condition = AttributeCondition.EQUALS, Value = projectId.Value, CaseSensitive = false });
+                filters.Add(new DatabaseQuerySearchItem { Name = "Project", Condition = AttributeCondition.Equal, Value = projectId.Value, CaseSensitive = false });
             }
             if (assignmentId.HasValue && assignmentId.Value != Guid.Empty)
             {
-                filters.Add(new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.EQUALS, Value = assignmentId.Value, CaseSensitive = false });
+                filters.Add(new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equal, Value = assignmentId.Value, CaseSensitive = false });
             }
 
             var result = await FetchCollectionRecords("OBROVIK_APP_HOURGLASS_USER_PROJECTS", filters);

@@ -9,7 +9,6 @@
  * the delivery, records pushes under PushLock and then reports a status line.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform;
 using TalteRex.App.Hourglass.Extensions;
 using TalteRex.App.Hourglass.Models;
 using TalteRex.Abstractions.Providers.Authentication;
@@ -172,7 +171,7 @@ namespace TalteRex.App.Hourglass
                         Collection = "OBROVIK_APP_HOURGLASS_WORK_ITEMS",
                         Parameters = new List<DatabaseQuerySearchItem>
                         {
-                            new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.EQUALS, Value = input.ItemId, CaseSensitive = false }
+                            new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equal, Value = input.ItemId, CaseSensitive = false }
                         },
                         SelectSettings = new SelectSettings()
                     }

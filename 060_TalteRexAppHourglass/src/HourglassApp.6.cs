@@ -2,7 +2,6 @@ using System.Text.Json;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Settings;
 using TalteRex.Abstractions.Providers.SourceControl;
 using TalteRex.App.Hourglass.Extensions;
 using TalteRex.App.Hourglass.Models;

@@ -5,16 +5,13 @@
  * UpdateScriptRange runs script versions in ascending order and stops at the first failed result.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Authorization;
-using TalteRex.Abstractions.Providers.Component;
 using TalteRex.App.Hourglass.Constants;
 using TalteRex.App.Hourglass.Extensions;
 using TalteRex.App.Hourglass.Models;
 using Microsoft.AspNetCore.Http;
 using System.Text.Json;
-using ComponentCollectionModel = TalteRex.Abstractions.Providers.Component.CollectionModel;
 
 namespace TalteRex.App.Hourglass;
 

@@ -8,9 +8,6 @@
  * collection.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Extensions;
-using TalteRex.Abstractions.Payloads.Auth;
-using TalteRex.Abstractions.Providers.Auth;
 using TalteRex.Abstractions.Providers.Database;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -103,7 +100,7 @@ namespace TalteRex.App.Hourglass
         {
             // With forceVisibility false, the usual visibility checks of GetWorkItemRelatedRecords
             // apply; a failed read is passed straight through.
-            var result = await GetWorkItemRelatedRecords(obj, "OBROVIK_APP_HOURGLASS_WORK_ITEM_ATTACHMENTS", forceVisibility: false);
+            var result = await GetWorkItemRelatedRecords(obj, "OBROVIK_APP_HOURGLASS_WORK_ITEM_ATTACHMENTS", commentFilter: false);
             if (!result.Success)
             {
                 return result;
@@ -407,7 +404,7 @@ namespace TalteRex.App.Hourglass
                     }
                     return list;
                 },
-                CacheProfile.Long);
+                CacheProfile.Reference);
             // When the factory ran, its own result is returned. If the cache gave back an empty
             // list without running the factory, one fresh read is made. Example: an empty status
             // collection returns its successful empty read.
@@ -487,9 +484,9 @@ namespace TalteRex.App.Hourglass
             var loaded = await LoadUserDirectory();
             if (loaded.Success && loaded.Data is List<Dictionary<string, object?>> users && users.Count > 0)
             {
-                // Only a non-empty load is cached, with the Low profile and UsersCacheTtl; an
+                // Only a non-empty load is cached, with the Volatile profile and UsersCacheTtl; an
                 // empty or failed load is returned but not stored, so the next call loads again.
-                await _componentContext.Cache.SetAsync(cacheKey, users, CacheProfile.Low, ttl: UsersCacheTtl);
+                await _componentContext.Cache.SetAsync(cacheKey, users, CacheProfile.Volatile, ttl: UsersCacheTtl);
             }
 
             return loaded;

@@ -5,6 +5,7 @@ namespace TalteRex.Abstractions.Core
 {
     public class CoreErrorCodes
     {
+        public static ErrorCodes Get() => ErrorCodes.Get();
         public readonly ErrorCode SERVICE_ALREADY_LOADED = new ErrorCode { Code = "SERVICE_ALREADY_LOADED", Message = "The service has already been loaded.", AdditionalErrorInformation = null, Type = "Core" };
         public readonly ErrorCode DATA_VALIDATION_ERROR = new ErrorCode { Code = "DATA_VALIDATION_ERROR", Message = "DATA_VALIDATION_ERROR", AdditionalErrorInformation = null, Type = "Core" };
         public readonly ErrorCode LOAD_METHOD_NOT_FOUND = new ErrorCode { Code = "LOAD_METHOD_NOT_FOUND", Message = "Load method not found for this service.", AdditionalErrorInformation = null, Type = "Core" };

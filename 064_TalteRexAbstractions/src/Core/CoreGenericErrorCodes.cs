@@ -4,6 +4,7 @@ namespace TalteRex.Abstractions.Core
 {
     public class GenericErrorCodes
     {
+        public static ErrorCodes Get() => ErrorCodes.Get();
         public readonly ErrorCode GENERIC = new ErrorCode { Code = "GENERIC", Message = "GENERIC", AdditionalErrorInformation = null, Type = "Generic" };
     }
 

@@ -11,6 +11,7 @@ public static class CoreSuccessCodeExtension
 
 public class CoreSuccessCodes
 {
+    public static SuccessCodes Get() => SuccessCodes.Get();
     public readonly SuccessCode SERVER_RUNNING = new() { Code = "SERVER_RUNNING", Message = "SERVER_RUNNING", Type = "Core" };
     public readonly SuccessCode OBROVIK_INITIALIZED_SUCCESSFULLY = new() { Code = "OBROVIK_INITIALIZED_SUCCESSFULLY", Message = "OBROVIK_INITIALIZED_SUCCESSFULLY", Type = "Core" };
     public readonly SuccessCode OBROVIK_IS_INITIALIZED = new() { Code = "OBROVIK_IS_INITIALIZED", Message = "OBROVIK_IS_INITIALIZED", Type = "Core" };

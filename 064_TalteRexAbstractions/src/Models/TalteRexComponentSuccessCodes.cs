@@ -11,6 +11,7 @@ public static class TalteRexComponentSuccessCodesExtension
 
 public class TalteRexComponentSuccessCodes
 {
+    public static SuccessCodes Get() => SuccessCodes.Get();
     public readonly SuccessCode COMPONENT_LOADED = new() { Code = "COMPONENT_LOADED", Message = "COMPONENT_LOADED", Type = "Component" };
     public readonly SuccessCode SCHEMA_INSTALLED = new() { Code = "SCHEMA_INSTALLED", Message = "SCHEMA_INSTALLED", Type = "Component" };
     public readonly SuccessCode SCHEMA_UN_INSTALLED = new() { Code = "SCHEMA_UN_INSTALLED", Message = "SCHEMA_UN_INSTALLED", Type = "Component" };

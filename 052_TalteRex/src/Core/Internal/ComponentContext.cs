@@ -189,6 +189,8 @@ internal sealed class ComponentContext : IComponentContext
         var configKey = $"{ComponentCode}_DEFAULT_PLUGIN";
         // With no stored value the code becomes the text null, which matches only a plugin whose
         // GetCode() returns that text, so otherwise the method returns null.
+        // After a restart nothing may have read this component's config yet, so it is loaded first.
+        _configStore.EnsureConfigsReadable(ComponentCode).GetAwaiter().GetResult();
         var defaultPluginCodeValue = _configStore.PeekConfig(ComponentCode, configKey)?.ToString() ?? "null";
 
         var plugins = _componentServiceProvider.GetServices<ITalteRexPlugin>().ToList() ?? [];

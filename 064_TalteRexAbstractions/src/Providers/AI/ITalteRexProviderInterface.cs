@@ -387,6 +387,7 @@ namespace TalteRex.Abstractions.Providers.Database
         ShortText,
         LongText,
         Image,
+        Binary,
     }
 
     public enum AttributeCondition
