@@ -22,10 +22,9 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
     /// redirect history (a moved product answers a <c>301</c> with its current
     /// slug).
     /// </summary>
-    private async Task<APIResult> GetProductSeo(TalteRexRequest request)
+    public async Task<APIResult> GetProductSeo(object? obj)
     {
-        var body = (JsonElement)
-            request.RequestBody!.Object!;
+        var body = CommerceJson.ToElement(obj);
 
         var spec =
             CommerceJson.Read<GetProductSeoModel>(

@@ -10,6 +10,7 @@ namespace TalteRex.App.Ecommerce;
 
 public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 {
+#if false // repeat: the build takes GetProducts, SpecificationValues and SaveProduct from CommerceApp.3.cs (its SaveProduct also links age groups and tracks slug redirects)
     /// <summary>
     /// GetProducts
     /// </summary>
@@ -218,6 +219,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 
         return SuccessCodesExtensions.GetAPIResult(CommerceAppSuccessCodeExtension.CommerceApp(SuccessCodes.Get()).PRODUCT_SAVED, await LoadProduct(productId), null, "");
     });
+#endif
 
     /// <summary>
     /// DeleteProducts

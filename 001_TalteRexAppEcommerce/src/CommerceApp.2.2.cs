@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Models;
 using TalteRex.App.Ecommerce.Constants;
 using TalteRex.App.Ecommerce.Extensions;
 using TalteRex.App.Ecommerce.Helpers;

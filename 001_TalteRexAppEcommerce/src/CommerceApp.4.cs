@@ -24,6 +24,7 @@ namespace TalteRex.App.Ecommerce;
 
 public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 {
+#if false // repeat: the build takes FeatureSchemas from CommerceApp.2.2.cs
     /// <summary>
     /// An iterator, so settings are read only when the result is enumerated; definitions come in
     /// the fixed order Fitment, Nutrition, Addons, SizeChart, and a feature not reported by
@@ -95,6 +96,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
                     ["Rows"] = CommerceSchemaText.Array(CommerceSchemaText.Array(CommerceSchemaText.Type("string")), "Rows of cells"),
                 }, ["Columns", "Rows"]));
     }
+#endif
 
     /// <summary>
     /// The query narrows rows by Name; an exact text match on the stored Name wins, otherwise
@@ -270,6 +272,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         });
     });
 
+#if false // repeat: the build takes GetProductSeo from CommerceApp.11.cs
     public Task<APIResult> GetProductSeo(object? obj) => Run(nameof(GetProductSeo), async () =>
     {
         // The product key comes from nameParam and is matched against the query results by
@@ -290,4 +293,5 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         data["slug"] = product.Slug;
         return CommerceAppSuccessCodeExtension.CommerceApp(SuccessCodes.Get()).LOAD.GetAPIResult(data);
     });
+#endif
 }

@@ -8,11 +8,7 @@
  * turn a quote into a response with formatted money.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Core.Models;
-using TalteRex.Abstractions.Core.Interfaces;
-using TalteRex.Abstractions.Helpers;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Identity;
 using TalteRex.App.Ecommerce.Constants;
 using TalteRex.App.Ecommerce.Helpers;
 using TalteRex.App.Ecommerce.Interfaces;

@@ -84,12 +84,12 @@ public class AuditApp : TalteRexAppBase, IAuditApp
             var providerCode = GetCode();
 
             // The pre-install phase has nothing to prepare and returns at once.
-            if (phase == OBROVIKInstallationPhase.PRE_INSTALL)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
             }
 
-            if (phase == OBROVIKInstallationPhase.SCHEMA_INSTALL)
+            if (phase == OBROVIKInstallationPhase.Schema)
             {
                 // Files are processed in order, and the first failing provider result is returned
                 // unchanged, which stops the loop.
@@ -116,7 +116,7 @@ public class AuditApp : TalteRexAppBase, IAuditApp
 
             // The data phase registers collection information built from the same definition file
             // that the schema phase used to create the collection.
-            if (phase == OBROVIKInstallationPhase.DATA_INSTALL)
+            if (phase == OBROVIKInstallationPhase.Data)
             {
                 foreach (var file in collectionDefinitionFiles)
                 {

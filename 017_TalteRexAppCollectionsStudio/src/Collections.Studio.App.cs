@@ -92,13 +92,13 @@ namespace TalteRex.App.Collections.Studio
 			{
 				switch (phase)
 				{
-					case OBROVIKInstallationPhase.PRE_INSTALLED:
+					case OBROVIKInstallationPhase.PreInstall:
 						return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
 
-					case OBROVIKInstallationPhase.SCHEMA_INSTALLED:
+					case OBROVIKInstallationPhase.Schema:
 						return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
 
-					case OBROVIKInstallationPhase.DATA_INSTALLED:
+					case OBROVIKInstallationPhase.Data:
 						return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
 
 					default:
@@ -120,13 +120,13 @@ namespace TalteRex.App.Collections.Studio
 			{
 				switch (phase)
 				{
-					case OBROVIKUnInstallationPhase.PRE_UN_INSTALLED:
+					case OBROVIKUnInstallationPhase.PreUninstall:
 						return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
 
-					case OBROVIKUnInstallationPhase.DATA_UN_INSTALLED:
+					case OBROVIKUnInstallationPhase.Data:
 						return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
 
-					case OBROVIKUnInstallationPhase.SCHEMA_UN_INSTALLED:
+					case OBROVIKUnInstallationPhase.Schema:
 						return SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult();
 
 					default:

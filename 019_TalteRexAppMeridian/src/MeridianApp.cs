@@ -87,7 +87,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
     {
         try
         {
-            if (phase == OBROVIKInstallationPhase.PreInstallation)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult(null);
             }
@@ -141,7 +141,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
     {
         try
         {
-            if (phase == OBROVIKUnInstallationPhase.PreUnInstallation)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult(null);
             }

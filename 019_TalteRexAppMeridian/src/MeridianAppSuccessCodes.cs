@@ -14,6 +14,7 @@ public class MeridianAppSuccessCodes
     public readonly SuccessCode NOTE_ANALYZED = new SuccessCode() { Code = "NOTE_ANALYZED", Message = "OBROVIK_APP_MERIDIAN_NOTE_ANALYZED", AdditionalSuccessInformation = null, Type = "Meridian" };
     public readonly SuccessCode NEXT_STEPS_SUGGESTED = new SuccessCode() { Code = "NEXT_STEPS_SUGGESTED", Message = "OBROVIK_APP_MERIDIAN_NEXT_STEPS_SUGGESTED", AdditionalSuccessInformation = null, Type = "Meridian" };
     public readonly SuccessCode BRIEFING_READY = new SuccessCode() { Code = "BRIEFING_READY", Message = "OBROVIK_APP_MERIDIAN_BRIEFING_READY", AdditionalSuccessInformation = null, Type = "Meridian" };
+    public readonly SuccessCode WORKSPACE_ANSWERED = new SuccessCode() { Code = "WORKSPACE_ANSWERED", Message = "OBROVIK_APP_MERIDIAN_WORKSPACE_ANSWERED", AdditionalSuccessInformation = null, Type = "Meridian" };
 }
 
 public static class MeridianAppSuccessCodeExtension

@@ -181,10 +181,10 @@ public class TtsApp : TalteRexAppBase, ITtsApp
                 };
             switch (phase)
             {
-                case OBROVIKInstallationPhase.PRE_INSTALLATION:
+                case OBROVIKInstallationPhase.PreInstall:
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
 
-                case OBROVIKInstallationPhase.SCHEMA_INSTALLATION:
+                case OBROVIKInstallationPhase.Schema:
 
                     // Collections are processed in list order and the loop returns the provider's
                     // own failed result at the first error, so any collection created before it
@@ -212,7 +212,7 @@ public class TtsApp : TalteRexAppBase, ITtsApp
                 // The data phase reads the same definition file again and hands it to the
                 // collection-information insert, so the schema phase and the data phase have to
                 // agree on the same file list.
-                case OBROVIKInstallationPhase.DATA_INSTALLATION:
+                case OBROVIKInstallationPhase.Data:
 
                     foreach (var collection in componentCollections)
                     {
@@ -268,10 +268,10 @@ public class TtsApp : TalteRexAppBase, ITtsApp
             string componentCode = GetCode();
             switch (phase)
             {
-                case OBROVIKUnInstallationPhase.PRE_UN_INSTALLATION:
+                case OBROVIKUnInstallationPhase.PreUninstall:
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
 
-                case OBROVIKUnInstallationPhase.DATA_UN_INSTALLATION:
+                case OBROVIKUnInstallationPhase.Data:
 
                     // As in install, the loop stops at the first failed removal and returns that
                     // provider result unchanged.
@@ -294,7 +294,7 @@ public class TtsApp : TalteRexAppBase, ITtsApp
                     }
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
 
-                case OBROVIKUnInstallationPhase.SCHEMA_UN_INSTALLATION:
+                case OBROVIKUnInstallationPhase.Schema:
                     // Dropping the collection removes every stored history row, but not the media
                     // records those rows pointed to.
                     foreach (var collection in componentCollections)
@@ -627,7 +627,7 @@ public class TtsApp : TalteRexAppBase, ITtsApp
                             // lookup above having already confirmed that this row belongs to the
                             // caller.
                             Name = "Id",
-                            Condition = AttributeCondition.Equals,
+                            Condition = AttributeCondition.Equal,
                             Value = request.Id,
                             CaseSensitive = false
                         }
@@ -724,7 +724,7 @@ public class TtsApp : TalteRexAppBase, ITtsApp
                         new DatabaseQuerySearchItem
                         {
                             Name = "CreatedBy",
-                            Condition = AttributeCondition.Equals,
+                            Condition = AttributeCondition.Equal,
                             Value = userId,
                             CaseSensitive = false
                         }
@@ -908,7 +908,7 @@ public class TtsApp : TalteRexAppBase, ITtsApp
         {
             Name = "CreatedBy",
             CaseSensitive = false,
-            Condition = AttributeCondition.Equals,
+            Condition = AttributeCondition.Equal,
             Value = userId
         };
 
@@ -956,14 +956,14 @@ public class TtsApp : TalteRexAppBase, ITtsApp
                         // Both conditions go into one query, so a row is returned only when its id
                         // matches and it was created by the current user.
                         Name = "Id",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = id,
                         CaseSensitive = false
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name = "CreatedBy",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                         CaseSensitive = false
                     }

@@ -82,7 +82,7 @@ namespace TalteRex.App.Blogs
                     "OBROVIK_APP_BLOGS_SETTINGS.json"
                 };
                 string code = GetCode();
-                if (phase == OBROVIKInstallationPhase.Pre)
+                if (phase == OBROVIKInstallationPhase.PreInstall)
                 {
                     return TalteRexComponentSuccessCodesExtension.TalteRex(SuccessCodes.Get()).PRE_INSTALLED.GetAPIResult();
                 }
@@ -168,7 +168,7 @@ namespace TalteRex.App.Blogs
                 };
                 string code = GetCode();
 
-                if (phase == OBROVIKUnInstallationPhase.Pre)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return TalteRexComponentSuccessCodesExtension.TalteRex(SuccessCodes.Get()).PRE_UN_INSTALLED.GetAPIResult();
                 }
@@ -329,7 +329,7 @@ namespace TalteRex.App.Blogs
                 conditions.Add(new DatabaseQuerySearchItem
                 {
                     Name = "Status",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = requestData.Status
                 });
             }
@@ -525,7 +525,7 @@ namespace TalteRex.App.Blogs
                     searchConditions.Add(new DatabaseQuerySearchItem
                     {
                         Name = "Slug",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = rowSlug
                     });
                 }
@@ -619,7 +619,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Slug",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Slug
                             }
                         }
@@ -646,7 +646,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Title",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Title
                             }
                         }
@@ -945,7 +945,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Slug",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData?.Slug ?? ""
                             }
                         }
@@ -985,7 +985,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Title",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData?.Title ?? ""
                             }
                         }
@@ -1080,7 +1080,7 @@ namespace TalteRex.App.Blogs
                     new DatabaseQuerySearchItem
                     {
                         Name = "Status",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = BlogsStatus.Published.ToString()
                     }
                 };
@@ -1156,7 +1156,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Slug",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = slug
                             }
                         }
@@ -1204,7 +1204,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Category",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = categoryId,
                             }
                         },
@@ -1340,7 +1340,7 @@ namespace TalteRex.App.Blogs
                                 new DatabaseQuerySearchItem
                                 {
                                     Name = "Slug",
-                                    Condition = AttributeCondition.EqualTo,
+                                    Condition = AttributeCondition.Equal,
                                     Value = slug
                                 }
                             }
@@ -1724,7 +1724,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Name",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Name
                             }
                         }
@@ -1874,7 +1874,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Tags",
-                                Condition = AttributeCondition.In,
+                                Condition = AttributeCondition.Includes,
                                 Value = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(recordsToDelete.Select(id => id.ToString()).ToList()))
                             }
                         }
@@ -2075,7 +2075,7 @@ namespace TalteRex.App.Blogs
                         new DatabaseQuerySearchItem
                         {
                             Name = "Key",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = "Settings"
                         }
                     }
@@ -2808,7 +2808,7 @@ namespace TalteRex.App.Blogs
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Status",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = BlogsStatus.Scheduled.ToString()
                             }
                         }
@@ -3004,7 +3004,7 @@ namespace TalteRex.App.Blogs
             (string Name, AttributeDataType Type)[] columns =
             {
                 ("ScheduledFor", AttributeDataType.DateTime),
-                ("ScheduleSeries", AttributeDataType.Text)
+                ("ScheduleSeries", AttributeDataType.ShortText)
             };
 
             foreach ((string name, AttributeDataType type) in columns)

@@ -418,7 +418,7 @@ namespace TalteRex.App.WorkspaceManager
       var requestData = obj.DeserializeSingleValue<InstallComponentModel>();
       if (
           !ComponentDeploymentModes.CanInstallOnWorkspace(
-              requestData.Code,
+              requestData.Code, null,
               isManaged: _componentContext.Environment.IsManaged
           )
       )

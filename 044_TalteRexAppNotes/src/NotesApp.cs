@@ -82,7 +82,7 @@ namespace TalteRex.App.Notes
                 List<string> collectionDefinitionFiles = ["OBROVIK_APP_NOTES_NOTES.json"];
                 string code = GetCode();
 
-                if (phase == OBROVIKInstallationPhase.PreInstallation)
+                if (phase == OBROVIKInstallationPhase.PreInstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
@@ -127,7 +127,7 @@ namespace TalteRex.App.Notes
                     }
                     return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
                 }
-                else if (phase == OBROVIKInstallationPhase.PostInstallation)
+                else if (phase == OBROVIKInstallationPhase.PostInstall)
                 {
                     return SuccessCodes.Get().TalteRex().COMPONENT_INSTALLED.GetAPIResult();
                 }
@@ -152,7 +152,7 @@ namespace TalteRex.App.Notes
                 List<string> collectionDefinitionFiles = ["OBROVIK_APP_NOTES_NOTES"];
                 string code = GetCode();
 
-                if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
@@ -315,7 +315,7 @@ namespace TalteRex.App.Notes
                     Collection = "OBROVIK_APP_NOTES_NOTES",
                     AttributeInfo = new TalteRex.Abstractions.Providers.Database.AttributeInfo
                     {
-                        Datatype = AttributeDataType.TEXT,
+                        Datatype = AttributeDataType.LongText,
                         IsRequired = false,
                         Name = "NewDescription",
                     }
@@ -368,7 +368,7 @@ namespace TalteRex.App.Notes
                     new DatabaseQuerySearchItem
                     {
                         Name = "CreatedBy",
-                        Condition = AttributeCondition.EQUALS,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                         CaseSensitive = false
                     }
@@ -423,7 +423,7 @@ namespace TalteRex.App.Notes
                     new DatabaseQuerySearchItem
                     {
                         Name = "CreatedBy",
-                        Condition = AttributeCondition.EQUALS,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                         CaseSensitive = false
                     }
@@ -723,8 +723,8 @@ namespace TalteRex.App.Notes
                         Collection = "OBROVIK_APP_NOTES_NOTES",
                         Parameters = new List<DatabaseQuerySearchItem>
                         {
-                            new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.EQUALS, Value = input.ItemId, CaseSensitive = false },
-                            new DatabaseQuerySearchItem { Name = "CreatedBy", Condition = AttributeCondition.EQUALS, Value = await NexusCurrentUserId(), CaseSensitive = false }
+                            new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equal, Value = input.ItemId, CaseSensitive = false },
+                            new DatabaseQuerySearchItem { Name = "CreatedBy", Condition = AttributeCondition.Equal, Value = await NexusCurrentUserId(), CaseSensitive = false }
                         },
                         SelectSettings = new SelectSettings()
                     }

@@ -17,7 +17,6 @@ using TalteRex.App.Dorravel.Stt.Interfaces;
 using TalteRex.App.Dorravel.Stt.Models;
 
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Extensions;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Media;
 using Microsoft.AspNetCore.Http;
@@ -199,9 +198,9 @@ public class SttApp : TalteRexAppBase, ISttApp
     {
         var result = phase switch
         {
-            OBROVIKInstallationPhase.PRE_INSTALLED => SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult(),
-            OBROVIKInstallationPhase.SCHEMA_INSTALLED => SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult(),
-            OBROVIKInstallationPhase.DATA_INSTALLED => SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult(),
+            OBROVIKInstallationPhase.PreInstall => SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult(),
+            OBROVIKInstallationPhase.Schema => SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult(),
+            OBROVIKInstallationPhase.Data => SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult(),
             _ => SuccessCodes.Get().TalteRex().COMPONENT_INSTALLED.GetAPIResult()
         };
 
@@ -215,9 +214,9 @@ public class SttApp : TalteRexAppBase, ISttApp
     {
         var result = phase switch
         {
-            OBROVIKUnInstallationPhase.PRE_UN_INSTALLED => SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult(),
-            OBROVIKUnInstallationPhase.DATA_UN_INSTALLED => SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult(),
-            OBROVIKUnInstallationPhase.SCHEMA_UN_INSTALLED => SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult(),
+            OBROVIKUnInstallationPhase.PreUninstall => SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult(),
+            OBROVIKUnInstallationPhase.Data => SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult(),
+            OBROVIKUnInstallationPhase.Schema => SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult(),
             _ => SuccessCodes.Get().TalteRex().COMPONENT_UNINSTALLED.GetAPIResult()
         };
 

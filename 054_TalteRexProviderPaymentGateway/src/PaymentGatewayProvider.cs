@@ -474,10 +474,10 @@ public class PaymentGatewayProvider : TalteRexProviderBase, IPaymentGatewayProvi
     {
         var callerContext = ActionCallerContextAccessor.CurrentContext;
         var isDigitalWalletCaller = callerContext != null
-            && callerContext.Type == CallerType.App
+            && callerContext.Type == CallerType.Component
             && string.Equals(callerContext.ComponentCode, "OBROVIK_APP_DIGITAL_WALLET", StringComparison.OrdinalIgnoreCase);
         var isRootCaller = callerContext != null
-            && callerContext.Type == CallerType.Page
+            && callerContext.Type == CallerType.User
             && Guid.TryParse(callerContext.ComponentCode, out var callerPageId)
             && _componentContext.Environment.IsRoot(callerPageId);
         if (!isDigitalWalletCaller && !isRootCaller)
@@ -502,10 +502,10 @@ public class PaymentGatewayProvider : TalteRexProviderBase, IPaymentGatewayProvi
     {
         var callerContext = ActionCallerContextAccessor.CurrentContext;
         var isDigitalWalletCaller = callerContext != null
-            && callerContext.Type == CallerType.App
+            && callerContext.Type == CallerType.Component
             && string.Equals(callerContext.ComponentCode, "OBROVIK_APP_DIGITAL_WALLET", StringComparison.OrdinalIgnoreCase);
         var isRootCaller = callerContext != null
-            && callerContext.Type == CallerType.Page
+            && callerContext.Type == CallerType.User
             && Guid.TryParse(callerContext.ComponentCode, out var callerPageId)
             && _componentContext.Environment.IsRoot(callerPageId);
         if (!isDigitalWalletCaller && !isRootCaller)

@@ -18,6 +18,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Text.Json;
+using GetRecordsModel = TalteRex.Abstractions.Providers.Database.GetRecordsModel;
 
 namespace TalteRex.App.Hourglass
 {
@@ -329,14 +330,14 @@ namespace TalteRex.App.Hourglass
 
         private async Task<bool> IsOrganizationMember(Guid organizationId, Guid userId)
         {
-            // Looks up a member record under the organization's id, filtered on User and selecting
-            // only Id. Any returned record counts as membership, and the answer is not cached.
-            var member = await GetRecord(CollectionName(DatabaseCollectionType.ORGANIZATION_MEMBER), organizationId.ToString(),
-                new List<DatabaseQuerySearchItem>
-                {
-                    Filter("User", userId)
-                }, new[] { "Id" });
-            return member != null;
+            // Asks the authentication provider, which keeps the organization memberships; the
+            // answer is not cached.
+            var member = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Authentication().IsOrganizationMember,
+                Data = new IsOrganizationMemberModel { OrganizationId = organizationId, UserId = userId }
+            }, null);
+            return member.Success && member.Data is true;
         }
 
         /// <summary>
@@ -463,7 +464,7 @@ namespace TalteRex.App.Hourglass
 
                 // Deliveries that are not pushes, or pushes with no Push data, still succeed with
                 // Added 0. The message is the provider's Reason, or else the kind's name.
-                if (sourceResult.Kind != SourceControlWebhookKind.PushEvent || sourceResult.Push == null)
+                if (sourceResult.Kind != SourceControlWebhookKind.Push || sourceResult.Push == null)
                     return new APIResult { Success = true, Message = sourceResult.Reason ?? sourceResult.Kind.ToString(), Data = new { Added = 0 } };
 
                 // RecordPush runs only while PushLock is held. The finally releases the lock even

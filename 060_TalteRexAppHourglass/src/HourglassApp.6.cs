@@ -6,6 +6,7 @@ using TalteRex.Abstractions.Providers.SourceControl;
 using TalteRex.App.Hourglass.Extensions;
 using TalteRex.App.Hourglass.Models;
 using Microsoft.Extensions.Logging;
+using InsertRecordModel = TalteRex.Abstractions.Providers.Database.InsertRecordModel;
 
 namespace TalteRex.App.Hourglass
 {

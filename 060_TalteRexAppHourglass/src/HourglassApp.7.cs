@@ -380,7 +380,7 @@ public partial class HourglassApp : TalteRexAppBase, IHourglassApp
                 AttributeInfo = new AttributeInfo
                 {
                     Name = WorkItemProjectsColumn,
-                    Datatype = AttributeDataType.Text,
+                    Datatype = AttributeDataType.LongText,
                     IsRequired = false,
                     IsUnique = false,
                     IsForeignKey = false,
@@ -437,27 +437,27 @@ public partial class HourglassApp : TalteRexAppBase, IHourglassApp
         switch (raw)
         {
             case Guid guid:
-                AddProjectId(ids, guid.ToString());
+                AddGuid(guid.ToString(), ref ids);
                 break;
             case string text:
-                AddProjectIdsFromText(ids, text);
+                AddFromText(text, ref ids);
                 break;
             case JsonElement element:
-                AddProjectIdsFromJson(ids, element);
+                AddFromJsonElement(element, ref ids);
                 break;
             case IEnumerable items:
                 foreach (var item in items)
                 {
-                    AddProjectId(ids, item?.ToString());
+                    AddGuid(item?.ToString(), ref ids);
                 }
                 // If no item produced an id, the whole value is tried once more through its text.
                 if (ids.Count == 0)
                 {
-                    AddProjectIdsFromText(ids, raw.ToString() ?? "");
+                    AddFromText(raw.ToString() ?? "", ref ids);
                 }
                 break;
             default:
-                AddProjectIdsFromText(ids, raw.ToString() ?? "");
+                AddFromText(raw.ToString() ?? "", ref ids);
                 break;
         }
         return ids;

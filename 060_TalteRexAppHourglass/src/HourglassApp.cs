@@ -8,6 +8,7 @@
  * collection.
  */
 using TalteRex.Abstractions.Core;
+using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
@@ -16,6 +17,7 @@ using System.Collections.Concurrent;
 using TalteRex.App.Hourglass.Extensions;
 using TalteRex.App.Hourglass.Models;
 using TalteRex.Abstractions.Providers.LayeredCache;
+using GetRecordsModel = TalteRex.Abstractions.Providers.Database.GetRecordsModel;
 namespace TalteRex.App.Hourglass
 {
     public partial class HourglassApp : TalteRexAppBase, IHourglassApp
@@ -486,10 +488,100 @@ namespace TalteRex.App.Hourglass
             {
                 // Only a non-empty load is cached, with the Volatile profile and UsersCacheTtl; an
                 // empty or failed load is returned but not stored, so the next call loads again.
-                await _componentContext.Cache.SetAsync(cacheKey, users, CacheProfile.Volatile, ttl: UsersCacheTtl);
+                await _componentContext.Cache.SetAsync(cacheKey, users, CacheProfile.Volatile, l2TtlOverride: UsersCacheTtl);
             }
 
             return loaded;
+        }
+
+        /// <summary>
+        /// Builds the whole user directory by paging through the authentication provider 1000 users
+        /// at a time, keeping Id, Username, Fullname (from DisplayName) and Email for each user.
+        /// </summary>
+        private async Task<APIResult> LoadUserDirectory()
+        {
+            try
+            {
+                List<Dictionary<string, object>> users = new List<Dictionary<string, object>>();
+                int skip = 0;
+
+                while (true)
+                {
+                    TalteRexComponentActionRequest request = new TalteRexComponentActionRequest
+                    {
+                        Action = AuthenticationProviderActionsExtension.Authentication(ProviderActionsExtension.Provider(Actions.Get())).ListUsers,
+                        Data = new ListUsersModel { Skip = skip, Take = 1000 }
+                    };
+                    // The first failed page ends the load with that failure, and users collected
+                    // so far are discarded.
+                    APIResult result = await _componentContext.Actions.RunAction(request);
+
+                    if (!result.Success)
+                    {
+                        return result;
+                    }
+
+                    // The shape of result.Data is not known at compile time, so it is turned into
+                    // a JsonElement and read by property name; TryGetProperty matches names
+                    // case-sensitively.
+                    System.Text.Json.JsonElement data = System.Text.Json.JsonSerializer.SerializeToElement(result.Data);
+                    if (data.TryGetProperty("Users", out System.Text.Json.JsonElement page) && page.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    {
+                        foreach (System.Text.Json.JsonElement user in page.EnumerateArray())
+                        {
+                            // A missing property or a non-string value reads as an empty string,
+                            // so a user without an email still gets an entry.
+                            string ReadString(string name)
+                            {
+                                return user.TryGetProperty(name, out System.Text.Json.JsonElement value) && value.ValueKind == System.Text.Json.JsonValueKind.String
+                                    ? value.GetString() ?? string.Empty
+                                    : string.Empty;
+                            }
+
+                            // Users whose Id is missing or not a Guid are skipped.
+                            if (Guid.TryParse(ReadString("Id"), out Guid id))
+                            {
+                                users.Add(new Dictionary<string, object>
+                                    {
+                                        { "Id", id },
+                                        { "Username", ReadString("Username") },
+                                        { "Fullname", ReadString("DisplayName") },
+                                        { "Email", ReadString("Email") }
+                                    });
+                            }
+                        }
+
+                        // A missing or non-integer Total reads as 0, which stops the loop after
+                        // the first page. With Total 2500: skip 0 returns 1000 and 1000 < 2500
+                        // continues, skip 1000 returns 1000 and 2000 < 2500 continues, skip 2000
+                        // returns 500 and stops, giving 2500 users.
+                        int total = data.TryGetProperty("Total", out System.Text.Json.JsonElement totalElement) && totalElement.TryGetInt32(out int value) ? value : 0;
+                        if (page.GetArrayLength() >= 1000 && skip + 1000 < total)
+                        {
+                            skip += 1000;
+                            continue;
+                        }
+                    }
+
+                    // Reached when a page is short, when Total is covered, or when the page has no
+                    // Users array at all.
+                    break;
+                }
+
+                return new APIResult
+                {
+                    Success = true,
+                    Data = users
+                };
+            }
+            catch (TalteRexException obrovikEx)
+            {
+                return obrovikEx.GetAPIResult();
+            }
+            catch (Exception exception)
+            {
+                return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(exception.Message);
+            }
         }
 
         public override string GetCode()

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.App.Records.Models;
 using TalteRex.App.Records.Extensions;
+using TalteRex.App.Collections.Studio.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -51,13 +52,13 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
 
       switch (phase)
       {
-        case OBROVIKInstallationPhase.PRE_INSTALL:
+        case OBROVIKInstallationPhase.PreInstall:
           return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
 
-        case OBROVIKInstallationPhase.SCHEMA:
+        case OBROVIKInstallationPhase.Schema:
           // Schema installation is handled efficiently by the framework
           return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
-        case OBROVIKInstallationPhase.DATA:
+        case OBROVIKInstallationPhase.Data:
           Guid userId = Guid.Empty;
           if (user != null && user.TryGetValue("Id", out var idValue) && idValue != null)
           {
@@ -94,7 +95,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
             }
           };
 
-          var settingsResult = await componentContext.RunAction(settingsRequest);
+          var settingsResult = await componentContext.Actions.RunAction(settingsRequest);
           if (!settingsResult.Success)
           {
             return settingsResult;
@@ -125,9 +126,9 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       var code = GetCode();
       switch (phase)
       {
-        case OBROVIKUnInstallationPhase.PRE_UN_INSTALL:
+        case OBROVIKUnInstallationPhase.PreUninstall:
           return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
-        case OBROVIKUnInstallationPhase.DATA:
+        case OBROVIKUnInstallationPhase.Data:
           // Remove the settings that were added during installation
           var request = new TalteRexComponentActionRequest()
           {
@@ -141,19 +142,19 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
                 {
                   Name = "Key",
                   Value = "OBROVIK_APP_RECORDS_SHOW_ALL_RW_COLLECTIONS",
-                  Condition = AttributeCondition.EqualTo
+                  Condition = AttributeCondition.Equal
                 }
               }
             }
           };
 
-          var result = await componentContext.RunAction(request);
+          var result = await componentContext.Actions.RunAction(request);
           if (!result.Success)
           {
             return result;
           }
           return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
-        case OBROVIKUnInstallationPhase.SCHEMA:
+        case OBROVIKUnInstallationPhase.Schema:
           // Schema uninstallation is handled by framework
           return SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult();
         default:
@@ -195,7 +196,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
         }
       };
 
-      var settings = await _componentContext.RunAction(getSettingsRequest);
+      var settings = await _componentContext.Actions.RunAction(getSettingsRequest);
 
       var showAllRwCollectionSetting = (settings.Data as List<Dictionary<string, dynamic>>)?.FirstOrDefault(
           x => x["Key"]?.ToString() == "OBROVIK_APP_RECORDS_SHOW_ALL_RW_COLLECTIONS");
@@ -222,7 +223,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
         }
       };
 
-      var authorizationResult = await _componentContext.RunAction(authorizationRequest);
+      var authorizationResult = await _componentContext.Actions.RunAction(authorizationRequest);
       var permissions = authorizationResult?.Data as Dictionary<string, AuthorizationPermission>
           ?? new Dictionary<string, AuthorizationPermission>();
 
@@ -248,7 +249,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
               Collection = collectionName
             }
           };
-          var collectionAttributeResult = await _componentContext.RunAction(GetCollectionAttributesActionRequest);
+          var collectionAttributeResult = await _componentContext.Actions.RunAction(GetCollectionAttributesActionRequest);
           resultDictionary[collectionName] = new
           {
             Id = info.Id,
@@ -310,7 +311,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
           }
         };
 
-        var recordsResult = await _componentContext.RunAction(getRecordsActionRequest);
+        var recordsResult = await _componentContext.Actions.RunAction(getRecordsActionRequest);
         var records = recordsResult.Data as List<Dictionary<string, object>>;
         var filteredRecords = new List<Dictionary<string, object>>();
         if ((records?.Count ?? 0) > 0)
@@ -349,7 +350,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
               Result = result
             }
           };
-          var filteredResult = await _componentContext.RunAction(applySettingsActionRequest);
+          var filteredResult = await _componentContext.Actions.RunAction(applySettingsActionRequest);
           return filteredResult;
         }
         else
@@ -369,7 +370,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
             Parameters = paramteres
           }
         };
-        var result = await _componentContext.RunAction(getRecordsActionRequest);
+        var result = await _componentContext.Actions.RunAction(getRecordsActionRequest);
 
         return result;
       }
@@ -410,7 +411,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
         }
       };
 
-      var result = await _componentContext.RunAction(actionRequest);
+      var result = await _componentContext.Actions.RunAction(actionRequest);
       return result;
     }
     catch (TalteRexException e)
@@ -439,7 +440,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.RunAction(actionRequest);
+    var result = await _componentContext.Actions.RunAction(actionRequest);
     return result;
   }
 
@@ -465,7 +466,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var userIdResult = await _componentContext.RunAction(getUserIdRequest);
+    var userIdResult = await _componentContext.Actions.RunAction(getUserIdRequest);
 
     if (userIdResult.Success && userIdResult.Data != null)
     {
@@ -482,7 +483,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
     
-    var result = await _componentContext.RunAction(insertRecordActionRequest);
+    var result = await _componentContext.Actions.RunAction(insertRecordActionRequest);
     return result;
   }
 
@@ -504,7 +505,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.RunAction(actionRequest);
+    var result = await _componentContext.Actions.RunAction(actionRequest);
     return result;
   }
 
@@ -524,7 +525,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.RunAction(actionRequest);
+    var result = await _componentContext.Actions.RunAction(actionRequest);
     return result;
   }
 
@@ -544,7 +545,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.RunAction(actionRequest);
+    var result = await _componentContext.Actions.RunAction(actionRequest);
     return result;
   }
 
@@ -556,7 +557,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       Action = Actions.Get().Provider().Database().GetCollectionsList,
     };
 
-    var collectionsResult = await _componentContext.RunAction(getCollectionsListActionRequest);
+    var collectionsResult = await _componentContext.Actions.RunAction(getCollectionsListActionRequest);
 
     if (!collectionsResult.Success)
     {
@@ -575,7 +576,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
         Collection = "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION"
       }
     };
-    var result = await _componentContext.RunAction(request);
+    var result = await _componentContext.Actions.RunAction(request);
 
     if (!result.Success || result.Data == null)
       return new Dictionary<string, CollectionInformationModel>();
@@ -598,7 +599,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var userIdResult = await _componentContext.RunAction(getUserIdRequest);
+    var userIdResult = await _componentContext.Actions.RunAction(getUserIdRequest);
     if (userIdResult.Success && userIdResult.Data is Guid uid)
     {
       userId = uid;
@@ -622,7 +623,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
                 Collection = collection
             }
         };
-        var recordsResult = await _componentContext.RunAction(getRecordsRequest);
+        var recordsResult = await _componentContext.Actions.RunAction(getRecordsRequest);
         var existingRecords = recordsResult.Data as List<Dictionary<string, dynamic>> ?? new List<Dictionary<string, dynamic>>();
         int usedRecords = existingRecords.Count;
 

@@ -5,9 +5,9 @@ using System.Threading;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Plugin.Audit.Enums;
-using TalteRex.Plugin.Audit.Extensions;
-using TalteRex.Plugin.Audit.Models;
+using TalteRex.App.Audit.Enums;
+using TalteRex.App.Audit.Extensions;
+using TalteRex.App.Audit.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -52,21 +52,21 @@ namespace TalteRex.Plugin.Audit
 
                 string code = GetCode();
                 // phase 0
-                if (phase == OBROVIKInstallationPhase.PREPARATIONSPHASE)
+                if (phase == OBROVIKInstallationPhase.PreInstall)
                 {
                     return TalteRexComponentSuccessCodesExtension.TalteRex(SuccessCodes.Get()).PRE_INSTALLED.GetAPIResult();
                 }
                 // phase 1
-                else if (phase == OBROVIKInstallationPhase.SCHEMAPHASE)
+                else if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     foreach (string fileName in definitionFilesName)
                     {
                         TalteRexComponentActionRequest request = new TalteRexComponentActionRequest
                         {
                             Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get())).CreateCollectionUsingDefinitionFileObject,
-                            Data = new CreateCollectionUsingDefinitionFileObjectModel { CollectionDefinition = _componentContext.ReadFileFromInstallation(fileName) }
+                            Data = new CreateCollectionUsingDefinitionFileObjectModel { CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(fileName) }
                         };
-                        APIResult result = await componentContext.RunAction(request);
+                        APIResult result = await componentContext.Actions.RunAction(request);
                         if (!result.Success)
                         {
                             return result;
@@ -75,16 +75,16 @@ namespace TalteRex.Plugin.Audit
                     return TalteRexComponentSuccessCodesExtension.TalteRex(SuccessCodes.Get()).SCHEMA_INSTALLED.GetAPIResult();
                 }
                 // phase 2
-                else if (phase == OBROVIKInstallationPhase.DATAPHASE)
+                else if (phase == OBROVIKInstallationPhase.Data)
                 {
                     foreach (string fileName in definitionFilesName)
                     {
                         TalteRexComponentActionRequest request = new TalteRexComponentActionRequest
                         {
                             Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get())).InsertCollectionInformation,
-                            Data = new InsertCollectionInformationModel { CollectionDefinition = _componentContext.ReadFileFromInstallation(fileName) }
+                            Data = new InsertCollectionInformationModel { CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(fileName) }
                         };
-                        APIResult result = await componentContext.RunAction(request);
+                        APIResult result = await componentContext.Actions.RunAction(request);
                         if (!result.Success)
                         {
                             return result;
@@ -225,7 +225,7 @@ namespace TalteRex.Plugin.Audit
         {
             try
             {
-                APIResult result = await _componentContext.RunAction(request);
+                APIResult result = await _componentContext.Actions.RunAction(request);
                 if (!result.Success)
                 {
                     _logger.LogWarning(
@@ -289,8 +289,8 @@ namespace TalteRex.Plugin.Audit
                     {
                         return await ReturnEmptyAuditLogs(selectSettings);
                     }
-                    APIResult result = AuditPluginSuccessCodeExtension.Audit(SuccessCodes.Get()).DATA_LOADED_SUCCESSFULLY.GetAPIResult(logsRecords);
-                    return await _componentContext.RunAction(new TalteRexComponentActionRequest
+                    APIResult result = AuditSuccessCodeExtension.Audit(SuccessCodes.Get()).DATA_LOADED_SUCCESSFULLY.GetAPIResult(logsRecords);
+                    return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                     {
                         Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get())).ApplySettings,
                         Data = new ApplySettingsModel
@@ -342,8 +342,8 @@ namespace TalteRex.Plugin.Audit
 
         private async Task<APIResult> ReturnEmptyAuditLogs(SelectSettings selectSettings)
         {
-            APIResult result = AuditPluginSuccessCodeExtension.Audit(SuccessCodes.Get()).DATA_LOADED_SUCCESSFULLY.GetAPIResult(new List<Dictionary<string, object>>());
-            return await _componentContext.RunAction(new TalteRexComponentActionRequest
+            APIResult result = AuditSuccessCodeExtension.Audit(SuccessCodes.Get()).DATA_LOADED_SUCCESSFULLY.GetAPIResult(new List<Dictionary<string, object>>());
+            return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
             {
                 Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get())).ApplySettings,
                 Data = new ApplySettingsModel
@@ -356,9 +356,9 @@ namespace TalteRex.Plugin.Audit
 
         private async Task EnsureAuditLogsCollectionAsync()
         {
-            object collectionDefinition = _componentContext.ReadFileFromInstallation(GetCollectionDefinitionFileName());
+            object collectionDefinition = _componentContext.Storage.ReadFileFromInstallation(GetCollectionDefinitionFileName());
 
-            APIResult schemaResult = await _componentContext.RunAction(new TalteRexComponentActionRequest
+            APIResult schemaResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
             {
                 Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get())).CreateCollectionUsingDefinitionFileObject,
                 Data = new CreateCollectionUsingDefinitionFileObjectModel { CollectionDefinition = (CollectionDefinition)collectionDefinition }
@@ -366,7 +366,7 @@ namespace TalteRex.Plugin.Audit
 
             if (schemaResult.Success)
             {
-                APIResult dataResult = await _componentContext.RunAction(new TalteRexComponentActionRequest
+                APIResult dataResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                 {
                     Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get())).InsertCollectionInformation,
                     Data = new InsertCollectionInformationModel { CollectionDefinition = (CollectionDefinition)collectionDefinition }
@@ -398,7 +398,7 @@ namespace TalteRex.Plugin.Audit
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(getReq);
+            APIResult result = await _componentContext.Actions.RunAction(getReq);
             if (result.Success)
             {
                 return result;
@@ -407,7 +407,7 @@ namespace TalteRex.Plugin.Audit
             if (IsCollectionNotFound(result))
             {
                 await EnsureAuditLogsCollectionAsync();
-                result = await _componentContext.RunAction(getReq);
+                result = await _componentContext.Actions.RunAction(getReq);
                 if (result.Success)
                 {
                     return result;
@@ -443,7 +443,7 @@ namespace TalteRex.Plugin.Audit
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest);
             if (result.Success)
             {
                 return result.Data as List<Dictionary<string, object>> ?? new List<Dictionary<string, object>>();
@@ -452,7 +452,7 @@ namespace TalteRex.Plugin.Audit
             if (IsCollectionNotFound(result))
             {
                 await EnsureAuditLogsCollectionAsync();
-                result = await _componentContext.RunAction(actionRequest);
+                result = await _componentContext.Actions.RunAction(actionRequest);
                 if (result.Success)
                 {
                     return result.Data as List<Dictionary<string, object>> ?? new List<Dictionary<string, object>>();
@@ -483,7 +483,7 @@ namespace TalteRex.Plugin.Audit
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest);
             return result;
         }
 
@@ -502,7 +502,7 @@ namespace TalteRex.Plugin.Audit
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest);
             return result;
         }
 
@@ -566,15 +566,15 @@ namespace TalteRex.Plugin.Audit
 
             if (currentTier == AuditTierLevel.NONE)
             {
-                return AuditPluginErrorCodeExtension.Audit(ErrorCodes.Get()).ENTITLEMENT_INSUFICENT.GetAPIResult(featureName + " is not allowed in your plan.");
+                return AuditErrorCodeExtension.Audit(ErrorCodes.Get()).ENTITLEMENT_INSUFICENT.GetAPIResult(featureName + " is not allowed in your plan.");
             }
 
             if (requiredTier.HasValue && currentTier < requiredTier.Value)
             {
-                return AuditPluginErrorCodeExtension.Audit(ErrorCodes.Get()).ENTITLEMENT_INSUFICENT.GetAPIResult($"Your plan does not allow {featureName}. Upgrade to {requiredTier} or higher.");
+                return AuditErrorCodeExtension.Audit(ErrorCodes.Get()).ENTITLEMENT_INSUFICENT.GetAPIResult($"Your plan does not allow {featureName}. Upgrade to {requiredTier} or higher.");
             }
 
-            return AuditPluginSuccessCodeExtension.Audit(SuccessCodes.Get()).ENTITLEMENT_VERIFIED.GetAPIResult(new { CurrentTier = currentTier.ToString() });
+            return AuditSuccessCodeExtension.Audit(SuccessCodes.Get()).ENTITLEMENT_VERIFIED.GetAPIResult(new { CurrentTier = currentTier.ToString() });
         }
     }
 }

@@ -28,6 +28,16 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
         /// connections across the process and is the recommended pattern.
         /// </summary>
         private static readonly HttpClient HttpClient = new HttpClient();
+
+        // Set on a machine without RevenueCat (a stand-in answering its paths), this base URL replaces
+        // RevenueCat's host; unset, RevenueCat's own URLs are used.
+        private const string RevenueCatBaseUrlKey = "OBROVIK_PLUGIN_PAYMENT_GATEWAY_REVENUECAT_BASE_URL";
+
+        private string RevenueCatUrl(string url)
+        {
+            string baseUrl = _componentContext.Environment.GetEnv(RevenueCatBaseUrlKey) ?? "";
+            return string.IsNullOrWhiteSpace(baseUrl) ? url : baseUrl.TrimEnd('/') + new Uri(url).PathAndQuery;
+        }
         private readonly IHttpContextAccessor _httpContextAccessor;
         private readonly ILogger<RevenueCatPaymentGatewayPlugin> _logger;
         private readonly IComponentContext _componentContext;
@@ -57,11 +67,11 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
 
             var configurations = OBROVIKConfiguration.Get().RevenueCatPaymentGateway();
 
-            _componentContext.Config.SetConfig(GetCode(), configurations.AppleSdkKey, configs.GetValueOrDefault("AppleSdkKey")?.ToString() ?? "");
-            _componentContext.Config.SetConfig(GetCode(), configurations.GoogleSdkKey, configs.GetValueOrDefault("GoogleSdkKey")?.ToString() ?? "");
-            _componentContext.Config.SetSecret(GetCode(), configurations.SecretApiKey, configs.GetValueOrDefault("SecretApiKey")?.ToString() ?? "");
-            _componentContext.Config.SetSecret(GetCode(), configurations.WebhookAuthHeader, configs.GetValueOrDefault("WebhookAuthHeader")?.ToString() ?? "");
-            _componentContext.Config.SetConfig(GetCode(), configurations.ProjectId, configs.GetValueOrDefault("ProjectId")?.ToString() ?? "");
+            _componentContext.Config.SetConfig(GetCode(), configurations.AppleSdkKey, configs.GetValueOrDefault("AppleSdkKey")?.ToString() ?? "").GetAwaiter().GetResult();
+            _componentContext.Config.SetConfig(GetCode(), configurations.GoogleSdkKey, configs.GetValueOrDefault("GoogleSdkKey")?.ToString() ?? "").GetAwaiter().GetResult();
+            _componentContext.Config.SetSecret(GetCode(), configurations.SecretApiKey, configs.GetValueOrDefault("SecretApiKey")?.ToString() ?? "").GetAwaiter().GetResult();
+            _componentContext.Config.SetSecret(GetCode(), configurations.WebhookAuthHeader, configs.GetValueOrDefault("WebhookAuthHeader")?.ToString() ?? "").GetAwaiter().GetResult();
+            _componentContext.Config.SetConfig(GetCode(), configurations.ProjectId, configs.GetValueOrDefault("ProjectId")?.ToString() ?? "").GetAwaiter().GetResult();
 
             return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
         }
@@ -83,10 +93,10 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
 
                 switch (phase)
                 {
-                    case OBROVIKInstallationPhase.PreInstallation:
+                    case OBROVIKInstallationPhase.PreInstall:
                         return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
 
-                    case OBROVIKInstallationPhase.SchemaInstallation:
+                    case OBROVIKInstallationPhase.Schema:
                         foreach (var collection in collections)
                         {
                             var request = new TalteRexComponentActionRequest
@@ -105,7 +115,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                         }
                         return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
 
-                    case OBROVIKInstallationPhase.DataInstallation:
+                    case OBROVIKInstallationPhase.Data:
                         foreach (var collection in collections)
                         {
                             var request = new TalteRexComponentActionRequest
@@ -124,7 +134,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                         }
                         return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
 
-                    case OBROVIKInstallationPhase.PostInstallation:
+                    case OBROVIKInstallationPhase.PostInstall:
                         return SuccessCodes.Get().TalteRex().COMPONENT_INSTALLED.GetAPIResult();
                 }
             }
@@ -153,10 +163,10 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
 
                 switch (phase)
                 {
-                    case OBROVIKUnInstallationPhase.PreUnInstallation:
+                    case OBROVIKUnInstallationPhase.PreUninstall:
                         return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
 
-                    case OBROVIKUnInstallationPhase.DataUnInstallation:
+                    case OBROVIKUnInstallationPhase.Data:
                         foreach (var collection in collections)
                         {
                             var request = new TalteRexComponentActionRequest
@@ -176,7 +186,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                         }
                         return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
 
-                    case OBROVIKUnInstallationPhase.SchemaUnInstallation:
+                    case OBROVIKUnInstallationPhase.Schema:
                         foreach (var collection in collections)
                         {
                             var request = new TalteRexComponentActionRequest
@@ -195,7 +205,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                         }
                         return SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult();
 
-                    case OBROVIKUnInstallationPhase.PostUnInstallation:
+                    case OBROVIKUnInstallationPhase.PostUninstall:
                         return SuccessCodes.Get().TalteRex().COMPONENT_UNINSTALLED.GetAPIResult();
                 }
             }
@@ -211,21 +221,21 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
         private string GetSecretKey()
         {
             string key = OBROVIKConfiguration.Get().RevenueCatPaymentGateway().SecretApiKey;
-            return _componentContext.Config.GetSecret(GetCode(), key)?.ToString() ?? "";
+            return _componentContext.Config.GetSecret(GetCode(), key).GetAwaiter().GetResult() ?? "";
         }
 
         /// <summary>Resolves the configured webhook authorization header value.</summary>
         private string GetWebhookAuthHeader()
         {
             string key = OBROVIKConfiguration.Get().RevenueCatPaymentGateway().WebhookAuthHeader;
-            return _componentContext.Config.GetSecret(GetCode(), key)?.ToString() ?? "";
+            return _componentContext.Config.GetSecret(GetCode(), key).GetAwaiter().GetResult() ?? "";
         }
 
         /// <summary>Resolves the configured RevenueCat v2 project id.</summary>
         private string GetProjectId()
         {
             string key = OBROVIKConfiguration.Get().RevenueCatPaymentGateway().ProjectId;
-            return _componentContext.Config.GetConfig(GetCode(), key)?.ToString() ?? "";
+            return _componentContext.Config.GetConfig(GetCode(), key).GetAwaiter().GetResult()?.ToString() ?? "";
         }
 
         /// <summary>
@@ -239,7 +249,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
             object? jsonBody = null
         )
         {
-            using var request = new HttpRequestMessage(method, url);
+            using var request = new HttpRequestMessage(method, RevenueCatUrl(url));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
 
@@ -455,7 +465,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
 
                 var (success, status, body, raw) = await SendRevenueCatRequestAsync(
                     HttpMethod.Get,
-                    $"https://api.revenuecat.com/v1/subscribers/{Uri.EscapeDataString(appUserId)}",
+                    $"{RevenueCatApiV1}/subscribers/{Uri.EscapeDataString(appUserId)}",
                     key
                 );
                 if (status == HttpStatusCode.NotFound)
@@ -614,7 +624,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                     new DatabaseQuerySearchItem
                     {
                         Name = "CreatedBy",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                     },
                 };
@@ -624,7 +634,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                     parameters.Add(new DatabaseQuerySearchItem
                     {
                         Name = "Store",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = storeId.Trim(),
                     });
                 }
@@ -814,7 +824,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                     new DatabaseQuerySearchItem
                     {
                         Name = "EventId",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = eventId,
                     },
                 }
@@ -837,7 +847,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                     },
                 }
@@ -862,7 +872,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                     new DatabaseQuerySearchItem
                     {
                         Name = "AppUserId",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = appUserId,
                     },
                 }

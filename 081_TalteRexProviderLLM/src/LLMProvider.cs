@@ -132,7 +132,7 @@ public class LLMProvider : TalteRexProviderBase, ILLMProvider
 
 		return await CallPlugin(
 			requestData.Plugin,
-			LLMCapability.Text,
+			LLMCapability.Completion,
 			async plugin => await plugin.Complete(requestData)
 		);
 	}
@@ -145,7 +145,7 @@ public class LLMProvider : TalteRexProviderBase, ILLMProvider
 
 		return await CallPlugin(
 			requestData.Plugin,
-			LLMCapability.Embeddings,
+			LLMCapability.Embedding,
 			async plugin => await plugin.Embed(requestData)
 		);
 	}

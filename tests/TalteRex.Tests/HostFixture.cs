@@ -82,6 +82,7 @@ public sealed class HostFixture : IAsyncLifetime
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
         StandIns = SourceControl.GitHubStandIn.Start(RepositoryRoot)
             .Concat(ExternalAuth.GoogleStandIn.Start(RepositoryRoot))
+            .Concat(Media.StorageStandIns.Start(RepositoryRoot))
             .ToDictionary();
         await StartHostAsync();
 
@@ -200,6 +201,7 @@ public sealed class HostFixture : IAsyncLifetime
     {
         SourceControl.GitHubStandIn.Stop();
         ExternalAuth.GoogleStandIn.Stop();
+        Media.StorageStandIns.Stop();
         Client?.Dispose();
         if (_host is { HasExited: false })
         {

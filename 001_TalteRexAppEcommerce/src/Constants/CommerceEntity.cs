@@ -8,5 +8,7 @@ public sealed record CommerceEntity(
     string Collection,
     IReadOnlyList<CommerceField> Fields)
 {
+    public CommerceEntity(string key, string table, List<CommerceField> fields) : this(key, table, (IReadOnlyList<CommerceField>)fields) { }
+
     public CommerceField? Field(string name) => Fields.FirstOrDefault(f => f.Name == name);
 }

@@ -5,6 +5,6 @@ namespace TalteRex.App.Ecommerce.Constants;
 public sealed record CommerceField(
     string Name,
     AttributeDataType Type,
-    bool IsRequired,
-    bool IsUnique,
-    string? ForeignEntity);
+    bool Required = false,
+    bool Unique = false,
+    string? ReferencesKey = null);

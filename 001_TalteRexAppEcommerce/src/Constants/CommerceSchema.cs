@@ -34,7 +34,7 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_SETTINGS",
         fields:
         [
-            new CommerceField("Key",     AttributeDataType.Text, Unique: true, Required: true),
+            new CommerceField("Key",     AttributeDataType.ShortText, Unique: true, Required: true),
             new CommerceField("Value",   AttributeDataType.Json, Required: true),
         ]);
 
@@ -51,18 +51,18 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_CATEGORIES",
         fields:
         [
-            new CommerceField("Name",            AttributeDataType.Text,    Required: true),
-            new CommerceField("Slug",            AttributeDataType.Text,    Required: true, Unique: true),
-            new CommerceField("Description",     AttributeDataType.Textarea),
-            new CommerceField("Parent",          AttributeDataType.BigNumber),
-            new CommerceField("Image",           AttributeDataType.Textarea),
-            new CommerceField("Banner",          AttributeDataType.Textarea),
-            new CommerceField("Icon",            AttributeDataType.Text),
-            new CommerceField("SortOrder",       AttributeDataType.Number),
+            new CommerceField("Name",            AttributeDataType.ShortText,    Required: true),
+            new CommerceField("Slug",            AttributeDataType.ShortText,    Required: true, Unique: true),
+            new CommerceField("Description",     AttributeDataType.LongText),
+            new CommerceField("Parent",          AttributeDataType.UniqueIdentifier),
+            new CommerceField("Image",           AttributeDataType.LongText),
+            new CommerceField("Banner",          AttributeDataType.LongText),
+            new CommerceField("Icon",            AttributeDataType.ShortText),
+            new CommerceField("SortOrder",       AttributeDataType.Integer),
             new CommerceField("IsActive",        AttributeDataType.Boolean),
             new CommerceField("IsFeatured",      AttributeDataType.Boolean),
-            new CommerceField("SeoTitle",        AttributeDataType.Text),
-            new CommerceField("SeoDescription",  AttributeDataType.Textarea),
+            new CommerceField("SeoTitle",        AttributeDataType.ShortText),
+            new CommerceField("SeoDescription",  AttributeDataType.LongText),
             new CommerceField("Meta",            AttributeDataType.Json),
         ]);
 
@@ -79,14 +79,14 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_AGE_GROUPS",
         fields:
         [
-            new CommerceField("Name",        AttributeDataType.Text, Required: true),
-            new CommerceField("Slug",        AttributeDataType.Text, Required: true, Unique: true),
-            new CommerceField("MinAge",      AttributeDataType.Number),
-            new CommerceField("MaxAge",      AttributeDataType.Number),
-            new CommerceField("Description", AttributeDataType.Textarea),
-            new CommerceField("Image",       AttributeDataType.Textarea),
-            new CommerceField("Banner",      AttributeDataType.Textarea),
-            new CommerceField("SortOrder",   AttributeDataType.Number),
+            new CommerceField("Name",        AttributeDataType.ShortText, Required: true),
+            new CommerceField("Slug",        AttributeDataType.ShortText, Required: true, Unique: true),
+            new CommerceField("MinAge",      AttributeDataType.Integer),
+            new CommerceField("MaxAge",      AttributeDataType.Integer),
+            new CommerceField("Description", AttributeDataType.LongText),
+            new CommerceField("Image",       AttributeDataType.LongText),
+            new CommerceField("Banner",      AttributeDataType.LongText),
+            new CommerceField("SortOrder",   AttributeDataType.Integer),
             new CommerceField("IsActive",    AttributeDataType.Boolean),
             new CommerceField("Meta",        AttributeDataType.Json),
         ]);
@@ -104,17 +104,17 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_BRANDS",
         fields:
         [
-            new CommerceField("Name",        AttributeDataType.Text, Required: true),
-            new CommerceField("Slug",        AttributeDataType.Text, Required: true, Unique: true),
-            new CommerceField("Description", AttributeDataType.Textarea),
-            new CommerceField("Logo",        AttributeDataType.Textarea),
-            new CommerceField("Website",     AttributeDataType.Text),
-            new CommerceField("Country",     AttributeDataType.Text),
-            new CommerceField("SortOrder",   AttributeDataType.Number),
+            new CommerceField("Name",        AttributeDataType.ShortText, Required: true),
+            new CommerceField("Slug",        AttributeDataType.ShortText, Required: true, Unique: true),
+            new CommerceField("Description", AttributeDataType.LongText),
+            new CommerceField("Logo",        AttributeDataType.LongText),
+            new CommerceField("Website",     AttributeDataType.ShortText),
+            new CommerceField("Country",     AttributeDataType.ShortText),
+            new CommerceField("SortOrder",   AttributeDataType.Integer),
             new CommerceField("IsActive",    AttributeDataType.Boolean),
             new CommerceField("IsFeatured",  AttributeDataType.Boolean),
-            new CommerceField("AffiliateUrl",AttributeDataType.Textarea),
-            new CommerceField("Category",    AttributeDataType.BigNumber),
+            new CommerceField("AffiliateUrl",AttributeDataType.LongText),
+            new CommerceField("Category",    AttributeDataType.UniqueIdentifier),
             new CommerceField("Meta",        AttributeDataType.Json),
         ]);
 
@@ -125,11 +125,11 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_OPTIONS",
         fields:
         [
-            new CommerceField("Name",        AttributeDataType.Text,     Required: true),
-            new CommerceField("Code",        AttributeDataType.Text,     Required: true, Unique: true),
-            new CommerceField("DisplayType", AttributeDataType.Text),
-            new CommerceField("Description", AttributeDataType.Textarea),
-            new CommerceField("SortOrder",   AttributeDataType.Number),
+            new CommerceField("Name",        AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Code",        AttributeDataType.ShortText,     Required: true, Unique: true),
+            new CommerceField("DisplayType", AttributeDataType.ShortText),
+            new CommerceField("Description", AttributeDataType.LongText),
+            new CommerceField("SortOrder",   AttributeDataType.Integer),
             new CommerceField("Meta",        AttributeDataType.Json),
         ]);
 
@@ -146,12 +146,12 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_OPTION_VALUES",
         fields:
         [
-            new CommerceField("Option",    AttributeDataType.BigNumber, Required: true, ReferencesKey: Options.Key),
-            new CommerceField("Label",     AttributeDataType.Text,   Required: true),
-            new CommerceField("Value",     AttributeDataType.Text),
-            new CommerceField("ColorHex",  AttributeDataType.Text),
-            new CommerceField("Image",     AttributeDataType.Textarea),
-            new CommerceField("SortOrder", AttributeDataType.Number),
+            new CommerceField("Option",    AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Options.Key),
+            new CommerceField("Label",     AttributeDataType.ShortText,   Required: true),
+            new CommerceField("Value",     AttributeDataType.ShortText),
+            new CommerceField("ColorHex",  AttributeDataType.ShortText),
+            new CommerceField("Image",     AttributeDataType.LongText),
+            new CommerceField("SortOrder", AttributeDataType.Integer),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
 
@@ -163,17 +163,17 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_ATTRIBUTES",
         fields:
         [
-            new CommerceField("Name",         AttributeDataType.Text, Required: true),   // "Weight"
-            new CommerceField("Code",         AttributeDataType.Text, Required: true, Unique: true), // "weight"
-            new CommerceField("InputType",    AttributeDataType.Text, Required: true),   // text | textarea | number | boolean | date | select | multiselect
+            new CommerceField("Name",         AttributeDataType.ShortText, Required: true),   // "Weight"
+            new CommerceField("Code",         AttributeDataType.ShortText, Required: true, Unique: true), // "weight"
+            new CommerceField("InputType",    AttributeDataType.ShortText, Required: true),   // text | textarea | number | boolean | date | select | multiselect
             new CommerceField("Choices",      AttributeDataType.Json),                    // list for select/multiselect
-            new CommerceField("Unit",         AttributeDataType.Text),                    // "g", "cm", "kg"
-            new CommerceField("GroupName",    AttributeDataType.Text),                    // "Basic", "Physical", "Compatibility"
+            new CommerceField("Unit",         AttributeDataType.ShortText),                    // "g", "cm", "kg"
+            new CommerceField("GroupName",    AttributeDataType.ShortText),                    // "Basic", "Physical", "Compatibility"
             new CommerceField("Categories",   AttributeDataType.Json),                    // [3, 7, 12] — category IDs this attribute applies to
             new CommerceField("IsRequired",   AttributeDataType.Boolean),
             new CommerceField("IsFilterable", AttributeDataType.Boolean),                 // show in storefront filter
             new CommerceField("IsVisible",    AttributeDataType.Boolean),                 // show on product detail page
-            new CommerceField("SortOrder",    AttributeDataType.Number),
+            new CommerceField("SortOrder",    AttributeDataType.Integer),
             new CommerceField("Meta",         AttributeDataType.Json),
         ]);
 
@@ -187,21 +187,21 @@ public static class CommerceSchema
         fields:
         [
             // Identity
-            new CommerceField("Name",              AttributeDataType.Text,     Required: true),
-            new CommerceField("Slug",              AttributeDataType.Text,     Required: true, Unique: true),
-            new CommerceField("Sku",               AttributeDataType.Text),
-            new CommerceField("Barcode",           AttributeDataType.Text),
-            new CommerceField("ProductType",       AttributeDataType.Text),     // physical | digital | consumable | bundle | custom
+            new CommerceField("Name",              AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Slug",              AttributeDataType.ShortText,     Required: true, Unique: true),
+            new CommerceField("Sku",               AttributeDataType.ShortText),
+            new CommerceField("Barcode",           AttributeDataType.ShortText),
+            new CommerceField("ProductType",       AttributeDataType.ShortText),     // physical | digital | consumable | bundle | custom
             new CommerceField("HasVariants",       AttributeDataType.Boolean),
-            new CommerceField("Status",            AttributeDataType.Text,     Required: true), // draft | active | archived
+            new CommerceField("Status",            AttributeDataType.ShortText,     Required: true), // draft | active | archived
 
             // Relations
-            new CommerceField("Category",          AttributeDataType.BigNumber, ReferencesKey: Categories.Key),
-            new CommerceField("Brand",             AttributeDataType.BigNumber, ReferencesKey: Brands.Key),
+            new CommerceField("Category",          AttributeDataType.UniqueIdentifier, ReferencesKey: Categories.Key),
+            new CommerceField("Brand",             AttributeDataType.UniqueIdentifier, ReferencesKey: Brands.Key),
 
             // Content
-            new CommerceField("ShortDescription",  AttributeDataType.Textarea),
-            new CommerceField("Description",       AttributeDataType.Textarea),
+            new CommerceField("ShortDescription",  AttributeDataType.LongText),
+            new CommerceField("Description",       AttributeDataType.LongText),
             new CommerceField("Images",            AttributeDataType.Json),
 
             // Pricing
@@ -209,27 +209,27 @@ public static class CommerceSchema
             new CommerceField("SalePrice",         AttributeDataType.Decimal),
             new CommerceField("CompareAtPrice",    AttributeDataType.Decimal),
             new CommerceField("CostPrice",         AttributeDataType.Decimal),
-            new CommerceField("Currency",          AttributeDataType.Text),
+            new CommerceField("Currency",          AttributeDataType.ShortText),
             new CommerceField("IsTaxable",         AttributeDataType.Boolean),
-            new CommerceField("TaxClass",          AttributeDataType.Text),
+            new CommerceField("TaxClass",          AttributeDataType.ShortText),
 
             // Inventory
             new CommerceField("TrackInventory",    AttributeDataType.Boolean),
-            new CommerceField("Stock",             AttributeDataType.Number),
-            new CommerceField("LowStockThreshold", AttributeDataType.Number),
+            new CommerceField("Stock",             AttributeDataType.Integer),
+            new CommerceField("LowStockThreshold", AttributeDataType.Integer),
             new CommerceField("AllowBackorder",    AttributeDataType.Boolean),
 
             // Shipping + sale constraints
-            new CommerceField("Unit",              AttributeDataType.Text),
-            new CommerceField("MinOrderQty",       AttributeDataType.Number),
-            new CommerceField("MaxOrderQty",       AttributeDataType.Number),
+            new CommerceField("Unit",              AttributeDataType.ShortText),
+            new CommerceField("MinOrderQty",       AttributeDataType.Integer),
+            new CommerceField("MaxOrderQty",       AttributeDataType.Integer),
             new CommerceField("Weight",            AttributeDataType.Decimal),
             new CommerceField("Length",            AttributeDataType.Decimal),
             new CommerceField("Width",             AttributeDataType.Decimal),
             new CommerceField("Height",            AttributeDataType.Decimal),
             new CommerceField("Dimensions",        AttributeDataType.Json),     // { length, width, height, unit }
-            new CommerceField("Material",          AttributeDataType.Text),
-            new CommerceField("RecommendedAgeText",AttributeDataType.Text),
+            new CommerceField("Material",          AttributeDataType.ShortText),
+            new CommerceField("RecommendedAgeText",AttributeDataType.ShortText),
 
             // Variant configuration — axis definitions and physical values
             new CommerceField("Options",           AttributeDataType.Json),     // [{name, code, values: [...labels]}]
@@ -242,25 +242,25 @@ public static class CommerceSchema
 
             // Lifecycle
             new CommerceField("ExpiryDate",        AttributeDataType.DateTime),
-            new CommerceField("WarrantyMonths",    AttributeDataType.Number),
-            new CommerceField("DigitalFileUrl",    AttributeDataType.Textarea),
+            new CommerceField("WarrantyMonths",    AttributeDataType.Integer),
+            new CommerceField("DigitalFileUrl",    AttributeDataType.LongText),
 
             // Display + social
-            new CommerceField("Tags",              AttributeDataType.Textarea),
+            new CommerceField("Tags",              AttributeDataType.LongText),
             new CommerceField("IsFeatured",        AttributeDataType.Boolean),
             new CommerceField("IsBestseller",      AttributeDataType.Boolean),
             new CommerceField("IsNew",             AttributeDataType.Boolean),
             new CommerceField("IsActive",          AttributeDataType.Boolean),
 
             // SEO
-            new CommerceField("SeoTitle",          AttributeDataType.Text),
-            new CommerceField("SeoDescription",    AttributeDataType.Textarea),
+            new CommerceField("SeoTitle",          AttributeDataType.ShortText),
+            new CommerceField("SeoDescription",    AttributeDataType.LongText),
             new CommerceField("Seo",               AttributeDataType.Json),
 
             // Rating + counts (denormalized)
             new CommerceField("Rating",            AttributeDataType.Decimal),
-            new CommerceField("ReviewCount",       AttributeDataType.Number),
-            new CommerceField("SoldCount",         AttributeDataType.Number),
+            new CommerceField("ReviewCount",       AttributeDataType.Integer),
+            new CommerceField("SoldCount",         AttributeDataType.Integer),
 
             new CommerceField("Meta",              AttributeDataType.Json),
         ]);
@@ -278,21 +278,21 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_PRODUCT_VARIANTS",
         fields:
         [
-            new CommerceField("Product",           AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
-            new CommerceField("Title",             AttributeDataType.Text,     Required: true),
-            new CommerceField("Sku",               AttributeDataType.Text),
-            new CommerceField("Barcode",           AttributeDataType.Text),
+            new CommerceField("Product",           AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("Title",             AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Sku",               AttributeDataType.ShortText),
+            new CommerceField("Barcode",           AttributeDataType.ShortText),
             new CommerceField("OptionValues",      AttributeDataType.Json),
             new CommerceField("Price",             AttributeDataType.Decimal),
             new CommerceField("SalePrice",         AttributeDataType.Decimal),
             new CommerceField("CompareAtPrice",    AttributeDataType.Decimal),
             new CommerceField("CostPrice",         AttributeDataType.Decimal),
-            new CommerceField("Stock",             AttributeDataType.Number),
+            new CommerceField("Stock",             AttributeDataType.Integer),
             new CommerceField("Weight",            AttributeDataType.Decimal),
-            new CommerceField("Image",             AttributeDataType.Textarea),
+            new CommerceField("Image",             AttributeDataType.LongText),
             new CommerceField("IsDefault",         AttributeDataType.Boolean),
             new CommerceField("IsActive",          AttributeDataType.Boolean),
-            new CommerceField("SortOrder",         AttributeDataType.Number),
+            new CommerceField("SortOrder",         AttributeDataType.Integer),
             new CommerceField("Meta",              AttributeDataType.Json),
         ]);
 
@@ -308,8 +308,8 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_PRODUCT_AGE_GROUPS",
         fields:
         [
-            new CommerceField("Product",  AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
-            new CommerceField("AgeGroup", AttributeDataType.BigNumber, Required: true, ReferencesKey: AgeGroups.Key),
+            new CommerceField("Product",  AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("AgeGroup", AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: AgeGroups.Key),
             new CommerceField("Meta",     AttributeDataType.Json),
         ]);
 
@@ -326,11 +326,11 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_PRODUCT_IMAGES",
         fields:
         [
-            new CommerceField("Product",   AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
-            new CommerceField("Variant",   AttributeDataType.BigNumber, ReferencesKey: Variants.Key),
-            new CommerceField("Image",     AttributeDataType.Textarea, Required: true),
-            new CommerceField("AltText",   AttributeDataType.Text),
-            new CommerceField("SortOrder", AttributeDataType.Number),
+            new CommerceField("Product",   AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("Variant",   AttributeDataType.UniqueIdentifier, ReferencesKey: Variants.Key),
+            new CommerceField("Image",     AttributeDataType.LongText, Required: true),
+            new CommerceField("AltText",   AttributeDataType.ShortText),
+            new CommerceField("SortOrder", AttributeDataType.Integer),
             new CommerceField("IsPrimary", AttributeDataType.Boolean),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
@@ -342,10 +342,10 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_PRODUCT_ATTRIBUTES",
         fields:
         [
-            new CommerceField("Product",       AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
-            new CommerceField("AttributeName", AttributeDataType.Text,   Required: true), // denormalized: "Weight", "Material", etc.
-            new CommerceField("AttributeValue", AttributeDataType.Textarea),               // "450", "Gold Plated", "Natural Cotton"
-            new CommerceField("SortOrder",     AttributeDataType.Number),
+            new CommerceField("Product",       AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("AttributeName", AttributeDataType.ShortText,   Required: true), // denormalized: "Weight", "Material", etc.
+            new CommerceField("AttributeValue", AttributeDataType.LongText),               // "450", "Gold Plated", "Natural Cotton"
+            new CommerceField("SortOrder",     AttributeDataType.Integer),
             new CommerceField("IsVisible",     AttributeDataType.Boolean),
             new CommerceField("Meta",          AttributeDataType.Json),
         ]);
@@ -359,16 +359,16 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_CUSTOMERS",
         fields:
         [
-            new CommerceField("FirstName",         AttributeDataType.Text, Required: true),
-            new CommerceField("LastName",          AttributeDataType.Text),
-            new CommerceField("Email",             AttributeDataType.Text),
-            new CommerceField("Phone",             AttributeDataType.Text),
+            new CommerceField("FirstName",         AttributeDataType.ShortText, Required: true),
+            new CommerceField("LastName",          AttributeDataType.ShortText),
+            new CommerceField("Email",             AttributeDataType.ShortText),
+            new CommerceField("Phone",             AttributeDataType.ShortText),
             new CommerceField("Addresses",         AttributeDataType.Json),
-            new CommerceField("Notes",             AttributeDataType.Textarea),
-            new CommerceField("Tags",              AttributeDataType.Textarea),
-            new CommerceField("UserId",            AttributeDataType.BigNumber),
+            new CommerceField("Notes",             AttributeDataType.LongText),
+            new CommerceField("Tags",              AttributeDataType.LongText),
+            new CommerceField("UserId",            AttributeDataType.UniqueIdentifier),
             new CommerceField("AcceptsMarketing",  AttributeDataType.Boolean),
-            new CommerceField("OrdersCount",       AttributeDataType.Number),
+            new CommerceField("OrdersCount",       AttributeDataType.Integer),
             new CommerceField("TotalSpent",        AttributeDataType.Decimal),
             new CommerceField("LastOrderDate",     AttributeDataType.DateTime),
             new CommerceField("Meta",              AttributeDataType.Json),
@@ -383,16 +383,16 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_COUPONS",
         fields:
         [
-            new CommerceField("Code",              AttributeDataType.Text,     Required: true, Unique: true),
-            new CommerceField("Name",              AttributeDataType.Text),
-            new CommerceField("Description",       AttributeDataType.Textarea),
-            new CommerceField("DiscountType",      AttributeDataType.Text,     Required: true), // percent | fixed | free_shipping
+            new CommerceField("Code",              AttributeDataType.ShortText,     Required: true, Unique: true),
+            new CommerceField("Name",              AttributeDataType.ShortText),
+            new CommerceField("Description",       AttributeDataType.LongText),
+            new CommerceField("DiscountType",      AttributeDataType.ShortText,     Required: true), // percent | fixed | free_shipping
             new CommerceField("Value",             AttributeDataType.Decimal),
             new CommerceField("MinOrderAmount",    AttributeDataType.Decimal),
             new CommerceField("MaxDiscount",       AttributeDataType.Decimal),
-            new CommerceField("UsageLimit",        AttributeDataType.Number),
-            new CommerceField("UsageLimitPerUser", AttributeDataType.Number),
-            new CommerceField("UsedCount",         AttributeDataType.Number),
+            new CommerceField("UsageLimit",        AttributeDataType.Integer),
+            new CommerceField("UsageLimitPerUser", AttributeDataType.Integer),
+            new CommerceField("UsedCount",         AttributeDataType.Integer),
             new CommerceField("StartsAt",          AttributeDataType.DateTime),
             new CommerceField("EndsAt",            AttributeDataType.DateTime),
             new CommerceField("IsActive",          AttributeDataType.Boolean),
@@ -411,10 +411,10 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_CARTS",
         fields:
         [
-            new CommerceField("UserId",    AttributeDataType.BigNumber),
-            new CommerceField("SessionId", AttributeDataType.Text),
-            new CommerceField("Coupon",    AttributeDataType.BigNumber, ReferencesKey: Coupons.Key),
-            new CommerceField("Currency",  AttributeDataType.Text),
+            new CommerceField("UserId",    AttributeDataType.UniqueIdentifier),
+            new CommerceField("SessionId", AttributeDataType.ShortText),
+            new CommerceField("Coupon",    AttributeDataType.UniqueIdentifier, ReferencesKey: Coupons.Key),
+            new CommerceField("Currency",  AttributeDataType.ShortText),
             new CommerceField("ExpiresAt", AttributeDataType.DateTime),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
@@ -431,10 +431,10 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_CART_ITEMS",
         fields:
         [
-            new CommerceField("Cart",      AttributeDataType.BigNumber, Required: true, ReferencesKey: Carts.Key),
-            new CommerceField("Product",   AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
-            new CommerceField("Variant",   AttributeDataType.BigNumber, ReferencesKey: Variants.Key),
-            new CommerceField("Quantity",  AttributeDataType.Number, Required: true),
+            new CommerceField("Cart",      AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Carts.Key),
+            new CommerceField("Product",   AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("Variant",   AttributeDataType.UniqueIdentifier, ReferencesKey: Variants.Key),
+            new CommerceField("Quantity",  AttributeDataType.Integer, Required: true),
             new CommerceField("UnitPrice", AttributeDataType.Decimal),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
@@ -450,8 +450,8 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_WISHLISTS",
         fields:
         [
-            new CommerceField("UserId",    AttributeDataType.BigNumber, Required: true),
-            new CommerceField("Name",      AttributeDataType.Text,   Required: true),
+            new CommerceField("UserId",    AttributeDataType.UniqueIdentifier, Required: true),
+            new CommerceField("Name",      AttributeDataType.ShortText,   Required: true),
             new CommerceField("IsDefault", AttributeDataType.Boolean),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
@@ -467,9 +467,9 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_WISHLIST_ITEMS",
         fields:
         [
-            new CommerceField("Wishlist",  AttributeDataType.BigNumber, Required: true, ReferencesKey: Wishlists.Key),
-            new CommerceField("Product",   AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
-            new CommerceField("Variant",   AttributeDataType.BigNumber, ReferencesKey: Variants.Key),
+            new CommerceField("Wishlist",  AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Wishlists.Key),
+            new CommerceField("Product",   AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("Variant",   AttributeDataType.UniqueIdentifier, ReferencesKey: Variants.Key),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
 
@@ -482,16 +482,16 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_SHIPPING_METHODS",
         fields:
         [
-            new CommerceField("Name",         AttributeDataType.Text,     Required: true),
-            new CommerceField("Code",         AttributeDataType.Text,     Unique: true),
-            new CommerceField("Description",  AttributeDataType.Textarea),
+            new CommerceField("Name",         AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Code",         AttributeDataType.ShortText,     Unique: true),
+            new CommerceField("Description",  AttributeDataType.LongText),
             new CommerceField("Rate",         AttributeDataType.Decimal),
             new CommerceField("FreeAbove",    AttributeDataType.Decimal),
-            new CommerceField("MinDays",      AttributeDataType.Number),
-            new CommerceField("MaxDays",      AttributeDataType.Number),
-            new CommerceField("Regions",      AttributeDataType.Textarea),
+            new CommerceField("MinDays",      AttributeDataType.Integer),
+            new CommerceField("MaxDays",      AttributeDataType.Integer),
+            new CommerceField("Regions",      AttributeDataType.LongText),
             new CommerceField("IsActive",     AttributeDataType.Boolean),
-            new CommerceField("SortOrder",    AttributeDataType.Number),
+            new CommerceField("SortOrder",    AttributeDataType.Integer),
             new CommerceField("Meta",         AttributeDataType.Json),
         ]);
 
@@ -504,18 +504,18 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_ORDERS",
         fields:
         [
-            new CommerceField("OrderNumber",       AttributeDataType.Text,     Required: true, Unique: true),
-            new CommerceField("UserId",            AttributeDataType.BigNumber),
-            new CommerceField("Customer",          AttributeDataType.BigNumber),
-            new CommerceField("Coupon",            AttributeDataType.BigNumber, ReferencesKey: Coupons.Key),
-            new CommerceField("CustomerName",      AttributeDataType.Text),
-            new CommerceField("CustomerEmail",     AttributeDataType.Text),
-            new CommerceField("CustomerPhone",     AttributeDataType.Text),
-            new CommerceField("Status",            AttributeDataType.Text,     Required: true),
-            new CommerceField("PaymentStatus",     AttributeDataType.Text),
-            new CommerceField("FulfillmentStatus", AttributeDataType.Text),
-            new CommerceField("PaymentMethod",     AttributeDataType.Text),
-            new CommerceField("ShippingMethod",    AttributeDataType.Text),
+            new CommerceField("OrderNumber",       AttributeDataType.ShortText,     Required: true, Unique: true),
+            new CommerceField("UserId",            AttributeDataType.UniqueIdentifier),
+            new CommerceField("Customer",          AttributeDataType.UniqueIdentifier),
+            new CommerceField("Coupon",            AttributeDataType.UniqueIdentifier, ReferencesKey: Coupons.Key),
+            new CommerceField("CustomerName",      AttributeDataType.ShortText),
+            new CommerceField("CustomerEmail",     AttributeDataType.ShortText),
+            new CommerceField("CustomerPhone",     AttributeDataType.ShortText),
+            new CommerceField("Status",            AttributeDataType.ShortText,     Required: true),
+            new CommerceField("PaymentStatus",     AttributeDataType.ShortText),
+            new CommerceField("FulfillmentStatus", AttributeDataType.ShortText),
+            new CommerceField("PaymentMethod",     AttributeDataType.ShortText),
+            new CommerceField("ShippingMethod",    AttributeDataType.ShortText),
             new CommerceField("ShippingAddress",   AttributeDataType.Json),
             new CommerceField("BillingAddress",    AttributeDataType.Json),
             new CommerceField("Subtotal",          AttributeDataType.Decimal),
@@ -523,16 +523,16 @@ public static class CommerceSchema
             new CommerceField("ShippingTotal",     AttributeDataType.Decimal),
             new CommerceField("TaxTotal",          AttributeDataType.Decimal),
             new CommerceField("GrandTotal",        AttributeDataType.Decimal),
-            new CommerceField("Currency",          AttributeDataType.Text),
-            new CommerceField("CouponCode",        AttributeDataType.Text),
-            new CommerceField("ItemsCount",        AttributeDataType.Number),
-            new CommerceField("Notes",             AttributeDataType.Textarea),
-            new CommerceField("CustomerNotes",     AttributeDataType.Textarea),
-            new CommerceField("AdminNotes",        AttributeDataType.Textarea),
+            new CommerceField("Currency",          AttributeDataType.ShortText),
+            new CommerceField("CouponCode",        AttributeDataType.ShortText),
+            new CommerceField("ItemsCount",        AttributeDataType.Integer),
+            new CommerceField("Notes",             AttributeDataType.LongText),
+            new CommerceField("CustomerNotes",     AttributeDataType.LongText),
+            new CommerceField("AdminNotes",        AttributeDataType.LongText),
             new CommerceField("DeliveryDate",      AttributeDataType.DateTime),
-            new CommerceField("DeliverySlot",      AttributeDataType.Text),
-            new CommerceField("TrackingNumber",    AttributeDataType.Text),
-            new CommerceField("Carrier",           AttributeDataType.Text),
+            new CommerceField("DeliverySlot",      AttributeDataType.ShortText),
+            new CommerceField("TrackingNumber",    AttributeDataType.ShortText),
+            new CommerceField("Carrier",           AttributeDataType.ShortText),
             new CommerceField("PlacedAt",          AttributeDataType.DateTime),
             new CommerceField("CancelledAt",       AttributeDataType.DateTime),
             new CommerceField("Timeline",          AttributeDataType.Json),
@@ -551,14 +551,14 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_ORDER_ITEMS",
         fields:
         [
-            new CommerceField("Order",        AttributeDataType.BigNumber, Required: true, ReferencesKey: Orders.Key),
-            new CommerceField("Product",      AttributeDataType.BigNumber),
-            new CommerceField("Variant",      AttributeDataType.BigNumber),
-            new CommerceField("Name",         AttributeDataType.Text,     Required: true),
-            new CommerceField("Sku",          AttributeDataType.Text),
-            new CommerceField("VariantTitle", AttributeDataType.Text),
-            new CommerceField("Image",        AttributeDataType.Textarea),
-            new CommerceField("Quantity",     AttributeDataType.Number, Required: true),
+            new CommerceField("Order",        AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Orders.Key),
+            new CommerceField("Product",      AttributeDataType.UniqueIdentifier),
+            new CommerceField("Variant",      AttributeDataType.UniqueIdentifier),
+            new CommerceField("Name",         AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Sku",          AttributeDataType.ShortText),
+            new CommerceField("VariantTitle", AttributeDataType.ShortText),
+            new CommerceField("Image",        AttributeDataType.LongText),
+            new CommerceField("Quantity",     AttributeDataType.Integer, Required: true),
             new CommerceField("UnitPrice",    AttributeDataType.Decimal),
             new CommerceField("Discount",     AttributeDataType.Decimal),
             new CommerceField("Tax",          AttributeDataType.Decimal),
@@ -579,18 +579,18 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_ORDER_ADDRESSES",
         fields:
         [
-            new CommerceField("Order",         AttributeDataType.BigNumber, Required: true, ReferencesKey: Orders.Key),
-            new CommerceField("Type",          AttributeDataType.Text,     Required: true), // shipping | billing
-            new CommerceField("RecipientName", AttributeDataType.Text),
-            new CommerceField("Email",         AttributeDataType.Text),
-            new CommerceField("Phone",         AttributeDataType.Text),
-            new CommerceField("AddressLine1",  AttributeDataType.Text),
-            new CommerceField("AddressLine2",  AttributeDataType.Text),
-            new CommerceField("Area",          AttributeDataType.Text),
-            new CommerceField("City",          AttributeDataType.Text),
-            new CommerceField("State",         AttributeDataType.Text),
-            new CommerceField("PostalCode",    AttributeDataType.Text),
-            new CommerceField("Country",       AttributeDataType.Text),
+            new CommerceField("Order",         AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Orders.Key),
+            new CommerceField("Type",          AttributeDataType.ShortText,     Required: true), // shipping | billing
+            new CommerceField("RecipientName", AttributeDataType.ShortText),
+            new CommerceField("Email",         AttributeDataType.ShortText),
+            new CommerceField("Phone",         AttributeDataType.ShortText),
+            new CommerceField("AddressLine1",  AttributeDataType.ShortText),
+            new CommerceField("AddressLine2",  AttributeDataType.ShortText),
+            new CommerceField("Area",          AttributeDataType.ShortText),
+            new CommerceField("City",          AttributeDataType.ShortText),
+            new CommerceField("State",         AttributeDataType.ShortText),
+            new CommerceField("PostalCode",    AttributeDataType.ShortText),
+            new CommerceField("Country",       AttributeDataType.ShortText),
             new CommerceField("Meta",          AttributeDataType.Json),
         ]);
 
@@ -601,10 +601,10 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_ORDER_STATUS_HISTORY",
         fields:
         [
-            new CommerceField("Order",     AttributeDataType.BigNumber, Required: true, ReferencesKey: Orders.Key),
-            new CommerceField("Status",    AttributeDataType.Text,     Required: true),
-            new CommerceField("Comment",   AttributeDataType.Textarea),
-            new CommerceField("ChangedBy", AttributeDataType.BigNumber),
+            new CommerceField("Order",     AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Orders.Key),
+            new CommerceField("Status",    AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Comment",   AttributeDataType.LongText),
+            new CommerceField("ChangedBy", AttributeDataType.UniqueIdentifier),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
 
@@ -620,13 +620,13 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_PAYMENTS",
         fields:
         [
-            new CommerceField("Order",            AttributeDataType.BigNumber, Required: true, ReferencesKey: Orders.Key),
-            new CommerceField("Provider",         AttributeDataType.Text),
-            new CommerceField("PaymentMethod",    AttributeDataType.Text),
-            new CommerceField("TransactionId",    AttributeDataType.Text),
+            new CommerceField("Order",            AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Orders.Key),
+            new CommerceField("Provider",         AttributeDataType.ShortText),
+            new CommerceField("PaymentMethod",    AttributeDataType.ShortText),
+            new CommerceField("TransactionId",    AttributeDataType.ShortText),
             new CommerceField("Amount",           AttributeDataType.Decimal, Required: true),
-            new CommerceField("Currency",         AttributeDataType.Text,     Required: true),
-            new CommerceField("Status",           AttributeDataType.Text,     Required: true),
+            new CommerceField("Currency",         AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Status",           AttributeDataType.ShortText,     Required: true),
             new CommerceField("ProviderResponse", AttributeDataType.Json),
             new CommerceField("PaidAt",           AttributeDataType.DateTime),
             new CommerceField("FailedAt",         AttributeDataType.DateTime),
@@ -645,13 +645,13 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_REFUNDS",
         fields:
         [
-            new CommerceField("Payment",          AttributeDataType.BigNumber, Required: true, ReferencesKey: Payments.Key),
-            new CommerceField("Order",            AttributeDataType.BigNumber, Required: true, ReferencesKey: Orders.Key),
+            new CommerceField("Payment",          AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Payments.Key),
+            new CommerceField("Order",            AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Orders.Key),
             new CommerceField("Amount",           AttributeDataType.Decimal, Required: true),
-            new CommerceField("Reason",           AttributeDataType.Textarea),
-            new CommerceField("ProviderRefundId", AttributeDataType.Text),
-            new CommerceField("Status",           AttributeDataType.Text,     Required: true),
-            new CommerceField("ProcessedBy",      AttributeDataType.BigNumber),
+            new CommerceField("Reason",           AttributeDataType.LongText),
+            new CommerceField("ProviderRefundId", AttributeDataType.ShortText),
+            new CommerceField("Status",           AttributeDataType.ShortText,     Required: true),
+            new CommerceField("ProcessedBy",      AttributeDataType.UniqueIdentifier),
             new CommerceField("ProcessedAt",      AttributeDataType.DateTime),
             new CommerceField("Meta",             AttributeDataType.Json),
         ]);
@@ -668,12 +668,12 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_SHIPMENTS",
         fields:
         [
-            new CommerceField("Order",             AttributeDataType.BigNumber, Required: true, ReferencesKey: Orders.Key),
-            new CommerceField("ShippingMethod",    AttributeDataType.BigNumber, ReferencesKey: ShippingMethods.Key),
-            new CommerceField("CourierName",       AttributeDataType.Text),
-            new CommerceField("TrackingNumber",    AttributeDataType.Text),
-            new CommerceField("TrackingUrl",       AttributeDataType.Textarea),
-            new CommerceField("Status",            AttributeDataType.Text),
+            new CommerceField("Order",             AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Orders.Key),
+            new CommerceField("ShippingMethod",    AttributeDataType.UniqueIdentifier, ReferencesKey: ShippingMethods.Key),
+            new CommerceField("CourierName",       AttributeDataType.ShortText),
+            new CommerceField("TrackingNumber",    AttributeDataType.ShortText),
+            new CommerceField("TrackingUrl",       AttributeDataType.LongText),
+            new CommerceField("Status",            AttributeDataType.ShortText),
             new CommerceField("ShippedAt",         AttributeDataType.DateTime),
             new CommerceField("EstimatedDeliveryAt", AttributeDataType.DateTime),
             new CommerceField("DeliveredAt",       AttributeDataType.DateTime),
@@ -689,8 +689,8 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_COUPON_PRODUCTS",
         fields:
         [
-            new CommerceField("Coupon",  AttributeDataType.BigNumber, Required: true, ReferencesKey: Coupons.Key),
-            new CommerceField("Product", AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("Coupon",  AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Coupons.Key),
+            new CommerceField("Product", AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
             new CommerceField("Meta",    AttributeDataType.Json),
         ]);
 
@@ -706,8 +706,8 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_COUPON_CATEGORIES",
         fields:
         [
-            new CommerceField("Coupon",   AttributeDataType.BigNumber, Required: true, ReferencesKey: Coupons.Key),
-            new CommerceField("Category", AttributeDataType.BigNumber, Required: true, ReferencesKey: Categories.Key),
+            new CommerceField("Coupon",   AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Coupons.Key),
+            new CommerceField("Category", AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Categories.Key),
             new CommerceField("Meta",     AttributeDataType.Json),
         ]);
 
@@ -722,9 +722,9 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_COUPON_USAGES",
         fields:
         [
-            new CommerceField("Coupon",         AttributeDataType.BigNumber, Required: true, ReferencesKey: Coupons.Key),
-            new CommerceField("UserId",         AttributeDataType.BigNumber),
-            new CommerceField("Order",          AttributeDataType.BigNumber, Required: true, ReferencesKey: Orders.Key),
+            new CommerceField("Coupon",         AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Coupons.Key),
+            new CommerceField("UserId",         AttributeDataType.UniqueIdentifier),
+            new CommerceField("Order",          AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Orders.Key),
             new CommerceField("DiscountAmount", AttributeDataType.Decimal),
             new CommerceField("UsedAt",         AttributeDataType.DateTime, Required: true),
             new CommerceField("Meta",           AttributeDataType.Json),
@@ -739,17 +739,17 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_REVIEWS",
         fields:
         [
-            new CommerceField("Product",         AttributeDataType.BigNumber, Required: true, ReferencesKey: Products.Key),
-            new CommerceField("UserId",          AttributeDataType.BigNumber),
-            new CommerceField("OrderItem",       AttributeDataType.BigNumber, ReferencesKey: OrderItems.Key),
-            new CommerceField("CustomerName",    AttributeDataType.Text),
-            new CommerceField("CustomerEmail",   AttributeDataType.Text),
-            new CommerceField("Rating",          AttributeDataType.Number, Required: true),
-            new CommerceField("Title",           AttributeDataType.Text),
-            new CommerceField("Comment",         AttributeDataType.Textarea),
-            new CommerceField("Status",          AttributeDataType.Text),
+            new CommerceField("Product",         AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Products.Key),
+            new CommerceField("UserId",          AttributeDataType.UniqueIdentifier),
+            new CommerceField("OrderItem",       AttributeDataType.UniqueIdentifier, ReferencesKey: OrderItems.Key),
+            new CommerceField("CustomerName",    AttributeDataType.ShortText),
+            new CommerceField("CustomerEmail",   AttributeDataType.ShortText),
+            new CommerceField("Rating",          AttributeDataType.Integer, Required: true),
+            new CommerceField("Title",           AttributeDataType.ShortText),
+            new CommerceField("Comment",         AttributeDataType.LongText),
+            new CommerceField("Status",          AttributeDataType.ShortText),
             new CommerceField("IsVerified",      AttributeDataType.Boolean),
-            new CommerceField("Reply",           AttributeDataType.Textarea),
+            new CommerceField("Reply",           AttributeDataType.LongText),
             new CommerceField("AdminRepliedAt",  AttributeDataType.DateTime),
             new CommerceField("Meta",            AttributeDataType.Json),
         ]);
@@ -765,9 +765,9 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_REVIEW_IMAGES",
         fields:
         [
-            new CommerceField("Review",    AttributeDataType.BigNumber, Required: true, ReferencesKey: Reviews.Key),
-            new CommerceField("Image",     AttributeDataType.Textarea, Required: true),
-            new CommerceField("SortOrder", AttributeDataType.Number),
+            new CommerceField("Review",    AttributeDataType.UniqueIdentifier, Required: true, ReferencesKey: Reviews.Key),
+            new CommerceField("Image",     AttributeDataType.LongText, Required: true),
+            new CommerceField("SortOrder", AttributeDataType.Integer),
             new CommerceField("Meta",      AttributeDataType.Json),
         ]);
 
@@ -783,10 +783,10 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_TAX_RATES",
         fields:
         [
-            new CommerceField("Name",    AttributeDataType.Text,    Required: true),
+            new CommerceField("Name",    AttributeDataType.ShortText,    Required: true),
             new CommerceField("Rate",    AttributeDataType.Decimal, Required: true), // percentage, e.g. 15 for 15%
-            new CommerceField("Country", AttributeDataType.Text),
-            new CommerceField("Region",  AttributeDataType.Text),
+            new CommerceField("Country", AttributeDataType.ShortText),
+            new CommerceField("Region",  AttributeDataType.ShortText),
             new CommerceField("AppliesToShipping", AttributeDataType.Boolean),
             new CommerceField("IsDefault",         AttributeDataType.Boolean),
             new CommerceField("IsActive",          AttributeDataType.Boolean),
@@ -806,34 +806,34 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_OFFERS",
         fields:
         [
-            new CommerceField("Merchant",   AttributeDataType.BigNumber,  Required: true, ReferencesKey: Brands.Key),
-            new CommerceField("Title",      AttributeDataType.Text,       Required: true),
-            new CommerceField("Slug",       AttributeDataType.Text,       Required: true, Unique: true),
-            new CommerceField("OfferType",  AttributeDataType.Text,       Required: true),
-            new CommerceField("Code",       AttributeDataType.Text),
-            new CommerceField("DiscountLabel", AttributeDataType.Text),
+            new CommerceField("Merchant",   AttributeDataType.UniqueIdentifier,  Required: true, ReferencesKey: Brands.Key),
+            new CommerceField("Title",      AttributeDataType.ShortText,       Required: true),
+            new CommerceField("Slug",       AttributeDataType.ShortText,       Required: true, Unique: true),
+            new CommerceField("OfferType",  AttributeDataType.ShortText,       Required: true),
+            new CommerceField("Code",       AttributeDataType.ShortText),
+            new CommerceField("DiscountLabel", AttributeDataType.ShortText),
             new CommerceField("DiscountValue", AttributeDataType.Decimal),
-            new CommerceField("DiscountType",  AttributeDataType.Text),
-            new CommerceField("Category",   AttributeDataType.BigNumber),
-            new CommerceField("Description", AttributeDataType.Textarea),
-            new CommerceField("Terms",       AttributeDataType.Textarea),
-            new CommerceField("Url",         AttributeDataType.Textarea),
-            new CommerceField("Image",       AttributeDataType.Textarea),
+            new CommerceField("DiscountType",  AttributeDataType.ShortText),
+            new CommerceField("Category",   AttributeDataType.UniqueIdentifier),
+            new CommerceField("Description", AttributeDataType.LongText),
+            new CommerceField("Terms",       AttributeDataType.LongText),
+            new CommerceField("Url",         AttributeDataType.LongText),
+            new CommerceField("Image",       AttributeDataType.LongText),
             new CommerceField("StartsAt",    AttributeDataType.DateTime),
             new CommerceField("ExpiresAt",   AttributeDataType.DateTime),
             new CommerceField("IsVerified",  AttributeDataType.Boolean),
             new CommerceField("IsExclusive", AttributeDataType.Boolean),
             new CommerceField("IsFeatured",  AttributeDataType.Boolean),
             new CommerceField("IsActive",    AttributeDataType.Boolean),
-            new CommerceField("Status",      AttributeDataType.Text,       Required: true),
-            new CommerceField("SubmittedBy", AttributeDataType.Text),
-            new CommerceField("Reveals",     AttributeDataType.Number),
-            new CommerceField("Clicks",      AttributeDataType.Number),
-            new CommerceField("VotesUp",     AttributeDataType.Number),
-            new CommerceField("VotesDown",   AttributeDataType.Number),
+            new CommerceField("Status",      AttributeDataType.ShortText,       Required: true),
+            new CommerceField("SubmittedBy", AttributeDataType.ShortText),
+            new CommerceField("Reveals",     AttributeDataType.Integer),
+            new CommerceField("Clicks",      AttributeDataType.Integer),
+            new CommerceField("VotesUp",     AttributeDataType.Integer),
+            new CommerceField("VotesDown",   AttributeDataType.Integer),
             new CommerceField("LastUsedAt",  AttributeDataType.DateTime),
-            new CommerceField("SortOrder",   AttributeDataType.Number),
-            new CommerceField("Tags",        AttributeDataType.Textarea),
+            new CommerceField("SortOrder",   AttributeDataType.Integer),
+            new CommerceField("Tags",        AttributeDataType.LongText),
             new CommerceField("Meta",        AttributeDataType.Json),
         ]);
 
@@ -849,11 +849,11 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_SUBSCRIBERS",
         fields:
         [
-            new CommerceField("Email",      AttributeDataType.Text,    Required: true),
-            new CommerceField("Merchant",   AttributeDataType.BigNumber),
-            new CommerceField("Category",   AttributeDataType.BigNumber),
+            new CommerceField("Email",      AttributeDataType.ShortText,    Required: true),
+            new CommerceField("Merchant",   AttributeDataType.UniqueIdentifier),
+            new CommerceField("Category",   AttributeDataType.UniqueIdentifier),
             new CommerceField("IsActive",   AttributeDataType.Boolean),
-            new CommerceField("Source",     AttributeDataType.Text),
+            new CommerceField("Source",     AttributeDataType.ShortText),
             new CommerceField("Meta",       AttributeDataType.Json),
         ]);
 
@@ -870,15 +870,15 @@ public static class CommerceSchema
         table: "OBROVIK_APP_ECOMMERCE_SCHEMAS",
         fields:
         [
-            new CommerceField("Name",       AttributeDataType.Text,     Required: true, Unique: true),
-            new CommerceField("Entity",     AttributeDataType.Text),
-            new CommerceField("Column",     AttributeDataType.Text),
-            new CommerceField("Category",   AttributeDataType.BigNumber),
-            new CommerceField("Schema",     AttributeDataType.Textarea, Required: true),
+            new CommerceField("Name",       AttributeDataType.ShortText,     Required: true, Unique: true),
+            new CommerceField("Entity",     AttributeDataType.ShortText),
+            new CommerceField("Column",     AttributeDataType.ShortText),
+            new CommerceField("Category",   AttributeDataType.UniqueIdentifier),
+            new CommerceField("Schema",     AttributeDataType.LongText, Required: true),
             new CommerceField("JsonSchema", AttributeDataType.Json,     Required: true),
-            new CommerceField("Version",    AttributeDataType.Number),
-            new CommerceField("Source",     AttributeDataType.Text,     Required: true),
-            new CommerceField("Description",AttributeDataType.Textarea),
+            new CommerceField("Version",    AttributeDataType.Integer),
+            new CommerceField("Source",     AttributeDataType.ShortText,     Required: true),
+            new CommerceField("Description",AttributeDataType.LongText),
         ]);
 
     // =====================================================================

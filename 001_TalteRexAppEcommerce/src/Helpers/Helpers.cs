@@ -229,8 +229,8 @@ public static class CommerceRecords
                 if (type == AttributeDataType.ShortText && result is string shortened && shortened.Length > 256)
                     result = shortened[..256];
                 return true;
-            case AttributeDataType.Object:
-            case AttributeDataType.Collection:
+            case AttributeDataType.Json:
+            case AttributeDataType.JsonArray:
                 if (value.ValueKind == JsonValueKind.String)
                 {
                     if (string.IsNullOrWhiteSpace(text)) return true;
@@ -239,7 +239,7 @@ public static class CommerceRecords
                 }
                 else result = value.GetRawText();
                 return true;
-            case AttributeDataType.Number:
+            case AttributeDataType.Integer:
                 if (value.ValueKind == JsonValueKind.Number)
                 {
                     result = value.TryGetInt32(out var i) ? i : (int)Math.Round(value.GetDecimal());
@@ -252,14 +252,14 @@ public static class CommerceRecords
                     return true;
                 }
                 return false;
-            case AttributeDataType.LongNumber:
+            case AttributeDataType.Money:
             case AttributeDataType.Decimal:
             case AttributeDataType.Float:
                 if (value.ValueKind == JsonValueKind.Number) { result = value.GetDecimal(); return true; }
                 if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
                 if (decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var d)) { result = d; return true; }
                 return false;
-            case AttributeDataType.Bool:
+            case AttributeDataType.Boolean:
                 if (value.ValueKind is JsonValueKind.True or JsonValueKind.False) { result = value.GetBoolean(); return true; }
                 if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
                 if (bool.TryParse(text, out var b)) { result = b; return true; }
@@ -272,7 +272,7 @@ public static class CommerceRecords
                     return true;
                 }
                 return false;
-            case AttributeDataType.Guid:
+            case AttributeDataType.UniqueIdentifier:
                 if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
                 if (Guid.TryParse(text, out var g)) { result = g == Guid.Empty ? null : g; return true; }
                 return false;
@@ -290,7 +290,7 @@ public static class CommerceRecords
         {
             var field = entity.Field(pair.Key);
             result[pair.Key] = field is not null &&
-                               field.Type is AttributeDataType.Object or AttributeDataType.Collection
+                               field.Type is AttributeDataType.Json or AttributeDataType.JsonArray
                 ? CommerceJson.ParseStored(pair.Value)
                 : pair.Value is DBNull ? null : pair.Value;
         }

@@ -79,3 +79,12 @@ public class SubscribeModel
     public string Store { get; set; }
     public string Category { get; set; }
 }
+
+/// <summary>
+/// The deal database's rows as loaded once per call: every offer, and the stores (brands) and
+/// categories keyed by their id.
+/// </summary>
+public sealed record DealsContext(
+    List<Dictionary<string, object?>> Offers,
+    Dictionary<Guid, Dictionary<string, object?>> Stores,
+    Dictionary<Guid, Dictionary<string, object?>> Categories);

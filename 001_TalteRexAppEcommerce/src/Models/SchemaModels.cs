@@ -40,3 +40,15 @@ public class DeleteSchemasModel
 {
     public List<string> Names { get; set; }
 }
+
+/// <summary>
+/// A JSON schema the store derives for one entity column (optionally for one category), as it is
+/// stored in the Schemas entity.
+/// </summary>
+public sealed record SchemaDefinition(
+    string Name,
+    string Entity,
+    string Column,
+    Guid? Category,
+    string Description,
+    System.Text.Json.Nodes.JsonObject JsonSchema);

@@ -91,3 +91,6 @@ public class GetProductSeoModel
     /// </summary>
     public List<Dictionary<string, System.Text.Json.JsonElement>> DraftVariants { get; set; }
 }
+
+/// <summary>One verdict of the product page audit: a code, good | warning | error, a message with {placeholders} and their values.</summary>
+public sealed record SeoCheck(string Key, string Level, string Message, Dictionary<string, object?>? Params);

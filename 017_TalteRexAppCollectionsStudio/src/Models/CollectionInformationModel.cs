@@ -17,6 +17,7 @@ namespace TalteRex.App.Collections.Studio.Models
         public string? ExcludeAttributesInGet { get; set; }
         public string? Component { get; set; }
         public string? Binding { get; set; }
+        public string? UserAccess { get; set; }
 
         /// <summary>
         /// Builds a model from a loosely typed dictionary, so every lookup tolerates a missing key
@@ -46,7 +47,8 @@ namespace TalteRex.App.Collections.Studio.Models
                 Cache = Val("Cache"),
                 ExcludeAttributesInGet = Val("ExcludeAttributesInGet"),
                 Component = Val("Component"),
-                Binding = Val("Binding")
+                Binding = Val("Binding"),
+                UserAccess = Val("UserAccess")
             };
         }
     }

@@ -52,16 +52,16 @@ namespace TalteRex.App.Meridian.Constants
     {
         public static readonly IReadOnlyDictionary<string, AttributeDataType> Writable = new Dictionary<string, AttributeDataType>(StringComparer.OrdinalIgnoreCase)
         {
-            ["Kind"]      = AttributeDataType.Text,
-            ["Title"]     = AttributeDataType.Text,
+            ["Kind"]      = AttributeDataType.ShortText,
+            ["Title"]     = AttributeDataType.ShortText,
             ["Body"]      = AttributeDataType.LongText,
             ["Tags"]      = AttributeDataType.LongText,
             ["Priority"]  = AttributeDataType.Integer,
-            ["Status"]    = AttributeDataType.Text,
+            ["Status"]    = AttributeDataType.ShortText,
             ["Completed"] = AttributeDataType.Boolean,
-            ["DueAt"]     = AttributeDataType.Date,
-            ["Todos"]     = AttributeDataType.JSONB,
-            ["Trigger"]   = AttributeDataType.JSONB,
+            ["DueAt"]     = AttributeDataType.DateTime,
+            ["Todos"]     = AttributeDataType.Json,
+            ["Trigger"]   = AttributeDataType.Json,
             ["CanvasX"]   = AttributeDataType.Integer,
             ["CanvasY"]   = AttributeDataType.Integer
         };

@@ -251,13 +251,13 @@ namespace TalteRex.App.Meridian.Helpers
 
             switch (type)
             {
-                case AttributeDataType.Text:
+                case AttributeDataType.ShortText:
                 case AttributeDataType.LongText:
                     result = value.ValueKind == JsonValueKind.String ? text : value.GetRawText();
-                    if (type == AttributeDataType.Text && result is string s && s.Length > 256) result = s.Substring(0, 256);
+                    if (type == AttributeDataType.ShortText && result is string s && s.Length > 256) result = s.Substring(0, 256);
                     return true;
 
-                case AttributeDataType.JSONB:
+                case AttributeDataType.Json:
                     if (value.ValueKind == JsonValueKind.String)
                     {
                         // Keep it valid JSON so the jsonb column stays queryable
@@ -288,7 +288,7 @@ namespace TalteRex.App.Meridian.Helpers
                     if (bool.TryParse(text, out var b)) { result = b; return true; }
                     return string.IsNullOrWhiteSpace(text) && value.ValueKind == JsonValueKind.String;
 
-                case AttributeDataType.Date:
+                case AttributeDataType.DateTime:
                     if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
                     if (DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var dt))
                     {
@@ -297,7 +297,7 @@ namespace TalteRex.App.Meridian.Helpers
                     }
                     return false;
 
-                case AttributeDataType.UUID:
+                case AttributeDataType.UniqueIdentifier:
                     if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
                     if (Guid.TryParse(text, out var g))
                     {

@@ -31,5 +31,19 @@ namespace TalteRex.Plugin.LLM.Dorravel.Extensions
             Message = "OBROVIK_PLUGIN_LLM_DORRAVEL_REQUEST_FAILED",
             Type = "LLM"
         };
+
+        public readonly ErrorCode NOT_ENOUGH_CREDITS = new()
+        {
+            Code = "NOT_ENOUGH_CREDITS",
+            Message = "OBROVIK_PLUGIN_LLM_DORRAVEL_NOT_ENOUGH_CREDITS",
+            Type = "LLM"
+        };
+
+        public readonly ErrorCode CHARGE_FAILED = new()
+        {
+            Code = "CHARGE_FAILED",
+            Message = "OBROVIK_PLUGIN_LLM_DORRAVEL_CHARGE_FAILED",
+            Type = "LLM"
+        };
     }
 }

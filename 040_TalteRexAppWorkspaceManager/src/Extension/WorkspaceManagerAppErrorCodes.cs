@@ -10,6 +10,20 @@ public class WorkspaceManagerAppErrorCodes
         Message = $"OBROVIK_APP_WORKSPACE_MANAGER_NOT_IMPLEMENTED"
         , Type = "WorkspaceManagerApp"
     };
+
+    public readonly ErrorCode DATA_NOT_VALID = new ErrorCode
+    {
+        Code = "DATA_NOT_VALID",
+        Message = $"OBROVIK_APP_WORKSPACE_MANAGER_DATA_NOT_VALID"
+        , Type = "WorkspaceManagerApp"
+    };
+
+    public readonly ErrorCode REGISTRY_UNAVAILABLE = new ErrorCode
+    {
+        Code = "REGISTRY_UNAVAILABLE",
+        Message = $"OBROVIK_APP_WORKSPACE_MANAGER_REGISTRY_UNAVAILABLE"
+        , Type = "WorkspaceManagerApp"
+    };
 }
 
 public static class WorkspaceManagerAppErrorCodeExtension

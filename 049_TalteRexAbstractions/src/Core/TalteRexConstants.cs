@@ -126,6 +126,7 @@ namespace TalteRex.Abstractions.Core
   public static class ObjectExtensions
   {
     public static T DeserializeSingleValue<T>(this object obj) => ActionHelper.DeserializeSingleValue<T>(obj);
+    public static List<T> DeserializeListValue<T>(this object obj) => ActionHelper.DeserializeListValue<T>(obj);
 
     /// <summary>
     /// Each key must name a public instance property of T, and the match is case-sensitive. A key

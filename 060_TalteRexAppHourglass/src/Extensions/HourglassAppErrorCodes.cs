@@ -16,6 +16,13 @@ namespace TalteRex.App.Hourglass.Extensions
             AdditionalErrorInformation = null,
             Type = "HourglassApp",
         };
+        public readonly ErrorCode GENERIC = new()
+        {
+            Code = "GENERIC",
+            Message = "OBROVIK_APP_HOURGLASS_GENERIC",
+            AdditionalErrorInformation = null,
+            Type = "HourglassApp",
+        };
     }
 
     public static class HourglassAppErrorCodeExtension

@@ -24,4 +24,7 @@ public class TalteRexComponentAction
 
     [JsonPropertyName("Bindings")]
     public List<TalteRexComponentActionBinding> Bindings { get; set; } = [];
+
+    [JsonPropertyName("Authorization")]
+    public TalteRexComponentAuthorization? Authorization { get; set; }
 }

@@ -117,7 +117,8 @@ public class DatabaseProviderTests(HostFixture host)
         Assert.Equal(2, count.GetProperty("Data").GetInt32());
 
         Assert.Equal("RECORDS_UPDATED", Code(await Run("UPDATE_RECORD_BY_ID", new { Collection = name, Binding = "default", Id = dune, Data = new { Pages = 500 } })));
-        Assert.Equal("RECORDS_UPDATED", Code(await Run("UPDATE_RECORDS_BY_CONDITIONS", new { Collection = name, Binding = "default", Data = new { Pages = 1 }, Parameters = new[] { new { Name = "Title", Value = "emma", Condition = 0 } } })));
+        Assert.Equal("RECORDS_UPDATED", Code(await Run("UPDATE_RECORDS_BY_CONDITIONS", new { Collection = name, Binding = "default", Data = new { Pages = 1 }, Parameters = new[] { new { Name = "Title", Value = "Emma", Condition = 0 } } })));
+        Assert.Equal("RECORDS_UPDATION_FAILED", Code(await Run("UPDATE_RECORDS_BY_CONDITIONS", new { Collection = name, Binding = "default", Data = new { Pages = 2 }, Parameters = new[] { new { Name = "Title", Value = "Nobody", Condition = 0 } } })));
         var byId = await Run("GET_RECORD_BY_ID", new { Collection = name, Binding = "default", Id = dune });
         Assert.Equal(500, byId.GetProperty("Data").GetProperty("Pages").GetInt32());
         Assert.Equal(1, await Scalar($"SELECT \"Pages\" FROM \"default\".\"{name}\" WHERE \"Title\" = 'Emma'"));

@@ -84,7 +84,7 @@ public class TasksApp : TalteRexAppBase, ITasksApp
             List<string> collections = new List<string> { "OBROVIK_APP_TASKS_TASKS.json" };
             string code = GetCode();
 
-            if (phase == OBROVIKInstallationPhase.Pre)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 return TalteRexComponentSuccessCodesExtension.TalteRex(SuccessCodes.Get()).PRE_INSTALLED.GetAPIResult();
             }
@@ -162,7 +162,7 @@ public class TasksApp : TalteRexAppBase, ITasksApp
             List<string> collections = new List<string> { "OBROVIK_APP_TASKS_TASKS" };
             string code = GetCode();
 
-            if (phase == OBROVIKUnInstallationPhase.Pre)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return TalteRexComponentSuccessCodesExtension.TalteRex(SuccessCodes.Get()).PRE_UN_INSTALLED.GetAPIResult();
             }
@@ -507,8 +507,8 @@ public class TasksApp : TalteRexAppBase, ITasksApp
                     Collection = "OBROVIK_APP_TASKS_TASKS",
                     Parameters = new List<DatabaseQuerySearchItem>
                     {
-                        new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equals, Value = input.ItemId, CaseSensitive = false },
-                        new DatabaseQuerySearchItem { Name = "CreatedBy", Condition = AttributeCondition.Equals, Value = await NexusCurrentUserId(), CaseSensitive = false }
+                        new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equal, Value = input.ItemId, CaseSensitive = false },
+                        new DatabaseQuerySearchItem { Name = "CreatedBy", Condition = AttributeCondition.Equal, Value = await NexusCurrentUserId(), CaseSensitive = false }
                     },
                     SelectSettings = new SelectSettings()
                 }

@@ -21,6 +21,7 @@ namespace TalteRex.Abstractions.Providers.Authentication;
 /// </summary>
 public class AuthenticationErrorCodes
 {
+    public static ErrorCodes Get() => ErrorCodes.Get();
     /// <summary>
     /// Shows the rule every entry keeps. Code "SETTINGS_NOT_FOUND" plus the prefix gives Message
     /// "OBROVIK_PROVIDER_AUTHENTICATION_SETTINGS_NOT_FOUND". When adding or renaming an entry, keep the

@@ -20,7 +20,6 @@ namespace TalteRex.Abstractions.Providers.Authentication;
 /// </summary>
 public class AuthenticationErrorCodes
 {
-    public static ErrorCodes Get() => ErrorCodes.Get();
     /// <summary>
     /// Every entry follows one pattern: the four constructor arguments are null, then the object
     /// initializer, which runs after the constructor, sets Code, Message,

@@ -1,0 +1,7 @@
+namespace TalteRex.App.Audit.Models
+{
+    public class DeleteAuditLogModel
+    {
+        public Guid Id { get; set; }
+    }
+}
