@@ -172,5 +172,23 @@ namespace TalteRex.App.Ecommerce
 			return new JsonObject { ["@context"] = "https://schema.org", ["@type"] = "BreadcrumbList", ["itemListElement"] = items };
 		}
 
+		/// <summary>
+		/// One schema.org Offer. The seller node is cloned, because a JsonNode can have only one
+		/// parent and the same seller is shared by every offer of a product.
+		/// </summary>
+		private static JsonObject Offer(string url, decimal price, string availability, string sku, string name, string currency, JsonObject seller, string priceValidUntil)
+		{
+			JsonObject offer = new JsonObject
+			{
+				["@type"] = "Offer", ["url"] = url, ["priceCurrency"] = currency,
+				["price"] = price.ToString("0.00", CultureInfo.InvariantCulture),
+				["availability"] = "https://schema.org/" + availability,
+				["priceValidUntil"] = priceValidUntil, ["seller"] = seller.DeepClone()
+			};
+			if (sku != null) offer["sku"] = sku;
+			if (name != null) offer["name"] = name;
+			return offer;
+		}
+
 	}
 }

@@ -214,12 +214,12 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
             );
 
             // Cannibalization: another product with the same focus keyword competes with this one.
-            string? self = CommerceRecords.Id(product);
+            Guid? self = CommerceRecords.Id(product);
             // Loads every product without a filter and excludes this one by id. For a product
             // without an id, every stored row that has an id is compared.
             int used = (await Query(CommerceSchema.Products)).Count(other =>
                 CommerceRecords.Id(other) != self
-                && ContainsPhrase(CommerceJson.ToText(CommerceRecords.Get(other, ProductFields.SeoKeyword)), keyword)
+                && ContainsPhrase(ReadProductSeo(CommerceRecords.Get(other, "Seo")).FocusKeyword, keyword)
             );
             // The count of competing products is passed as the {count} argument; zero gives
             // KEYWORD_UNIQUE.
@@ -241,7 +241,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         }
 
         // Duplicate titles waste crawl budget and split ranking signals.
-        string? self2 = CommerceRecords.Id(product);
+        Guid? self2 = CommerceRecords.Id(product);
         // The name only matters when the title is derived rather than hand-written, because the
         // second query below runs only in that case.
         string productName = CommerceJson.ToText(CommerceRecords.Get(product, "Name")) ?? "";
@@ -496,7 +496,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
     /// Fills in the {variable} tokens of the store's title format, then drops any separator left
     /// dangling when a variable was empty.
     /// </summary>
-    private static string ApplyTitleTemplate(StoreSettings settings, string title, string? category, string? brand)
+    private static string ApplyTitleTemplate(StoreSettings settings, string title, string? category = null, string? brand = null)
     {
         // A blank template falls back to the bare product title.
         string template = string.IsNullOrWhiteSpace(settings.SeoTitleTemplate) ? "{title}" : settings.SeoTitleTemplate;
@@ -628,7 +628,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
     /// <summary>
     /// Builds a storefront URL from a pattern. {slug} is the only supported placeholder.
     /// </summary>
-    private static string PageUrl(StoreSettings settings, string? pattern, string slug)
+    private static string PageUrl(StoreSettings settings, string? pattern, string slug = "")
     {
         // The slug is escaped, so "red shoe" in the pattern "/products/{slug}" becomes
         // "/products/red%20shoe". A blank pattern places the slug at the root.

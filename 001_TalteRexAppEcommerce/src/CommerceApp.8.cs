@@ -171,13 +171,13 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
             // coupon, or a second failure, is not caught here.
             try
             {
-                quote = (await Quote(order, settings)).Describe();
+                quote = (await QuoteAsync(order, settings)).Describe();
             }
             catch (CommerceResultException ex) when (order.CouponCode is not null)
             {
                 problems.Add(new Dictionary<string, object?> { ["Coupon"] = order.CouponCode, ["Error"] = ex.Result.ErrorCode });
                 order.CouponCode = null;
-                quote = (await Quote(order, settings)).Describe();
+                quote = (await QuoteAsync(order, settings)).Describe();
             }
             return SuccessCodes.Get().CommerceApp().ORDER_LOADED.GetAPIResult(DescribeCart(quote, settings, problems));
         });

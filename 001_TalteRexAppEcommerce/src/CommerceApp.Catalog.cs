@@ -59,7 +59,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
             // A Limit of zero or less means no limit.
             if (request.Limit > 0) categories = categories.Take(request.Limit);
 
-            return App.RECORDS_LOADED.GetAPIResult(result: categories.ToList());
+            return App.RECORDS_LOADED.GetAPIResult(categories.ToList());
         });
     }
 
@@ -237,7 +237,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
                     ["IsSelected"] = isSelected, ["State"] = isSelected ? "is-selected" : ""
                 });
             }
-            return App.RECORDS_LOADED.GetAPIResult(result: ranges);
+            return App.RECORDS_LOADED.GetAPIResult(ranges);
         });
     }
 }

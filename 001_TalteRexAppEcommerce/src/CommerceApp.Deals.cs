@@ -195,7 +195,7 @@ namespace TalteRex.App.Ecommerce
         Dictionary<string, object?> offer,
         DealsContext context,
         DateTime now,
-        bool includeExpired)
+        bool includeExpired = false)
     {
       if (CommerceJson.ToText(CommerceRecords.Get(offer, "Status")) != "Approved"
           || !CommerceJson.ToBool(CommerceRecords.Get(offer, "IsActive"), true))
@@ -324,6 +324,22 @@ namespace TalteRex.App.Ecommerce
                        .ThenBy(o => CommerceJson.ToInt(CommerceRecords.Get(o, "SortOrder"), 0))
                        .ThenByDescending(CommerceApp.Popularity);
       }
+    }
+
+    // How much a deal is used: its reveals and clicks, plus the votes that it worked, less those
+    // that it did not.
+    private static int Popularity(Dictionary<string, object?> offer)
+    {
+      return CommerceJson.ToInt(CommerceRecords.Get(offer, "Reveals"), 0)
+             + CommerceJson.ToInt(CommerceRecords.Get(offer, "Clicks"), 0)
+             + CommerceJson.ToInt(CommerceRecords.Get(offer, "VotesUp"), 0)
+             - CommerceJson.ToInt(CommerceRecords.Get(offer, "VotesDown"), 0);
+    }
+
+    // When a deal was last seen working: its last use, else its last change.
+    private static DateTime Freshness(Dictionary<string, object?> offer)
+    {
+      return CommerceRecords.Get(offer, "LastUsedAt") as DateTime? ?? CommerceApp.LastModified(offer) ?? DateTime.MinValue;
     }
 
     // Where a deal's button goes: its own link, else the store's affiliate

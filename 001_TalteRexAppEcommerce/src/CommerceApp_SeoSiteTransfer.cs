@@ -43,11 +43,11 @@ public partial class CommerceApp
             // The title is the row's SeoTitle, or else the category name, and the template is
             // applied in both cases. For example, with no SeoTitle and the name "Shoes", the
             // template is applied to "Shoes".
-            string title = ApplyTitleTemplate(settings, CommerceJson.ToText(categoryRow == null ? null : CommerceRecords.Get(categoryRow, nameof(Category.SeoTitle))) ?? name);
+            string title = ApplyTitleTemplate(settings, CommerceJson.ToText(categoryRow == null ? null : CommerceRecords.Get(categoryRow, "SeoTitle")) ?? name);
             // The description tries four sources in order: the row's SeoDescription, the category
             // description, the store's default description, and finally "{name} at {StoreName}".
             // The result is never null.
-            string description = CommerceJson.ToText(categoryRow == null ? null : CommerceRecords.Get(categoryRow, nameof(Category.SeoDescription))) ?? CommerceJson.ToText(category["Description"]) ?? settings.SeoDefaultDescription ?? $"{name} at {settings.StoreName}";
+            string description = CommerceJson.ToText(categoryRow == null ? null : CommerceRecords.Get(categoryRow, "SeoDescription")) ?? CommerceJson.ToText(category["Description"]) ?? settings.SeoDefaultDescription ?? $"{name} at {settings.StoreName}";
             string canonical = PageUrl(settings, settings.SeoCategoryPath, category["Slug"]?.ToString() ?? slug);
             string? ogImage = category["Image"]?.ToString() ?? MediaAbsolute(settings.SeoDefaultImage);
             // A noindex robots tag is added only when indexing is turned off. The og:image tag is
@@ -64,8 +64,8 @@ public partial class CommerceApp
         {
             string? newSlug = CommerceJson.ToText(alias.GetValueOrDefault("Slug"));
             // The redirect target is found by its slug. Only the first matching product is used.
-            Dictionary<string, object?>? target = newSlug == null ? null : (await Query(CommerceSchema.Products, new List<global::TalteRex.Abstractions.Providers.Database.DatabaseQuerySearchItem> { Eq(nameof(Product.Slug), newSlug) })).FirstOrDefault();
-            if (target == null || CommerceJson.ToText(CommerceRecords.Get(target, nameof(Product.Status))) != "Active") throw Fail(CommerceAppErrorCodeExtension.CommerceApp(ErrorCodes.Get()).PRODUCT_NOT_FOUND);
+            Dictionary<string, object?>? target = newSlug == null ? null : (await Query(CommerceSchema.Products, new List<global::TalteRex.Abstractions.Providers.Database.DatabaseQuerySearchItem> { Eq("Slug", newSlug) })).FirstOrDefault();
+            if (target == null || CommerceJson.ToText(CommerceRecords.Get(target, "Status")) != "Active") throw Fail(CommerceAppErrorCodeExtension.CommerceApp(ErrorCodes.Get()).PRODUCT_NOT_FOUND);
             // The original result, which still carries RedirectTo, is returned once the target is
             // known to exist and to be Active.
             return result;
@@ -74,7 +74,7 @@ public partial class CommerceApp
         Dictionary<string, object?>? product = productId.HasValue ? await FindById(CommerceSchema.Products, productId.Value) : null;
         // A product with no ProductId, a missing row, or any status other than "Active" gives
         // PRODUCT_NOT_FOUND, even though GetProductSeo succeeded.
-        if (product == null || CommerceJson.ToText(CommerceRecords.Get(product, nameof(Product.Status))) != "Active") throw Fail(CommerceAppErrorCodeExtension.CommerceApp(ErrorCodes.Get()).PRODUCT_NOT_FOUND);
+        if (product == null || CommerceJson.ToText(CommerceRecords.Get(product, "Status")) != "Active") throw Fail(CommerceAppErrorCodeExtension.CommerceApp(ErrorCodes.Get()).PRODUCT_NOT_FOUND);
         // Only the four SEO fields are passed on. Any other keys in the product result are
         // dropped.
         return CommerceAppSuccessCodeExtension.CommerceApp(SuccessCodes.Get()).PRODUCT_LOADED.GetAPIResult(new Dictionary<string, object?>

@@ -9,7 +9,6 @@ using TalteRex.App.Nexus.Interfaces;
 using TalteRex.App.Nexus.Models;
 using TalteRex.App.Nexus.Services;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Providers.Channels;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.LLM;
 using Microsoft.Extensions.Logging;

@@ -7,7 +7,6 @@
  * recent. GetWebhooks gets the channel back from the webhook-manager check and maps every webhook
  * record stored for it.
  */
-using TalteRex.Abstractions.AI;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.Nexus.Interfaces;

@@ -10,17 +10,7 @@ using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using TalteRex.Abstractions.Actions;
-using TalteRex.Abstractions.AI;
-using TalteRex.Abstractions.AI.Enums;
-using TalteRex.Abstractions.AI.Models;
-using TalteRex.Abstractions.Configurations;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Enums;
-using TalteRex.Abstractions.Media;
-using TalteRex.Abstractions.Models;
-using TalteRex.Abstractions.Requests;
-using TalteRex.Abstractions.System;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using TalteRex.App.Nexus.Constants;
@@ -32,10 +22,11 @@ namespace TalteRex.App.Nexus;
 
 public partial class NexusApp(
     ITalteRexContext context,
-    IDatabaseAccess databaseAccess,
+    IComponentContext componentContext,
     IHttpContextAccessor? httpContextAccessor = null,
-    IEventBus? eventBus = null
-) : TalteRexAppBase(context, databaseAccess, httpContextAccessor, eventBus), INexusApp
+    ILogger<NexusApp>? logger = null,
+    IHWSEntitlements? entitlements = null
+) : TalteRexAppBase, INexusApp
 {
     #region API actions
 

@@ -109,7 +109,7 @@ public class DorravelLLMPlugin : TalteRexPluginBase, ILLMProviderPlugin
             });
             using var content = new StringContent(audit, Encoding.UTF8, "application/json");
             var instanceResult = await _componentContext.Http.PostAsync(
-                "https://api.llm-host.example/api/v1/instance/scoped-tokens",
+                ServiceUrl("https://api.llm-host.example/api/v1/instance/scoped-tokens"),
                 content);
             // The hosted reply is returned as parsed when it reads as an APIResult; otherwise
             // Envelope reports only the HTTP status.
@@ -137,7 +137,7 @@ public class DorravelLLMPlugin : TalteRexPluginBase, ILLMProviderPlugin
         try
         {
             var instanceResult = await _componentContext.Http.GetAsync(
-                "https://api.llm-host.example/api/v1/instance/llm/sub-limits");
+                ServiceUrl("https://api.llm-host.example/api/v1/instance/llm/sub-limits"));
             return Envelope(instanceResult);
         }
         catch (Exception e)
@@ -188,7 +188,7 @@ public class DorravelLLMPlugin : TalteRexPluginBase, ILLMProviderPlugin
             });
             using var content = new StringContent(forward, Encoding.UTF8, "application/json");
             var instanceResult = await _componentContext.Http.PutAsync(
-                "https://api.llm-host.example/api/v1/instance/llm/sub-limits",
+                ServiceUrl("https://api.llm-host.example/api/v1/instance/llm/sub-limits"),
                 content);
             return Envelope(instanceResult);
         }
@@ -233,6 +233,15 @@ public class DorravelLLMPlugin : TalteRexPluginBase, ILLMProviderPlugin
 
         return ErrorCodes.Get().DorravelLLM().REQUEST_FAILED
             .GetAPIResult($"{response.StatusCode}");
+    }
+
+    /// <summary>
+    /// The hosted service's URL, moved to the base that OBROVIK_PLUGIN_LLM_DORRAVEL_API_URL names when that is set.
+    /// </summary>
+    private string ServiceUrl(string url)
+    {
+        string baseUrl = _componentContext.Environment.GetEnv("OBROVIK_PLUGIN_LLM_DORRAVEL_API_URL");
+        return string.IsNullOrWhiteSpace(baseUrl) ? url : baseUrl.TrimEnd('/') + new Uri(url).PathAndQuery;
     }
 
     public override string GetCode()
@@ -508,7 +517,7 @@ public class DorravelLLMPlugin : TalteRexPluginBase, ILLMProviderPlugin
             using var content = new StringContent(json, Encoding.UTF8, "application/json");
 
             // The label headers may be null when the caller has no usable ids.
-            var response = await _componentContext.Http.PostAsync("https://api.llm-host.example/api/v1/llm/chat", content, false, LabelHeaders());
+            var response = await _componentContext.Http.PostAsync(ServiceUrl("https://api.llm-host.example/api/v1/llm/chat"), content, false, LabelHeaders());
             // A non-success status is reported with both the status and the raw response body.
             if (!response.IsSuccessStatusCode)
                 return ErrorCodes.Get().DorravelLLM().REQUEST_FAILED

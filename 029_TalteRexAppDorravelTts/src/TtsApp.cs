@@ -1399,15 +1399,15 @@ public class TtsApp : TalteRexAppBase, ITtsApp
     /// <exception cref="HttpRequestException">
     /// Thrown when the API responds with a non-success status code.
     /// </exception>
-    private static async Task<byte[]> CallTtsApiAsync(string text, string voiceUrl)
+    private async Task<byte[]> CallTtsApiAsync(string text, string voiceUrl)
     {
         // Disposing the multipart content also disposes the two string parts added to it.
         using var content = new MultipartFormDataContent();
         content.Add(new StringContent(text), FormFieldText);
         content.Add(new StringContent(voiceUrl), FormFieldVoiceUrl);
 
-        // Every synthesis request goes to this single fixed endpoint.
-        string apiUrl = "https://speech-api.example/tts";
+        // Every synthesis request goes to this single endpoint; the environment setting can point it elsewhere.
+        string apiUrl = _componentContext.Environment.GetEnv("OBROVIK_APP_DORRAVEL_TTS_API_URL") ?? "https://speech-api.example/tts";
 
         // The response is disposed at method end, after its body has been read either into the
         // error message or into the returned bytes.

@@ -8,13 +8,8 @@
 using System.Text;
 using System.Text.Json;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Communication;
-using TalteRex.Abstractions.Platform;
-using TalteRex.Abstractions.Email;
-using TalteRex.Abstractions.Components.Table;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Documents;
 using TalteRex.App.Digital.Wallet.Extensions;
 using TalteRex.App.Digital.Wallet.Interfaces;
 using TalteRex.App.Digital.Wallet.Models;
@@ -124,6 +119,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         }
     }
 
+#if false // repeat: CreateWalletItemPaymentGateway (DigitalWalletApp.WalletItemPaymentGateways.cs) inserts a mapping; the build takes UpsertWalletItemPaymentGateway from DigitalWalletApp.14.cs
     public async Task<APIResult> UpsertWalletItemPaymentGateway(object obj)
     {
         var model = ActionHelper.DeserializeSingleValue<UpsertWalletItemPaymentGatewayModel>(obj);
@@ -184,4 +180,5 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         return SuccessCodes.Get().DigitalWalletApp().OBROVIK_APP_DIGITAL_WALLET_GATEWAY_MAPPING_SAVED
             .GetAPIResult(saved, null, "");
     }
+#endif
 }

@@ -19,7 +19,7 @@ namespace TalteRex.App.Digital.Wallet
 {
     public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
-        private async Task<APIResult> ListGifts(object? obj)
+        public async Task<APIResult> ListGifts(object? obj)
         {
             ListGiftsModel? model = ActionHelper.DeserializeSingleValue<ListGiftsModel>(obj);
             // A missing model or a null ActiveOnly still means active only, so only an explicit
@@ -42,7 +42,7 @@ namespace TalteRex.App.Digital.Wallet
             return SuccessCodes.Get().DigitalWalletApp().OBROVIK_APP_DIGITAL_WALLET_GIFTS_LOADED.GetAPIResult(items, null, "");
         }
 
-        private async Task<APIResult> DeleteGift(object? obj)
+        public async Task<APIResult> DeleteGift(object? obj)
         {
             DeleteByIdModel? model = ActionHelper.DeserializeSingleValue<DeleteByIdModel>(obj);
             // A null model, a missing Id and Guid.Empty are all rejected the same way, naming the
@@ -63,6 +63,7 @@ namespace TalteRex.App.Digital.Wallet
             return await DeleteRecordByIdAsync("OBROVIK_APP_DIGITAL_WALLET_GIFTS", model.Id.Value);
         }
 
+#if false // repeat: the build takes DeleteWallet from DigitalWalletApp.Wallets.cs
         private async Task<APIResult> DeleteWallet(object? obj)
         {
             DeleteByIdModel? model = ActionHelper.DeserializeSingleValue<DeleteByIdModel>(obj);
@@ -86,7 +87,9 @@ namespace TalteRex.App.Digital.Wallet
 
             return await DeleteRecordByIdAsync("OBROVIK_APP_DIGITAL_WALLET_WALLETS", model.Id.Value);
         }
+#endif
 
+#if false // repeat: the build takes DeleteWalletItem from DigitalWalletApp.Wallets.cs
         private async Task<APIResult> DeleteWalletItem(object? obj)
         {
             DeleteByIdModel? model = ActionHelper.DeserializeSingleValue<DeleteByIdModel>(obj);
@@ -118,6 +121,7 @@ namespace TalteRex.App.Digital.Wallet
 
             return await DeleteRecordByIdAsync("OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEMS", model.Id.Value);
         }
+#endif
 
         private async Task<APIResult> DeleteGatewayMapping(object? obj)
         {

@@ -63,7 +63,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp {
 
         // A wallet record without an IsActive value counts as active, because the default passed
         // here is true.
-        if (!ReadBool(wallet, "IsActive", defaultValue: true)) {
+        if (!ReadBool(wallet, "IsActive", true)) {
             // Deactivated Wallets present a clean empty catalog rather
             // than an error.
             return DigitalWalletAppSuccessCodeExtension.DigitalWalletApp(SuccessCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_STORE_CATALOG_LOADED.GetAPIResult(Array.Empty<object>());
@@ -127,13 +127,13 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp {
         ListWalletItemPaymentGatewaysModel? request = ActionHelper.DeserializeSingleValue<ListWalletItemPaymentGatewaysModel>(obj);
         // Rejects a missing request, a null id and Guid.Empty alike, because none of them can
         // match a wallet item.
-        if (request is null || request.WalletItemId is null || request.WalletItemId == Guid.Empty) {
+        if (request is null || !Guid.TryParse(request.WalletItemId, out Guid walletItemId) || walletItemId == Guid.Empty) {
             return DigitalWalletAppErrorCodeExtension.DigitalWalletApp(ErrorCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_INVALID_REQUEST_DATA.GetAPIResult("WalletItemId");
         }
 
         // As with wallets, only an explicit false turns off the active filter.
         bool activeOnly = request.ActiveOnly != false;
-        List<Dictionary<string, object?>> rows = await ListGatewayMappingRecordsAsync(request.WalletItemId.Value, activeOnly);
+        List<Dictionary<string, object?>> rows = await ListGatewayMappingRecordsAsync(walletItemId, activeOnly);
         return DigitalWalletAppSuccessCodeExtension.DigitalWalletApp(SuccessCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_GATEWAY_MAPPINGS_LOADED.GetAPIResult(rows);
     }
 

@@ -9,15 +9,9 @@
 using System.Text.Json;
 using System.Security.Claims;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.FileStorage;
 using TalteRex.Abstractions.Providers.Payment;
-using TalteRex.Abstractions.Providers.Signal;
-using TalteRex.Abstractions.Providers.Vault;
 using Microsoft.AspNetCore.Http;
-using TalteRex.App.Digital.Wallet.Enums;
 using TalteRex.App.Digital.Wallet.Extensions;
 using TalteRex.App.Digital.Wallet.Interfaces;
 using TalteRex.App.Digital.Wallet.Models;
@@ -26,6 +20,7 @@ namespace TalteRex.App.Digital.Wallet;
 
 public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 {
+#if false // repeat: the build takes BridgePurchaseContext from DigitalWalletApp.10.cs
     /// <summary>
     /// Holds the resolved purchase data. AllowedPriceIds compares ordinally, so price IDs match
     /// case-sensitively even though the mapping lookup itself ignores case.
@@ -38,6 +33,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         public string ExternalProductId { get; set; } = "";
         public HashSet<string> AllowedPriceIds { get; set; } = new(StringComparer.Ordinal);
     }
+#endif
 
     /// <summary>
     /// Null is the only failure value, so a missing mapping, an inactive item or wallet, a blank
@@ -54,19 +50,19 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                         // All three conditions are case-insensitive equals, so a productId of
                         // "Prod_A" also matches a stored "prod_a".
                         Name = "ExternalProductId",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = productId,
                         CaseSensitive = false
                     },
                     new DatabaseQuerySearchItem {
                         Name = "GatewayName",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = gatewayName,
                         CaseSensitive = false
                     },
                     new DatabaseQuerySearchItem {
                         Name = "IsActive",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = true,
                         CaseSensitive = false
                     }
@@ -96,14 +92,14 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         Dictionary<string, object?>? walletItem = await FindWalletItemByIdAsync(walletItemId);
         // Passes defaultValue: true, so an item whose IsActive can't be read counts as active, and
         // only an explicit false rejects it.
-        if (walletItem == null || !ReadBool(walletItem, "IsActive", defaultValue: true))
+        if (walletItem == null || !ReadBool(walletItem, "IsActive", true))
         {
             return null;
         }
 
         Guid walletId = ReadGuidFromRecord(walletItem, "Wallet");
         Dictionary<string, object?>? wallet = await FindWalletByIdAsync(walletId);
-        if (wallet == null || !ReadBool(wallet, "IsActive", defaultValue: true))
+        if (wallet == null || !ReadBool(wallet, "IsActive", true))
         {
             return null;
         }
@@ -145,7 +141,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         return ctx;
     }
 
-    public async Task<APIResult> UpsertGift(object? obj)
+    public async Task<APIResult> UpdateGift(object? obj)
     {
         UpsertGiftModel? model = ActionHelper.DeserializeSingleValue<UpsertGiftModel>(obj);
         // A missing Id or Guid.Empty is rejected before any lookup, and the error names the field

@@ -10,7 +10,6 @@
 using System.Security.Claims;
 using System.Text.Json;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
 using TalteRex.App.Digital.Wallet.Extensions;
 using TalteRex.App.Digital.Wallet.Interfaces;
 using TalteRex.App.Digital.Wallet.Models;

@@ -511,14 +511,14 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = userId,
                         CaseSensitive = false
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name = "Wallet",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = walletPoolId,
                         CaseSensitive = false
                     }

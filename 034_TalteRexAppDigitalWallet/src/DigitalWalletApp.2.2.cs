@@ -76,7 +76,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 					new DatabaseQuerySearchItem
 					{
 						Name = "User",
-						Condition = AttributeCondition.EqualTo,
+						Condition = AttributeCondition.Equal,
 						Value = userId
 					}
 				],
@@ -128,7 +128,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 						new DatabaseQuerySearchItem
 						{
 							Name = "Id",
-							Condition = AttributeCondition.EqualTo,
+							Condition = AttributeCondition.Equal,
 							Value = rowId
 						}
 					]
@@ -152,13 +152,13 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 					new DatabaseQuerySearchItem
 					{
 						Name = "User",
-						Condition = AttributeCondition.EqualTo,
+						Condition = AttributeCondition.Equal,
 						Value = userId
 					},
 					new DatabaseQuerySearchItem
 					{
 						Name = "Wallet",
-						Condition = AttributeCondition.EqualTo,
+						Condition = AttributeCondition.Equal,
 						Value = walletPoolId
 					}
 				],
@@ -225,7 +225,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 					new DatabaseQuerySearchItem
 					{
 						Name = "IdempotencyKey",
-						Condition = AttributeCondition.EqualTo,
+						Condition = AttributeCondition.Equal,
 						Value = idempotencyKey,
 						CaseSensitive = false
 					}

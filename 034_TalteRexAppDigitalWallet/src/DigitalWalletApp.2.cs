@@ -483,7 +483,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         // is none.
         return (await GetRecordsAsync("OBROVIK_APP_DIGITAL_WALLET_ORGANIZATION_BILLING", new List<DatabaseQuerySearchItem>
         {
-            new() { Name = "Organization", Condition = AttributeCondition.Equals, Value = organization, CaseSensitive = false }
+            new() { Name = "Organization", Condition = AttributeCondition.Equal, Value = organization, CaseSensitive = false }
         }, null)).FirstOrDefault();
     }
 

@@ -2,7 +2,6 @@ using System.Text.Json;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Platform;
 using TalteRex.App.Digital.Wallet.Extensions;
 using TalteRex.App.Digital.Wallet.Interfaces;
 using TalteRex.App.Digital.Wallet.Models;
@@ -16,6 +15,7 @@ namespace TalteRex.App.Digital.Wallet
 {
     public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
+#if false // repeat: the build takes ReadPlanCatalogueAsync from DigitalWalletApp.12.cs
         private async Task<PlanCatalogue> ReadPlanCatalogueAsync()
         {
             string entitlementCode = GetCode().Trim().ToUpperInvariant();
@@ -30,6 +30,7 @@ namespace TalteRex.App.Digital.Wallet
                 RequestedApplicationEntitlementCode = entitlementCode
             };
         }
+#endif
         
         public DigitalWalletApp(
             IComponentContext componentContext,
@@ -160,7 +161,7 @@ namespace TalteRex.App.Digital.Wallet
 
                 string code = GetCode();
 
-                if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
@@ -191,7 +192,7 @@ namespace TalteRex.App.Digital.Wallet
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
 
-                if (phase == OBROVIKUnInstallationPhase.UnInstallSchema)
+                if (phase == OBROVIKUnInstallationPhase.Schema)
                 {
                     foreach (string collection in collections)
                     {

@@ -89,7 +89,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             "Refund",
             sessionId,
             "stripe-reversal:" + sessionId,
-            isReversal: false,
+            requireSufficientBalance: false,
             organizationId: ReadGuidFromRecord(deposit, "Organization"));
     }
 
@@ -116,7 +116,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                     new DatabaseQuerySearchItem
                     {
                         Name = "ExternalReferenceId",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = sessionId
                     }
                 },
@@ -393,7 +393,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             "TopUp",
             sessionId ?? eventId,
             depositKey,
-            isReversal: false,
+            requireSufficientBalance: false,
             organizationId: organizationId);
 
         // A failed deposit returns the ledger's result as is, so the settlement is not reported
@@ -506,7 +506,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                 "Refund",
                 "revenuecat-txn:" + storeTransactionId,
                 "revenuecat-reversal:" + storeTransactionId,
-                isReversal: false,
+                requireSufficientBalance: false,
                 organizationId: ReadGuidFromRecord(deposit, "Organization"));
         }
 
@@ -661,7 +661,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                 ? eventId
                 : "revenuecat-txn:" + storeTransactionId,
             depositKey,
-            isReversal: false,
+            requireSufficientBalance: false,
             organizationId: buyerOrganization);
 
         Console.WriteLine($"Deposit Result Success: {depositResult.Success}");

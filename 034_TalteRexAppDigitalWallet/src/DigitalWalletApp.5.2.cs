@@ -22,7 +22,7 @@ public partial class DigitalWalletApp
                     new DatabaseQuerySearchItem
                     {
                         Name = "Id",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = id,
                         CaseSensitive = false
                     }

@@ -577,7 +577,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 
     // Resolves walletId to the wallet pool id; with no id, walletCode selects the
     // pool by its code.
-    private async Task<(APIResult Result, Guid? WalletId)> ResolveWalletPoolIdAsync(Guid? walletId, string? walletCode, bool required)
+    private async Task<(APIResult Result, Guid? WalletId)> ResolveWalletPoolIdAsync(Guid? walletId, string? walletCode, bool required = true)
     {
         // A non-empty id wins over walletCode. The id is returned as given once the pool record is
         // confirmed to exist.

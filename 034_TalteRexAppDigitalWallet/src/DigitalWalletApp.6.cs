@@ -10,11 +10,9 @@
 using System.Security.Claims;
 using System.Text.Json;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using Microsoft.AspNetCore.Http;
-using TalteRex.Abstractions.Email;
 using TalteRex.App.Digital.Wallet.Extensions;
 using globalization = System.Globalization;
 
@@ -44,7 +42,7 @@ namespace TalteRex.App.Digital.Wallet
                             new DatabaseQuerySearchItem
                             {
                                 Name = "IdempotencyKey",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = idempotencyKey,
                                 CaseSensitive = false,
                             },
@@ -524,9 +522,9 @@ namespace TalteRex.App.Digital.Wallet
                     SuccessUrl = companyBase + "?purchase=done",
                     CancelUrl = companyBase + "?purchase=cancelled",
                 };
-                (bool ok, JsonElement? data, string message) = await CallDorravelAsync(
-                    "POST",
+                (bool ok, JsonElement? data, string message) = await CallManagedCreditsAsync(
                     "/checkout",
+                    "POST",
                     JsonSerializer.Serialize(payload));
                 if (!ok)
                     return ErrorCodes.Get().DigitalWalletApp().OBROVIK_APP_DIGITAL_WALLET_MANAGED_CREDITS_UNAVAILABLE.GetAPIResult(message);
@@ -559,7 +557,7 @@ namespace TalteRex.App.Digital.Wallet
 
             try
             {
-                (bool ok, JsonElement? data, string message) = await CallDorravelAsync("GET", "/pending", null);
+                (bool ok, JsonElement? data, string message) = await CallManagedCreditsAsync("/pending", "GET", null);
                 // A failed call is logged, while a successful reply that is not a JSON array is
                 // dropped without a log line.
                 if (!ok || data == null || data.Value.ValueKind != JsonValueKind.Array)
@@ -612,7 +610,7 @@ namespace TalteRex.App.Digital.Wallet
                 // Only ids that were booked or already processed are confirmed, in a single call
                 // after the loop; the result of that call is not checked.
                 if (delivered.Count > 0)
-                    await CallDorravelAsync("POST", "/delivered", JsonSerializer.Serialize(new { Ids = delivered }));
+                    await CallManagedCreditsAsync("/delivered", "POST", JsonSerializer.Serialize(new { Ids = delivered }));
             }
             catch (Exception exception)
             {

@@ -105,7 +105,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         // reach the per-id lookup.
         foreach (var candidate in productIdRaw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
         {
-            var context = await ResolveBridgeForProductIdAsync(candidate, gatewayName);
+            var context = await ResolveBridgePurchaseContextAsync(candidate, gatewayName);
             if (context != null)
             {
                 return context;
@@ -123,7 +123,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         {
             search = new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "IsActive", Condition = AttributeCondition.Equals, Value = true, CaseSensitive = false }
+                new() { Name = "IsActive", Condition = AttributeCondition.Equal, Value = true, CaseSensitive = false }
             };
         }
 
@@ -136,11 +136,11 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         // "main" find the same wallet. Only the first record is taken.
         var result = await GetRecordsRequestAsync(
             "OBROVIK_APP_DIGITAL_WALLET_WALLETS",
-            search: new List<DatabaseQuerySearchItem>
+            parameters: new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "Code", Condition = AttributeCondition.Equals, Value = code.Trim().ToLowerInvariant(), CaseSensitive = false }
+                new() { Name = "Code", Condition = AttributeCondition.Equal, Value = code.Trim().ToLowerInvariant(), CaseSensitive = false }
             },
-            maxRecords: 1);
+            pageSize: 1);
         // A failed query and a missing wallet both come back as null, so callers cannot tell them
         // apart.
         return result.Success ? FirstRecord(result.Data) : null;
@@ -150,11 +150,11 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
         var result = await GetRecordsRequestAsync(
             "OBROVIK_APP_DIGITAL_WALLET_WALLETS",
-            search: new List<DatabaseQuerySearchItem>
+            parameters: new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "Id", Condition = AttributeCondition.Equals, Value = id, CaseSensitive = false }
+                new() { Name = "Id", Condition = AttributeCondition.Equal, Value = id, CaseSensitive = false }
             },
-            maxRecords: 1);
+            pageSize: 1);
         return result.Success ? FirstRecord(result.Data) : null;
     }
 
@@ -166,14 +166,14 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
         var search = new List<DatabaseQuerySearchItem>
         {
-            new() { Name = "Wallet", Condition = AttributeCondition.Equals, Value = walletId, CaseSensitive = false }
+            new() { Name = "Wallet", Condition = AttributeCondition.Equal, Value = walletId, CaseSensitive = false }
         };
         if (activeOnly)
         {
             search.Add(new DatabaseQuerySearchItem
             {
                 Name = "IsActive",
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = true,
                 CaseSensitive = false
             });
@@ -186,11 +186,11 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
         var result = await GetRecordsRequestAsync(
             "OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEMS",
-            search: new List<DatabaseQuerySearchItem>
+            parameters: new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "Id", Condition = AttributeCondition.Equals, Value = id, CaseSensitive = false }
+                new() { Name = "Id", Condition = AttributeCondition.Equal, Value = id, CaseSensitive = false }
             },
-            maxRecords: 1);
+            pageSize: 1);
         return result.Success ? FirstRecord(result.Data) : null;
     }
 
@@ -204,7 +204,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             new()
             {
                 Name = "WalletItem",
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = walletItemId,
                 CaseSensitive = false
             }
@@ -214,7 +214,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             search.Add(new DatabaseQuerySearchItem
             {
                 Name = "IsActive",
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = true,
                 CaseSensitive = false
             });
@@ -227,11 +227,11 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
         var result = await GetRecordsRequestAsync(
             "OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAYS",
-            search: new List<DatabaseQuerySearchItem>
+            parameters: new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "Id", Condition = AttributeCondition.Equals, Value = id, CaseSensitive = false }
+                new() { Name = "Id", Condition = AttributeCondition.Equal, Value = id, CaseSensitive = false }
             },
-            maxRecords: 1);
+            pageSize: 1);
         return result.Success ? FirstRecord(result.Data) : null;
     }
 
@@ -398,9 +398,9 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             {
                 Name = entry.Key,
                 Action = action ?? "",
-                Value = entry.Value.Value,
+                Value = entry.Value.Trigger,
                 Label = entry.Value.Label,
-                I18n = entry.Value.I18n
+                I18n = entry.Value.RateKey
             });
         }
 
@@ -500,7 +500,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             search.Add(new DatabaseQuerySearchItem
             {
                 Name = "IsActive",
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = true,
                 CaseSensitive = false
             });
@@ -512,7 +512,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             search.Add(new DatabaseQuerySearchItem
             {
                 Name = "Trigger",
-                Condition = AttributeCondition.Equals,
+                Condition = AttributeCondition.Equal,
                 Value = trigger.Trim(),
                 CaseSensitive = false
             });
@@ -533,11 +533,11 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
         var result = await GetRecordsRequestAsync(
             "OBROVIK_APP_DIGITAL_WALLET_GIFTS",
-            search: new List<DatabaseQuerySearchItem>
+            parameters: new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "Id", Condition = AttributeCondition.Equals, Value = id, CaseSensitive = false }
+                new() { Name = "Id", Condition = AttributeCondition.Equal, Value = id, CaseSensitive = false }
             },
-            maxRecords: 1);
+            pageSize: 1);
         return result.Success ? FirstRecord(result.Data) : null;
     }
 

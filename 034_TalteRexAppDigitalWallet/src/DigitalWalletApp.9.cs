@@ -28,7 +28,7 @@ namespace TalteRex.App.Digital.Wallet
         /// failed request gives an empty list, so callers here cannot tell failure from an empty
         /// collection; use GetRecordsRequestAsync when that matters.
         /// </summary>
-        private async Task<List<Dictionary<string, object>>> GetRecordsAsync(string collection, List<DatabaseQuerySearchItem> parameters, string orderBy)
+        private async Task<List<Dictionary<string, object>>> GetRecordsAsync(string collection, List<DatabaseQuerySearchItem> parameters, string orderBy = null)
         {
             APIResult r = await GetRecordsRequestAsync(collection, parameters, pageSize: 200, orderBy: orderBy);
             return r.Success ? AllRecords(r.Data) : new List<Dictionary<string, object>>();
@@ -96,7 +96,7 @@ namespace TalteRex.App.Digital.Wallet
                     Data = data,
                     Parameters = new List<DatabaseQuerySearchItem>
                     {
-                        new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equals, Value = id }
+                        new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equal, Value = id }
                     }
                 }
             };
@@ -115,7 +115,7 @@ namespace TalteRex.App.Digital.Wallet
                     Collection = collection,
                     Parameters = new List<DatabaseQuerySearchItem>
                     {
-                        new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equals, Value = id }
+                        new DatabaseQuerySearchItem { Name = "Id", Condition = AttributeCondition.Equal, Value = id }
                     }
                 }
             };

@@ -99,12 +99,12 @@ public partial class DigitalWalletApp
                     {
                         new DatabaseQuerySearchItem {
                             Name = "Organization",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = organization
                         },
                         new DatabaseQuerySearchItem {
                             Name = "Wallet",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = poolId.Value
                         }
                     },

@@ -50,9 +50,8 @@ public partial class DigitalWalletApp
                     new()
                     {
                         Name = "WalletItem",
-                        Condition = AttributeCondition.EqualTo,
-                        Value = walletItemId,
-                        AttributeType = "uuid"
+                        Condition = AttributeCondition.Equal,
+                        Value = walletItemId
                     }
                 },
                 SelectSettings = new SelectSettings { Page = -1, PageSize = -1 }
@@ -60,7 +59,7 @@ public partial class DigitalWalletApp
         });
 
         return DigitalWalletAppSuccessCodeExtension.DigitalWalletApp(SuccessCodes.Get())
-            .OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAYS_LOADED.GetAPIResult(list.Data);
+            .OBROVIK_APP_DIGITAL_WALLET_GATEWAY_MAPPINGS_LOADED.GetAPIResult(list.Data);
     }
 
     public async Task<APIResult> CreateWalletItemPaymentGateway(object? obj)
@@ -104,7 +103,7 @@ public partial class DigitalWalletApp
         var updated = FindWalletItemPaymentGatewayById(items.Data, request.WalletItemId, gatewayName);
 
         return DigitalWalletAppSuccessCodeExtension.DigitalWalletApp(SuccessCodes.Get())
-            .OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAY_SAVED.GetAPIResult(updated);
+            .OBROVIK_APP_DIGITAL_WALLET_GATEWAY_MAPPING_SAVED.GetAPIResult(updated);
     }
 
     public async Task<APIResult> UpdateWalletItemPaymentGateway(object? obj)
@@ -127,7 +126,7 @@ public partial class DigitalWalletApp
         var existing = await FindWalletItemPaymentGatewayRowAsync(request.WalletItemId, gatewayName);
         if (existing == null || ReadGuidFromRecord(existing, "Id") == Guid.Empty)
         {
-            return DigitalWalletAppErrorCodeExtension.DigitalWalletApp(ErrorCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAY_NOT_FOUND.GetAPIResult();
+            return DigitalWalletAppErrorCodeExtension.DigitalWalletApp(ErrorCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_GATEWAY_MAPPING_NOT_FOUND.GetAPIResult();
         }
 
         // The request is serialised and coerced back into a dictionary so
@@ -148,8 +147,8 @@ public partial class DigitalWalletApp
 
         var update = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
-            Action = Actions.Get().Provider().Database().UpdateRecord,
-            Data = new UpdateRecordModel
+            Action = Actions.Get().Provider().Database().UpdateRecordById,
+            Data = new UpdateRecordByIdModel
             {
                 Collection = DigitalWalletExtension.WalletItemPaymentGatewaysCollection,
                 Id = ReadGuidFromRecord(existing, "Id"),
@@ -166,7 +165,7 @@ public partial class DigitalWalletApp
         var updated = FindWalletItemPaymentGatewayById(items.Data, request.WalletItemId, gatewayName);
 
         return DigitalWalletAppSuccessCodeExtension.DigitalWalletApp(SuccessCodes.Get())
-            .OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAY_SAVED.GetAPIResult(updated);
+            .OBROVIK_APP_DIGITAL_WALLET_GATEWAY_MAPPING_SAVED.GetAPIResult(updated);
     }
 
     public async Task<APIResult> DeleteWalletItemPaymentGateway(object? obj)
@@ -190,13 +189,13 @@ public partial class DigitalWalletApp
         var existing = await FindWalletItemPaymentGatewayRowAsync(request.WalletItemId, gatewayName);
         if (existing == null || ReadGuidFromRecord(existing, "Id") == Guid.Empty)
         {
-            return DigitalWalletAppErrorCodeExtension.DigitalWalletApp(ErrorCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAY_NOT_FOUND.GetAPIResult();
+            return DigitalWalletAppErrorCodeExtension.DigitalWalletApp(ErrorCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_GATEWAY_MAPPING_NOT_FOUND.GetAPIResult();
         }
 
         return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
-            Action = Actions.Get().Provider().Database().DeleteRecord,
-            Data = new DeleteRecordModel
+            Action = Actions.Get().Provider().Database().DeleteRecordById,
+            Data = new DeleteRecordByIdModel
             {
                 Collection = DigitalWalletExtension.WalletItemPaymentGatewaysCollection,
                 Id = ReadGuidFromRecord(existing, "Id")
@@ -204,6 +203,7 @@ public partial class DigitalWalletApp
         });
     }
 
+#if false // repeat: ListGifts is built from DigitalWalletApp.11.cs, which reads the gift rows that CreateGift and UpdateGift write (Wallet, CreditAmount, Trigger)
     public async Task<APIResult> ListGifts(object? obj)
     {
         // When the flag is set, gifts stored with IsActive false are dropped. A gift with no
@@ -304,6 +304,7 @@ public partial class DigitalWalletApp
 
         return DigitalWalletAppSuccessCodeExtension.DigitalWalletApp(SuccessCodes.Get()).OBROVIK_APP_DIGITAL_WALLET_GIFTS_LOADED.GetAPIResult(result);
     }
+#endif
 
     /// <summary>
     /// Lists gift trigger names declared in the manifest <c>Triggers</c> array.

@@ -133,8 +133,8 @@ public partial class DigitalWalletApp
 
         var update = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
-            Action = Actions.Get().Provider().Database().UpdateRecord,
-            Data = new UpdateRecordModel
+            Action = Actions.Get().Provider().Database().UpdateRecordById,
+            Data = new UpdateRecordByIdModel
             {
                 Collection = "OBROVIK_APP_DIGITAL_WALLET_WALLETS",
                 Id = walletId.Value,
@@ -178,8 +178,8 @@ public partial class DigitalWalletApp
         // success code. Items that reference the wallet are not touched by this method.
         return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
-            Action = Actions.Get().Provider().Database().DeleteRecord,
-            Data = new DeleteRecordModel
+            Action = Actions.Get().Provider().Database().DeleteRecordById,
+            Data = new DeleteRecordByIdModel
             {
                 Collection = "OBROVIK_APP_DIGITAL_WALLET_WALLETS",
                 Id = ReadGuidFromRecord(found, "Id")
@@ -305,8 +305,8 @@ public partial class DigitalWalletApp
         // The provider's update result is returned directly; there is no read-back of the item.
         return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
-            Action = Actions.Get().Provider().Database().UpdateRecord,
-            Data = new UpdateRecordModel
+            Action = Actions.Get().Provider().Database().UpdateRecordById,
+            Data = new UpdateRecordByIdModel
             {
                 Collection = "OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEMS",
                 Id = request.Id.Value,
@@ -327,8 +327,8 @@ public partial class DigitalWalletApp
 
         return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
-            Action = Actions.Get().Provider().Database().DeleteRecord,
-            Data = new DeleteRecordModel
+            Action = Actions.Get().Provider().Database().DeleteRecordById,
+            Data = new DeleteRecordByIdModel
             {
                 Collection = "OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEMS",
                 Id = request.Id

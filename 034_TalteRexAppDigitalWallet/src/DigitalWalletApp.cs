@@ -292,7 +292,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                         AttributeInfo = new AttributeInfo
                         {
                             Name = "Organization",
-                            Datatype = AttributeDataType.UUID,
+                            Datatype = AttributeDataType.UniqueIdentifier,
                             IsRequired = false,
                             IsUnique = false,
                             IsForeignKey = false,
@@ -312,13 +312,13 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             // definition is in its final release shape and cannot be altered in place later.
             foreach ((string name, AttributeDataType type) in new (string, AttributeDataType)[]
             {
-                ("Kind", AttributeDataType.STRING),
-                ("ChargedMembers", AttributeDataType.TEXT),
-                ("IncludedMembers", AttributeDataType.TEXT),
-                ("AllowanceGranted", AttributeDataType.DECIMAL),
-                ("LowBalanceNotifiedFor", AttributeDataType.DATE),
-                ("AutoTopUpEnabled", AttributeDataType.BOOLEAN),
-                ("AutoTopUpPriceId", AttributeDataType.STRING),
+                ("Kind", AttributeDataType.ShortText),
+                ("ChargedMembers", AttributeDataType.LongText),
+                ("IncludedMembers", AttributeDataType.LongText),
+                ("AllowanceGranted", AttributeDataType.Decimal),
+                ("LowBalanceNotifiedFor", AttributeDataType.DateTime),
+                ("AutoTopUpEnabled", AttributeDataType.Boolean),
+                ("AutoTopUpPriceId", AttributeDataType.ShortText),
             })
             {
                 // Collection-level probe — the generated provider action's response type tolerates a

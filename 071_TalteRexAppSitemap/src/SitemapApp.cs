@@ -162,7 +162,7 @@ namespace TalteRex.App.Sitemap
                 };
 
                 string code = GetCode();
-                if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get()
                         .TalteRex().PRE_UN_INSTALLED

@@ -323,7 +323,8 @@ namespace TalteRex.Plugin.Audit
         private static bool IsCollectionNotFound(APIResult result)
         {
             return result != null && !result.Success
-                   && (result.ErrorCode == "DBC02" || result.Message == "OBROVIK_PROVIDER_DATABASE_COLLECTION_NOT_FOUND");
+                   && (result.ErrorCode == "DBC02" || result.Message == "OBROVIK_PROVIDER_DATABASE_COLLECTION_NOT_FOUND"
+                       || result.Message == "OBROVIK_PROVIDER_DATABASE_ATTRIBUTES_MISSING");
         }
 
         private static bool IsCollectionAlreadyExists(APIResult result)

@@ -199,7 +199,7 @@ public static class CommerceRecords
     /// JSON columns as raw JSON text, dates as UTC, and so on. Unknown keys are dropped;
     /// names of fields whose value can't be converted are added to <paramref name="errors"/>.
     /// </summary>
-    public static Dictionary<string, object?> Coerce(CommerceEntity entity, IDictionary<string, JsonElement>? data, List<string> errors)
+    public static Dictionary<string, object?> Coerce(CommerceEntity entity, IDictionary<string, JsonElement>? data, List<string>? errors = null)
     {
         var result = new Dictionary<string, object?>();
         if (data is null) return result;
@@ -209,7 +209,7 @@ public static class CommerceRecords
             var field = entity.Fields.FirstOrDefault(f => string.Equals(f.Name, pair.Key, StringComparison.OrdinalIgnoreCase));
             if (field is null) continue;
             if (!TryConvert(field.Type, pair.Value, out var converted))
-                errors.Add(field.Name);
+                errors?.Add(field.Name);
             else
                 result[field.Name] = converted;
         }

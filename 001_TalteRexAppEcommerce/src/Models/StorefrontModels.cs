@@ -100,3 +100,8 @@ public class WishlistRequestModel
     /// </summary>
     public bool? Saved { get; set; }
 }
+
+/// <summary>A request that carries no values.</summary>
+public class EmptyModel
+{
+}

@@ -31,11 +31,22 @@ public sealed class StoreTypePreset
     public List<string>                  DeliverySlots { get; init; } = [];
     public List<string>                  PaymentMethods { get; init; } = ["Cash on Delivery", "Card", "Bank Transfer"];
     public List<PresetProduct>           SampleProducts { get; init; } = [];
+    public List<PresetAgeGroup>          AgeGroups     { get; init; } = [];
+    public List<PresetStore>             Stores        { get; init; } = [];
+    public List<PresetOffer>             SampleOffers  { get; init; } = [];
 
     public static Dictionary<string, bool> FeatureSet(params string[] on)
     {
         var f = CommerceFeatures.All.ToDictionary(f => f, _ => false);
         foreach (var key in on) f[key] = true;
+        return f;
+    }
+
+    /// <summary>A feature set for a store that sells nothing itself: "Selling" is recorded as off.</summary>
+    public static Dictionary<string, bool> NotSelling(params string[] on)
+    {
+        var f = FeatureSet(on);
+        f["Selling"] = false;
         return f;
     }
 }

@@ -37,7 +37,7 @@ public sealed record PresetAttribute(string Name, string Code, string InputType,
 }
 
 /// <summary>A delivery method (rate / free-above / delivery window).</summary>
-public sealed record PresetShipping(string Name, string Description, decimal Rate, decimal? FreeAbove, int MinDays, int MaxDays);
+public sealed record PresetShipping(string Name, string Description, decimal Rate = 0m, decimal? FreeAbove = null, int MinDays = 0, int MaxDays = 0);
 
 /// <summary>
 /// One product in a category.
@@ -64,4 +64,6 @@ public sealed class PresetProduct
     public Dictionary<string, object?> Specs { get; init; } = new();
     /// <summary>Extra specifications of this product, keyed by name.</summary>
     public Dictionary<string, object?> Extras { get; init; } = new();
+    /// <summary>Slugs of the preset's age groups this product suits.</summary>
+    public List<string> AgeGroups { get; init; } = new();
 }

@@ -1,5 +1,6 @@
 namespace TalteRex.App.Nexus.Models;
 
+#if false // repeat: the build takes these five from Models.cs
 public class AddChannelLinkModel
 {
     public Guid ChannelId { get; set; }
@@ -40,6 +41,8 @@ public class UpdateChannelModel
     public string? DigestPeriod { get; set; }
     public int? RetentionDays { get; set; }
 }
+
+#endif
 
 public class ChannelIdModel
 {

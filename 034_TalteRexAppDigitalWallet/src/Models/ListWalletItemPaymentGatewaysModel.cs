@@ -5,6 +5,6 @@ namespace TalteRex.App.Digital.Wallet.Models;
 
 public class ListWalletItemPaymentGatewaysModel
 {
-    public Guid? WalletItemId { get; set; }
+    public string? WalletItemId { get; set; }
     public bool? ActiveOnly { get; set; } = true;
 }
