@@ -245,7 +245,10 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         else
         {
             id = CommerceRecords.Id(existing)!.Value;
-            await Update(CommerceSchema.Products, id, values);
+            if (values.Count > 0)
+            {
+                await Update(CommerceSchema.Products, id, values);
+            }
         }
 
         if (replaceVariants && variants is not null)

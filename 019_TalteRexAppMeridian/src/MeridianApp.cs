@@ -79,7 +79,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
     }
 
     /// <summary>
-    /// The host calls this once per phase. PreInstallation needs no work, Schema creates each
+    /// The host calls this once per phase. PreInstall needs no work, Schema creates each
     /// collection from its definition file, Data registers the collection information from the same
     /// files, and any other phase just reports the component as installed.
     /// </summary>

@@ -50,7 +50,7 @@ namespace TalteRex.App.Nexus
         /// the channel comes from the stored record, not from args.ChannelId, so a workflow stays
         /// on its channel.
         /// </summary>
-        public async Task<APIResult> SaveWorkflow(TalteRexExecutionContext context, object obj)
+        public async Task<APIResult> SaveWorkflow(ActionCallerContext context, object obj)
         {
             WorkflowInputModel args = Input<WorkflowInputModel>(obj);
             Guid userId = await GetCurrentUserId();
@@ -155,9 +155,9 @@ namespace TalteRex.App.Nexus
         /// for this instance, or it gets a permission-denied result. The 0.0.10 script runs only if
         /// 0.0.9 succeeded, and the first failing result is returned.
         /// </summary>
-        protected override async Task<APIResult> HandleAction(TalteRexProviderActionRequest request, ActionCallerContext caller)
+        public async Task<APIResult> HandleAction(TalteRexComponentActionRequest request, ActionCallerContext caller)
         {
-            Guid componentInstance = caller is { Type: CallerType.COMPONENT } && Guid.TryParse(caller.ComponentCode, out Guid parsed) ? parsed : Guid.Empty;
+            Guid componentInstance = caller is { Type: CallerType.Component } && Guid.TryParse(caller.ComponentCode, out Guid parsed) ? parsed : Guid.Empty;
             if (componentInstance != Guid.Empty &&
                 !await InstanceAccess.HasAsync(_componentContext, componentInstance, "OBROVIK_APP_NEXUS_SETUP_ORGANIZATIONS", "OBROVIK_APP_NEXUS"))
                 return ErrorCodes.Get().Authentication().ORGANIZATION_PERMISSION_DENIED.GetAPIResult();

@@ -301,7 +301,7 @@ namespace TalteRex.App.Notes
         }
 
         /// <summary>
-        /// Adds the optional TEXT attribute NewDescription to the notes collection; the same name
+        /// Adds the optional LongText attribute NewDescription to the notes collection; the same name
         /// appears in WritableAttributes, which is what lets clients set it once this update has
         /// run.
         /// </summary>

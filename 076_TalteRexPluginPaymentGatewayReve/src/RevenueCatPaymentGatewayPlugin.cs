@@ -314,7 +314,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                 }
 
                 JToken items = body?["items"] ?? new JArray();
-                return SuccessCodes.Get().RevenueCatPaymentGateway().PRODUCTS_FETCHED.GetAPIResult(items);
+                return SuccessCodes.Get().RevenueCatPaymentGateway().PRODUCTS_FETCHED.GetAPIResult(Plain(items));
             }
             catch (Exception ex)
             {
@@ -355,7 +355,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                     return RevenueCatApiError(status, raw);
                 }
 
-                return SuccessCodes.Get().RevenueCatPaymentGateway().PRODUCTS_FETCHED.GetAPIResult(body ?? new JObject());
+                return SuccessCodes.Get().RevenueCatPaymentGateway().PRODUCTS_FETCHED.GetAPIResult(Plain(body ?? new JObject()));
             }
             catch (Exception ex)
             {
@@ -396,7 +396,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                 }
 
                 JToken items = body?["items"] ?? new JArray();
-                return SuccessCodes.Get().RevenueCatPaymentGateway().OFFERINGS_FETCHED.GetAPIResult(items);
+                return SuccessCodes.Get().RevenueCatPaymentGateway().OFFERINGS_FETCHED.GetAPIResult(Plain(items));
             }
             catch (Exception ex)
             {
@@ -433,7 +433,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                 }
 
                 JToken items = body?["items"] ?? new JArray();
-                return SuccessCodes.Get().RevenueCatPaymentGateway().ENTITLEMENTS_FETCHED.GetAPIResult(items);
+                return SuccessCodes.Get().RevenueCatPaymentGateway().ENTITLEMENTS_FETCHED.GetAPIResult(Plain(items));
             }
             catch (Exception ex)
             {
@@ -476,7 +476,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                 {
                     return RevenueCatApiError(status, raw);
                 }
-                return SuccessCodes.Get().RevenueCatPaymentGateway().SUBSCRIBER_FETCHED.GetAPIResult(body ?? new JObject());
+                return SuccessCodes.Get().RevenueCatPaymentGateway().SUBSCRIBER_FETCHED.GetAPIResult(Plain(body ?? new JObject()));
             }
             catch (Exception ex)
             {
@@ -516,7 +516,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                 {
                     return RevenueCatApiError(status, raw);
                 }
-                return SuccessCodes.Get().RevenueCatPaymentGateway().ENTITLEMENT_GRANTED.GetAPIResult(body ?? new JObject());
+                return SuccessCodes.Get().RevenueCatPaymentGateway().ENTITLEMENT_GRANTED.GetAPIResult(Plain(body ?? new JObject()));
             }
             catch (Exception ex)
             {
@@ -554,7 +554,7 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
                 {
                     return RevenueCatApiError(status, raw);
                 }
-                return SuccessCodes.Get().RevenueCatPaymentGateway().ENTITLEMENT_REVOKED.GetAPIResult(body ?? new JObject());
+                return SuccessCodes.Get().RevenueCatPaymentGateway().ENTITLEMENT_REVOKED.GetAPIResult(Plain(body ?? new JObject()));
             }
             catch (Exception ex)
             {
@@ -975,6 +975,10 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
             return DateTimeOffset.FromUnixTimeMilliseconds(epochMs.Value).UtcDateTime;
         }
 
+
+        /// <summary>The host writes results with System.Text.Json, which can't write a JToken; this hands it the same JSON.</summary>
+        private static System.Text.Json.JsonElement Plain(JToken token) =>
+            System.Text.Json.JsonSerializer.Deserialize<System.Text.Json.JsonElement>(token.ToString(Formatting.None));
 
         private static bool FixedTimeEquals(string a, string b)
         {
