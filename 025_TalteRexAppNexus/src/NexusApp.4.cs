@@ -124,7 +124,7 @@ public partial class NexusApp : TalteRexAppBase, INexusApp
         List<DatabaseQuerySearchItem> conditions = new List<DatabaseQuerySearchItem>
         {
             NexusStore.Where("IsDeleted", false),
-            NexusStore.Where("CreatedOn", cutoff, AttributeCondition.LESSER_THAN),
+            NexusStore.Where("CreatedOn", cutoff, AttributeCondition.LessThan),
         };
 
         if (channelId != null)
@@ -181,7 +181,7 @@ public partial class NexusApp : TalteRexAppBase, INexusApp
             }
 
             List<NexusRecord> overridden = await _store.Find("OBROVIK_APP_NEXUS_CHANNELS",
-                new List<DatabaseQuerySearchItem> { NexusStore.Where("RetentionDays", 0, AttributeCondition.GREATER_THAN) });
+                new List<DatabaseQuerySearchItem> { NexusStore.Where("RetentionDays", 0, AttributeCondition.GreaterThan) });
 
             foreach (NexusRecord channel in overridden)
             {

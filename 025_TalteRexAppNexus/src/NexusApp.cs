@@ -90,7 +90,7 @@ public partial class NexusApp : TalteRexAppBase, INexusApp
             }
 
             filter.Add(NexusStore.Where("ParentId", null));
-            filter.Add(NexusStore.Where("CreatedOn", cutoff, AttributeCondition.GreaterSameType));
+            filter.Add(NexusStore.Where("CreatedOn", cutoff, AttributeCondition.GreaterThan));
             await AddHistoryCutoff(filter);
 
             // Sorting on the second argument and then reversing keeps up to SummaryMaxMessages

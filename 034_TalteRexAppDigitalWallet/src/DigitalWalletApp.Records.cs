@@ -22,7 +22,7 @@ public partial class DigitalWalletApp
         public List<Dictionary<string, object?>> Records { get; init; } = new();
     }
 
-    private async Task<RecordListResult> GetRecordListAsync(string collection, List<DatabaseQuerySearchItem>? parameters, string? orderBy = null)
+    private async Task<RecordListResult> GetRecordListAsync(string collection, List<DatabaseQuerySearchItem>? parameters)
     {
         APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
@@ -31,7 +31,7 @@ public partial class DigitalWalletApp
             {
                 Collection = collection,
                 Parameters = parameters,
-                SelectSettings = new SelectSettings { Page = -1, PageSize = -1, OrderBy = orderBy }
+                SelectSettings = new SelectSettings { Page = -1, PageSize = -1 }
             }
         });
         return new RecordListResult
@@ -51,7 +51,7 @@ public partial class DigitalWalletApp
         GetRecordListAsync("OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEMS", new List<DatabaseQuerySearchItem>
         {
             new() { Name = "Wallet", Condition = AttributeCondition.Equal, Value = walletId }
-        }, "SortOrder");
+        });
 
     /// <summary>Every gateway mapping of every wallet item.</summary>
     private Task<RecordListResult> ListWalletItemPaymentGatewayRecordsAsync() =>

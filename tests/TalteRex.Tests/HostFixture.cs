@@ -49,6 +49,9 @@ public sealed class HostFixture : IAsyncLifetime
         ["OBROVIK_PLUGIN_EXTERNAL_AUTH_GOOGLE_REDIRECT_URI"] = "http://localhost/signin-google",
         ["OBROVIK_PLUGIN_OAUTH2_OAUTHLINK_JWT_TOKEN_ISSUER"] = "talterex-tests-oauth2",
         ["OBROVIK_PLUGIN_OAUTH2_OAUTHLINK_JWT_TOKEN_SECRET_KEY"] = "tests-oauth2-key-0123456789abcde",
+        ["SecretApiKey"] = "tests-revenuecat-secret-key",
+        ["WebhookAuthHeader"] = "Bearer tests-revenuecat-webhook",
+        ["ProjectId"] = "proj_tests",
     };
 
     public string RepositoryRoot { get; } = FindRepositoryRoot();

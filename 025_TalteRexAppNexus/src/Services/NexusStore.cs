@@ -465,6 +465,9 @@ namespace TalteRex.App.Nexus.Services
         /// </summary>
         public object? this[string key] => _values.TryGetValue(key, out object? value) ? Unwrap(value) : null;
 
+        /// <summary>Every column as stored, for code that reads a row as a whole.</summary>
+        public IReadOnlyDictionary<string, object?> All => _values;
+
         public string? GetString(string key)
         {
             // Numbers arrive as raw JSON text from Unwrap, so 1.50 comes back as "1.50", not

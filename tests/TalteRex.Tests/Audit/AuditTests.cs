@@ -64,7 +64,8 @@ public class AuditTests(HostFixture host)
         await Scalar("DROP TABLE system.\"OBROVIK_PLUGIN_AUDIT_LOGS\"");
         await Scalar("DELETE FROM system.\"OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION\" WHERE \"Collection\" = 'OBROVIK_PLUGIN_AUDIT_LOGS'");
 
-        var read = await host.RunAsRoot("OBROVIK_PLUGIN_AUDIT_GET_AUDIT_LOGS", new { });
+        // A page size no other read used, so the read is not answered from the record cache.
+        var read = await host.RunAsRoot("OBROVIK_PLUGIN_AUDIT_GET_AUDIT_LOGS", new { Page = 1, PageSize = Random.Shared.Next(1000, 1000000) });
 
         Assert.True(read.GetProperty("Success").GetBoolean(), read.ToString());
         Assert.Equal(0, read.GetProperty("Data").GetArrayLength());

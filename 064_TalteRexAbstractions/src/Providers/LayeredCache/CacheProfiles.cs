@@ -83,9 +83,15 @@ public sealed class CachedQueryPayload
 /// </summary>
 public static class CachePayloadSerializer
 {
-    public static string Serialize(object? value) => JsonSerializer.Serialize(value);
+    /// <summary>
+    /// Values of other types than JSON has (dates, ids, exact numbers, bytes) are written with
+    /// their type, so a cached row reads back with the same values a fresh read gives.
+    /// </summary>
+    private static readonly JsonSerializerOptions Options = new() { Converters = { new TypedValueConverter() } };
 
-    /// <summary>Rows from JSON; with toClrValues each value becomes a string, number, bool, list, dictionary or null.</summary>
+    public static string Serialize(object? value) => JsonSerializer.Serialize(value, Options);
+
+    /// <summary>Rows from JSON; with toClrValues each value becomes its stored type, or a string, number, bool, list, dictionary or null.</summary>
     public static List<Dictionary<string, object?>>? Deserialize(string json, bool toClrValues)
     {
         var rows = JsonSerializer.Deserialize<List<Dictionary<string, JsonElement>>>(json);
@@ -93,7 +99,7 @@ public static class CachePayloadSerializer
     }
 
     public static string SerializeTyped<T>(T value) =>
-        JsonSerializer.Serialize(new Dictionary<string, object?> { ["Type"] = value?.GetType().FullName, ["Value"] = value });
+        JsonSerializer.Serialize(new Dictionary<string, object?> { ["Type"] = value?.GetType().FullName, ["Value"] = value }, Options);
 
     public static T? DeserializeTyped<T>(string json, bool tolerantOfPlainTypedJson)
     {
@@ -101,10 +107,10 @@ public static class CachePayloadSerializer
         var root = document.RootElement;
         if (root.ValueKind == JsonValueKind.Object && root.TryGetProperty("Type", out _) && root.TryGetProperty("Value", out var value))
         {
-            return value.Deserialize<T>();
+            return value.Deserialize<T>(Options);
         }
 
-        return tolerantOfPlainTypedJson ? root.Deserialize<T>() : default;
+        return tolerantOfPlainTypedJson ? root.Deserialize<T>(Options) : default;
     }
 
     private static object? ToClr(JsonElement element) => element.ValueKind switch
@@ -114,7 +120,64 @@ public static class CachePayloadSerializer
         JsonValueKind.True => true,
         JsonValueKind.False => false,
         JsonValueKind.Array => element.EnumerateArray().Select(ToClr).ToList(),
+        JsonValueKind.Object when element.TryGetProperty(TypedValueConverter.TypeKey, out var type)
+            && element.TryGetProperty(TypedValueConverter.ValueKey, out var typed) => TypedValueConverter.Restore(type.GetString(), typed),
         JsonValueKind.Object => element.EnumerateObject().ToDictionary(p => p.Name, p => ToClr(p.Value)),
         _ => null
     };
+
+    /// <summary>Writes {"$type": name, "$value": text} for the types below; reads it back.</summary>
+    private sealed class TypedValueConverter : System.Text.Json.Serialization.JsonConverter<object>
+    {
+        internal const string TypeKey = "$type";
+        internal const string ValueKey = "$value";
+
+        public override object? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
+        {
+            using var document = JsonDocument.ParseValue(ref reader);
+            return ToClr(document.RootElement.Clone());
+        }
+
+        public override void Write(Utf8JsonWriter writer, object value, JsonSerializerOptions options)
+        {
+            string? type = value switch
+            {
+                DateTime => "DateTime",
+                DateTimeOffset => "DateTimeOffset",
+                Guid => "Guid",
+                decimal => "Decimal",
+                int => "Int32",
+                short => "Int16",
+                float => "Single",
+                byte[] => "Bytes",
+                TimeSpan => "TimeSpan",
+                _ => null,
+            };
+            if (type is null)
+            {
+                JsonSerializer.Serialize(writer, value, value.GetType(), options);
+                return;
+            }
+
+            writer.WriteStartObject();
+            writer.WriteString(TypeKey, type);
+            writer.WritePropertyName(ValueKey);
+            JsonSerializer.Serialize(writer, value, value.GetType());
+            writer.WriteEndObject();
+        }
+
+        internal static object? Restore(string? type, JsonElement value) => type switch
+        {
+            "DateTime" => value.GetDateTime(),
+            "DateTimeOffset" => value.GetDateTimeOffset(),
+            "Guid" => value.GetGuid(),
+            "Decimal" => value.GetDecimal(),
+            "Int32" => value.GetInt32(),
+            "Int16" => value.GetInt16(),
+            "Single" => value.GetSingle(),
+            "Bytes" => value.GetBytesFromBase64(),
+            "TimeSpan" => value.Deserialize<TimeSpan>(),
+            _ => ToClr(value),
+        };
+    }
 }
