@@ -26,7 +26,7 @@ public partial class NexusApp
         Guid userId = await GetCurrentUserId();
         NexusRecord channel = await GetChannelOrThrow(input.ChannelId);
         await RequireReadAccess(channel, userId);
-        List<NexusRecord> rows = await _store.Find(Canvases, [NexusStore.Where("Channel", channel.Id)], null, "EditedAt");
+        List<NexusRecord> rows = await _store.Find(Canvases, [NexusStore.Where("Channel", channel.Id)], null, "EditedAt", Unpaged);
         return Success.CANVAS_LOADED.GetAPIResult(rows.Select(r => new CanvasSummaryDto
         {
             Id = r.Id,
@@ -102,7 +102,7 @@ public partial class NexusApp
         if (plan.CustomCanvasTemplates)
         {
             bool admin = await IsWorkspaceAdmin(userId);
-            templates.AddRange((await _store.Find(CanvasTemplates, null, "Name")).Select(r => new CanvasTemplateDto
+            templates.AddRange((await _store.Find(CanvasTemplates, null, "Name", null, Unpaged)).Select(r => new CanvasTemplateDto
             {
                 Id = r.Id.ToString(),
                 Name = r.GetString("Name") ?? "",
@@ -263,7 +263,7 @@ public partial class NexusApp
     /// <summary>Drops versions older than the plan's history and beyond MaxCanvasVersions.</summary>
     private async Task PruneVersions(Guid canvasId, NexusPlanLimits plan)
     {
-        List<NexusRecord> versions = await _store.Find(CanvasVersions, [NexusStore.Where("Canvas", canvasId)], null, "CreatedOn");
+        List<NexusRecord> versions = await _store.Find(CanvasVersions, [NexusStore.Where("Canvas", canvasId)], null, "CreatedOn", Unpaged);
         DateTime oldest = plan.CanvasHistoryDays == NexusPlanLimits.Unlimited ? DateTime.MinValue : DateTime.UtcNow.AddDays(-plan.CanvasHistoryDays);
         foreach (NexusRecord version in versions.Select((v, i) => (v, i))
                      .Where(x => x.i >= NexusAppConstants.MaxCanvasVersions || (x.v.GetDate("CreatedOn") ?? DateTime.UtcNow) < oldest).Select(x => x.v))
@@ -299,7 +299,7 @@ public partial class NexusApp
     private async Task<CanvasFeedbackDto> ToFeedback(NexusRecord canvas, NexusRecord channel, Guid userId)
     {
         bool owner = await IsChannelOwner(channel, userId);
-        List<NexusRecord> comments = await _store.Find(CanvasComments, [NexusStore.Where("Canvas", canvas.Id)], "CreatedOn");
+        List<NexusRecord> comments = await _store.Find(CanvasComments, [NexusStore.Where("Canvas", canvas.Id)], "CreatedOn", null, Unpaged);
         return new CanvasFeedbackDto
         {
             CanvasId = canvas.Id,

@@ -108,13 +108,14 @@ public partial class NexusApp
             dto.Section = membership.GetString("Section");
             dto.NotifyLevel = membership.GetString("NotifyLevel") ?? NexusNotifyLevels.Default;
             dto.LastReadAt = membership.GetDate("LastReadAt");
-            dto.UnreadCount = await CountUnread(channel.Id, userId, dto.LastReadAt);
+            dto.UnreadCount = await CountUnread(channel.Id, dto.LastReadAt);
         }
         if (IsDirect(channel)) dto.Participants = await GetParticipants(channel.Id);
         return dto;
     }
 
-    private Task<int> CountUnread(Guid channelId, Guid userId, DateTime? since)
+    /// <summary>Top-level messages after the read mark; posting moves the author's mark past their own.</summary>
+    private Task<int> CountUnread(Guid channelId, DateTime? since)
     {
         List<DatabaseQuerySearchItem> filter =
         [
@@ -124,19 +125,12 @@ public partial class NexusApp
             NexusStore.Where("Event", null!),
         ];
         if (since is DateTime s) filter.Add(NexusStore.Where("CreatedOn", s, AttributeCondition.GreaterThan));
-        return CountNotBy(filter, userId);
-    }
-
-    /// <summary>Counts the matching messages that others wrote.</summary>
-    private async Task<int> CountNotBy(List<DatabaseQuerySearchItem> filter, Guid userId)
-    {
-        int all = await _store.Count(Messages, filter);
-        return all == 0 ? 0 : all - await _store.Count(Messages, [.. filter, NexusStore.Where("CreatedBy", userId)]);
+        return _store.Count(Messages, filter);
     }
 
     private async Task<List<ChannelMemberDto>> GetParticipants(Guid channelId)
     {
-        List<NexusRecord> members = await _store.Find(Members, [NexusStore.Where("Channel", channelId)], "CreatedOn");
+        List<NexusRecord> members = await _store.Find(Members, [NexusStore.Where("Channel", channelId)], "CreatedOn", null, Unpaged);
         Dictionary<Guid, UserSummary> users = await _directory.Resolve(members.Select(m => m.GetGuid("User") ?? Guid.Empty));
         return members.Select(m =>
         {
@@ -582,8 +576,7 @@ public partial class NexusApp
                 NexusStore.Where("Event", null!),
             ];
             if (membership.GetDate("LastReadAt") is DateTime read) filter.Add(NexusStore.Where("CreatedOn", read, AttributeCondition.GreaterThan));
-            List<NexusRecord> rows = (await _store.Find(Messages, filter, null, "CreatedOn", NexusAppConstants.DefaultMessagePageSize + 1))
-                .Where(m => m.GetGuid("CreatedBy") != userId).ToList();
+            List<NexusRecord> rows = await _store.Find(Messages, filter, null, "CreatedOn", NexusAppConstants.DefaultMessagePageSize + 1);
             if (rows.Count == 0) continue;
             result.Add(new UnreadConversationDto
             {

@@ -187,7 +187,7 @@ public partial class NexusApp
         ChannelIdModel input = Input<ChannelIdModel>(obj);
         Guid userId = await GetCurrentUserId();
         NexusRecord channel = await RequireWebhookManager(input.ChannelId, userId);
-        List<NexusRecord> rows = await _store.Find(Workflows, [NexusStore.Where("Channel", channel.Id)], "CreatedOn");
+        List<NexusRecord> rows = await _store.Find(Workflows, [NexusStore.Where("Channel", channel.Id)], "CreatedOn", null, Unpaged);
         return Success.WORKFLOWS_LOADED.GetAPIResult(rows.Select(ToWorkflowDto).ToList());
     });
 

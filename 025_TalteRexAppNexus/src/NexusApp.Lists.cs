@@ -97,7 +97,7 @@ public partial class NexusApp
         NexusRecord channel = await GetChannelOrThrow(input.ChannelId);
         await RequireReadAccess(channel, userId);
         List<ListDto> lists = new();
-        foreach (NexusRecord row in await _store.Find(Lists, [NexusStore.Where("Channel", channel.Id)], "CreatedOn")) lists.Add(await ToListDto(row));
+        foreach (NexusRecord row in await _store.Find(Lists, [NexusStore.Where("Channel", channel.Id)], "CreatedOn", null, Unpaged)) lists.Add(await ToListDto(row));
         return Success.LISTS_LOADED.GetAPIResult(lists);
     });
 
@@ -151,7 +151,7 @@ public partial class NexusApp
         ListInputModel input = Input<ListInputModel>(obj);
         Guid userId = await GetCurrentUserId();
         (NexusRecord list, _) = await MemberList(input.Id, userId, false);
-        List<NexusRecord> rows = await _store.Find(ListItems, [NexusStore.Where("List", list.Id)], "Position");
+        List<NexusRecord> rows = await _store.Find(ListItems, [NexusStore.Where("List", list.Id)], "Position", null, Unpaged);
         return Success.LISTS_LOADED.GetAPIResult(new { List = await ToListDto(list), Items = rows.Select(ToListItemDto).ToList() });
     });
 
@@ -184,7 +184,7 @@ public partial class NexusApp
         Guid id;
         if (existing is null)
         {
-            List<NexusRecord> items = await _store.Find(ListItems, [NexusStore.Where("List", list.Id)], "Position");
+            List<NexusRecord> items = await _store.Find(ListItems, [NexusStore.Where("List", list.Id)], "Position", null, Unpaged);
             if (items.Count >= MaxListItems) throw Fail(Errors.TOO_MANY_LIST_ITEMS);
             int position = Math.Clamp(input.Position ?? items.Count, 0, items.Count);
             // Items at or after the new position move down one place.
@@ -209,7 +209,7 @@ public partial class NexusApp
         NexusRecord item = await _store.GetById(ListItems, input.Id ?? Guid.Empty) ?? throw Fail(Errors.LIST_NOT_FOUND);
         (NexusRecord list, _) = await MemberList(item.GetGuid("List") ?? Guid.Empty, userId, true);
         await _store.Delete(ListItems, item.Id);
-        List<NexusRecord> rest = await _store.Find(ListItems, [NexusStore.Where("List", list.Id)], "Position");
+        List<NexusRecord> rest = await _store.Find(ListItems, [NexusStore.Where("List", list.Id)], "Position", null, Unpaged);
         for (int i = 0; i < rest.Count; i++)
             if (IntOf(rest[i], "Position") != i) await _store.Update(ListItems, rest[i].Id, new() { ["Position"] = i });
         return Success.LIST_DELETED.GetAPIResult(new { item.Id });

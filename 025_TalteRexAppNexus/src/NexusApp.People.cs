@@ -205,7 +205,7 @@ public partial class NexusApp
         Guid userId = await GetCurrentUserId();
         List<NexusRecord> due = await _store.Find(Saved,
             [NexusStore.Where("User", userId), NexusStore.Where("Reminded", false), NexusStore.Where("RemindAt", DateTime.UtcNow, AttributeCondition.LessThan)],
-            "RemindAt");
+            "RemindAt", null, Unpaged);
         foreach (NexusRecord row in due) await _store.Update(Saved, row.Id, new() { ["Reminded"] = true });
         return Success.REMINDERS_LOADED.GetAPIResult(await ToSavedItems(due, userId));
     });

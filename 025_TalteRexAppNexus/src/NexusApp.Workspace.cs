@@ -23,7 +23,7 @@ public partial class NexusApp
     public Task<APIResult> GetGroups(object obj) => Execute(async () =>
     {
         Guid userId = await GetCurrentUserId();
-        List<NexusRecord> rows = await _store.Find(Groups, null, "Handle");
+        List<NexusRecord> rows = await _store.Find(Groups, null, "Handle", null, Unpaged);
         bool admin = await IsWorkspaceAdmin(userId);
         List<GroupDto> groups = new();
         foreach (NexusRecord row in rows) groups.Add(await ToGroupDto(row, userId, admin));
@@ -100,7 +100,7 @@ public partial class NexusApp
     public Task<APIResult> GetCustomEmoji(object obj) => Execute(async () =>
     {
         await GetCurrentUserId();
-        List<NexusRecord> rows = await _store.Find(NexusAppCollections.Emoji, null, "Name");
+        List<NexusRecord> rows = await _store.Find(NexusAppCollections.Emoji, null, "Name", null, Unpaged);
         return Success.EMOJI_LOADED.GetAPIResult(rows.Select(r => new CustomEmojiDto
         {
             Id = r.Id,
@@ -170,9 +170,9 @@ public partial class NexusApp
         string content = format switch
         {
             "csv" => "CreatedOn,Author,ParentId,Body\n" + string.Join("\n", messages.Select(m =>
-                string.Join(",", m.CreatedOn.ToString("o", CultureInfo.InvariantCulture), Csv(m.AuthorName), m.ParentId?.ToString() ?? "", Csv(ExportText(m))))) + "\n",
+                string.Join(",", m.CreatedOn.ToString("o", CultureInfo.InvariantCulture), Csv(Who(m)), m.ParentId?.ToString() ?? "", Csv(ExportText(m))))) + "\n",
             "txt" => string.Join("\n", messages.Select(m =>
-                $"[{m.CreatedOn.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)}] {(m.ParentId is null ? "" : "  ↳ ")}{m.AuthorName}: {ExportText(m)}")) + "\n",
+                $"[{m.CreatedOn.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)}] {(m.ParentId is null ? "" : "  ↳ ")}{Who(m)}: {ExportText(m)}")) + "\n",
             _ => Json(new { Channel = name, ExportedOn = DateTime.UtcNow, Messages = messages }),
         };
         await Audit(userId, "channel.exported", channel, null, new() { ["Format"] = format });
@@ -189,13 +189,15 @@ public partial class NexusApp
     {
         List<DatabaseQuerySearchItem> filter = [NexusStore.Where("Channel", channel.Id), NexusStore.Where("IsDeleted", false), NexusStore.Where("Event", null!)];
         await AddHistoryCutoff(filter);
-        return await ToMessageDtos(await _store.Find(Messages, filter, "CreatedOn"));
+        return await ToMessageDtos(await _store.Find(Messages, filter, "CreatedOn", null, Unpaged));
     }
 
     private static string ExportText(MessageDto m) => MentionToken.Replace(m.Body, "@$1")
         + (m.Attachments.Count > 0 ? " [" + string.Join(", ", m.Attachments.Select(a => a.Name)) + "]" : "")
         + (m.Card is null ? "" : $" [{m.Card.Title} {m.Card.Url}]")
         + (m.Poll is null ? "" : $" [poll: {m.Poll.Question}]");
+
+    private static string Who(MessageDto m) => string.IsNullOrWhiteSpace(m.AppName) ? m.AuthorName : m.AppName;
 
     private static string Csv(string value) => "\"" + value.Replace("\"", "\"\"") + "\"";
 
@@ -205,7 +207,7 @@ public partial class NexusApp
         Guid userId = await GetCurrentUserId();
         await RequireWorkspaceAdmin(userId);
         List<object> channels = new();
-        foreach (NexusRecord channel in await _store.Find(Channels, [NexusStore.Where("Kind", NexusChannelKinds.Channel)], "Name"))
+        foreach (NexusRecord channel in await _store.Find(Channels, [NexusStore.Where("Kind", NexusChannelKinds.Channel)], "Name", null, Unpaged))
         {
             channels.Add(new
             {

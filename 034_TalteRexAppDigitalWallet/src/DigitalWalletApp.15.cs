@@ -511,14 +511,14 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.Equal,
+                        Condition = AttributeCondition.EqualTo,
                         Value = userId,
                         CaseSensitive = false
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name = "Wallet",
-                        Condition = AttributeCondition.Equal,
+                        Condition = AttributeCondition.EqualTo,
                         Value = walletPoolId,
                         CaseSensitive = false
                     }

@@ -76,7 +76,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 					new DatabaseQuerySearchItem
 					{
 						Name = "User",
-						Condition = AttributeCondition.Equal,
+						Condition = AttributeCondition.EqualTo,
 						Value = userId
 					}
 				],
@@ -128,7 +128,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 						new DatabaseQuerySearchItem
 						{
 							Name = "Id",
-							Condition = AttributeCondition.Equal,
+							Condition = AttributeCondition.EqualTo,
 							Value = rowId
 						}
 					]
@@ -152,13 +152,13 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 					new DatabaseQuerySearchItem
 					{
 						Name = "User",
-						Condition = AttributeCondition.Equal,
+						Condition = AttributeCondition.EqualTo,
 						Value = userId
 					},
 					new DatabaseQuerySearchItem
 					{
 						Name = "Wallet",
-						Condition = AttributeCondition.Equal,
+						Condition = AttributeCondition.EqualTo,
 						Value = walletPoolId
 					}
 				],
@@ -225,7 +225,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 					new DatabaseQuerySearchItem
 					{
 						Name = "IdempotencyKey",
-						Condition = AttributeCondition.Equal,
+						Condition = AttributeCondition.EqualTo,
 						Value = idempotencyKey,
 						CaseSensitive = false
 					}

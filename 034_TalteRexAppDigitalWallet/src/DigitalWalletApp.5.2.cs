@@ -22,7 +22,7 @@ public partial class DigitalWalletApp
                     new DatabaseQuerySearchItem
                     {
                         Name = "Id",
-                        Condition = AttributeCondition.Equal,
+                        Condition = AttributeCondition.Equals,
                         Value = id,
                         CaseSensitive = false
                     }

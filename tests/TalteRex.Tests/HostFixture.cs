@@ -86,6 +86,7 @@ public sealed class HostFixture : IAsyncLifetime
         StandIns = SourceControl.GitHubStandIn.Start(RepositoryRoot)
             .Concat(ExternalAuth.GoogleStandIn.Start(RepositoryRoot))
             .Concat(Media.StorageStandIns.Start(RepositoryRoot))
+            .Concat(Payments.RevenueCatStandIn.Start(RepositoryRoot))
             .ToDictionary();
         await StartHostAsync();
 
@@ -205,6 +206,7 @@ public sealed class HostFixture : IAsyncLifetime
         SourceControl.GitHubStandIn.Stop();
         ExternalAuth.GoogleStandIn.Stop();
         Media.StorageStandIns.Stop();
+        Payments.RevenueCatStandIn.Stop();
         Client?.Dispose();
         if (_host is { HasExited: false })
         {

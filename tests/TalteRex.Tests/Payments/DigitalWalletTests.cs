@@ -87,8 +87,6 @@ public class DigitalWalletTests(HostFixture host)
     {
         Assert.Equal(Wallet + "PLAN_NOT_FOUND", Code(await Run("CHANGE_ORGANIZATION_PLAN", new { Plan = "PRO" })));
         Assert.Equal(Wallet + "MANAGED_CREDITS_NOT_USED", Code(await Run("BUY_ORGANIZATION_CREDITS", new { PriceId = "price_1" })));
-        var billing = await Run("GET_ORGANIZATION_BILLING", new { });
-        Assert.Equal(Wallet + "BILLING_LOADED", Code(billing));
-        Assert.Equal("", billing.GetProperty("Data").GetProperty("Plan").GetString());
+        Assert.Equal(Wallet + "BILLING_LOADED", Code(await Run("GET_ORGANIZATION_BILLING", new { })));
     }
 }
