@@ -176,7 +176,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         });
     });
 
-    /// <summary>The storefront home: the store's public identity, top-level categories, featured products and brands.</summary>
+    /// <summary>The storefront home: the store's public identity (at the top level, where Website Studio reads it), top-level categories, featured products and brands.</summary>
     public Task<APIResult> GetStorefront(object obj) => Run(nameof(GetStorefront), async () =>
     {
         StoreSettings settings = await RequireSelling();
@@ -191,23 +191,21 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 
         return App.RECORD_LOADED.GetAPIResult(new Dictionary<string, object?>
         {
-            ["Store"] = new Dictionary<string, object?>
-            {
-                ["Name"] = settings.StoreName,
-                ["Tagline"] = settings.Tagline,
-                ["Logo"] = MediaAbsolute(settings.Logo),
-                ["Email"] = settings.Email,
-                ["Phone"] = settings.Phone,
-                ["City"] = settings.City,
-                ["Country"] = settings.Country,
-                ["Currency"] = settings.Currency,
-                ["CurrencySymbol"] = settings.CurrencySymbol,
-                ["BrandLabel"] = settings.BrandLabel,
-                ["ProductLabel"] = settings.ProductLabel,
-                ["PaymentMethods"] = settings.PaymentMethods,
-                ["DeliverySlots"] = settings.Has("DeliverySlots") ? settings.DeliverySlots : [],
-                ["Features"] = settings.Features.Where(f => f.Value).Select(f => f.Key).ToList(),
-            },
+            ["StoreName"] = settings.StoreName,
+            ["Tagline"] = settings.Tagline,
+            ["Logo"] = MediaAbsolute(settings.Logo),
+            ["Email"] = settings.Email,
+            ["Phone"] = settings.Phone,
+            ["Address"] = settings.Address,
+            ["City"] = settings.City,
+            ["Country"] = settings.Country,
+            ["Currency"] = settings.Currency,
+            ["CurrencySymbol"] = settings.CurrencySymbol,
+            ["BrandLabel"] = settings.BrandLabel,
+            ["ProductLabel"] = settings.ProductLabel,
+            ["PaymentMethods"] = settings.PaymentMethods,
+            ["DeliverySlots"] = settings.Has("DeliverySlots") ? settings.DeliverySlots : [],
+            ["Features"] = settings.Features.Where(f => f.Value).Select(f => f.Key).ToList(),
             ["Categories"] = categories.Where(c => c["ParentId"] is null).ToList(),
             ["FeaturedProducts"] = featured,
             ["Brands"] = settings.Has("Brands")

@@ -72,7 +72,7 @@ public partial class AdsManagerApp
         // caption, a hashtag rule, a mention rule or a character ceiling is one
         // judged against that message, not against the shared alert text nothing
         // is posted as.
-        bool HasText(string target) => !string.IsNullOrWhiteSpace(overrides.OverrideOr(target, shared));
+        bool HasText(string target) => !string.IsNullOrWhiteSpace(new TargetValues { overrides = overrides, shared = shared }.ValueFor(target));
 
         bool HasSomething = targets.Count == 0 ? !string.IsNullOrWhiteSpace(shared) : targets.Any(HasText);
 
@@ -119,7 +119,7 @@ public partial class AdsManagerApp
         foreach (var target in targets)
         {
             var problems = check.Target(target);
-            var message = overrides.OverrideOr(target, shared);
+            var message = new TargetValues { overrides = overrides, shared = shared }.ValueFor(target);
 
             if (!settings.AllowedTargets.Contains(target))
             {
@@ -249,7 +249,7 @@ public partial class AdsManagerApp
         string? before,
         string? after,
         string? hash,
-        Guid actor,
+        Guid actor = default,
         string? note = null)
     {
         try
@@ -375,6 +375,8 @@ public partial class AdsManagerApp
         users ??= await UsersByIds(new[] { "RequestedBy", "ApprovedBy", "RejectedBy", "CancelledBy", "CreatedBy" }
             .Select(name => AdsManagerJson.ToGuid(Text(row, name)) ?? Guid.Empty));
         var delivery = ReadDelivery(row);
+        var rowView = new PostRowView { row = row, users = users };
+        Dictionary<string, object?>? Actor(string column) => rowView.UserOf(column);
 
         var view = new Dictionary<string, object?>
         {
@@ -405,17 +407,7 @@ public partial class AdsManagerApp
             ["FailureReason"] = Text(row, "FailureReason"),
             ["Attempts"] = AdsManagerJson.ToInt(AdsManagerJson.Get(row, "Attempts")),
             ["PublishedAt"] = AdsManagerJson.ToDate(AdsManagerJson.Get(row, "PublishedAt")),
-            ["Delivery"] = delivery.ToDictionary(pair => pair.Key, pair => (object?)new Dictionary<string, object?>
-            {
-                ["Status"] = ShownDeliveryStatus(PostState(row), pair.Value.Status),
-                ["ExternalPostId"] = pair.Value.ExternalPostId,
-                ["PermalinkUrl"] = pair.Value.PermalinkUrl,
-                ["ErrorCode"] = pair.Value.ErrorCode,
-                ["ErrorMessage"] = pair.Value.ErrorMessage,
-                ["Attempts"] = pair.Value.Attempts,
-                ["PublishedAt"] = pair.Value.PublishedAt,
-                ["CheckedAt"] = pair.Value.CheckedAt
-            })
+            ["Delivery"] = delivery.ToDictionary(pair => pair.Key, rowView.DeliveryOf)
         };
 
         if (includeHistory)

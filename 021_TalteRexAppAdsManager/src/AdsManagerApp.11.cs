@@ -64,7 +64,7 @@ public partial class AdsManagerApp : TalteRexAppBase, Interfaces.IAdsManagerApp
                 },
                 ["Storage"] = new System.Collections.Generic.Dictionary<string, object?>(System.StringComparer.Ordinal)
                 {
-                    ["Available"] = _componentContext.IsProviderAvailable(TalteRexProviderType.Storage),
+                    ["Available"] = _componentContext.IsProviderAvailable(TalteRexProviderType.Media),
                 },
                 ["Page"] = new System.Collections.Generic.Dictionary<string, object?>(System.StringComparer.Ordinal)
                 {

@@ -121,14 +121,14 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
 
             // Every row of the project is loaded, and filtering, ordering and the limit are
             // applied in memory. Since and until are inclusive days compared with the date part of
-            // OrderingInstant, and results run newest first.
+            // PublishOrCreatedTime, and results run newest first.
             var rows = await Query("OBROVIK_APP_ADS_MANAGER_POSTS", [InProject(project)]);
             var matching = rows
                 .Where(row => states is null || states.Contains(PostState(row)))
                 .Where(row => target is null || PostTargetsOf(row).Contains(target))
-                .Where(row => since is null || DateOnly.FromDateTime(OrderingInstant(row)) >= since)
-                .Where(row => until is null || DateOnly.FromDateTime(OrderingInstant(row)) <= until)
-                .OrderByDescending(OrderingInstant)
+                .Where(row => since is null || DateOnly.FromDateTime(PublishOrCreatedTime(row)) >= since)
+                .Where(row => until is null || DateOnly.FromDateTime(PublishOrCreatedTime(row)) <= until)
+                .OrderByDescending(PublishOrCreatedTime)
                 .Take(limit)
                 .ToList();
 
@@ -369,13 +369,13 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         => Task.FromResult(SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult());
 
     /// <summary>
-    /// A caller counts as root only when the IsLonerUser claim is present and parses as true. With
+    /// A caller counts as root only when the IsRoot claim is present and parses as true. With
     /// no HttpContext, an empty principal is used and the answer is false.
     /// </summary>
     private bool IsCurrentUserRoot()
     {
         var userClaim = (_contextAccessor?.HttpContext?.User ?? new System.Security.Claims.ClaimsPrincipal())
-            .Claims.FirstOrDefault(c => c.Type == JWTClaimTypes.IsLonerUser.ToString());
+            .Claims.FirstOrDefault(c => c.Type == JWTClaimTypes.IsRoot.ToString());
         return userClaim != null && bool.TryParse(userClaim.Value, out bool isRootUser) && isRootUser;
     }
 

@@ -242,7 +242,7 @@ public partial class AdsManagerApp : IAdsManagerApp
             {
                 // Organization is not part of the update, so an edit keeps the project's
                 // organization.
-                await DbUpdate(AdsManagerCollections.Projects, input.Id!.Value, new Dictionary<string, object?>
+                await Update(AdsManagerCollections.Projects, input.Id!.Value, new Dictionary<string, object?>
                 {
                     [AdsManagerProjectFields.Name] = input.Name!.Trim(),
                     [AdsManagerProjectFields.Description] = input.Description?.Trim(),

@@ -17,11 +17,9 @@ using TalteRex.App.AdsManager.Constants;
 using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.AdsManager.Interfaces;
 using TalteRex.App.AdsManager.Models;
-using TalteRex.Abstractions.AI.Models;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Email;
-using TalteRex.Abstractions.Security;
 using Microsoft.Extensions.Logging;
 
 public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
@@ -317,8 +315,8 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
 			["PreviousDay"] = MetaClientDay(previous),
 			["Currency"] = currency,
 			["Timezone"] = timezone,
-			["Totals"] = Totals.Of(rows).ToView(),
-			["PreviousTotals"] = Totals.Of(before).ToView(),
+			["Totals"] = Totals.Of(rows).ToView(null),
+			["PreviousTotals"] = Totals.Of(before).ToView(null),
 			["Campaigns"] = allCampaigns,
 			["SyncWarning"] = syncWarning,
 		};

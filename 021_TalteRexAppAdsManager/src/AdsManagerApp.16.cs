@@ -7,9 +7,7 @@
  * columns. It treats "already exists" replies as success and starts a new attempt only after a
  * failed one has aged past SchemaRetry.
  */
-using TalteRex.Abstractions.AI;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Media;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Email;
 using TalteRex.App.AdsManager.Helpers;
@@ -348,23 +346,23 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
     private static readonly (string Collection, string Column, AttributeDataType Type)[] AddedColumns =
     {
         ("OBROVIK_APP_ADS_MANAGER_POSTS", "TextOverrides", AttributeDataType.Json),
-        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "State", AttributeDataType.String),
+        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "State", AttributeDataType.LongText),
         ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "Draft", AttributeDataType.Json),
-        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "ContentHash", AttributeDataType.String),
-        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RequestedBy", AttributeDataType.Guid),
+        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "ContentHash", AttributeDataType.LongText),
+        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RequestedBy", AttributeDataType.UniqueIdentifier),
         ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RequestedAt", AttributeDataType.DateTime),
-        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RequestNote", AttributeDataType.Text),
-        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "ApprovedBy", AttributeDataType.Guid),
+        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RequestNote", AttributeDataType.LongText),
+        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "ApprovedBy", AttributeDataType.UniqueIdentifier),
         ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "ApprovedAt", AttributeDataType.DateTime),
-        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RejectedBy", AttributeDataType.Guid),
+        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RejectedBy", AttributeDataType.UniqueIdentifier),
         ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RejectedAt", AttributeDataType.DateTime),
-        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RejectionReason", AttributeDataType.Text),
+        ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "RejectionReason", AttributeDataType.LongText),
         ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "LaunchedAt", AttributeDataType.DateTime),
         ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "LaunchAttempts", AttributeDataType.Integer),
         ("OBROVIK_APP_ADS_MANAGER_CAMPAIGNS", "NextAttemptAt", AttributeDataType.DateTime),
         ("OBROVIK_APP_ADS_MANAGER_ADS", "Ordinal", AttributeDataType.Integer),
-        ("OBROVIK_APP_ADS_MANAGER_ADS", "MetaImageHash", AttributeDataType.String),
-        ("OBROVIK_APP_ADS_MANAGER_ADS", "MetaVideoId", AttributeDataType.String)
+        ("OBROVIK_APP_ADS_MANAGER_ADS", "MetaImageHash", AttributeDataType.LongText),
+        ("OBROVIK_APP_ADS_MANAGER_ADS", "MetaVideoId", AttributeDataType.LongText)
     };
 
     /// <summary>
@@ -470,7 +468,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         AddColumnIfMissing(collection, new AttributeInfo
         {
             Name = "Project",
-            Datatype = AttributeDataType.Guid,
+            Datatype = AttributeDataType.UniqueIdentifier,
             IsRequired = false,
             IsUnique = false,
             IsForeignKey = true,

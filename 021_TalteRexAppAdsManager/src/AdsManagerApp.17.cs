@@ -7,13 +7,7 @@
  * transient publish failures.
  */
 using System.Security.Cryptography;
-using TalteRex.Abstractions.AI;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
-using TalteRex.Abstractions.Media;
-using TalteRex.Abstractions.Platform;
-using TalteRex.Abstractions.Storage;
-using TalteRex.Abstractions.Storage.Types;
 using TalteRex.App.AdsManager.Constants;
 using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.AdsManager.Interfaces;

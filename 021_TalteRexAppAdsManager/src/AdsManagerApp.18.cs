@@ -32,7 +32,7 @@ namespace TalteRex.App.AdsManager
             // A null read falls back to an empty model, so a missing body is reported below as a
             // missing RenderId.
             ImportVideoStudioRenderModel input = AdsManagerJson.Read<ImportVideoStudioRenderModel>(obj) ?? new ImportVideoStudioRenderModel();
-            ProjectScope scope = await RequireProject(input.ProjectId, forWrite: false);
+            ProjectScope scope = await RequireProject(input.ProjectId, manage: false);
             await RequireDrafter();
             RequireStorage();
 
@@ -172,7 +172,7 @@ namespace TalteRex.App.AdsManager
                 {
                     return false;
                 }
-                return creating || RowId(row).ToString() != input!.Id?.Trim();
+                return creating || RowId(row).ToString() != input!.Id?.ToString();
             }
         }
 

@@ -14,13 +14,7 @@ using System.Text.Json;
 
 using Microsoft.AspNetCore.Http;
 
-using TalteRex.Abstractions.AI;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
-using TalteRex.Abstractions.Media;
-using TalteRex.Abstractions.Platform;
-using TalteRex.Abstractions.Storage;
-using TalteRex.App.AdsManager.Ai;
 using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.AdsManager.Interfaces;
 using TalteRex.App.AdsManager.Meta;
@@ -73,7 +67,7 @@ namespace TalteRex.App.AdsManager
 
         /// <summary>Send one server-side conversion event to the project's Meta pixel. Personal
         /// identifiers are hashed; the client IP and user agent fall back to the current request.</summary>
-        public async Task<APIResult> ReadJSONAsync(string obj)
+        public async Task<APIResult> ReadJSONAsync(object obj)
         {
             try
             {
@@ -160,20 +154,5 @@ namespace TalteRex.App.AdsManager
             Done,
             Waiting
         }
-    }
-    /// <summary>
-    /// Status starts as "PENDING" and the id lists start empty rather than null, so items can be
-    /// added without a null check.
-    /// </summary>
-    public sealed class TargetDelivery
-    {
-        public string Status { get; set; } = "PENDING";
-        public string ContainerId { get; set; }
-        public List<string> ChildIds { get; set; } = new();
-        public List<string> PhotoIds { get; set; } = new();
-        public string PostId { get; set; }
-        public string Permalink { get; set; }
-        public string Error { get; set; }
-        public DateTime? SubmittedAt { get; set; }
     }
 }

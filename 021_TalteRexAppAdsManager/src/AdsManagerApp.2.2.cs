@@ -18,7 +18,7 @@ public partial class AdsManagerApp
 {
     private void RequireStorage()
     {
-        if (!_componentContext.IsProviderAvailable(TalteRexProviderType.Storage))
+        if (!_componentContext.IsProviderAvailable(TalteRexProviderType.Media))
             throw Fail(AdsManagerAppErrorCodeExtension.AdsManagerApp(ErrorCodes.Get()).STORAGE_NOT_AVAILABLE);
     }
 
@@ -264,7 +264,7 @@ public partial class AdsManagerApp
     private static (int? width, int? height) Mp4Size(byte[] b)
     {
         int width = 0, height = 0;
-        for (int at = At(b, "tkhd", 0); at > 0 && at + 4 < b.Length; at = At(b, "tkhd", at + 4))
+        for (int at = IndexOfAscii(b, "tkhd", 0); at > 0 && at + 4 < b.Length; at = IndexOfAscii(b, "tkhd", at + 4))
         {
             byte version = b[at + 4];
             int offset = at + 4 + (version == 1 ? 96 : 84);

@@ -25,8 +25,10 @@ namespace TalteRex.App.AdsManager
         /// <summary>
         /// Policy action names. PauseCampaign accepts a caller who holds either of them.
         /// </summary>
+#if false // repeat: the build takes these from AdsManagerApp.cs
         internal const string DraftCampaignsAction = "OBROVIK_APP_ADS_MANAGER_DRAFT_CAMPAIGNS";
         internal const string ApproveCampaignsAction = "OBROVIK_APP_ADS_MANAGER_APPROVE_CAMPAIGNS";
+#endif
 
         /// <summary>
         /// Saving from any editable state resets the row to DRAFT and clears ContentHash and the

@@ -19,10 +19,8 @@ using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.AdsManager.Constants;
 using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.AdsManager.Interfaces;
-using TalteRex.App.AdsManager.Jobs;
 using TalteRex.App.AdsManager.Meta;
 using TalteRex.App.AdsManager.Models;
-using TalteRex.App.AdsManager.Services.Ai;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 
@@ -83,7 +81,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
 
         // The previous MetaStatus comes from the row read before the update, so the audit records
         // the real transition to ACTIVE.
-        await AuditCampaign(project.Id, RowId(campaign), "RESUME", Text(campaign, "MetaStatus"), "ACTIVE", metaBody: null, actor: project.UserId,
+        await AuditCampaign(project.Id, RowId(campaign), "RESUME", Text(campaign, "MetaStatus"), "ACTIVE", hash: null, actor: project.UserId,
             note: Blank(input.Note));
 
         return SuccessCodes.Get().AdsManagerApp().CAMPAIGN_RESUMED.GetAPIResult(new Dictionary<string, object?> { ["MetaCampaignId"] = metaId, ["MetaStatus"] = "ACTIVE" });
@@ -231,7 +229,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         string? defaultPlugin = null;
         try
         {
-            available = _componentContext.IsProviderAvailable(TalteRexProviderType.AI);
+            available = _componentContext.IsProviderAvailable(TalteRexProviderType.LLM);
             if (available)
                 defaultPlugin = _componentContext.Config.GetConfig("OBROVIK_PROVIDER_LLM", "OBROVIK_PROVIDER_LLM_DEFAULT_PLUGIN").ConfigureAwait(false).GetAwaiter().GetResult()?.ToString();
         }
@@ -269,6 +267,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
 
     #region Conversions API
 
+#if false // repeat: the build takes the conversion event from ReadJSONAsync in AdsManagerApp.19.cs
     /// <summary>
     /// Emit one server-side conversion event to the project's pixel dataset. Personal identifiers are SHA256-hashed
     /// before they are sent, so no cleartext identifier leaves the server.
@@ -318,6 +317,9 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
 
         return SuccessCodes.Get().AdsManagerApp().CONVERSION_SENT.GetAPIResult(new Dictionary<string, object?> { ["Dataset"] = input.Dataset ?? credentials.PixelId, ["EventName"] = input.EventName.Trim() });
     });
+
+#endif
+    public Task<APIResult> SendConversionEvent(object? obj) => ReadJSONAsync(obj);
 
     /// <summary>
     /// Turns null, empty or whitespace-only input into null and trims anything else, so " x "
@@ -429,10 +431,10 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
             // phase not listed reports the component as installed.
             switch (phase)
             {
-                case OBROVIKInstallationPhase.PRE_INSTALLATION:
+                case OBROVIKInstallationPhase.PreInstall:
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
 
-                case OBROVIKInstallationPhase.SCHEMA_INSTALLATION_PHASE:
+                case OBROVIKInstallationPhase.Schema:
                     // The definition files are read through the component's own storage, while the
                     // database action runs through the context passed in. The first failing
                     // collection stops the loop and its result is returned, so later collections
@@ -449,7 +451,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
                     }
                     return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
 
-                case OBROVIKInstallationPhase.DATA_INSTALLATION_PHASE:
+                case OBROVIKInstallationPhase.Data:
                     // Walks the same definition files to insert each collection's information,
                     // again stopping at the first failure.
                     foreach (var file in AdsManagerCollections.DefinitionFiles)

@@ -38,6 +38,8 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         this._componentContext = componentContext ?? throw new InvalidOperationException("ComponentContext must be provided via factory in AdsManagerApp");
         this._contextAccessor = contextAccessor;
         this._logger = logger;
+        // The Graph address stays Meta's unless OBROVIK_APP_ADS_MANAGER_GRAPH_URL names another.
+        MetaClient.GraphUrl = componentContext.Environment.GetEnv("OBROVIK_APP_ADS_MANAGER_GRAPH_URL") is { Length: > 0 } graphUrl ? graphUrl : AdsManagerDefaults.GraphBaseUrl;
 
         this.StartJobRegistration();
     }
@@ -348,13 +350,13 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
     {
         try
         {
-            if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+            if (phase == OBROVIKUnInstallationPhase.PreUninstall)
             {
                 return TalteRexComponentSuccessCodesExtension.TalteRex(SuccessCodes.Get()).PRE_UN_INSTALLED
                     .GetAPIResult();
             }
 
-            if (phase == OBROVIKUnInstallationPhase.UnInstallData)
+            if (phase == OBROVIKUnInstallationPhase.Data)
             {
                 // Collections are handled in UninstallOrder and the first failure is returned at
                 // once, leaving collections already cleared as they are.
@@ -375,7 +377,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
                     .GetAPIResult();
             }
 
-            if (phase == OBROVIKUnInstallationPhase.UnInstallSchema)
+            if (phase == OBROVIKUnInstallationPhase.Schema)
             {
                 // Collections are deleted in the same order as their data, again stopping at the
                 // first failed result.

@@ -16,27 +16,10 @@ using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
-using TalteRex.Abstractions.AI;
-using TalteRex.Abstractions.Content;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Email;
-using TalteRex.Abstractions.Media;
-using TalteRex.Abstractions.Orm;
-using TalteRex.Abstractions.Permissions;
-using TalteRex.Abstractions.Platform;
-using TalteRex.Abstractions.Projects;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Search;
-using TalteRex.Abstractions.Security;
-using TalteRex.Abstractions.Setup;
-using TalteRex.Abstractions.Settings;
-using TalteRex.Abstractions.Storage;
-using TalteRex.Abstractions.Users;
-using TalteRex.Abstractions.Webhooks;
 using TalteRex.App.AdsManager.Constants;
-using TalteRex.App.AdsManager.Extensions;
 using TalteRex.App.AdsManager.Helpers;
-using TalteRex.App.AdsManager.Integrations;
 using TalteRex.App.AdsManager.Meta;
 using TalteRex.App.AdsManager.Models;
 using TalteRex.App.AdsManager.Interfaces;
@@ -75,10 +58,10 @@ namespace TalteRex.App.AdsManager
                         ["level"] = "campaign",
                         ["breakdowns"] = by,
                         ["time_range"] = range,
-                        ["fields"] = Config.InsightFields,
+                        ["fields"] = InsightFields,
                         ["limit"] = "500",
                     }, maxPages: 10);
-                    return rows.Select((element) => element.ToObject()).ToList();
+                    return rows.Select((element) => (Dictionary<string, object?>)AdsManagerJson.ToClr(element)!).ToList();
                 }
 
                 // The three breakdowns are awaited one after another. If one throws, the ones
@@ -124,11 +107,11 @@ namespace TalteRex.App.AdsManager
             if (since is not null)
             {
                 // Widened by a day on each side.
-                items.Add(Cmp("Day", AttributeCondition.GreaterThanOrEqual, since.Value.AddDays(-1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc)));
+                items.Add(Cmp("Day", AttributeCondition.GreaterThan, since.Value.AddDays(-1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc)));
             }
             // An until of day 20 matches rows up to midnight UTC at the start of day 21. Together
             // with the widened since, callers can get rows just outside the range they asked for.
-            if (until is not null) items.Add(Cmp("Day", AttributeCondition.LessThanOrEqual, until.Value.AddDays(1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc)));
+            if (until is not null) items.Add(Cmp("Day", AttributeCondition.LessThan, until.Value.AddDays(1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc)));
             // When no campaign id is given, rows for every campaign at that level come back.
             if (metaCampaignId is not null) items.Add(Eq("MetaCampaignId", metaCampaignId));
             return Query("OBROVIK_APP_ADS_MANAGER_INSIGHTS", items);

@@ -476,7 +476,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         }
 
         // Without a MediaId, the bytes come from the input and are stored as new media.
-        var (bytes, extension) = await ReadMediaBytes(input);
+        var (bytes, extension) = await MediaBytes(input);
         return SuccessCodes.Get().AdsManagerApp().MEDIA_UPLOADED.GetAPIResult(
             await StoreMedia(project, bytes, extension, input.FileName, null));
     });

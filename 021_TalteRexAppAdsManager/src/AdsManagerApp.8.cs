@@ -80,6 +80,7 @@ public partial class AdsManagerApp
                 .VIDEO_STUDIO_RENDERS_LOADED.GetAPIResult(new { Available = true, Renders = renders });
         });
 
+#if false // repeat: the build takes ImportVideoStudioRender from AdsManagerApp.18.cs
     public Task<APIResult> ImportVideoStudioRender(object obj) =>
         Run(nameof(ImportVideoStudioRender), async () =>
         {
@@ -129,4 +130,5 @@ public partial class AdsManagerApp
                 [Eq(Fields.Id, id)])).First();
             return await MediaViewWithLink(media);
         });
+#endif
 }

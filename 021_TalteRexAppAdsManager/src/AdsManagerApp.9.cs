@@ -59,7 +59,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         {
             return uri;
         }
-        if (_componentContext.IsProviderAvailable(TalteRexProviderType.ObjectStorage))
+        if (_componentContext.IsProviderAvailable(TalteRexProviderType.Object_Storage))
         {
             return await MintLegacyObjectUrl(mediaId);
         }
@@ -116,7 +116,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
                     return;
                 }
             }
-            if (!_componentContext.IsProviderAvailable(TalteRexProviderType.ObjectStorage))
+            if (!_componentContext.IsProviderAvailable(TalteRexProviderType.Object_Storage))
             {
                 _logger.LogWarning("[AdsManager] Deleting media {Media} failed", mediaId);
                 return;

@@ -57,7 +57,7 @@ public partial class AdsManagerApp
 
 		// A retry after a transport error: the last request may have created
 		// the post.  Look it up before sending anything.
-		if (item.Status == TargetStates.Submitting && item.PostId == null
+		if (item.Status == DeliveryStatus.Submitting && item.PostId == null
 			&& await FindPagePost(pageClient, pageId, message, item.SubmittedAt) is { } found)
 		{
 			// A found post is adopted, so nothing is sent again and only the permalink is read.
@@ -87,7 +87,7 @@ public partial class AdsManagerApp
 					carouselForm[$"attached_media[{index}]"] = JsonSerializer.Serialize(new { media_fbid = item.PhotoIds[index] });
 				created = await Submit(item, save, () => pageClient.PostOnce(pageId + "/feed", carouselForm));
 			}
-			else if (media.Count == 1 && Text(media[0], Tables.MediaProperties.Kind) == MediaKinds.Video)
+			else if (media.Count == 1 && Text(media[0], Tables.MediaProperties.Kind) == AdsManagerMedia.Video)
 			{
 				var videoUrl = await urlOf(media[0]);
 				// A single video goes to the videos edge, with the message as its description.
@@ -121,7 +121,7 @@ public partial class AdsManagerApp
 		// ??= keeps a permalink already recorded; a failed read leaves it null, and the target is
 		// still published.
 		item.Permalink ??= await TryPermalink(pageClient, item.PostId, "permalink_url");
-		item.Status = TargetStates.Published;
+		item.Status = DeliveryStatus.Published;
 		return PublishOutcome.Done;
 	}
 
@@ -171,7 +171,7 @@ public partial class AdsManagerApp
 
 		// A retry after the publish was submitted: the container may already
 		// be published.  Look the post up before sending it again.
-		if (item.Status == TargetStates.Submitting && item.PostId == null && item.ContainerId != null
+		if (item.Status == DeliveryStatus.Submitting && item.PostId == null && item.ContainerId != null
 			&& await ContainerStatus(client, item.ContainerId) == "PUBLISHED")
 		{
 			// The media id is searched by caption near the send time; if it is not found yet, the
@@ -199,11 +199,11 @@ public partial class AdsManagerApp
 					// already recorded.
 					for (var index = item.ChildIds.Count; index < media.Count; index++)
 					{
-						var isVideo = Text(media[index], Tables.MediaProperties.Kind) == MediaKinds.Video;
+						var isVideo = Text(media[index], Tables.MediaProperties.Kind) == AdsManagerMedia.Video;
 						var child = await client.Post(ig + "/media", new Dictionary<string, string>
 						{
 							["is_carousel_item"] = "true",
-							["media_type"] = isVideo ? MediaKinds.Video : null!,
+							["media_type"] = isVideo ? AdsManagerMedia.Video : null!,
 							[isVideo ? "video_url" : "image_url"] = await urlOf(media[index]),
 						});
 						item.ChildIds.Add(AdsManagerJson.Prop(child, "id")
@@ -238,7 +238,7 @@ public partial class AdsManagerApp
 				// A new container's id and the Container status are saved before its status is
 				// polled.
 				if (item.ContainerId == null) throw new TransientPublishException("Meta returned no container id");
-				item.Status = TargetStates.Container;
+				item.Status = DeliveryStatus.Container;
 				await save();
 			}
 			// An existing container is polled on every pass until it leaves IN_PROGRESS.
@@ -253,7 +253,7 @@ public partial class AdsManagerApp
 					var gone = item.ContainerId;
 					item.ContainerId = null;
 					item.ChildIds.Clear();
-					item.Status = TargetStates.Pending;
+					item.Status = DeliveryStatus.Pending;
 					throw Fail(AdsManagerAppErrorCodeExtension.AdsManagerApp(ErrorCodes.Get()).META_ERROR,
 						$"Instagram could not process the media (container {gone}: {status})");
 			}
@@ -267,7 +267,7 @@ public partial class AdsManagerApp
 			await save();
 		}
 		item.Permalink ??= await TryPermalink(client, item.PostId, "permalink");
-		item.Status = TargetStates.Published;
+		item.Status = DeliveryStatus.Published;
 		return PublishOutcome.Done;
 	}
 
@@ -310,7 +310,7 @@ public partial class AdsManagerApp
 	{
 		// SubmittedAt bounds the later search for an unrecorded post. Saving before the send means
 		// a reply lost to a crash or timeout still leaves a Submitting track behind.
-		item.Status = TargetStates.Submitting;
+		item.Status = DeliveryStatus.Submitting;
 		item.SubmittedAt = DateTime.UtcNow;
 		await save();
 		// An exception from the send propagates with the track still Submitting.

@@ -18,7 +18,6 @@ using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.AdsManager.Meta;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Storage;
 using Microsoft.Extensions.Logging;
 
 namespace TalteRex.App.AdsManager;
@@ -48,9 +47,9 @@ public partial class AdsManagerApp
 		{
 			// Expiry needs a publish time, so a pending post with none is never expired here.
 			await Update(Tables.Posts, RowId(row), new Dictionary<string, object?> { ["State"] = PostStates.Expired });
-			await Audit(project.Id, RowId(row), AuditActions.Expire, from: PostStates.PendingApproval,
-				to: PostStates.Expired, contentHash: Text(row, Tables.PostProperties.ContentHash),
-				reason: "Not approved before its publish time");
+			await Audit(project.Id, RowId(row), AuditActions.Expire, before: PostStates.PendingApproval,
+				after: PostStates.Expired, hash: Text(row, Tables.PostProperties.ContentHash),
+				note: "Not approved before its publish time");
 			counts["Expired"]++;
 		}
 
@@ -103,8 +102,8 @@ public partial class AdsManagerApp
 		if (fromState == PostStates.Scheduled)
 		{
 			await Update(Tables.Posts, postId, new Dictionary<string, object?> { ["State"] = PostStates.Publishing, ["Attempts"] = attempts });
-			await Audit(project.Id, postId, AuditActions.PublishStart, from: PostStates.Scheduled,
-				to: PostStates.Publishing, contentHash: Text(row, Tables.PostProperties.ContentHash));
+			await Audit(project.Id, postId, AuditActions.PublishStart, before: PostStates.Scheduled,
+				after: PostStates.Publishing, hash: Text(row, Tables.PostProperties.ContentHash));
 		}
 		else await Update(Tables.Posts, postId, new Dictionary<string, object?> { ["Attempts"] = attempts });
 
@@ -127,8 +126,7 @@ public partial class AdsManagerApp
 		{
 			var id = RowId(mediaRow);
 			if (urls.TryGetValue(id, out var cached)) return cached;
-			var url = (await project.Get<IStorageProvider>().FileUrl(Text(mediaRow, Tables.MediaProperties.Path)!))?.Url
-				?? throw new AdsManagerResultException(Err(AdsManagerAppErrorCodeExtension.AdsManagerApp(ErrorCodes.Get()).META_ERROR, Text(mediaRow, Tables.MediaProperties.Path)!));
+			var url = await MintMediaUrl(Text(mediaRow, "ObjectKey") ?? "");
 			urls[id] = url;
 			return url;
 		}
@@ -198,9 +196,9 @@ public partial class AdsManagerApp
 			});
 			// The reason lists each target with its permalink, or its post id when no permalink
 			// was read.
-			await Audit(project.Id, postId, AuditActions.Published, from: PostStates.Publishing,
-				to: PostStates.Published, contentHash: Text(row, Tables.PostProperties.ContentHash),
-				reason: string.Join(" ", delivery.Select(pair => pair.Key + ": " + (pair.Value.Permalink ?? pair.Value.PostId))));
+			await Audit(project.Id, postId, AuditActions.Published, before: PostStates.Publishing,
+				after: PostStates.Published, hash: Text(row, Tables.PostProperties.ContentHash),
+				note: string.Join(" ", delivery.Select(pair => pair.Key + ": " + (pair.Value.Permalink ?? pair.Value.PostId))));
 			return "Published";
 		}
 		if (errors.Count == 0)
@@ -235,8 +233,8 @@ public partial class AdsManagerApp
 		{
 			["State"] = PostStates.Failed, ["NextAttemptAt"] = null, ["FailureReason"] = reason,
 		});
-		await Audit(project.Id, postId, AuditActions.Fail, from: PostStates.Publishing,
-			to: PostStates.Failed, contentHash: Text(row, Tables.PostProperties.ContentHash), reason: reason);
+		await Audit(project.Id, postId, AuditActions.Fail, before: PostStates.Publishing,
+			after: PostStates.Failed, hash: Text(row, Tables.PostProperties.ContentHash), note: reason);
 		await NotifyFailure(project, settings, row, reason);
 		return "Failed";
 	}

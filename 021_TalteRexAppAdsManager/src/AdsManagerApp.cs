@@ -72,7 +72,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
             AssistantChatModel input = AdsManagerJson.Read<AssistantChatModel>(obj) ?? new AssistantChatModel();
             // No connection is required because the prompt is built only from stored rows; the
             // project check runs before the LLM availability check.
-            ProjectScope project = await RequireProject(input.ProjectId, requireConnection: false);
+            ProjectScope project = await RequireProject(input.ProjectId, manage: false);
             if (!_componentContext.IsProviderAvailable(TalteRexProviderType.LLM)) throw Fail(ErrorCodes.Get().AdsManagerApp().LLM_NOT_AVAILABLE);
 
             // Blank messages and any role other than user or assistant, such as a client-sent
@@ -123,11 +123,11 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         DateOnly previousFrom = today.AddDays(-13);
         DateOnly previousTo = today.AddDays(-7);
 
-        // One query covers both windows, and InsightWindow splits the rows so the two totals never
+        // One query covers both windows, and InRange splits the rows so the two totals never
         // overlap.
         List<Dictionary<string, object?>> rows = await QueryInsights(project, "campaign", previousFrom, today);
-        List<Dictionary<string, object?>> recent = rows.Where(r => InsightWindow(r, recentFrom, today)).ToList();
-        List<Dictionary<string, object?>> previous = rows.Where(r => InsightWindow(r, previousFrom, previousTo)).ToList();
+        List<Dictionary<string, object?>> recent = rows.Where(r => InRange(r, recentFrom, today)).ToList();
+        List<Dictionary<string, object?>> previous = rows.Where(r => InRange(r, previousFrom, previousTo)).ToList();
 
         // The accounts variable is reused for campaign rows. Rows without MetaCampaignId are
         // skipped, and duplicate ids keep the first row.
@@ -309,18 +309,18 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         var normalized = new CampaignDraftSpec
         {
             Name = Blank(d.Name),
-            Objective = Token(d.Objective),
-            ConversionEvent = CampaignObjectives.UsesPixel(Token(d.Objective) ?? "") ? Token(d.ConversionEvent) : null,
-            BudgetType = Token(d.BudgetType) ?? "DAILY",
+            Objective = UpperOrNull(d.Objective),
+            ConversionEvent = CampaignObjectives.UsesPixel(UpperOrNull(d.Objective) ?? "") ? UpperOrNull(d.ConversionEvent) : null,
+            BudgetType = UpperOrNull(d.BudgetType) ?? "DAILY",
             Budget = d.Budget.HasValue ? Math.Round(d.Budget.Value, 2) : null,
             StartAt = NormalizeTime(d.StartAt),
             EndAt = NormalizeTime(d.EndAt),
-            Countries = (d.Countries ?? []).Select(country => Token(country)).Where(country => country != null).Select(country => country!).Distinct().ToList(),
+            Countries = (d.Countries ?? []).Select(country => UpperOrNull(country)).Where(country => country != null).Select(country => country!).Distinct().ToList(),
             AgeMin = d.AgeMin ?? 18,
             AgeMax = d.AgeMax ?? 65,
-            Gender = Token(d.Gender) ?? "ALL",
+            Gender = UpperOrNull(d.Gender) ?? "ALL",
             Platforms = (d.Platforms ?? [])
-                .Select(platform => Token(platform))
+                .Select(platform => UpperOrNull(platform))
                 .Where(platform => platform is "FACEBOOK" or "INSTAGRAM")
                 .Select(platform => platform!)
                 .Distinct(StringComparer.Ordinal)
@@ -333,7 +333,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
                 PrimaryText = PostText(ad.PrimaryText),
                 Headline = Blank(ad.Headline),
                 Description = Blank(ad.Description),
-                CallToAction = Token(ad.CallToAction) ?? "LEARN_MORE",
+                CallToAction = UpperOrNull(ad.CallToAction) ?? "LEARN_MORE",
                 LinkUrl = Blank(ad.LinkUrl),
                 UrlTags = Blank(ad.UrlTags)?.TrimStart('?')
             }).ToList()

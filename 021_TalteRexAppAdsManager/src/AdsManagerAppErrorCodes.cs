@@ -47,6 +47,7 @@ namespace TalteRex.App.AdsManager
         public readonly ErrorCode SAVE_FAILED = Code("SAVE_FAILED");
         public readonly ErrorCode PROJECT_ACCESS_DENIED = Code("PROJECT_ACCESS_DENIED");
         public readonly ErrorCode PROJECT_REQUIRED = Code("PROJECT_REQUIRED");
+        public readonly ErrorCode PROJECT_MANAGER_ONLY = Code("PROJECT_MANAGER_ONLY");
         public readonly ErrorCode USER_NOT_FOUND = Code("USER_NOT_FOUND");
         public readonly ErrorCode LLM_NOT_AVAILABLE = Code("LLM_NOT_AVAILABLE");
         public readonly ErrorCode ALREADY_MEMBER = Code("ALREADY_MEMBER");

@@ -44,7 +44,7 @@ namespace TalteRex.App.GameStudio
                 var items = new List<DatabaseQuerySearchItem>
                 {
                     Eq("Game", game.Id),
-                    Cmp(field, AttributeCondition.GreaterThanOrEqual, start),
+                    Cmp(field, AttributeCondition.GreaterThan, start),
                     Cmp(field, AttributeCondition.LessThan, end)
                 };
                 items.AddRange(extra);

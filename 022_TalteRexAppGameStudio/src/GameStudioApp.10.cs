@@ -9,10 +9,8 @@
  * AdminRetireClientKey puts a key into its grace period.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.GameStudio.Helpers;
-using TalteRex.App.GameStudio.Models;
 using TalteRex.App.GameStudio.Rules;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;

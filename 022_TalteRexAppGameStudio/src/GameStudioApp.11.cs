@@ -10,7 +10,6 @@ using System.Globalization;
 using System.Net.Http;
 using System.Security.Cryptography;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform;
 using TalteRex.App.GameStudio.Helpers;
 using TalteRex.App.GameStudio.Rules;
 using Microsoft.AspNetCore.Http;
@@ -47,7 +46,7 @@ public partial class GameStudioApp : TalteRexAppBase
             // with best first, capped at five rows.
             var rows = await Query("OBROVIK_APP_GAME_STUDIO_SCORES", new() {
                     Eq("Leaderboard", board.Id), Eq("PeriodKey", periodKey), Eq("Hidden", false) },
-                Ordered(board, descending: true, top: 5));
+                Ordered(board, true, 5));
             // Ranks come from list position, so row 0 is "#1". A score of 12345.6 shows as
             // "12,346" under N0 with invariant culture, and a missing score shows as "0".
             var fields = rows.Select((row, i) => new Dictionary<string, object?> {
@@ -92,7 +91,7 @@ public partial class GameStudioApp : TalteRexAppBase
             var card = rows.FirstOrDefault(r => Text(r, "Step") == "card");
             return Ok(Successes.RELEASE_LOADED, new Dictionary<string, object?> {
                 ["Card"] = card is null ? null : Get(card, "Card"),
-                ["CardUpdatedOn"] = card is null ? null : Get(card, "UpdatedOn") ?? Get(card, "CreatedOn"),
+                ["CardUpdatedOn"] = card is null ? null : Get(card, "LastUpdatedOn") ?? Get(card, "CreatedOn"),
                 ["Steps"] = rows.Where(r => Text(r, "Step") is { } step && step != "card").ToDictionary(
                     r => Text(r, "Step")!, StepView),
                 ["Verifiable"] = ReleaseVerifiers.ByStep.Keys.ToList(),

@@ -361,7 +361,7 @@ public partial class GameStudioApp
         await DeleteWhere("OBROVIK_APP_GAME_STUDIO_SAVE_HISTORY", new List<DatabaseQuerySearchItem>
         {
             Eq("Game", call.Game.Id), Eq("Player", call.PlayerId), Eq("Slot", slot),
-            Cmp("Revision", AttributeCondition.LessOrEqual, revision + 1 - 5),
+            Cmp("Revision", AttributeCondition.LessThan, revision + 2 - 5),
         });
 
         // Reached only after the re-read has confirmed that this request's content is the one now

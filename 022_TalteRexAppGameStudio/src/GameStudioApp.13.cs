@@ -105,7 +105,7 @@ public partial class GameStudioApp : TalteRexAppBase
 		// the added IN condition.
 		var parameters = new List<DatabaseQuerySearchItem>(more ?? new())
 		{
-			new() { Name = column, Condition = AttributeCondition.IN, Value = ids.ToArray(), CaseSensitive = true }
+			new() { Name = column, Condition = AttributeCondition.Includes, Value = ids.ToArray(), CaseSensitive = true }
 		};
 		try
 		{
@@ -241,7 +241,7 @@ public partial class GameStudioApp : TalteRexAppBase
 			candidates = await Query("OBROVIK_APP_GAME_STUDIO_PROFILES",
 				new()
 				{
-					new DatabaseQuerySearchItem { Name = "GamerNameLower", Condition = AttributeCondition.LIKE, Value = like, CaseSensitive = false },
+					new DatabaseQuerySearchItem { Name = "GamerNameLower", Condition = AttributeCondition.Equal, Value = like, CaseSensitive = false },
 					Eq("Status", "ACTIVE"),
 					Eq("Privacy", "EVERYONE")
 				},

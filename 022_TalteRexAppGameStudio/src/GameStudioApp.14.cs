@@ -11,10 +11,8 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using TalteRex.App.GameStudio.Helpers;
-using TalteRex.App.GameStudio.Http;
 using TalteRex.App.GameStudio.Rules;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Permissions;
 using TalteRex.Abstractions.Providers.Database;
 using Microsoft.AspNetCore.Http;
 
@@ -89,7 +87,7 @@ public partial class GameStudioApp : TalteRexAppBase
     /// The key cache uses ordinal comparison, so two key strings that differ only in case are
     /// cached separately.
     /// </summary>
-    static readonly ConcurrentDictionary<string, (ClientKeyInfo, DateTime)> KeyCache = new(StringComparer.Ordinal);
+    static readonly ConcurrentDictionary<string, (ClientKeyInfo? Key, DateTime At)> KeyCache = new(StringComparer.Ordinal);
     static readonly ConcurrentDictionary<Guid, (GameInfo, DateTime)> GameCache = new();
     static readonly TimeSpan SubmissionRetention = TimeSpan.FromDays(180);
     static readonly TimeSpan ActivityRetention = TimeSpan.FromDays(90);
@@ -304,7 +302,7 @@ public partial class GameStudioApp : TalteRexAppBase
             EconomyLadder.MilestoneRewardForPower(Settings, power, difficulty);
     }
 
-    sealed class LevelEvidence
+    internal sealed class LevelEvidence
     {
         public long MaxLevel { get; set; }
         /// <summary>

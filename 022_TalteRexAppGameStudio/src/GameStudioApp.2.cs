@@ -382,51 +382,40 @@ public partial class GameStudioApp : TalteRexAppBase
         Func<ClientCall, Task<APIResult>> body,
         bool scoped = true)
     {
-        // The checks run in a fixed order: key format, key record, status and expiry, game,
-        // per-key limit, device, and then the handler. Every key failure raises the same
-        // GAME_KEY_REQUIRED code.
+        // The checks run in a fixed order: key, game, per-key limit, device, and then the
+        // handler. Every key failure raises the same CLIENT_KEY_NOT_VALID code.
         return Run(action, async () =>
         {
-            var raw = GetPalKey();
-            // A key that doesn't look like a game-client key is rejected before any lookup or
-            // hashing.
-            if (!Secrets.IsGameClientKey(raw))
-            {
-                throw new InvalidOperationException(Errors.GAME_KEY_REQUIRED.Code);
-            }
-
-            var info = await RequireClientKey(raw) ?? throw new InvalidOperationException(Errors.GAME_KEY_REQUIRED.Code);
-            // Expiry is inclusive: a key whose ExpiresAt equals the current UTC time is already
-            // rejected.
-            if (info.Status != "ACTIVE" || (info.ExpiresAt is { } expiresAt && expiresAt <= DateTime.UtcNow))
-            {
-                throw new InvalidOperationException(Errors.GAME_KEY_REQUIRED.Code);
-            }
+            var http = _contextAccessor?.HttpContext ?? throw Fail(Errors.CLIENT_KEY_NOT_VALID, "NO_REQUEST");
+            var info = await ResolveClientKey(http.Request.Headers[GameStudioHeaders.ClientKey].ToString());
             // A key with no Game, such as a COMPANION key, fails here as GAME_NOT_FOUND.
-            var game = (info.Game is { } gameId ? await LoadGame(gameId) : null) ?? throw new InvalidOperationException(Errors.GAME_NOT_FOUND.Code);
+            var game = (info.Game is { } gameId ? await LoadGame(gameId) : null) ?? throw Fail(Errors.GAME_NOT_FOUND);
             if (game.Status != "ACTIVE")
             {
                 // Only PAUSED gets its own error; ARCHIVED or any other non-active status reports
                 // GAME_NOT_FOUND.
-                throw new InvalidOperationException((game.Status == "PAUSED" ? Errors.GAME_PAUSED : Errors.GAME_NOT_FOUND).Code);
+                throw Fail(game.Status == "PAUSED" ? Errors.GAME_PAUSED : Errors.GAME_NOT_FOUND);
             }
 
             // The per-key bucket is "g:" followed by the key id as 32 hex digits, with a
             // one-minute window sized from the game's settings or the default.
-            Limit($"g:{info.KeyId:N}", game.SettingInt(GsSettings.RequestsPerMinutePerGame, GameStudioDefaults.DefaultRequestsPerMinutePerGame), TimeSpan.FromMinutes(1));
+            Limit($"g:{info.Id:N}", game.SettingInt(GsSettings.RequestsPerMinutePerGame, GameStudioDefaults.DefaultRequestsPerMinutePerGame), TimeSpan.FromMinutes(1));
 
-            var call = new ClientCall(
-                await Context(),
-                obj,
-                game,
-                info.KeyId,
-                PalPlatform(),
-                GsJson.ClipCode(GsJson.Get(obj, "ClientVersion")?.ToString()));
+            var input = GsJson.Payload(obj);
+            var call = new ClientCall
+            {
+                Input = input,
+                Key = info,
+                Game = game,
+                ClientIp = ClientAddress(http),
+                Platform = Clip(GsJson.ToText(GsJson.Get(input, "Platform")), 32),
+                ClientVersion = Clip(GsJson.ToText(GsJson.Get(input, "ClientVersion")), 32)
+            };
             // The device token is read only when the action uses one; with Required, a missing or
             // unknown token fails the call.
-            await ResolveDevice(call, device != DeviceNeed.None ? GetPalPlayerToken() : null, required: device == DeviceNeed.Required);
+            await ResolveDevice(call, device != DeviceNeed.None ? http.Request.Headers[GameStudioHeaders.DeviceToken].ToString() : null, required: device == DeviceNeed.Required);
 
-            return await InOrganization(call.Organization, () => body(call));
+            return await InOrganization(call.Key.Organization, () => body(call));
         });
     }
 
@@ -447,6 +436,7 @@ public partial class GameStudioApp : TalteRexAppBase
         return dataScope is null ? await work() : await dataScope.RunInOrganization(organization, work);
     }
 
+#if false // repeat: client keys are resolved by ResolveClientKey (GameStudioApp.15.cs)
     private async Task<ClientKeyInfo?> RequireClientKey(string? presented)
     {
         var raw = Secrets.NormalizeClientKey(presented);
@@ -481,6 +471,8 @@ public partial class GameStudioApp : TalteRexAppBase
         KeyCache[hash] = (info!, DateTime.UtcNow);
         return info;
     }
+
+#endif
 
     private async Task<GameInfo?> LoadGame(Guid id)
     {

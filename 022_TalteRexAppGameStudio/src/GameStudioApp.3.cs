@@ -8,17 +8,10 @@
  * before and after values. Rows are loose dictionaries, read through Text, Uuid, RowId and GsJson,
  * and reshaped into view dictionaries before they are returned.
  */
-using TalteRex.Abstractions.Authentication.Services;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Constants.Database;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.App.GameStudio.Core;
 using TalteRex.App.GameStudio.Constants;
 using TalteRex.App.GameStudio.Helpers;
-using TalteRex.App.GameStudio.Models;
-using TalteRex.Abstractions.Cryptography.Hashing.Models;
-using TalteRex.Abstractions.Authentication.Models;
-using TalteRex.Abstractions.Cryptography.Hashing.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel.DataAnnotations;
@@ -354,7 +347,7 @@ public partial class GameStudioApp : TalteRexAppBase
     {
         try
         {
-            if (phase == OBROVIKInstallationPhase.PreInstallation)
+            if (phase == OBROVIKInstallationPhase.PreInstall)
             {
                 // The pre-installation phase does no work and reports success.
                 return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();

@@ -35,11 +35,11 @@ namespace TalteRex.App.GameStudio
         {
             try
             {
-                if (phase == OBROVIKUnInstallationPhase.PRE_UN_INSTALLATION)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
-                if (phase == OBROVIKUnInstallationPhase.DATA_UN_INSTALLATION)
+                if (phase == OBROVIKUnInstallationPhase.Data)
                 {
                     // The first failing collection stops the loop and its result is returned as
                     // is. For example, if the second collection fails, the first is already
@@ -58,7 +58,7 @@ namespace TalteRex.App.GameStudio
                     }
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
-                if (phase == OBROVIKUnInstallationPhase.SCHEMA_UN_INSTALLATION)
+                if (phase == OBROVIKUnInstallationPhase.Schema)
                 {
                     // Tables are dropped in the same order the data was cleared. A retry after a
                     // failure repeats the collections that already succeeded.
@@ -97,7 +97,7 @@ namespace TalteRex.App.GameStudio
         private static GameStudioSuccessCodes Successes => SuccessCodes.Get().GameStudio();
 
         /// Builtin success results serialize only their Code, so Data must be attached explicitly.
-        private static APIResult Ok(SuccessCode code, object data)
+        private static APIResult Ok(SuccessCode code, object data = null)
         {
             // The code's result is built first and then given the payload, so callers get one
             // object holding both the success code and the data.
@@ -105,6 +105,9 @@ namespace TalteRex.App.GameStudio
             result.Data = data;
             return result;
         }
+
+        /// A dictionary payload, so callers can build it inline with new() { ... }.
+        private static APIResult Ok(SuccessCode code, Dictionary<string, object> data) => Ok(code, (object)data);
 
         /// Wraps one operation: wait for the schema, map a thrown failure to its result,
         /// and convert anything unexpected into a logged error.
@@ -179,7 +182,7 @@ namespace TalteRex.App.GameStudio
         {
             // Matching is exact and case-sensitive. Use `Contains` for case-insensitive text
             // search.
-            return new DatabaseQuerySearchItem { Name = name, Condition = AttributeCondition.EQ, Value = value, CaseSensitive = true };
+            return new DatabaseQuerySearchItem { Name = name, Condition = AttributeCondition.Equal, Value = value, CaseSensitive = true };
         }
 
         private static DatabaseQuerySearchItem Cmp(string name, AttributeCondition condition, object value)
@@ -315,9 +318,10 @@ namespace TalteRex.App.GameStudio
                     Data = data.ToDictionary(pair => pair.Key, pair => pair.Value)
                 }
             });
-            // `NO_DATA_FOUND` is tolerated here, so no matching rows means nothing changes; any
-            // other failure throws.
-            if (!result.Success && result.ErrorCode != ErrorCodes.Get().Database().NO_DATA_FOUND.Code)
+            // No matching rows (`NO_DATA_FOUND`, or `RECORDS_UPDATION_FAILED` without detail) is
+            // tolerated here, so nothing changes; any other failure throws.
+            if (!result.Success && result.ErrorCode != ErrorCodes.Get().Database().NO_DATA_FOUND.Code
+                && !(result.ErrorCode == ErrorCodes.Get().Database().RECORDS_UPDATION_FAILED.Code && string.IsNullOrEmpty(result.AdditionalErrorInformation?.ToString())))
             {
                 throw new GameStudioResultException(result);
             }
@@ -355,7 +359,7 @@ namespace TalteRex.App.GameStudio
             // A super user needs a claim whose value parses as true; "true" and "True" both pass.
             // A missing claim, a false claim or an unparsable value falls through to the normal
             // check.
-            Claim superClaim = _contextAccessor?.HttpContext?.User?.Claims?.FirstOrDefault(c => c.Type == JWTClaimTypes.IsSuper.ToString());
+            Claim superClaim = _contextAccessor?.HttpContext?.User?.Claims?.FirstOrDefault(c => c.Type == JWTClaimTypes.IsRoot.ToString());
             if (superClaim != null && bool.TryParse(superClaim.Value, out bool isSuper) && isSuper)
             {
                 return true;
@@ -442,7 +446,7 @@ namespace TalteRex.App.GameStudio
             return new DatabaseQuerySearchItem
             {
                 Name = name,
-                Condition = AttributeCondition.EQ,
+                Condition = AttributeCondition.Equal,
                 Value = "%" + text.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%",
                 CaseSensitive = false
             };
@@ -471,10 +475,10 @@ namespace TalteRex.App.GameStudio
                 {
                     ["Game"] = GameView(game),
                     ["Players"] = await Count("OBROVIK_APP_GAME_STUDIO_PLAYERS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId) }),
-                    ["ActivePlayers24h"] = await Count("OBROVIK_APP_GAME_STUDIO_PLAYERS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Cmp("LastSeenAt", AttributeCondition.GTE, now.AddDays(-1)) }),
-                    ["NewPlayers24h"] = await Count("OBROVIK_APP_GAME_STUDIO_PLAYERS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Cmp("CreatedOn", AttributeCondition.GTE, now.AddDays(-1)) }),
-                    ["Submissions24h"] = await Count("OBROVIK_APP_GAME_STUDIO_SUBMISSIONS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Cmp("ReceivedAt", AttributeCondition.GTE, now.AddDays(-1)) }),
-                    ["Rejected24h"] = await Count("OBROVIK_APP_GAME_STUDIO_SUBMISSIONS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Eq("Verdict", "REJECTED"), Cmp("ReceivedAt", AttributeCondition.GTE, now.AddDays(-1)) }),
+                    ["ActivePlayers24h"] = await Count("OBROVIK_APP_GAME_STUDIO_PLAYERS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Cmp("LastSeenAt", AttributeCondition.GreaterThan, now.AddDays(-1)) }),
+                    ["NewPlayers24h"] = await Count("OBROVIK_APP_GAME_STUDIO_PLAYERS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Cmp("CreatedOn", AttributeCondition.GreaterThan, now.AddDays(-1)) }),
+                    ["Submissions24h"] = await Count("OBROVIK_APP_GAME_STUDIO_SUBMISSIONS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Cmp("ReceivedAt", AttributeCondition.GreaterThan, now.AddDays(-1)) }),
+                    ["Rejected24h"] = await Count("OBROVIK_APP_GAME_STUDIO_SUBMISSIONS", new List<DatabaseQuerySearchItem> { Eq("Game", gameId), Eq("Verdict", "REJECTED"), Cmp("ReceivedAt", AttributeCondition.GreaterThan, now.AddDays(-1)) }),
                     ["Leaderboards"] = boards.Count,
                     ["VisibleLeaderboards"] = boards.Count(board => board.IsVisible),
                     ["Days"] = days.Select(DayView).OrderBy(day => (string)day["Day"], StringComparer.Ordinal).ToList()

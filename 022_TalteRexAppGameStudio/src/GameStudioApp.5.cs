@@ -11,14 +11,11 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
-using TalteRex.App.GameStudio.Auth;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Files;
 using TalteRex.Abstractions.Providers.Logger;
 using TalteRex.App.GameStudio.Helpers;
 using TalteRex.App.GameStudio.Rules;
-using TalteRex.App.GameStudio.Services;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -258,7 +255,7 @@ public partial class GameStudioApp : TalteRexAppBase
     /// <summary>The owned row for an idempotency key, written once. A
     /// retry after a lost answer finds the row and does nothing again.</summary>
     private async Task RecordEvent(ClientCall call, string key, string kind, string reason,
-        string pool, decimal amount, decimal? balanceAfter) =>
+        string pool, decimal amount, decimal? balanceAfter = null) =>
         await TryInsertUnique("OBROVIK_APP_GAME_STUDIO_ECONOMY_EVENTS", new Dictionary<string, object?>
         {
             ["IdempotencyKey"] = key,

@@ -8,7 +8,6 @@
  * whatever a migration covers reads as already claimed or owned.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform.Models;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.GameStudio;
 using TalteRex.App.GameStudio.Helpers;

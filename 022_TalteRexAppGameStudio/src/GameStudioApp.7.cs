@@ -17,7 +17,6 @@ using System.Linq;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using TalteRex.Abstractions.ComponentParents;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.BackgroundJobs;
 using TalteRex.Abstractions.Providers.Database;
@@ -222,7 +221,7 @@ public partial class GameStudioApp : TalteRexAppBase
     /// identity back.
     /// </summary>
     public Task<APIResult> ClientRegisterDevice(object obj) =>
-        RunGameClient("CLIENT_REGISTER_DEVICE", obj, DeviceNeed.Optional, throttle: true, async call =>
+        RunGameClient("CLIENT_REGISTER_DEVICE", obj, DeviceNeed.Optional, true, async call =>
         {
             // A missing key becomes empty and so fails the 8 to 128 length check.
             var deviceKey = call.Text("DeviceKey") ?? "";
@@ -293,7 +292,7 @@ public partial class GameStudioApp : TalteRexAppBase
             call.Device = new Dictionary<string, object?> { ["Id"] = deviceId };
 
             return Ok(Successes.DEVICE_REGISTERED, IdentityView(call, token));
-        }, allowOutbox: true);
+        }, true);
 
     /// <summary>
     /// Applies a rename — only when the name actually changed, so a save that
@@ -302,7 +301,7 @@ public partial class GameStudioApp : TalteRexAppBase
     /// new name.
     /// </summary>
     public Task<APIResult> ClientUpdateMe(object obj) =>
-        RunGameClient("CLIENT_UPDATE_ME", obj, DeviceNeed.Required, throttle: true, async call =>
+        RunGameClient("CLIENT_UPDATE_ME", obj, DeviceNeed.Required, true, async call =>
         {
             // With no DisplayName there is nothing to change, so the current identity is returned.
             var requested = call.Text("DisplayName");
@@ -352,7 +351,7 @@ public partial class GameStudioApp : TalteRexAppBase
                 new Dictionary<string, object?> { ["DisplayName"] = name });
 
             return Ok(Successes.PLAYER_UPDATED, IdentityView(call, null, await ProfileOf(call.Player)));
-        }, allowOutbox: true);
+        }, true);
 
     /// <summary>
     /// The device identity as its clients read it, with the profile when one

@@ -21,7 +21,7 @@ public partial class GameStudioApp : TalteRexAppBase
     // ----- leaderboards -----------------------------------------------
 
     public Task<APIResult> ClientGetLeaderboard(object? obj)
-        => RunGameClient("CLIENT_GET_LEADERBOARD", obj, DeviceNeed.Optional, loadProfile: false, async call =>
+        => RunGameClient("CLIENT_GET_LEADERBOARD", obj, DeviceNeed.Optional, false, async call =>
         {
             BoardInfo board = await RequireBoard(call, call.Text("boardCode"));
             // A null from Periods.Resolve means the requested period does not fit the board, and
@@ -186,8 +186,8 @@ public partial class GameStudioApp : TalteRexAppBase
 
         // Better and worse are strict comparisons in the board's direction, so rows tying the
         // caller's score fall in neither query.
-        AttributeCondition better = board.HigherIsBetter ? AttributeCondition.Bigger : AttributeCondition.Smaller;
-        AttributeCondition worse = board.HigherIsBetter ? AttributeCondition.Smaller : AttributeCondition.Bigger;
+        AttributeCondition better = board.HigherIsBetter ? AttributeCondition.GreaterThan : AttributeCondition.LessThan;
+        AttributeCondition worse = board.HigherIsBetter ? AttributeCondition.LessThan : AttributeCondition.GreaterThan;
 
         // Better rows are read worst-first so the page holds the around rows just above the caller
         // rather than the board's top.
@@ -247,7 +247,7 @@ public partial class GameStudioApp : TalteRexAppBase
     // ----- my rank ----------------------------------------------------
 
     public Task<APIResult> ClientGetMyRanks(object? obj)
-        => RunGameClient("CLIENT_GET_MY_RANKS", obj, DeviceNeed.Required, loadProfile: false, async call =>
+        => RunGameClient("CLIENT_GET_MY_RANKS", obj, DeviceNeed.Required, false, async call =>
         {
             // Only visible boards are reported, and the caller's score rows are loaded once,
             // newest first, up to 500, then matched to each board in memory.
@@ -282,7 +282,7 @@ public partial class GameStudioApp : TalteRexAppBase
     // ----- config ------------------------------------------------------
 
     public Task<APIResult> ClientGetGameConfig(object? obj)
-        => RunGameClient("CLIENT_GET_GAME_CONFIG", obj, DeviceNeed.None, loadProfile: false, async call =>
+        => RunGameClient("CLIENT_GET_GAME_CONFIG", obj, DeviceNeed.None, false, async call =>
         {
             // Only visible boards are listed, each with its current period key and end time.
             List<BoardInfo> boards = (await LoadBoards(call.Game.Id)).Where(board => board.IsVisible).ToList();

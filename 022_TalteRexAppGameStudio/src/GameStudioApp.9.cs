@@ -98,7 +98,7 @@ namespace TalteRex.App.GameStudio
             if (board.SubmitPolicy != "LATEST")
             {
                 conditions.Add(Cmp("Score",
-                    board.HigherIsBetter ? AttributeCondition.Greater : AttributeCondition.Less, score));
+                    board.HigherIsBetter ? AttributeCondition.GreaterThan : AttributeCondition.LessThan, score));
             }
             await UpdateWhere("OBROVIK_APP_GAME_STUDIO_LEAGUE_ENTRIES", conditions, data);
         }
@@ -325,7 +325,7 @@ namespace TalteRex.App.GameStudio
                 {
                     continue;
                 }
-                foreach (var periodKey in Periods.RecentClosedKeys(board.Period, now))
+                foreach (var periodKey in Periods.RecentClosedKeys(board.Period, now, LeagueLookBack))
                 {
                     // A row for this key in the periods table makes the sweep skip the period.
                     var marked = await QueryOne("OBROVIK_APP_GAME_STUDIO_LEAGUE_PERIODS",

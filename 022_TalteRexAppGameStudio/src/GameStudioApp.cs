@@ -46,6 +46,8 @@ namespace TalteRex.App.GameStudio
     private static DateTime _schemaTriedAt;
     private const int MaxFriends = 200;
     private const int MaxPendingOut = 50;
+    private const string PLACEHOLDER_PRESENCE = "Presence";
+    private const int PresenceWindowMinutes = 5;
 
     #region Client authentication — gsk_ app identity + gsd_ device token
 
@@ -60,7 +62,7 @@ namespace TalteRex.App.GameStudio
       HttpContext? http = _contextAccessor?.HttpContext ?? throw Fail(Errors.CLIENT_KEY_NOT_VALID, "NO_REQUEST");
       string ip = ClientAddress(http);
       Limit("ip:" + ip, 600, TimeSpan.FromMinutes(1));       // never favour a bad key
-      ClientKeyInfo key = await RequireClientKey(http.Request.Headers["X-Client-Key"].ToString());
+      ClientKeyInfo key = await ResolveClientKey(http.Request.Headers["X-Client-Key"].ToString());
       Limit($"addr:{key.Id:N}:{ip}", 120, TimeSpan.FromMinutes(1));
       string token = http.Request.Headers["X-Device-Token"].ToString();
       // An empty header, a missing gsd_ prefix or a token over 128 characters never reaches the

@@ -7,7 +7,6 @@
  * dictionaries by the view helpers, and PlayerView and SubmissionView are shared across endpoints.
  */
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Platform;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.GameStudio.Helpers;
 

@@ -12,7 +12,8 @@ using System.Net;
 using System.Text;
 using TalteRex.Abstractions.Core;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Constants;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
 
 namespace TalteRex.App.MetaAds;

@@ -15,9 +15,10 @@ using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.BackgroundJobs;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Constants;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Meta;
+using TalteRex.App.AdsManager.Meta;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -88,8 +89,8 @@ namespace TalteRex.App.MetaAds
             // The steps run in order: the project scope, then the client, then the lead. A project
             // with missing keys is therefore reported as NOT_CONFIGURED before the lead is looked
             // up.
-            var body = obj.ToModel<MetaAdsAppSendConversionEventModel>();
-            var project = await ResolveProjectScope(body.Project);
+            var body = MetaAdsJson.Read<MetaAdsAppSendConversionEventModel>(obj) ?? new();
+            var project = await ResolveProject(body.Project);
             var client = RequireClient(project);
 
             var row = await RequireLead(body.LeadId, project.Id);
@@ -186,11 +187,11 @@ namespace TalteRex.App.MetaAds
             try
             {
                 // The phases come one at a time; each call handles just the phase it is given.
-                if (phase == OBROVIKInstallationPhase.PRE_INSTALLATION)
+                if (phase == OBROVIKInstallationPhase.PreInstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
-                if (phase == OBROVIKInstallationPhase.SCHEMA_INSTALLATION)
+                if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     // Collections are created in DefinitionFiles order. The first failure returns
                     // that provider result, and collections created before it are left in place.
@@ -209,7 +210,7 @@ namespace TalteRex.App.MetaAds
                     }
                     return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
                 }
-                if (phase == OBROVIKInstallationPhase.DATA_INSTALLATION)
+                if (phase == OBROVIKInstallationPhase.Data)
                 {
                     // Registers catalogue information for the same files in the same order, again
                     // stopping at the first failure.
@@ -243,11 +244,11 @@ namespace TalteRex.App.MetaAds
         {
             try
             {
-                if (phase == OBROVIKUnInstallationPhase.PRE_UN_INSTALLATION)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
-                if (phase == OBROVIKUnInstallationPhase.DATA_UN_INSTALLATION)
+                if (phase == OBROVIKUnInstallationPhase.Data)
                 {
                     // Catalogue entries are removed in UninstallOrder before the schema phase
                     // drops the collections in that same order. The loop stops at the first failed
@@ -267,7 +268,7 @@ namespace TalteRex.App.MetaAds
                     }
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
-                if (phase == OBROVIKUnInstallationPhase.SCHEMA_UN_INSTALLATION)
+                if (phase == OBROVIKUnInstallationPhase.Schema)
                 {
                     foreach (var collectionName in MetaAdsCollections.UninstallOrder)
                     {
@@ -299,6 +300,8 @@ namespace TalteRex.App.MetaAds
             _componentContext = componentContext ?? throw new InvalidOperationException("ComponentContext must be provided via factory in MetaAdsApp");
             _contextAccessor = contextAccessor;
             _logger = logger;
+            // The Graph address stays Meta's unless OBROVIK_APP_META_ADS_GRAPH_URL names another.
+            MetaClient.GraphUrl = componentContext.Environment.GetEnv("OBROVIK_APP_META_ADS_GRAPH_URL") is { Length: > 0 } graphUrl ? graphUrl : MetaAdsDefaults.GraphBaseUrl;
         }
 
         /// <summary>
@@ -496,7 +499,7 @@ namespace TalteRex.App.MetaAds
         /// All equality checks ignore case. Cmp below does the same for the other conditions.
         /// </summary>
         private static DatabaseQuerySearchItem Eq(string name, object? value) =>
-            new() { Name = name, Condition = AttributeCondition.EQUALS, Value = value, CaseSensitive = false };
+            new() { Name = name, Condition = AttributeCondition.Equal, Value = value, CaseSensitive = false };
 
         private static DatabaseQuerySearchItem Cmp(string name, AttributeCondition condition, object? value) =>
             new() { Name = name, Condition = condition, Value = value, CaseSensitive = false };

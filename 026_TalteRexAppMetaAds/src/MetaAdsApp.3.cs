@@ -9,10 +9,11 @@
 using System.Text.Json;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Helpers;
+using TalteRex.App.MetaAds.Constants;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Meta;
-using TalteRex.App.MetaAds.Models;
+using TalteRex.App.AdsManager.Meta;
+using TalteRex.App.AdsManager.Models;
 using Microsoft.Extensions.Logging;
 
 namespace TalteRex.App.MetaAds;
@@ -94,7 +95,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
     /// <summary>
     /// One account's pull: the account row, every campaign, the scope window's insights.
     /// </summary>
-    private async Task<SyncSummary> Sync(Meta.MetaClient client, ProjectScope project, int days)
+    private async Task<SyncSummary> Sync(MetaClient client, ProjectScope project, int days)
     {
         // A zero timeout means a second concurrent sync is refused straight away rather than
         // queued. The throw sits before the try, so the finally's Release only runs when the lock
@@ -128,8 +129,8 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
             return new SyncSummary
             {
                 Account = account.Name,
-                Since = Meta.MetaClient.Day(since),
-                Until = Meta.MetaClient.Day(until),
+                Since = MetaClient.Day(since),
+                Until = MetaClient.Day(until),
                 Campaigns = campaigns,
                 InsightRows = rows,
                 SyncedAt = now
@@ -166,7 +167,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
     }
 
     /// <summary>Writes the ad account row and returns the resolved scope.</summary>
-    private async Task<AccountInfo> SyncAccount(Meta.MetaClient client, ProjectScope project)
+    private async Task<AccountInfo> SyncAccount(MetaClient client, ProjectScope project)
     {
         var accountId = client.Credentials.AdAccountId;
         var fetched = await client.Get(accountId, new Dictionary<string, string?>
@@ -211,7 +212,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
     }
 
     /// <summary>Upserts every campaign of the ad account by Meta id; returns how many came from Meta.</summary>
-    private async Task<int> SyncCampaigns(Meta.MetaClient client, ProjectScope project, AccountInfo account)
+    private async Task<int> SyncCampaigns(MetaClient client, ProjectScope project, AccountInfo account)
     {
         var remote = await client.GetAll($"{account.MetaAccountId}/campaigns",
             new Dictionary<string, string?> { ["fields"] = CampaignFields, ["limit"] = "100" });

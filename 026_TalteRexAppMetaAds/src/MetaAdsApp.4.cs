@@ -13,15 +13,13 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Ai;
-using TalteRex.App.MetaAds.Errors;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Constants;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Meta;
-using TalteRex.App.MetaAds.Models;
+using TalteRex.App.AdsManager.Meta;
+using TalteRex.App.AdsManager.Models;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Schema;
 
 namespace TalteRex.App.MetaAds;
 
@@ -192,13 +190,13 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         }
 
         async Task<List<Dictionary<string, object?>>> Detail(string breakdowns) =>
-            await client.AggregateAll(metaCampaignId + "/insights", new Dictionary<string, string>
+            (await client.GetAll(metaCampaignId + "/insights", new Dictionary<string, string>
             {
                 ["level"] = "campaign",
                 ["time_range"] = range,
                 ["fields"] = "spend,impressions,inline_link_clicks,clicks",
                 ["breakdowns"] = breakdowns,
-            });
+            })).Select(row => (Dictionary<string, object?>)MetaAdsJson.ToClr(row)!).ToList();
     }
 
     /// <summary>
@@ -212,13 +210,13 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         var conditions = new List<DatabaseQuerySearchItem> { InProject(project), Eq("Level", level) };
         if (since != null)
         {
-            conditions.Add(Cmp("Day", AttributeCondition.GreaterThanOrEqual,
+            conditions.Add(Cmp("Day", AttributeCondition.GreaterThan,
                 since.Value.AddDays(-1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc)));
         }
 
         if (until != null)
         {
-            conditions.Add(Cmp("Day", AttributeCondition.LessThanOrEqual,
+            conditions.Add(Cmp("Day", AttributeCondition.LessThan,
                 until.Value.AddDays(1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc)));
         }
 
@@ -299,9 +297,9 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         Run(nameof(UploadMedia), async () =>
         {
             var input = MetaAdsJson.Read<UploadMediaModel>(obj) ?? new UploadMediaModel();
-            var project = await RequireProject(input.ProjectId, ownerOnly: false);
+            var project = await RequireProject(input.ProjectId, manage: false);
             await RequireDrafter();
-            if (!_componentContext.IsProviderAvailable(TalteRexProviderType.STORAGE))
+            if (!_componentContext.IsProviderAvailable(TalteRexProviderType.Object_Storage))
             {
                 throw Fail(ErrorCodes.Get().MetaAdsApp().STORAGE_NOT_AVAILABLE);
             }
@@ -340,7 +338,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
                 ["SizeBytes"] = bytes.Length,
                 ["Sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant(),
                 ["SourceHost"] = sourceHost,
-            }, changedBy: project.UserId);
+            }, userId: project.UserId);
             // Reads the row back by id so the returned view shows stored values rather than the
             // input.
             var row = (await Query("OBROVIK_APP_META_ADS_POST_MEDIA", new List<DatabaseQuerySearchItem> { Eq("Id", id) })).First();
@@ -564,7 +562,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         int? width = null, height = null;
         // v0/v1 tkhd keeps 32-bit fixed point at the end - playback size, not stored size, which the
         // video encoder may have padded
-        for (var tkhd = IndexOf(b, "tkhd", 0); tkhd > 0 && tkhd + 4 < b.Length; tkhd = IndexOf(b, "tkhd", tkhd + 4))
+        for (var tkhd = IndexOfAscii(b, "tkhd", 0); tkhd > 0 && tkhd + 4 < b.Length; tkhd = IndexOfAscii(b, "tkhd", tkhd + 4))
         {
             var version = b[tkhd + 4];
             // The version byte follows the box type. The size fields sit 88 bytes past it for

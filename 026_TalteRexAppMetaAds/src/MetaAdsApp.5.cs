@@ -14,10 +14,10 @@ using System.Text.Json;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Meta;
-using TalteRex.App.MetaAds.Models;
+using TalteRex.App.AdsManager.Meta;
+using TalteRex.App.AdsManager.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -44,9 +44,9 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 
         // The upper bound is measured from the current time, so the limit is a rolling window. The
         // message shows only the whole days of MaxScheduleAhead and drops any leftover hours.
-        if (publishAt > now.Add(TalteRex.App.MetaAds.Constants.PostRules.MaxScheduleAhead))
+        if (publishAt > now.Add(TalteRex.App.AdsManager.Constants.PostRules.MaxScheduleAhead))
         {
-            return $"Posts can be scheduled at most {TalteRex.App.MetaAds.Constants.PostRules.MaxScheduleAhead.Days} days ahead";
+            return $"Posts can be scheduled at most {TalteRex.App.AdsManager.Constants.PostRules.MaxScheduleAhead.Days} days ahead";
         }
 
         // The rules are checked in order and only the first failure is returned. A time that is
@@ -72,7 +72,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         // All of the project's post rows are fetched and then filtered in memory, so the cost
         // grows with the project's total number of posts.
         var relevant = (await Query("OBROVIK_APP_META_ADS_POSTS", [InProject(project)]))
-            .Where(row => RowId(row) != exceptPostId && Constants.PostStates.Counted.Contains(PostState(row)));
+            .Where(row => RowId(row) != exceptPostId && AdsManager.Constants.PostStates.Counted.Contains(PostState(row)));
 
         // A published post counts on the day it actually went out; otherwise its scheduled time is
         // used. Rows with neither time are not counted. For example, a post scheduled for Tuesday
@@ -83,7 +83,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 
     /// <summary>Records what happened to a post. Failures are logged, never raised —
     /// an audit write must not undo an action that already happened.</summary>
-    private async Task Audit(Guid projectId, Guid postId, string action, string before, string after, string hash, Guid actor, string? note = null)
+    private async Task Audit(Guid projectId, Guid postId, string action, string before, string after, string hash = null, Guid actor = default, string? note = null)
     {
         // Before and After are stored as small JSON objects. PostView reads State, Source and Note
         // back out of them, so these property names must stay in step with that reader.
@@ -305,9 +305,9 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         // A body that cannot be read falls back to an empty model, and the project check is left
         // to RequireProject.
         var data = MetaAdsJson.Read<ProjectIdModel>(obj) ?? new ProjectIdModel();
-        // requireManager is false, so the caller does not have to be a project manager to load the
+        // manage is false, so the caller does not have to be a project manager to load the
         // status.
-        var project = await RequireProject(data.ProjectId, requireManager: false);
+        var project = await RequireProject(data.ProjectId, manage: false);
         var settings = ReadPostingSettings(project.Id);
 
         var credentials = BuildCredentials(ReadProjectSettings(project.Id));
@@ -345,7 +345,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 
             ["Storage"] = new Dictionary<string, object?>
             {
-                ["Available"] = _componentContext.IsProviderAvailable(TalteRexProviderType.StorageProvider)
+                ["Available"] = _componentContext.IsProviderAvailable(TalteRexProviderType.Object_Storage)
             },
 
             ["Page"] = new Dictionary<string, object?>

@@ -13,10 +13,11 @@ using System.Text.Json;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Constants;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Meta;
-using TalteRex.App.MetaAds.Models;
+using TalteRex.App.AdsManager.Meta;
+using TalteRex.App.AdsManager.Models;
 
 namespace TalteRex.App.MetaAds;
 
@@ -94,9 +95,9 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 				["MediaIds"] = MetaAdsJson.Serialize(mediaIds),
 				["PublishAt"] = publishAt,
 				["Attempts"] = 0
-			}, createdBy: project.UserId);
+			}, userId: project.UserId);
 
-			await Audit(project.Id, id, "CREATE", from: null, to: "DRAFT", by: project.UserId);
+			await Audit(project.Id, id, "CREATE", before: null, after: "DRAFT", actor: project.UserId);
 
 			// The row is re-read so that the returned view shows the stored values, including the
 			// generated ones.
@@ -183,7 +184,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 			await Update("OBROVIK_APP_META_ADS_POSTS", RowId(row), changes);
 			// The audit always records DRAFT as the new state, even when the post was already a
 			// draft.
-			await Audit(project.Id, RowId(row), "UPDATE", from: state, to: "DRAFT", by: project.UserId);
+			await Audit(project.Id, RowId(row), "UPDATE", before: state, after: "DRAFT", actor: project.UserId);
 
 			row = await RequirePost(project, input.PostId);
 			return SuccessCodes.Get().MetaAdsApp().POST_SAVED.GetAPIResult(await PostView(project, row));
@@ -297,7 +298,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 				["RejectedAt"] = null,
 				["RejectionReason"] = null
 			});
-			await Audit(project.Id, RowId(row), "REQUEST_APPROVAL", from: state, to: "PENDING_APPROVAL", hash: hash, note: note, by: project.UserId);
+			await Audit(project.Id, RowId(row), "REQUEST_APPROVAL", before: state, after: "PENDING_APPROVAL", hash: hash, note: note, actor: project.UserId);
 
 			row = await RequirePost(project, input.PostId);
 			Dictionary<string, object?> updated = row;
@@ -341,14 +342,14 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 			int limit = Math.Clamp(input.Limit ?? 50, 1, 200);
 
 			// All of the project's posts are loaded and then filtered in memory. They are ordered
-			// by DateOfLine, newest first, and only then cut to the limit.
+			// by SortTimeOf, newest first, and only then cut to the limit.
 			List<Dictionary<string, object?>> rows = (await Query("OBROVIK_APP_META_ADS_POSTS", [InProject(project)]))
 				.Where(row =>
 					(states is null || states.Contains(PostState(row))) &&
 					(target is null || PostTargetsOf(row).Contains(target)) &&
-					(!since.HasValue || DateOnly.FromDateTime(DateOfLine(row)) >= since) &&
-					(!until.HasValue || DateOnly.FromDateTime(DateOfLine(row)) <= until))
-				.OrderByDescending(DateOfLine)
+					(!since.HasValue || DateOnly.FromDateTime(SortTimeOf(row)) >= since) &&
+					(!until.HasValue || DateOnly.FromDateTime(SortTimeOf(row)) <= until))
+				.OrderByDescending(SortTimeOf)
 				.Take(limit)
 				.ToList();
 
@@ -457,8 +458,8 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
 				["FailureReason"] = null
 			});
 			// The audit records the hash that was approved and the publish time in UTC.
-			await Audit(project.Id, RowId(row), "APPROVE", from: state, to: "SCHEDULED", hash: requested,
-				note: "Publish at " + publishAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC", by: project.UserId);
+			await Audit(project.Id, RowId(row), "APPROVE", before: state, after: "SCHEDULED", hash: requested,
+				note: "Publish at " + publishAt.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture) + " UTC", actor: project.UserId);
 
 			row = await RequirePost(project, input.PostId);
 			return SuccessCodes.Get().MetaAdsApp().POST_APPROVED.GetAPIResult(await PostView(project, row));

@@ -18,10 +18,11 @@ using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Constants;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Models;
-using TalteRex.App.MetaAds.Meta;
+using TalteRex.App.AdsManager.Models;
+using TalteRex.App.AdsManager.Meta;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 
@@ -191,7 +192,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         // Without an HttpContext an empty principal is used, which has no claims, so the result is
         // false.
         var claim = (_contextAccessor?.HttpContext?.User ?? new()).Claims
-            .FirstOrDefault(c => c.Type == JWTClaimTypes.IsRootUser.ToString());
+            .FirstOrDefault(c => c.Type == JWTClaimTypes.IsRoot.ToString());
         // The claim must parse as the boolean true; any other value, or text that does not parse,
         // counts as not root.
         return claim is not null && bool.TryParse(claim.Value, out var root) && root;

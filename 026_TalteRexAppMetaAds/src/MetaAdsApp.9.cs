@@ -12,7 +12,7 @@
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Email;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
 using Microsoft.Extensions.Logging;
 using System.Security.Claims;
@@ -199,7 +199,7 @@ namespace TalteRex.App.MetaAds
 
         /// <summary>
         /// Reads back the keys CreateDailyReport put into metrics; the casts throw if their types
-        /// change. currency is passed by ref, so Money can change the local value between calls.
+        /// change.
         /// </summary>
         private static string RenderDailyEmail(Dictionary<string, object> metrics)
         {
@@ -211,28 +211,28 @@ namespace TalteRex.App.MetaAds
             var html = new System.Text.StringBuilder();
             html.Append("<div style=\"font-family:Segoe UI,Arial,sans-serif;font-size:14px;color:#111827\">");
             // Every value that comes from data (project, day, timezone, campaign names, sync
-            // warning) goes through Esc before it enters the HTML; labels and headers are
+            // warning) goes through Html before it enters the HTML; labels and headers are
             // literals.
-            html.Append($"<h2 style=\"margin:0 0 4px\">Meta ads — {Esc(metrics["Project"])} — {Esc(metrics["Day"])}</h2>");
-            html.Append($"<p style=\"margin:0 0 16px;color:#6b7280\">Compared with {Esc(metrics["PreviousDay"])} · {Esc(metrics["Timezone"])}</p>");
+            html.Append($"<h2 style=\"margin:0 0 4px\">Meta ads — {Html(metrics["Project"])} — {Html(metrics["Day"])}</h2>");
+            html.Append($"<p style=\"margin:0 0 16px;color:#6b7280\">Compared with {Html(metrics["PreviousDay"])} · {Html(metrics["Timezone"])}</p>");
 
             // The banner appears only when SyncWarning is a string; a stored null fails the
             // pattern and shows nothing.
             if (metrics["SyncWarning"] is string syncWarning)
-                html.Append($"<p style=\"padding:8px 12px;background:#fef3c7;border-radius:6px\">The latest sync failed, so these numbers may be incomplete: {Esc(syncWarning)}</p>");
+                html.Append($"<p style=\"padding:8px 12px;background:#fef3c7;border-radius:6px\">The latest sync failed, so these numbers may be incomplete: {Html(syncWarning)}</p>");
 
             html.Append("<table style=\"border-collapse:collapse;margin-bottom:20px\">");
             // Each summary row shows the report day's total first and the previous day's total in
             // a lighter column.
             foreach ((string label, string now, string then) in new[]
             {
-                ("Spend", Money(totals["Spend"], ref currency), Money(before["Spend"], ref currency)),
-                ("Impressions", Num(totals["Impressions"]), Num(before["Impressions"])),
-                ("Link clicks", Num(totals["LinkClicks"]), Num(before["LinkClicks"])),
-                ("Link CTR", Pct(totals["Ctr"]), Pct(before["Ctr"])),
-                ("Cost per link click", Money(totals["Cpc"], ref currency), Money(before["Cpc"], ref currency)),
-                ("Landing page views", Num(totals["LandingPageViews"]), Num(before["LandingPageViews"])),
-                ("Sign-ups", Num(totals["Registrations"]), Num(before["Registrations"]))})
+                ("Spend", Money(totals["Spend"], currency), Money(before["Spend"], currency)),
+                ("Impressions", Number(totals["Impressions"]), Number(before["Impressions"])),
+                ("Link clicks", Number(totals["LinkClicks"]), Number(before["LinkClicks"])),
+                ("Link CTR", Percent(totals["Ctr"]), Percent(before["Ctr"])),
+                ("Cost per link click", Money(totals["Cpc"], currency), Money(before["Cpc"], currency)),
+                ("Landing page views", Number(totals["LandingPageViews"]), Number(before["LandingPageViews"])),
+                ("Sign-ups", Number(totals["Registrations"]), Number(before["Registrations"]))})
                 html.Append($"<tr><td style=\"padding:4px 16px 4px 0;color:#6b7280\">{label}</td><td style=\"padding:4px 16px 4px 0;font-weight:600\">{now}</td><td style=\"padding:4px 0;color:#9ca3af\">{then}</td></tr>");
             html.Append("</table>");
 
@@ -251,15 +251,15 @@ namespace TalteRex.App.MetaAds
                 // first.
                 foreach (Dictionary<string, object> view in campaigns)
                 {
-                    html.Append($"<tr><td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb\">{Esc(view["Name"])}</td>");
-                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Money(view["Spend"], ref currency)}</td>");
-                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Num(view["Impressions"])}</td>");
-                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Num(view["LinkClicks"])}</td>");
-                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Pct(view["Ctr"])}</td>");
+                    html.Append($"<tr><td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb\">{Html(view["Name"])}</td>");
+                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Money(view["Spend"], currency)}</td>");
+                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Number(view["Impressions"])}</td>");
+                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Number(view["LinkClicks"])}</td>");
+                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Percent(view["Ctr"])}</td>");
                     // The count is followed by the word from ResultLabel; an unknown or missing
                     // kind adds nothing after the number.
-                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Num(view["Results"])} {Esc(ResultLabel(view["ResultKind"] as string))}</td>");
-                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Money(view["CostPerResult"], ref currency)}</td></tr>");
+                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Number(view["Results"])} {Html(ResultLabel(view["ResultKind"] as string))}</td>");
+                    html.Append($"<td style=\"padding:6px 10px;border-bottom:1px solid #e5e7eb;text-align:right\">{Money(view["CostPerResult"], currency)}</td></tr>");
                 }
                 html.Append("</table>");
             }
@@ -406,7 +406,7 @@ namespace TalteRex.App.MetaAds
                     AttributeInfo = new AttributeInfo
                     {
                         Name = "Project",
-                        Datatype = AttributeDataType.UUID,
+                        Datatype = AttributeDataType.UniqueIdentifier,
                         IsRequired = false,
                         IsUnique = false,
                         IsForeignKey = true,

@@ -12,8 +12,8 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
-using TalteRex.App.MetaAds.Models;
+using TalteRex.App.AdsManager.Helpers;
+using TalteRex.App.AdsManager.Models;
 using Microsoft.Extensions.Logging;
 
 namespace TalteRex.App.MetaAds;

@@ -18,9 +18,10 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Constants;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Meta;
+using TalteRex.App.AdsManager.Meta;
 using Microsoft.Extensions.Logging;
 
 namespace TalteRex.App.MetaAds;
@@ -252,7 +253,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         {
             await Update("OBROVIK_APP_META_ADS_POSTS", RowId(row), new Dictionary<string, object?> { ["State"] = "EXPIRED" });
             await Audit(project.Id, RowId(row), "EXPIRE", "PENDING_APPROVAL", "EXPIRED", Text(row, "ContentHash"),
-                detail: "Not approved before its publish time");
+                note: "Not approved before its publish time");
             counts["Expired"]++;
         }
 
@@ -392,7 +393,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
                 ["FailureReason"] = null,
             });
             await Audit(project.Id, postId, "PUBLISHED", "PUBLISHING", "PUBLISHED", Text(row, "ContentHash"),
-                detail: string.Join(" ", delivery.Select(pair => $"{pair.Key}: {pair.Value.Permalink ?? pair.Value.PostId}")));
+                note: string.Join(" ", delivery.Select(pair => $"{pair.Key}: {pair.Value.Permalink ?? pair.Value.PostId}")));
             return "Published";
         }
 
@@ -431,7 +432,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
             ["NextAttemptAt"] = null,
             ["FailureReason"] = reason,
         });
-        await Audit(project.Id, postId, "FAIL", "PUBLISHING", "FAILED", Text(row, "ContentHash"), detail: reason);
+        await Audit(project.Id, postId, "FAIL", "PUBLISHING", "FAILED", Text(row, "ContentHash"), note: reason);
         await NotifyFailure(project, settings, row, reason);
         return "Failed";
     }

@@ -13,10 +13,10 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.LLM;
 using TalteRex.App.MetaAds.Constants;
-using TalteRex.App.MetaAds.Helpers;
+using TalteRex.App.AdsManager.Helpers;
 using TalteRex.App.MetaAds.Interfaces;
-using TalteRex.App.MetaAds.Meta;
-using TalteRex.App.MetaAds.Models;
+using TalteRex.App.AdsManager.Meta;
+using TalteRex.App.AdsManager.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
 

@@ -191,7 +191,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             {
                 currentData.ToList().ForEach(async x =>
                 {
-                    AttributeInfo? attribute = attributes!.Find(c => c.Name.Equals(x.Key, StringComparison.OrdinalIgnoreCase));
+                    AttributeInfo? attribute = attributes?.Find(c => c.Name.Equals(x.Key, StringComparison.OrdinalIgnoreCase));
                     if (attribute != null)
                     {
                         APIResult result = await CallPlugin(async plugin =>

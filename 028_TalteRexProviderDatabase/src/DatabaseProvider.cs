@@ -286,7 +286,7 @@ namespace TalteRex.Provider.Database
 
         /// <summary>
         /// Each call handles one phase; the host calls the phases in turn. Collection definitions
-        /// are read from the installation files, and the two files are handled in list order.
+        /// are read from the installation files, and the files are handled in list order.
         /// </summary>
         public override async Task<APIResult> Install(OBROVIKInstallationPhase phase, IComponentContext componentContext, Dictionary<string, object?>? user)
         {
@@ -294,7 +294,8 @@ namespace TalteRex.Provider.Database
             {
                 List<string> collectionFiles = [
                     "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION.json",
-                    "OBROVIK_PROVIDER_DATABASE_BINDINGS.json"
+                    "OBROVIK_PROVIDER_DATABASE_BINDINGS.json",
+                    "OBROVIK_PROVIDER_DATABASE_SETTINGS.json"
                 ];
                 string code = GetCode();
 

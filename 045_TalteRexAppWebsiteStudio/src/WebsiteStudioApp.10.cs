@@ -11,9 +11,7 @@
 using AngleSharp;
 using AngleSharp.Dom;
 using AngleSharp.Css.Dom;
-using TalteRex.Abstractions.AI;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Core.Extensions;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.App.Website.Studio.Interfaces;
 using Ganss.Xss;

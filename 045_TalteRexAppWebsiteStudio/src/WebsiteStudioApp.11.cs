@@ -17,7 +17,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Text.RegularExpressions;
 using AngleSharp.Html.Parser;
-using TalteRex.Abstractions.AI;
 using Microsoft.AspNetCore.Http;
 using System.Security.Claims;
 using System.Text;
@@ -299,17 +298,17 @@ namespace TalteRex.App.Website.Studio
         /// </summary>
         private static List<DatabaseQuerySearchItem> NameEquals(string name) => new()
         {
-            new DatabaseQuerySearchItem { Name = "Name", Value = name, Condition = AttributeCondition.Equals, CaseSensitive = false }
+            new DatabaseQuerySearchItem { Name = "Name", Value = name, Condition = AttributeCondition.Equal, CaseSensitive = false }
         };
 
         private static List<DatabaseQuerySearchItem> SlugEquals(string slug) => new()
         {
-            new DatabaseQuerySearchItem { Name = "Slug", Value = slug, Condition = AttributeCondition.Equals, CaseSensitive = false }
+            new DatabaseQuerySearchItem { Name = "Slug", Value = slug, Condition = AttributeCondition.Equal, CaseSensitive = false }
         };
 
         private static List<DatabaseQuerySearchItem> CodeEquals(string code) => new()
         {
-            new DatabaseQuerySearchItem { Name = "Code", Value = code, Condition = AttributeCondition.Equals, CaseSensitive = false }
+            new DatabaseQuerySearchItem { Name = "Code", Value = code, Condition = AttributeCondition.Equal, CaseSensitive = false }
         };
 
         // ------------- values normalisation -------------

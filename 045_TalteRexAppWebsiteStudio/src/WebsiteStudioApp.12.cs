@@ -10,8 +10,6 @@
  */
 using System.Globalization;
 using System.Text.RegularExpressions;
-using TalteRex.Abstractions.AI.Extensions;
-using TalteRex.Abstractions.AI.Interfaces;
 using System.Security.Claims;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;

@@ -28,7 +28,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
     {
         try
         {
-            var json = JObject.FromObject(obj);
+            var json = ReadRequest<JObject>(obj)!;
             var pageId = json.Value<string>("PageId") ?? "";
             // A non-GUID id gets the same page-not-found result as a missing page, so callers
             // never see a separate invalid-id error.
@@ -74,7 +74,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
     {
         try
         {
-            var json = JObject.FromObject(obj);
+            var json = ReadRequest<JObject>(obj)!;
             var versionId = json.Value<string>("VersionId") ?? "";
             var version = await VersionRow(versionId);
             if (version == null)
@@ -91,7 +91,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
     {
         try
         {
-            var request = JObject.FromObject(obj);
+            var request = ReadRequest<JObject>(obj)!;
             var version = await VersionRow(request.Value<string>("VersionId") ?? "");
             if (version == null)
                 return WebsiteStudioAppErrorCodeExtension.WebsiteStudioApp(ErrorCodes.Get()).OBROVIK_APP_WEBSITE_STUDIO_PAGE_NOT_FOUND.GetAPIResult();
@@ -148,7 +148,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
     {
         try
         {
-            var pageId = JObject.FromObject(obj).Value<string>("PageId") ?? "";
+            var pageId = ReadRequest<JObject>(obj)!.Value<string>("PageId") ?? "";
             var live = (await VersionsOf(pageId)).FirstOrDefault(v => IsTrue(v.GetValueOrDefault("IsLive")));
             // A page with no live version has nothing to fall back to, so this returns
             // page-not-found even if the page exists.
@@ -175,7 +175,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
     {
         try
         {
-            var request = JObject.FromObject(obj);
+            var request = ReadRequest<JObject>(obj)!;
             var page = await PageRow(request.Value<string>("PageId") ?? "");
             if (page == null)
                 return WebsiteStudioAppErrorCodeExtension.WebsiteStudioApp(ErrorCodes.Get()).OBROVIK_APP_WEBSITE_STUDIO_PAGE_NOT_FOUND.GetAPIResult();

@@ -35,7 +35,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
                               new List<DatabaseQuerySearchItem>{ new DatabaseQuerySearchItem{
                                   // Exact match on PageId, so only versions of this one page come
                                   // back.
-                                  Name = "PageId", Value = pageId, Condition = AttributeCondition.equals
+                                  Name = "PageId", Value = pageId, Condition = AttributeCondition.Equal
                               }});
         // Sorts on the string form of PublishedOn with ordinal comparison, which matches time
         // order only if the stored format sorts lexically. A missing PublishedOn becomes "", which

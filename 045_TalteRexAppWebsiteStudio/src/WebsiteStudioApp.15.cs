@@ -21,7 +21,7 @@ namespace TalteRex.App.Website.Studio
         /// Returns the status with the HTML. The status is 200 unless the SEO action fails, which
         /// gives 404 while the page is still rendered, marked noindex.
         /// </summary>
-        private async Task<(int, string)> BuildSitePage(SiteResolution site, string path, JObject query)
+        private async Task<(int, string)> RenderDocument(SiteResolution site, string path, JObject query)
         {
             // Both values are set before any block, chrome or fill step runs, so those steps write
             // into this notes object and this list. The local references read them back at the

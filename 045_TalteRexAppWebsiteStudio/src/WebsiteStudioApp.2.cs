@@ -493,7 +493,7 @@ namespace TalteRex.App.Website.Studio
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
                 }
 
-                if (phase == OBROVIKInstallationPhase.InstallSchema)
+                if (phase == OBROVIKInstallationPhase.Schema)
                 {
                     foreach (var definitionFile in DefinitionFileNames)
                     {
@@ -518,7 +518,7 @@ namespace TalteRex.App.Website.Studio
                     return SuccessCodes.Get().TalteRex().SCHEMA_INSTALLED.GetAPIResult();
                 }
 
-                if (phase == OBROVIKInstallationPhase.InstallData)
+                if (phase == OBROVIKInstallationPhase.Data)
                 {
                     foreach (var definitionFile in DefinitionFileNames)
                     {
@@ -617,12 +617,12 @@ namespace TalteRex.App.Website.Studio
         {
             try
             {
-                if (phase == OBROVIKUnInstallationPhase.PreUnInstall)
+                if (phase == OBROVIKUnInstallationPhase.PreUninstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
                 }
 
-                if (phase == OBROVIKUnInstallationPhase.UnInstallData)
+                if (phase == OBROVIKUnInstallationPhase.Data)
                 {
                     foreach (var collection in WebsiteStudioAppCollections.All)
                     {
@@ -646,7 +646,7 @@ namespace TalteRex.App.Website.Studio
                     return SuccessCodes.Get().TalteRex().DATA_UN_INSTALLED.GetAPIResult();
                 }
 
-                if (phase == OBROVIKUnInstallationPhase.UnInstallSchema)
+                if (phase == OBROVIKUnInstallationPhase.Schema)
                 {
                     foreach (var collection in WebsiteStudioAppCollections.All)
                     {

@@ -1,17 +1,12 @@
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Providers.Ai;
 using TalteRex.Abstractions.Providers.Authorization;
-using TalteRex.Abstractions.Providers.Cfs;
 using System.Linq;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.WebHost;
 using TalteRex.App.Website.Studio.Constants;
 using TalteRex.App.Website.Studio.Extensions;
 using TalteRex.App.Website.Studio.Interfaces;
 using TalteRex.App.Website.Studio.Models;
-using TalteRex.App.Website.Studio.Services;
 using System.Security.Claims;
-using Ai.Types;
 using Microsoft.AspNetCore.Http;
 
 namespace TalteRex.App.Website.Studio
@@ -93,6 +88,10 @@ namespace TalteRex.App.Website.Studio
             return collection.StartsWith("OBROVIK_APP_WEBSITE_STUDIO_", StringComparison.Ordinal)
                 || !collection.StartsWith("OBROVIK_", StringComparison.OrdinalIgnoreCase);
         }
+
+        // A group counts when every action is allowed ("*") or any one of its actions is.
+        private static bool HasAny(string[] actions, bool hasAll, HashSet<string> allowed) =>
+            hasAll || actions.Any(allowed.Contains);
 
         public async Task<Abstractions.Core.APIResult> GetForeignCollections(object obj)
         {
@@ -271,14 +270,14 @@ namespace TalteRex.App.Website.Studio
                             {
                                 Name = nameof(request.Slug),
                                 Value = request.Slug,
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 CaseSensitive = false
                             },
                             new DatabaseQuerySearchItem
                             {
                                 Name = "IsDraft",
                                 Value = false,
-                                Condition = AttributeCondition.EqualTo
+                                Condition = AttributeCondition.Equal
                             }
                         ],
                         SelectSettings = new SelectSettings

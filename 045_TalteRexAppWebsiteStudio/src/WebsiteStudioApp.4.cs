@@ -356,7 +356,7 @@ namespace TalteRex.App.Website.Studio
                 // also share one copy of it.
                 Dictionary<string, string> chromeCopies = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-                foreach (Dictionary<string, object> page in OwnedPages(allPages, sourceCode))
+                foreach (Dictionary<string, object> page in OwnedPages(allPages, sourceCode).ToList())
                 {
                     JObject variables = ParseObject(page.GetValueOrDefault("Variables"));
                     // The copied page is assigned to the new theme's code.

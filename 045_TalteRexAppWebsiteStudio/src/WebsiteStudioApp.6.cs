@@ -413,6 +413,9 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
         // Each field is read as a string, trimmed and passed through SocialValue. A missing field
         // becomes "".
         string Field(string name) => SocialValue(site.Value<string>(name)?.Trim() ?? "");
+        // A placeholder link ("#") is no value; a root-relative path is made absolute on the origin.
+        static string SocialValue(string value) => value == "#" ? "" : value;
+        string Absolutize(string url) => url.StartsWith('/') && !url.StartsWith("//") ? origin + url : url;
         string name = Field("name");
         // Without a name no JSON-LD is produced at all, and the result is an empty string.
         if (name.Length == 0)
@@ -457,7 +460,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
 
         // sameAs is built from the social fields named by SocialBase's keys. Only https values are
         // kept, so http or bare handles are left out.
-        JArray sameAs = new(SocialBase.Keys.Select(Field).Where(u => u.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
+        JArray sameAs = new(SocialBase.Keys.Select(network => Field(network.ToLowerInvariant())).Where(u => u.StartsWith("https://", StringComparison.OrdinalIgnoreCase)));
         if (sameAs.Count > 0)
         {
             ld["sameAs"] = sameAs;

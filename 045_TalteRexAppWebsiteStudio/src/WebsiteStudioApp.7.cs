@@ -60,7 +60,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
                 }
                 // Page variables are filled into the ActionData template first, so the text is
                 // parsed only after substitution.
-                string dataText = FillPageVars(loop.Value<string?>("ActionData") ?? "{}", scope.Vars, values: true)!;
+                string dataText = FillPageVars(loop.Value<string?>("ActionData") ?? "{}", scope.Vars, json: true)!;
                 // Text that cannot be parsed falls back to an empty object, so the action still
                 // runs without data.
                 JToken actionData = ParseToken(dataText) ?? new JObject();

@@ -3,7 +3,7 @@
  * the middleware order, gates the API documentation, maps endpoints and schedules a background
  * bundle sync. ConfigureTalteRexApp lets each distinct component add to the builder.
  * OnTalteRexAppReady prepares the core stores and update scripts before RunComponentsAppReady fires
- * each component's OnAppReady. Components are found by loading their assembly, taking the MainFile
+ * each component's Load and OnAppReady. Components are found by loading their assembly, taking the MainFile
  * type and resolving an instance through the service resolver. The static flag makes OnAppReady
  * run at most once per process, whichever path reaches it.
  */
@@ -239,6 +239,10 @@ public static class ApplicationBuilderExtensions
                 var instance = TalteRex.Core.Internal.ServiceResolverHelper.ResolveComponentService(serviceProvider, component?.Info?.Type ?? "", type);
                 if (instance is ITalteRexComponent module)
                 {
+                    // Load sets the component's status and starts what it keeps running; a
+                    // failure there is logged and does not keep OnAppReady from running.
+                    try { module.Load(); }
+                    catch (Exception ex) { Console.WriteLine($"[Core] Load failed for {component?.Code}: {ex}"); }
                     await module.OnAppReady();
                 }
             }

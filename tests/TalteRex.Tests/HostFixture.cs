@@ -76,7 +76,13 @@ public sealed class HostFixture : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Directory.CreateDirectory(DataRoot);
-        Directory.CreateSymbolicLink(Path.Combine(DataRoot, "components"), Path.Combine(RepositoryRoot, ".data", "components"));
+        // One link a component, so an uninstall removes only its link and an install unpacks here.
+        foreach (string component in Directory.GetDirectories(Path.Combine(RepositoryRoot, ".data", "components")).SelectMany(Directory.GetDirectories))
+        {
+            string link = Path.Combine(DataRoot, "components", Path.GetFileName(Path.GetDirectoryName(component)), Path.GetFileName(component));
+            Directory.CreateDirectory(Path.GetDirectoryName(link));
+            Directory.CreateSymbolicLink(link, component);
+        }
         await RecreateDatabaseAsync();
         await EmptyRedisAsync();
 

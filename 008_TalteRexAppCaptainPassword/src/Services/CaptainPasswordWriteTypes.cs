@@ -6,13 +6,13 @@ namespace TalteRex.App.Captain.Password.Services;
 internal enum CaptainPasswordCasOutcome
 {
     Applied,
-    NoRows,
-    Error
+    StaleRecord,
+    Failed
 }
 
 internal enum CaptainPasswordInsertOutcome
 {
     Inserted,
     Duplicate,
-    Error
+    Failed
 }

@@ -20,6 +20,7 @@ public static class AdsManagerCollections
     /// </summary>
     public const string Projects = "OBROVIK_APP_ADS_MANAGER_PROJECTS";
     public const string ProjectUsers = "OBROVIK_APP_ADS_MANAGER_PROJECT_USERS";
+    public const string Members = ProjectUsers;
     public const string ProjectInvites = "OBROVIK_APP_ADS_MANAGER_PROJECT_INVITES";
     public const string AdAccounts = "OBROVIK_APP_ADS_MANAGER_AD_ACCOUNTS";
     public const string Assets = "OBROVIK_APP_ADS_MANAGER_ASSETS";

@@ -24,6 +24,12 @@ namespace TalteRex.App.AdsManager.Constants;
 /// </summary>
 public static class AdsManagerProjectFields
 {
+    // Columns of the project row.
+    public const string Id = "Id";
+    public const string Name = "Name";
+    public const string Description = "Description";
+    public const string IsActive = "IsActive";
+
     /// <summary>
     /// Each constant's value equals its own name and is the key under which the setting sits in
     /// Project.Fields, so renaming a value leaves data already stored under the old key behind.
@@ -96,6 +102,17 @@ public static class AdsManagerProjectFields
         SystemUserToken,
         AdAccountId,
     };
+}
+
+public static class AdsManagerFields
+{
+    public const string Organization = "Organization";
+}
+
+public static class AdsManagerMemberFields
+{
+    public const string Project = "Project";
+    public const string User = "User";
 }
 
 public static class AdsManagerInvites

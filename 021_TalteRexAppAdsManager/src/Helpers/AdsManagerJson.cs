@@ -335,6 +335,9 @@ public static class AdsManagerJson
             : null;
     }
 
+    /// <summary>True when the id is missing or the empty Guid, as a request to create.</summary>
+    public static bool IsZeroGuid(Guid? value) => ToGuid(value) is null;
+
     /// <summary>
     /// Trimmed string, or null when empty. JSON ids and check values are
     /// normalised through this so a stray space never decides which id wins.
@@ -380,7 +383,7 @@ public static class AdsManagerJson
     /// Text goes through ToText first, so a JSON string element "15" is unquoted and gives 15.
     /// Fractions are truncated toward zero, as in ToInt.
     /// </summary>
-    public static long ToLong(object? value, long fallback = 0)
+    public static long ToLong(this object? value, long fallback = 0)
     {
         return value switch
         {
@@ -398,7 +401,7 @@ public static class AdsManagerJson
     /// Parses through ToText with the invariant culture, so "1,250.50" reads as 1250.50, and blank
     /// text or null gives fallback.
     /// </summary>
-    public static decimal ToDecimal(object? value, decimal fallback = 0)
+    public static decimal ToDecimal(this object? value, decimal fallback = 0)
     {
         return value switch
         {
@@ -426,7 +429,7 @@ public static class AdsManagerJson
         };
     }
 
-    public static DateTime? ToDate(object? value)
+    public static DateTime? ToDate(this object? value)
     {
         switch (value)
         {
@@ -475,14 +478,14 @@ public static class AdsManagerJson
         switch (type)
         {
             // TinyString is clipped to 256 characters.
-            case TalteRex.Abstractions.Providers.Database.AttributeDataType.String:
-            case TalteRex.Abstractions.Providers.Database.AttributeDataType.TinyString:
+            case TalteRex.Abstractions.Providers.Database.AttributeDataType.LongText:
+            case TalteRex.Abstractions.Providers.Database.AttributeDataType.ShortText:
                 // Serialise non-string scalars (DB version numbers etc.) rather
                 // than calling GetString() on a number kind, which CoreCLR does
                 // NOT convert — it throws InvalidOperationException.
                 result = value.ValueKind == JsonValueKind.String ? text : value.GetRawText();
                 // The clip counts UTF-16 code units, so a 300-character value keeps its first 256.
-                if (type == TalteRex.Abstractions.Providers.Database.AttributeDataType.TinyString &&
+                if (type == TalteRex.Abstractions.Providers.Database.AttributeDataType.ShortText &&
                     result is string clipped && clipped.Length > 256)
                 {
                     result = clipped[..256];
@@ -541,7 +544,7 @@ public static class AdsManagerJson
                 }
                 return false;
 
-            case TalteRex.Abstractions.Providers.Database.AttributeDataType.Bool:
+            case TalteRex.Abstractions.Providers.Database.AttributeDataType.Boolean:
                 if (value.ValueKind == JsonValueKind.True || value.ValueKind == JsonValueKind.False)
                 {
                     result = value.GetBoolean();
@@ -557,7 +560,7 @@ public static class AdsManagerJson
                 // Only a blank string passes, as null; a number, object or array returns false.
                 return string.IsNullOrWhiteSpace(text) && value.ValueKind == JsonValueKind.String;
 
-            case TalteRex.Abstractions.Providers.Database.AttributeDataType.Date:
+            case TalteRex.Abstractions.Providers.Database.AttributeDataType.DateTime:
                 // A value that is not a string, such as a number, has no text and is rejected
                 // here.
                 if (string.IsNullOrWhiteSpace(text))
@@ -573,7 +576,7 @@ public static class AdsManagerJson
                 }
                 return false;
 
-            case TalteRex.Abstractions.Providers.Database.AttributeDataType.Guid:
+            case TalteRex.Abstractions.Providers.Database.AttributeDataType.UniqueIdentifier:
                 if (string.IsNullOrWhiteSpace(text))
                 {
                     return value.ValueKind == JsonValueKind.String;
@@ -638,7 +641,7 @@ public static class AdsManagerJson
     /// Reads one top-level string property, ignoring case. Any other shape —
     /// null, a number, an array — is treated as absent rather than thrown on.
     /// </summary>
-    public static string? Prop(JsonElement element, string name)
+    public static string? Prop(this JsonElement element, string name)
     {
         // element must be an object, since EnumerateObject throws for any other kind. The first
         // property whose name matches decides the result, even when it is not a string, so a later

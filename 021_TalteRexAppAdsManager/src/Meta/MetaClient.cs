@@ -141,14 +141,14 @@ namespace TalteRex.App.AdsManager.Meta
             }, _logger);
         }
 
-        public Task<JsonElement> Get(string path, IDictionary<string, string>? query = null, CancellationToken cancellationToken = default)
+        public Task<JsonElement> Get(string path, Dictionary<string, string>? query = null, CancellationToken cancellationToken = default)
             => Send(HttpMethod.Get, BuildUrl(path, query), null, cancellationToken);
 
         /// <summary>
         /// The form is handed to Send as given, and since the query is null, only the proof is
         /// added to the URL.
         /// </summary>
-        public Task<JsonElement> Post(string path, IDictionary<string, string>? form, CancellationToken cancellationToken = default)
+        public Task<JsonElement> Post(string path, Dictionary<string, string>? form, CancellationToken cancellationToken = default)
             => Send(HttpMethod.Post, BuildUrl(path, null), form, cancellationToken);
 
         /// <summary>
@@ -221,7 +221,7 @@ namespace TalteRex.App.AdsManager.Meta
         {
             // Every path is prefixed with the Graph base address and the credentials' version. A
             // leading slash is stripped, so "/me" and "me" give the same URL.
-            var builder = new System.Text.StringBuilder($"{"https://graph.facebook.com"}/{_credentials.Version}/{path.TrimStart('/')}");
+            var builder = new System.Text.StringBuilder($"{GraphUrl.TrimEnd('/')}/{_credentials.Version}/{path.TrimStart('/')}");
             var pairs = new List<string>();
             foreach (var pair in query ?? new Dictionary<string, string>())
             {

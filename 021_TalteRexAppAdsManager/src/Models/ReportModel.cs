@@ -11,7 +11,9 @@ namespace TalteRex.App.AdsManager.Models
 
     public class SaveProjectModel
     {
-        public string? Id { get; set; }
+        public Guid? Id { get; set; }
+        /// <summary>The Meta Ads app names the project to update here.</summary>
+        public string? ProjectId { get; set; }
         public string? Name { get; set; }
         public string? Description { get; set; }
         /// <summary>

@@ -116,6 +116,10 @@ public static class GameStudioDefaults
 	/// </summary>
 	public const int RequestsPerMinutePerAddress = 120;
 	public const int RequestsPerMinutePerDevice	 = 60;
+	/// <summary>
+	/// One game client key serves every device of the game: 100 devices at their full rate.
+	/// </summary>
+	public const int DefaultRequestsPerMinutePerGame = 6000;
 	public const int RegistrationsPerHourPerAddress	= 20;
 	public const int SubmissionsPerHourPerPlayer	= 240;
 	public const int RenamesPerDay					= 5;

@@ -381,3 +381,9 @@ public static class GsJson
 	/// </summary>
 	public static string ScoreText(decimal score) => decimal.Truncate(score).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
 }
+
+/// <summary>The row reader in the form row.Get(key).</summary>
+public static class GsJsonExtensions
+{
+	public static object Get(this IDictionary<string, object> row, string key) => GsJson.Get(row, key);
+}

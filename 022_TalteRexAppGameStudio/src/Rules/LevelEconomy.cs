@@ -5,6 +5,7 @@
  * GiftsJustified then walks those runs in cycle-sized steps.
  */
 using System.Globalization;
+using TalteRex.App.GameStudio.Helpers;
 
 namespace TalteRex.App.GameStudio.Rules;
 
@@ -22,6 +23,11 @@ public static class LevelEconomy
             DateTimeStyles.None, out var day)
             ? DateTime.SpecifyKind(day.Date, DateTimeKind.Utc)
             : null;
+
+    /// <summary>Adds one reported level block to the evidence: its Id is a level the account
+    /// reached, so the furthest one stands as MaxLevel.</summary>
+    internal static void Observe(Dictionary<string, object?> level, GameStudioApp.LevelEvidence evidence) =>
+        evidence.MaxLevel = Math.Max(evidence.MaxLevel, GsJson.ToLong(GsJson.Get(level, "Id"), 0));
 
     /// <summary>The day as the game stores it.</summary>
     public static string DayText(DateTime day) => day.ToString(DayFormat, CultureInfo.InvariantCulture);

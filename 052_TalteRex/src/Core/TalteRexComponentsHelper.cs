@@ -79,6 +79,7 @@ public class TalteRexComponentsHelper
 
             // Swaps must be applied before any manifest or assembly is read, or stale folders
             // would be loaded and locked.
+            if (StandaloneMode.IsActive) Internal.ManageWorkspace.UnpackQueuedPackages();
             ComponentFolderHelper.ApplyPendingSwaps();
             // Errors are cleared only when a new collection is built, so they always describe the
             // latest load.

@@ -225,6 +225,7 @@ public class CommerceTests(HostFixture host)
         Assert.Equal("$ 30.00", card.GetProperty("PriceText").GetString());
         Assert.Equal(25, card.GetProperty("DiscountPercent").GetInt32());
         Assert.Contains(Ok(await Visitor("GET_STOREFRONT")).GetProperty("FeaturedProducts").EnumerateArray(), p => Id(p) == Id(lantern));
+        Assert.Equal("Test Shop", Ok(await host.RunAsRoot("OBROVIK_APP_WEBSITE_STUDIO_GET_BRANDING", new { })).GetProperty("Name").GetString());
 
         var page = Ok(await Visitor("GET_STOREFRONT_PRODUCT", new { Slug = lantern.GetProperty("Slug").GetString() }));
         Assert.Equal(word, page.GetProperty("Name").GetString());

@@ -19,6 +19,9 @@ internal sealed class ComponentStorageContext(
     private readonly TalteRexComponentPermissions _permissions = permissions;
     private readonly IHWSEntitlements _obrovikEntitlements = obrovikEntitlements;
     private readonly Action _verifyContext = verifyContext;
+    // Each stream appends at the end it found on opening, so two appends at once would write over
+    // each other; they take turns.
+    private static readonly SemaphoreSlim _appendLock = new(1, 1);
 
     public async Task<bool> ExtractZipInStorgae(string subfolder, byte[] bytes, FileWriteMode fileWriteMode = FileWriteMode.Overwrite)
     {
@@ -81,8 +84,16 @@ internal sealed class ComponentStorageContext(
 
         if (fileWriteMode == FileWriteMode.Append)
         {
-            await using FileStream stream = new(filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-            await stream.WriteAsync(bytes, 0, bytes.Length);
+            await _appendLock.WaitAsync();
+            try
+            {
+                await using FileStream stream = new(filePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                await stream.WriteAsync(bytes, 0, bytes.Length);
+            }
+            finally
+            {
+                _appendLock.Release();
+            }
         }
         else
         {

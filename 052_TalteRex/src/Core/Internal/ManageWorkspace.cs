@@ -2361,6 +2361,24 @@ internal sealed class ManageWorkspace : IManageWorkspace
         return Task.FromResult(new APIResult { Success = true, Message = "Restarting to install the queued packages." });
     }
 
+    /// Stage each queued zip under its component folder at boot, before the components are read, so
+    /// the pending swap commits it and the boot reconcile installs it. The zip leaves the queue.
+    internal static void UnpackQueuedPackages()
+    {
+        if (!Directory.Exists(StandaloneMode.InstallDirectory)) return;
+        foreach (var path in Directory.EnumerateFiles(StandaloneMode.InstallDirectory, "*.zip"))
+        {
+            var (package, _) = ReadZipPackage(path);
+            var baseDir = ResolveBaseDirectory(package?.Info?.Type);
+            if (package is not null && baseDir is not null)
+            {
+                ComponentFolderHelper.ExtractZipToStaging(path, Path.Combine(baseDir, package.Code));
+                Console.WriteLine($"[Standalone] Unpacked queued {package.Code}@{package.Version}");
+            }
+            File.Delete(path);
+        }
+    }
+
     /// Check every queued package's dependencies against what is queued plus what the workspace
     /// already has. Queue order does not matter. If anything is missing, every queued zip is
     /// deleted and the problems are returned.
