@@ -545,6 +545,8 @@ namespace TalteRex.Provider.Database
                     return await plugin.DatabaseStatements.InsertSingleRecord(targetSchema, "OBROVIK_PROVIDER_DATABASE_BINDINGS", row);
                 });
             }
+            // The seeds go straight to the plugin, so a list read cached before them is dropped.
+            await InvalidateCollectionRecordsAsync("OBROVIK_PROVIDER_DATABASE_BINDINGS");
         }
     }
 }

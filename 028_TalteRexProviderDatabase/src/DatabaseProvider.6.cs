@@ -31,7 +31,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             var result = data.Result;
             var selectSettings = data.SelectSettings;
             // The result is returned untouched only when page size, page and both sort keys are
-            // all absent; any one of them being set leads to sorting and paging.
+            // all absent; any one of them being set leads to sorting, and a page size to paging.
             if (selectSettings == null || (selectSettings.PageSize < 1 && selectSettings.Page < 1 && string.IsNullOrWhiteSpace(selectSettings.OrderBy) && string.IsNullOrWhiteSpace(selectSettings.OrderDescendingBy)))
             {
                 return result;
@@ -71,6 +71,11 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                 {
                     return (DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).ATTRIBUTE_NOT_FOUND).GetAPIResult(selectSettings.OrderDescendingBy);
                 }
+            }
+            // Without a page size the sorted records come back whole.
+            if (selectSettings.PageSize < 1)
+            {
+                return (DatabaseSuccessCodeExtension.Database(SuccessCodes.Get()).RECORDS_FETCHED).GetAPIResult(records, meta);
             }
             int pageSize = selectSettings.PageSize;
             int page = selectSettings.Page;

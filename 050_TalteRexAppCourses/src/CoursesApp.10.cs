@@ -260,7 +260,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("");
                 }
             }
-            if (!string.IsNullOrWhiteSpace(payload.ContentUrl)) data["ContentUrl"] = payload.ContentUrl;
+            if (!string.IsNullOrWhiteSpace(payload.ContentUrl)) data["ContentURL"] = payload.ContentUrl;
             if (!string.IsNullOrWhiteSpace(payload.ContentText)) data["ContentText"] = payload.ContentText;
             // Nullable numbers are written whenever present, so 0 is stored rather than skipped.
             if (payload.DurationMinutes != null) data["DurationMinutes"] = payload.DurationMinutes;

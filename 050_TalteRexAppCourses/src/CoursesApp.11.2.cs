@@ -30,7 +30,7 @@ namespace TalteRex.App.Courses
                     parameters.Add(new DatabaseQuerySearchItem
                     {
                         Name = "Course",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = request.Course
                     });
                 }
@@ -40,7 +40,7 @@ namespace TalteRex.App.Courses
                     parameters.Add(new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = request.User
                     });
                 }
@@ -115,7 +115,7 @@ namespace TalteRex.App.Courses
                     parameters.Add(new DatabaseQuerySearchItem
                     {
                         Name = "CourseType",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = requestData.CourseType
                     });
                 }
@@ -229,10 +229,9 @@ namespace TalteRex.App.Courses
         /// Runs a records query and attaches paging metadata whose total comes from a separate
         /// count query.
         /// </summary>
-        private async Task<APIResult> GetFilteredRecords(
+        private async Task<APIResult> GetPagedRecords(
             string? collection,
             SelectSettings selectSettings,
-            string filterText,
             List<DatabaseQuerySearchItem>? parameters)
         {
             TalteRexComponentActionRequest getRecordsParameters = new TalteRexComponentActionRequest

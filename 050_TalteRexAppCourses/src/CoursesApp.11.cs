@@ -4,13 +4,11 @@ using System.Linq;
 using System.Security.Claims;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Payments;
 using TalteRex.Abstractions.Providers.Database;
 using Microsoft.Extensions.Logging;
 using QRCoder;
 using System.Text.Json;
 using TalteRex.App.Courses.Interfaces;
-using TalteRex.App.Courses.Handlers;
 using TalteRex.App.Courses.Models;
 using Microsoft.AspNetCore.Http;
 
@@ -26,7 +24,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
     /// </summary>
     /// <param name="obj">A single UpdateUserEnrollmentModel object containing the fields to update.</param>
     /// <returns>APIResult indicating success or failure with updated enrollment data.</returns>
-    public async Task<APIResult> UpdateEnrollment(object? obj)
+    public async Task<APIResult> UpdateUserEnrollment(object? obj)
     {
         try
         {
@@ -84,13 +82,13 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                             {
                                 Name = "User",
                                 Value = requestData.User ?? Guid.Empty,
-                                Condition = AttributeCondition.Equals
+                                Condition = AttributeCondition.Equal
                             },
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Course",
                                 Value = requestData.Course ?? Guid.Empty,
-                                Condition = AttributeCondition.Equals
+                                Condition = AttributeCondition.Equal
                             }
                         }
                     }

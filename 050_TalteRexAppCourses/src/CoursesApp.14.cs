@@ -180,6 +180,7 @@ namespace TalteRex.App.Courses
             }
         }
 
+#if false // repeat: CoursesApp.InstructorAndCourse.cs builds it (it reads the user through the authentication provider)
         public async Task<APIResult> GetInstructorById(object obj)
         {
             try
@@ -242,7 +243,7 @@ namespace TalteRex.App.Courses
                         Collection = "OBROVIK_APP_COURSES_INSTRUCTORS",
                         Parameters = new List<DatabaseQuerySearchItem>
                         {
-                            new DatabaseQuerySearchItem { Name = "UserId", Condition = AttributeCondition.EQUAL_TO, Value = requestData.UserId }
+                            new DatabaseQuerySearchItem { Name = "UserId", Condition = AttributeCondition.Equal, Value = requestData.UserId }
                         }
                     }
                 };
@@ -399,9 +400,9 @@ namespace TalteRex.App.Courses
 
                 List<DatabaseQuerySearchItem> parameters = new List<DatabaseQuerySearchItem>();
                 if (requestData.Course.HasValue && requestData.Course != Guid.Empty)
-                    parameters.Add(new DatabaseQuerySearchItem { Name = "Course", Condition = AttributeCondition.EQUAL_TO, Value = requestData.Course });
+                    parameters.Add(new DatabaseQuerySearchItem { Name = "Course", Condition = AttributeCondition.Equal, Value = requestData.Course });
                 if (requestData.Instructor.HasValue && requestData.Instructor != Guid.Empty)
-                    parameters.Add(new DatabaseQuerySearchItem { Name = "Instructor", Condition = AttributeCondition.EQUAL_TO, Value = requestData.Instructor });
+                    parameters.Add(new DatabaseQuerySearchItem { Name = "Instructor", Condition = AttributeCondition.Equal, Value = requestData.Instructor });
 
                 TalteRexComponentActionRequest request = new TalteRexComponentActionRequest
                 {
@@ -419,5 +420,6 @@ namespace TalteRex.App.Courses
                 return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to fetch course instructors: " + ex.Message);
             }
         }
+#endif
     }
 }

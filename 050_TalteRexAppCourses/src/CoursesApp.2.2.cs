@@ -107,7 +107,7 @@ namespace TalteRex.App.Courses
                                 // This field name must match the "Lesson" key that
                                 // CreateLessonQuiz and UpdateLessonQuiz write.
                                 Name = "Lesson",
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.LessonId
                             }
                         }

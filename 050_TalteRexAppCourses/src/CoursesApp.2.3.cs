@@ -63,7 +63,7 @@ namespace TalteRex.App.Courses
                     new DatabaseQuerySearchItem
                     {
                         Name = "Lesson",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = model.Lesson
                     }
                 ];
@@ -86,6 +86,7 @@ namespace TalteRex.App.Courses
             }
         }
 
+#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.8.cs, CoursesApp.11.cs, CoursesApp.CourseCertificate.cs)
         public async Task<APIResult> UpdateLessonResource(object obj)
         {
             try
@@ -187,11 +188,13 @@ namespace TalteRex.App.Courses
                 return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to delete lesson resources: " + ex.Message);
             }
         }
+#endif
 
         #endregion Lesson Resources
 
         #region User Enrollments
 
+#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.8.cs, CoursesApp.11.cs, CoursesApp.CourseCertificate.cs)
         public async Task<APIResult> GetUserEnrollments(object obj)
         {
             try
@@ -257,7 +260,7 @@ namespace TalteRex.App.Courses
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = model.User
                     }
                 ];
@@ -411,11 +414,13 @@ namespace TalteRex.App.Courses
                 return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to delete enrollments: " + ex.Message);
             }
         }
+#endif
 
         #endregion User Enrollments
 
         #region User Lesson Progress
 
+#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.8.cs, CoursesApp.11.cs, CoursesApp.CourseCertificate.cs)
         /// <summary>
         /// Paged or filtered listing of progress records, using the same defaults as the resource
         /// listing above.
@@ -485,7 +490,7 @@ namespace TalteRex.App.Courses
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = model.User
                     }
                 ];
@@ -497,7 +502,7 @@ namespace TalteRex.App.Courses
                         new DatabaseQuerySearchItem
                         {
                             Name = "Lesson",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = model.Lesson.Value
                         }
                     );
@@ -623,6 +628,7 @@ namespace TalteRex.App.Courses
                 return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to update lesson progress: " + ex.Message);
             }
         }
+#endif
 
         #endregion User Lesson Progress
     }

@@ -56,13 +56,13 @@ namespace TalteRex.App.Courses
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = userId
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name = "Course",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = requestData.Course
                     }
                 ]);
@@ -110,7 +110,7 @@ namespace TalteRex.App.Courses
                     new DatabaseQuerySearchItem
                     {
                         Name = "User",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = userId
                     }
                 ]);

@@ -74,7 +74,7 @@ namespace TalteRex.App.Courses
                                 // "Lesson" must match the field name the slide records are stored
                                 // under, which is the same key UpdateLessonSlide writes.
                                 Name = "Lesson",
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.LessonId
                             }
                         }
@@ -119,7 +119,7 @@ namespace TalteRex.App.Courses
                                 // Every slide whose Lesson equals this id is deleted in one
                                 // provider call; the lesson record itself is not touched.
                                 Name = "Lesson",
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.LessonId
                             }
                         }

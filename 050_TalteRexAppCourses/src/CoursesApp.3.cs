@@ -9,10 +9,7 @@
  * either delegates to paged queries or filters the whole collection in memory before handing
  * paging to the provider.
  */
-using TalteRex.Abstractions.AI;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Media;
-using TalteRex.Abstractions.Payments;
 using TalteRex.Abstractions.Providers.Database;
 using System.Globalization;
 using System.Net.Http;
@@ -42,7 +39,7 @@ namespace TalteRex.App.Courses
                         new DatabaseQuerySearchItem
                         {
                             Name = "Course",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = courseId
                         }
                     }
@@ -76,7 +73,7 @@ namespace TalteRex.App.Courses
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Section",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = sectionId
                             }
                         }
@@ -114,7 +111,7 @@ namespace TalteRex.App.Courses
                         new DatabaseQuerySearchItem
                         {
                             Name = "Course",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = courseId
                         }
                     }
@@ -361,7 +358,7 @@ namespace TalteRex.App.Courses
                         new DatabaseQuerySearchItem
                         {
                             Name = "User",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = userId
                         }
                     }
@@ -380,7 +377,7 @@ namespace TalteRex.App.Courses
         {
             var certificates = await GetCertificateRecords(new List<DatabaseQuerySearchItem>
             {
-                new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.EqualTo, Value = userId }
+                new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.Equal, Value = userId }
             });
 
             var revoked = new HashSet<Guid>();

@@ -15,10 +15,7 @@ using static TalteRex.Abstractions.Core.ErrorCodes;
 using static TalteRex.Abstractions.Core.GenericErrorCodes;
 using static TalteRex.Abstractions.Core.ProviderActions;
 using static TalteRex.Abstractions.Core.SuccessCodes;
-using static TalteRex.Abstractions.Providers.Database.ConditionOperators;
 using static TalteRex.Abstractions.Providers.Database.DatabaseProviderActions;
-using static TalteRex.App.Courses.CoursesAppErrorCode;
-using static TalteRex.App.Courses.CoursesAppSuccessCode;
 
 public partial class CoursesApp : TalteRexAppBase, ICoursesApp
 {
@@ -39,12 +36,12 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             // with nothing to match.
             if (!idsToDelete.Any())
             {
-                return CoursesAppErrorCode.CoursesApp().DATA_NOT_VALID.GetAPIResult("Ids");
+                return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Ids");
             }
 
             APIResult deleteResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
             {
-                Action = Provider().Database().DeleteRecordsByIds,
+                Action = Actions.Get().Provider().Database().DeleteRecordsByIds,
                 Data = new DeleteRecordsByIdsModel
                 {
                     Collection = "OBROVIK_APP_COURSES_LESSON_QUIZZES",
@@ -54,13 +51,13 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
 
             // The provider's message is carried into the failure result; on success only the
             // quiz-deleted code is returned, not the provider data.
-            return deleteResult.Success ? CoursesAppSuccessCode.CoursesApp().LESSON_QUIZ_DELETED.GetAPIResult() : CoursesAppErrorCode.CoursesApp().LESSON_QUIZ_DELETION_FAILED.GetAPIResult(deleteResult.Message);
+            return deleteResult.Success ? SuccessCodes.Get().CoursesApp().LESSON_QUIZ_DELETED.GetAPIResult() : ErrorCodes.Get().CoursesApp().LESSON_QUIZ_DELETION_FAILED.GetAPIResult(deleteResult.Message);
         }
         catch (Exception ex)
         {
             // Any exception, including one from deserialization, becomes a generic error carrying
             // the exception message.
-            return Generic().GENERIC.GetAPIResult("Failed to delete quiz: " + ex.Message);
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to delete quiz: " + ex.Message);
         }
     }
 
@@ -78,14 +75,14 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             // delete-by-condition call.
             if (model == null || model.LessonId == Guid.Empty)
             {
-                return CoursesAppErrorCode.CoursesApp().DATA_NOT_VALID.GetAPIResult("LessonId");
+                return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("LessonId");
             }
 
             // The provider result is returned as it is, so success and failure codes here come
             // from the database action, not from this app.
             return await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
             {
-                Action = Provider().Database().DeleteRecordsByConditions,
+                Action = Actions.Get().Provider().Database().DeleteRecordsByConditions,
                 Data = new DeleteRecordsByConditionsModel
                 {
                     Collection = "OBROVIK_APP_COURSES_LESSON_QUIZZES",
@@ -96,7 +93,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                             // Every quiz whose Lesson equals the id is removed, so one call can
                             // delete more than one record.
                             Name = "Lesson",
-                            Condition = ConditionOperators.Equals,
+                            Condition = AttributeCondition.Equal,
                             Value = model.LessonId
                         }
                     }
@@ -105,7 +102,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
         }
         catch (Exception ex)
         {
-            return Generic().GENERIC.GetAPIResult("Failed to delete quiz: " + ex.Message);
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to delete quiz: " + ex.Message);
         }
     }
 
@@ -120,13 +117,13 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             // LessonId.
             if (model == null || model.LessonId == Guid.Empty)
             {
-                return CoursesAppErrorCode.CoursesApp().DATA_NOT_VALID.GetAPIResult("LessonId");
+                return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("LessonId");
             }
 
             // Create a database request to get all quizzes for this lesson
             var getRequest = new TalteRexComponentActionRequest
             {
-                Action = Provider().Database().GetRecords,
+                Action = Actions.Get().Provider().Database().GetRecords,
                 Data = new GetRecordsModel
                 {
                     Collection = "OBROVIK_APP_COURSES_LESSON_QUIZZES",
@@ -135,7 +132,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Lesson",
-                                Condition = ConditionOperators.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = model.LessonId
                             }
                         }
@@ -171,11 +168,11 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                 return copy;
             }).ToList();
 
-            return CoursesAppSuccessCode.CoursesApp().LESSONS_QUESTIONS_LOADED.GetAPIResult(result);
+            return SuccessCodes.Get().CoursesApp().LESSONS_QUESTIONS_LOADED.GetAPIResult(result);
         }
         catch (Exception ex)
         {
-            return Generic().GENERIC.GetAPIResult("Failed to fetch quiz: " + ex.Message);
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to fetch quiz: " + ex.Message);
         }
     }
 }

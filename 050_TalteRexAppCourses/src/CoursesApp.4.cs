@@ -55,7 +55,7 @@ namespace TalteRex.App.Courses
                                     // The same status filter is repeated in all three handlers, so
                                     // changing the status value means changing each query.
                                     Name = "CourseStatus",
-                                    Condition = AttributeCondition.Equals,
+                                    Condition = AttributeCondition.Equal,
                                     Value = "published"
                                 }
                             }
@@ -110,14 +110,14 @@ namespace TalteRex.App.Courses
                 var requestData = ActionHelper.DeserializeSingleValue<GetCourseByIdModel>(obj);
                 // Course is checked for null before .Value is read, so a missing id yields
                 // DATA_NOT_VALID naming "Id" instead of an exception.
-                if (requestData?.Course == null)
+                if (requestData == null || requestData.Id == Guid.Empty)
                 {
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Id");
                 }
 
                 var result = await GetOrCacheCoursesListAsync(
                     new CoursesAppActions().GetPublishedCourseById,
-                    requestData.Course.Value,
+                    requestData.Id,
                     async () =>
                     {
                         // Unlike the slug handler, this does not check the action's Success flag.
@@ -134,13 +134,13 @@ namespace TalteRex.App.Courses
                                     new DatabaseQuerySearchItem
                                     {
                                         Name = "Id",
-                                        Condition = AttributeCondition.Equals,
-                                        Value = requestData.Course.Value
+                                        Condition = AttributeCondition.Equal,
+                                        Value = requestData.Id
                                     },
                                     new DatabaseQuerySearchItem
                                     {
                                         Name = "CourseStatus",
-                                        Condition = AttributeCondition.Equals,
+                                        Condition = AttributeCondition.Equal,
                                         Value = "published"
                                     }
                                 }
@@ -158,7 +158,7 @@ namespace TalteRex.App.Courses
                         // processed course is mapped, and it is mapped to the detailed shape.
                         var processedCourses = await ProcessCourses(courseRecord, addLessons: true, addRating: true, addReviews: true);
                         var processedCourse = processedCourses.FirstOrDefault();
-                        var course = await MapToDetailedCourse(processedCourse);
+                        var course = (await MapToPublishedCourses(new List<Dictionary<string, object?>> { processedCourse! }, "complete")).FirstOrDefault();
                         return new CachedCoursesListResult
                         {
                             Records = course,
@@ -211,13 +211,13 @@ namespace TalteRex.App.Courses
                                     new DatabaseQuerySearchItem
                                     {
                                         Name = "Slug",
-                                        Condition = AttributeCondition.Equals,
+                                        Condition = AttributeCondition.Equal,
                                         Value = normalizedSlug
                                     },
                                     new DatabaseQuerySearchItem
                                     {
                                         Name = "CourseStatus",
-                                        Condition = AttributeCondition.Equals,
+                                        Condition = AttributeCondition.Equal,
                                         Value = "published"
                                     }
                                 }
@@ -248,7 +248,7 @@ namespace TalteRex.App.Courses
                         // This uses the list mapper in "complete" mode rather than the detailed
                         // mapper the id handler uses. The first mapped item becomes the single
                         // record, and Meta is left unset.
-                        var mappedCourses = await MapToPublishedCourses(processedCourses, mode: "complete");
+                        var mappedCourses = await MapToPublishedCourses(processedCourses, "complete");
                         return new CachedCoursesListResult
                         {
                             Records = mappedCourses.FirstOrDefault()
@@ -272,7 +272,7 @@ namespace TalteRex.App.Courses
         /// Builds a map from course id text to average rating and review count, counting approved
         /// reviews only. It reads the whole reviews collection with no query filter.
         /// </summary>
-        private async Task<Dictionary<string, (double Rating, int Count)>> GetCourseRatings()
+        private async Task<Dictionary<string, (double Average, int Total)>> GetCourseRatings()
         {
             var actions = _componentContext.Actions;
             var data = await actions.RunAction(new TalteRexComponentActionRequest

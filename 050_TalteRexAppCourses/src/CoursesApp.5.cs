@@ -7,16 +7,12 @@
  * only published ones and returns a lesson total through an out parameter. The output has one
  * entry per input record, in input order.
  */
-using TalteRex.App.Courses.AppActions;
 using TalteRex.App.Courses.Helpers;
 using TalteRex.App.Courses.Interfaces;
 using TalteRex.App.Courses.Models;
-using TalteRex.Abstractions.AI;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Media;
-using TalteRex.Abstractions.Providers.Payments;
-using TalteRex.Abstractions.Workspace;
 
 namespace TalteRex.App.Courses;
 
@@ -26,7 +22,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
     // COURSES
     // ================================================================
 
-    private async Task<List<object>> MapToPublishedCourses(List<Dictionary<string, object?>> courses, string responseType, bool includeCurriculum = true)
+    private async Task<List<object>> MapToPublishedCourses(List<Dictionary<string, object?>> courses, string responseType = "", bool includeCurriculum = true)
     {
         // Holds one anonymous object per input record, in input order. An empty courses list
         // yields an empty result, though the ratings lookup still runs.
@@ -87,7 +83,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             // Users are looked up from each instructor's UserId, so instructors must be loaded
             // before this call. An instructor without a UserId contributes a null to the id
             // sequence.
-            users = await GetUsersByIdList(instructors.Select(i => i.GetValueOrDefault("UserId")?.ToString()));
+            users = await ExtractFilteredUsers(instructors.Select(i => i.GetValueOrDefault("UserId")?.ToString()));
             courseInstructors = courseInstructorResult.Data as List<Dictionary<string, object?>> ?? new();
             // Like the users list, this map is built once for all instructors and shared by every
             // course's BuildInstructors call.

@@ -17,9 +17,7 @@ using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.App.Courses.Interfaces;
 using TalteRex.App.Courses.Models;
 using TalteRex.App.Courses.Enums;
-using TalteRex.App.Courses.Errors;
 using TalteRex.App.Courses.Helpers;
-using TalteRex.App.Courses.Success;
 
 namespace TalteRex.App.Courses
 {
@@ -263,7 +261,7 @@ namespace TalteRex.App.Courses
         }
 
         // Category Management Methods
-        public async Task<APIResult> CreateCategory(object obj)
+        public async Task<APIResult> CreateCourseCategory(object obj)
         {
             try
             {

@@ -14,25 +14,20 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.AI;
-using TalteRex.Abstractions.Providers.AI.Enums;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using QuestPDF.Drawing;
 using TalteRex.App.Courses.Interfaces;
 using TalteRex.App.Courses.Models;
 using TalteRex.App.Courses.Enums;
-using TalteRex.Abstractions.Providers.Caching;
 using TalteRex.Abstractions.Providers.Media;
-using TalteRex.Abstractions.Providers.Payments;
-using CoreMediaGetRecordByIdModel = TalteRex.Abstractions.Core.Providers.Media.GetRecordByIdModel;
 
 namespace TalteRex.App.Courses
 {
-    public partial class CoursesApp(ITalteRexComponentContext componentContext) : TalteRexAppBase(componentContext), ICoursesApp
+    public partial class CoursesApp : TalteRexAppBase, ICoursesApp
     {
 
         #region Lesson Ordering & Details
@@ -42,14 +37,14 @@ namespace TalteRex.App.Courses
         /// stops at the first failure, so later checks, and the insert, never run after an earlier
         /// rejection.
         /// </summary>
-        public async Task<APIResult> CreateLesson(TalteRexComponentActionRequest request, APIResult? _ = null)
+        public async Task<APIResult> CreateLesson(object obj)
         {
             try
             {
 
                 // A missing body or an empty Section id is rejected before any database call, and
                 // the error names the "Section" field.
-                CreateLessonModel? createModel = ActionHelper.DeserializeSingleValue<CreateLessonModel>(request.Data);
+                CreateLessonModel? createModel = ActionHelper.DeserializeSingleValue<CreateLessonModel>(obj);
                 if (createModel == null || createModel.Section == Guid.Empty)
                 {
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Section");
@@ -198,11 +193,11 @@ namespace TalteRex.App.Courses
         /// Needs an existing lesson and the current user. Any lesson resource it is given is
         /// checked for existence before it is linked to the slide.
         /// </summary>
-        public async Task<APIResult> CreateLessonSlide(TalteRexComponentActionRequest request, APIResult? _ = null)
+        public async Task<APIResult> CreateLessonSlide(object obj)
         {
             try
             {
-                CreateLessonSlideModel? createModel = ActionHelper.DeserializeSingleValue<CreateLessonSlideModel>(request.Data);
+                CreateLessonSlideModel? createModel = ActionHelper.DeserializeSingleValue<CreateLessonSlideModel>(obj);
 
                 if (createModel == null || createModel.Lesson == Guid.Empty)
                 {
@@ -292,6 +287,7 @@ namespace TalteRex.App.Courses
         #endregion
 
 
+#if false // repeat: CoursesApp.8.cs builds CreateUserEnrollment
         public Task<APIResult> CreateUserEnrollment(TalteRexComponentActionRequest request, APIResult? _ = null)
         {
             CreateUserEnrollmentModel? createModel = ActionHelper.DeserializeSingleValue<CreateUserEnrollmentModel>(request.Data);
@@ -302,5 +298,6 @@ namespace TalteRex.App.Courses
                 message = "User enrollment created successfully"
             }));
         }
+#endif
     }
 }

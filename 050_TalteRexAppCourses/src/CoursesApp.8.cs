@@ -12,7 +12,7 @@ namespace TalteRex.App.Courses;
 
 public partial class CoursesApp : TalteRexAppBase, ICoursesApp
 {
-    public async Task<APIResult> CreateUserEnrollmentAsync(object obj)
+    public async Task<APIResult> CreateUserEnrollment(object obj)
     {
         CreateUserEnrollmentModel? model = ActionHelper.DeserializeSingleValue<CreateUserEnrollmentModel>(obj);
 
@@ -51,8 +51,8 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                     Collection = "OBROVIK_APP_COURSES_USER_ENROLLMENTS",
                     Parameters = new List<DatabaseQuerySearchItem>
                     {
-                        new() { Name = "User", Condition = AttributeCondition.EqualTo, Value = model.User },
-                        new() { Name = "Course", Condition = AttributeCondition.EqualTo, Value = model.Course }
+                        new() { Name = "User", Condition = AttributeCondition.Equal, Value = model.User },
+                        new() { Name = "Course", Condition = AttributeCondition.Equal, Value = model.Course }
                     }
                 }
             };

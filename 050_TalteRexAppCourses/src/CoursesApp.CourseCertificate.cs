@@ -12,7 +12,7 @@ namespace TalteRex.App.Courses;
 
 public partial class CoursesApp
 {
-    public async Task<APIResult> CreateUserLessonProgressAsync(object obj)
+    public async Task<APIResult> CreateUserLessonProgress(object obj)
     {
         CreateUserLessonProgressModel? model = ActionHelper.DeserializeSingleValue<CreateUserLessonProgressModel>(obj);
 

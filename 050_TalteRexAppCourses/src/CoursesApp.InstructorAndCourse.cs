@@ -99,7 +99,7 @@ namespace TalteRex.App.Courses
                             new DatabaseQuerySearchItem()
                             {
                                 Name = "UserId",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.UserId
                             }
                         ]
@@ -310,8 +310,8 @@ namespace TalteRex.App.Courses
                 // Each filter is added only when it holds a non-empty value. For example, Course X
                 // with Instructor Guid.Empty yields a single Course filter, which selects every
                 // link row for course X.
-                if (requestData.Course.HasValue && requestData.Course != Guid.Empty) parameters.Add(new DatabaseQuerySearchItem() { Name = "Course", Condition = AttributeCondition.EqualTo, Value = requestData.Course });
-                if (requestData.Instructor.HasValue && requestData.Instructor != Guid.Empty) parameters.Add(new DatabaseQuerySearchItem() { Name = "Instructor", Condition = AttributeCondition.EqualTo, Value = requestData.Instructor });
+                if (requestData.Course.HasValue && requestData.Course != Guid.Empty) parameters.Add(new DatabaseQuerySearchItem() { Name = "Course", Condition = AttributeCondition.Equal, Value = requestData.Course });
+                if (requestData.Instructor.HasValue && requestData.Instructor != Guid.Empty) parameters.Add(new DatabaseQuerySearchItem() { Name = "Instructor", Condition = AttributeCondition.Equal, Value = requestData.Instructor });
 
                 TalteRexComponentActionRequest actionRequest = new()
                 {
@@ -358,7 +358,7 @@ namespace TalteRex.App.Courses
                         [
                             new DatabaseQuerySearchItem()
                             {
-                                Name = "Course", Condition = AttributeCondition.EqualTo, Value = requestData.Course
+                                Name = "Course", Condition = AttributeCondition.Equal, Value = requestData.Course
                             },
                         ],
                         Data = new Dictionary<string, object>
@@ -386,11 +386,11 @@ namespace TalteRex.App.Courses
                                 // Matching on both Course and Instructor limits the true flag to
                                 // that single assignment row. If the instructor has no link row
                                 // for the course, this update matches nothing.
-                                Name = "Course", Condition = AttributeCondition.EqualTo, Value = requestData.Course
+                                Name = "Course", Condition = AttributeCondition.Equal, Value = requestData.Course
                             },
                             new DatabaseQuerySearchItem()
                             {
-                                Name = "Instructor", Condition = AttributeCondition.EqualTo, Value = requestData.Instructor
+                                Name = "Instructor", Condition = AttributeCondition.Equal, Value = requestData.Instructor
                             }
                         ],
                         Data = new Dictionary<string, object>
@@ -450,13 +450,13 @@ namespace TalteRex.App.Courses
                                 // only the same pair; the same instructor on another course is not
                                 // counted as a duplicate.
                                 Name = "Course",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Course
                             },
                             new DatabaseQuerySearchItem()
                             {
                                 Name = "Instructor",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Instructor
                             }
                         ]

@@ -44,8 +44,8 @@ public partial class CoursesApp
             // course and instructor values instead of by primary key.
             var searchParameters = new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "Course", Condition = AttributeCondition.EQUAL, Value = requestData.Course },
-                new() { Name = "Instructor", Condition = AttributeCondition.EQUAL, Value = requestData.Instructor }
+                new() { Name = "Course", Condition = AttributeCondition.Equal, Value = requestData.Course },
+                new() { Name = "Instructor", Condition = AttributeCondition.Equal, Value = requestData.Instructor }
             };
             var action = new TalteRexComponentActionRequest
             {
@@ -86,7 +86,7 @@ public partial class CoursesApp
             // courses loses all three links in one call.
             var searchParameters = new List<DatabaseQuerySearchItem>
             {
-                new() { Name = "Instructor", Condition = AttributeCondition.EQUAL, Value = instructor }
+                new() { Name = "Instructor", Condition = AttributeCondition.Equal, Value = instructor }
             };
             var action = new TalteRexComponentActionRequest
             {
@@ -186,7 +186,7 @@ public partial class CoursesApp
                     Collection = "OBROVIK_APP_COURSES_SECTIONS",
                     Parameters = new List<DatabaseQuerySearchItem>
                     {
-                        new() { Name = "Course", Condition = AttributeCondition.EQUAL, Value = requestData.Course }
+                        new() { Name = "Course", Condition = AttributeCondition.Equal, Value = requestData.Course }
                     }
                 }
             };

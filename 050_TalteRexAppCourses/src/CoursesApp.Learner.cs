@@ -557,7 +557,7 @@ namespace TalteRex.App.Courses
             var course = await this.GetRecordFrom("OBROVIK_APP_COURSES_COURSES", courseId);
             // The status is read as a string from CourseStatus and judged by IsPublishedStatus; a
             // missing course is never published.
-            return course != null && IsPublishedStatus(this.GetRecordString(course, "CourseStatus"));
+            return course != null && IsPublishedStatus(GetRecordString(course, "CourseStatus"));
         }
 
         private async Task<LessonPlacement?> GetLessonPlacement(Guid lessonId)
@@ -579,7 +579,7 @@ namespace TalteRex.App.Courses
 
             // IsFree is taken from the lesson record, so preview status is decided per lesson
             // while the course is decided by its section.
-            return new LessonPlacement(sectionId, this.GetRecordGuid(section, "Course"), this.GetRecordBool(lesson, "IsFree"));
+            return new LessonPlacement(sectionId, this.GetRecordGuid(section, "Course"), GetRecordBool(lesson, "IsFree"));
         }
     }
 }

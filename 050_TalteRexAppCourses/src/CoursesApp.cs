@@ -256,7 +256,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                     // The name must match the stored column, "User", which is the same key
                     // CreateUserEnrollment writes.
                     Name = "User",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = requestData.User
                 }
             };
@@ -279,6 +279,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
         }
     }
 
+#if false // repeat: CoursesApp.8.cs builds CreateUserEnrollment, CoursesApp.11.cs UpdateUserEnrollment (the model's fields, the checks)
     /// <summary>
     /// Creates an enrollment for a user in a course. Both ids are required and must be non-empty.
     /// </summary>
@@ -379,6 +380,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to update enrollment: " + ex.Message);
         }
     }
+#endif
 
     /// <summary>
     /// Deletes a batch of enrollments by id. Missing or empty Ids are rejected before the database
@@ -505,7 +507,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                 new()
                 {
                     Name = "User",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = requestData.User
                 }
             };
@@ -517,7 +519,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                 parameters.Add(new()
                 {
                     Name = "Lesson",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = requestData.Lesson
                 });
             }
@@ -540,6 +542,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
         }
     }
 
+#if false // repeat: CoursesApp.CourseCertificate.cs builds CreateUserLessonProgress (its existence checks)
     /// <summary>
     /// Creates a progress record for a user and a lesson. Both ids are required, and optional
     /// counters and flags get fixed defaults.
@@ -588,6 +591,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to create lesson progress: " + ex.Message);
         }
     }
+#endif
 
     /// <summary>
     /// Partially updates a progress record. Each nullable field is written only when it is

@@ -126,6 +126,7 @@ public class CoursesAppActions
     public string GetPublishedCourses = "OBROVIK_APP_COURSES_GET_PUBLISHED_COURSES";
 
     public string GetPublishedCourseById = "OBROVIK_APP_COURSES_GET_PUBLISHED_COURSE_BY_ID";
+    public string GetPublishedCourseBySlug = "OBROVIK_APP_COURSES_GET_PUBLISHED_COURSE_BY_SLUG";
 
     public string GetCoursesByCategory = "OBROVIK_APP_COURSES_GET_COURSES_BY_CATEGORY";
 

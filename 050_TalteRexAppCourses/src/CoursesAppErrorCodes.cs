@@ -417,6 +417,13 @@ namespace TalteRex.App.Courses
             AdditionalErrorInformation = null,
             Type = "Courses"
         };
+        public readonly ErrorCode COURSE_REQUIRES_UNLOCK = new ErrorCode()
+        {
+            Code = "COURSE_REQUIRES_UNLOCK",
+            Message = "OBROVIK_APP_COURSES_COURSE_REQUIRES_UNLOCK",
+            AdditionalErrorInformation = null,
+            Type = "Courses"
+        };
         /// <summary>
         /// Unlike USER_NOT_FOUND, this entry sits in the "Courses" group even though it also
         /// concerns the caller's identity. Code that branches on Type sees the two user-related

@@ -1,6 +1,5 @@
 using System;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Models;
 
 namespace TalteRex.Plugin.Courses
 {

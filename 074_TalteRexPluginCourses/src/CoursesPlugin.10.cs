@@ -30,13 +30,13 @@ namespace TalteRex.Plugin.Courses
                             Parameters = new List<DatabaseQuerySearchItem>{
                             new DatabaseQuerySearchItem {
                                 Name = "Name",
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.CourseType ?? ""
                             }}
                         }
                     };
 
-                    var courseTypesResult = await _componentContext.RunAction(courseTypesRequest);
+                    var courseTypesResult = await _componentContext.Actions.RunAction(courseTypesRequest);
     
                     if(!courseTypesResult.Success || courseTypesResult.Data == null)
                         return ErrorCodes.Get().CoursesPlugin().COURSE_TYPE_NOT_FOUND.GetAPIResult("");
@@ -68,19 +68,19 @@ namespace TalteRex.Plugin.Courses
                             Parameters = new List<DatabaseQuerySearchItem>{
                                 new DatabaseQuerySearchItem {
                                     Name = "CourseStatus",
-                                    Condition = AttributeCondition.Equals,
+                                    Condition = AttributeCondition.Equal,
                                     Value = "published"
                                 },
                                 new DatabaseQuerySearchItem {
                                     Name = "CourseType",
-                                    Condition = AttributeCondition.Equals,
+                                    Condition = AttributeCondition.Equal,
                                     Value = courseTypeId
                                 },
                             }
                         }
                     };
 
-                    var result = await _componentContext.RunAction(request);
+                    var result = await _componentContext.Actions.RunAction(request);
 
                     if (!result.Success || result.Data is not IEnumerable<object> records)
                         return result!;
@@ -128,14 +128,14 @@ namespace TalteRex.Plugin.Courses
                         Parameters = new List<DatabaseQuerySearchItem>{
                             new DatabaseQuerySearchItem {
                                 Name = "CourseStatus",
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = "published"
                             }
                         }
                     }
                 };
 
-                var result = await _componentContext.RunAction(request);
+                var result = await _componentContext.Actions.RunAction(request);
 
                 if (!result.Success || result.Data is not IEnumerable<object> records)
                     return result!;
@@ -214,25 +214,25 @@ namespace TalteRex.Plugin.Courses
                     {
                         new DatabaseQuerySearchItem {
                             Name = "CourseStatus",
-                            Condition = AttributeCondition.Equals,
+                            Condition = AttributeCondition.Equal,
                             Value = "published"
                         },
                         requestData.Id != Guid.Empty
                             ? new DatabaseQuerySearchItem {
                                 Name = "Id",
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Id
                               }
                             : new DatabaseQuerySearchItem {
                                 Name = "Slug",
-                                Condition = AttributeCondition.Equals,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Slug!
                               }
                     }
                 }
             };
 
-            var result = await _componentContext.RunAction(request);
+            var result = await _componentContext.Actions.RunAction(request);
 
             if (!result.Success || result.Data is not IEnumerable<object> records)
                 return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult();
@@ -270,26 +270,26 @@ namespace TalteRex.Plugin.Courses
             {
                 // Determine Collections For Sections, Lessons, Instructors, Users
                 
-                var sectionsResult = await _componentContext.RunAction(
+                var sectionsResult = await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest { Action = Actions.Get().Provider().Database().GetRecords, Data = new GetRecordsModel { Collection = "OBROVIK_PLUGIN_COURSES_SECTIONS" } }
                 );
 
-                var lessonsResult = await _componentContext.RunAction(
+                var lessonsResult = await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest { Action = Actions.Get().Provider().Database().GetRecords, Data = new GetRecordsModel { Collection = "OBROVIK_PLUGIN_COURSES_LESSONS" } }
                 );
 
                 sections = sectionsResult.Data as List<Dictionary<string, object>> ?? new();
                 lessons = lessonsResult.Data as List<Dictionary<string, object>> ?? new();
                 // single requests
-                var instructorsResult = await _componentContext.RunAction(
+                var instructorsResult = await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest { Action = Actions.Get().Provider().Database().GetRecords, Data = new GetRecordsModel { Collection = "OBROVIK_PLUGIN_COURSES_INSTRUCTORS" } }
                 );
 
-                var usersResult = await _componentContext.RunAction(
+                var usersResult = await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest { Action = Actions.Get().Provider().Database().GetRecords, Data = new GetRecordsModel { Collection = "OBROVIK_PROVIDER_AUTHENTICATION_USERS" } }
                 );
 
-                var courseInstructorResult = await _componentContext.RunAction(
+                var courseInstructorResult = await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest { Action = Actions.Get().Provider().Database().GetRecords, Data = new GetRecordsModel { Collection = "OBROVIK_PLUGIN_COURSES_COURSE_INSTRUCTORS" } }
                 );
 

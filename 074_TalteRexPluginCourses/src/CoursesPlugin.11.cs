@@ -3,14 +3,11 @@ using TalteRex.Abstractions.Core;
 using System.Threading.Tasks;
 using TalteRex.Abstractions.Providers.Database;
 using System.Collections.Generic;
-using TalteRex.Abstractions.Utilities;
 using TalteRex.Abstractions.Providers.Authentication;
-using TalteRex.Abstractions.Providers.Database.Validators;
 using Microsoft.AspNetCore.Http;
 using System.Linq.Expressions;
 using System.Text.Json;
 using System.Linq;
-using TalteRex.Abstractions.Providers.AccessManagement;
 
 
 namespace TalteRex.Plugin.Courses;
@@ -41,7 +38,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult courseResult = await _componentContext.RunAction(courseRequest);
+            APIResult courseResult = await _componentContext.Actions.RunAction(courseRequest);
             if (!courseResult.Success)
             {
                 return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND
@@ -68,20 +65,20 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         new DatabaseQuerySearchItem
                         {
                             Name = "CreatedBy",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = userId
                         },
                         new DatabaseQuerySearchItem
                         {
                             Name = "Course",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = requestData.Course
                         }
                     }
                 }
             };
 
-            APIResult duplicateResult = await _componentContext.RunAction(duplicateCheckRequest);
+            APIResult duplicateResult = await _componentContext.Actions.RunAction(duplicateCheckRequest);
             if (duplicateResult.Success && duplicateResult.Data is IEnumerable<object> records && records.Any())
             {
                 return ErrorCodes.Get().CoursesPlugin().WISHLIST_COURSE_ALREADY_EXISTS
@@ -106,7 +103,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest);
             if (result.Success)
                 return SuccessCodes.Get().CoursesPlugin().COURSE_ADDED_TO_WISHLIST.GetAPIResult(result.Data);
             return ErrorCodes.Get().CoursesPlugin().FAILED_TO_ADD_COURSE_TO_WISHLIST
@@ -140,7 +137,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest);
             if (result.Success)
                 return SuccessCodes.Get().CoursesPlugin().COURSE_REMOVED_FROM_WISHLIST.GetAPIResult();
 
@@ -182,7 +179,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 new DatabaseQuerySearchItem
                 {
                     Name = "CreatedBy",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = userId
                 }
             };
@@ -218,7 +215,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 new DatabaseQuerySearchItem
                 {
                     Name = "CreatedBy",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = userId
                 }
             };
@@ -266,7 +263,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             Action = Actions.Get().Provider().Database().GetRecords,
             Data = new GetRecordsModel { Collection = collection }
         };
-        var result = await _componentContext.RunAction(request);
+        var result = await _componentContext.Actions.RunAction(request);
         var records = result.Data as List<Dictionary<string, object>>;
         return records?.Where(x => ids.Contains(x["Id"]?.ToString() ?? "")).ToList();
     }

@@ -1,11 +1,9 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using TalteRex.Abstractions.Core;
-using TalteRex.Abstractions.Models;
 using TalteRex.Abstractions.Providers;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Abstractions.Providers.Authentication;
-using TalteRex.Abstractions.Providers.Filesystem;
 using TalteRex.Plugin.Courses.Enums;
 using TalteRex.Plugin.Courses.Models;
 using Microsoft.AspNetCore.Http;
@@ -171,7 +169,7 @@ namespace TalteRex.Plugin.Courses
 
 
                 // Execute database insert
-                var insertResult = await _componentContext.RunAction(
+                var insertResult = await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().InsertRecord,

@@ -13,7 +13,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
     /// Required: Name, Slug.
     /// Optional: Description, Icon, ParentId, SortOrder, IsActive.
     /// </summary>
-    public async Task<APIResult> createCategory(object obj)
+    public async Task<APIResult> CreateCourseCategory(object obj)
     {
         try
         {
@@ -63,7 +63,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 },
             };
 
-            APIResult result = await this._componentContext.RunAction(request);
+            APIResult result = await this._componentContext.Actions.RunAction(request);
 
             return result.Success ? 
                     SuccessCodes.Get().CoursesPlugin().COURSE_CATEGORY_CREATED.GetAPIResult(result.Data) : 
@@ -80,7 +80,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
     /// Creates a new lesson inside a section.
     /// Supports sort_order for ordering.
     /// </summary>
-    public async Task<APIResult> createLesson(object obj)
+    public async Task<APIResult> CreateLesson(object obj)
     {
         try
         {
@@ -101,7 +101,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 },
             };
 
-            APIResult sectionResult = await this._componentContext.RunAction(sectionRequest);
+            APIResult sectionResult = await this._componentContext.Actions.RunAction(sectionRequest);
             if(sectionResult.Success is false)
             {
                 return ErrorCodes.Get().CoursesPlugin().SECTION_NOT_FOUND.GetAPIResult("");
@@ -167,7 +167,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 },
             };
 
-            APIResult result = await this._componentContext.RunAction(request);
+            APIResult result = await this._componentContext.Actions.RunAction(request);
 
             return result.Success ? 
                 SuccessCodes.Get().CoursesPlugin().LESSON_CREATED.GetAPIResult(result.Data) : result;
@@ -183,7 +183,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
     /// Creates a new lesson slide (page).
     /// Supports Order for ordering.
     /// </summary>
-    public async Task<APIResult> createLessonSlide(object obj)
+    public async Task<APIResult> CreateLessonSlide(object obj)
     {
         try
         {
@@ -204,7 +204,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 },
             };
 
-            APIResult lessonResult = await this._componentContext.RunAction(lessonRequest);
+            APIResult lessonResult = await this._componentContext.Actions.RunAction(lessonRequest);
             if(!lessonResult.Success || lessonResult.Data == null)
             {
                 return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
@@ -235,7 +235,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                     },
                 };
                 
-                APIResult fileResult = await this._componentContext.RunAction(fileRequest);
+                APIResult fileResult = await this._componentContext.Actions.RunAction(fileRequest);
                 if(!fileResult.Success || fileResult.Data == null)
                 {
                     return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("LessonResource");
@@ -254,7 +254,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 },
             };
 
-            APIResult result = await this._componentContext.RunAction(request);
+            APIResult result = await this._componentContext.Actions.RunAction(request);
 
             return result.Success ? 
                 SuccessCodes.Get().CoursesPlugin().LESSON_SLIDE_CREATED.GetAPIResult(result.Data) : 

@@ -4,11 +4,7 @@ using Microsoft.Extensions.Logging;
 using Microsoft.AspNetCore.Http;
 using System.Text.Json;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Fields;
-using TalteRex.Abstractions.Providers.Module;
-using static TalteRex.Abstractions.Providers.Module.ModuleAction;
 using System.Linq.Expressions;
-using TalteRex.Abstractions.Providers.Database.DataSchema;
 using System.ComponentModel.DataAnnotations;
 
 namespace TalteRex.Plugin.Courses;
@@ -37,7 +33,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = courseData
             };
 
-            var courseResult = await _componentContext.RunAction(courseQuery);
+            var courseResult = await _componentContext.Actions.RunAction(courseQuery);
             if (!courseResult.Success)
             {
                 return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult("");
@@ -51,7 +47,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = userData
             };
 
-            var userResult = await _componentContext.RunAction(userQuery);
+            var userResult = await _componentContext.Actions.RunAction(userQuery);
             if (!userResult.Success)
             {
                 return ErrorCodes.Get().CoursesPlugin().USER_NOT_FOUND.GetAPIResult("");
@@ -63,8 +59,8 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Collection = "OBROVIK_PLUGIN_COURSES_USER_ENROLLMENTS",
                 Parameters = new List<DatabaseQuerySearchItem>
                 {
-                    new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.EqualTo, Value = enrollment.User },
-                    new DatabaseQuerySearchItem { Name = "Course", Condition = AttributeCondition.EqualTo, Value = enrollment.Course }
+                    new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.Equal, Value = enrollment.User },
+                    new DatabaseQuerySearchItem { Name = "Course", Condition = AttributeCondition.Equal, Value = enrollment.Course }
                 }
             };
 
@@ -74,7 +70,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = checkExistingData
             };
 
-            var existingResult = await _componentContext.RunAction(checkExistingQuery);
+            var existingResult = await _componentContext.Actions.RunAction(checkExistingQuery);
             if (existingResult.Success && existingResult.Data is IEnumerable<dynamic> existing && existing.Any())
             {
                 return ErrorCodes.Get().CoursesPlugin().USER_ALREADY_ENROLLED.GetAPIResult("");
@@ -119,7 +115,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = createData
             };
 
-            var result = await _componentContext.RunAction(createQuery);
+            var result = await _componentContext.Actions.RunAction(createQuery);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().USER_ENROLLMENT_CREATED.GetAPIResult(result.Data)
@@ -174,7 +170,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = courseData
             };
 
-            var courseResult = await _componentContext.RunAction(courseQuery);
+            var courseResult = await _componentContext.Actions.RunAction(courseQuery);
             if (!courseResult.Success)
             {
                 return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult("");
@@ -188,7 +184,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = userData
             };
 
-            var userResult = await _componentContext.RunAction(userQuery);
+            var userResult = await _componentContext.Actions.RunAction(userQuery);
             if (!userResult.Success)
             {
                 return ErrorCodes.Get().CoursesPlugin().USER_NOT_FOUND.GetAPIResult("");
@@ -202,7 +198,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = lessonData
             };
 
-            var lessonResult = await _componentContext.RunAction(lessonQuery);
+            var lessonResult = await _componentContext.Actions.RunAction(lessonQuery);
             if (!lessonResult.Success)
             {
                 return ErrorCodes.Get().CoursesPlugin().LESSON_NOT_FOUND.GetAPIResult("");
@@ -216,7 +212,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = sectionData
             };
 
-            var sectionResult = await _componentContext.RunAction(sectionQuery);
+            var sectionResult = await _componentContext.Actions.RunAction(sectionQuery);
             if (!sectionResult.Success)
             {
                 return ErrorCodes.Get().CoursesPlugin().SECTION_NOT_FOUND.GetAPIResult("");
@@ -270,7 +266,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 Data = createData
             };
 
-            var result = await _componentContext.RunAction(createQuery);
+            var result = await _componentContext.Actions.RunAction(createQuery);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().LESSON_PROGRESS_CREATED.GetAPIResult(result.Data)

@@ -1,13 +1,11 @@
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using System.Text.Json;
-using TalteRex.Abstractions.Providers.Websocket;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json.Serialization;
-using TalteRex.Abstractions.Helpers;
 using System.Net.Http;
 using TalteRex.Plugin.Courses.Models;
 using System.Net.Http.Headers;
@@ -55,7 +53,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                APIResult? Response = await _componentContext.RunAction(ActionRequest);
+                APIResult? Response = await _componentContext.Actions.RunAction(ActionRequest);
                 APIResult ProgressResponse = Response;
                 List<Dictionary<string, object>> ActiveCourses = ProgressResponse.Data as List<Dictionary<string, object>> ?? new List<Dictionary<string, object>>();
                 if ((ActiveCourses?.Count ?? 0) == 0)
@@ -71,6 +69,13 @@ namespace TalteRex.Plugin.Courses
                 Dictionary<string, Dictionary<string, object>> courseDict = courses?.ToDictionary(x => (x["Id"]?.ToString() ?? ""), x => x) ?? new Dictionary<string, Dictionary<string, object>>();
                 Dictionary<string, Dictionary<string, object>> sectionDict = sections?.ToDictionary(x => x["Id"]?.ToString() ?? "", x => x) ?? new Dictionary<string, Dictionary<string, object>>();
                 Dictionary<string, Dictionary<string, object>> lessonDict = lessons?.ToDictionary(x => x["Id"]?.ToString() ?? "", x => x) ?? new Dictionary<string, Dictionary<string, object>>();
+                // Each progress row with the course, section and lesson records it points at.
+                Dictionary<string, object> MapCourseFields(Dictionary<string, object> progress) => new(progress)
+                {
+                    ["Course"] = courseDict.GetValueOrDefault(progress.GetValueOrDefault("Course")?.ToString() ?? "") ?? progress.GetValueOrDefault("Course"),
+                    ["Section"] = sectionDict.GetValueOrDefault(progress.GetValueOrDefault("Section")?.ToString() ?? "") ?? progress.GetValueOrDefault("Section"),
+                    ["Lesson"] = lessonDict.GetValueOrDefault(progress.GetValueOrDefault("Lesson")?.ToString() ?? "") ?? progress.GetValueOrDefault("Lesson"),
+                };
                 IEnumerable<Dictionary<string, object>> MappedCourses = ActiveCourses?.Select(MapCourseFields) ?? new List<Dictionary<string, object>>();
                 return SuccessCodes.Get().CoursesPlugin().DATA_LOADED.GetAPIResult(MappedCourses);
             }
@@ -111,7 +116,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                APIResult? Response = await _componentContext.RunAction(ActionRequest);
+                APIResult? Response = await _componentContext.Actions.RunAction(ActionRequest);
                 APIResult CourseResponse = Response;
                 if (!CourseResponse.Success || !(CourseResponse.Data is IEnumerable<object> courseList))
                     return CourseResponse;
@@ -134,6 +139,7 @@ namespace TalteRex.Plugin.Courses
 
         #region LESSON
 
+#if false // repeat: CoursesPlugin.16.cs builds UpdateLesson (the fields UpdateLessonModel carries)
         public async Task<APIResult> UpdateLesson(object obj)
         {
             try
@@ -198,7 +204,7 @@ namespace TalteRex.Plugin.Courses
                     Data = updateData
                 };
 
-                APIResult dbResult = await _componentContext.RunAction(request);
+                APIResult dbResult = await _componentContext.Actions.RunAction(request);
 
                 
                 // Return success or error
@@ -211,6 +217,7 @@ namespace TalteRex.Plugin.Courses
                 return ErrorCodes.Get().CoursesPlugin().LESSON_NOT_UPDATED.GetAPIResult(ex.Message);
             }
         }
+#endif
 
         #endregion
 

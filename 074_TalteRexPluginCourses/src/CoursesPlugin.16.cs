@@ -1,4 +1,3 @@
-using TalteRex.Abstractions.Components;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Plugin.Courses.Enums;
@@ -15,7 +14,7 @@ namespace TalteRex.Plugin.Courses
         /********************************************************
         * Lessons Actions
         ********************************************************/
-        private async Task<APIResult> UpdateLesson(object? obj)
+        public async Task<APIResult> UpdateLesson(object? obj)
         {
             try
             {
@@ -35,7 +34,7 @@ namespace TalteRex.Plugin.Courses
 
                 if (requestData.Section != null && requestData.Section != Guid.Empty)
                 {
-                    APIResult sectionExistResult = await _componentContext.RunAction(new TalteRexComponentActionRequest
+                    APIResult sectionExistResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().GetRecordById,
                         Data = new GetRecordByIdModel
@@ -71,7 +70,7 @@ namespace TalteRex.Plugin.Courses
 
                 if (!string.IsNullOrWhiteSpace(requestData.ContentUrl))
                 {
-                    data["ContentUrl"] = requestData.ContentUrl;
+                    data["ContentURL"] = requestData.ContentUrl;
                 }
 
                 if (!string.IsNullOrWhiteSpace(requestData.ContentText))
@@ -121,7 +120,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                APIResult result = await _componentContext.RunAction(request, null);
+                APIResult result = await _componentContext.Actions.RunAction(request, null);
 
                 return result.Success ? SuccessCodes.Get().CoursesPlugin().LESSON_UPDATED.GetAPIResult(result.Data) : result;
             }
@@ -131,7 +130,7 @@ namespace TalteRex.Plugin.Courses
             }
         }
 
-        private async Task<APIResult> UpdateUserEnrollment(object? obj)
+        public async Task<APIResult> UpdateUserEnrollment(object? obj)
         {
             try
             {
@@ -146,7 +145,7 @@ namespace TalteRex.Plugin.Courses
 
                 if (requestData?.Course != null && requestData.Course != Guid.Empty)
                 {
-                    APIResult courseExistResult = await _componentContext.RunAction(new TalteRexComponentActionRequest
+                    APIResult courseExistResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().GetRecordById,
                         Data = new GetRecordByIdModel
@@ -164,7 +163,7 @@ namespace TalteRex.Plugin.Courses
 
                 if (requestData?.User != null && requestData.User != Guid.Empty)
                 {
-                    APIResult userExistResult = await _componentContext.RunAction(new TalteRexComponentActionRequest
+                    APIResult userExistResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().GetRecordById,
                         Data = new GetRecordByIdModel
@@ -183,7 +182,7 @@ namespace TalteRex.Plugin.Courses
 
                 if ((requestData?.User != null && requestData.User != Guid.Empty) || (requestData?.Course != null && requestData.Course != Guid.Empty))
                 {
-                    APIResult userCourseResult = await _componentContext.RunAction(new TalteRexComponentActionRequest
+                    APIResult userCourseResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().GetRecords,
                         Data = new GetRecordsModel
@@ -250,7 +249,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                APIResult result = await _componentContext.RunAction(request, null);
+                APIResult result = await _componentContext.Actions.RunAction(request, null);
 
                 return result.Success ? SuccessCodes.Get().CoursesPlugin().USER_ENROLLMENT_UPDATED.GetAPIResult(result.Data) : result;
             }

@@ -136,7 +136,7 @@ namespace TalteRex.Plugin.Courses
                         Data = courseData
                     }
                 };
-                var result = await _componentContext.RunAction(actionRequest);
+                var result = await _componentContext.Actions.RunAction(actionRequest);
                 return result.Success ? CoursesPluginSuccessCodeExtension.CoursesPlugin(SuccessCodes.Get()).COURSE_UPDATED.GetAPIResult(result.Data) : result;
             }
             catch (Exception e)
@@ -261,7 +261,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var result = await _componentContext.RunAction(loadRequest);
+                var result = await _componentContext.Actions.RunAction(loadRequest);
                 if (result.Success && result.Data is IEnumerable<object> records)
                 {
                     string slug;
@@ -299,7 +299,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var result = await _componentContext.RunAction(loadRequest);
+                var result = await _componentContext.Actions.RunAction(loadRequest);
                 if (result.Success && result.Data is IEnumerable<object> records)
                 {
                     string slug;
@@ -337,7 +337,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var result = await _componentContext.RunAction(loadRequest);
+                var result = await _componentContext.Actions.RunAction(loadRequest);
                 if (result.Success && result.Data is IEnumerable<object> records)
                 {
                     string name;
@@ -375,7 +375,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var result = await _componentContext.RunAction(loadRequest);
+                var result = await _componentContext.Actions.RunAction(loadRequest);
 
                 if (result.Success && result.Data is IEnumerable<object> records)
                 {
@@ -410,7 +410,7 @@ namespace TalteRex.Plugin.Courses
                 Action = Actions.Get().Provider().Media().GetMediaUrlById,
                 Data = new GetMediaUrlByIdModel { Id = id }
             };
-            var mediaResult = await _componentContext.RunAction(mediaAction);
+            var mediaResult = await _componentContext.Actions.RunAction(mediaAction);
             return mediaResult.Success && mediaResult.Data is string url ? url : string.Empty;
         }
 
@@ -455,7 +455,7 @@ namespace TalteRex.Plugin.Courses
                         Id = requestData.Id
                     }
                 };
-                return await _componentContext.RunAction(actionRequest);
+                return await _componentContext.Actions.RunAction(actionRequest);
             }
             catch (Exception e)
             {

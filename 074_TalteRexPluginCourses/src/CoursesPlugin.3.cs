@@ -41,7 +41,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest, null);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest, null);
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_TYPE_CREATED.GetAPIResult(result.Data)
                 : ErrorCodes.Get().CoursesPlugin().COURSE_TYPE_CREATION_FAILED.GetAPIResult(result.Message);
@@ -83,7 +83,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest, null);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest, null);
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_TYPE_UPDATED.GetAPIResult(result.Data)
                 : ErrorCodes.Get().CoursesPlugin().COURSE_TYPE_UPDATE_FAILED.GetAPIResult(result.Message);
@@ -111,7 +111,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest, null);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest, null);
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_TYPES_DELETED.GetAPIResult()
                 : ErrorCodes.Get().CoursesPlugin().COURSE_TYPE_DELETION_FAILED.GetAPIResult(result.Message);
@@ -168,7 +168,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            return await _componentContext.RunAction(actionRequest, null);
+            return await _componentContext.Actions.RunAction(actionRequest, null);
         }
         catch (Exception e)
         {
@@ -227,7 +227,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest, null);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest, null);
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_CATEGORY_UPDATED.GetAPIResult(result.Data)
                 : ErrorCodes.Get().CoursesPlugin().COURSE_CATEGORY_UPDATE_FAILED.GetAPIResult(result.Message);
@@ -260,7 +260,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest, null);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest, null);
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSES_DELETED.GetAPIResult()
                 : ErrorCodes.Get().CoursesPlugin().COURSE_DELETION_FAILED.GetAPIResult(result.Message);
@@ -288,7 +288,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest, null);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest, null);
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_CATEGORIES_DELETED.GetAPIResult()
                 : ErrorCodes.Get().CoursesPlugin().COURSE_CATEGORY_DELETION_FAILED.GetAPIResult(result.Message);
@@ -344,7 +344,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            return await _componentContext.RunAction(actionRequest, null);
+            return await _componentContext.Actions.RunAction(actionRequest, null);
         }
         catch (Exception e)
         {
@@ -391,7 +391,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            APIResult result = await _componentContext.RunAction(actionRequest, null);
+            APIResult result = await _componentContext.Actions.RunAction(actionRequest, null);
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_TAG_CREATED.GetAPIResult(result.Data)
                 : ErrorCodes.Get().CoursesPlugin().COURSE_TAG_CREATION_FAILED.GetAPIResult(result.Message);

@@ -62,7 +62,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().INSTRUCTOR_UPDATED.GetAPIResult(result.Data)
@@ -97,7 +97,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().INSTRUCTORS_DELETED.GetAPIResult()
@@ -126,7 +126,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 conditions.Add(new DatabaseQuerySearchItem
                 {
                     Name = "Course",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = requestData?.Course
                 });
             }
@@ -136,7 +136,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 conditions.Add(new DatabaseQuerySearchItem
                 {
                     Name = "Instructor",
-                    Condition = AttributeCondition.EqualTo,
+                    Condition = AttributeCondition.Equal,
                     Value = requestData?.Instructor
                 });
             }
@@ -151,7 +151,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            return await _componentContext.RunAction(actionRequest);
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
         catch (Exception e)
         {
@@ -180,7 +180,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         new DatabaseQuerySearchItem
                         {
                             Name = "Course",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = requestData.Course
                         }
                     },
@@ -188,7 +188,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            await _componentContext.RunAction(resetRequest);
+            await _componentContext.Actions.RunAction(resetRequest);
 
             var setLeadRequest = new TalteRexComponentActionRequest
             {
@@ -200,13 +200,13 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         new DatabaseQuerySearchItem
                         {
                             Name = "Course",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = requestData.Course
                         },
                         new DatabaseQuerySearchItem
                         {
                             Name = "Instructor",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = requestData.Instructor
                         }
                     },
@@ -214,7 +214,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(setLeadRequest);
+            var result = await _componentContext.Actions.RunAction(setLeadRequest);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_LEAD_INSTRUCTOR_UPDATED.GetAPIResult()
@@ -245,13 +245,13 @@ public partial class CoursesPlugin : TalteRexPluginBase
                     new DatabaseQuerySearchItem
                     {
                         Name = "Course",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = requestData.Course
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name = "Instructor",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = requestData.Instructor
                     }
                 };
@@ -266,7 +266,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var checkResult = await _componentContext.RunAction(checkRequest);
+            var checkResult = await _componentContext.Actions.RunAction(checkRequest);
             if (checkResult.Success && checkResult.Data is IEnumerable<object> records && records.Any())
             {
                 return ErrorCodes.Get().CoursesPlugin().INSTRUCTOR_ALREADY_EXISTS.GetAPIResult("This instructor is already assigned to the course.");
@@ -291,7 +291,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_INSTRUCTOR_ASSIGNED.GetAPIResult(result.Data)
@@ -319,13 +319,13 @@ public partial class CoursesPlugin : TalteRexPluginBase
                     new DatabaseQuerySearchItem
                     {
                         Name = "Course",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = requestData.Course
                     },
                     new DatabaseQuerySearchItem
                     {
                         Name = "Instructor",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = requestData.Instructor
                     }
                 };
@@ -340,7 +340,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSE_INSTRUCTOR_REMOVED.GetAPIResult()
@@ -369,7 +369,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                     new DatabaseQuerySearchItem
                     {
                         Name = "Instructor",
-                        Condition = AttributeCondition.EqualTo,
+                        Condition = AttributeCondition.Equal,
                         Value = instructorId
                     }
                 };
@@ -384,7 +384,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
 
             return result.Success
                 ? SuccessCodes.Get().CoursesPlugin().COURSES_REMOVED_FROM_INSTRUCTOR.GetAPIResult()
@@ -447,7 +447,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            return await _componentContext.RunAction(actionRequest);
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
         catch (Exception e)
         {

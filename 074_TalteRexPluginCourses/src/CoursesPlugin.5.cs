@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
-using TalteRex.Abstractions.Providers.Storage;
 using TalteRex.Abstractions.Providers.Authentication;
 using System.Security.Claims;
 using Newtonsoft.Json;
@@ -42,14 +41,14 @@ namespace TalteRex.Plugin.Courses
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Course",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Course
                             }
                         }
                     }
                 };
 
-                return await _componentContext.RunAction(actionRequest);
+                return await _componentContext.Actions.RunAction(actionRequest);
             }
             catch (Exception e)
             {
@@ -91,7 +90,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var courseResult = await _componentContext.RunAction(courseRequest);
+                var courseResult = await _componentContext.Actions.RunAction(courseRequest);
                 if (!courseResult.Success)
                 {
                     return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult("");
@@ -137,7 +136,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var result = await _componentContext.RunAction(actionRequest);
+                var result = await _componentContext.Actions.RunAction(actionRequest);
                 return result.Success ? SuccessCodes.Get().CoursesPlugin().SECTION_CREATED.GetAPIResult(result.Data) : result;
             }
             catch (Exception e)
@@ -177,7 +176,7 @@ namespace TalteRex.Plugin.Courses
                         }
                     };
 
-                    var courseResult = await _componentContext.RunAction(courseRequest);
+                    var courseResult = await _componentContext.Actions.RunAction(courseRequest);
                     if (!courseResult.Success)
                     {
                         return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult(courseResult.Message);
@@ -233,7 +232,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var result = await _componentContext.RunAction(actionRequest);
+                var result = await _componentContext.Actions.RunAction(actionRequest);
                 return result.Success ? SuccessCodes.Get().CoursesPlugin().SECTION_UPDATED.GetAPIResult(result.Data) : result;
             }
             catch (Exception e)
@@ -264,7 +263,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                var result = await _componentContext.RunAction(actionRequest);
+                var result = await _componentContext.Actions.RunAction(actionRequest);
                 return result.Success ? SuccessCodes.Get().CoursesPlugin().SECTIONS_DELETED.GetAPIResult() : result;
             }
             catch (Exception e)
@@ -297,14 +296,14 @@ namespace TalteRex.Plugin.Courses
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Course",
-                                Condition = AttributeCondition.EqualTo,
+                                Condition = AttributeCondition.Equal,
                                 Value = requestData.Course
                             }
                         }
                     }
                 };
 
-                var sectionsResult = await _componentContext.RunAction(sectionsRequest);
+                var sectionsResult = await _componentContext.Actions.RunAction(sectionsRequest);
                 if (!sectionsResult.Success || sectionsResult.Data == null)
                 {
                     return sectionsResult;
@@ -334,14 +333,14 @@ namespace TalteRex.Plugin.Courses
                                 new DatabaseQuerySearchItem
                                 {
                                     Name = "Section",
-                                    Condition = AttributeCondition.EqualTo,
+                                    Condition = AttributeCondition.Equal,
                                     Value = sectionId
                                 }
                             }
                         }
                     };
 
-                    var lessonResult = await _componentContext.RunAction(lessonRequest);
+                    var lessonResult = await _componentContext.Actions.RunAction(lessonRequest);
                     if (lessonResult.Success && lessonResult.Data != null)
                     {
                         var lessons = ((IEnumerable<dynamic>)lessonResult.Data).ToList();
@@ -404,7 +403,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                return await _componentContext.RunAction(actionRequest);
+                return await _componentContext.Actions.RunAction(actionRequest);
             }
             catch (Exception e)
             {

@@ -28,7 +28,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             }
         };
 
-        var result = await _componentContext.RunAction(actionRequest);
+        var result = await _componentContext.Actions.RunAction(actionRequest);
         return result.Success 
             ? SuccessCodes.Get().CoursesPlugin().COURSE_REVIEWS_DELETED.GetAPIResult() 
             : result;
@@ -86,7 +86,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            return await _componentContext.RunAction(actionRequest);
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
         catch (Exception e)
         {
@@ -116,14 +116,14 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         new DatabaseQuerySearchItem
                         {
                             Name = "Lesson",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = requestData.LessonId
                         }
                     }
                 }
             };
 
-            return await _componentContext.RunAction(request);
+            return await _componentContext.Actions.RunAction(request);
         }
         catch (Exception e)
         {
@@ -153,14 +153,14 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         new DatabaseQuerySearchItem
                         {
                             Name = "Lesson",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = requestData.LessonId
                         }
                     }
                 }
             };
 
-            return await _componentContext.RunAction(request);
+            return await _componentContext.Actions.RunAction(request);
         }
         catch (Exception e)
         {
@@ -194,7 +194,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                     }
                 };
                 
-                var lessonsResult = await _componentContext.RunAction(checkLessonRequest);
+                var lessonsResult = await _componentContext.Actions.RunAction(checkLessonRequest);
                 if (!lessonsResult.Success || lessonsResult.Data == null)
                 {
                     return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
@@ -217,7 +217,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                     }
                 };
                 
-                var resourceResult = await _componentContext.RunAction(checkResourceRequest);
+                var resourceResult = await _componentContext.Actions.RunAction(checkResourceRequest);
                 if (!resourceResult.Success || resourceResult.Data == null)
                 {
                     return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("LessonResource");
@@ -247,7 +247,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
             return result.Success 
                 ? SuccessCodes.Get().CoursesPlugin().LESSON_SLIDE_UPDATED.GetAPIResult(result.Data) 
                 : ErrorCodes.Get().CoursesPlugin().LESSON_SLIDE_UPDATION_FAILED.GetAPIResult(result.Message);
@@ -280,7 +280,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
             return result.Success 
                 ? SuccessCodes.Get().CoursesPlugin().LESSON_SLIDE_DELETED.GetAPIResult() 
                 : ErrorCodes.Get().CoursesPlugin().LESSON_SLIDE_DELETION_FAILED.GetAPIResult(result.Message);
@@ -339,7 +339,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            return await _componentContext.RunAction(actionRequest);
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
         catch (Exception e)
         {
@@ -369,14 +369,14 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         new()
                         {
                             Name = "Lesson",
-                            Condition = AttributeCondition.EqualTo,
+                            Condition = AttributeCondition.Equal,
                             Value = requestData.LessonId
                         }
                     }
                 }
             };
 
-            var result = await _componentContext.RunAction(actionRequest);
+            var result = await _componentContext.Actions.RunAction(actionRequest);
             return result;
         }
         catch (Exception e)

@@ -19,13 +19,13 @@ namespace TalteRex.Plugin.Courses
 
                 if (requestData == null || requestData.LessonId == Guid.Empty)
                 {
-                    return CoursesPluginErrorCodes.DATA_NOT_VALID.GetAPIResult("Lesson");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
                 }
 
                 // Check if referenced lesson exists
-                APIResult lessonCheck = await _componentContext.RunAction(new TalteRexComponentActionRequest()
+                APIResult lessonCheck = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
-                    Action = Database.GetRecordById,
+                    Action = Actions.Get().Provider().Database().GetRecordById,
                     Data = new GetRecordByIdModel()
                     {
                         Collection = "OBROVIK_PLUGIN_COURSES_LESSONS",
@@ -35,14 +35,14 @@ namespace TalteRex.Plugin.Courses
 
                 if (!lessonCheck.Success || lessonCheck.Data == null)
                 {
-                    return CoursesPluginErrorCodes.DATA_NOT_VALID.GetAPIResult("Lesson");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
                 }
 
                 // Get current user
                 Guid userId = await GetCurrentUserId();
                 if (userId == Guid.Empty)
                 {
-                    return AuthenticationErrorCodes.USER_NOT_FOUND.GetAPIResult();
+                    return ErrorCodes.Get().Authentication().USER_NOT_FOUND.GetAPIResult();
                 }
 
                 // Prepare quiz data
@@ -58,9 +58,9 @@ namespace TalteRex.Plugin.Courses
                     { "QuizAnswers", JsonSerializer.Serialize(requestData.QuizAnswers, options) }
                 };
 
-                APIResult result = await _componentContext.RunAction(new TalteRexComponentActionRequest()
+                APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
-                    Action = Database.InsertRecord,
+                    Action = Actions.Get().Provider().Database().InsertRecord,
                     Data = new InsertRecordModel()
                     {
                         Collection = "OBROVIK_PLUGIN_COURSES_LESSON_QUIZZES",
@@ -70,12 +70,12 @@ namespace TalteRex.Plugin.Courses
                 });
 
                 return result.Success
-                    ? CoursesPluginSuccessCodes.LESSON_QUIZ_CREATED.GetAPIResult(result.Data)
-                    : CoursesPluginErrorCodes.LESSON_QUIZ_CREATION_FAILED.GetAPIResult(result.Message);
+                    ? SuccessCodes.Get().CoursesPlugin().LESSON_QUIZ_CREATED.GetAPIResult(result.Data)
+                    : ErrorCodes.Get().CoursesPlugin().LESSON_QUIZ_CREATION_FAILED.GetAPIResult(result.Message);
             }
             catch (Exception e)
             {
-                return GenericErrorCodes.GENERIC.GetAPIResult("Failed to create quiz: " + e.Message);
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to create quiz: " + e.Message);
             }
         }
 
@@ -87,16 +87,16 @@ namespace TalteRex.Plugin.Courses
 
                 if (requestData == null || requestData.Id == Guid.Empty)
                 {
-                    return CoursesPluginErrorCodes.DATA_NOT_VALID.GetAPIResult("Id");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Id");
                 }
 
                 Dictionary<string, dynamic?> quizData = new();
 
                 if (requestData.Lesson != Guid.Empty)
                 {
-                    APIResult lessonCheck = await _componentContext.RunAction(new TalteRexComponentActionRequest()
+                    APIResult lessonCheck = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                     {
-                        Action = Database.GetRecordById,
+                        Action = Actions.Get().Provider().Database().GetRecordById,
                         Data = new GetRecordByIdModel()
                         {
                             Collection = "OBROVIK_PLUGIN_COURSES_LESSONS",
@@ -106,7 +106,7 @@ namespace TalteRex.Plugin.Courses
 
                     if (!lessonCheck.Success || lessonCheck.Data == null)
                     {
-                        return CoursesPluginErrorCodes.DATA_NOT_VALID.GetAPIResult("Lesson");
+                        return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
                     }
 
                     quizData["Lesson"] = requestData.Lesson;
@@ -130,9 +130,9 @@ namespace TalteRex.Plugin.Courses
                     quizData["QuizAnswers"] = JsonSerializer.Serialize(requestData.QuizAnswers, options);
                 }
 
-                APIResult result = await _componentContext.RunAction(new TalteRexComponentActionRequest()
+                APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
-                    Action = Database.UpdateRecordById,
+                    Action = Actions.Get().Provider().Database().UpdateRecordById,
                     Data = new UpdateRecordByIdModel()
                     {
                         Collection = "OBROVIK_PLUGIN_COURSES_LESSON_QUIZZES",
@@ -142,12 +142,12 @@ namespace TalteRex.Plugin.Courses
                 });
 
                 return result.Success
-                    ? CoursesPluginSuccessCodes.LESSON_QUIZ_UPDATED.GetAPIResult(result.Data)
-                    : CoursesPluginErrorCodes.LESSON_QUIZ_UPDATION_FAILED.GetAPIResult(result.Message);
+                    ? SuccessCodes.Get().CoursesPlugin().LESSON_QUIZ_UPDATED.GetAPIResult(result.Data)
+                    : ErrorCodes.Get().CoursesPlugin().LESSON_QUIZ_UPDATION_FAILED.GetAPIResult(result.Message);
             }
             catch (Exception e)
             {
-                return GenericErrorCodes.GENERIC.GetAPIResult("Failed to update quiz: " + e.Message);
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to update quiz: " + e.Message);
             }
         }
 
@@ -161,12 +161,12 @@ namespace TalteRex.Plugin.Courses
 
                 if (!ids.Any())
                 {
-                    return CoursesPluginErrorCodes.DATA_NOT_VALID.GetAPIResult("Ids");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Ids");
                 }
 
-                APIResult result = await _componentContext.RunAction(new TalteRexComponentActionRequest()
+                APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
-                    Action = Database.DeleteRecordsByIds,
+                    Action = Actions.Get().Provider().Database().DeleteRecordsByIds,
                     Data = new DeleteRecordsByIdsModel()
                     {
                         Collection = "OBROVIK_PLUGIN_COURSES_LESSON_QUIZZES",
@@ -175,12 +175,12 @@ namespace TalteRex.Plugin.Courses
                 });
 
                 return result.Success
-                    ? CoursesPluginSuccessCodes.LESSON_QUIZ_DELETED.GetAPIResult()
-                    : CoursesPluginErrorCodes.LESSON_QUIZ_DELETION_FAILED.GetAPIResult(result.Message);
+                    ? SuccessCodes.Get().CoursesPlugin().LESSON_QUIZ_DELETED.GetAPIResult()
+                    : ErrorCodes.Get().CoursesPlugin().LESSON_QUIZ_DELETION_FAILED.GetAPIResult(result.Message);
             }
             catch (Exception e)
             {
-                return GenericErrorCodes.GENERIC.GetAPIResult("Failed to delete quiz: " + e.Message);
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to delete quiz: " + e.Message);
             }
         }
 
@@ -192,12 +192,12 @@ namespace TalteRex.Plugin.Courses
 
                 if (requestData == null || requestData.LessonId == Guid.Empty)
                 {
-                    return CoursesPluginErrorCodes.DATA_NOT_VALID.GetAPIResult("LessonId");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("LessonId");
                 }
 
-                APIResult result = await _componentContext.RunAction(new TalteRexComponentActionRequest()
+                APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
-                    Action = Database.DeleteRecordsByConditions,
+                    Action = Actions.Get().Provider().Database().DeleteRecordsByConditions,
                     Data = new DeleteRecordsByConditionsModel()
                     {
                         Collection = "OBROVIK_PLUGIN_COURSES_LESSON_QUIZZES",
@@ -217,7 +217,7 @@ namespace TalteRex.Plugin.Courses
             }
             catch (Exception e)
             {
-                return GenericErrorCodes.GENERIC.GetAPIResult("Failed to delete quiz: " + e.Message);
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to delete quiz: " + e.Message);
             }
         }
 
@@ -228,12 +228,12 @@ namespace TalteRex.Plugin.Courses
                 GetLessonQuizQuestionsModel? requestData = ActionHelper.DeserializeSingleValue<GetLessonQuizQuestionsModel>(obj);
                 if (requestData == null || requestData.LessonId == Guid.Empty)
                 {
-                    return CoursesPluginErrorCodes.DATA_NOT_VALID.GetAPIResult("LessonId");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("LessonId");
                 }
 
                 TalteRexComponentActionRequest request = new TalteRexComponentActionRequest()
                 {
-                    Action = Database.GetRecords,
+                    Action = Actions.Get().Provider().Database().GetRecords,
                     Data = new GetRecordsModel()
                     {
                         Collection = "OBROVIK_PLUGIN_COURSES_LESSON_QUIZZES",
@@ -249,7 +249,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 };
 
-                APIResult result = await _componentContext.RunAction(request);
+                APIResult result = await _componentContext.Actions.RunAction(request);
                 if (!result.Success || result.Data == null)
                 {
                     return result;
@@ -268,11 +268,11 @@ namespace TalteRex.Plugin.Courses
                     return quizDict;
                 }).ToList();
 
-                return CoursesPluginSuccessCodes.LESSONS_QUESTIONS_LOADED.GetAPIResult(safeRecords);
+                return SuccessCodes.Get().CoursesPlugin().LESSONS_QUESTIONS_LOADED.GetAPIResult(safeRecords);
             }
             catch (Exception e)
             {
-                return GenericErrorCodes.GENERIC.GetAPIResult("Failed to fetch quiz: " + e.Message);
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Failed to fetch quiz: " + e.Message);
             }
         }
     }

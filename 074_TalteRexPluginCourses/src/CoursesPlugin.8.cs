@@ -35,7 +35,7 @@ namespace TalteRex.Plugin.Courses
                 }
 
                 // Fetch quiz from DB
-                APIResult quizResult = await _componentContext.RunAction(
+                APIResult quizResult = await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().GetRecordById,

@@ -1,7 +1,6 @@
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Database;
 using TalteRex.Plugin.Courses.Models;
-using TalteRex.Plugin.Courses.Providers;
 using System.Text.Json;
 
 namespace TalteRex.Plugin.Courses;
@@ -24,7 +23,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         SelectSettings = selectSettings
                     }
                 };
-                return await _componentContext.RunAction(request);
+                return await _componentContext.Actions.RunAction(request);
             }
 
             if (!string.IsNullOrWhiteSpace(filterText))
@@ -38,7 +37,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                     }
                 };
                 
-                APIResult recordsResult = await _componentContext.RunAction(getRecordsRequest);
+                APIResult recordsResult = await _componentContext.Actions.RunAction(getRecordsRequest);
                 List<Dictionary<string, object>>? records = recordsResult.Data as List<Dictionary<string, object>>;
                 List<Dictionary<string, object>> filteredRecords = new();
                 
@@ -61,7 +60,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         }
                     };
 
-                    return await _componentContext.RunAction(applySettingsRequest);
+                    return await _componentContext.Actions.RunAction(applySettingsRequest);
                 }
                 else
                 {
@@ -79,7 +78,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
             
-            return await _componentContext.RunAction(defaultRequest);
+            return await _componentContext.Actions.RunAction(defaultRequest);
         }
         catch (Exception e)
         {
@@ -118,11 +117,11 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(request);
+            var result = await _componentContext.Actions.RunAction(request);
             if (!result.Success || result.Data is not IEnumerable<object> records)
                 return result;
 
-            var processed = await ProcessCourses(records, shouldProcessCategories: true, shouldProcessReviews: true, shouldProcessTags: true);
+            var processed = await ProcessCourses(records, includeCategories: true, includeTags: true);
             
             List<object> finalData = await MapToPublishedCourses(processed, requestData?.ResponseType ?? "complete");
 
@@ -173,11 +172,11 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.RunAction(request);
+            var result = await _componentContext.Actions.RunAction(request);
             if (!result.Success || result.Data is not IEnumerable<object> records)
                 return result;
 
-            var processed = await ProcessCourses(records, shouldProcessCategories: true, shouldProcessReviews: true, shouldProcessTags: true);
+            var processed = await ProcessCourses(records, includeCategories: true, includeTags: true);
 
             List<object> finalData = await MapToPublishedCourses(processed, requestData?.ResponseType ?? "complete");
 
@@ -219,7 +218,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var categoryResult = await _componentContext.RunAction(categoryRequest);
+            var categoryResult = await _componentContext.Actions.RunAction(categoryRequest);
             if (!categoryResult.Success || categoryResult.Data == null)
             {
                 return ErrorCodes.Get().CoursesPlugin().CATEGORY_NOT_FOUND.GetAPIResult();
@@ -259,24 +258,18 @@ public partial class CoursesPlugin : TalteRexPluginBase
                             Name = "CourseStatus",
                             Condition = AttributeCondition.Equal,
                             Value = "published"
-                        },
-                        new DatabaseQuerySearchItem
-                        {
-                            Name = "Categories",
-                            Condition = AttributeCondition.ContainsAny,
-                            Value = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(categoryIds))
                         }
                     }
                 }
             };
 
-            var result = await _componentContext.RunAction(request);
+            var result = await _componentContext.Actions.RunAction(request);
             if (!result.Success || result.Data is not IEnumerable<object> records)
             {
                 return result;
             }
 
-            var processed = await ProcessCourses(records, shouldProcessCategories: true, shouldProcessReviews: true, shouldProcessTags: true);
+            var processed = await ProcessCourses(records.Where(r => SplitToList(((Dictionary<string, object>)r).GetValueOrDefault("Categories")).Intersect(categoryIds).Any()), includeCategories: true, includeTags: true);
             
             string responseType = requestData?.ResponseType ?? "complete";
             List<object> finalData = await MapToPublishedCourses(processed, responseType);
@@ -312,14 +305,14 @@ public partial class CoursesPlugin : TalteRexPluginBase
                         new DatabaseQuerySearchItem
                         {
                             Name = "Slug",
-                            Condition = AttributeCondition.ContainsAny,
+                            Condition = AttributeCondition.Includes,
                             Value = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(requestData.Tags))
                         }
                     }
                 }
             };
 
-            var tagsResult = await _componentContext.RunAction(tagsRequest);
+            var tagsResult = await _componentContext.Actions.RunAction(tagsRequest);
             if (!tagsResult.Success || tagsResult.Data == null)
             {
                 return ErrorCodes.Get().CoursesPlugin().TAGS_NOT_FOUND.GetAPIResult();
@@ -359,24 +352,18 @@ public partial class CoursesPlugin : TalteRexPluginBase
                             Name = "CourseStatus",
                             Condition = AttributeCondition.Equal,
                             Value = "published"
-                        },
-                        new DatabaseQuerySearchItem
-                        {
-                            Name = "Tags",
-                            Condition = AttributeCondition.ContainsAny,
-                            Value = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(tagsIds))
                         }
                     }
                 }
             };
 
-            var result = await _componentContext.RunAction(request);
+            var result = await _componentContext.Actions.RunAction(request);
             if (!result.Success || result.Data is not IEnumerable<object> records)
             {
                 return result;
             }
 
-            var processed = await ProcessCourses(records, shouldProcessCategories: true, shouldProcessReviews: true, shouldProcessTags: true);
+            var processed = await ProcessCourses(records.Where(r => SplitToList(((Dictionary<string, object>)r).GetValueOrDefault("Tags")).Intersect(tagsIds).Any()), includeCategories: true, includeTags: true);
 
             string responseType = requestData?.ResponseType ?? "complete";
             List<object> finalData = await MapToPublishedCourses(processed, responseType);

@@ -9,8 +9,6 @@ using System.Collections.Generic;
 using System;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
-using TalteRex.Abstractions.Providers.Storage;
-using TalteRex.Abstractions.Providers.Notification;
 
 namespace TalteRex.Plugin.Courses
 {
@@ -63,13 +61,14 @@ namespace TalteRex.Plugin.Courses
                     "OBROVIK_PLUGIN_COURSES_COURSE_REVIEWS.json",
                     "OBROVIK_PLUGIN_COURSES_LESSON_SLIDES.json",
                     "OBROVIK_PLUGIN_COURSES_LESSON_QUIZZES.json",
+                    "OBROVIK_PLUGIN_COURSES_WISHLISTS.json",
                 };
                 string code = GetCode();
 
                 // Handle installation in multiple phases
                 switch (phase)
                 {
-                    case OBROVIKInstallationPhase.Pre:
+                    case OBROVIKInstallationPhase.PreInstall:
                         // Pre Phase
                         return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
 
@@ -82,12 +81,12 @@ namespace TalteRex.Plugin.Courses
                                 Action = Actions.Get().Provider().Database().CreateCollectionUsingDefinitionFileObject,
                                 Data = new CreateCollectionUsingDefinitionFileObjectModel()
                                 {
-                                    CollectionDefinition = _componentContext.ReadFileFromInstallation(fileName),
+                                    CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(fileName),
                                 },
                             };
 
                             // Execute the action
-                            APIResult result = await _componentContext.RunAction(request);
+                            APIResult result = await _componentContext.Actions.RunAction(request);
 
                             if (!result.Success)
                             {
@@ -107,12 +106,12 @@ namespace TalteRex.Plugin.Courses
                                 Action = Actions.Get().Provider().Database().InsertCollectionInformation,
                                 Data = new InsertCollectionInformationModel()
                                 {
-                                    CollectionDefinition = _componentContext.ReadFileFromInstallation(fileName),
+                                    CollectionDefinition = _componentContext.Storage.ReadFileFromInstallation(fileName),
                                 },
                             };
 
                             // Execute the action
-                            APIResult result = await _componentContext.RunAction(request);
+                            APIResult result = await _componentContext.Actions.RunAction(request);
 
                             if (!result.Success)
                             {
@@ -123,7 +122,7 @@ namespace TalteRex.Plugin.Courses
                         // Data Phase
                         return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
 
-                    case OBROVIKInstallationPhase.Post:
+                    case OBROVIKInstallationPhase.PostInstall:
                     default:
                         // Installation Phase
                         return SuccessCodes.Get().TalteRex().COMPONENT_INSTALLED.GetAPIResult();
@@ -141,6 +140,9 @@ namespace TalteRex.Plugin.Courses
             {
                 List<string> collections = new List<string>
                 {
+                    "OBROVIK_PLUGIN_COURSES_WISHLISTS",
+                    "OBROVIK_PLUGIN_COURSES_LESSON_QUIZZES",
+                    "OBROVIK_PLUGIN_COURSES_LESSON_SLIDES",
                     "OBROVIK_PLUGIN_COURSES_COURSE_REVIEWS",
                     "OBROVIK_PLUGIN_COURSES_USER_LESSON_PROGRESS",
                     "OBROVIK_PLUGIN_COURSES_USER_ENROLLMENTS",
@@ -160,7 +162,7 @@ namespace TalteRex.Plugin.Courses
                 // Handle uninstallation in multiple phases
                 switch (phase)
                 {
-                    case OBROVIKUnInstallationPhase.Pre:
+                    case OBROVIKUnInstallationPhase.PreUninstall:
                         return SuccessCodes.Get().TalteRex().PRE_UN_INSTALLED.GetAPIResult();
 
                     case OBROVIKUnInstallationPhase.Data:
@@ -174,7 +176,7 @@ namespace TalteRex.Plugin.Courses
                             };
 
                             // Execute the action
-                            APIResult result = await componentContext.RunAction(request);
+                            APIResult result = await componentContext.Actions.RunAction(request);
 
                             if (!result.Success)
                             {
@@ -194,7 +196,7 @@ namespace TalteRex.Plugin.Courses
                             };
 
                             // Execute the action
-                            APIResult result = await componentContext.RunAction(request);
+                            APIResult result = await componentContext.Actions.RunAction(request);
 
                             if (!result.Success)
                             {
@@ -204,7 +206,7 @@ namespace TalteRex.Plugin.Courses
 
                         // Schema Phase
                         return SuccessCodes.Get().TalteRex().SCHEMA_UN_INSTALLED.GetAPIResult();
-                    case OBROVIKUnInstallationPhase.Post:
+                    case OBROVIKUnInstallationPhase.PostUninstall:
                     default:
                         // Uninstallation Phase
                         return SuccessCodes.Get().TalteRex().COMPONENT_UNINSTALLED.GetAPIResult();
@@ -322,7 +324,7 @@ namespace TalteRex.Plugin.Courses
 
                 if (string.IsNullOrWhiteSpace(requestData?.Slug))
                 {
-                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult(data: "Slug");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Slug");
                 }
 
                 string slug = requestData.Slug.Trim().ToLower();
@@ -332,7 +334,7 @@ namespace TalteRex.Plugin.Courses
                     new DatabaseQuerySearchItem
                     {
                         Name = "Slug",
-                        Condition = AttributeCondition.Equals,
+                        Condition = AttributeCondition.Equal,
                         Value = slug,
                     },
                 };
@@ -347,7 +349,7 @@ namespace TalteRex.Plugin.Courses
                     },
                 };
 
-                APIResult originalResult = await _componentContext.RunAction(
+                APIResult originalResult = await _componentContext.Actions.RunAction(
                     getRecordsActionRequest,
                     null
                 );
@@ -397,7 +399,7 @@ namespace TalteRex.Plugin.Courses
                     },
                 };
 
-                APIResult courseResult = await _componentContext.RunAction(coursesRequest, null);
+                APIResult courseResult = await _componentContext.Actions.RunAction(coursesRequest, null);
                 if (!courseResult.Success || courseResult.Data is not IEnumerable<object> courseRecords)
                 {
                     return courseResult;
@@ -423,7 +425,7 @@ namespace TalteRex.Plugin.Courses
 
                 if (requestData == null || courseId == Guid.Empty)
                 {
-                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult(data: "Id");
+                    return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Id");
                 }
 
                 TalteRexComponentActionRequest dbRequest = new ()
@@ -436,7 +438,7 @@ namespace TalteRex.Plugin.Courses
                     },
                 };
 
-                APIResult dbResult = await _componentContext.RunAction(dbRequest, null);
+                APIResult dbResult = await _componentContext.Actions.RunAction(dbRequest, null);
 
                 if (!dbResult.Success || dbResult.Data is not Dictionary<string, object?> courseRecord)
                 {

@@ -54,6 +54,7 @@ public class DatabaseProviderTests(HostFixture host)
     {
         Assert.Equal("extensions", await Scalar("SELECT extnamespace::regnamespace::text FROM pg_extension WHERE extname = 'pgcrypto'"));
         Assert.Equal(1L, await Scalar("SELECT count(*) FROM system.\"OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION\" WHERE \"Collection\" = 'OBROVIK_PROVIDER_DATABASE_BINDINGS'"));
+        Assert.Equal(1L, await Scalar("SELECT count(*) FROM system.\"OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION\" WHERE \"Collection\" = 'OBROVIK_PROVIDER_DATABASE_SETTINGS'"));
 
         var bindings = await Run("LIST_BINDINGS", new { });
         Assert.Equal("BINDINGS_LOADED", Code(bindings));
@@ -111,6 +112,8 @@ public class DatabaseProviderTests(HostFixture host)
         var page = await Run("GET_RECORDS", new { Collection = name, Binding = "default", SelectSettings = new { PageSize = 3, Page = 2, OrderBy = "Title" } });
         Assert.Equal(new[] { "Ulysses" }, page.GetProperty("Data").EnumerateArray().Select(r => r.GetProperty("Title").GetString()));
         Assert.Equal(4, page.GetProperty("Meta").GetProperty("Pagination").GetProperty("Total").GetInt32());
+        var sorted = await Run("GET_RECORDS", new { Collection = name, Binding = "default", SelectSettings = new { OrderDescendingBy = "Pages" } });
+        Assert.Equal(new[] { "Ulysses", "Dune", "Emma", "Beowulf" }, sorted.GetProperty("Data").EnumerateArray().Select(r => r.GetProperty("Title").GetString()));
         var longOnes = await Run("GET_RECORDS", new { Collection = name, Binding = "default", Parameters = new[] { new { Name = "Pages", Value = 350, Condition = 2 } } });
         Assert.Equal(new[] { "Dune", "Ulysses" }, longOnes.GetProperty("Data").EnumerateArray().Select(r => r.GetProperty("Title").GetString()).Order());
         var count = await Run("GET_COUNT_BY_CONDITIONS", new { Collection = name, Binding = "default", Parameters = new[] { new { Name = "Pages", Value = 350, Condition = 1 } } });

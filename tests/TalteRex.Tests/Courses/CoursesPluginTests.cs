@@ -1,0 +1,57 @@
+using System.Text.Json;
+
+namespace TalteRex.Tests.Courses;
+
+/// <summary>The Courses plugin: its own catalogue and content, published and listed.</summary>
+[Collection(HostCollection.Name)]
+public class CoursesPluginTests(HostFixture host)
+{
+    private const string Plugin = "OBROVIK_PLUGIN_COURSES_";
+
+    private static string Code(JsonElement result) => result.GetProperty("Success").GetBoolean()
+        ? result.GetProperty("SuccessCode").GetString()
+        : result.GetProperty("ErrorCode").GetString();
+
+    private static string Id(JsonElement result) => result.GetProperty("Success").GetBoolean()
+        ? result.GetProperty("Data").GetString()
+        : throw new Xunit.Sdk.XunitException("Refused: " + result);
+
+    private Task<JsonElement> Run(string action, object data = null) => host.RunAsRoot(Plugin + action, data ?? new { });
+
+    [Fact]
+    public async Task The_plugin_keeps_a_catalogue_and_course_content_and_lists_the_published_course()
+    {
+        string key = Guid.NewGuid().ToString("N")[..8];
+        string category = Id(await Run("CREATE_COURSE_CATEGORY", new { Name = "Cooking", Slug = "Cooking " + key }));
+        string tag = Id(await Run("CREATE_COURSE_TAG", new { Name = "Baking", Slug = "baking-" + key }));
+        string type = Id(await Run("CREATE_COURSE_TYPE", new { Name = "Workshop " + key }));
+        Assert.Equal("RECORDS_INSERTED", Code(await Run("CREATE_COURSE_SKILL", new { Name = "Kneading", Category = category })));
+        Assert.Equal("COURSE_TAG_UPDATED", Code(await Run("UPDATE_COURSE_TAG", new { Id = tag, Name = "Bread baking" })));
+
+        var course = new
+        {
+            Title = "Bread 101", CourseCode = "B" + key, Country = "France", Slug = "bread-" + key, MetaTitle = "Bread", ThumbnailId = Guid.NewGuid(),
+            Currency = "EUR", CanonicalURL = "https://example.org/bread", DifficultyLevel = "beginner", DurationUnit = "hours", DurationValue = 3,
+            CourseStatus = "draft", Categories = category, Tags = tag, CourseType = type,
+        };
+        Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_COURSE", course with { Country = "" })));
+        string id = Id(await Run("CREATE_COURSE", course));
+        string section = Id(await Run("CREATE_SECTION", new { Course = id, Title = "Dough", ContentStatus = "published" }));
+        string lesson = Id(await Run("CREATE_LESSON", new { Section = section, Title = "Mixing", LessonType = "article", ContentStatus = "published" }));
+        Assert.Equal("LESSON_NOT_FOUND", Code(await Run("CREATE_LESSON_RESOURCE", new { Lesson = Guid.NewGuid(), Title = "Recipe" })));
+        Id(await Run("CREATE_LESSON_RESOURCE", new { Lesson = lesson, Title = "Recipe" }));
+        Id(await Run("CREATE_LESSON_SLIDE", new { Lesson = lesson, Order = 1, HtmlText = "<p>Flour</p>" }));
+        Id(await Run("CREATE_LESSON_QUIZ", new { LessonId = lesson, QuizQuestions = new object[] { new { id = 1, question = "Yeast?", Choices = new[] { "yes", "no" } } }, QuizAnswers = new object[] { new { id = 1, answer = "yes" } } }));
+        Assert.Equal("COURSE_UPDATED", Code(await Run("UPDATE_COURSE", new { Id = id, CourseStatus = "published" })));
+
+        Assert.Equal(["Mixing"], (await Run("GET_LESSONS_BY_COURSE_ID", new { Course = id })).GetProperty("Data").EnumerateArray().Select(l => l.GetProperty("Title").GetString()));
+        Assert.Single((await Run("GET_LESSON_RESOURCE_BY_LESSON_ID", new { Lesson = lesson })).GetProperty("Data").EnumerateArray());
+        Assert.Contains(id, (await Run("GET_PUBLISHED_COURSES")).GetProperty("Data").EnumerateArray().Select(c => c.GetProperty("Id").GetString()));
+        Assert.Equal([id], (await Run("GET_COURSES_BY_CATEGORY", new { Category = "cooking-" + key })).GetProperty("Data").EnumerateArray().Select(c => c.GetProperty("Id").GetString()));
+        Assert.Equal([id], (await Run("GET_COURSES_BY_COURSE_TYPE", new { CourseType = "Workshop " + key })).GetProperty("Data").EnumerateArray().Select(c => c.GetProperty("Id").GetString()));
+
+        string quiz = (await Run("GET_LESSON_QUIZZES_BY_LESSON_ID", new { LessonId = lesson })).GetProperty("Data")[0].GetProperty("Id").GetString();
+        var graded = (await Run("SUMBIT_LESSON_QUIZ", new { Id = quiz, Answers = new object[] { new { Id = 1, Answer = "yes" } } })).GetProperty("Data");
+        Assert.Equal(1, graded.GetProperty("Score").GetInt32());
+    }
+}
