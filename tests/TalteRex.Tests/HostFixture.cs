@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Npgsql;
 
@@ -86,7 +84,7 @@ public sealed class HostFixture : IAsyncLifetime
         await RecreateDatabaseAsync();
         await EmptyRedisAsync();
 
-        int port = FreePort();
+        int port = StandIn.FreePort();
         BaseAddress = new Uri($"http://localhost:{port}/");
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
         StandIns = SourceControl.GitHubStandIn.Start(RepositoryRoot)
@@ -209,10 +207,7 @@ public sealed class HostFixture : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        SourceControl.GitHubStandIn.Stop();
-        ExternalAuth.GoogleStandIn.Stop();
-        Media.StorageStandIns.Stop();
-        Payments.RevenueCatStandIn.Stop();
+        StandIn.StopAll();
         Client?.Dispose();
         if (_host is { HasExited: false })
         {
@@ -245,15 +240,6 @@ public sealed class HostFixture : IAsyncLifetime
     {
         using var flush = Process.Start(new ProcessStartInfo("redis-cli", ["-n", RedisDatabase.ToString(), "flushdb"]) { RedirectStandardOutput = true })!;
         await flush.WaitForExitAsync();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     private static string FindRepositoryRoot()

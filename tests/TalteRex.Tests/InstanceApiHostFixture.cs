@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using Npgsql;
 
@@ -70,11 +68,11 @@ public abstract class InstanceApiHostFixture : IAsyncLifetime
         }
         connection.Database = DatabaseName;
 
-        string stubUrl = $"http://127.0.0.1:{FreePort()}";
+        string stubUrl = $"http://127.0.0.1:{StandIn.FreePort()}";
         Start(Path.Combine(repository, "stubs", "InstanceApi"), "InstanceApi.dll", new() { ["HES_STUB_ROOT"] = Outbox, ["HOS_STUB_ROOT"] = Path.Combine(Root, "hos") }, "--urls", stubUrl);
         await WaitAsync(new HttpClient { BaseAddress = new Uri(stubUrl) }, "api/v1/hes/usage");
 
-        Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri($"http://localhost:{FreePort()}/"), Timeout = TimeSpan.FromMinutes(5) };
+        Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = new Uri($"http://localhost:{StandIn.FreePort()}/"), Timeout = TimeSpan.FromMinutes(5) };
         Start(Path.Combine(repository, "052_TalteRex"), "TalteRex.Core.dll", new(HostEnvironment(stubUrl))
         {
             ["OBROVIK_DATA_ROOT"] = Root,
@@ -138,15 +136,6 @@ public abstract class InstanceApiHostFixture : IAsyncLifetime
             {
             }
         }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 
     public async Task DisposeAsync()

@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Net.Http.Headers;
-using System.Net.Sockets;
 using System.Text.Json;
 using Npgsql;
 
@@ -22,7 +20,7 @@ public sealed class AdsFixture : InstanceApiHostFixture, IAsyncLifetime
 {
     private Process _graph;
 
-    public string GraphUrl { get; } = $"http://127.0.0.1:{FreePort()}";
+    public string GraphUrl { get; } = $"http://127.0.0.1:{StandIn.FreePort()}";
 
     protected override string DatabaseName => "talterex_tests_ads";
 
@@ -112,14 +110,5 @@ public sealed class AdsFixture : InstanceApiHostFixture, IAsyncLifetime
         var result = await RunAsRoot(action, data);
         Assert.False(result.GetProperty("Success").GetBoolean(), action + ": " + result);
         return result.GetProperty("ErrorCode").GetString();
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -33,7 +32,7 @@ public class ArchiveTests(HostFixture host)
         await Extract("EXTRACT_BY_BYTES", new { Bytes = zipBytes, OutputPathName = name + "-bytes" });
 
         using var listener = new HttpListener();
-        int port = FreePort();
+        int port = StandIn.FreePort();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
         var serve = Task.Run(async () =>
@@ -68,14 +67,5 @@ public class ArchiveTests(HostFixture host)
     {
         JsonElement result = await host.RunAsRoot(Prefix + action, data);
         Assert.True(result.GetProperty("Success").GetBoolean(), action + ": " + result);
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
     }
 }
