@@ -203,8 +203,8 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                     new Abstractions.Providers.Database.DatabaseQuerySearchItem
                     {
                         Name = "Identifier",
-                        Condition = Abstractions.Providers.Database.AttributeCondition.Includes,
-                        Value = filterText,
+                        Condition = Abstractions.Providers.Database.AttributeCondition.Equal,
+                        Value = "%" + filterText.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%",
                         CaseSensitive = false
                     }
                 ];

@@ -168,6 +168,15 @@ public class EncryptionProvider : TalteRexProviderBase, IEncryptionProvider
 
 	public async Task<APIResult> RotateKey(object obj)
 	{
-		return new APIResult();
+		var requestData = obj.DeserializeSingleValue<CreateKeyRequestModel>();
+
+		var keyName = requestData?.KeyName ?? "";
+		if (string.IsNullOrWhiteSpace(keyName))
+		{
+			var userId = await GetUserId();
+			keyName = userId;
+		}
+
+		return await CallPlugin(async (plugin) => await plugin.RotateKey(keyName));
 	}
 }

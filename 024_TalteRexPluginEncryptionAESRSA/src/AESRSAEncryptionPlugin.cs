@@ -330,23 +330,20 @@ namespace TalteRex.Plugin.Encryption.AESRSA
         {
             try
             {
-                using var rsa = RSA.Create(keySizeInBits: 2048);
-                string publicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
-                string privateKey = Convert.ToBase64String(rsa.ExportPkcs8PrivateKey());
-
-                EncryptionPayload payload = new EncryptionPayload
+                (var header, var keyStoreError) = await GetKeyFromKeyStore(keyId);
+                if (keyStoreError != null)
                 {
-                    Type = "AES_RSA",
-                    Data = new Dictionary<string, string>
-                    {
-                        { "OldKeyId", keyId },
-                        { "NewKeyId", Guid.NewGuid().ToString() },
-                        { "RSAPublicKey", publicKey },
-                        { "RSAPrivateKey", privateKey }
-                    }
-                };
+                    return keyStoreError;
+                }
 
-                return EncryptionSuccessCodeExtension.Encryption(SuccessCodes.Get()).DATA_ENCRYPTED.GetAPIResult(payload);
+                if (header == null)
+                {
+                    return EncryptionErrorCodeExtension.Encryption(ErrorCodes.Get()).KEY_NOT_FOUND.GetAPIResult($"Key '{keyId}' not found.");
+                }
+
+                // The new key replaces the one kept under the same name.
+                var createResult = await CreateKey(keyId);
+                return createResult.Success ? EncryptionSuccessCodeExtension.Encryption(SuccessCodes.Get()).KEY_CREATED.GetAPIResult(keyId) : createResult;
             }
             catch (Exception ex)
             {

@@ -203,16 +203,15 @@ public class EmailProvider : TalteRexProviderBase, IEmailProvider
     }
 
     /// <summary>
-    /// Lets an authorised component add any seeded templates that are missing. The caller must be a
-    /// component whose ComponentCode parses as a Guid, and HasAsync must grant that Guid the
-    /// OBROVIK_PROVIDER_EMAIL_SETUP_TEMPLATES permission under OBROVIK_PROVIDER_EMAIL.
+    /// Lets an authorised user add any seeded templates that are missing. The caller must be a
+    /// user whose ComponentCode (the user's id) parses as a Guid, and HasAsync must grant that Guid
+    /// the OBROVIK_PROVIDER_EMAIL_SETUP_TEMPLATES permission under OBROVIK_PROVIDER_EMAIL.
     /// </summary>
     public async Task<APIResult> SetupTemplates(object obj, ActionCallerContext caller)
     {
-        // A null caller, a caller that is not a component, or a ComponentCode such as "abc" that
-        // is not a Guid all give Guid.Empty, and the next check rejects it without calling
-        // HasAsync.
-        var callerComponentId = caller?.Type == CallerType.Component && Guid.TryParse(caller.ComponentCode, out var callerComponentGuid)
+        // A null caller, a caller that is not a user, or a ComponentCode such as "abc" that is not
+        // a Guid all give Guid.Empty, and the next check rejects it without calling HasAsync.
+        var callerComponentId = caller?.Type == CallerType.User && Guid.TryParse(caller.ComponentCode, out var callerComponentGuid)
             ? callerComponentGuid
             : Guid.Empty;
         if (callerComponentId == Guid.Empty || !await InstanceAccess.HasAsync(_componentContext, callerComponentId, "OBROVIK_PROVIDER_EMAIL_SETUP_TEMPLATES", "OBROVIK_PROVIDER_EMAIL"))

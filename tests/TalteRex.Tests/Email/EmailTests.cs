@@ -34,6 +34,17 @@ public class EmailTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Root_sets_up_the_templates_and_a_plain_user_is_refused()
+    {
+        Assert.Equal("VERSION_UPDATED", (await host.RunAsRoot("OBROVIK_PROVIDER_EMAIL_SETUP_TEMPLATES", new { })).GetProperty("SuccessCode").GetString());
+
+        string name = "mailer" + Guid.NewGuid().ToString("N")[..8];
+        await host.RunAction("OBROVIK_PROVIDER_AUTHENTICATION_SIGNUP", new { Username = name, Email = name + "@example.com", Password = "Member#Pass123", Fullname = name });
+        var user = await host.RunAction("OBROVIK_PROVIDER_EMAIL_SETUP_TEMPLATES", new { }, await host.Login(name + "@example.com", "Member#Pass123"));
+        Assert.False(user.GetProperty("Success").GetBoolean(), user.ToString());
+    }
+
+    [Fact]
     public async Task A_templated_email_sent_through_SES_is_written_whole_to_the_outbox()
     {
         var (subject, body) = await TemplateAsync(host.RunAsRoot, "Reset Password");

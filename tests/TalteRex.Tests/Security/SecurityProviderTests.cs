@@ -46,6 +46,22 @@ public class SecurityProviderTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Rotate_key_keeps_a_new_key_under_the_name_that_round_trips_but_not_for_an_unknown_name()
+    {
+        string key = "test-" + Guid.NewGuid().ToString("N");
+        await host.RunAsRoot("OBROVIK_PROVIDER_ENCRYPTION_ENCRYPT", new { Text = "first", KeyName = key, CreateIfNotExist = true });
+        async Task<string> Payload() => (await host.RunAsRoot("OBROVIK_PROVIDER_KEY_STORE_GET_KEY", new { Name = key })).GetProperty("Data").GetProperty("Payload").GetString();
+        string before = await Payload();
+
+        Assert.Equal("KEY_CREATED", Code(await host.RunAsRoot("OBROVIK_PROVIDER_ENCRYPTION_ROTATE_KEY", new { KeyName = key })));
+        Assert.NotEqual(before, await Payload());
+        var encrypted = await host.RunAsRoot("OBROVIK_PROVIDER_ENCRYPTION_ENCRYPT", new { Text = "rotated", KeyName = key });
+        Assert.Equal("rotated", Text(await host.RunAsRoot("OBROVIK_PROVIDER_ENCRYPTION_DECRYPT", new { EncryptedText = Text(encrypted), KeyName = key })));
+
+        Assert.Equal("KEY_NOT_FOUND", Code(await host.RunAsRoot("OBROVIK_PROVIDER_ENCRYPTION_ROTATE_KEY", new { KeyName = key + "-none" })));
+    }
+
+    [Fact]
     public async Task Key_store_saves_gets_lists_and_deletes_a_key()
     {
         string name = "test-" + Guid.NewGuid().ToString("N");
