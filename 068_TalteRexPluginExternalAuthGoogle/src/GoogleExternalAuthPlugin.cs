@@ -339,34 +339,21 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                     Data = new LinkExternalIdentityModel() { Provider = IdentityProvider, Subject = googleId, Email = email, LinkIntentToken = state }
                 });
             }
-            List<DatabaseQuerySearchItem> queryParams = new List<DatabaseQuerySearchItem>()
+            // LoginSSO signs in the user the Google account is linked to, else the user of its e-mail.
+            var loginRequest = new TalteRexComponentActionRequest()
             {
-                    new DatabaseQuerySearchItem(){Name = "Email", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = email}
-            };
-
-            var getUserRequest = new TalteRexComponentActionRequest()
-            {
-                Action = Actions.Get().Provider().Database().GetRecords,
-                Data = new GetRecordsModel()
+                Action = Actions.Get().Provider().Authentication().LoginSSO,
+                Data = new LoginSSOModel()
                 {
-                    Collection = "OBROVIK_PROVIDER_AUTHENTICATION_USERS",
-                    Parameters = queryParams
+                    Email = email,
+                    Provider = IdentityProvider,
+                    SubjectId = googleId,
                 }
             };
 
-            var userResult = await _componentContext.Actions.RunAction(getUserRequest);
-            if (userResult.Success && (userResult.Data as List<Dictionary<string, object>>)?.Count > 0)
+            var loginResponse = await _componentContext.Actions.RunAction(loginRequest);
+            if (loginResponse.ErrorCode != ErrorCodes.Get().Authentication().USER_NOT_FOUND.Code)
             {
-                var loginRequest = new TalteRexComponentActionRequest()
-                {
-                    Action = Actions.Get().Provider().Authentication().LoginSSO,
-                    Data = new LoginSSOModel()
-                    {
-                        Email = email,
-                    }
-                };
-
-                var loginResponse = await _componentContext.Actions.RunAction(loginRequest);
                 return loginResponse;
             }
             else
@@ -382,12 +369,16 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                         Fullname = fullname,
                         Email = email,
                         Password = "",
-                        IsExternalAuth=true
+                        IsExternalAuth=true,
+                        ExternalProvider = IdentityProvider,
+                        ExternalSubject = googleId
                     }
                 };
 
                 var signupResponse = await _componentContext.Actions.RunAction(signupRequest);
-                return signupResponse;
+                // Signup ends in a password log-in, which a Google user has not set up: the new user signs in as above.
+                var signedUpLogin = await _componentContext.Actions.RunAction(loginRequest);
+                return signedUpLogin.ErrorCode == ErrorCodes.Get().Authentication().USER_NOT_FOUND.Code ? signupResponse : signedUpLogin;
             }
 
         }

@@ -34,26 +34,32 @@ public class ExternalAuthTests(HostFixture host)
     }
 
     [Fact]
-    public async Task Google_sign_in_signs_a_new_user_up_then_signs_the_same_user_in()
+    public async Task Google_sign_in_signs_a_new_user_up_and_in_then_signs_the_same_user_in()
     {
         string email = $"g{Guid.NewGuid():N}@example.com";
 
         var first = await SignInWithGoogle(email);
-        Assert.NotEqual("USER_NOT_FOUND", Code(first));
+        Assert.Equal("USER_LOGGED_IN", Code(first));
+        Assert.Equal(email, first.GetProperty("Data").GetProperty("Email").GetString());
 
         var second = await SignInWithGoogle(email);
         Assert.Equal("USER_LOGGED_IN", Code(second));
-        Assert.Equal(email, second.GetProperty("Data").GetProperty("Email").GetString());
+        Assert.Equal(first.GetProperty("Data").GetProperty("Id").GetString(), second.GetProperty("Data").GetProperty("Id").GetString());
     }
 
     [Fact]
-    public async Task Linking_binds_the_google_account_to_the_signed_in_user_once_the_password_is_checked()
+    public async Task Linking_binds_the_google_account_to_the_signed_in_user_once_the_password_is_checked_then_signs_that_user_in()
     {
         var wrongPassword = await host.RunAction(Provider + "LOGIN", new { PluginCode = Google, LinkMode = true, Password = "wrong" }, host.RootCookie);
         Assert.Equal("STEP_UP_VERIFICATION_FAILED", Code(wrongPassword));
 
-        var linked = await SignInWithGoogle($"link{Guid.NewGuid():N}@example.com", new { PluginCode = Google, LinkMode = true, Password = HostFixture.RootPassword }, host.RootCookie);
+        string email = $"link{Guid.NewGuid():N}@example.com";
+        var linked = await SignInWithGoogle(email, new { PluginCode = Google, LinkMode = true, Password = HostFixture.RootPassword }, host.RootCookie);
         Assert.Equal("IDENTITY_LINKED", Code(linked));
+
+        var signedIn = await SignInWithGoogle(email);
+        Assert.Equal("USER_LOGGED_IN", Code(signedIn));
+        Assert.Equal(host.RootUserId, signedIn.GetProperty("Data").GetProperty("Id").GetString());
     }
 
     [Fact]
