@@ -150,7 +150,7 @@ namespace TalteRex.App.Courses
                 // The lesson is checked before the user lookup, so a bad lesson id returns
                 // DATA_NOT_VALID even when no one is signed in.
                 APIResult lessonCheckResult = await _componentContext.Actions.RunAction(checkLessonRequest);
-                if (!lessonCheckResult.Success || lessonCheckResult.Data == null)
+                if (!lessonCheckResult.Success || lessonCheckResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Lesson");
                 }
@@ -233,7 +233,7 @@ namespace TalteRex.App.Courses
 
                     // A lesson id that does not exist stops the update before any quiz field is
                     // written.
-                    if (!lessonCheckResult.Success || lessonCheckResult.Data == null)
+                    if (!lessonCheckResult.Success || lessonCheckResult.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Lesson");
                     }

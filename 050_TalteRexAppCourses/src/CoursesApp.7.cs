@@ -49,8 +49,8 @@ namespace TalteRex.App.Courses
                 {
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Section");
                 }
-                // Any unsuccessful lookup result is reported as SECTION_NOT_FOUND, whatever the
-                // underlying cause of the failure was.
+                // Any unsuccessful lookup result, or one that finds no section, is reported as
+                // SECTION_NOT_FOUND, whatever the underlying cause of the failure was.
                 APIResult sectionResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
                     Action = Actions.Get().Provider().Database().GetRecordById,
@@ -60,7 +60,7 @@ namespace TalteRex.App.Courses
                         Id = createModel.Section,
                     }
                 });
-                if (!sectionResult.Success)
+                if (!sectionResult.Success || sectionResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesApp().SECTION_NOT_FOUND.GetAPIResult();
                 }
@@ -215,7 +215,7 @@ namespace TalteRex.App.Courses
                 // Both an unsuccessful lookup and a successful one with no data are rejected. Here
                 // a missing lesson is reported as DATA_NOT_VALID for "Lesson", not as a not-found
                 // code.
-                if (!lessonResult.Success || lessonResult.Data == null)
+                if (!lessonResult.Success || lessonResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Lesson");
                 }

@@ -233,10 +233,10 @@ public partial class CoursesApp
                     Id = requestData.Course
                 }
             };
-            // Only the Success flag of the course lookup is used. The course data itself is
-            // discarded, and on failure the provider's message is replaced by an empty label.
+            // A failed lookup, or one that finds no course, is COURSE_NOT_FOUND. The course data
+            // itself is discarded, and the provider's message is replaced by an empty label.
             APIResult courseResult = await _componentContext.Actions.RunAction(checkCourseAction);
-            if (courseResult.Success == false)
+            if (courseResult.Success == false || courseResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesApp().COURSE_NOT_FOUND.GetAPIResult("");
             }

@@ -48,7 +48,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             var userResult = await _componentContext.Actions.RunAction(userQuery);
-            if (!userResult.Success)
+            if (!userResult.Success || userResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().USER_NOT_FOUND.GetAPIResult("");
             }
@@ -185,7 +185,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             var userResult = await _componentContext.Actions.RunAction(userQuery);
-            if (!userResult.Success)
+            if (!userResult.Success || userResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().USER_NOT_FOUND.GetAPIResult("");
             }

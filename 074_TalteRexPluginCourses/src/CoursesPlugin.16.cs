@@ -172,7 +172,7 @@ namespace TalteRex.Plugin.Courses
                             Id = requestData?.User ?? Guid.Empty
                         }
                     }, null);
-                    if (!userExistResult.Success)
+                    if (!userExistResult.Success || userExistResult.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesPlugin().USER_NOT_FOUND.GetAPIResult();
                     }

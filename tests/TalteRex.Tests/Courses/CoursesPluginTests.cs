@@ -54,4 +54,27 @@ public class CoursesPluginTests(HostFixture host)
         var graded = (await Run("SUMBIT_LESSON_QUIZ", new { Id = quiz, Answers = new object[] { new { Id = 1, Answer = "yes" } } })).GetProperty("Data");
         Assert.Equal(1, graded.GetProperty("Score").GetInt32());
     }
+
+    [Fact]
+    public async Task A_user_is_enrolled_and_records_progress_and_an_unknown_user_is_not_found()
+    {
+        string key = Guid.NewGuid().ToString("N")[..8];
+        string course = Id(await Run("CREATE_COURSE", new
+        {
+            Title = "Rye", CourseCode = "R" + key, Country = "France", Slug = "rye-" + key, MetaTitle = "Rye", ThumbnailId = Guid.NewGuid(), Currency = "EUR",
+            CanonicalURL = "https://example.org/rye", DifficultyLevel = "beginner", DurationUnit = "hours", CourseStatus = "draft", CourseType = Id(await Run("CREATE_COURSE_TYPE", new { Name = "Class " + key })),
+        }));
+        string section = Id(await Run("CREATE_SECTION", new { Course = course, Title = "Starter", ContentStatus = "published" }));
+        string lesson = Id(await Run("CREATE_LESSON", new { Section = section, Title = "Feeding", LessonType = "article", ContentStatus = "published" }));
+        var progress = new { User = host.RootUserId, Course = course, Section = section, Lesson = lesson, IsCompleted = true };
+
+        string enrollment = Id(await Run("CREATE_USER_ENROLLMENT", new { User = host.RootUserId, Course = course }));
+        Assert.Equal("LESSON_PROGRESS_CREATED", Code(await Run("CREATE_USER_LESSON_PROGRESS", progress)));
+        Assert.Equal("USER_ENROLLMENT_UPDATED", Code(await Run("UPDATE_USER_ENROLLMENT", new { Id = enrollment, User = host.RootUserId, ProgressPercentage = 100 })));
+
+        string unknown = Guid.NewGuid().ToString();
+        Assert.Equal("USER_NOT_FOUND", Code(await Run("CREATE_USER_ENROLLMENT", new { User = unknown, Course = course })));
+        Assert.Equal("USER_NOT_FOUND", Code(await Run("CREATE_USER_LESSON_PROGRESS", progress with { User = unknown })));
+        Assert.Equal("USER_NOT_FOUND", Code(await Run("UPDATE_USER_ENROLLMENT", new { Id = enrollment, User = unknown })));
+    }
 }

@@ -158,6 +158,16 @@ public class CoursesTests(HostFixture host)
         Assert.Contains("REVOKED", CourseFiles.Text(await Pdf()));
     }
 
+    [Fact]
+    public async Task Sections_lessons_slides_and_quizzes_under_an_unknown_parent_are_refused()
+    {
+        Guid unknown = Guid.NewGuid();
+        Assert.Equal("COURSE_NOT_FOUND", Code(await Run("CREATE_SECTION", new { Course = unknown, Title = "Basics", ContentStatus = "published" })));
+        Assert.Equal("SECTION_NOT_FOUND", Code(await Run("CREATE_LESSON", new { Section = unknown, Title = "Variables", LessonType = "article", ContentStatus = "published" })));
+        Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_LESSON_SLIDE", new { Lesson = unknown, Order = 1, HtmlText = "<p>Flour</p>" })));
+        Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_LESSON_QUIZ", new { LessonId = unknown, QuizQuestions = new object[] { new { id = 1, question = "2+2?" } }, QuizAnswers = new object[] { new { id = 1, answer = "4" } } })));
+    }
+
     private async Task<JsonElement> Upload(byte[] file, object request)
     {
         using var form = new MultipartFormDataContent
