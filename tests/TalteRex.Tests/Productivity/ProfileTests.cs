@@ -40,13 +40,13 @@ public class ProfileTests(HostFixture host)
     [Fact]
     public async Task Picture_and_cover_are_saved_read_back_and_removed()
     {
-        const string png = "data:image/png;base64,iVBORw0KGgo=";
+        const string png = "iVBORw0KGgo=", gif = "R0lGODlh";
         Assert.Equal("DATA_CANNOT_BE_NULL", Code(await host.RunAsRoot(App + "UPDATE_PROFILE_PICTURE", new { Data = new { } })));
-        Assert.Equal("OK", Code(await host.RunAsRoot(App + "UPDATE_PROFILE_PICTURE", new { Data = new { Photo = png } })));
-        Assert.Equal("OK", Code(await host.RunAsRoot(App + "UPDATE_PROFILE_COVER", new { Data = new { CoverPhoto = png } })));
+        Assert.Equal("OK", Code(await host.RunAsRoot(App + "UPDATE_PROFILE_PICTURE", new { Data = new { Photo = "data:image/png;base64," + png } })));
+        Assert.Equal("OK", Code(await host.RunAsRoot(App + "UPDATE_PROFILE_COVER", new { Data = new { CoverPhoto = "data:image/gif;base64," + gif } })));
         var detail = await Detail();
-        Assert.NotEqual(JsonValueKind.Null, detail.GetProperty("UserData").GetProperty("Photo").ValueKind);
-        Assert.NotEqual(JsonValueKind.Null, detail.GetProperty("UserProfileData").GetProperty("CoverPhoto").ValueKind);
+        Assert.Equal(png, detail.GetProperty("UserData").GetProperty("Photo").GetString());
+        Assert.Equal(gif, detail.GetProperty("UserProfileData").GetProperty("CoverPhoto").GetString());
 
         Assert.Equal("OK", Code(await host.RunAsRoot(App + "REMOVE_PROFILE_PICTURE", new { })));
         Assert.Equal("OK", Code(await host.RunAsRoot(App + "REMOVE_PROFILE_COVER", new { })));
