@@ -25,8 +25,8 @@ namespace TalteRex.Provider.Database
     {
         /// <summary>
         /// Deletion happens in a fixed order: ownership gate, existence check, dropping the stored
-        /// collection, deleting the information row, forgetting the binding, and invalidating
-        /// schema metadata. Any later step runs only if the plugin drop succeeded.
+        /// collection, invalidating its cached records, deleting the information row, forgetting the
+        /// binding, and invalidating schema metadata. Any later step runs only if the plugin drop succeeded.
         /// </summary>
         public async Task<APIResult> DeleteCollection(object obj)
         {
@@ -72,6 +72,10 @@ namespace TalteRex.Provider.Database
                 });
 
                 if (!collectionResult.Success) return collectionResult;
+
+                // The dropped rows leave the record cache while the binding is still known, so a
+                // collection created again under this name reads empty.
+                await InvalidateCollectionRecordsAsync(collection);
 
                 // Remove the collection information row.
                 List<DatabaseQuerySearchItem> _temp_search_parameters = new List<DatabaseQuerySearchItem>() {

@@ -18,9 +18,9 @@ public class DatabaseProviderTests(HostFixture host)
     private static string NewName(string prefix) => prefix + Guid.NewGuid().ToString("N")[..8];
 
     /// <summary>A registered collection in the default binding, with a few typed attributes and the audit ones.</summary>
-    private async Task<string> CreateBooks(string userAccess = null)
+    private async Task<string> CreateBooks(string userAccess = null, string name = null)
     {
-        string name = NewName("Books");
+        name ??= NewName("Books");
         var definition = new
         {
             Name = name,
@@ -67,6 +67,8 @@ public class DatabaseProviderTests(HostFixture host)
     public async Task Collections_are_created_from_a_definition_listed_and_deleted_and_an_unknown_one_is_not_found()
     {
         string name = await CreateBooks();
+        await Run("INSERT_RECORD", new { Collection = name, Binding = "default", Data = new { Title = "Dune" } });
+        Assert.Single((await Run("GET_RECORDS", new { Collection = name, Binding = "default" })).GetProperty("Data").EnumerateArray());
 
         var list = await Run("GET_COLLECTIONS_LIST", new { });
         Assert.Contains(name, list.GetProperty("Data").EnumerateArray().Select(c => c.GetString()));
@@ -74,6 +76,9 @@ public class DatabaseProviderTests(HostFixture host)
         Assert.Equal("COLLECTION_DELETED", Code(await Run("DELETE_COLLECTION", new { Collection = name })));
         Assert.Equal(DBNull.Value, await Scalar($"SELECT to_regclass('\"default\".\"{name}\"')::text"));
         Assert.Equal(0L, await Scalar($"SELECT count(*) FROM system.\"OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION\" WHERE \"Collection\" = '{name}'"));
+        // Created again under the same name, the collection reads empty: the dropped rows are not served from the cache.
+        await CreateBooks(name: name);
+        Assert.Empty((await Run("GET_RECORDS", new { Collection = name, Binding = "default" })).GetProperty("Data").EnumerateArray());
         Assert.Equal("COLLECTION_NOT_FOUND", Code(await Run("DELETE_COLLECTION", new { Collection = "NoSuchCollection" })));
     }
 
