@@ -69,9 +69,9 @@ namespace TalteRex.Plugin.Payment.Gateway.RevenueCat
 
             _componentContext.Config.SetConfig(GetCode(), configurations.AppleSdkKey, configs.GetValueOrDefault("AppleSdkKey")?.ToString() ?? "").GetAwaiter().GetResult();
             _componentContext.Config.SetConfig(GetCode(), configurations.GoogleSdkKey, configs.GetValueOrDefault("GoogleSdkKey")?.ToString() ?? "").GetAwaiter().GetResult();
-            _componentContext.Config.SetSecret(GetCode(), configurations.SecretApiKey, configs.GetValueOrDefault("SecretApiKey")?.ToString() ?? "").GetAwaiter().GetResult();
-            _componentContext.Config.SetSecret(GetCode(), configurations.WebhookAuthHeader, configs.GetValueOrDefault("WebhookAuthHeader")?.ToString() ?? "").GetAwaiter().GetResult();
-            _componentContext.Config.SetConfig(GetCode(), configurations.ProjectId, configs.GetValueOrDefault("ProjectId")?.ToString() ?? "").GetAwaiter().GetResult();
+            _componentContext.Config.SetSecret(GetCode(), configurations.SecretApiKey, configs.GetValueOrDefault(configurations.SecretApiKey)?.ToString() ?? "").GetAwaiter().GetResult();
+            _componentContext.Config.SetSecret(GetCode(), configurations.WebhookAuthHeader, configs.GetValueOrDefault(configurations.WebhookAuthHeader)?.ToString() ?? "").GetAwaiter().GetResult();
+            _componentContext.Config.SetConfig(GetCode(), configurations.ProjectId, configs.GetValueOrDefault(configurations.ProjectId)?.ToString() ?? "").GetAwaiter().GetResult();
 
             return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
         }

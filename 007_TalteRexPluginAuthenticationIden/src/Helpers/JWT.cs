@@ -2,7 +2,7 @@
  * Issues and checks the identity plugin's HMAC-SHA256 signed tokens: access, refresh,
  * verification, password-reset, change-email and MFA challenge tokens. Every token carries its kind
  * in the claim named by TalteRexJWTClaims (Typ); a refresh token expires with its session row, the
- * others a fixed lifetime after the time the caller passes. The issuer and signing key come from the plugin's configuration; a blank value is
+ * others a fixed lifetime after the time the caller passes. The issuer comes from the plugin's configuration and the signing key from its secrets; a blank value is
  * generated once and stored, so tokens stay valid across restarts. The readers (GetUserId,
  * GetSid, GetTokenType, IsJWTExpired) only decode a token; IsJWTValid is the signature check.
  */
@@ -193,8 +193,8 @@ public static class JWT
     }
 
     /// <summary>
-    /// Reads the issuer and signing key from the plugin's configuration, writing a default issuer
-    /// and a random key the first time either is blank.
+    /// Reads the issuer from the plugin's configuration and the signing key from its secrets, writing
+    /// a default issuer and a random key the first time either is blank.
     /// </summary>
     private static (string Issuer, string Key) SigningMaterial(IComponentContext componentContext)
     {
@@ -208,12 +208,12 @@ public static class JWT
                 .ConfigureAwait(false).GetAwaiter().GetResult();
         }
 
-        string key = componentContext.Config.GetConfig(PluginCode, configuration.JwtTokenSecretKey)
-            .ConfigureAwait(false).GetAwaiter().GetResult()?.ToString()?.Trim() ?? "";
+        string key = componentContext.Config.GetSecret(PluginCode, configuration.JwtTokenSecretKey)
+            .ConfigureAwait(false).GetAwaiter().GetResult()?.Trim() ?? "";
         if (string.IsNullOrWhiteSpace(key))
         {
             key = Convert.ToBase64String(RandomNumberGenerator.GetBytes(48));
-            componentContext.Config.SetConfig(PluginCode, configuration.JwtTokenSecretKey, key)
+            componentContext.Config.SetSecret(PluginCode, configuration.JwtTokenSecretKey, key)
                 .ConfigureAwait(false).GetAwaiter().GetResult();
         }
         return (issuer, key);
