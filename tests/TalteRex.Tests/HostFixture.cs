@@ -39,6 +39,8 @@ public sealed class HostFixture : IAsyncLifetime
         ["OBROVIK_PLUGIN_EMAIL_SES_SECRET_KEY"] = "tests-secret-key",
         ["OBROVIK_PLUGIN_EMAIL_SES_FROM_EMAIL"] = "noreply@example.org",
         ["OBROVIK_PLUGIN_EMAIL_SES_FROM_NAME"] = "Talte Rex",
+        ["OBROVIK_PLUGIN_EMAIL_SES_CONFIGURATION_SET"] = "talterex-tests",
+        ["OBROVIK_CORE_SYSTEM_ACCESS_LOG_RETENTION_DAYS"] = "400",
         ["OBROVIK_PLUGIN_EMAIL_DORRAVEL_FROM_EMAIL"] = "noreply@example.org",
         ["OBROVIK_APP_EMAIL_STUDIO_CONTACT_EMAIL"] = "contact@example.org",
         ["OBROVIK_PLUGIN_ARCHIVE_ZIP_OUTPUT_DIR"] = Path.Combine(Path.GetTempPath(), "talterex-tests-archives"),
@@ -47,9 +49,9 @@ public sealed class HostFixture : IAsyncLifetime
         ["OBROVIK_PLUGIN_EXTERNAL_AUTH_GOOGLE_REDIRECT_URI"] = "http://localhost/signin-google",
         ["OBROVIK_PLUGIN_OAUTH2_OAUTHLINK_JWT_TOKEN_ISSUER"] = "talterex-tests-oauth2",
         ["OBROVIK_PLUGIN_OAUTH2_OAUTHLINK_JWT_TOKEN_SECRET_KEY"] = "tests-oauth2-key-0123456789abcde",
-        ["SecretApiKey"] = "tests-revenuecat-secret-key",
-        ["WebhookAuthHeader"] = "Bearer tests-revenuecat-webhook",
-        ["ProjectId"] = "proj_tests",
+        ["OBROVIK_PLUGIN_PAYMENT_GATEWAY_REVENUECAT_SECRET_API_KEY"] = "tests-revenuecat-secret-key",
+        ["OBROVIK_PLUGIN_PAYMENT_GATEWAY_REVENUECAT_WEBHOOK_AUTH_HEADER"] = "Bearer tests-revenuecat-webhook",
+        ["OBROVIK_PLUGIN_PAYMENT_GATEWAY_REVENUECAT_PROJECT_ID"] = "proj_tests",
     };
 
     public string RepositoryRoot { get; } = FindRepositoryRoot();
@@ -184,6 +186,17 @@ public sealed class HostFixture : IAsyncLifetime
             throw new InvalidOperationException(action + ": " + result + "\n" + Log);
         }
         return result;
+    }
+
+    /// <summary>Stores one setting of a component as root, the way the workspace manager app does.</summary>
+    public async Task Configure(string code, string type, string key, object value)
+    {
+        var result = await RunAsRoot("OBROVIK_APP_WORKSPACE_MANAGER_SET_COMPONENT_CONFIGURATION",
+            new { Code = code, Type = type, Configuration = new Dictionary<string, object> { [key] = value } });
+        if (!result.GetProperty("Success").GetBoolean())
+        {
+            throw new InvalidOperationException(key + ": " + result);
+        }
     }
 
     /// <summary>POST /core/RunAction as root.</summary>

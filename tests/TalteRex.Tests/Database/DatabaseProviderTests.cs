@@ -166,6 +166,24 @@ public class DatabaseProviderTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Isolation_switched_on_in_the_workspace_goes_on_to_the_collection_checks()
+    {
+        const string key = "OBROVIK_PROVIDER_DATABASE_ORGANIZATION_ISOLATION";
+        string name = await CreateBooks();
+        await host.Configure("OBROVIK_PROVIDER_DATABASE", "provider", key, true);
+        try
+        {
+            var enable = await Run("ENABLE_ORGANIZATION_ISOLATION", new { Collection = name });
+            Assert.Equal("ATTRIBUTE_NOT_FOUND", Code(enable));
+            Assert.Contains("has no Organization column", enable.GetProperty("AdditionalErrorInformation").GetString());
+        }
+        finally
+        {
+            await host.Configure("OBROVIK_PROVIDER_DATABASE", "provider", key, false);
+        }
+    }
+
+    [Fact]
     public async Task Isolation_is_reported_refused_while_switched_off_declared_and_ownership_is_reported()
     {
         string name = await CreateBooks();

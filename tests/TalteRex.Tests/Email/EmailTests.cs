@@ -53,6 +53,30 @@ public class EmailTests(HostFixture host)
     }
 
     [Fact]
+    public async Task SES_sends_under_the_configuration_set_named_at_setup_and_then_in_the_workspace()
+    {
+        const string key = "OBROVIK_PLUGIN_EMAIL_SES_CONFIGURATION_SET";
+        async Task<string> Send()
+        {
+            string text = Guid.NewGuid().ToString("N");
+            Assert.True((await host.RunAsRoot("OBROVIK_PROVIDER_EMAIL_SEND_EMAIL_ASYNC",
+                new { EmailRequest = new { Receivers = new[] { "ada@example.org" }, Subject = "Set", Body = text } })).GetProperty("Success").GetBoolean());
+            return FindMail(Path.Combine(host.DataRoot, "ses-outbox", "eu-west-1"), text);
+        }
+
+        Assert.Contains("X-SES-CONFIGURATION-SET: " + HostFixture.SetupConfigs[key], await Send());
+        await host.Configure("OBROVIK_PLUGIN_EMAIL_SES", "plugin", key, "tests-tracking");
+        try
+        {
+            Assert.Contains("X-SES-CONFIGURATION-SET: tests-tracking", await Send());
+        }
+        finally
+        {
+            await host.Configure("OBROVIK_PLUGIN_EMAIL_SES", "plugin", key, HostFixture.SetupConfigs[key]);
+        }
+    }
+
+    [Fact]
     public async Task SES_refuses_a_request_without_receivers_or_subject()
     {
         var noReceivers = await host.RunAsRoot("OBROVIK_PROVIDER_EMAIL_ARE_PARAMETERS_VALID",

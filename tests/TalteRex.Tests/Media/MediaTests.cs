@@ -105,6 +105,27 @@ public class MediaTests(HostFixture host)
     }
 
     [Fact]
+    public async Task An_upload_without_a_source_lands_in_the_default_plugin_the_workspace_names()
+    {
+        const string key = "OBROVIK_PROVIDER_MEDIA_DEFAULT_PLUGIN";
+        var configuration = await Expect("OBROVIK_APP_WORKSPACE_MANAGER_GET_CONFIGURATION", new { Code = "OBROVIK_PROVIDER_MEDIA", Type = "provider" });
+        string before = configuration.GetProperty("Data").GetProperty(key).GetString();
+        Assert.NotEqual(FilePlugin, before);
+        await host.Configure("OBROVIK_PROVIDER_MEDIA", "provider", key, FilePlugin);
+        try
+        {
+            var upload = await Expect(Form(Media + "UPLOAD_MEDIA", new { FileName = "plain.txt" }, "plain.txt", First, "text/plain"));
+            var media = await Expect(Media + "GET_MEDIA_BY_ID", new { Id = upload.GetProperty("Data").GetGuid() });
+            Assert.Equal(FilePlugin, media.GetProperty("Data").GetProperty("MediaSource").GetString());
+            Assert.Equal(JsonValueKind.Object, (await Expect(Media + "GET_MEDIA_STORAGE_INFO", new { })).GetProperty("Data").ValueKind);
+        }
+        finally
+        {
+            await host.Configure("OBROVIK_PROVIDER_MEDIA", "provider", key, before);
+        }
+    }
+
+    [Fact]
     public async Task Object_storage_keeps_buckets_and_objects_and_signs_download_urls()
     {
         string bucket = "b" + Guid.NewGuid().ToString("N")[..12];

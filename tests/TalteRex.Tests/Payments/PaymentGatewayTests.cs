@@ -38,7 +38,7 @@ public class PaymentGatewayTests(HostFixture host)
     {
         string eventId = "evt-" + Guid.NewGuid().ToString("N");
         string payload = JsonSerializer.Serialize(new { @event = new { id = eventId, type = "INITIAL_PURCHASE", app_user_id = "buyer-1", product_id = "credits_100", price = 4.99, store = "APP_STORE" } });
-        string secret = HostFixture.SetupConfigs["WebhookAuthHeader"].ToString();
+        string secret = HostFixture.SetupConfigs["OBROVIK_PLUGIN_PAYMENT_GATEWAY_REVENUECAT_WEBHOOK_AUTH_HEADER"].ToString();
 
         Assert.Equal(HttpStatusCode.BadRequest, await PostWebhook(payload, secret + "x"));
         Assert.Equal(0, await RecordedEvents(eventId));

@@ -9,6 +9,6 @@ public static class RevenueCatStandIn
     public static Dictionary<string, string> Start(string repositoryRoot) => new()
     {
         ["OBROVIK_PLUGIN_PAYMENT_GATEWAY_REVENUECAT_BASE_URL"] = StandIn.Start(repositoryRoot, "RevenueCat",
-            new() { ["REVENUECAT_STUB_SECRET_KEY"] = HostFixture.SetupConfigs["SecretApiKey"].ToString() }),
+            new() { ["REVENUECAT_STUB_SECRET_KEY"] = HostFixture.SetupConfigs["OBROVIK_PLUGIN_PAYMENT_GATEWAY_REVENUECAT_SECRET_API_KEY"].ToString() }),
     };
 }

@@ -44,6 +44,35 @@ public class WorkspaceManagerTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Core_data_access_list_is_kept_read_back_and_refused_when_wrong()
+    {
+        const string key = "OBROVIK_CORE_SYSTEM_DATA_ACCESS";
+        const string retention = "OBROVIK_CORE_SYSTEM_ACCESS_LOG_RETENTION_DAYS";
+        Task<JsonElement> Set(string name, string value) => host.RunAsRoot(Prefix + "SET_COMPONENT_CONFIGURATION",
+            new { Code = "OBROVIK_CORE", Type = "core", Configuration = new Dictionary<string, object> { [name] = value } });
+
+        Assert.True((await Set(key, "[\"OBROVIK_CORE\"]")).GetProperty("Success").GetBoolean());
+        try
+        {
+            var core = (await Ok("GET_CONFIGURATION", new { Code = "OBROVIK_CORE", Type = "core" })).GetProperty("Data");
+            Assert.Equal("[\"OBROVIK_CORE\"]", core.GetProperty(key).GetString());
+            Assert.Equal(HostFixture.SetupConfigs[retention], core.GetProperty(retention).ToString());
+            // Off the list, the workspace manager may no longer read the options as system.
+            var options = await host.RunAsRoot(Prefix + "GET_CONFIGURATION_OPTIONS", new { OptionsSource = "Users" });
+            Assert.Contains("is not allowed system data access", options.GetProperty("AdditionalErrorInformation").GetString());
+
+            Assert.Equal("INVALID_CONFIGURATION", (await Set(key, "[\"OBROVIK_APP_RECORDS\"]")).GetProperty("ErrorCode").GetString());
+            Assert.Equal("INVALID_CONFIGURATION", (await Set(key, "OBROVIK_CORE")).GetProperty("ErrorCode").GetString());
+            Assert.Equal("INVALID_CONFIGURATION", (await Set(retention, "0")).GetProperty("ErrorCode").GetString());
+        }
+        finally
+        {
+            await Set(key, "");
+        }
+        await Ok("GET_CONFIGURATION_OPTIONS", new { OptionsSource = "Users" });
+    }
+
+    [Fact]
     public async Task A_component_is_uninstalled_and_installed_again_from_its_zip()
     {
         byte[] zip = ZipOf(Path.Combine(host.DataRoot, "components", "apps", Studio));
