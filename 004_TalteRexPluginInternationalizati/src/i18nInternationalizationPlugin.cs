@@ -227,7 +227,7 @@ namespace TalteRex.Plugin.Internationalization.i18n
         /// Returns one page of table rows, each a label with its translation in every locale, plus
         /// a Pagination object in the result's extra data. page is 1-based: page 3 with pageSize 10
         /// skips 20 items and takes up to 10. With filterText empty or whitespace the label records
-        /// are paged; otherwise the matched records are paged as traced below.
+        /// are paged; otherwise the labels that match are paged as traced below.
         /// </summary>
         public async Task<APIResult> GetTranslations(string? filterText, int pageSize, int page)
         {
@@ -308,11 +308,12 @@ namespace TalteRex.Plugin.Internationalization.i18n
                                 .IndexOf(filterText, StringComparison.OrdinalIgnoreCase) >= 0)
                         .ToList();
 
-                    // Translation matches come before label matches, and the size of this combined
-                    // list drives the page count.
+                    // The labels that match themselves or through a translation, in the newest-first
+                    // order of the unfiltered list; their count drives the page count.
                     List<Dictionary<string, object?>> allMatches =
-                        labelMatches.Concat(i18nMatches)
-                                    .Distinct().ToList();
+                        i18n.Where(i => i18nMatches.Contains(i) || labelMatches.Any(t =>
+                                t["I18n"]?.ToString() == i["Id"]!.ToString()))
+                            .ToList();
 
                     int totalCount = allMatches.Count;
                     // Page count rounds up: 25 matches with pageSize 10 give 3 pages.
@@ -327,20 +328,12 @@ namespace TalteRex.Plugin.Internationalization.i18n
 
                     foreach (var item in paged)
                     {
-                        // Entries without an I18n value produce no row.
-                        if (!item.ContainsKey("I18n") || item["I18n"] == null)
-                            continue;
-
                         var row = new TranslationTableData();
 
-                        // The row's label is looked up through the translation's I18n value; if no
-                        // label record has that Id, Label stays null.
                         row.I18n = new I18n
                         {
-                            Id = item["I18n"]!.ToString()!,
-                            Label = i18n
-                                .FirstOrDefault(i => i["Id"]!.ToString() == item["I18n"]!.ToString())
-                                ?["Label"]?.ToString()
+                            Id = item["Id"]!.ToString()!,
+                            Label = item["Label"]?.ToString()
                         };
 
                         // Keyed by locale Id text, with an entry for every locale, so each row has
@@ -351,13 +344,11 @@ namespace TalteRex.Plugin.Internationalization.i18n
                         {
                             string localeId = loc["Id"]!.ToString()!;
 
-                            // Cells are filled only from the matched translations. A label match
-                            // brings in all of that label's translations, so its row is complete.
-                            // A text-only match fills just the matching cell, and the other cells
-                            // stay empty.
-                            var trans = labelMatches?.FirstOrDefault(t =>
+                            // Cells are filled from all of the label's translations, as in the
+                            // unfiltered list.
+                            var trans = translations?.FirstOrDefault(t =>
                                 t["Locale"]!.ToString() == localeId &&
-                                t["I18n"]!.ToString() == item["I18n"]!.ToString());
+                                t["I18n"]!.ToString() == item["Id"]!.ToString());
 
                             // Missing translations become empty strings for both text and id; a
                             // blank TranslationId is what AddUpdateTranslation takes as a request
@@ -373,7 +364,7 @@ namespace TalteRex.Plugin.Internationalization.i18n
                     }
 
                     // Page and PageSize echo the request, while PageCount and Total describe the
-                    // matched records.
+                    // matched labels.
                     Pagination pagination = new()
                     {
                         Page = page,

@@ -263,15 +263,14 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
                 }
                 else if (storageSource == "OBROVIK_PLUGIN_MEDIA_DATABASE")
                 {
-                    uint[] uintStorage = (uint[])media["Data"];
-                    byte[] storageBytes = uintStorage.Select(x => (byte)x).ToArray();
+                    byte[] storageBytes = (byte[])media["Data"];
                     return await ExtractByBytes(new ArchiveExtractRequestModel { OutputPathName = request.OutputPathName, OutputPathPrefix = request.OutputPathPrefix, Bytes = storageBytes });
 
                 }
                 else if (storageSource == "OBROVIK_PLUGIN_MEDIA_FILE")
                 {
-                    string? path = media["URL"].ToString();
-                    return await ExtractByPath(new ArchiveExtractRequestModel { OutputPathName = request.OutputPathName, OutputPathPrefix = request.OutputPathPrefix, ArchivePath = path ?? "" });
+                    byte[]? fileBytes = await _componentContext.Storage.ReadFileFromStorage(storageSource, "media", media["Path"]?.ToString() ?? "");
+                    return await ExtractByBytes(new ArchiveExtractRequestModel { OutputPathName = request.OutputPathName, OutputPathPrefix = request.OutputPathPrefix, Bytes = fileBytes });
                 }
                 else if (storageSource == "OBROVIK_PLUGIN_STORAGE_S3")
                 {

@@ -184,7 +184,7 @@ public class BunnyObjectStoragePlugin(IComponentContext componentContext) : Talt
 
         return SuccessCodes.Get().ObjectStorage().OBJECT_URL_GENERATED.GetAPIResult(new Dictionary<string, object>
         {
-            ["Url"] = $"{url}?token={token}&expires={expires}",
+            ["Url"] = $"{url.AbsoluteUri}?token={token}&expires={expires}",
             ["ExpiresAt"] = expiresAt.ToString("O")
         });
     }

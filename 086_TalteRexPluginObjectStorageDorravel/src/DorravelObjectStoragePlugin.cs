@@ -164,7 +164,7 @@ public class DorravelObjectStoragePlugin(IComponentContext componentContext) : T
     public async Task<APIResult> GetPresignedUrl(string bucket, string objectKey, TimeSpan expiry)
     {
         var response = await _componentContext.Http.PostAsync(ObjectPath(bucket, objectKey) + "/url",
-            JsonContent.Create(new { ExpiresInSeconds = (int)expiry.TotalSeconds }));
+            JsonContent.Create(new { ExpiresInSeconds = (int)expiry.TotalSeconds }, options: JsonSerializerOptions.Default));
         return response.IsSuccessStatusCode
             ? SuccessCodes.Get().ObjectStorage().OBJECT_URL_GENERATED.GetAPIResult(ReadData<Dictionary<string, object>>(response))
             : ErrorCodes.Get().ObjectStorage().OBJECT_NOT_FOUND.GetAPIResult(objectKey);

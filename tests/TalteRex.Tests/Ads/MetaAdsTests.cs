@@ -113,6 +113,23 @@ public class MetaAdsTests(AdsFixture host)
         }
     }
 
+    [Fact]
+    public async Task Hosted_object_storage_link_lives_the_asked_seconds()
+    {
+        const string Storage = "OBROVIK_PROVIDER_OBJECT_STORAGE_";
+        var inBucket = new { Plugin = "OBROVIK_PLUGIN_OBJECT_STORAGE_DORRAVEL", Bucket = "b" + Key() };
+        await host.Expect(Storage + "CREATE_BUCKET", inBucket);
+        string file = Path.GetTempFileName();
+        await File.WriteAllBytesAsync(file, Jpeg());
+        await host.Expect(Storage + "UPLOAD_OBJECT", new { inBucket.Plugin, inBucket.Bucket, ObjectKey = "a.jpg", Path = file });
+
+        var link = await host.Expect(Storage + "GET_PRESIGNED_URL", new { inBucket.Plugin, inBucket.Bucket, ObjectKey = "a.jpg", Expiry = 60 });
+        Assert.InRange(link.GetProperty("ExpiresAt").GetDateTimeOffset() - DateTimeOffset.UtcNow, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(60));
+        using var http = new HttpClient();
+        Assert.Equal(Jpeg(), await http.GetByteArrayAsync(link.GetProperty("DownloadUrl").GetString()));
+        Assert.Equal("OBJECT_NOT_FOUND", await host.Refusal(Storage + "GET_PRESIGNED_URL", new { inBucket.Plugin, inBucket.Bucket, ObjectKey = "b.jpg", Expiry = 60 }));
+    }
+
     private static string Key() => Random.Shared.NextInt64(100_000_000, 999_999_999).ToString();
 
     private async Task<string> Project(string name, Dictionary<string, string> settings)

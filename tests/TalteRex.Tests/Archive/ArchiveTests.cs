@@ -1,4 +1,6 @@
+using System.IO.Compression;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -52,6 +54,36 @@ public class ArchiveTests(HostFixture host)
                 Assert.Equal(await File.ReadAllBytesAsync(file), await File.ReadAllBytesAsync(Path.Combine(extracted, Path.GetRelativePath(source, file))));
             }
         }
+    }
+
+    [Fact]
+    public async Task Zip_uploaded_as_media_extracts_byte_for_byte_by_its_storage_id()
+    {
+        byte[] data = RandomNumberGenerator.GetBytes(2048);
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        {
+            await using var entry = archive.CreateEntry("nested/data.bin").Open();
+            await entry.WriteAsync(data);
+        }
+
+        foreach (string plugin in new[] { "OBROVIK_PLUGIN_MEDIA_FILE", "OBROVIK_PLUGIN_MEDIA_DATABASE" })
+        {
+            using var form = new MultipartFormDataContent
+            {
+                { new StringContent("OBROVIK_PROVIDER_MEDIA_UPLOAD_MEDIA"), "Action" },
+                { new StringContent(JsonSerializer.Serialize(new { FileName = "pack.zip", MediaSource = plugin })), "MetaData" },
+                { new ByteArrayContent(zip.ToArray()) { Headers = { ContentType = new MediaTypeHeaderValue("application/zip") } }, "FormFile", "pack.zip" },
+            };
+            using var upload = new HttpRequestMessage(HttpMethod.Post, "core/RunFormAction") { Content = form, Headers = { { "Cookie", host.RootCookie } } };
+            var media = JsonDocument.Parse(await (await host.Client.SendAsync(upload)).Content.ReadAsStringAsync()).RootElement;
+            string name = Guid.NewGuid().ToString("N");
+            await Extract("EXTRACT_USING_STORAGE", new { StorageId = media.GetProperty("Data").GetGuid(), OutputPathName = name });
+            Assert.Equal(data, await File.ReadAllBytesAsync(Path.Combine(host.DataRoot, "storage", "OBROVIK_PLUGIN_ARCHIVE_ZIP", "zips", name, "nested", "data.bin")));
+        }
+
+        var unknown = await host.RunAsRoot(Prefix + "EXTRACT_USING_STORAGE", new { StorageId = Guid.NewGuid(), OutputPathName = "none" });
+        Assert.Equal("NO_STORAGE_FOUND", unknown.GetProperty("SuccessCode").GetString());
     }
 
     [Fact]

@@ -48,6 +48,33 @@ public class InternationalizationTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Filtered_translations_are_the_unfiltered_rows_narrowed()
+    {
+        string suffix = Guid.NewGuid().ToString("N")[..6];
+        Guid first = await Inserted("INSERT_LOCALE", new { Data = new { Locale = "ta-" + suffix, Name = "First" } });
+        Guid second = await Inserted("INSERT_LOCALE", new { Data = new { Locale = "tb-" + suffix, Name = "Second" } });
+        Guid hello = await Inserted("ADD_I18N", new { Label = "hello." + suffix });
+        await Inserted("ADD_I18N", new { Label = "bye." + suffix });
+        await Succeeds("ADD_UPDATE_TRANSLATION", new { I18nId = hello, Locales = new Dictionary<Guid, object>
+        {
+            [first] = new { Translation = "Hello", TranslationId = "" },
+            [second] = new { Translation = "Bonjour " + suffix, TranslationId = "" },
+        } });
+
+        var all = (await Succeeds("GET_TRANSLATIONS", new { PageSize = 10000, Page = 1 })).GetProperty("Data").EnumerateArray()
+            .Where(row => row.GetProperty("I18n").GetProperty("Label").GetString().EndsWith(suffix)).Select(row => row.ToString()).ToList();
+        Assert.Equal(2, all.Count);
+        // A label matches by its own text or by a translation's; a label without translations too.
+        foreach (var (filter, expected) in new[] { (suffix.ToUpperInvariant(), all), ("bye." + suffix, all.Where(row => row.Contains("bye." + suffix)).ToList()),
+            ("bonjour " + suffix, all.Where(row => row.Contains("hello." + suffix)).ToList()), ("nothing" + suffix, []) })
+        {
+            var table = await Succeeds("GET_TRANSLATIONS", new { FilterText = filter, PageSize = 10, Page = 1 });
+            Assert.Equal(expected, table.GetProperty("Data").EnumerateArray().Select(row => row.ToString()));
+            Assert.Equal(expected.Count, table.GetProperty("Meta").GetProperty("Pagination").GetProperty("Total").GetInt32());
+        }
+    }
+
+    [Fact]
     public async Task Blank_labels_and_unknown_locales_without_a_default_are_refused()
     {
         var blank = await host.RunAsRoot(Prefix + "ADD_I18N", new { Label = " " });

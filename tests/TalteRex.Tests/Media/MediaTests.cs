@@ -121,6 +121,7 @@ public class MediaTests(HostFixture host)
         Assert.Equal(First, (await Expect(Storage + "DOWNLOAD_OBJECT", objectRequest)).GetProperty("Data").GetBytesFromBase64());
 
         string url = (await Expect(Storage + "GET_PRESIGNED_URL", new { inBucket.Plugin, Bucket = bucket, ObjectKey = "docs/a b.bin", Expiry = 60 })).GetProperty("Data").GetProperty("Url").GetString();
+        Assert.Contains("/docs/a%20b.bin?", url);
         using var http = new HttpClient();
         Assert.Equal(First, await http.GetByteArrayAsync(url));
         Assert.False((await http.GetAsync(url.Replace("token=", "token=x"))).IsSuccessStatusCode);
