@@ -213,7 +213,10 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             await RecordAuthEventAsync("SIGNUP", success: true, userId: userId,
                 identifier: user.Email ?? user.Username, httpContext: _contextAccessor.HttpContext);
 
-            return await Login(user.Username, user.Email ?? "", user.Password);
+            // An external sign-up has no password: it ends signed in the way LoginSSO ends.
+            return isExternalAuth
+                ? await CompleteLoginOrChallengeForMfaAsync(userData, _contextAccessor.HttpContext)
+                : await Login(user.Username, user.Email ?? "", user.Password);
 
         }
         catch (TalteRexException hwex)

@@ -376,9 +376,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                 };
 
                 var signupResponse = await _componentContext.Actions.RunAction(signupRequest);
-                // Signup ends in a password log-in, which a Google user has not set up: the new user signs in as above.
-                var signedUpLogin = await _componentContext.Actions.RunAction(loginRequest);
-                return signedUpLogin.ErrorCode == ErrorCodes.Get().Authentication().USER_NOT_FOUND.Code ? signupResponse : signedUpLogin;
+                return signupResponse;
             }
 
         }

@@ -41,6 +41,8 @@ public class ExternalAuthTests(HostFixture host)
         var first = await SignInWithGoogle(email);
         Assert.Equal("USER_LOGGED_IN", Code(first));
         Assert.Equal(email, first.GetProperty("Data").GetProperty("Email").GetString());
+        var audit = await host.RunAsRoot("OBROVIK_PLUGIN_AUTHENTICATION_IDENTITY_GET_AUTH_AUDIT_LOG", new { FilterText = email.Split('@')[0] });
+        Assert.DoesNotContain(audit.GetProperty("Data").EnumerateArray(), e => e.GetProperty("EventType").GetString() == "LOGIN_FAILURE");
 
         var second = await SignInWithGoogle(email);
         Assert.Equal("USER_LOGGED_IN", Code(second));
