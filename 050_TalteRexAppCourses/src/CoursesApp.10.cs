@@ -225,8 +225,8 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
 
             var data = new Dictionary<string, object?>();
             if (!string.IsNullOrWhiteSpace(payload.Title)) data["Title"] = payload.Title;
-            // A given section must exist; any failure of the lookup is reported as
-            // SECTION_NOT_FOUND and the lesson is not updated.
+            // A given section must exist; a failed lookup, or one that finds no section, is reported
+            // as SECTION_NOT_FOUND and the lesson is not updated.
             if (payload.Section != null && payload.Section != Guid.Empty)
             {
                 var checkRequestCls = new TalteRexComponentActionRequest
@@ -239,7 +239,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                     }
                 };
                 var checkResultCls = await _componentContext.Actions.RunAction(checkRequestCls);
-                if (!checkResultCls.Success)
+                if (!checkResultCls.Success || checkResultCls.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesApp().SECTION_NOT_FOUND.GetAPIResult("");
                 }

@@ -49,7 +49,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                     }
                 };
                 var courseResult = await _componentContext.Actions.RunAction(courseRequest);
-                if (!courseResult.Success)
+                if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
                 {
                     return CoursesAppErrorCodeExtension.CoursesApp(ErrorCodes.Get()).COURSE_NOT_FOUND.GetAPIResult();
                 }

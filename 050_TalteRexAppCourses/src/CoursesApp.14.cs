@@ -230,7 +230,7 @@ namespace TalteRex.App.Courses
                     }
                 };
                 var userResult = await _componentContext.Actions.RunAction(checkUserRequest, null);
-                if (!userResult.Success)
+                if (!userResult.Success || userResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesApp().USER_NOT_FOUND.GetAPIResult(userResult.Message);
                 }

@@ -113,10 +113,10 @@ namespace TalteRex.App.Courses
                             Id = requestData.Lesson ?? Guid.Empty
                         }
                     };
-                    // Any failed lookup is reported as LESSON_NOT_FOUND, whatever the provider's
-                    // own error was, and the update below never runs.
+                    // Any failed lookup, or one that finds no lesson, is reported as LESSON_NOT_FOUND,
+                    // whatever the provider's own error was, and the update below never runs.
                     APIResult lessonResult = await _componentContext.Actions.RunAction(lessonRequest);
-                    if (!lessonResult.Success)
+                    if (!lessonResult.Success || lessonResult.Data is not Dictionary<string, object>)
                         return ErrorCodes.Get().CoursesApp().LESSON_NOT_FOUND.GetAPIResult();
 
                     resourceData["Lesson"] = requestData.Lesson ?? Guid.Empty;

@@ -170,7 +170,7 @@ namespace TalteRex.App.Courses
                     APIResult lessonCheckResult = await _componentContext.Actions.RunAction(checkLessonRequest);
                     // A lesson id that is not found, or a failed lookup, rejects the whole update
                     // before anything is written.
-                    if (!lessonCheckResult.Success || lessonCheckResult.Data == null)
+                    if (!lessonCheckResult.Success || lessonCheckResult.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Lesson");
                     }
@@ -192,7 +192,7 @@ namespace TalteRex.App.Courses
                         }
                     };
                     APIResult resourceCheckResult = await _componentContext.Actions.RunAction(checkResourceRequest);
-                    if (!resourceCheckResult.Success || resourceCheckResult.Data == null)
+                    if (!resourceCheckResult.Success || resourceCheckResult.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("LessonResource");
                     }

@@ -247,7 +247,7 @@ namespace TalteRex.App.Courses
                             Id = createModel.LessonResource.Value,
                         }
                     });
-                    if (!lessonResourceResult.Success || lessonResourceResult.Data == null)
+                    if (!lessonResourceResult.Success || lessonResourceResult.Data is not Dictionary<string, object>)
                     {
                         // A resource id that cannot be found stops the whole create, so a slide is
                         // never stored pointing at an unknown resource.

@@ -31,7 +31,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
 
             APIResult courseResult = await _componentContext.Actions.RunAction(checkCourse);
 
-            if (!courseResult.Success)
+            if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesApp().COURSE_NOT_FOUND.GetAPIResult("");
             }

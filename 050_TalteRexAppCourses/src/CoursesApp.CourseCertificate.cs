@@ -32,7 +32,7 @@ public partial class CoursesApp
 
             APIResult courseResult = await _componentContext.Actions.RunAction(checkCourse);
 
-            if (!courseResult.Success)
+            if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesApp().COURSE_NOT_FOUND.GetAPIResult("");
             }
@@ -52,7 +52,7 @@ public partial class CoursesApp
 
             APIResult lessonResult = await _componentContext.Actions.RunAction(checkLesson);
 
-            if (!lessonResult.Success)
+            if (!lessonResult.Success || lessonResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesApp().LESSON_NOT_FOUND.GetAPIResult("");
             }
@@ -65,7 +65,7 @@ public partial class CoursesApp
 
             APIResult sectionResult = await _componentContext.Actions.RunAction(checkSection);
 
-            if (!sectionResult.Success)
+            if (!sectionResult.Success || sectionResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesApp().SECTION_NOT_FOUND.GetAPIResult("");
             }

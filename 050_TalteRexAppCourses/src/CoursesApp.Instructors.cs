@@ -328,7 +328,7 @@ public partial class CoursesApp
                     }
                 };
                 APIResult courseResult = await _componentContext.Actions.RunAction(checkCourseAction);
-                if (courseResult.Success == false)
+                if (courseResult.Success == false || courseResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesApp().COURSE_NOT_FOUND.GetAPIResult(courseResult.Message);
                 }

@@ -58,10 +58,11 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                 // Moving a resource to another lesson needs that lesson to exist in the lessons
                 // collection, so the lookup has to happen before the update request is built.
                 APIResult lessonResult = await this._componentContext.Actions.RunAction(checkLessonRequest);
-                if (!lessonResult.Success)
+                if (!lessonResult.Success || lessonResult.Data is not Dictionary<string, object>)
                 {
-                    // Any failed lookup, whatever the reason, is reported as LESSON_NOT_FOUND. The
-                    // database layer's own error is dropped, and nothing has been written yet.
+                    // Any failed lookup, whatever the reason, or one that finds no lesson, is reported
+                    // as LESSON_NOT_FOUND. The database layer's own error is dropped, and nothing has
+                    // been written yet.
                     return ErrorCodes.Get().CoursesApp().LESSON_NOT_FOUND.GetAPIResult("");
                 }
                 // Lesson is known to be non-null here, so the `?? Guid.Empty` fallback never

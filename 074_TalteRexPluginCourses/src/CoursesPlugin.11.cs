@@ -39,7 +39,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             APIResult courseResult = await _componentContext.Actions.RunAction(courseRequest);
-            if (!courseResult.Success)
+            if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND
                     .GetAPIResult();

@@ -102,7 +102,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             APIResult sectionResult = await this._componentContext.Actions.RunAction(sectionRequest);
-            if(sectionResult.Success is false)
+            if(sectionResult.Success is false || sectionResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().SECTION_NOT_FOUND.GetAPIResult("");
             }
@@ -205,7 +205,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             APIResult lessonResult = await this._componentContext.Actions.RunAction(lessonRequest);
-            if(!lessonResult.Success || lessonResult.Data == null)
+            if(!lessonResult.Success || lessonResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
             }
@@ -236,7 +236,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 };
                 
                 APIResult fileResult = await this._componentContext.Actions.RunAction(fileRequest);
-                if(!fileResult.Success || fileResult.Data == null)
+                if(!fileResult.Success || fileResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("LessonResource");
                 }

@@ -34,7 +34,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             var courseResult = await _componentContext.Actions.RunAction(courseQuery);
-            if (!courseResult.Success)
+            if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult("");
             }
@@ -171,7 +171,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             var courseResult = await _componentContext.Actions.RunAction(courseQuery);
-            if (!courseResult.Success)
+            if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult("");
             }
@@ -199,7 +199,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             var lessonResult = await _componentContext.Actions.RunAction(lessonQuery);
-            if (!lessonResult.Success)
+            if (!lessonResult.Success || lessonResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().LESSON_NOT_FOUND.GetAPIResult("");
             }
@@ -213,7 +213,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             };
 
             var sectionResult = await _componentContext.Actions.RunAction(sectionQuery);
-            if (!sectionResult.Success)
+            if (!sectionResult.Success || sectionResult.Data is not Dictionary<string, object>)
             {
                 return ErrorCodes.Get().CoursesPlugin().SECTION_NOT_FOUND.GetAPIResult("");
             }

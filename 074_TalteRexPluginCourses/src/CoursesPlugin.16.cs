@@ -43,7 +43,7 @@ namespace TalteRex.Plugin.Courses
                             Id = requestData.Section ?? Guid.Empty
                         }
                     }, null);
-                    if (!sectionExistResult.Success)
+                    if (!sectionExistResult.Success || sectionExistResult.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesPlugin().SECTION_NOT_FOUND.GetAPIResult();
                     }
@@ -154,7 +154,7 @@ namespace TalteRex.Plugin.Courses
                             Id = requestData?.Course ?? Guid.Empty
                         }
                     }, null);
-                    if (!courseExistResult.Success)
+                    if (!courseExistResult.Success || courseExistResult.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult();
                     }

@@ -91,7 +91,7 @@ namespace TalteRex.Plugin.Courses
                 };
 
                 var courseResult = await _componentContext.Actions.RunAction(courseRequest);
-                if (!courseResult.Success)
+                if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult("");
                 }
@@ -177,7 +177,7 @@ namespace TalteRex.Plugin.Courses
                     };
 
                     var courseResult = await _componentContext.Actions.RunAction(courseRequest);
-                    if (!courseResult.Success)
+                    if (!courseResult.Success || courseResult.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesPlugin().COURSE_NOT_FOUND.GetAPIResult(courseResult.Message);
                     }

@@ -195,7 +195,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 };
                 
                 var lessonsResult = await _componentContext.Actions.RunAction(checkLessonRequest);
-                if (!lessonsResult.Success || lessonsResult.Data == null)
+                if (!lessonsResult.Success || lessonsResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
                 }
@@ -218,7 +218,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 };
                 
                 var resourceResult = await _componentContext.Actions.RunAction(checkResourceRequest);
-                if (!resourceResult.Success || resourceResult.Data == null)
+                if (!resourceResult.Success || resourceResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("LessonResource");
                 }

@@ -33,7 +33,7 @@ namespace TalteRex.Plugin.Courses
                     }
                 });
 
-                if (!lessonCheck.Success || lessonCheck.Data == null)
+                if (!lessonCheck.Success || lessonCheck.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
                 }
@@ -104,7 +104,7 @@ namespace TalteRex.Plugin.Courses
                         }
                     });
 
-                    if (!lessonCheck.Success || lessonCheck.Data == null)
+                    if (!lessonCheck.Success || lessonCheck.Data is not Dictionary<string, object>)
                     {
                         return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Lesson");
                     }

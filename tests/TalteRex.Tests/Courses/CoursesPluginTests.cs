@@ -76,5 +76,6 @@ public class CoursesPluginTests(HostFixture host)
         Assert.Equal("USER_NOT_FOUND", Code(await Run("CREATE_USER_ENROLLMENT", new { User = unknown, Course = course })));
         Assert.Equal("USER_NOT_FOUND", Code(await Run("CREATE_USER_LESSON_PROGRESS", progress with { User = unknown })));
         Assert.Equal("USER_NOT_FOUND", Code(await Run("UPDATE_USER_ENROLLMENT", new { Id = enrollment, User = unknown })));
+        Assert.Equal("COURSE_NOT_FOUND", Code(await Run("CREATE_USER_ENROLLMENT", new { User = host.RootUserId, Course = unknown })));
     }
 }

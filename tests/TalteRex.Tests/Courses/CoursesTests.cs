@@ -163,6 +163,8 @@ public class CoursesTests(HostFixture host)
     {
         Guid unknown = Guid.NewGuid();
         Assert.Equal("COURSE_NOT_FOUND", Code(await Run("CREATE_SECTION", new { Course = unknown, Title = "Basics", ContentStatus = "published" })));
+        string section = Id(await Run("CREATE_SECTION", new { Course = Id(await Run("CREATE_COURSE", new { Title = "Intro", Slug = Unique("intro"), DifficultyLevel = "beginner" })), Title = "Basics", ContentStatus = "published" }));
+        Assert.Equal("COURSE_NOT_FOUND", Code(await Run("UPDATE_SECTION", new { Id = section, Course = unknown })));
         Assert.Equal("SECTION_NOT_FOUND", Code(await Run("CREATE_LESSON", new { Section = unknown, Title = "Variables", LessonType = "article", ContentStatus = "published" })));
         Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_LESSON_SLIDE", new { Lesson = unknown, Order = 1, HtmlText = "<p>Flour</p>" })));
         Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_LESSON_QUIZ", new { LessonId = unknown, QuizQuestions = new object[] { new { id = 1, question = "2+2?" } }, QuizAnswers = new object[] { new { id = 1, answer = "4" } } })));
