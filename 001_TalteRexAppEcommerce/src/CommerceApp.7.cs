@@ -200,10 +200,10 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
                         null
                     )
             );
-            // Each entry of imageRefs is tested as alt text; one match among all images is enough
-            // for the good verdict.
+            // Each image's alt text is tested; one match among all images is enough for the good
+            // verdict.
             checks.Add(
-                imageRefs.Any(alt => ContainsPhrase(alt, keyword))
+                images.Any(image => ContainsPhrase(image.Alt, keyword))
                     ? new SeoCheck("KEYWORD_IN_ALT", "good", "An image's alt text contains the focus keyword.", null)
                     : new SeoCheck(
                         "KEYWORD_NOT_IN_ALT",
@@ -318,7 +318,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         {
             // Counts alt texts that are null, empty or whitespace only. With three images and one
             // blank alt, the count is 1 and the warning is added.
-            int missingAlt = imageRefs.Count(string.IsNullOrWhiteSpace);
+            int missingAlt = imageRefs.Count(r => string.IsNullOrWhiteSpace(seo.ImageAlts.GetValueOrDefault(r)));
             // This runs only when there is at least one image; with none, IMAGES_MISSING is the
             // only media check added apart from the share image.
             checks.Add(

@@ -352,6 +352,13 @@ public class CommerceTests(HostFixture host)
         var page = Ok(await Visitor("GET_STOREFRONT_SEO", new { Slug = old + "-oak" }));
         Assert.Contains("<link rel=\"canonical\"", page.GetProperty("Html").GetString());
         Refused("PRODUCT_NOT_FOUND", await Visitor("GET_STOREFRONT_SEO", new { Slug = Unique("gone").Replace(" ", "-") }));
+
+        // The focus keyword is looked for in the alt texts, and images without one are counted.
+        string image = "https://example.com/stool.jpg";
+        var stool = await Product(Unique("Stool"), 40m, extra: new { Images = new[] { image, "https://example.com/side.jpg" }, Seo = new { FocusKeyword = "oak", ImageAlts = new Dictionary<string, string> { [image] = "An oak stool" } } });
+        var checks = Ok(await Root("GET_PRODUCT_SEO", new { Id = Id(stool) })).GetProperty("Checks").EnumerateArray().ToList();
+        Assert.Contains(checks, c => c.GetProperty("Key").GetString() == "KEYWORD_IN_ALT");
+        Assert.Equal(1, checks.Single(c => c.GetProperty("Key").GetString() == "IMAGE_ALT_MISSING").GetProperty("Params").GetProperty("count").GetInt32());
     }
 
     [Fact]
