@@ -136,7 +136,7 @@ namespace TalteRex.App.Ecommerce
         string? storeRef = CommerceJson.ToText(request.Store);
         Guid? storeId = storeRef != null ? CommerceRecords.Id(CommerceApp.FindStoreIn(context, storeRef) ?? throw Fail(ErrorCodes.Get().CommerceApp().RECORD_NOT_FOUND, "Store")) : null;
         string? categoryRef = CommerceJson.ToText(request.Category);
-        Guid? categoryId = categoryRef != null ? CommerceApp.FindCategoryIn(context, categoryRef) : null;
+        Guid? categoryId = categoryRef != null ? (CommerceApp.FindCategoryIn(context, categoryRef) ?? throw Fail(ErrorCodes.Get().CommerceApp().RECORD_NOT_FOUND, "Category")) : null;
 
         Dictionary<string, object?>? row = (await this.Query(CommerceSchema.Subscribers, new List<DatabaseQuerySearchItem>
         {

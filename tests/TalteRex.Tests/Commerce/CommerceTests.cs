@@ -291,6 +291,7 @@ public class CommerceTests(HostFixture host)
         Assert.Equal("CABLE50", revealed.GetProperty("Code").GetString());
         Assert.Equal("https://example.com/cables", revealed.GetProperty("Url").GetString());
         Refused("RECORD_NOT_FOUND", await Visitor("REVEAL_OFFER", new { Id = Guid.NewGuid() }));
+        Refused("RECORD_NOT_FOUND", await Visitor("SUBSCRIBE", new { Email = "deals@example.com", Category = "no-such-category" }));
     }
 
     [Fact]
