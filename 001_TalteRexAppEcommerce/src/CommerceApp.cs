@@ -223,6 +223,9 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         });
     });
 
+    // Held by RevealOffer from loading the counts until they are written back.
+    private static readonly SemaphoreSlim RevealCountersGate = new(1, 1);
+
     // ---- RevealOffer ------------------------------------------------------
     public Task<APIResult> RevealOffer(object obj) => Run("RevealOffer", async () =>
     {
@@ -231,33 +234,41 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         await RequireDeals();
         var now = DateTime.UtcNow;
 
-        var context = await LoadDealsContext();
-        // Passing true for includeExpired lets expired offers still be revealed; the IsExpired
-        // flag in the result tells the client.
-        var offer = context.Offers.FirstOrDefault(o => CommerceRecords.Id(o) == request.Id && IsListed(o, context, now, true))
-            ?? throw Fail(ErrorCodes.Get().CommerceApp().RECORD_NOT_FOUND, "Offer");
-        // When the offer has no code this is null: Reveals is then left untouched and the result
-        // carries a null Code.
-        var code = CommerceJson.ToText(CommerceRecords.Get(offer, "Code"));
-
-        // Every call counts a click; a reveal is only counted when the offer has a code.
-        var changes = new Dictionary<string, object?>
+        await RevealCountersGate.WaitAsync();
+        try
         {
-            ["Clicks"] = CommerceJson.ToInt(CommerceRecords.Get(offer, "Clicks"), 0) + 1,
-            ["LastUsedAt"] = now,
-        };
-        if (code is not null) changes["Reveals"] = CommerceJson.ToInt(CommerceRecords.Get(offer, "Reveals"), 0) + 1;
+            var context = await LoadDealsContext();
+            // Passing true for includeExpired lets expired offers still be revealed; the IsExpired
+            // flag in the result tells the client.
+            var offer = context.Offers.FirstOrDefault(o => CommerceRecords.Id(o) == request.Id && IsListed(o, context, now, true))
+                ?? throw Fail(ErrorCodes.Get().CommerceApp().RECORD_NOT_FOUND, "Offer");
+            // When the offer has no code this is null: Reveals is then left untouched and the result
+            // carries a null Code.
+            var code = CommerceJson.ToText(CommerceRecords.Get(offer, "Code"));
 
-        // Only the changed fields are sent, keyed by the id from the request. The new counts are
-        // the values read from the loaded context plus one.
-        await Update(CommerceSchema.Offers, request.Id, changes);
+            // Every call counts a click; a reveal is only counted when the offer has a code.
+            var changes = new Dictionary<string, object?>
+            {
+                ["Clicks"] = CommerceJson.ToInt(CommerceRecords.Get(offer, "Clicks"), 0) + 1,
+                ["LastUsedAt"] = now,
+            };
+            if (code is not null) changes["Reveals"] = CommerceJson.ToInt(CommerceRecords.Get(offer, "Reveals"), 0) + 1;
 
-        return SuccessCodes.Get().CommerceApp().RECORD_LOADED.GetAPIResult(new Dictionary<string, object?>
+            // Only the changed fields are sent, keyed by the id from the request. The new counts are
+            // the values read from the loaded context plus one.
+            await Update(CommerceSchema.Offers, request.Id, changes);
+
+            return SuccessCodes.Get().CommerceApp().RECORD_LOADED.GetAPIResult(new Dictionary<string, object?>
+            {
+                ["Id"] = request.Id,
+                ["Code"] = code,
+                ["Url"] = OfferLink(offer, StoreOf(offer, context)),
+                ["IsExpired"] = ExpiresAt(offer) is { } d && d < now,
+            });
+        }
+        finally
         {
-            ["Id"] = request.Id,
-            ["Code"] = code,
-            ["Url"] = OfferLink(offer, StoreOf(offer, context)),
-            ["IsExpired"] = ExpiresAt(offer) is { } d && d < now,
-        });
+            RevealCountersGate.Release();
+        }
     });
 }

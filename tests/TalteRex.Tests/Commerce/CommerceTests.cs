@@ -290,6 +290,9 @@ public class CommerceTests(HostFixture host)
         var revealed = Ok(await Visitor("REVEAL_OFFER", new { Id = Id(submitted) }));
         Assert.Equal("CABLE50", revealed.GetProperty("Code").GetString());
         Assert.Equal("https://example.com/cables", revealed.GetProperty("Url").GetString());
+        // Reveals made at the same time are all counted.
+        await Task.WhenAll(Enumerable.Range(0, 10).Select(_ => Visitor("REVEAL_OFFER", new { Id = Id(submitted) })));
+        Assert.Equal(11, Ok(await Root("GET_RECORD", new { Entity = "Offers", Id = Id(submitted) })).GetProperty("Reveals").GetInt32());
         Refused("RECORD_NOT_FOUND", await Visitor("REVEAL_OFFER", new { Id = Guid.NewGuid() }));
         Refused("RECORD_NOT_FOUND", await Visitor("SUBSCRIBE", new { Email = "deals@example.com", Category = "no-such-category" }));
     }
