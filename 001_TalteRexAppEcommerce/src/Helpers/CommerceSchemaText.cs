@@ -172,7 +172,25 @@ public static class CommerceSchemaText
         _ => "unknown",
     };
 
-    private static string Wrap(string type) => type.Contains(" | ") && !type.StartsWith("{") ? "(" + type + ")" : type;
+    private static string Wrap(string type) => HasTopLevelUnion(type) ? "(" + type + ")" : type;
+
+    // A union bar counts only outside braces, brackets, quoted literals and line comments.
+    private static bool HasTopLevelUnion(string type)
+    {
+        var depth = 0;
+        var quoted = false;
+        for (var i = 0; i < type.Length; i++)
+        {
+            var c = type[i];
+            if (quoted) { if (c == '\\') i++; else if (c == '\'') quoted = false; }
+            else if (c == '\'') quoted = true;
+            else if (c == '/' && i + 1 < type.Length && type[i + 1] == '/') { while (i < type.Length && type[i] != '\n') i++; }
+            else if (c == '{' || c == '(' || c == '<' || c == '[') depth++;
+            else if (c == '}' || c == ')' || c == '>' || c == ']') depth--;
+            else if (c == '|' && depth == 0) return true;
+        }
+        return false;
+    }
 
     private static string? Comment(string key, JsonObject schema)
     {
