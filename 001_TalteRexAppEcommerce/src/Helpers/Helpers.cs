@@ -242,11 +242,14 @@ public static class CommerceRecords
             case AttributeDataType.Integer:
                 if (value.ValueKind == JsonValueKind.Number)
                 {
-                    result = value.TryGetInt32(out var i) ? i : (int)Math.Round(value.GetDecimal());
+                    if (value.TryGetInt32(out var i)) { result = i; return true; }
+                    if (!value.TryGetDecimal(out var m) || Math.Round(m) < int.MinValue || Math.Round(m) > int.MaxValue) return false;
+                    result = (int)Math.Round(m);
                     return true;
                 }
                 if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
-                if (decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var n))
+                if (decimal.TryParse(text, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var n)
+                    && Math.Round(n) >= int.MinValue && Math.Round(n) <= int.MaxValue)
                 {
                     result = (int)Math.Round(n);
                     return true;

@@ -105,6 +105,7 @@ public class CommerceTests(HostFixture host)
         string name = Unique("Mug");
         Refused("DATA_NOT_VALID", await Root("SAVE_PRODUCT", new { Data = new { Name = name, Price = -1 } }));
         Refused("DATA_NOT_VALID", await Root("SAVE_PRODUCT", new { Data = new { Name = name, Price = "cheap" } }));
+        Refused("DATA_NOT_VALID", await Root("SAVE_PRODUCT", new { Data = new { Name = name, Stock = 3000000000 } }));
         Refused("DATA_NOT_VALID", await Root("SAVE_PRODUCT", new { Data = new { Name = name, Status = "Sold" } }));
         Refused("PRODUCT_NOT_FOUND", await Root("SAVE_PRODUCT", new { Id = Guid.NewGuid(), Data = new { Name = name } }));
 
