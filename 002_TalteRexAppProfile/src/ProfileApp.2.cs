@@ -57,7 +57,7 @@ namespace TalteRex.App.Profile
             versions = [.. versions.OrderBy(v => Version.Parse(v.Version))];
 
             // Determine the index range of migrations to apply
-            int startVersionIndex = currentVersion == null ? 0 : versions.FindIndex(v => v.Version == currentVersion) + 1;
+            int startVersionIndex = currentVersion == null ? 0 : (versions.FindIndex(v => v.Version == currentVersion) is int currentIndex && currentIndex >= 0 ? currentIndex + 1 : -1);
             int endVersionIndex = targetVersion == null ? versions.Count - 1 : versions.FindIndex(v => v.Version == targetVersion);
 
             // Sanity checks
@@ -313,7 +313,7 @@ namespace TalteRex.App.Profile
             {
                 return ErrorCodes.Get().ProfileApp().DATA_CANNOT_BE_NULL.GetAPIResult();
             }
-            if (data["Username"]?.ToString() == null || data["Username"]?.ToString()?.Length < 4)
+            if (data.GetValueOrDefault("Username")?.ToString() == null || data.GetValueOrDefault("Username")?.ToString()?.Length < 4)
             {
                 return ErrorCodes.Get().ProfileApp().USERNAME_TOO_SHORT.GetAPIResult("Username");
             }
