@@ -438,7 +438,7 @@ namespace TalteRex.Plugin.Logger.Database
         {
             DeleteDatabaseLogsByIdsModel model = ActionHelper.DeserializeSingleValue<DeleteDatabaseLogsByIdsModel>(obj);
 
-            List<Guid> ids = model.Ids;
+            List<Guid> ids = model?.Ids ?? [];
 
             // All ids go in one request instead of one action per id.
             var action = new TalteRexComponentActionRequest
