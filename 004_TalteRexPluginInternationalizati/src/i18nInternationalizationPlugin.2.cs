@@ -198,8 +198,10 @@ public class i18nInternationalizationPlugin : TalteRexPluginBase, IInternational
                 var filteredI18n = i18n.Where(item => item["Label"] != null &&
                                                       item["Label"].ToString().IndexOf(filterText, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
 
-                // Combine the filtered results without ordering
-                var filteredItems = filteredTranslations.Concat(filteredI18n).Distinct().ToList();
+                // Combine the filtered results into one row per label
+                var filteredItems = i18n.Where(i => filteredI18n.Contains(i) ||
+                                                    filteredTranslations.Any(t => t["I18n"]?.ToString() == i["Id"].ToString()))
+                    .Select(i => new Dictionary<string, object> { { "I18n", i["Id"] } }).ToList();
 
                 // Pagination logic
                 int totalCount = filteredItems.Count;
@@ -232,7 +234,7 @@ public class i18nInternationalizationPlugin : TalteRexPluginBase, IInternational
                         foreach (var locale in locales)
                         {
                             var localeId = locale["Id"].ToString();
-                            var translation = filteredTranslations.FirstOrDefault(t => t["Locale"].ToString() == localeId && t["I18n"].ToString() == item["I18n"].ToString());
+                            var translation = translations?.FirstOrDefault(t => t["Locale"].ToString() == localeId && t["I18n"].ToString() == item["I18n"].ToString());
 
                             row.Locale[localeId] = new LocaleTranslation
                             {
@@ -456,6 +458,10 @@ public class i18nInternationalizationPlugin : TalteRexPluginBase, IInternational
                     }
                 };
                 var result = await _componentContext.RunAction(actionRequest);
+                if (!result.Success)
+                {
+                    return result;
+                }
             }
 
             // Handle updating existing translations
@@ -491,7 +497,11 @@ public class i18nInternationalizationPlugin : TalteRexPluginBase, IInternational
                                 Data = updateData
                             }
                         };
-                        await _componentContext.RunAction(updateRecordActionRequest);
+                        var updateResult = await _componentContext.RunAction(updateRecordActionRequest);
+                        if (!updateResult.Success)
+                        {
+                            return updateResult;
+                        }
                     }
                 }
             }

@@ -592,8 +592,7 @@ namespace TalteRex.Plugin.Internationalization.i18n
                 }
 
                 // All new translations go in one InsertMultipleRecords call, skipped when there
-                // are none; the returned result is not inspected, so only an exception changes
-                // this method's outcome.
+                // are none; a failed insert is returned as it is.
                 if (newTranslations.Count > 0)
                 {
                     TalteRexComponentActionRequest insertRequest = new()
@@ -606,7 +605,11 @@ namespace TalteRex.Plugin.Internationalization.i18n
                             UserId = userId
                         }
                     };
-                    await _componentContext.Actions.RunAction(insertRequest);
+                    APIResult insertResult = await _componentContext.Actions.RunAction(insertRequest);
+                    if (!insertResult.Success)
+                    {
+                        return insertResult;
+                    }
                 }
 
                 foreach (var item in request.Locales)
@@ -649,12 +652,16 @@ namespace TalteRex.Plugin.Internationalization.i18n
                                     Data = translationToUpdate
                                 }
                             };
-                            await _componentContext.Actions.RunAction(updateRequest);
+                            APIResult updateResult = await _componentContext.Actions.RunAction(updateRequest);
+                            if (!updateResult.Success)
+                            {
+                                return updateResult;
+                            }
                         }
                     }
                 }
 
-                // Success is returned once every call has finished without throwing.
+                // Success is returned once every call has finished without a failure.
                 return SuccessCodes.Get().Internationalization().TRANSLATIONS_UPDATED.GetAPIResult();
             }
             catch (TalteRexException ex)
