@@ -499,9 +499,14 @@ namespace TalteRex.Plugin.Authentication.Identity
                         },
                     });
 
-                // A session counts as live only when the query succeeds and returns at least one
-                // row. For example, after RevokeSession deletes a row, that row's sid finds zero
-                // rows here and the method returns true.
+                // A failed query is reported as not revoked. Otherwise a session counts as live only
+                // when the query returns at least one row. For example, after RevokeSession deletes
+                // a row, that row's sid finds zero rows here and the method returns true.
+                if (!result.Success)
+                {
+                    _logger.LogWarning("Session revocation check failed; allowing request");
+                    return false;
+                }
                 bool exists = result.Success
                     && result.Data is List<Dictionary<string, object?>> rows
                     && rows.Count > 0;
