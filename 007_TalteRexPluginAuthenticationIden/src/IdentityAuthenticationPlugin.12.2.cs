@@ -139,7 +139,7 @@ public partial class IdentityAuthenticationPlugin
         switch (attribute.ToLower())
         {
             case "username":
-                var name = User.Claims.FirstOrDefault(c => c.Type.Contains("claims/name"));
+                var name = User.Claims.FirstOrDefault(c => c.Type.EndsWith("claims/name"));
                 if (name != null)
                     result = name;
                 break;
