@@ -503,7 +503,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 JsonValueKind.Undefined or JsonValueKind.Null => null,
                 JsonValueKind.String => element.GetString(),
                 JsonValueKind.Array => element.EnumerateArray()
-                    .Select(item => item.TryGetByte(out byte bit) ? bit : (byte)0)
+                    .Select(item => item.ValueKind == JsonValueKind.Number && item.TryGetByte(out byte bit) ? bit : (byte)0)
                     .ToArray(),
                 _ => element.ToString()
             };
