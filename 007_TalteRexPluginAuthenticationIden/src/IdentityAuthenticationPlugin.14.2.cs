@@ -134,10 +134,11 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
             string hashedPassword = "";
             APIResult? hashResult = await _componentContext.Actions.RunAction(request);
-            if (hashResult.Success)
+            if (hashResult == null || !hashResult.Success)
             {
-                hashedPassword = hashResult?.Data?.ToString() ?? "";
+                return IdentityAuthenticationPluginErrorCodeExtension.IdentityAuthentication(ErrorCodes.Get()).FAILED_TO_CREATE_USER.GetAPIResult(hashResult?.Message);
             }
+            hashedPassword = hashResult.Data?.ToString() ?? "";
 
             Dictionary<string, object?> record = new Dictionary<string, object?>
             {
