@@ -50,6 +50,8 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 				null,
 				new SelectSettings { PageSize = pageSize, Page = page }
 			);
+			if (!result.Success)
+				return result;
 			var supported = new List<string> { "Read", "Write", "Update", "Delete" };
 			return Extensions.IdentityAuthenticationPluginSuccessCodeExtension
 				.IdentityAuthentication(SuccessCodes.Get())

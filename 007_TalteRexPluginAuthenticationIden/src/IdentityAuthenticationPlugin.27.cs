@@ -185,6 +185,10 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 ? Where(("Organization", orgId.Value))
                 : null;
             var orgRoles = await GetRecordsActionResult(roleTable, orgFilter!, selectSettings);
+            if (!orgRoles.Success)
+            {
+                return orgRoles;
+            }
             var orgList = orgRoles.Data as List<Dictionary<string, object>> ?? new List<Dictionary<string, object>>();
 
             // If the org has no roles yet, ensure the standard roles exist for it before re-querying.
