@@ -164,7 +164,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 // Username, email and fullname match on a substring of the claim type, so long
                 // URI-style types containing those fragments are found; the first match wins.
                 case "username":
-                    claim = User.Claims.FirstOrDefault(c => c.Type.Contains("claims/name"));
+                    claim = User.Claims.FirstOrDefault(c => c.Type.EndsWith("claims/name"));
                     break;
                 case "email":
                     claim = User.Claims.FirstOrDefault(c => c.Type.Contains("emailaddress"));
