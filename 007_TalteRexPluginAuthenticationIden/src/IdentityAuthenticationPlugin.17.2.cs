@@ -38,6 +38,10 @@ namespace TalteRex.Plugin.Authentication.Identity
             };
             var hashResult = await _componentContext!.Actions.RunAction(hashRequest);
             string passwordHash = hashResult.Success ? hashResult.Data?.ToString() ?? "" : "";
+            if (string.IsNullOrEmpty(passwordHash))
+            {
+                return ErrorCodes.Get().IdentityAuthentication().FAILED_TO_CHANGE_PASSWORD.GetAPIResult(hashResult.Message);
+            }
 
             var updateData = new Dictionary<string, object> { { "Password", passwordHash } };
             var updateFilters = new List<DatabaseQuerySearchItem>
