@@ -35,7 +35,7 @@ public partial class IdentityAuthenticationPlugin
     {
         try
         {
-            bool isExternalSignup = user.IsExternalAuth;
+            bool isExternalSignup = user?.IsExternalAuth == true;
 
             // Enforce plan user limits
             if (await IsUserLimitReached())
@@ -161,7 +161,7 @@ public partial class IdentityAuthenticationPlugin
                 return ErrorCodes.Get().Authentication().BREACHED_PASSWORD.GetAPIResult("Password");
             }
             string passwordHash = user.Password;
-            if (!isExternalSignup)
+            if (!isExternalSignup || !string.IsNullOrEmpty(user.Password))
             {
                 actionRequest.Action = Abstractions.Core.Actions.Get().Provider().Hash().Hash;
                 actionRequest.Data = new Abstractions.Providers.Hash.HashRequestModel()
@@ -200,6 +200,10 @@ public partial class IdentityAuthenticationPlugin
                     { "Role",  roleId  },
                 };
                 APIResult response3 = await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_ROLES", newUserRole, newUserId);
+                if (!response3.Success)
+                {
+                    return ErrorCodes.Get().Authentication().SIGNUP_ERROR.GetAPIResult();
+                }
             }
             string jsonData = JsonConvert.SerializeObject(new Dictionary<string, object>());
             Dictionary<string, object> userProfiles = new()
@@ -207,7 +211,11 @@ public partial class IdentityAuthenticationPlugin
                 { "User", newUserId.GetValueOrDefault() },
                 { "ThemeData", jsonData }
             };
-            await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_PROFILES", userProfiles, newUserId);
+            APIResult response4 = await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_PROFILES", userProfiles, newUserId);
+            if (!response4.Success)
+            {
+                return ErrorCodes.Get().Authentication().SIGNUP_ERROR.GetAPIResult();
+            }
 
             // Dispatch the signup hook only for accounts that are active immediately.
             if (isExternalSignup || !emailVerificationRequired)

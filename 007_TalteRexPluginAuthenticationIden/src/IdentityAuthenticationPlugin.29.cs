@@ -157,7 +157,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             };
 
             string dbPassword = user.Password;
-            if (!isExternalAuth)
+            if (!isExternalAuth || !string.IsNullOrEmpty(user.Password))
             {
                 var sb = await _componentContext.Actions.RunAction(encryptRequest);
                 if (sb.Success)
@@ -194,7 +194,11 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 { "ThemeData", settingsJson },
             };
 
-            await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_PROFILES", userProfile, userId);
+            APIResult profileResponse = await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_PROFILES", userProfile, userId);
+            if (!profileResponse.Success)
+            {
+                return ErrorCodes.Get().Authentication().SIGNUP_ERROR.GetAPIResult();
+            }
 
             await AssignSignupOrganizationAsync(userId.Value, user, invitedOrgProps);
             if (isExternalAuth || !requiresEmailVerification)
