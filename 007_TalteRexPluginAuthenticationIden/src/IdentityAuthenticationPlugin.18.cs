@@ -170,7 +170,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
 
         var httpContext = _contextAccessor.HttpContext;
         // A server component working on behalf of an organization names it.
-        var actInOrganization = ActInOrganizationId(httpContext);
+        var actInOrganization = IsComponentCaller() ? ActInOrganizationId(httpContext) : Guid.Empty;
         // The act-in header takes priority over the token. Only the principal's claim is consulted
         // here, never the refresh token.
         var organizationId = actInOrganization != Guid.Empty
