@@ -404,7 +404,7 @@ namespace TalteRex.Plugin.Authentication.Identity
             {
                 // Lookups by id report a wrong-email invitation as INVITATION_NOT_VALID, the same
                 // as a missing one. Only token lookups get INVITATION_EMAIL_MISMATCH.
-                return (userId, null, request?.InvitationId is Guid
+                return (userId, null, request?.InvitationId is Guid requestedId && requestedId != Guid.Empty
                     ? ErrorCodes.Get().Authentication().INVITATION_NOT_VALID.GetAPIResult("")
                     : ErrorCodes.Get().Authentication().INVITATION_EMAIL_MISMATCH.GetAPIResult(""));
             }
