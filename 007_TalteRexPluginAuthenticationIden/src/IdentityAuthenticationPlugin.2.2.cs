@@ -132,7 +132,12 @@ namespace TalteRex.Plugin.Authentication.Identity
                         }
                     };
 
-                    await _componentContext.Actions.RunAction(request);
+                    APIResult purgeResult = await _componentContext.Actions.RunAction(request);
+                    if (purgeResult == null || !purgeResult.Success)
+                    {
+                        _logger.LogWarning("Overdue account deletion purge for user {UserId} did not succeed: {ErrorCode} {Message}", userId, purgeResult?.ErrorCode, purgeResult?.Message);
+                        continue;
+                    }
                     processed++;
                 }
 
