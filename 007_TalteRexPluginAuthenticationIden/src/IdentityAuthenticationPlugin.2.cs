@@ -82,7 +82,12 @@ namespace TalteRex.Plugin.Authentication.Identity
             }
           };
 
-          await _componentContext.Actions.RunAction(request);
+          APIResult? purgeResult = await _componentContext.Actions.RunAction(request);
+          if (purgeResult == null || !purgeResult.Success)
+          {
+            _logger.LogWarning("Purge of overdue account deletion for user {UserId} did not succeed: {ErrorCode}", userId, purgeResult?.ErrorCode);
+            continue;
+          }
           processed++;
         }
 
