@@ -266,6 +266,16 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                     .FirstOrDefault();
                 if (adminRoleId != Guid.Empty && !invitedRoleIds.Contains(adminRoleId))
                 {
+                    if (!await MayHandleRoleLevelsAsync(
+                        userId,
+                        organizationId,
+                        await LevelsOfRolesAsync(organizationId, new List<Guid> { adminRoleId })
+                    ))
+                    {
+                        return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get())
+                            .ORGANIZATION_PERMISSION_DENIED.GetAPIResult();
+                    }
+
                     invitedRoleIds.Add(adminRoleId);
                 }
 
