@@ -125,6 +125,10 @@ namespace TalteRex.Plugin.Authentication.Identity
                 {
                     salt = (result?.Data?.ToString()) ?? String.Empty;
                 }
+                else
+                {
+                    return IdentityAuthenticationPluginErrorCodeExtension.IdentityAuthentication(ErrorCodes.Get()).FAILED_TO_CREATE_USER.GetAPIResult(result.Message);
+                }
 
                 var userData = new Dictionary<string, object>{
                     {  "Username", user.Username},
@@ -221,6 +225,11 @@ namespace TalteRex.Plugin.Authentication.Identity
                  };
 
                 result = await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USER_PROFILES", userProfileData, userId);
+
+                if (!result.Success)
+                {
+                    return IdentityAuthenticationPluginErrorCodeExtension.IdentityAuthentication(ErrorCodes.Get()).FAILED_TO_CREATE_USER.GetAPIResult(result.Message);
+                }
 
 
 
