@@ -114,8 +114,12 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             Data = new HashRequestModel { Text = plainPassword, },
         });
         var storedPassword = "";
-        if (setRes.Success)
-            storedPassword = setRes?.Data?.ToString() ?? "";
+        if (!setRes.Success)
+            return ErrorCodes
+                .Get()
+                .IdentityAuthentication()
+                .FAILED_TO_CHANGE_PASSWORD.GetAPIResult(setRes.Message);
+        storedPassword = setRes?.Data?.ToString() ?? "";
 
         // The update reuses fullFilter, so it targets the same user row that was read above.
         var update = new Dictionary<string, object?> { { "Password", storedPassword }, };
