@@ -164,6 +164,10 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 {
                     dbPassword = sb.Data?.ToString() ?? "";
                 }
+                else
+                {
+                    return ErrorCodes.Get().Authentication().SIGNUP_ERROR.GetAPIResult();
+                }
             }
 
             var userData = new Dictionary<string, object> {
@@ -177,7 +181,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             };
 
             var signupResponse = await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USERS", userData);
-            Guid? userId = (Guid)signupResponse.Data;
+            Guid? userId = signupResponse.Data as Guid?;
 
             if (userId is null || !userId.HasValue)
             {
