@@ -57,13 +57,17 @@ namespace TalteRex.Plugin.Authentication.Identity
                     var userId = Guid.Parse(userResult["Id"]?.ToString() ?? Guid.Empty.ToString());
 
                     DateTime expiryDate = DateTime.UtcNow;
-                    await InsertUserTokenRecord(
+                    var tokenRecordResult = await InsertUserTokenRecord(
                         userId,
                         uuid,
                         expiryDate,
                         TalteRexTokenTypesConstant.ResetPasswordToken,
                         _context
                     );
+                    if (!tokenRecordResult.Success)
+                    {
+                        return tokenRecordResult;
+                    }
 
                     var _jwt = JWT.GenerateForgotPasswordJWT(
                         await GetUserRoleBasedJWTData(userResult),
@@ -134,6 +138,10 @@ namespace TalteRex.Plugin.Authentication.Identity
                         emailRequest.Body = html;
                         emailRequest.Receivers ??= new List<string>();
                         emailRequest.Receivers.Add(email);
+                    }
+                    else
+                    {
+                        return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult("Reset Password template not found.");
                     }
                     var emailResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                     {
@@ -288,10 +296,10 @@ namespace TalteRex.Plugin.Authentication.Identity
                     return AuthenticationErrorCodesExtension.Authentication(ErrorCodes.Get()).EMAIL_ALREADY_IN_USE.GetAPIResult("Email");
                 }
 
-                // Target-email availability check (case-sensitive match).
+                // Target-email availability check (case-insensitive match).
                 var existingWithNewEmail = new List<DatabaseQuerySearchItem>()
                 {
-                    new() { Name = "Email", Condition = AttributeCondition.EQUAL, Value = email, CaseSensitive = true },
+                    new() { Name = "Email", Condition = AttributeCondition.EQUAL, Value = email, CaseSensitive = false },
                 };
                 var checkResult = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USERS", existingWithNewEmail);
                 if (!checkResult.Success && checkResult.ErrorCode != DatabaseErrorCodesExtension.Database(ErrorCodes.Get()).NO_DATA_FOUND.Code)
