@@ -52,7 +52,11 @@ namespace TalteRex.Plugin.Authentication.Identity
 
                     Guid userId = Guid.Parse(userResultDataForToken["Id"]?.ToString() ?? Guid.Empty.ToString());
                     DateTime expiryDate = DateTime.UtcNow;
-                    _ = await InsertUserTokenRecord(userId, uuid, expiryDate, TalteRexTokenTypesConstant.ResetPasswordToken, context!);
+                    APIResult tokenRecordResult = await InsertUserTokenRecord(userId, uuid, expiryDate, TalteRexTokenTypesConstant.ResetPasswordToken, context!);
+                    if (!tokenRecordResult.Success)
+                    {
+                        return tokenRecordResult;
+                    }
 
                     Dictionary<string, dynamic?> jwtData = await GetUserRoleBasedJWTData(userResultDataForToken);
                     string jwt = JWT.GenerateForgotPasswordJWT(
@@ -79,6 +83,11 @@ namespace TalteRex.Plugin.Authentication.Identity
                                 resetPasswordTemplate = resetPasswordTemplates.First(template => template["Name"].ToString() == "Reset Password");
                             }
                         }
+                    }
+
+                    if ((resetPasswordTemplate?.Count ?? 0) == 0)
+                    {
+                        return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Reset Password template not found.");
                     }
 
                     //send email
@@ -324,7 +333,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     Name = "Email",
                     Condition = AttributeCondition.Equal,
                     Value = email,
-                    CaseSensitive = true
+                    CaseSensitive = false
                 }
             ];
 
@@ -346,7 +355,11 @@ namespace TalteRex.Plugin.Authentication.Identity
 
             Guid userId = Guid.Parse(userResultDataForToken["Id"].ToString() ?? string.Empty);
             DateTime expiryDate = DateTime.UtcNow;
-            _ = await InsertUserTokenRecord(userId, uuid, expiryDate, TalteRexTokenTypesConstant.ChangeEmailToken, context!);
+            APIResult tokenRecordResult = await InsertUserTokenRecord(userId, uuid, expiryDate, TalteRexTokenTypesConstant.ChangeEmailToken, context!);
+            if (!tokenRecordResult.Success)
+            {
+                return tokenRecordResult;
+            }
 
 
             Dictionary<string, dynamic?> jwtData = await GetUserRoleBasedJWTData(userResultDataForToken);

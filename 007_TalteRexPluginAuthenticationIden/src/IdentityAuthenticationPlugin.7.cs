@@ -192,7 +192,11 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             Guid uuid = Guid.NewGuid();
             Guid userId = Guid.Parse(result["Id"]!.ToString() ?? Guid.Empty.ToString());
             DateTime expiryDate = DateTime.UtcNow;
-            await InsertUserTokenRecord(userId, uuid, expiryDate, TalteRexTokenTypesConstant.VerificationToken, httpContext);
+            APIResult tokenRecordResult = await InsertUserTokenRecord(userId, uuid, expiryDate, TalteRexTokenTypesConstant.VerificationToken, httpContext);
+            if (!tokenRecordResult.Success)
+            {
+                return tokenRecordResult;
+            }
             var verificationJWT = TalteRex.Plugin.Authentication.Identity.Helpers.JWT.GenerateVerificationJWT(await GetUserRoleBasedJWTData(result), uuid, expiryDate, _componentContext);
             result.Add("Status", "NOT_VERIFIED");
             result.Add("VerificationToken", verificationJWT);
