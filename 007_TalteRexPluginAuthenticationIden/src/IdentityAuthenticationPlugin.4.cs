@@ -269,11 +269,11 @@ namespace TalteRex.Plugin.Authentication.Identity
                                             /// Check if the email already exist in the databse
                                             List<DatabaseQuerySearchItem> searchParams1 = new()
                                             {
-                                                new DatabaseQuerySearchItem { Name = "Email", Condition = AttributeCondition.Equals, Value = email, CaseSensitive=true }
+                                                new DatabaseQuerySearchItem { Name = "Email", Condition = AttributeCondition.Equals, Value = email, CaseSensitive=false }
                                             };
                                             // The address is searched with CaseSensitive set to
-                                            // true. An existing address that differs only in
-                                            // letter case is therefore not seen as a conflict.
+                                            // false. An existing address that differs only in
+                                            // letter case is therefore seen as a conflict.
                                             APIResult result1 = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USERS", searchParams1);
 
                                             // NO_DATA_FOUND means the address is free and

@@ -192,7 +192,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                                                                 Name = "Email",
                                                                 Condition = AttributeCondition.Equal,
                                                                 Value = email,
-                                                                CaseSensitive = true,
+                                                                CaseSensitive = false,
                                                             },
                                                         ];
                                                         APIResult userResult = await GetRecordsActionResult("OBROVIK_PROVIDER_AUTHENTICATION_USERS", userSearchCriteria);
