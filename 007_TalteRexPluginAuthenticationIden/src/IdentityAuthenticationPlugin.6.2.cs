@@ -322,7 +322,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
             }
             else
             {
-                await InsertRecordActionResult(
+                APIResult? insertIdentityResult = await InsertRecordActionResult(
                     "OBROVIK_PROVIDER_AUTHENTICATION_USER_IDENTITIES",
                     new Dictionary<string, object>
                     {
@@ -333,6 +333,13 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                     },
                     linkUserId
                 );
+                if (insertIdentityResult is null || !insertIdentityResult.Success)
+                {
+                    return insertIdentityResult
+                        ?? GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(
+                            "OBROVIK_PROVIDER_AUTHENTICATION_USER_IDENTITIES"
+                        );
+                }
             }
 
             TalteRexComponentActionRequest deleteRequest = new()
@@ -432,7 +439,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 result.Add("AccessTokenExpireOn", accessTokenExpireOn.Ticks.ToString());
 
                 Guid refreshJti = sessionSid;
-                DateTime refreshExpireUtc = DateTime.UtcNow;
+                DateTime refreshExpireUtc = DateTime.UtcNow.AddDays(7);
 
                 Guid refreshUserId = Guid.Parse(result["Id"]!.ToString()!);
                 Dictionary<string, object> refreshTokenData = new()

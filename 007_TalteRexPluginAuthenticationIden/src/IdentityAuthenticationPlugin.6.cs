@@ -324,7 +324,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     // A new identity row stores the provider and subject separately, next to the
                     // combined key that lookups use. Linking the same identity to the same user
                     // again inserts nothing but still succeeds.
-                    await InsertRecordActionResult(
+                    APIResult inserted = await InsertRecordActionResult(
                         "OBROVIK_PROVIDER_AUTHENTICATION_USER_IDENTITIES",
                         new Dictionary<string, object>
                         {
@@ -334,6 +334,10 @@ namespace TalteRex.Plugin.Authentication.Identity
                             { "ProviderSubjectKey", providerSubjectKey },
                         },
                         linkUserId);
+                    if (!inserted.Success)
+                    {
+                        return inserted;
+                    }
                 }
 
                 // Deleting by the same Token and TokenType conditions consumes the intent, so each
