@@ -118,7 +118,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 Guid uuid = Guid.NewGuid();
 
                 Guid userId = Guid.Parse((result["Id"].ToString()) ?? Guid.Empty.ToString());
-                DateTime expiryDate = DateTime.UtcNow;
+                DateTime expiryDate = DateTime.UtcNow.AddDays(1);
 
                 await this.InsertUserTokenRecord(
                     userId,
