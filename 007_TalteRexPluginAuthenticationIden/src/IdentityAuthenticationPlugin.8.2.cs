@@ -62,7 +62,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 List<Dictionary<string, object>>? userRoles = userRolesResult.Data as List<Dictionary<string, object>>;
 
                 Dictionary<Guid, List<Guid>> userRolesMapping = new Dictionary<Guid, List<Guid>>();
-                foreach (Dictionary<string, object> userRole in userRoles!)
+                foreach (Dictionary<string, object> userRole in userRoles ?? new List<Dictionary<string, object>>())
                 {
                     Guid uId = Guid.Parse(userRole["User"].ToString()!);
                     Guid roleId = Guid.Parse(userRole["Role"].ToString()!);
