@@ -365,7 +365,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 // Upsert-clean on retry: guarantee exactly one MFA row and one code set.
                 await DeleteAllRowsForUserAsync("OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA", userId);
                 await DeleteAllRowsForUserAsync("OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA_RECOVERY_CODES", userId);
-                await InsertRecordActionResult(
+                APIResult mfaInsertResult = await InsertRecordActionResult(
                     "OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA",
                     new Dictionary<string, object>() {
                         { UserRoleName, userId },
@@ -373,11 +373,15 @@ namespace TalteRex.Plugin.Authentication.Identity
                         { "Enabled", false }
                     },
                     userId);
+                if (!mfaInsertResult.Success)
+                {
+                    return mfaInsertResult;
+                }
                 List<string> recoveryCodes = RecoveryCodes.Generate();
                 foreach (string code in recoveryCodes)
                 {
                     string codeHash = await HashTextAsync(code);
-                    await InsertRecordActionResult(
+                    APIResult codeInsertResult = await InsertRecordActionResult(
                         "OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA_RECOVERY_CODES",
                         new Dictionary<string, object>() {
                             { UserRoleName, userId },
@@ -385,6 +389,10 @@ namespace TalteRex.Plugin.Authentication.Identity
                             { "Used", false }
                         },
                         userId);
+                    if (!codeInsertResult.Success)
+                    {
+                        return codeInsertResult;
+                    }
                 }
                 // Use the brand name from the branding provider as the authenticator
                 // issuer when it is available; otherwise keep the fallback.
