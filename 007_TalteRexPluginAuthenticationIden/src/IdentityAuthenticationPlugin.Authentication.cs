@@ -482,7 +482,7 @@ public partial class IdentityAuthenticationPlugin
                 userId
             );
 
-            await InsertRecordActionResult(
+            APIResult mfaInsertResult = await InsertRecordActionResult(
                 "OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA",
                 new Dictionary<string, object>
                 {
@@ -492,13 +492,17 @@ public partial class IdentityAuthenticationPlugin
                 },
                 userId
             );
+            if (!mfaInsertResult.Success)
+            {
+                return mfaInsertResult;
+            }
 
             List<string> recoveryCodes = RecoveryCodes.Generate();
 
             foreach (string code in recoveryCodes)
             {
                 string codeHash = await HashTextAsync(code);
-                await InsertRecordActionResult(
+                APIResult codeInsertResult = await InsertRecordActionResult(
                     "OBROVIK_PROVIDER_AUTHENTICATION_USER_MFA_RECOVERY_CODES",
                     new Dictionary<string, object>
                     {
@@ -508,6 +512,10 @@ public partial class IdentityAuthenticationPlugin
                     },
                     userId
                 );
+                if (!codeInsertResult.Success)
+                {
+                    return codeInsertResult;
+                }
             }
 
             string issuer = "Dorravel";
