@@ -240,15 +240,6 @@ namespace TalteRex.App.Audit
                         return referrerUri.AbsoluteUri;
                     }
                 }
-
-                if (httpContext?.Request?.Headers.TryGetValue("User-Agent", out var userAgentHeader) == true)
-                {
-                    var userAgent = userAgentHeader.ToString();
-                    if (!string.IsNullOrWhiteSpace(userAgent))
-                    {
-                        return userAgent;
-                    }
-                }
             }
             catch
             {
