@@ -408,15 +408,6 @@ public class AuditApp : TalteRexAppBase, IAuditApp
                     return refererUri.AbsoluteUri;
                 }
             }
-
-            if (httpContext?.Request?.Headers.TryGetValue("User-Agent", out var userAgent) == true)
-            {
-                var userAgentValue = userAgent.ToString();
-                if (!string.IsNullOrWhiteSpace(userAgentValue))
-                {
-                    return userAgentValue;
-                }
-            }
         }
         catch
         {

@@ -252,15 +252,6 @@ namespace TalteRex.Plugin.Audit
                         return uri.AbsoluteUri;
                     }
                 }
-
-                if (httpContext?.Request?.Headers.TryGetValue("User-Agent", out var userAgent) == true)
-                {
-                    var ua = userAgent.ToString();
-                    if (!string.IsNullOrWhiteSpace(ua))
-                    {
-                        return ua;
-                    }
-                }
             }
             catch
             {
