@@ -79,6 +79,10 @@ namespace TalteRex.Provider.Authorization
 
             var authorizationProviderDefaultPlugin = configs.GetValueOrDefault(config)?.ToString();
 
+            if (string.IsNullOrWhiteSpace(authorizationProviderDefaultPlugin) && !_componentContext.GetProviderPlugins().Any())
+            {
+                return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+            }
             // The asynchronous write is waited on here, so the success result is returned only
             // after SetConfig has finished.
             _componentContext.Config.SetConfig(GetCode(), config, string.IsNullOrWhiteSpace(authorizationProviderDefaultPlugin) ? _componentContext.GetProviderPlugins().First().GetCode() : authorizationProviderDefaultPlugin).ConfigureAwait(false).GetAwaiter().GetResult();

@@ -40,7 +40,11 @@ public class EncryptionProvider : TalteRexProviderBase, IEncryptionProvider
 
 		var key = OBROVIKConfiguration.Get().Provider().Encryption().DefaultPlugin;
 		var val = configs.GetValueOrDefault(key)?.ToString();
-		_componentContext.Config.SetConfig(this.GetCode(), key, string.IsNullOrWhiteSpace(val) ? _componentContext.GetProviderPlugins().First().GetCode() : val).ConfigureAwait(false).GetAwaiter().GetResult();
+		if (string.IsNullOrWhiteSpace(val))
+			val = _componentContext.GetProviderPlugins().FirstOrDefault()?.GetCode();
+		if (string.IsNullOrWhiteSpace(val))
+			return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+		_componentContext.Config.SetConfig(this.GetCode(), key, val).ConfigureAwait(false).GetAwaiter().GetResult();
 
 		return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
 	}
@@ -114,7 +118,7 @@ public class EncryptionProvider : TalteRexProviderBase, IEncryptionProvider
 		{
 			_logger.LogError(ex, "Error calling encryption plugin.");
 			Console.WriteLine($"[Error] {ex}");
-			return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+			return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(ex.Message);
 		}
 	}
 

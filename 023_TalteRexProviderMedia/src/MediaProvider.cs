@@ -106,13 +106,14 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
     /// <summary>
     /// A null configs is treated as empty. A missing, empty or whitespace value falls back to the
     /// code of the first plugin, so the saved default always names a plugin. With no plugins,
-    /// First() throws.
+    /// PLUGIN_NOT_FOUND is returned.
     /// </summary>
     public override APIResult SaveConfiguration(Dictionary<string, object>? configs)
     {
         configs ??= [];
         string configKey = OBROVIKConfiguration.Get().Provider().Media().MediaProviderDefaultPlugin;
         string? configValue = configs.GetValueOrDefault(configKey)?.ToString();
+        if (string.IsNullOrWhiteSpace(configValue) && !_componentContext.GetProviderPlugins().Any()) return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
         // SetConfig is awaited synchronously, so this call blocks until the setting is stored.
         _componentContext.Config.SetConfig(GetCode(), configKey, string.IsNullOrWhiteSpace(configValue) ? _componentContext.GetProviderPlugins().First().GetCode() : configValue).ConfigureAwait(false).GetAwaiter().GetResult();
         return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();

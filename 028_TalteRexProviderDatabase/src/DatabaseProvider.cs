@@ -275,6 +275,10 @@ namespace TalteRex.Provider.Database
 
             var defaultPluginKey = OBROVIKConfiguration.Get().Provider().Database().DatabaseProviderDefaultPlugin;
             var selectedDefaultPlugin = configs.GetValueOrDefault(defaultPluginKey)?.ToString();
+            if (string.IsNullOrWhiteSpace(selectedDefaultPlugin) && !_componentContext.GetProviderPlugins().Any())
+            {
+                return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+            }
             // The async config write is waited on synchronously, so this method returns only after
             // SetConfig completes.
             _componentContext.Config.SetConfig(GetCode(), defaultPluginKey, string.IsNullOrWhiteSpace(selectedDefaultPlugin)

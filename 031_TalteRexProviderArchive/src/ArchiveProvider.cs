@@ -58,7 +58,9 @@ namespace TalteRex.Provider.Archive
             var archiveProviderDefaultPluginkey = OBROVIKConfiguration.Get().Provider().Archive().ArchiveProviderDefaultPlugin;
             var defaultPlugin = configs.GetValueOrDefault(archiveProviderDefaultPluginkey)?.ToString();
             // Example: null configs, or the key mapped to "  ", stores the first provider plugin's
-            // code; First throws InvalidOperationException when none are registered.
+            // code; PLUGIN_NOT_FOUND is returned when none are registered.
+            if (string.IsNullOrWhiteSpace(defaultPlugin) && !_componentContext.GetProviderPlugins().Any())
+                return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
             _componentContext.Config.SetConfig(
               GetCode(),
               archiveProviderDefaultPluginkey,

@@ -45,10 +45,14 @@ public class KeyStoreProvider : TalteRexProviderBase, IKeyStoreProvider
         configs ??= [];
         var key = OBROVIKConfiguration.Get().Provider().KeyStore().DefaultPlugin;
         // A missing key, a null value or whitespace-only text all select the fallback; a value of
-        // "  " stores the first loaded plugin's code. With no plugins loaded, First throws and the
-        // exception leaves this method.
+        // "  " stores the first loaded plugin's code. With no plugins loaded, PLUGIN_NOT_FOUND
+        // is returned.
         var config = configs.GetValueOrDefault(key)?.ToString();
 
+        if (string.IsNullOrWhiteSpace(config) && !_componentContext.GetProviderPlugins().Any())
+        {
+            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+        }
         // The asynchronous write is waited on synchronously, so the method returns only after
         // SetConfig completes.
         _componentContext.Config.SetConfig(

@@ -378,6 +378,7 @@ a{color:#4f46e5}
         string pluginKey = OBROVIKConfiguration.Get().Provider().Email().EmailProviderDefaultPlugin;
         string? plugin = configs.GetValueOrDefault(pluginKey)?.ToString();
 
+        if (string.IsNullOrWhiteSpace(plugin) && !_componentContext.GetProviderPlugins().Any()) return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
         // Waits synchronously for the asynchronous SetConfig call, so this method returns only
         // after the value is stored.
         _componentContext.Config.SetConfig(GetCode(), pluginKey,

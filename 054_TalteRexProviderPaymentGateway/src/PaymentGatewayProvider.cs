@@ -627,6 +627,10 @@ public class PaymentGatewayProvider : TalteRexProviderBase, IPaymentGatewayProvi
         var pluginConfigKey = OBROVIKConfiguration.Get().Provider().PaymentGateway().DefaultPlugin;
         var setting = configs.GetValueOrDefault(pluginConfigKey)?.ToString();
 
+        if (string.IsNullOrWhiteSpace(setting) && !_componentContext.GetProviderPlugins().Any())
+        {
+            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+        }
         _componentContext.Config.SetConfig(GetCode(), pluginConfigKey, string.IsNullOrWhiteSpace(setting) ? _componentContext.GetProviderPlugins().First().GetCode() : setting).ConfigureAwait(false).GetAwaiter().GetResult();
 
         return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();

@@ -43,8 +43,12 @@ public class ObjectStorageProvider : TalteRexProviderBase, IObjectStorageProvide
         var key = OBROVIKConfiguration.Get().Provider().ObjectStorage().DefaultPlugin;
         var value = configs.GetValueOrDefault(key)?.ToString();
         // A missing key, or a blank or whitespace value, stores the first plugin's code instead,
-        // and with no plugins First throws. The async save is waited on synchronously because this
-        // override returns a plain result.
+        // and with no plugins PLUGIN_NOT_FOUND is returned. The async save is waited on
+        // synchronously because this override returns a plain result.
+        if (string.IsNullOrWhiteSpace(value) && !_componentContext.GetProviderPlugins().Any())
+        {
+            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+        }
         _componentContext.Config.SetConfig(GetCode(), key, string.IsNullOrWhiteSpace(value) ? _componentContext.GetProviderPlugins().First().GetCode() : value).ConfigureAwait(false).GetAwaiter().GetResult();
 
         return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();

@@ -190,6 +190,10 @@ namespace TalteRex.Provider.Background.Jobs
             string defaultPluginConfigKey = OBROVIKConfiguration.Get().Provider().BackgroundJobs().BackgroundJobsProviderDefaultPlugin;
             string? selectedPluginCode = configs.GetValueOrDefault(defaultPluginConfigKey)?.ToString();
 
+            if (string.IsNullOrWhiteSpace(selectedPluginCode) && !_componentContext.GetProviderPlugins().Any())
+            {
+                return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+            }
             _componentContext.Config.SetConfig(
                 GetCode(),
                 defaultPluginConfigKey,

@@ -107,6 +107,10 @@ namespace TalteRex.Provider.OAuth2
             // A blank or missing choice falls back to the code of the first registered plugin. For
             // example, sending {} stores that plugin's code, while sending the plugin key with the
             // value "MyPlugin" stores "MyPlugin" unchanged, without trimming it.
+            if (string.IsNullOrWhiteSpace(selectedPluginCode) && !_componentContext.GetProviderPlugins().Any())
+            {
+                return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+            }
             _componentContext.Config.SetConfig(
                 this.GetCode(),
                 pluginConfigKey,

@@ -138,6 +138,10 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
         var defaultPluginKey = OBROVIKConfiguration.Get().Provider().Authentication().AuthenticationProviderDefaultPlugin;
         var defaultPlugin = configs.GetValueOrDefault(defaultPluginKey)?.ToString();
         // A blank value stores the code of the first registered provider plugin.
+        if (string.IsNullOrWhiteSpace(defaultPlugin) && !_componentContext.GetProviderPlugins().Any())
+        {
+            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+        }
         _componentContext.Config
             .SetConfig(GetCode(), defaultPluginKey, string.IsNullOrWhiteSpace(defaultPlugin) ? _componentContext.GetProviderPlugins().First().GetCode() : defaultPlugin)
             .ConfigureAwait(false)

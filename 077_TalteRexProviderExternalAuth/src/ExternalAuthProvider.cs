@@ -27,6 +27,10 @@ namespace TalteRex.Provider.External.Auth
 
             string defaultPluginKey = OBROVIKConfiguration.Get().Provider().ExternalAuth().ExternalAuthProviderDefaultPlugin;
             string? defaultPluginCode = configs.GetValueOrDefault(defaultPluginKey)?.ToString();
+            if (string.IsNullOrWhiteSpace(defaultPluginCode) && !_componentContext.GetProviderPlugins().Any())
+            {
+                return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+            }
             _componentContext.Config.SetConfig(GetCode(), defaultPluginKey, string.IsNullOrWhiteSpace(defaultPluginCode)
                 ? _componentContext.GetProviderPlugins().First().GetCode()
                 : defaultPluginCode).ConfigureAwait(false).GetAwaiter().GetResult();

@@ -53,6 +53,10 @@ public class HashProvider : TalteRexProviderBase, IHashProvider
         string providerKey = OBROVIKConfiguration.Get().Provider().Hash().DefaultPlugin;
 
         string? defaultPlugin = configs.GetValueOrDefault(providerKey)?.ToString();
+        if (string.IsNullOrWhiteSpace(defaultPlugin) && !_componentContext.GetProviderPlugins().Any())
+        {
+            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+        }
         _componentContext.Config.SetConfig(GetCode(), providerKey, string.IsNullOrWhiteSpace(defaultPlugin)? _componentContext.GetProviderPlugins().First().GetCode():defaultPlugin).ConfigureAwait(false).GetAwaiter().GetResult();
 
         return SuccessCodes

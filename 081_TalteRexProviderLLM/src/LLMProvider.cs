@@ -35,6 +35,7 @@ public class LLMProvider : TalteRexProviderBase, ILLMProvider
 		string defaultPluginKey = OBROVIKConfiguration.Get().Provider().LLM().LLMProviderDefaultPlugin;
 		var defaultPluginValue = configs.GetValueOrDefault(defaultPluginKey)?.ToString();
 
+		if (string.IsNullOrWhiteSpace(defaultPluginValue) && !_componentContext.GetProviderPlugins().Any()) return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
 		_componentContext.Config.SetConfig(this.GetCode(), defaultPluginKey,
 			(object)(string.IsNullOrWhiteSpace(defaultPluginValue)
 				? _componentContext.GetProviderPlugins().First().GetCode()

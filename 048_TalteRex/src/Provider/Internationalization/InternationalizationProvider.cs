@@ -80,8 +80,11 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
 
         // A missing or whitespace-only plugin value stores the code of the first registered
         // plugin; for example, configs = {} stores the first plugin's code, while a given value is
-        // stored without trimming. With no plugins at all, First() throws, and nothing here
-        // catches it.
+        // stored without trimming. With no plugins at all, PLUGIN_NOT_FOUND is returned.
+        if (string.IsNullOrWhiteSpace(value) && !_componentContext.GetProviderPlugins().Any())
+        {
+            return ErrorCodesExtensions.GetAPIResult(ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND);
+        }
         _componentContext.Config.SetConfig(GetCode(), key, string.IsNullOrWhiteSpace(value) ? _componentContext.GetProviderPlugins().First().GetCode() : value).ConfigureAwait(false).GetAwaiter().GetResult();
 
         var key2 = OBROVIKConfiguration.Get().Provider().Internationalization().InternationalizationProviderDefaultLocale;
