@@ -122,7 +122,7 @@ namespace TalteRex.Plugin.Media.File
 
                 if (!Saved)
                 {
-                    return ErrorCodes.Get().Media().NO_FILE_PROVIDED.GetAPIResult();
+                    return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Saving the file to storage failed.");
                 }
 
                 // This relative name inside "media" is the key that Download, DeleteFile and
@@ -159,6 +159,10 @@ namespace TalteRex.Plugin.Media.File
                     // The download name comes from the "Name" entry, not from the GUID-prefixed
                     // stored name; a missing "Name" key throws and is handled like a missing path.
                     fileContentResult.FileName = mediaData["Name"]?.ToString() ?? "";
+                }
+                else
+                {
+                    return ErrorCodes.Get().Media().MEDIA_NOT_FOUND.GetAPIResult();
                 }
 
                 return SuccessCodes.Get().Media().MEDIA_LOADED.GetAPIResult(fileContentResult);
