@@ -175,9 +175,9 @@ namespace TalteRex.App.Collections.Studio
 
 				foreach (var collection in collections)
 				{
-					// The check does not depend on the collection, so a caller without any Write
+					// The check does not depend on the collection, so a caller without any Read
 					// action gets an empty but successful map.
-					if (!allowedActions.Contains("Write")){
+					if (!allowedActions.Contains("Read")){
 						continue;
 					}
 					
