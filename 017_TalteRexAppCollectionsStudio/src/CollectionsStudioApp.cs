@@ -295,6 +295,35 @@ namespace TalteRex.App.Collections.Studio
                 return ErrorCodes.Get().CollectionsStudioApp().OBROVIK_APP_COLLECTIONS_STUDIO_FAILED_TO_MODIFY_COLLECTION.GetAPIResult();
             }
 
+            var collectionInfo = (await LoadAllCollectionInformation()).Values
+                .FirstOrDefault(ci => string.Equals(Convert.ToString(ci.Id), id.ToString(), StringComparison.OrdinalIgnoreCase));
+            if (collectionInfo == null)
+            {
+                return ErrorCodes.Get().CollectionsStudioApp().OBROVIK_APP_COLLECTIONS_STUDIO_FAILED_TO_MODIFY_COLLECTION.GetAPIResult();
+            }
+
+            var permissionsRequest = new TalteRexComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Authorization().GetAuthorizationByResourceType,
+                Data = new GetAuthorizationByResourceTypeModel { ResourceType = ResourceType.WorkspaceComponentCollection }
+            };
+            var permissionsResult = await _componentContext.Actions.RunAction(permissionsRequest);
+            var permissionsDict = permissionsResult?.Data as Dictionary<string, AuthorizationPermission>
+                ?? new Dictionary<string, AuthorizationPermission>();
+            if (!permissionsDict.TryGetValue(collectionInfo.Collection, out var permission) || permission == null || !permission.Write)
+            {
+                return ErrorCodes.Get().Database().NOT_AUTHORIZED.GetAPIResult("Access to the collection is denied.");
+            }
+
+            if (!await CurrentUserCanSeeAllRwCollectionsAsync()
+                && (IsSystemBinding(collectionInfo.Binding)
+                    || !string.IsNullOrWhiteSpace(collectionInfo.Component)
+                    || (data.ContainsKey("Binding") && IsSystemBinding(data["Binding"]?.ToString()))
+                    || (data.ContainsKey("Component") && !string.IsNullOrWhiteSpace(data["Component"]?.ToString()))))
+            {
+                return ErrorCodes.Get().Database().NOT_AUTHORIZED.GetAPIResult("Access to the system binding is denied.");
+            }
+
             var updateRequest = new TalteRexComponentActionRequest
             {
                 Action = Actions.Get().Provider().Database().UpdateRecordById,
