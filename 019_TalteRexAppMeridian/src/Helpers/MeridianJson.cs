@@ -99,14 +99,18 @@ namespace TalteRex.App.Meridian.Helpers
                     if (string.IsNullOrWhiteSpace(s)) return null;
                     try
                     {
-                        var doc = JsonDocument.Parse(s).RootElement.Clone();
+                        using var parsed = JsonDocument.Parse(s);
+                        var doc = parsed.RootElement.Clone();
 
                         // If the whole thing is a JSON-encoded string, unwrap it once more
                         if (doc.ValueKind == JsonValueKind.String)
                         {
                             var inner = doc.GetString();
                             if (!string.IsNullOrWhiteSpace(inner) && (inner.TrimStart().StartsWith("{") || inner.TrimStart().StartsWith("[")))
-                                return ToClr(JsonDocument.Parse(inner).RootElement);
+                            {
+                                using var innerDoc = JsonDocument.Parse(inner);
+                                return ToClr(innerDoc.RootElement);
+                            }
                         }
 
                         return ToClr(doc);
@@ -213,9 +217,9 @@ namespace TalteRex.App.Meridian.Helpers
             {
                 case int i:     return i;
                 case long l:    return (int)l;
-                case decimal d: return (int)d;
+                case decimal d: return d > int.MinValue - 1m && d < int.MaxValue + 1m ? (int)d : fallback;
                 case double db: return (int)db;
-                default:        return decimal.TryParse(value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) ? (int)parsed : fallback;
+                default:        return decimal.TryParse(value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed) && parsed > int.MinValue - 1m && parsed < int.MaxValue + 1m ? (int)parsed : fallback;
             }
         }
 
@@ -272,11 +276,13 @@ namespace TalteRex.App.Meridian.Helpers
                 case AttributeDataType.Integer:
                     if (value.ValueKind == JsonValueKind.Number)
                     {
-                        result = value.TryGetInt32(out var i) ? i : (int)Math.Round(value.GetDecimal());
+                        if (value.TryGetInt32(out var i)) { result = i; return true; }
+                        if (!value.TryGetDecimal(out var n) || Math.Round(n) < int.MinValue || Math.Round(n) > int.MaxValue) return false;
+                        result = (int)Math.Round(n);
                         return true;
                     }
                     if (string.IsNullOrWhiteSpace(text)) return value.ValueKind == JsonValueKind.String;
-                    if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var d))
+                    if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) && Math.Round(d) >= int.MinValue && Math.Round(d) <= int.MaxValue)
                     {
                         result = (int)Math.Round(d);
                         return true;
@@ -330,7 +336,9 @@ namespace TalteRex.App.Meridian.Helpers
 
             try
             {
-                var element = JsonDocument.Parse(reply.Substring(start, end - start + 1)).RootElement.Clone();
+                var reader = new Utf8JsonReader(System.Text.Encoding.UTF8.GetBytes(reply.Substring(start)));
+                using var document = JsonDocument.ParseValue(ref reader);
+                var element = document.RootElement.Clone();
                 return element.ValueKind == JsonValueKind.Object ? (JsonElement?)element : null;
             }
             catch (System.Text.Json.JsonException) { return null; }
