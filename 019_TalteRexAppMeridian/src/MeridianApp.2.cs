@@ -472,7 +472,7 @@ public partial class MeridianApp : TalteRexAppBase, IMeridianApp
         {
             "running" => "You already have momentum on it.",
             "paused" => "You paused it recently; picking it back up is cheap now.",
-            _ => Due(item) is not null ? "It's due today." : "It's your highest-priority open task."
+            _ => Due(item) is not null ? "It has a deadline coming up." : "It's your highest-priority open task."
         };
     }
 
@@ -576,7 +576,12 @@ public partial class MeridianApp : TalteRexAppBase, IMeridianApp
         if (data is string s && !s.TrimStart().StartsWith("{")) return s;
         try
         {
-            return ReadContentProperty(MeridianJson.ToElement(data is string text ? JsonDocument.Parse(text) : data));
+            if (data is string text)
+            {
+                using var document = JsonDocument.Parse(text);
+                return ReadContentProperty(document.RootElement) ?? text;
+            }
+            return ReadContentProperty(MeridianJson.ToElement(data));
         }
         catch (Exception)
         {
