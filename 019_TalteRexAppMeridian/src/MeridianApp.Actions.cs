@@ -114,10 +114,13 @@ public partial class MeridianApp
                 values["Timeline"] = MeridianJson.Serialize(new[] { TimelineEntry(now, "created") });
                 values["TimeSpentSeconds"] = 0;
             }
+            if (request.SpawnedFrom is { } spawnParentId && spawnParentId != Guid.Empty)
+            {
+                await FindOwned("OBROVIK_APP_MERIDIAN_ITEMS", spawnParentId, userId);
+            }
             var newId = savedId = await Insert("OBROVIK_APP_MERIDIAN_ITEMS", values, userId);
             if (request.SpawnedFrom is { } parentId && parentId != Guid.Empty)
             {
-                await FindOwned("OBROVIK_APP_MERIDIAN_ITEMS", parentId, userId);
                 var spawnedLink = await Insert("OBROVIK_APP_MERIDIAN_LINKS", new Dictionary<string, object?>
                 {
                     ["SourceItem"] = parentId,
