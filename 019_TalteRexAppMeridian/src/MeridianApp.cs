@@ -297,13 +297,14 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
                     values["Timeline"] = MeridianJson.Serialize(new[] { TimelineEntry(now, "created") });
                     values["TimeSpentSeconds"] = 0;
                 }
+                if (request.SpawnedFrom is not null && request.SpawnedFrom != Guid.Empty)
+                    await FindOwned("OBROVIK_APP_MERIDIAN_ITEMS", request.SpawnedFrom.Value, userId);
                 id = await Insert("OBROVIK_APP_MERIDIAN_ITEMS", values, userId);
                 // When the new item was created from another card, the source must belong to the
                 // user, and a "spawned" link from source to new item is inserted and read back so
                 // the client gets both rows in one response.
                 if (request.SpawnedFrom is not null && request.SpawnedFrom != Guid.Empty)
                 {
-                    await FindOwned("OBROVIK_APP_MERIDIAN_ITEMS", request.SpawnedFrom.Value, userId);
                     var linkId = await Insert("OBROVIK_APP_MERIDIAN_LINKS", new Dictionary<string, object?>
                     {
                         ["SourceItem"] = request.SpawnedFrom.Value,
@@ -1210,7 +1211,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
 
     /// <summary>
     /// Overdue wins over status; for an item without a due date the comparison is false and the
-    /// status decides. For any other status, a due date gives the due-today reason and no due date
+    /// status decides. For any other status, a due date gives the deadline reason and no due date
     /// the priority reason.
     /// </summary>
     private static string? FocusReason(Dictionary<string, object?>? item, DateTime now)
@@ -1221,7 +1222,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
         {
             "running" => "You already have momentum on it.",
             "paused" => "You paused it recently; picking it back up is cheap now.",
-            _ => Due(item).HasValue ? "It's due today." : "It's your highest-priority open task.",
+            _ => Due(item).HasValue ? "It has a deadline coming up." : "It's your highest-priority open task.",
         };
     }
 
@@ -1330,7 +1331,8 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
 
     /// <summary>
     /// A plain string that does not start with "{" is the answer itself. Otherwise the data is read
-    /// as JSON and searched for its text; if that reading throws, the raw ToString() is returned.
+    /// as JSON and searched for its text; a string holding no such text is the answer itself, and
+    /// if that reading throws, the raw ToString() is returned.
     /// </summary>
     private static string? ReadLlmContent(object? data)
     {
@@ -1338,7 +1340,12 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
         if (data is string text && !text.TrimStart().StartsWith("{")) return text;
         try
         {
-            return ReadContentProperty(MeridianJson.ToElement(data is string json ? JsonDocument.Parse(json) : data));
+            if (data is string json)
+            {
+                using var document = JsonDocument.Parse(json);
+                return ReadContentProperty(MeridianJson.ToElement(document)) ?? json;
+            }
+            return ReadContentProperty(MeridianJson.ToElement(data));
         }
         catch (Exception)
         {

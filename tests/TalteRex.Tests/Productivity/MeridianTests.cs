@@ -31,6 +31,8 @@ public class MeridianTests(HostFixture host)
         string task = saved.GetProperty("Id").GetString();
         string note = await Save(Root, new { Kind = "note", Title = "Ideas" });
         Assert.Equal("DATA_NOT_VALID", (await host.RunAsRoot(App + "SAVE_ITEM", new { Data = new { Kind = "poem", Title = "x" } })).GetProperty("ErrorCode").GetString());
+        // A card spawned from an item that does not exist is refused before anything is stored.
+        Assert.Equal("ITEM_NOT_FOUND", (await host.RunAsRoot(App + "SAVE_ITEM", new { Data = new { Kind = "note", Title = "Orphan" }, SpawnedFrom = Guid.NewGuid() })).GetProperty("ErrorCode").GetString());
 
         var moved = await Run(Root, "MOVE_ITEMS", new { Positions = new object[] { new { Id = task, X = 5, Y = 6 }, new { Id = note, X = 1, Y = 2 }, new { Id = task, X = 10, Y = 20 } } });
         Assert.Equal(2, moved.GetInt32());
@@ -38,6 +40,7 @@ public class MeridianTests(HostFixture host)
         var placed = items.Single(i => i.GetProperty("Id").GetString() == task);
         Assert.Equal(10, placed.GetProperty("CanvasX").GetInt32());
         Assert.Equal(20, placed.GetProperty("CanvasY").GetInt32());
+        Assert.DoesNotContain(items, i => i.GetProperty("Title").GetString() == "Orphan");
     }
 
     [Fact]
