@@ -21,12 +21,12 @@ public class OAuth2Error
     }
 
     /// <summary>
-    /// Uses &amp; when redirect_uri already contains ? and ? otherwise, inserting both values as
-    /// given; e.g. cb?x=1 becomes cb?x=1&amp;error=E&amp;error_description=D.
+    /// Uses &amp; when redirect_uri already contains ? and ? otherwise, inserting both values
+    /// URL-encoded; e.g. cb?x=1 becomes cb?x=1&amp;error=E&amp;error_description=D.
     /// </summary>
     public static string QueryError(OAuth2AuthorizationRequest parameters, string error, string error_description)
     {
-        string outputwithredirecturi = parameters.redirect_uri + (parameters.redirect_uri.Contains("?") ? '&' : '?') + "error=" + error + "&error_description=" + error_description;
+        string outputwithredirecturi = parameters.redirect_uri + (parameters.redirect_uri.Contains("?") ? '&' : '?') + "error=" + Uri.EscapeDataString(error) + "&error_description=" + Uri.EscapeDataString(error_description);
         return outputwithredirecturi;
     }
 }
