@@ -249,7 +249,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
     /// The value is taken as already being a percentage: 3.456 gives "3.46%", while a fraction such
     /// as 0.0345 would show as "0.03%".
     /// </summary>
-    internal static string Pct(object? value) => value == null ? "—" : $"{Convert.ToDecimal(value, CultureInfo.InvariantCulture):0.00}%";
+    internal static string Pct(object? value) => value == null ? "—" : $"{Convert.ToDecimal(value, CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture)}%";
 
     private static string ResultLabel(string? kind) => kind switch
     {
