@@ -267,7 +267,7 @@ public partial class AdsManagerApp
         for (int at = IndexOfAscii(b, "tkhd", 0); at > 0 && at + 4 < b.Length; at = IndexOfAscii(b, "tkhd", at + 4))
         {
             byte version = b[at + 4];
-            int offset = at + 4 + (version == 1 ? 96 : 84);
+            int offset = at + 4 + (version == 1 ? 88 : 76);
             if (offset + 8 > b.Length) continue;
             int w = (b[offset] << 24 | b[offset + 1] << 16 | b[offset + 2] << 8 | b[offset + 3]) >> 16;
             int h = (b[offset + 4] << 24 | b[offset + 5] << 16 | b[offset + 6] << 8 | b[offset + 7]) >> 16;

@@ -112,8 +112,9 @@ public class AdsManagerTests(AdsFixture host)
     public async Task Campaign_draft_is_approved_launched_on_Meta_then_paused_and_resumed()
     {
         string id = (await Project("Campaigns", Credentials(Key(), ["MaxDailyBudget", "AllowSelfApproval"], ["50", "true"]))).GetProperty("Id").GetString();
-        string video = (await host.Expect(App + "UPLOAD_MEDIA", new { ProjectId = id, FileName = "clip.mp4", ContentBase64 = Convert.ToBase64String(Mp4()) }))
-            .GetProperty("Id").GetString();
+        var uploaded = await host.Expect(App + "UPLOAD_MEDIA", new { ProjectId = id, FileName = "clip.mp4", ContentBase64 = Convert.ToBase64String(Mp4()) });
+        Assert.Equal((1280, 720), (uploaded.GetProperty("Width").GetInt32(), uploaded.GetProperty("Height").GetInt32()));
+        string video = uploaded.GetProperty("Id").GetString();
         object Draft(decimal budget) => new
         {
             Name = "Winter " + Key(), Objective = "outcome_traffic", BudgetType = "DAILY", Budget = budget, Countries = new[] { "US" }, Platforms = new[] { "FACEBOOK" },
@@ -231,8 +232,9 @@ public class AdsManagerTests(AdsFixture host)
         return [0x89, .. "PNG\r\n\x1a\n"u8, .. Chunk("IHDR", [.. BigEndian(1080), .. BigEndian(1080), 8, 2, 0, 0, 0]), .. Chunk("IDAT", pixels.ToArray()), .. Chunk("IEND", [])];
     }
 
-    /// <summary>The head of an MP4 file: a file type box and a free box.</summary>
-    internal static byte[] Mp4() => [0, 0, 0, 0x18, .. "ftypisom"u8, 0, 0, 2, 0, .. "isommp41"u8, 0, 0, 0, 8, .. "free"u8];
+    /// <summary>The head of an MP4 file: a file type box, a free box and a 1280x720 track header.</summary>
+    internal static byte[] Mp4() => [0, 0, 0, 0x18, .. "ftypisom"u8, 0, 0, 2, 0, .. "isommp41"u8, 0, 0, 0, 8, .. "free"u8,
+        0, 0, 0, 92, .. "tkhd"u8, 0, 0, 0, 0, .. new byte[72], .. BigEndian(1280 << 16), .. BigEndian(720 << 16)];
 
     private static uint Crc(int index)
     {
