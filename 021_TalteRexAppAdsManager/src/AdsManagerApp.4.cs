@@ -295,7 +295,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         var conversion = new Dictionary<string, object?>
         {
             ["event_name"] = input.EventName.Trim(),
-            ["event_time"] = new DateTimeOffset(input.OccurredAt ?? DateTime.UtcNow).ToUnixTimeSeconds(),
+            ["event_time"] = new DateTimeOffset(input.OccurredAt is { Kind: DateTimeKind.Unspecified } occurred ? DateTime.SpecifyKind(occurred, DateTimeKind.Utc) : input.OccurredAt ?? DateTime.UtcNow).ToUnixTimeSeconds(),
             ["action_source"] = Blank(input.ActionSource) ?? "website",
             ["user_data"] = userData
         };
