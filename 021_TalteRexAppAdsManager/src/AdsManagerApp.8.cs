@@ -101,7 +101,7 @@ public partial class AdsManagerApp
             string outputUrl = AdsManagerJson.Prop(render, "OutputUrl")?.Trim() ?? "";
             string sourceHost = FileHostGuard.HostFrom(outputUrl) ?? throw Fail(
                 AdsManagerAppErrorCodeExtension.AdsManagerApp(ErrorCodes.Get()).VIDEO_STUDIO_OUTPUT_NOT_AVAILABLE);
-            byte[] bytes = await ReadObject(input.RenderId.Trim());
+            byte[] bytes = await DownloadMedia(new Uri(outputUrl));
             MediaInfo info = Sniff(bytes) ?? throw Fail(
                 AdsManagerAppErrorCodeExtension.AdsManagerApp(ErrorCodes.Get()).MEDIA_FORMAT_NOT_SUPPORTED);
             long limit = info.Kind == "VIDEO"
