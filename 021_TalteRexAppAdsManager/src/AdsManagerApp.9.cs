@@ -33,10 +33,14 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
     /// </summary>
     private async Task<string> MintMediaUrl(string mediaId)
     {
-        // An id that is not a GUID fails at once with MEDIA_NOT_FOUND, without trying the
-        // object-storage fallback.
+        // A non-empty id that is not a GUID is a legacy storage key and goes straight to the
+        // object-storage fallback when that provider exists; otherwise it fails with MEDIA_NOT_FOUND.
         if (!Guid.TryParse(mediaId, out Guid mediaGuid))
         {
+            if (!string.IsNullOrEmpty(mediaId) && _componentContext.IsProviderAvailable(TalteRexProviderType.Object_Storage))
+            {
+                return await MintLegacyObjectUrl(mediaId);
+            }
             throw Fail(AdsManagerAppErrorCodeExtension.AdsManagerApp(ErrorCodes.Get()).MEDIA_NOT_FOUND, mediaId);
         }
         APIResult result;
@@ -446,7 +450,8 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         {
             try
             {
-                element = JsonDocument.Parse(element.GetString() ?? "null").RootElement.Clone();
+                using JsonDocument document = JsonDocument.Parse(element.GetString() ?? "null");
+                element = document.RootElement.Clone();
             }
             catch (JsonException)
             {
