@@ -229,9 +229,11 @@ public partial class AdsManagerApp
 				}
 				else
 				{
+					var singleVideo = Text(media[0], Tables.MediaProperties.Kind) == AdsManagerMedia.Video;
 					var single = await client.Post(ig + "/media", new Dictionary<string, string>
 					{
-						["image_url"] = await urlOf(media[0]), ["caption"] = caption,
+						["media_type"] = singleVideo ? AdsManagerMedia.Video : null!,
+						[singleVideo ? "video_url" : "image_url"] = await urlOf(media[0]), ["caption"] = caption,
 					});
 					item.ContainerId = AdsManagerJson.Prop(single, "id");
 				}
