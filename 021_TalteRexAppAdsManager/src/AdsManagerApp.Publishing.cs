@@ -212,10 +212,13 @@ public partial class AdsManagerApp
 			return PublishOutcome.Waiting.ToString();
 		}
 
-		// The window counts from the publish time, or from now when the post has none.
+		// The window counts from the publish time, or, when the post has none, from before the
+		// backoff delays its earlier attempts have already waited.
 		var reason = string.Join("; ", errors);
+		var windowStart = PublishAtOf(row) ?? now.Subtract(Enumerable.Range(0, attempts - 1)
+			.Aggregate(TimeSpan.Zero, (sum, i) => sum + RetryDelays[Math.Min(i, RetryDelays.Length - 1)]));
 		// RetryWindow is measured from the scheduled time.
-		if (transientOnly && now < PublishAtOf(row).GetValueOrDefault(now).Add(PostRules.RetryWindow))
+		if (transientOnly && now < windowStart.Add(PostRules.RetryWindow))
 		{
 			// Backoff grows with attempts and sticks at the last entry: attempt 1 uses
 			// RetryDelays[0], and with four delays, attempts 4 and later all use RetryDelays[3].
