@@ -193,7 +193,8 @@ public static class AdsManagerJson
                 {
                     // Text such as {"a":1} becomes a dictionary holding a = 1m, the text 42
                     // becomes 42m, and the text true becomes the bool true.
-                    var parsed = JsonDocument.Parse(text).RootElement.Clone();
+                    using var document = JsonDocument.Parse(text);
+                    var parsed = document.RootElement.Clone();
                     // A column accidentally written twice ("\"{...}\"") parses
                     // to a JSON *string*, not an object. Unwrap it once to
                     // reach the real value.
@@ -371,9 +372,10 @@ public static class AdsManagerJson
         {
             int i => i,
             long l => (int)l,
-            decimal d => (int)d,
+            decimal d => d > int.MinValue - 1m && d < int.MaxValue + 1m ? (int)d : fallback,
             double d => (int)d,
             _ => decimal.TryParse(value?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var parsed)
+                 && parsed > int.MinValue - 1m && parsed < int.MaxValue + 1m
                 ? (int)parsed
                 : fallback,
         };
@@ -526,7 +528,12 @@ public static class AdsManagerJson
                 {
                     // Fractions use Math.Round's default rounding to even, so 2.5 gives 2 and 3.5
                     // gives 4.
-                    result = value.TryGetInt32(out var integer) ? integer : (int)Math.Round(value.GetDecimal());
+                    var rounded = value.TryGetInt32(out var integer) ? integer : Math.Round(value.GetDecimal());
+                    if (rounded < int.MinValue || rounded > int.MaxValue)
+                    {
+                        return false;
+                    }
+                    result = (int)rounded;
                     return true;
                 }
                 if (string.IsNullOrWhiteSpace(text))
@@ -537,7 +544,8 @@ public static class AdsManagerJson
                 }
                 // A numeric string such as "7.5" is parsed with the invariant culture and rounded
                 // the same way, giving 8.
-                if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var number))
+                if (decimal.TryParse(text, NumberStyles.Any, CultureInfo.InvariantCulture, out var number) &&
+                    Math.Round(number) >= int.MinValue && Math.Round(number) <= int.MaxValue)
                 {
                     result = (int)Math.Round(number);
                     return true;
@@ -626,7 +634,7 @@ public static class AdsManagerJson
 
         try
         {
-            var document = JsonDocument.Parse(reply.Substring(start, end - start + 1));
+            using var document = JsonDocument.Parse(reply.Substring(start, end - start + 1));
             var element = document.RootElement.Clone();
             return element.ValueKind == JsonValueKind.Object ? element : null;
         }
