@@ -466,7 +466,11 @@ namespace TalteRex.App.GameStudio
                 conditions.Add(Cmp("Score", board.HigherIsBetter ? AttributeCondition.LessThan : AttributeCondition.GreaterThan, score));
 
             await UpdateWhere("OBROVIK_APP_GAME_STUDIO_SCORES", conditions, values);
-            return better;
+            if (keepLatest) return better;
+
+            // Under BEST the row is read back, and this score counts as the new best only if it is the one stored.
+            Dictionary<string, object> stored = await QueryOne("OBROVIK_APP_GAME_STUDIO_SCORES", mine.ToArray());
+            return stored != null && GsJson.ToDecimal(GsJson.Get(stored, "Score")) == score;
         }
 
         private async Task<Dictionary<string, object>> Standing(ClientCall call, BoardInfo board, bool accepted, bool newBest, bool duplicate)
