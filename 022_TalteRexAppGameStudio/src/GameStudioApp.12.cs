@@ -304,8 +304,6 @@ public partial class GameStudioApp
         // Example: the stored revision is 7. A phone sending base 7 goes on, while base 6 gets
         // SAVE_CONFLICT with the server's copy so it can choose or merge.
         var revision = GsJson.ToInt(GsJson.Get(existing!, "Revision"));
-        if (base_ != revision)
-            return Conflict(existing!, call.DeviceId);
 
         // Saving the same bytes again is not a new revision. A phone retries a request it
         // never heard an answer to, and a retry must not be able to climb the counter and
@@ -315,6 +313,9 @@ public partial class GameStudioApp
             {
                 ["Revision"] = revision, ["SavedAt"] = GsJson.ToDate(GsJson.Get(existing!, "SavedAt")),
             });
+
+        if (base_ != revision)
+            return Conflict(existing!, call.DeviceId);
 
         // Record what is being REPLACED, not what is replacing it, so an admin can go
         // back without anyone ever having to ask. The save write below is conditional on
@@ -457,6 +458,19 @@ public partial class GameStudioApp
         // content matches the same-bytes check. A null Device marks the row as written by no
         // device.
         var blobText = GsJson.Serialize(GsJson.Get(old, "Blob"));
+
+        // The content being replaced is kept in the history first, so the restore can be undone.
+        await TryInsertUnique("OBROVIK_APP_GAME_STUDIO_SAVE_HISTORY", new Dictionary<string, object?>
+        {
+            ["Game"] = gameId,
+            ["Player"] = playerId,
+            ["Slot"] = slot,
+            ["Revision"] = next - 1,
+            ["Blob"] = GsJson.Serialize(GsJson.Get(current, "Blob")),
+            ["Summary"] = GsJson.Get(current, "Summary") is { } cur ? GsJson.Serialize(cur) : null,
+            ["Device"] = Uuid(current, "Device"),
+            ["SavedAt"] = GsJson.ToDate(GsJson.Get(current, "SavedAt")) ?? DateTime.UtcNow,
+        });
 
         // New revision, same content as the old one: the history is not rewritten.
         await Update("OBROVIK_APP_GAME_STUDIO_SAVES", RowId(current), new Dictionary<string, object?>

@@ -160,11 +160,15 @@ public class GameStudioTests(HostFixture host)
         Assert.Equal("2", Text(Data(await Client("CLIENT_PUT_SAVE", new { BaseRevision = 1, Blob = new { Board = new[] { 8 } } }, key, token)), "Revision"));
         // The same bytes again are a retry, not a new revision.
         Assert.Equal("2", Text(Data(await Client("CLIENT_PUT_SAVE", new { BaseRevision = 2, Blob = new { Board = new[] { 8 } } }, key, token)), "Revision"));
+        Assert.Equal("2", Text(Data(await Client("CLIENT_PUT_SAVE", new { BaseRevision = 1, Blob = new { Board = new[] { 8 } } }, key, token)), "Revision"));
 
         Assert.Equal("3", Text(Data(await Staff("ADMIN_RESTORE_SAVE", new { Game = game, PlayerId = player, Revision = 1 })), "Revision"));
         var save = Data(await Client("CLIENT_GET_SAVE", new { }, key, token));
         Assert.Equal("[2,4]", save.GetProperty("Blob").GetProperty("Board").GetRawText());
-        Assert.Single(Data(await Staff("GET_SAVES", new { Game = game, PlayerId = player })).GetProperty("Saves").EnumerateArray());
+        var saves = Data(await Staff("GET_SAVES", new { Game = game, PlayerId = player }));
+        Assert.Single(saves.GetProperty("Saves").EnumerateArray());
+        // The restore keeps the revision it replaced, so it can be undone.
+        Assert.Contains(saves.GetProperty("History").EnumerateArray(), h => Text(h, "Revision") == "2");
     }
 
     [Fact]
