@@ -105,18 +105,22 @@ public partial class GameStudioApp : TalteRexAppBase
                 // accepts names the pool.
                 var powerup = reason["ad_refill:".Length..];
 
-                // A day's cap, and a minimum gap between two ads.
-                Limit($"ad:{call.PlayerId:N}", rules.AdRefillsPerDay, TimeSpan.FromDays(1));
-                Limit($"ad-gap:{call.PlayerId:N}", 1, TimeSpan.FromSeconds(30));
-
                 // One ad buys one refill, so the dedupe key is the client's claim id: a device
                 // that missed the response retries the same Event rather than buying a second
                 // refill.
                 var claim = GsJson.ToGuid(GsJson.Get(call.Input, "ClaimId"))
                     ?? Guid.NewGuid();
+                var claimKey = "ad_refill:" + powerup + ":" + claim.ToString("N");
+
+                // A day's cap, and a minimum gap between two ads, for a claim not yet paid.
+                if (await EventByKey(Key(call, claimKey)) is null)
+                {
+                    Limit($"ad:{call.PlayerId:N}", rules.AdRefillsPerDay, TimeSpan.FromDays(1));
+                    Limit($"ad-gap:{call.PlayerId:N}", 1, TimeSpan.FromSeconds(30));
+                }
 
                 return await Earn(call, owner, rules, reason, rules.PowerupPool(powerup),
-                    rules.AdRefill, "ad_refill:" + powerup + ":" + claim.ToString("N"), countsAsGems: false);
+                    rules.AdRefill, claimKey, countsAsGems: false);
             }
 
             // Null means the reason matched none of the progress-bound shapes, so it falls through
@@ -444,20 +448,22 @@ public partial class GameStudioApp : TalteRexAppBase
             var powerups = GsJson.Map(GsJson.Get(call.Input, "Powerups"));
             var welcome = rules.Welcome;
             var moved = new Dictionary<string, object?>();
+            var spare = justified - gems;
             foreach (var kind in rules.PowerupKinds)
             {
                 var claimed = Math.Max(0m, GsJson.ToDecimal(GsJson.Get(powerups, kind)) ?? 0m);
-                // Each kind is credited with as many as the whole justified gems could buy on
-                // their own: 90 justified at a price of 25 gives 3, computed separately for every
-                // kind.
+                // Each kind is credited with as many as the justified gems left after the gems
+                // moved and the kinds before it could buy: 90 justified, 40 moved, price 25 gives 2.
                 var bought = rules.Price("powerup", kind) is { } price && price > 0
-                    ? Math.Floor(justified / price)
+                    ? Math.Floor(spare / price)
                     : 0m;
                 // The cap is the welcome gift, plus every ad refill the account's days allowed,
                 // plus the bought count.
                 var cap = welcome.GetValueOrDefault(kind) + rules.AdRefill * rules.AdRefillsPerDay * days + bought;
                 var amount = Math.Min(claimed, cap);
                 moved[kind] = amount;
+                var fromGems = Math.Max(0m, amount - (cap - bought));
+                if (fromGems > 0) spare -= fromGems * rules.Price("powerup", kind)!.Value;
 
                 var pool = rules.PowerupPool(kind);
                 if (amount > 0)
