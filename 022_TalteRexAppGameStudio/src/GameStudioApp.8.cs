@@ -144,7 +144,7 @@ public partial class GameStudioApp : TalteRexAppBase
 
         var rows = await QueryIn(
             "OBROVIK_APP_GAME_STUDIO_SCORES", "Player", playerIds,
-            [Eq("Leaderboard", board.Id), Eq("PeriodKey", periodKey)]);
+            [Eq("Leaderboard", board.Id), Eq("PeriodKey", periodKey), Eq("Hidden", false)]);
 
         // The friends rows are few enough to sort in memory; equal scores are ordered by earlier
         // SubmittedAt with missing dates last, which sets display order but not rank, because the
