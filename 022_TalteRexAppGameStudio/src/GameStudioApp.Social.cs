@@ -58,6 +58,8 @@ public partial class GameStudioApp
                 if (Text(existing, "Status") == "PENDING"
                     && Uuid(existing, "RequestedBy") != call.ProfileId)
                 {
+                    if (friendships.Values.Count(r => Text(r, "Status") == "ACCEPTED") >= MaxFriends)
+                        throw Fail(Errors.FRIEND_LIMIT, "FRIENDS");
                     await Accept(existing, call.ProfileId, other.Value, call.Now);
                     return Ok(Successes.FRIEND_REQUEST_SENT, new() {
                         ["Status"] = "ACCEPTED", ["Friend"] = PublicProfile(target!, "FRIEND") });
