@@ -305,7 +305,7 @@ namespace TalteRex.App.GameStudio
         {
           // A best score and the run that produced it move together, or the
           // board points at nothing. Only the better number endures.
-          await UpdateWhere("OBROVIK_APP_GAME_STUDIO_SCORES", [Eq("Id", RowId(existing)), Cmp("Score", higherIsBetter ? AttributeCondition.GreaterThan : AttributeCondition.LessThan, score)],
+          await UpdateWhere("OBROVIK_APP_GAME_STUDIO_SCORES", [Eq("Id", RowId(existing)), Cmp("Score", higherIsBetter ? AttributeCondition.LessThan : AttributeCondition.GreaterThan, score)],
             new Dictionary<string, object?>
             {
               ["Score"] = score,

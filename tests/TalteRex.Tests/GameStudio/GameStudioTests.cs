@@ -106,6 +106,16 @@ public class GameStudioTests(HostFixture host)
         // A banned player's scores leave the board.
         Assert.Equal("BANNED", Text(Data(await Staff("ADMIN_SET_PLAYER_STATUS", new { Game = game, PlayerId = player, Status = "banned" })), "Status"));
         Assert.Equal("0", Text(Data(await Client("CLIENT_GET_LEADERBOARD", new { boardCode = "classic" }, key)), "Total"));
+        // A guest linked into an account that already plays keeps the better of the two scores.
+        string person = await NewPerson();
+        var (_, first) = await Register(key, "Linked");
+        Data(await Client("CLIENT_LINK_ACCOUNT", new { }, key, first, person));
+        Data(await Client("CLIENT_SUBMIT_SCORE", Run("classic", 2000, 256), key, first));
+        var (_, guest) = await Register(key, "Guest");
+        Data(await Client("CLIENT_SUBMIT_SCORE", Run("classic", 2500, 256), key, guest));
+        Assert.True(Data(await Client("CLIENT_LINK_ACCOUNT", new { }, key, guest, person)).GetProperty("Merged").GetBoolean());
+        var merged = Data(await Client("CLIENT_GET_LEADERBOARD", new { boardCode = "classic" }, key)).GetProperty("Entries").EnumerateArray().Single();
+        Assert.Equal("2500", Text(merged, "Score"));
 
         Assert.Equal("CLIENT_KEY_NOT_VALID", Code(await Client("CLIENT_GET_GAME_CONFIG", new { }, "gsk_unknown")));
         Assert.Equal("DEVICE_TOKEN_NOT_VALID", Code(await Client("CLIENT_SUBMIT_SCORE", Run("classic", 2000, 256), key, "gsd_unknown")));
