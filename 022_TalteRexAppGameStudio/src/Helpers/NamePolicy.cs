@@ -40,8 +40,8 @@ namespace TalteRex.App.GameStudio.Helpers
             if (words.Any(w => Reserved.Contains(w)) || Reserved.Contains(squashed)) return (null, "RESERVED");
             if (words.Any(w => BlockedWords.Contains(w))) return (null, "BLOCKED");
             // Built-in and extra entries are matched as substrings of the squashed form. Extra
-            // entries are trimmed and lowercased, and blank ones are skipped.
-            if (Blocked.Concat((extraBlocklist ?? Array.Empty<string>()).Where(entry => !string.IsNullOrWhiteSpace(entry)).Select(entry => Lower(entry.Trim())))
+            // entries are lowercased and squashed the same way, and blank ones are skipped.
+            if (Blocked.Concat((extraBlocklist ?? Array.Empty<string>()).Where(entry => !string.IsNullOrWhiteSpace(entry)).Select(entry => new string(Lower(entry.Trim()).Where(char.IsLetterOrDigit).ToArray())).Where(entry => entry.Length > 0))
                 .Any(entry => squashed.Contains(entry, StringComparison.Ordinal))) return (null, "BLOCKED");
             return (name, null);
         }
