@@ -55,7 +55,7 @@ namespace TalteRex.App.GameStudio.Helpers
         public static List<string> RecentClosedKeys(string period, DateTime utc, int count)
         {
             var keys = new List<string>();
-            if (period == "ALL_TIME") return keys;                       // one permanent category — no rotation
+            if (KeyFor(period, utc) == AllTimeKey) return keys;          // one permanent category — no rotation
             DateTime AnchorBack(int i) => period switch
             {
                 "DAILY" => utc.Date.AddDays(-i),
