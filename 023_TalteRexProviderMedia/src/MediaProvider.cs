@@ -371,7 +371,7 @@ public partial class MediaProvider : TalteRexProviderBase, IMediaProvider
         // A null currentVersion starts at the first version. A known currentVersion starts at the
         // version after it, because that one is already applied. The lookup is exact text
         // comparison, not a Version comparison.
-        int startVersionIndex = currentVersion == null ? 0 : versions.FindIndex(v => v.Version == currentVersion) + 1;
+        int startVersionIndex = currentVersion == null ? 0 : (versions.FindIndex(v => v.Version == currentVersion) is int found && found >= 0 ? found + 1 : -1);
         // A target that is not listed gives -1, which the check below reports as
         // VERSION_NOT_FOUND.
         int endVersionIndex = targetVersion == null ? versions.Count - 1 : versions.FindIndex(v => v.Version == targetVersion);
