@@ -57,7 +57,7 @@ public class AESRSAEncryptionPlugin : TalteRexPluginBase, IEncryptionProviderPlu
             if (!int.TryParse(keySizeString, out int keySize))
                 return ErrorCodes.Get().Core().INVALID_CONFIGURATION.GetAPIResult("Key size must be numeric.");
 
-            int[] allowed = [128, 192, 256, 1024, 2048, 3072, 4096];
+            int[] allowed = [128, 192, 256];
 
             if (!allowed.Contains(keySize))
                 return ErrorCodes.Get().Core().INVALID_CONFIGURATION.GetAPIResult($"Invalid key size '{keySize}'. Allowed values: {string.Join(", ", allowed)}");
@@ -304,7 +304,7 @@ public class AESRSAEncryptionPlugin : TalteRexPluginBase, IEncryptionProviderPlu
             aes.KeySize = keySize; // Set custom key size
             aes.GenerateKey();
             aes.GenerateIV();
-            ICryptoTransform encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
+            using ICryptoTransform encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
 
             // Create new RSA key pair
             using RSA rsa = RSA.Create(2048);
