@@ -240,7 +240,7 @@ namespace TalteRex.Plugin.Encryption.AESRSA
                 aes.GenerateKey();
                 aes.GenerateIV();
 
-                var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
+                using var encryptor = aes.CreateEncryptor(aes.Key, aes.IV);
 
                 using var rsa = RSA.Create(2048);
 
