@@ -76,7 +76,7 @@ public partial class NexusApp : TalteRexAppBase, Interfaces.INexusApp
             string title = keywordHits.TryGetValue(userId, out string? hit)
                 ? $"{author}{where} · “{hit}”"
                 : author + where;
-            string body = text.Length > RetentionBatchSize ? text[..199] + "…" : text;
+            string body = text.Length > 200 ? text[..199] + "…" : text;
             string url = $"/app/nexus/{channel.Id}?message={message.ParentId ?? message.Id}";
             return JsonSerializer.Serialize(new
             {
