@@ -113,7 +113,7 @@ public partial class NexusApp : TalteRexAppBase, INexusApp
                 Summary = null
             });
 
-        string summary = await GenerateSummary(channel, dtos, model.ParentId.HasValue ? "a thread" : "recent messages", model.Language);
+        string summary = await GenerateSummary(channel, dtos, model.ParentId.GetValueOrDefault() != Guid.Empty ? "a thread" : "recent messages", model.Language);
         return Success.SUMMARY_READY.GetAPIResult(new ConversationSummaryDto
         {
             Available = true,
