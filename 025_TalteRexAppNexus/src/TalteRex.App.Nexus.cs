@@ -143,7 +143,7 @@ public partial class NexusApp(
         string Payload(Guid userId)
         {
             // A trimmed copy of the text never pretends to be the whole message
-            string body = text.Length > RetentionBatchSize ? text[..199] + "…" : text;
+            string body = text.Length > 200 ? text[..199] + "…" : text;
 
             string title = author + where;
             if (keywordHits.TryGetValue(userId, out var match))
