@@ -77,7 +77,7 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
     /// </summary>
     internal static string Percent(object? value)
         => value != null
-            ? $"{Convert.ToDecimal(value, CultureInfo.InvariantCulture):0.00}%"
+            ? Convert.ToDecimal(value, CultureInfo.InvariantCulture).ToString("0.00", CultureInfo.InvariantCulture) + "%"
             : "—";
 
     #endregion
