@@ -354,9 +354,13 @@ namespace TalteRex.App.MetaAds
         private void ClearProjectSettings(Guid projectId)
         {
             // An empty value stands for "not set".
-            _componentContext.Config
+            var stored = _componentContext.Config
                 .SetSecret(GetCode(), MetaAdsProjectSecret.KeyFor(projectId), "")
                 .ConfigureAwait(false).GetAwaiter().GetResult();
+            if (!stored)
+            {
+                throw Fail(MetaAdsAppErrorCodeExtension.MetaAdsApp(ErrorCodes.Get()).SAVE_FAILED, "Meta keys");
+            }
         }
 
         private static MetaCredentials BuildCredentials(IReadOnlyDictionary<string, string> settings)
