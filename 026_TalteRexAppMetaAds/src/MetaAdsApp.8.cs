@@ -51,7 +51,9 @@ public partial class MetaAdsApp : TalteRexAppBase, IMetaAdsApp
         {
             // If the lookup finds nothing, or fails and returns null, PostId stays null and the
             // post is sent again below.
-            var found = await FindPagePost(page, pageId, message, item.SubmittedAt);
+            var sentText = postType != "CAROUSEL" && media.Count == 1 && Text(media[0], "Kind") != "VIDEO"
+                && !string.IsNullOrWhiteSpace(link) ? $"{message}\n\n{link}".Trim() : message;
+            var found = await FindPagePost(page, pageId, sentText, item.SubmittedAt);
             if (found != null) item.PostId = found;
         }
 
