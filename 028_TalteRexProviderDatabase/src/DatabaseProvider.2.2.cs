@@ -83,7 +83,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                 }
             }
 
-            APIResult schemaResult = await CallPlugin(async (plugin) =>
+            APIResult schemaResult = await CallPlugin(connection, async (plugin) =>
                 await plugin.DatabaseStatements.CreateSchema(schema));
 
             if (!schemaResult.Success)
