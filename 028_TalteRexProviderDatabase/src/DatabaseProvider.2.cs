@@ -92,7 +92,7 @@ namespace TalteRex.Provider.Database
                     { "Component", collectionDefinition?.Information?.Component ?? "" },
                     { "Cache", collectionDefinition?.Information?.Cache ?? "Standard" },
                     { "Binding", collectionDefinition?.Binding ?? "system" },
-                    { "I18n", collectionDefinition?.Information?.I18n ?? collectionDefinition?.Name.ToUpper() ?? "" },
+                    { "I18n", collectionDefinition?.Information?.I18n ?? collectionDefinition?.Name?.ToUpper() ?? "" },
                     { "Tags", collectionDefinition?.Tags ?? "" },
                     { "LookupAttribute", collectionDefinition?.Information?.LookupAttribute ?? "" },
                     { "Label", collectionDefinition?.Information?.Label ?? DataHelper.SpacifyPascalCase(collectionDefinition?.Name ?? "") },
