@@ -198,8 +198,12 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         Data = collectionInformation,
         UserId = userId,
       };
-      await InsertRecord(insertCollectionInfoModel);
+      var insertResult = await InsertRecord(insertCollectionInfoModel);
       await InvalidateSchemaMetaAsync();
+      if (insertResult is null || !insertResult.Success)
+      {
+        return insertResult ?? GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult("Collection information could not be saved");
+      }
       return DatabaseSuccessCodeExtension.Database(SuccessCodes.Get()).COLLECTION_CREATED.GetAPIResult();
     }
     catch (TalteRexException hwe)
@@ -225,6 +229,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
       //   2. No hint — list collections across every binding registered on
       //      the resolved connection.
       string[] schemas;
+      string pluginConnection;
       if (!string.IsNullOrWhiteSpace(requestData?.Binding) ||
           !string.IsNullOrWhiteSpace(requestData?.Connection))
       {
@@ -233,11 +238,13 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
           requestData?.Connection, requestData?.Binding, callerFlags);
         if (bindingError is not null) return bindingError;
         schemas = [resolved!.Value.SchemaName];
+        pluginConnection = resolved!.Value.ConnectionName;
       }
       else
       {
         var bindings = (await ListBindings(null)).Data as List<DatabaseBindingRecord> ?? [];
         var resolvedConnection = TalteRex.Abstractions.Providers.Database.DatabaseConnectionNames.Resolve(requestData?.Connection);
+        pluginConnection = resolvedConnection;
         schemas = [.. bindings
           .Where(b => string.Equals(b.ConnectionName, resolvedConnection, System.StringComparison.OrdinalIgnoreCase))
           .Select(b => b.SchemaName)
@@ -250,7 +257,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         }
       }
 
-      var cacheKey = "list:" + string.Join("|", schemas.OrderBy(s => s, System.StringComparer.OrdinalIgnoreCase));
+      var cacheKey = "list:" + pluginConnection + ":" + string.Join("|", schemas.OrderBy(s => s, System.StringComparer.OrdinalIgnoreCase));
       var combined = await _collectionCache.GetOrCreateMetaAsync(
         cacheKey,
         null,
@@ -259,7 +266,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
           var all = new List<string>();
           foreach (var schema in schemas)
           {
-            var getResult = (await CallPlugin<IDatabaseProviderPlugin, APIResult>(async plugin =>
+            var getResult = (await CallPlugin(pluginConnection, async (IDatabaseProviderPlugin plugin) =>
               await plugin.DatabaseStatements.GetCollectionsList(schema)))!;
             // Tolerate missing schemas instead of failing the whole
             // listing.
