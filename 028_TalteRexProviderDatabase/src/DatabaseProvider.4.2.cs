@@ -43,8 +43,8 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                 Collection = "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION"
             });
 
-            var collectionInformation = (collectionInformationResult.Data as List<Dictionary<string, object>>)!
-                                                        .First(x => (x["Collection"] as string) == collection);
+            var collectionInformation = (collectionInformationResult.Data as List<Dictionary<string, object>>)?
+                                                        .FirstOrDefault(x => (x["Collection"] as string) == collection);
 
             var attributesResult = await GetCollectionAttributes(new GetCollectionAttributesModel()
             {
@@ -221,9 +221,13 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             };
             collectionInformation.AppendDefaultAttributes(userId);
 
-            await CallPlugin(plugin => plugin.DatabaseStatements.InsertSingleRecord(
+            var insertResult = await CallPlugin(plugin => plugin.DatabaseStatements.InsertSingleRecord(
                 plugin.DatabaseConstants.ResolveSchema("OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION"),
                 "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", collectionInformation));
+            if (!insertResult.Success)
+            {
+                return insertResult;
+            }
             await InvalidateSchemaMetaAsync();
 
             return DatabaseSuccessCode.COLLECTION_CREATED.GetAPIResult();

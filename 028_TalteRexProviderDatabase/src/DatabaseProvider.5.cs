@@ -152,9 +152,8 @@ namespace TalteRex.Provider.Database
                 // "Orders". The information-row lookup below compares with == and is
                 // case-sensitive, so it needs that exact spelling.
                 collection = existingCollections.First(x => x.ToLower() == collection.ToLower());
-                // All information rows are loaded and filtered in memory. First throws if no row
-                // has this collection name, and this method has no catch, so the exception reaches
-                // the caller.
+                // All information rows are loaded and filtered in memory. A collection with no
+                // row ends in COLLECTION_DEFINITION_RETRIEVE_FAILED below.
                 APIResult collectionInformationListResult = await GetRecords(new GetRecordsModel()
                 {
                     Collection = "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION"
@@ -162,7 +161,7 @@ namespace TalteRex.Provider.Database
 
                 Dictionary<string, object> _collectionInformation = (
                     collectionInformationListResult.Data as List<Dictionary<string, object>>
-                ).First(x => x["Collection"] as string == collection);
+                )?.FirstOrDefault(x => x["Collection"] as string == collection);
 
                 APIResult getAttributesResult = await GetCollectionAttributes(new GetCollectionAttributesModel()
                 { Collection = collection });
@@ -216,7 +215,8 @@ namespace TalteRex.Provider.Database
             }
 
 
-            // This is reached when the requested name matches no existing collection.
+            // This is reached when the requested name matches no existing collection or has no
+            // information row.
             return DatabaseErrorCodesExtension.Database(ErrorCodes.Get())
                               .COLLECTION_DEFINITION_RETRIEVE_FAILED
                               .GetAPIResult();
