@@ -69,7 +69,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                     }
                 }
 
-                int pageSize = selectSettings.PageSize;
+                int pageSize = selectSettings.PageSize > 0 ? selectSettings.PageSize : records.Count;
                 int page = selectSettings.Page;
                 int totalItems = records.Count;
                 int totalPages = (int)Math.Ceiling((double)totalItems / (double)pageSize);
@@ -187,9 +187,9 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
 
             APIResult collectionAttributes = await GetCollectionAttributes(new GetCollectionAttributesModel() { Collection = collection });
             List<AttributeInfo>? attributes = collectionAttributes.Data as List<AttributeInfo>;
-            data.ForEach(currentData =>
+            foreach (Dictionary<string, object?> currentData in data)
             {
-                currentData.ToList().ForEach(async x =>
+                foreach (KeyValuePair<string, object?> x in currentData.ToList())
                 {
                     AttributeInfo? attribute = attributes?.Find(c => c.Name.Equals(x.Key, StringComparison.OrdinalIgnoreCase));
                     if (attribute != null)
@@ -208,8 +208,8 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                             currentData[x.Key] = result.Data;
                         }
                     }
-                });
-            });
+                }
+            }
 
             QueryDesigner designer = QueryDesigner.CreateDesigner(schema, DatabaseQueryAction.Insert, collection).AddAttributeDefinitions(attributes).SetRecords(data);
             return await CallPlugin(async plugin =>
