@@ -415,7 +415,7 @@ namespace TalteRex.Provider.Database
                     { "Collection", collectionDefinition.Name},
                     { "Component", collectionDefinition?.Information?.Component ?? "" },
                     { "Cache", collectionDefinition?.Information?.Cache ?? "Standard" },
-                    { "Binding", collectionDefinition?.Binding ?? "default" },
+                    { "Binding", string.IsNullOrWhiteSpace(collectionDefinition?.Binding) ? "default" : collectionDefinition.Binding.Trim() },
                     { "I18n", collectionDefinition?.Information?.I18n},
                     { "Tags", collectionDefinition.Tags},
                     { "LookupAttribute", collectionDefinition?.Information?.LookupAttribute},
@@ -432,9 +432,9 @@ namespace TalteRex.Provider.Database
                 Attributes.AppendDefaultAttributes(collectionInformation, actor, true);
 
                 // The schema of the information collection is resolved by the plugin's own
-                // constants, not from the new collection's binding. The insert's result is not
-                // used to set this method's return value.
-                await CallPlugin(async (plugin) =>
+                // constants, not from the new collection's binding. A failed insert result is
+                // returned as is.
+                APIResult insertResult = await CallPlugin(async (plugin) =>
                 {
                     string schema = plugin.DatabaseConstants.ResolveSchema(
                         "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION", null);
@@ -444,6 +444,8 @@ namespace TalteRex.Provider.Database
                         "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION",
                         collectionInformation);
                 });
+
+                if (!insertResult.Success) return insertResult;
 
                 await InvalidateSchemaMetaAsync();
 
