@@ -350,19 +350,22 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                 }
             }
 
-            var actionData = new TalteRex.Abstractions.Core.TalteRexComponentActionRequest()
-            {
-                Action = Actions.Get().Provider().Authentication().GetUserId,
-                Data = new TalteRex.Abstractions.Providers.Authentication.GetUserIdModel()
-                {
-                    User = httpContext.User
-                }
-            };
             Guid userId = Guid.Empty;
-            var getUserIdResponse = await _componentContext.Actions.RunAction(actionData, null);
-            if (getUserIdResponse.Success && getUserIdResponse.Data != null)
+            if (httpContext != null)
             {
-                userId = (Guid)getUserIdResponse.Data;
+                var actionData = new TalteRex.Abstractions.Core.TalteRexComponentActionRequest()
+                {
+                    Action = Actions.Get().Provider().Authentication().GetUserId,
+                    Data = new TalteRex.Abstractions.Providers.Authentication.GetUserIdModel()
+                    {
+                        User = httpContext.User
+                    }
+                };
+                var getUserIdResponse = await _componentContext.Actions.RunAction(actionData, null);
+                if (getUserIdResponse.Success && getUserIdResponse.Data != null)
+                {
+                    userId = (Guid)getUserIdResponse.Data;
+                }
             }
 
             AttributesExtension.AppendDefaultAttributes(data, userId);
@@ -437,10 +440,10 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                     if (value is DateTime || (value is string && DateTime.TryParse(value as string, out _)))
                     {
                         DateTime itemDate = DateTime.Parse(value.ToString());
-                        DateTime paramDate = DateTime.Parse((parameter?.Value)!.ToString());
 
                         // Compare date components only for flexibility
-                        conditionResult = (itemDate.Year == paramDate.Year &&
+                        conditionResult = DateTime.TryParse(parameter?.Value?.ToString(), out DateTime paramDate) &&
+                                          (itemDate.Year == paramDate.Year &&
                                            itemDate.Month == paramDate.Month &&
                                            itemDate.Day == paramDate.Day &&
                                            itemDate.Hour == paramDate.Hour &&
@@ -470,9 +473,9 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                             : itemValue < paramValue;
                     }
                     // Try date comparison
-                    else if (value is DateTime || (value is string && DateTime.TryParse(value as string, out _)) &&
-                        (parameter?.Value)! is DateTime ||
-                        ((parameter?.Value)! is string && DateTime.TryParse(((parameter?.Value)!).ToString(), out _)))
+                    else if ((value is DateTime || (value is string && DateTime.TryParse(value as string, out _))) &&
+                        ((parameter?.Value)! is DateTime ||
+                        ((parameter?.Value)! is string && DateTime.TryParse(((parameter?.Value)!).ToString(), out _))))
                     {
                         DateTime itemDate = DateTime.Parse(value.ToString());
                         DateTime paramDate = DateTime.Parse((parameter?.Value)!.ToString());
@@ -553,6 +556,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
 
     private static bool IsNumeric(object value) =>
         value is int
+        || value is long
         || value is double
         || value is float
         || value is decimal
