@@ -223,11 +223,11 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             var collectionAttributesResult = await GetCollectionAttributes(new GetCollectionAttributesModel { Collection = collection });
             var attributes = collectionAttributesResult.Data as List<AttributeInfo>;
 
-            data.ForEach(currentData =>
+            foreach (var currentData in data)
             {
                 // Iterates over a copy of the pairs, so writing converted values back into
                 // currentData does not disturb the loop.
-                currentData.ToList().ForEach(async x =>
+                foreach (var x in currentData.ToList())
                 {
                     // Attribute names are matched ignoring case; keys with no matching attribute
                     // keep their original value.
@@ -244,8 +244,8 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                             currentData[x.Key] = result.Data!;
                         }
                     }
-                });
-            });
+                }
+            }
 
             QueryDesigner designer = QueryDesigner.CreateDesigner(schema!, DatabaseQueryAction.InsertMultipleRecords, collection)
                 .AddAttributeDefinitions(attributes)
