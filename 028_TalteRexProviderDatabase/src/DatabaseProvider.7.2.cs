@@ -124,6 +124,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                     $"{DatabaseSchemaNames.GetCollectionTableName(collection)}"
                 );
                 designer.SetConditions(parameters);
+                designer.ApplySelectSettings(selectSettings);
                 try
                 {
                     return plugin.BuildAndReturnScalarValue(designer);
@@ -199,7 +200,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
             DatabaseQueryAction.Get,
             "OBROVIK_PROVIDER_DATABASE_COLLECTION_INFORMATION"
         );
-        var rows =
+        var loadResult =
             (
                 await CallPlugin(async (plugin) =>
                 {
@@ -210,9 +211,11 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
                         .Database()
                         .DATA_LOADED.GetAPIResult(data: rowList);
                 })
-            ).Data as List<Dictionary<string, object>> ?? [];
+            );
+        var rows = loadResult.Data as List<Dictionary<string, object>> ?? [];
 
-        _collectionCache.RefreshCollectionMeta(rows);
+        if (loadResult.Success)
+            _collectionCache.RefreshCollectionMeta(rows);
         return rows;
     }
 
