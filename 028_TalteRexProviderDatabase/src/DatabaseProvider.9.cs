@@ -248,10 +248,10 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider 
 
     // Ordinal comparison, so a null or differently cased declared owner counts as claiming another
     // component's collection.
-    bool ownerClaimed = !string.Equals(declaredOwner, caller.ComponentCode, StringComparison.Ordinal);
+    bool ownerClaimed = !OwnerMatchesCaller(declaredOwner, caller.ComponentCode);
     // A blank current owner is not a change. Example: caller ABC declaring owner ABC for a
     // collection already owned by XYZ is flagged, and XYZ is recorded as the owner.
-    bool changesOwner = !string.IsNullOrWhiteSpace(currentOwner) && !string.Equals(currentOwner, caller.ComponentCode, StringComparison.Ordinal);
+    bool changesOwner = !string.IsNullOrWhiteSpace(currentOwner) && !OwnerMatchesCaller(currentOwner, caller.ComponentCode);
     if (!ownerClaimed && !changesOwner) return null;
     bool enforce = mode == OwnershipModeEnforce;
 
