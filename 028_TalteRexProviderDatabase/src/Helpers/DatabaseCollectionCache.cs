@@ -69,7 +69,7 @@ internal sealed class DatabaseCollectionCache
     private readonly ConcurrentDictionary<string, CollectionCacheMeta> _collectionMeta = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
-    /// Process-wide copy of version tokens keyed by version key. A token found here is returned
+    /// Process-wide copy of version tokens keyed by version key. A token found here may be returned
     /// without asking either tier. It is overwritten whenever a token is read from a tier or minted
     /// here.
     /// </summary>
@@ -257,14 +257,14 @@ internal sealed class DatabaseCollectionCache
         new { kind, parameters, selectSettings, excludeAttributes };
 
     /// <summary>
-    /// Resolution order is the process-local token, then a token stored in L1 or L2 (copied into
-    /// the local map), then a newly minted token. Concurrent callers that all miss share one mint
+    /// Resolution order is the process-local token (only when L2 is unavailable), then a token
+    /// stored in L2 or L1 (copied into the local map), then a newly minted token. Concurrent callers that all miss share one mint
     /// through VersionMintInFlight, so they return the same token rather than each writing its own.
     /// </summary>
     internal async Task<string> ReadOrMintCollectionVersionAsync(string collection)
     {
         var versionKey = CollectionCacheKeys.CollectionVersionKey(collection);
-        if (LocalVersionTokens.TryGetValue(versionKey, out var localToken) && !string.IsNullOrWhiteSpace(localToken))
+        if (!UseL2 && LocalVersionTokens.TryGetValue(versionKey, out var localToken) && !string.IsNullOrWhiteSpace(localToken))
         {
             return localToken;
         }
@@ -314,7 +314,7 @@ internal sealed class DatabaseCollectionCache
     internal async Task<string> ReadOrMintSchemaVersionAsync()
     {
         var versionKey = CollectionCacheKeys.MetaSchemaVersionKey();
-        if (LocalVersionTokens.TryGetValue(versionKey, out var localToken) && !string.IsNullOrWhiteSpace(localToken))
+        if (!UseL2 && LocalVersionTokens.TryGetValue(versionKey, out var localToken) && !string.IsNullOrWhiteSpace(localToken))
         {
             return localToken;
         }
@@ -692,11 +692,12 @@ internal sealed class DatabaseCollectionCache
 
     /// <summary>
     /// Reads a raw string and is used for version tokens. An L2 hit is copied into L1 with no
-    /// expiry using the Meta profile's L1 tier, so later lookups in this process stop at L1.
+    /// expiry using the Meta profile's L1 tier. L1 is read only while L2 is unavailable, so a token
+    /// minted elsewhere through L2 is seen here.
     /// </summary>
     private async Task<string?> TryGetStringAsync(string key)
     {
-        if (UseL1)
+        if (UseL1 && !UseL2)
         {
             try
             {
