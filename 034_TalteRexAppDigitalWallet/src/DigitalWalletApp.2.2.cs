@@ -434,7 +434,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 				var converted = CoerceDictionary(item);
 				if (converted is not null)
 				{
-					output.Add(converted.ToDictionary(kv => kv.Key, kv => kv.Value));
+					output.Add(converted.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase));
 				}
 			}
 			return output;
@@ -447,7 +447,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 				var converted = CoerceDictionary(item);
 				if (converted is not null)
 				{
-					output.Add(converted.ToDictionary(kv => kv.Key, kv => kv.Value));
+					output.Add(converted.ToDictionary(kv => kv.Key, kv => kv.Value, StringComparer.OrdinalIgnoreCase));
 				}
 			}
 		}

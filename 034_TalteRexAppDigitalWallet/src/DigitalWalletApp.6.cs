@@ -278,7 +278,7 @@ namespace TalteRex.App.Digital.Wallet
 
                     var dictionary = CoerceDictionary(item);
                     if (dictionary != null)
-                        records.Add(dictionary.ToDictionary(kv => kv.Key, kv => kv.Value!));
+                        records.Add(dictionary.ToDictionary(kv => kv.Key, kv => kv.Value!, StringComparer.OrdinalIgnoreCase));
                 }
 
                 return records;
@@ -290,7 +290,7 @@ namespace TalteRex.App.Digital.Wallet
                 {
                     var dictionary = CoerceDictionary(item);
                     if (dictionary != null)
-                        records.Add(dictionary.ToDictionary(kv => kv.Key, kv => kv.Value!));
+                        records.Add(dictionary.ToDictionary(kv => kv.Key, kv => kv.Value!, StringComparer.OrdinalIgnoreCase));
                 }
             }
 
