@@ -208,6 +208,11 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 
         var walletId = ReadGuidFromRecord(item, "Id");
         var giftCountResult = await CountGiftsForWalletAsync(walletId);
+        if (!giftCountResult.Success)
+        {
+            return giftCountResult;
+        }
+
         if (giftCountResult.Success && ReadLong(giftCountResult.Data as Dictionary<string, object> ?? [], "Count") is > 0)
         {
             return ErrorCodes.Get().DigitalWalletApp().OBROVIK_APP_DIGITAL_WALLET_WALLET_HAS_LINKED_GIFTS.GetAPIResult("");
@@ -239,7 +244,11 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                         }
                     }
                 };
-                await _componentContext.Actions.RunAction(deleteItem);
+                var deletedItem = await _componentContext.Actions.RunAction(deleteItem);
+                if (!deletedItem.Success)
+                {
+                    return deletedItem;
+                }
             }
         }
 
@@ -520,7 +529,8 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             return ErrorCodes.Get().DigitalWalletApp().OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_NOT_FOUND.GetAPIResult();
         }
 
-        var existing = await FindWalletItemMappingAsync(request.ItemId, request.GatewayName.Trim(), request.ProductId?.Trim() ?? "");
+        var existing = (await ListWalletItemPaymentGatewayRecordsAsync(request.ItemId))
+            .FirstOrDefault(row => ReadGuidFromRecord(row, "Id") == request.MappingId);
         if (existing is null)
         {
             return ErrorCodes.Get().DigitalWalletApp().OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAY_NOT_FOUND.GetAPIResult();
@@ -676,7 +686,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             .Select(group =>
             {
                 var sorted = group
-                    .OrderByDescending(entry => entry.GatewayDisplayPriority != 0)
+                    .OrderByDescending(entry => (entry.GatewayDisplayPriority ?? 0) != 0)
                     .ThenBy(entry => entry.GatewayDisplayPriority)
                     .ThenByDescending(entry => string.Equals(entry.GatewayName, PreferredGatewayForPlatform(platform), StringComparison.OrdinalIgnoreCase))
                     .ThenBy(entry => entry.SortOrder)
