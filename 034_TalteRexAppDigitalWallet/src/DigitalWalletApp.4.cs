@@ -124,10 +124,10 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             }
         };
 
-        // A failed database call is reported as "no deposit", so callers treat it the same as a
-        // reference that was never credited.
+        // A failed database call is raised as an error rather than reported as "no deposit", so
+        // callers never treat it the same as a reference that was never credited.
         APIResult lookup = await _componentContext.Actions.RunAction(request, null);
-        if (!lookup.Success) return null;
+        if (!lookup.Success) throw new InvalidOperationException("Credit ledger lookup failed: " + (lookup.AdditionalErrorInformation ?? lookup.Message));
 
         // A refund would reference the same session with a negative amount; only the deposit counts.
         return AllRecords(lookup.Data)
