@@ -184,6 +184,18 @@ public partial class DigitalWalletApp
         string productId = request.ExternalProductId.Trim();
         List<string> platforms = NormalizePlatforms(request.AllowedPlatforms);
 
+        Dictionary<string, object>? existing = (await ListGatewayMappingRecordsAsync(request.WalletItemId.Value, false)).FirstOrDefault(row =>
+            string.Equals(ReadStringFromRecord(row, "ExternalProductId"), productId, StringComparison.OrdinalIgnoreCase));
+
+        Dictionary<string, object?> values = new Dictionary<string, object?>
+        {
+            { "WalletItem", request.WalletItemId.Value },
+            { "GatewayName", gatewayName },
+            { "ExternalProductId", productId },
+            { "AllowedPlatforms", JsonSerializer.Serialize(platforms) },
+            { "ExternalPriceMapping", JsonSerializer.Serialize(request.ExternalPriceMapping ?? new Dictionary<string, string>()) },
+            { "IsActive", request.IsActive ?? true }
+        };
         TalteRexComponentActionRequest insertRequest = new TalteRexComponentActionRequest
         {
             Action = Actions.Get()
@@ -191,18 +203,12 @@ public partial class DigitalWalletApp
             Data = new InsertRecordModel
             {
                 Collection = "OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAYS",
-                Data = new Dictionary<string, object?>
-                {
-                    { "WalletItem", request.WalletItemId.Value },
-                    { "GatewayName", gatewayName },
-                    { "ExternalProductId", productId },
-                    { "AllowedPlatforms", JsonSerializer.Serialize(platforms) },
-                    { "ExternalPriceMapping", JsonSerializer.Serialize(request.ExternalPriceMapping ?? new Dictionary<string, string>()) },
-                    { "IsActive", request.IsActive ?? true }
-                }
+                Data = values
             }
         };
-        APIResult insertResult = await _componentContext.Actions.RunAction(insertRequest);
+        APIResult insertResult = existing != null && Guid.TryParse(ReadStringFromRecord(existing, "Id"), out Guid existingId)
+            ? await UpdateRecordByIdAsync("OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAYS", existingId, values)
+            : await _componentContext.Actions.RunAction(insertRequest);
         if (!insertResult.Success)
             return insertResult;
 
