@@ -199,7 +199,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             ledgerRow["Organization"] = organization.Value;
         }
 
-        APIResult ledgerResult = await this._componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+        TalteRexComponentActionRequest ledgerInsert = new TalteRexComponentActionRequest
         {
             Action = TalteRex.Abstractions.Providers.Database.DatabaseProviderActionsExtension
                 .Database(TalteRex.Abstractions.Core.ProviderActionsExtension.Provider(Actions.Get())).InsertRecord,
@@ -209,7 +209,8 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
                 UserId = userId,
                 Data = ledgerRow
             }
-        });
+        };
+        APIResult ledgerResult = await this._componentContext.Actions.RunAction(ledgerInsert);
 
         // The balance has already changed at this point, so it is moved back by the negated amount
         // with no sufficiency check: undoing a deposit of 10 deducts 10, and undoing a deduction
@@ -217,7 +218,17 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         if (!ledgerResult.Success)
         {
             Console.WriteLine($"[DigitalWallet] Ledger insert FAILED for key {idempotencyKey} (amount {signedAmount}, user {userId}): {ledgerResult.Message} {ledgerResult.AdditionalErrorInformation}");
-            await this.MoveBalanceAsync(userId, walletPoolId, organization, -signedAmount, false);
+            (APIResult revertResult, _) = await this.MoveBalanceAsync(userId, walletPoolId, organization, -signedAmount, false);
+            // When the balance could not be moved back it still holds this call's change, so the
+            // ledger row is written again to record that change under its key.
+            if (!revertResult.Success && !IsUniqueViolation(ledgerResult))
+            {
+                ledgerResult = await this._componentContext.Actions.RunAction(ledgerInsert);
+            }
+        }
+
+        if (!ledgerResult.Success)
+        {
             // A unique violation means a concurrent call with the same key inserted its ledger row
             // first. That call's balance change stands and this one's has just been reversed, so
             // the result is reported as already processed, without a balance.
