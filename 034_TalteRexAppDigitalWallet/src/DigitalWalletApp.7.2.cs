@@ -259,7 +259,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 
             string gatewayName = model.GatewayName?.Trim() ?? GetGatewayName(gatewayCode);
 
-            string? productCode = string.IsNullOrWhiteSpace(model.ExternalProductCode) ? null : model.ExternalProductCode.NormalizeCode() ?? "";
+            string? productCode = string.IsNullOrWhiteSpace(model.ExternalProductCode) ? model.ProductCode.NormalizeCode() ?? "" : model.ExternalProductCode.NormalizeCode() ?? "";
 
             var mapping = await FindGatewayMappingAsync(model.WalletItemId.Value, gatewayCode);
             var upsertMappingModel = new UpsertWalletItemPaymentGatewayModel{
