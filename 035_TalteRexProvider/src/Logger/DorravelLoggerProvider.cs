@@ -46,7 +46,8 @@ public class DorravelLoggerProvider :
     versions = [.. versions.OrderBy(v => System.Version.Parse(v.Version))];
     // Example: with versions 0.0.1, 0.0.2 and 0.0.3, current 0.0.1 and no target give start 1 and
     // end 2, so scripts run for 0.0.2 and 0.0.3.
-    var startIndex = currentVersion == null ? 0 : versions.FindIndex(v => v.Version == currentVersion) + 1;
+    var startIndex = currentVersion == null ? 0 : versions.FindIndex(v => v.Version == currentVersion);
+    if (currentVersion != null && startIndex != -1) startIndex++;
     var endVersionIndex = targetVersion == null ? versions.Count - 1 : versions.FindIndex(v => v.Version == targetVersion);
 
     if (startIndex == -1 || endVersionIndex == -1)
