@@ -62,7 +62,7 @@ public class FileLoggerPlugin(IComponentContext? componentContext) : TalteRexPlu
             // substitutes "error" in that case.
             if (string.IsNullOrWhiteSpace(defaultLogLevel))
             {
-                return Task.FromResult(SuccessCodes.Get().Core().CONFIGURATION_VALIDATION_SUCCESS.GetAPIResult());
+                defaultLogLevel = "error";
             }
 
             // The check ignores case and runs on the trimmed value, so " Warning " and "WARNING"
@@ -448,7 +448,7 @@ public class FileLoggerPlugin(IComponentContext? componentContext) : TalteRexPlu
         return interval switch
         {
             "hourly" => $"log_{DateTime.Now:yyyyMMdd_HH}.log",
-            "weekly" => $"log_{DateTime.Now:yyyy}W{ISOWeek.GetWeekOfYear(DateTime.Now):00}.log",
+            "weekly" => $"log_{ISOWeek.GetYear(DateTime.Now):0000}W{ISOWeek.GetWeekOfYear(DateTime.Now):00}.log",
             "monthly" => $"log_{DateTime.Now:yyyyMM}.log",
             _ => $"log_{DateTime.Now:yyyyMMdd}.log" // daily (default)
         };
