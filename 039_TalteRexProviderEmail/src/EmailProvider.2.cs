@@ -56,7 +56,7 @@ public class EmailProvider : TalteRexProviderBase, IEmailProvider
             + "<p style='margin:0;font-size:13px;line-height:20px;color:#98a2b3;'>" + footnote + "</p>\n"
             + "</td></tr>\n"
             + "<tr><td style='padding:20px 32px;background-color:#fafafa;border-top:1px solid #eaecf0;'>\n"
-            + "<p style='margin:0;font-size:12px;line-height:18px;color:#98a2b3;text-align:center;'>This email was sent by ${AppName}. If you didn't request this, you can safely ignore it.</p>\n"
+            + "<p style='margin:0;font-size:12px;line-height:18px;color:#98a2b3;text-align:center;'>This email was sent by ${AppName}." + (includeCta ? " If you didn't request this, you can safely ignore it." : "") + "</p>\n"
             + "</td></tr>\n"
             + "</table>\n"
             + "</td></tr>\n"

@@ -31,6 +31,8 @@ public class EmailTests(HostFixture host)
         Assert.Equal(7, names.Distinct().Count());
         Assert.Contains("Reset Password", names);
         Assert.Contains("Organization Invitation", names);
+        // A notice with no link to follow does not tell its reader to ignore it.
+        Assert.DoesNotContain("safely ignore", (await TemplateAsync(host.RunAsRoot, "Account Deletion Scheduled")).Body);
     }
 
     [Fact]
