@@ -118,7 +118,7 @@ public class WorkspaceManagerApp : TalteRexAppBase, IWorkspaceManagerApp
                 foreach (TalteRexComponentPackage componentPackage in list)
                 {
                     TalteRexComponentInfo? info = componentPackage.Info;
-                    List<TalteRexComponentAction> backendActions = componentPackage.Backend.Actions;
+                    List<TalteRexComponentAction>? backendActions = componentPackage?.Backend?.Actions;
                     List<TalteRexComponentParameter>? parameters = componentPackage?.Parameters;
                     TalteRexComponentDependencies? dependencies = componentPackage?.Dependencies;
 
