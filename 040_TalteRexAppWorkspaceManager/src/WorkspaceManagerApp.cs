@@ -832,6 +832,11 @@ namespace TalteRex.App.WorkspaceManager
         return configResult;
       }
 
+      if (!configResult.Success)
+      {
+        return configResult;
+      }
+
       // The platform connection string is read from the process environment and
       // only returned in redacted form.
       var data = configResult.Data as Dictionary<string, object?> ?? new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
