@@ -247,7 +247,11 @@ namespace TalteRex.App.Portal
           }
         };
 
-        await _componentContext.Actions.RunAction(statusInsert);
+        var statusResult = await _componentContext.Actions.RunAction(statusInsert);
+        if (!statusResult.Success)
+        {
+          _logger.LogWarning("Leave created but waiting status could not be inserted: {Message}", statusResult.Message);
+        }
       }
       catch (Exception ex)
       {
