@@ -464,7 +464,11 @@ public partial class PortalApp : TalteRexAppBase, IPortalApp
                 }
             };
 
-            await _componentContext.Actions.RunAction(waitingStatusActionRequest);
+            var waitingStatusResult = await _componentContext.Actions.RunAction(waitingStatusActionRequest);
+            if (!waitingStatusResult.Success)
+            {
+                _logger.LogWarning("Leave created but waiting status could not be inserted: {Message}", waitingStatusResult.Message);
+            }
         }
         catch (Exception ex)
         {
@@ -1121,6 +1125,8 @@ public partial class PortalApp : TalteRexAppBase, IPortalApp
             var userId = await GetUserId();
             var data = NormalizeRecordData(requestData?.Data, omitNullValues: true);
             data.Remove("Organization");
+            data.Remove("IsApproved");
+            data.Remove("Id");
             if (OrganizationCollections.Contains(collection))
             {
                 data["Organization"] = (await ActiveOrganizationAsync()).Id;

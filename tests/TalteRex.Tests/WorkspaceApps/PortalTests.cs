@@ -13,13 +13,15 @@ public class PortalTests(HostFixture host)
     public async Task Check_ins_and_outs_are_recorded_for_the_caller_and_approved()
     {
         string note = "note-" + _suffix;
-        string checkIn = (await Ok("INSERT_CHECK_IN", new { Data = new { CheckIn = "2026-03-02T08:30:00Z", Note = note } })).GetProperty("Data").GetString();
+        string checkIn = (await Ok("INSERT_CHECK_IN", new { Data = new { CheckIn = "2026-03-02T08:30:00Z", Note = note, IsApproved = true } })).GetProperty("Data").GetString();
         await Ok("INSERT_CHECK_OUT", new { Data = new { CheckOut = "2026-03-02 17:05", Note = note } });
 
         var mine = Assert.Single(await Records("GET_CHECK_INS"), r => r.GetProperty("Note").GetString() == note);
         Assert.Equal(host.RootUserId, mine.GetProperty("CreatedBy").GetString());
         // The active organization is stamped on the record, whatever the client sends.
         Assert.True(Guid.TryParse(mine.GetProperty("Organization").GetString(), out _));
+        // Approval is the approver's step, whatever the caller sends with the check-in.
+        Assert.NotEqual(JsonValueKind.True, mine.TryGetProperty("IsApproved", out var sent) ? sent.ValueKind : JsonValueKind.Undefined);
         Assert.Contains(await Records("GET_CHECK_OUTS"), r => r.GetProperty("Note").GetString() == note);
 
         await Ok("APPROVE_CHECK_IN", new { Id = checkIn, IsApproved = true });
