@@ -599,6 +599,11 @@ public class NotesApp : TalteRexAppBase, INotesApp
     {
         var requestData = obj.DeserializeSingleValue<UpdateNoteModel>();
 
+        if (!await IsNoteOwnedByCurrentUser(requestData?.NoteId ?? Guid.Empty))
+        {
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Note not found.");
+        }
+
         var actionRequest = new TalteRexComponentActionRequest
         {
             Action = Actions
@@ -623,6 +628,11 @@ public class NotesApp : TalteRexAppBase, INotesApp
     {
         var requestData = obj.DeserializeSingleValue<DeleteNoteModel>();
 
+        if (!await IsNoteOwnedByCurrentUser(requestData?.NoteId ?? Guid.Empty))
+        {
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Note not found.");
+        }
+
         var actionRequest = new TalteRexComponentActionRequest
         {
             Action = Actions
@@ -640,6 +650,52 @@ public class NotesApp : TalteRexAppBase, INotesApp
 
         var result = await _componentContext.RunAction(actionRequest);
         return result;
+    }
+
+    private async Task<bool> IsNoteOwnedByCurrentUser(Guid noteId)
+    {
+        var getUserIdRequest = new TalteRexComponentActionRequest
+        {
+            Action = Actions
+                .Get()
+                .Provider()
+                .Authentication()
+                .GetUserId,
+            Data = new GetUserIdModel
+            {
+                User = _contextAccessor?.HttpContext?.User ?? new()
+            }
+        };
+
+        var userIdResult = await _componentContext.RunAction(getUserIdRequest);
+        if (!userIdResult.Success || userIdResult.Data == null)
+        {
+            return false;
+        }
+
+        var conditions = new List<DatabaseQuerySearchItem>
+        {
+            new() { Name = "Id", Condition = AttributeCondition.EQUALS, Value = noteId, CaseSensitive = false },
+            new() { Name = "CreatedBy", Condition = AttributeCondition.EQUALS, Value = (Guid)userIdResult.Data, CaseSensitive = false },
+        };
+
+        var getRecordsActionRequest = new TalteRexComponentActionRequest
+        {
+            Action = Actions
+                .Get()
+                .Provider()
+                .Database()
+                .GetRecords,
+            Data = new GetRecordsModel()
+            {
+                Collection = "OBROVIK_APP_NOTES_NOTES",
+                Parameters = conditions,
+                SelectSettings = new SelectSettings()
+            }
+        };
+
+        var result = await _componentContext.RunAction(getRecordsActionRequest);
+        return result.Success && result.Data is System.Collections.IEnumerable records && records.GetEnumerator().MoveNext();
     }
     #endregion
 
