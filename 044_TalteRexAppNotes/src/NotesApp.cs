@@ -239,7 +239,8 @@ namespace TalteRex.App.Notes
             // The start is the version after the current one. Example: sorted versions 0.0.1,
             // 0.0.2, 0.0.3 with current 0.0.1 and no target give start 1 and end 2, so the scripts
             // for 0.0.2 and 0.0.3 run in that order.
-            int startVersionIndex = currentVersion == null ? 0 : versions.FindIndex(v => v.Version == currentVersion) + 1;
+            int currentVersionIndex = currentVersion == null ? -1 : versions.FindIndex(v => v.Version == currentVersion);
+            int startVersionIndex = currentVersion == null ? 0 : currentVersionIndex == -1 ? -1 : currentVersionIndex + 1;
             // A target that is not in the list gives -1, which the check below reports as
             // VERSION_NOT_FOUND.
             int endVersionIndex = targetVersion == null ? versions.Count - 1 : versions.FindIndex(v => v.Version == targetVersion);
