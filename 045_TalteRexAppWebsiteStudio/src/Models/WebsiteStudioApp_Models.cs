@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using TalteRex.Abstractions.Providers.Database;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace TalteRex.App.Website.Studio.Models
@@ -144,7 +145,22 @@ namespace TalteRex.App.Website.Studio.Models
 	public class ThemeChromeModel
 	{
 		public string? Name { get; set; }
+		[JsonConverter(typeof(ContentAsStringConverter))]
 		public string? Content { get; set; }
+
+		private class ContentAsStringConverter : JsonConverter
+		{
+			public override bool CanConvert(Type objectType) => objectType == typeof(string);
+
+			public override object? ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
+			{
+				var token = JToken.Load(reader);
+				if (token.Type == JTokenType.Null) return null;
+				return token.Type == JTokenType.String ? token.Value<string>() : token.ToString(Formatting.None);
+			}
+
+			public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer) => writer.WriteValue(value as string);
+		}
 	}
 
 
