@@ -152,6 +152,7 @@ namespace TalteRex.App.Website.Studio
                 }
                 // Clearing the cache makes the next PublicTracking call reload from storage
                 // instead of serving up to 30 seconds of old tags.
+                Interlocked.Increment(ref _trackingGeneration);
                 _trackingCache = null;
 
                 // The reply carries the cleaned configuration as saved, not the submitted values.
@@ -178,6 +179,8 @@ namespace TalteRex.App.Website.Studio
             return record == null ? new JObject() : ParseObject(record.GetValueOrDefault("Values"));
         }
 
+        private static int _trackingGeneration;
+
         /// <summary>
         /// The enabled, valid tags and the consent banner every page is served, with the
         /// policy version. Cached for a short while, because every page view asks for it.
@@ -193,6 +196,7 @@ namespace TalteRex.App.Website.Studio
                 return (JObject)_trackingCache.Value.Item2?.DeepClone();
             }
 
+            var generation = Volatile.Read(ref _trackingGeneration);
             JObject result = null;
             try
             {
@@ -248,6 +252,10 @@ namespace TalteRex.App.Website.Studio
             // The result is cached even when it is null, and the cache time is taken after the
             // read.
             _trackingCache = (DateTime.UtcNow, result);
+            if (generation != Volatile.Read(ref _trackingGeneration))
+            {
+                _trackingCache = null;
+            }
             return (JObject)result?.DeepClone();
         }
 
