@@ -449,13 +449,21 @@ namespace TalteRex.App.Website.Studio
             // Only a newly created collection is registered; an existing one goes straight to
             // ready without registering again. Any other error code logs a warning and leaves the
             // flag unset.
-            if (created.Success)
+            if (created.Success || (_brandingUnregistered && created.ErrorCode == ErrorCodes.Get().Database().COLLECTION_ALREADY_EXISTS.Code))
             {
-                await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                var registered = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                 {
                     Action = Actions.Get().Provider().Database().InsertCollectionInformation,
                     Data = new InsertCollectionInformationModel { CollectionDefinition = definition },
                 });
+                if (!registered.Success)
+                {
+                    _brandingUnregistered = true;
+                    _logger.LogWarning("Website Studio could not register the Branding collection: {Error}", registered.ErrorCode);
+                    return;
+                }
+
+                _brandingUnregistered = false;
             }
             else if (created.ErrorCode != ErrorCodes.Get().Database().COLLECTION_ALREADY_EXISTS.Code)
             {
@@ -465,6 +473,9 @@ namespace TalteRex.App.Website.Studio
 
             _brandingReady = true;
         }
+
+        // Set while the Branding collection exists but its registration has not yet succeeded.
+        private bool _brandingUnregistered;
 
         public override string GetCode()
         {
@@ -543,7 +554,7 @@ namespace TalteRex.App.Website.Studio
 
                     foreach (var mode in WebsiteStudioSchema.DefaultPageModes)
                     {
-                        await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                        var modeResult = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                         {
                             Action = Actions.Get().Provider().Database().InsertRecord,
                             Data = new InsertRecordModel
@@ -553,9 +564,13 @@ namespace TalteRex.App.Website.Studio
                                 UserId = userId,
                             },
                         });
+                        if (!modeResult.Success)
+                        {
+                            return modeResult;
+                        }
                     }
 
-                    await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                    var pageResult = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().InsertRecord,
                         Data = new InsertRecordModel
@@ -565,10 +580,14 @@ namespace TalteRex.App.Website.Studio
                             UserId = userId,
                         },
                     });
+                    if (!pageResult.Success)
+                    {
+                        return pageResult;
+                    }
 
                     foreach (var setting in WebsiteStudioSchema.DefaultSettings)
                     {
-                        await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                        var settingResult = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                         {
                             Action = Actions.Get().Provider().Database().InsertRecord,
                             Data = new InsertRecordModel
@@ -578,6 +597,10 @@ namespace TalteRex.App.Website.Studio
                                 UserId = userId,
                             },
                         });
+                        if (!settingResult.Success)
+                        {
+                            return settingResult;
+                        }
                     }
 
                     return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
