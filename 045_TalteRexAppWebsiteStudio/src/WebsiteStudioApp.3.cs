@@ -156,6 +156,11 @@ namespace TalteRex.App.Website.Studio
                         Collection = request.Collection
                     }
                 });
+                if (!recordsResult.Success)
+                {
+                    return recordsResult;
+                }
+
                 var records = recordsResult.Data as List<Dictionary<string, object>> ?? [];
                 var filter = request.FilterText;
                 var filteredRecords = records.Where(item =>
