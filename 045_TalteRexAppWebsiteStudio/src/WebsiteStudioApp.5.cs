@@ -234,7 +234,11 @@ namespace TalteRex.App.Website.Studio
                 // written back with its current value, or with the code when Name is missing.
                 if (packUpdates.Count > 0)
                 {
-                    await Update("OBROVIK_APP_WEBSITE_STUDIO_THEMES", row["Id"], packUpdates);
+                    var packSaved = await Update("OBROVIK_APP_WEBSITE_STUDIO_THEMES", row["Id"], packUpdates);
+                    if (!packSaved.Success)
+                    {
+                        return packSaved;
+                    }
                 }
                 else
                 {
