@@ -348,7 +348,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
         // Entries are de-duplicated, capped at 50, cut to 200 characters with an ellipsis, and
         // indented. "--" becomes "- -" because a double hyphen cannot appear inside an HTML
         // comment, and removed custom properties like --x would otherwise contain one.
-        IEnumerable<string> lines = removed.Distinct().Take(50).Select(r => "  " + (r.Length > 200 ? r[..200] + "…" : r).Replace("--", "- -"));
+        IEnumerable<string> lines = removed.Distinct().Take(50).Select(r => "  " + Regex.Replace(r.Length > 200 ? r[..200] + "…" : r, "-(?=-)", "- "));
         // The count in the header is the raw total including duplicates. Three identical entries
         // give "removed 3" followed by a single line.
         return $"<!-- ws-cleanup removed {removed.Count}:\n{string.Join("\n", lines)}\n-->";
