@@ -303,7 +303,7 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
                     string cell = await RenderBlocks(
                         (((col["blocks"] as JArray) ?? new JArray()).OfType<JObject>()),
                         scope with { Depth = scope.Depth + 1 });
-                    inner.Append($"<div style=\"flex:{(width > 0 ? width : 1)} 1 0;min-width:220px\">{cell}</div>");
+                    inner.Append($"<div style=\"flex:{(width > 0 ? width : 1).ToString(System.Globalization.CultureInfo.InvariantCulture)} 1 0;min-width:220px\">{cell}</div>");
                 }
                 return Wrap($"<div style=\"display:flex;flex-wrap:wrap;gap:{gap}px\">{inner}</div>", style);
             case "Box":
@@ -398,8 +398,8 @@ public partial class WebsiteStudioApp : TalteRexAppBase, IWebsiteStudioApp
         var parts = new List<string>();
         if (style is not null)
         {
-            if (GetStyle("bg") is { } bg) parts.Add("background:" + bg);
-            if (GetStyle("color") is { } c) parts.Add("color:" + c);
+            if (GetStyle("bg") is { } bg) parts.Add("background:" + E(bg));
+            if (GetStyle("color") is { } c) parts.Add("color:" + E(c));
             // Padding is always written when a style exists, so an empty style {} still gives
             // "padding:12px 0px 12px".
             parts.Add($"padding:{GetStyleNumber("padTop") ?? 12}px {GetStyleNumber("padX") ?? 0}px {GetStyleNumber("padBottom") ?? 12}px");

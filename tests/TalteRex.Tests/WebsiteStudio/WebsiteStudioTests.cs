@@ -29,7 +29,7 @@ public class WebsiteStudioTests(WebsiteStudioFixture host) : IClassFixture<Websi
         var theme = await ApplyTheme("aurora", "Aurora", new[]
         {
             new { Key = "home", Role = "home", Route = (string)null, Content = Blocks(
-                new { id = "h", type = "Heading", data = new { Level = "h1", Html = "Hello <script>alert(1)</script><b>world</b>" } },
+                new { id = "h", type = "Heading", data = new { Level = "h1", Html = "Hello <script>alert(1)</script><b>world</b>" }, style = new { bg = "url(\"/media/sky.png\")" } },
                 new { id = "p", type = "Paragraph", data = new { Html = "<p style=\"color:red;background:url(javascript:x)\" onclick=\"x()\">Text</p>" } }) },
             new { Key = "product", Role = (string)null, Route = "/products/{slug}", Content = Blocks(new { id = "t", type = "Heading", data = new { Html = "Product {{route.slug}}" } }) },
         });
@@ -38,7 +38,7 @@ public class WebsiteStudioTests(WebsiteStudioFixture host) : IClassFixture<Websi
         var (status, html) = await Render("/");
         Assert.Equal(200, status);
         Assert.Matches("<header><div><div>Menu of [^<{]+</div></div></header>", html);
-        Assert.Contains("<h1>Hello <b>world</b></h1>", html);
+        Assert.Contains("<div style=\"background:url(&quot;/media/sky.png&quot;);padding:12px 0px 12px\"><h1>Hello <b>world</b></h1></div>", html);
         Assert.DoesNotContain("alert(1)", html);
         Assert.DoesNotContain("onclick", html);
         Assert.Contains("<p style=\"color:red;\">Text</p>", html);
