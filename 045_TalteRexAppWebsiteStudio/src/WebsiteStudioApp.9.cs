@@ -219,7 +219,7 @@ namespace TalteRex.App.Website.Studio
                         ["Slug"] = slug,
                         ["Description"] = themePage.Description ?? "",
                         ["Content"] = content,
-                        ["IsDraft"] = !themeIsLive,
+                        ["IsDraft"] = !themeIsLive || IsLeftOut(variables),
                         ["ShowInSearchEngine"] = themePage.ShowInSearchEngine ?? true,
                         ["PageMode"] = Guid.Parse("25015c8d-7bd8-4c26-a3d6-a9ba0f7d9058"),
                         ["Variables"] = variables.ToString(Formatting.None)
