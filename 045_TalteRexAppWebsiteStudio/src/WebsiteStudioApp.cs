@@ -125,6 +125,8 @@ namespace TalteRex.App.Website.Studio
         /// null.
         /// </summary>
         private static (DateTime Time, JObject Brand)? _brandCache;
+        private static readonly object _brandLock = new();
+        private static long _brandVersion;
 
         // CSS only the website itself needs (nothing the administration or the
         // builder tools installed), added to every published page: the brand
@@ -402,7 +404,11 @@ namespace TalteRex.App.Website.Studio
                 // The cache is cleared only after the write succeeds, so the next Brand() call
                 // reloads from the database instead of serving the old values for up to 30
                 // seconds.
-                _brandCache = null;
+                lock (_brandLock)
+                {
+                    _brandVersion++;
+                    _brandCache = null;
+                }
                 // Set on the response only, so the builder can tell right away that these values
                 // are now stored.
                 values["Saved"] = true;
@@ -418,6 +424,8 @@ namespace TalteRex.App.Website.Studio
             // makes to the result never reach the cache or the other callers that share it.
             if (_brandCache is { } cached && DateTime.UtcNow - cached.Time < TimeSpan.FromSeconds(30))
                 return (JObject)cached.Brand.DeepClone();
+            long version;
+            lock (_brandLock) version = _brandVersion;
             await EnsureBrandingCollection();
             var row = (await Query("OBROVIK_APP_WEBSITE_STUDIO_BRANDING", NameEquals(BrandRowName))).FirstOrDefault();
             JObject brand;
@@ -440,7 +448,10 @@ namespace TalteRex.App.Website.Studio
             }
             // The shop fallback is cached as well, so for 30 seconds the shop's branding is served
             // without querying again.
-            _brandCache = (DateTime.UtcNow, brand);
+            lock (_brandLock)
+            {
+                if (version == _brandVersion) _brandCache = (DateTime.UtcNow, brand);
+            }
             // The caller receives a copy, and the cached object stays private to this method and
             // SaveBranding.
             return (JObject)brand.DeepClone();
