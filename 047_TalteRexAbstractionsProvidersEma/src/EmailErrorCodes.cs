@@ -68,7 +68,7 @@ namespace TalteRex.Abstractions.Providers.Email
             Code = "EMAIL_CONFIGURATION_MISSING",
             Message = "OBROVIK_PROVIDER_EMAIL_EMAIL_CONFIGURATION_MISSING",
             AdditionalErrorInformation = null,
-            Type = "Validation"
+            Type = "Email"
         };
     }
 }
