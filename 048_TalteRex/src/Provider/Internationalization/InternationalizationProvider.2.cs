@@ -80,7 +80,12 @@ namespace TalteRex.Provider.Internationalization
             var providerPluginValue = configs.GetValueOrDefault(providerPluginKey)?.ToString();
             if (string.IsNullOrWhiteSpace(providerPluginValue))
             {
-                providerPluginValue = _componentContext.GetProviderPlugins().First().GetCode();
+                var firstPlugin = _componentContext.GetProviderPlugins().FirstOrDefault();
+                if (firstPlugin == null)
+                {
+                    return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+                }
+                providerPluginValue = firstPlugin.GetCode();
             }
             _componentContext.Config.SetConfig(GetCode(), providerPluginKey, providerPluginValue);
 
