@@ -86,7 +86,7 @@ public static class OrganizationColumnMigration
             {
                 // 1. Records with a known CreatedBy whose creator belongs to
                 // some organization -> that organization.
-                List<Dictionary<string, object>> creators = Rows((await actions.RunAction(new TalteRexComponentActionRequest
+                APIResult recordsResult = await actions.RunAction(new TalteRexComponentActionRequest
                 {
                     Action = Actions.Get().Provider().Database().GetRecords,
                     Data = new GetRecordsModel
@@ -94,7 +94,12 @@ public static class OrganizationColumnMigration
                         Collection = collection,
                         Parameters = [IsNull()],
                     },
-                }, null)).Data);
+                }, null);
+                if (!recordsResult.Success)
+                {
+                    return recordsResult;
+                }
+                List<Dictionary<string, object>> creators = Rows(recordsResult.Data);
 
                 // Rows rebuilt each row with case-insensitive keys, so "createdBy" also matches.
                 // Missing or unparseable ids become Guid.Empty and are dropped, and the set keeps
