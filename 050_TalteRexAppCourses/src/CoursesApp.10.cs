@@ -243,6 +243,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                 {
                     return ErrorCodes.Get().CoursesApp().SECTION_NOT_FOUND.GetAPIResult("");
                 }
+                data["Section"] = payload.Section;
             }
             if (!string.IsNullOrWhiteSpace(payload.Description)) data["Description"] = payload.Description;
             if (!string.IsNullOrWhiteSpace(payload.LessonType))

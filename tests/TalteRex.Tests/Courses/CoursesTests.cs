@@ -163,7 +163,11 @@ public class CoursesTests(HostFixture host)
     {
         Guid unknown = Guid.NewGuid();
         Assert.Equal("COURSE_NOT_FOUND", Code(await Run("CREATE_SECTION", new { Course = unknown, Title = "Basics", ContentStatus = "published" })));
-        string section = Id(await Run("CREATE_SECTION", new { Course = Id(await Run("CREATE_COURSE", new { Title = "Intro", Slug = Unique("intro"), DifficultyLevel = "beginner" })), Title = "Basics", ContentStatus = "published" }));
+        string course = Id(await Run("CREATE_COURSE", new { Title = "Intro", Slug = Unique("intro"), DifficultyLevel = "beginner" }));
+        string section = Id(await Run("CREATE_SECTION", new { Course = course, Title = "Basics", ContentStatus = "published" }));
+        string lesson = Id(await Run("CREATE_LESSON", new { Section = Id(await Run("CREATE_SECTION", new { Course = course, Title = "Intro", ContentStatus = "published" })), Title = "Welcome", LessonType = "article", ContentStatus = "published" }));
+        Assert.Equal("LESSON_UPDATED", Code(await Run("UPDATE_LESSON", new { Id = lesson, Section = section })));
+        Assert.Equal(section, (await Run("GET_LESSON_BY_ID", new { Id = lesson })).GetProperty("Data").GetProperty("Section").GetString());
         Assert.Equal("COURSE_NOT_FOUND", Code(await Run("UPDATE_SECTION", new { Id = section, Course = unknown })));
         Assert.Equal("SECTION_NOT_FOUND", Code(await Run("CREATE_LESSON", new { Section = unknown, Title = "Variables", LessonType = "article", ContentStatus = "published" })));
         Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_LESSON_SLIDE", new { Lesson = unknown, Order = 1, HtmlText = "<p>Flour</p>" })));
