@@ -70,6 +70,26 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             // Check for duplicate enrollment if UserId or CourseId are provided
             if ((requestData.User != null && requestData.User != Guid.Empty) || (requestData.Course != null && requestData.Course != Guid.Empty))
             {
+                var existingRequest = new TalteRexComponentActionRequest
+                {
+                    Action = Actions.Get().Provider().Database().GetRecordById,
+                    Data = new GetRecordByIdModel()
+                    {
+                        Collection = "OBROVIK_APP_COURSES_USER_ENROLLMENTS",
+                        Id = requestData.Id
+                    }
+                };
+                var existingResult = await _componentContext.Actions.RunAction(existingRequest);
+                if (!existingResult.Success)
+                {
+                    return existingResult;
+                }
+                var existingEnrollment = existingResult.Data as Dictionary<string, object>;
+                Guid.TryParse(existingEnrollment?.GetValueOrDefault("User")?.ToString(), out var currentUser);
+                Guid.TryParse(existingEnrollment?.GetValueOrDefault("Course")?.ToString(), out var currentCourse);
+                var targetUser = (requestData.User != null && requestData.User != Guid.Empty) ? requestData.User.Value : currentUser;
+                var targetCourse = (requestData.Course != null && requestData.Course != Guid.Empty) ? requestData.Course.Value : currentCourse;
+
                 var checkRequest = new TalteRexComponentActionRequest
                 {
                     Action = Actions.Get().Provider().Database().GetRecords,
@@ -81,13 +101,13 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                             new DatabaseQuerySearchItem
                             {
                                 Name = "User",
-                                Value = requestData.User ?? Guid.Empty,
+                                Value = targetUser,
                                 Condition = AttributeCondition.Equal
                             },
                             new DatabaseQuerySearchItem
                             {
                                 Name = "Course",
-                                Value = requestData.Course ?? Guid.Empty,
+                                Value = targetCourse,
                                 Condition = AttributeCondition.Equal
                             }
                         }
@@ -95,7 +115,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                 };
 
                 var checkResult = await _componentContext.Actions.RunAction(checkRequest);
-                if (checkResult.Success)
+                if (checkResult.Success && (targetUser != currentUser || targetCourse != currentCourse))
                 {
                     if (checkResult.Data is System.Collections.Generic.IEnumerable<object> checkList)
                     {

@@ -101,6 +101,7 @@ public class CoursesTests(HostFixture host)
         Assert.Equal("USER_ALREADY_ENROLLED", Code(await Run("CREATE_MY_ENROLLMENT", new { Course = course })));
         var mine = (await Run("GET_MY_ENROLLMENTS")).GetProperty("Data").EnumerateArray().Single(e => e.GetProperty("Course").GetString() == course);
         Assert.True(mine.GetProperty("HasAccess").GetBoolean());
+        Assert.Equal("USER_ENROLLMENT_UPDATED", Code(await Run("UPDATE_USER_ENROLLMENT", new { Id = mine.GetProperty("Id").GetString(), User = host.RootUserId, Course = course })));
         Assert.Equal("Loops", (await Run("GET_LEARNER_LESSON_BY_ID", new { Id = lessons[1] })).GetProperty("Data").GetProperty("Title").GetString());
 
         Assert.Equal("LESSON_PROGRESS_CREATED", Code(await Run("CREATE_MY_LESSON_PROGRESS", new { Lesson = lessons[0], IsCompleted = true })));
