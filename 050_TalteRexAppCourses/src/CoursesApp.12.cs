@@ -114,6 +114,7 @@ public partial class CoursesApp
             {
                return CoursesAppErrorCodes.SECTION_NOT_FOUND.GetAPIResult("");
             }
+            updateData["Section"] = data.Section;
          }
          if (!string.IsNullOrWhiteSpace(data.Description)) updateData["Description"] = data.Description;
          if (!string.IsNullOrWhiteSpace(data.LessonType))
