@@ -120,10 +120,10 @@ namespace TalteRex.App.Courses
                     requestData.Id,
                     async () =>
                     {
-                        // Unlike the slug handler, this does not check the action's Success flag.
-                        // A failed query or a non-sequence Data becomes an empty list and reads as
+                        // As in the slug handler, NO_DATA_FOUND is a plain miss and any other failed
+                        // query throws. A non-sequence Data becomes an empty list and reads as
                         // not found.
-                        var courseRecord = (await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                        var courseResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
                         {
                             Action = Actions.Get().Provider().Database().GetRecords,
                             Data = new GetRecordsModel
@@ -145,7 +145,16 @@ namespace TalteRex.App.Courses
                                     }
                                 }
                             }
-                        }, null)).Data as IEnumerable<object> ?? new List<object>();
+                        }, null);
+                        if (!courseResult.Success)
+                        {
+                            if (courseResult.ErrorCode == ErrorCodes.Get().Database().NO_DATA_FOUND.Code)
+                            {
+                                return new CachedCoursesListResult();
+                            }
+                            throw new InvalidOperationException(courseResult.Message);
+                        }
+                        var courseRecord = courseResult.Data as IEnumerable<object> ?? new List<object>();
 
                         // When no published row matches, the result is returned with Records
                         // unset, and the check after the cache call reports COURSE_NOT_FOUND.
