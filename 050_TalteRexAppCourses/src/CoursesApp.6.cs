@@ -244,9 +244,16 @@ namespace TalteRex.App.Courses
                 // Provision a gateway product so the course shows up in the payment gateway immediately.
                 await CreatePaymentGatewayProductForCourse(data!, response.Data);
 
-                // If the gateway call or this refresh throws, the outer catch returns GENERIC even
-                // though the course record is already inserted.
-                await InvalidateCoursesListCacheAsync();
+                // The course record is already inserted, so a failure of this refresh is logged
+                // and the creation is still reported as successful.
+                try
+                {
+                    await InvalidateCoursesListCacheAsync();
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[Error] {ex}");
+                }
 
                 // The success result carries the insert's Data, the same value handed to
                 // CreatePaymentGatewayProductForCourse.
@@ -286,8 +293,12 @@ namespace TalteRex.App.Courses
                 }
 
                 // Uses the same slug rule as courses. A slug made only of symbols, such as "!!!",
-                // passes the check above but normalizes to an empty string.
+                // passes the check above but normalizes to an empty string and is rejected.
                 var slug = Regex.Replace(data.Slug.ToLower().Trim(), @"[^a-z0-9]+", "-").Trim('-');
+                if (string.IsNullOrEmpty(slug))
+                {
+                    return CoursesAppErrorCodeExtension.CoursesApp(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult("Slug");
+                }
 
                 // Missing optional values default to an empty description and icon, sort order 0
                 // and active.

@@ -115,6 +115,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
         Dictionary<string, object?> data = new();
         if (!string.IsNullOrWhiteSpace(r?.Name)) data["Name"] = r.Name;
         if (!string.IsNullOrWhiteSpace(r?.Slug)) data["Slug"] = Slugify(r.Slug);
+        if (data.GetValueOrDefault("Slug") is "") return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Slug");
         if (!string.IsNullOrWhiteSpace(r?.Description)) data["Description"] = r.Description;
         if (!string.IsNullOrWhiteSpace(r?.Icon)) data["Icon"] = r.Icon;
         if (r?.ParentId != null) data["ParentId"] = r.ParentId;
