@@ -233,6 +233,7 @@ namespace TalteRex.App.Courses
                 Dictionary<string, object?> dataToInsert = new()
                 {
                     { "Course", enrollmentData.Course },
+                    { "User", userId },
                     { "CurrentLesson", null },
                     { "EnrollmentStatus", enrollmentData.EnrollmentStatus  ?? (object?) null }
                 };
