@@ -232,21 +232,11 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
 
         var result = await _componentContext.Actions.RunAction(request);
 
-        // The count is taken before the success check because it decides how a failed fetch is
-        // handled.
+        // A failed fetch is returned as is, keeping the provider's error code.
+        if (!result.Success) return result;
+
         var records = result.Data as List<Dictionary<string, object?>>;
         var total = await GetRecordCount(collection, parameters);
-        // A failed fetch is returned as is only when the count is zero or less. When rows exist,
-        // it becomes a successful empty DATA_LOADED result so that pagination can still be
-        // reported.
-        if (!result.Success)
-        {
-            if (total <= 0)
-                return result;
-
-            records = [];
-            result = SuccessCodes.Get().CoursesApp().DATA_LOADED.GetAPIResult(records);
-        }
 
         // Without a positive page size, the size is the number of rows returned. For example, 8
         // rows and a total of 8 give PageSize 8 and PageCount 1. When no rows come back, PageCount
