@@ -301,7 +301,7 @@ namespace TalteRex.App.Courses
             {
                 GetCourseInstructorsModel? requestData = ActionHelper.DeserializeSingleValue<GetCourseInstructorsModel>(obj);
 
-                if (requestData == null || (requestData.Course == Guid.Empty && requestData.Instructor == Guid.Empty))
+                if (requestData == null || ((requestData.Course ?? Guid.Empty) == Guid.Empty && (requestData.Instructor ?? Guid.Empty) == Guid.Empty))
                 {
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Course or Instructor");
                 }
@@ -343,6 +343,26 @@ namespace TalteRex.App.Courses
                 ChangeLeadInstructorModel? requestData = ActionHelper.DeserializeSingleValue<ChangeLeadInstructorModel>(obj);
 
                 if (requestData == null || requestData.Course == Guid.Empty || requestData.Instructor == Guid.Empty)
+                {
+                    return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Course / Instructor");
+                }
+
+                // The instructor must already be linked to the course before any lead is cleared
+                TalteRexComponentActionRequest linkRequest = new()
+                {
+                    Action = Actions.Get().Provider().Database().GetRecords,
+                    Data = new GetRecordsModel
+                    {
+                        Collection = "OBROVIK_APP_COURSES_COURSE_INSTRUCTORS",
+                        Parameters =
+                        [
+                            new DatabaseQuerySearchItem() { Name = "Course", Condition = AttributeCondition.Equal, Value = requestData.Course },
+                            new DatabaseQuerySearchItem() { Name = "Instructor", Condition = AttributeCondition.Equal, Value = requestData.Instructor }
+                        ]
+                    }
+                };
+                APIResult linkCheck = await _componentContext.Actions.RunAction(linkRequest, null);
+                if (!(linkCheck.Success && linkCheck.Data is IEnumerable<object> linkRows && linkRows.Any()))
                 {
                     return ErrorCodes.Get().CoursesApp().DATA_NOT_VALID.GetAPIResult("Course / Instructor");
                 }
