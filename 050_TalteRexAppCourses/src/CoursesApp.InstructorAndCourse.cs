@@ -388,9 +388,12 @@ namespace TalteRex.App.Courses
                     }
                 };
                 // The clearing update must run before the setting update; in the reverse order the
-                // new lead would be cleared again. Its result is not inspected, so only the second
-                // update decides what is returned.
-                await _componentContext.Actions.RunAction(updateAllRequest, null);
+                // new lead would be cleared again. A failed clear is returned before any lead is set.
+                APIResult clearResult = await _componentContext.Actions.RunAction(updateAllRequest, null);
+                if (!clearResult.Success)
+                {
+                    return clearResult;
+                }
 
                 // Then set the selected instructor as lead
                 TalteRexComponentActionRequest setLeadRequest = new()

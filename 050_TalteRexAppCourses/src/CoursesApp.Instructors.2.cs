@@ -45,7 +45,11 @@ namespace TalteRex.App.Courses
                 // Clearing the flag on every instructor row of the course must run before the set
                 // below. Otherwise the previous lead would keep the flag and the course would end
                 // up with two leads.
-                await _componentContext.Actions.RunAction(unsetCommand);
+                APIResult unsetResult = await _componentContext.Actions.RunAction(unsetCommand);
+                if (!unsetResult.Success)
+                {
+                    return unsetResult;
+                }
 
                 // 2. Set lead instructor for the requested instructor
                 var setCommand = new TalteRexComponentActionRequest
