@@ -52,7 +52,7 @@ namespace TalteRex.App.Courses
                 // Declaring these as dynamic makes the deserialize calls below bind at runtime, so
                 // each question is dynamic and q.id and q.Choices read JSON properties by name.
                 dynamic quizQuestions = quiz.ContainsKey("QuizQuestions") ? quiz["QuizQuestions"]?.ToString() : null;
-                dynamic quizAnswers = quiz["QuizAnswers"]?.ToString();
+                dynamic quizAnswers = quiz.ContainsKey("QuizAnswers") ? quiz["QuizAnswers"]?.ToString() : null;
 
                 if (string.IsNullOrEmpty(quizQuestions))
                 {
