@@ -35,11 +35,11 @@ namespace TalteRex.App.Courses
                 if (getQuizResult.Data is not Dictionary<string, dynamic> quiz) return ErrorCodes.Get().CoursesApp().NO_DATA_FOUND.GetAPIResult("Quiz not found");
 
                 var quizQ = quiz.ContainsKey("QuizQuestions") ? quiz["QuizQuestions"]?.ToString() : null;
-                var quizA = quiz["QuizAnswers"]?.ToString();
+                var quizA = quiz.ContainsKey("QuizAnswers") ? quiz["QuizAnswers"]?.ToString() : null;
                 if (string.IsNullOrEmpty(quizQ)) return ErrorCodes.Get().CoursesApp().NO_DATA_FOUND.GetAPIResult("QuizQuestions");
                 if (string.IsNullOrEmpty(quizA)) return ErrorCodes.Get().CoursesApp().NO_DATA_FOUND.GetAPIResult("QuizAnswers");
 
-                var questions = JsonConvert.DeserializeObject<List<object>>(quizQ);
+                var questions = JsonConvert.DeserializeObject<List<dynamic>>(quizQ);
                 var answers = JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(quizA);
 
                 // Build lookup: questionId -> expected answer (as string)
