@@ -114,7 +114,7 @@ public static class CpdDeckParser
             pendingKind = CpdLineKind.Text;
         }
 
-        foreach (string raw in SplitLines(text))
+        foreach (string raw in SplitLines(text ?? string.Empty))
         {
             string line = raw.Trim();
             if (line.Length == 0)
