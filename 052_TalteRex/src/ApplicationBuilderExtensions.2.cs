@@ -105,7 +105,7 @@ public static class ApplicationBuilderExtensions
     public static Type? GetComponentTypeFromAssembly(string path, string mainfile)
     {
         var assembly = ComponentAssemblyHelper.GetComponentAssembly(path, mainfile);
-        Type? componentType = assembly?.GetType();
+        Type? componentType = assembly?.GetType(mainfile);
         if (componentType != null)
         {
             return componentType;
@@ -138,15 +138,22 @@ public static class ApplicationBuilderExtensions
     /// </summary>
     private static async void OnComponentAppReady(TalteRexComponentPackage component, IServiceProvider serviceProvider)
     {
-        var assembly = ComponentAssemblyHelper.GetComponentAssembly(component.AssemblyName, component.Code);
-        if (assembly != null)
+        try
         {
-            Type? componentType = assembly.GetType(component.MainFile);
-            if (componentType != null)
+            var assembly = ComponentAssemblyHelper.GetComponentAssembly(component.AssemblyName, component.Code);
+            if (assembly != null)
             {
-                var component1 = ServiceResolverHelper.ResolveComponentService(serviceProvider, component?.Info?.Type ?? "", componentType) as ITalteRexComponent;
-                if (component1 != null) { await component1.OnAppReady(); }
+                Type? componentType = assembly.GetType(component.MainFile);
+                if (componentType != null)
+                {
+                    var component1 = ServiceResolverHelper.ResolveComponentService(serviceProvider, component?.Info?.Type ?? "", componentType) as ITalteRexComponent;
+                    if (component1 != null) { await component1.OnAppReady(); }
+                }
             }
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine(ex);
         }
     }
     public static async Task<IApplicationBuilder> OnTalteRexAppReady(this IApplicationBuilder app, IServiceProvider serviceProvider)
