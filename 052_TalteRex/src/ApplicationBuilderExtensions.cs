@@ -172,8 +172,11 @@ public static class ApplicationBuilderExtensions
     public static Type? GetComponentTypeFromAssembly(string path, string mainfile)
     {
         // Returns null when the helper finds no assembly.
-        var assembly = TalteRex.Core.ComponentAssemblyHelper.GetComponentAssembly(path, mainfile);
-        var mainType = assembly?.GetType();
+        var components = TalteRexComponentsHelper.GetComponentsCollection();
+        var code = components.Plugins.Concat(components.Providers).Concat(components.Apps)
+            .FirstOrDefault(c => c.AssemblyName == path && c.MainFile == mainfile)?.Code ?? mainfile;
+        var assembly = TalteRex.Core.ComponentAssemblyHelper.GetComponentAssembly(path, code);
+        var mainType = assembly?.GetType(mainfile);
         if (mainType is not null)
         {
             return mainType;
