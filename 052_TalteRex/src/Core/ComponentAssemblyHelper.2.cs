@@ -31,6 +31,8 @@ public static class ComponentAssemblyHelper
     /// </summary>
     private static readonly HashSet<string> _resolvePaths = new();
 
+    private static readonly object _sync = new();
+
     static ComponentAssemblyHelper()
     {
         // Registered once for the process so dependencies of byte-loaded component assemblies can
@@ -46,15 +48,20 @@ public static class ComponentAssemblyHelper
 
         // Folders are tried in set order, and the first one that has the file decides the result,
         // including null if loading it throws.
-        foreach (var dir in _resolvePaths)
+        string[] dirs;
+        lock (_sync) dirs = _resolvePaths.ToArray();
+        foreach (var dir in dirs)
         {
             var candidate = Path.Combine(dir, requested);
             if (!File.Exists(candidate)) continue;
 
             // Returns the cached instance so the same file is not loaded twice into the default
             // context.
-            if (_loadedAssemblies.TryGetValue(candidate, out var existing))
-                return existing;
+            lock (_sync)
+            {
+                if (_loadedAssemblies.TryGetValue(candidate, out var existing))
+                    return existing;
+            }
 
             try
             {
@@ -62,7 +69,7 @@ public static class ComponentAssemblyHelper
                 // Loading from a byte copy leaves the file unlocked on disk, so folder swaps can
                 // replace it while the server runs.
                 var asm = AssemblyLoadContext.Default.LoadFromStream(new MemoryStream(bytes));
-                _loadedAssemblies[candidate] = asm;
+                lock (_sync) _loadedAssemblies[candidate] = asm;
                 return asm;
             }
             catch
@@ -97,18 +104,21 @@ public static class ComponentAssemblyHelper
     {
         // The cache is keyed by path, ignoring case; two different paths to the same file give two
         // separate loads.
-        if (_loadedAssemblies.TryGetValue(fullAssemblyPath, out var cached))
-            return cached;
+        lock (_sync)
+        {
+            if (_loadedAssemblies.TryGetValue(fullAssemblyPath, out var cached))
+                return cached;
+        }
 
         var componentDir = Path.GetDirectoryName(fullAssemblyPath)!;
         // Must be registered before loading so dependency lookups triggered by this assembly can
         // search its folder.
-        _resolvePaths.Add(componentDir);
+        lock (_sync) _resolvePaths.Add(componentDir);
 
         var bytes = File.ReadAllBytes(fullAssemblyPath);
         // A read or a bad-image error propagates; nothing is cached in that case.
         var asm = AssemblyLoadContext.Default.LoadFromStream(new MemoryStream(bytes));
-        _loadedAssemblies[fullAssemblyPath] = asm;
+        lock (_sync) _loadedAssemblies[fullAssemblyPath] = asm;
         return asm;
     }
 

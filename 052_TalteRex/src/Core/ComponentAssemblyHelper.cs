@@ -36,6 +36,7 @@ public static class ComponentAssemblyHelper
     /// </summary>
     private static readonly HashSet<string> _resolvePaths = [];
     private static readonly Dictionary<string, ComponentLoadContext> _isolatedContexts = new(StringComparer.OrdinalIgnoreCase);
+    private static readonly object _sync = new();
 
     static ComponentAssemblyHelper()
     {
@@ -48,21 +49,26 @@ public static class ComponentAssemblyHelper
 
         // The set has no defined order, so if several folders hold the same file name, any one of
         // them may supply it.
-        foreach (var resolvePath in _resolvePaths)
+        string[] resolvePaths;
+        lock (_sync) resolvePaths = _resolvePaths.ToArray();
+        foreach (var resolvePath in resolvePaths)
         {
             var candidatePath = Path.Combine(resolvePath, requestedName);
             if (File.Exists(candidatePath))
             {
-                if (_loadedAssemblies.TryGetValue(candidatePath, out var cached))
+                lock (_sync)
                 {
-                    return cached;
+                    if (_loadedAssemblies.TryGetValue(candidatePath, out var cached))
+                    {
+                        return cached;
+                    }
                 }
 
                 try
                 {
                     var stream = File.ReadAllBytes(candidatePath);
                     var loaded = AssemblyLoadContext.Default.LoadFromStream(new MemoryStream(stream));
-                    _loadedAssemblies[candidatePath] = loaded;
+                    lock (_sync) _loadedAssemblies[candidatePath] = loaded;
                     return loaded;
                 }
                 catch
@@ -96,9 +102,12 @@ public static class ComponentAssemblyHelper
 
     public static Assembly? GetComponentAssemblyByFullPath(string fullAssemblyPath)
     {
-        if (_loadedAssemblies.TryGetValue(fullAssemblyPath, out var cached))
+        lock (_sync)
         {
-            return cached;
+            if (_loadedAssemblies.TryGetValue(fullAssemblyPath, out var cached))
+            {
+                return cached;
+            }
         }
 
         // The core component is this host assembly itself: loading it again would give its
@@ -106,7 +115,7 @@ public static class ComponentAssemblyHelper
         var hostAssembly = typeof(ComponentAssemblyHelper).Assembly;
         if (AssemblyName.GetAssemblyName(fullAssemblyPath).Name == hostAssembly.GetName().Name)
         {
-            _loadedAssemblies[fullAssemblyPath] = hostAssembly;
+            lock (_sync) _loadedAssemblies[fullAssemblyPath] = hostAssembly;
             return hostAssembly;
         }
 
@@ -114,27 +123,31 @@ public static class ComponentAssemblyHelper
         if (code is not null && ComponentLoadContext.IsIsolated(code))
         {
             // An isolated component gets one load context of its own, created the first time it is loaded.
-            if (!_isolatedContexts.TryGetValue(code, out var context))
+            ComponentLoadContext? context;
+            lock (_sync)
             {
-                context = new ComponentLoadContext(code, fullAssemblyPath);
-                _isolatedContexts[code] = context;
-                Console.WriteLine("[ISOLATED] " + code + " loads its private dependencies in its own load context");
+                if (!_isolatedContexts.TryGetValue(code, out context))
+                {
+                    context = new ComponentLoadContext(code, fullAssemblyPath);
+                    _isolatedContexts[code] = context;
+                    Console.WriteLine("[ISOLATED] " + code + " loads its private dependencies in its own load context");
+                }
             }
 
             var isolated = context.LoadComponentAssembly(fullAssemblyPath);
-            _loadedAssemblies[fullAssemblyPath] = isolated;
+            lock (_sync) _loadedAssemblies[fullAssemblyPath] = isolated;
             return isolated;
         }
 
         var dir = Path.GetDirectoryName(fullAssemblyPath)!;
         // The folder is recorded before loading so dependencies asked for later, when types are
         // resolved, are found by the handler.
-        _resolvePaths.Add(dir);
+        lock (_sync) _resolvePaths.Add(dir);
 
         var stream = File.ReadAllBytes(fullAssemblyPath);
         var ms = new MemoryStream(stream);
         var assembly = AssemblyLoadContext.Default.LoadFromStream(ms);
-        _loadedAssemblies[fullAssemblyPath] = assembly;
+        lock (_sync) _loadedAssemblies[fullAssemblyPath] = assembly;
         return assembly;
     }
 
