@@ -46,7 +46,14 @@ internal static class ComponentFolderHelper
                 var name = Path.GetFileName(orphanDir);
                 if (name.Contains(".backup.") || name.Contains(".removed."))
                 {
-                    TryDeleteDirectoryQuietly(orphanDir);
+                    try
+                    {
+                        TryDeleteDirectoryQuietly(orphanDir);
+                    }
+                    catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                    {
+                        // Still locked; it is tried again on the next startup.
+                    }
                 }
             }
         }
