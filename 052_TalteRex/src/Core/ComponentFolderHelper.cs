@@ -141,6 +141,10 @@ internal static class ComponentFolderHelper
             {
                 Thread.Sleep(RetryDelayMs);
             }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                // The last attempt failed; the folder is left for a later sweep.
+            }
         }
     }
 }
