@@ -534,8 +534,7 @@ internal static class InitializationTempStore
             }
 
             var json = File.ReadAllText(path);
-            return JsonSerializer.Deserialize<Dictionary<string, object?>>(json, JsonOptions)
-                ?? new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+            return IgnoreCase(JsonSerializer.Deserialize<Dictionary<string, object?>>(json, JsonOptions));
         }
         catch
         {
@@ -568,7 +567,7 @@ internal static class InitializationTempStore
             // This copy makes component-code lookups case-insensitive, so "obrovik_core" and
             // "OBROVIK_CORE" refer to the same entry.
             return new Dictionary<string, Dictionary<string, object?>>(
-                deserialized,
+                deserialized.ToDictionary(kv => kv.Key, kv => IgnoreCase(kv.Value)),
                 StringComparer.OrdinalIgnoreCase);
         }
         catch
@@ -600,13 +599,27 @@ internal static class InitializationTempStore
             }
 
             return new Dictionary<string, Dictionary<string, string?>>(
-                deserialized,
+                deserialized.ToDictionary(kv => kv.Key, kv => IgnoreCase(kv.Value)),
                 StringComparer.OrdinalIgnoreCase);
         }
         catch
         {
             return new Dictionary<string, Dictionary<string, string?>>(StringComparer.OrdinalIgnoreCase);
         }
+    }
+
+    private static Dictionary<string, T> IgnoreCase<T>(Dictionary<string, T>? source)
+    {
+        var copy = new Dictionary<string, T>(StringComparer.OrdinalIgnoreCase);
+        if (source != null)
+        {
+            foreach (var (key, value) in source)
+            {
+                copy[key] = value;
+            }
+        }
+
+        return copy;
     }
 
     private static void WriteSecretMap(Dictionary<string, Dictionary<string, string?>> map)
