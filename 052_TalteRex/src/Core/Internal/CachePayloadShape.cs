@@ -127,12 +127,14 @@ internal static class CachePayloadShape
 			// Sorting by name with an ordinal comparison makes the signature independent of the
 			// order reflection returns properties in. Indexers are skipped because they carry no
 			// serialized value.
-			foreach (PropertyInfo property in type.GetProperties(BindingFlags.Public | BindingFlags.Instance)
-				.Where(p => p.GetIndexParameters().Length == 0)
-				.OrderBy(p => p.Name, StringComparer.Ordinal))
+			foreach (MemberInfo member in type.GetProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance)
+				.Where(p => p.GetIndexParameters().Length == 0 && (p.GetAccessors().Length > 0 || p.IsDefined(typeof(JsonIncludeAttribute))))
+				.Cast<MemberInfo>()
+				.Concat(type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Where(f => f.IsDefined(typeof(JsonIncludeAttribute))))
+				.OrderBy(m => m.Name, StringComparer.Ordinal))
 			{
-				shape.Append(property.Name).Append(':');
-				Describe(property.PropertyType, shape, depth + 1, path);
+				shape.Append(member.Name).Append(':');
+				Describe(member is PropertyInfo property ? property.PropertyType : ((FieldInfo)member).FieldType, shape, depth + 1, path);
 				shape.Append(';');
 			}
 			shape.Append('}');
