@@ -103,7 +103,7 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 		finally
 		{
 			// Drop the entry once the load has finished so a later miss starts a new one.
-			InFlight.TryRemove(namespacedKey, out _);
+			InFlight.TryRemove(new System.Collections.Generic.KeyValuePair<string, Lazy<Task<object?>>>(namespacedKey, inFlight));
 		}
 	}
 
@@ -190,7 +190,19 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 				if (l2Result.Success && l2Result.Data != null)
 				{
 					// The server op removes the entry from L2 only. Any L1 copy of this key is
-					// left in place.
+					// removed here.
+					if (this._isProviderAvailable(TalteRexProviderType.LayeredL1Cache))
+					{
+						try
+						{
+							_ = await this._actions.RunAction(new TalteRexComponentActionRequest
+							{
+								Action = TalteRex.Abstractions.Core.Actions.Get().Provider().L1Cache().Remove,
+								Data = new RemoveL1CacheModel { Key = namespacedKey }
+							});
+						}
+						catch (Exception ex) { this._logger.LogWarning(ex, "L1 remove failed for {Key}", namespacedKey); }
+					}
 					return CachePayloadSerializer.DeserializeTyped<T>(l2Result.Data.ToString()!, tolerantOfPlainTypedJson: true);
 				}
 			}
