@@ -121,9 +121,9 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 		}
 		finally
 		{
-			// The first caller to finish drops the entry, so a later miss starts a fresh load
+			// The first caller to finish drops this load's entry, so a later miss starts a fresh load
 			// instead of reusing a finished or faulted task.
-			InFlight.TryRemove(namespacedKey, out _);
+			InFlight.TryRemove(new KeyValuePair<string, Lazy<Task<object>>>(namespacedKey, load));
 		}
 	}
 
@@ -244,7 +244,23 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 				// below. A row whose shape no longer matches returns null here.
 				if (result.Success && result.Data is not null)
 				{
-					return CachePayloadShape.Deserialize<T>(result.Data.ToString());
+					T taken = CachePayloadShape.Deserialize<T>(result.Data.ToString());
+					if (this._isProviderAvailable(TalteRexProviderType.L1_Cache))
+					{
+						try
+						{
+							await this._actions.RunAction(new TalteRexComponentActionRequest
+							{
+								Action = Abstractions.Core.Actions.Get().Provider().L1Cache().Remove,
+								Data = new RemoveL1CacheModel { Key = namespacedKey },
+							});
+						}
+						catch (Exception l1Ex)
+						{
+							this._logger.LogWarning(l1Ex, "L1 remove failed for {Key}", namespacedKey);
+						}
+					}
+					return taken;
 				}
 			}
 			catch (Exception ex)
