@@ -24,6 +24,7 @@ internal sealed class ComponentHttpClient(
     // avoiding per-call HttpClientHandler churn.
     private static readonly HttpClient SharedClient = new(new SocketsHttpHandler
     {
+        AllowAutoRedirect = false,
         PooledConnectionLifetime = TimeSpan.FromMinutes(5),
         PooledConnectionIdleTimeout = TimeSpan.FromMinutes(2)
     });
