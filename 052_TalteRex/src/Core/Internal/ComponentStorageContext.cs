@@ -202,6 +202,11 @@ internal sealed class ComponentStorageContext(
 
         if (!string.IsNullOrWhiteSpace(filename))
         {
+            if (Path.IsPathRooted(filename) || filename.Replace('\\', '/').Split('/').Any(p => p == ".."))
+            {
+                throw new ArgumentException("filename not correct");
+            }
+
             path = Path.Combine(path, filename);
         }
 
