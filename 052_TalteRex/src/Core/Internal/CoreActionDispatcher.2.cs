@@ -163,7 +163,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
     }
 
     // Target Action
-    var targetActionResult = await this.InvokeRunAction(actionCallerContext, request);
+    var targetActionResult = await this.InvokeRunAction(actionCallerContext, request, previousActionResult);
 
     if (targetActionResult.Success)
     {
@@ -203,7 +203,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
     return targetActionResult;
   }
 
-  private static async Task<List<TalteRexComponentActionRequest>> GetActionInterceptors(string action, string executionPhase)
+  private async Task<List<TalteRexComponentActionRequest>> GetActionInterceptors(string action, string executionPhase)
     {
         var actionInterceptorsList = ComponentStore.GetAllExtensions()
             .Where(x => {
@@ -394,6 +394,15 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
       throw new TalteRexException(ErrorCodes.Get().Core().CONTEXT_NOT_FOUND);
     }
 
+    if (actionCallerContext.Type == CallerType.COMPONENT)
+    {
+      var permissionResult = CheckComponentActionPermission(actionCallerContext, new TalteRexComponentActionRequest { Action = action?.Action });
+      if (permissionResult is not null)
+      {
+        return permissionResult;
+      }
+    }
+
     var result = await this.InvokeRunFormAction(action, previousActionResult);
     return result;
   }
@@ -572,9 +581,9 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
           }
           else
           {
-            if (action.Data is Dictionary<string, object> dictObj2)
+            if (action.Data is Dictionary<string, object> or Dictionary<string, string> or System.Text.Json.JsonElement)
             {
-              var json2 = System.Text.Json.JsonSerializer.Serialize(dictObj2);
+              var json2 = System.Text.Json.JsonSerializer.Serialize(action.Data);
               methodArgs[i] = System.Text.Json.JsonSerializer.Deserialize(json2, param.ParameterType, new System.Text.Json.JsonSerializerOptions
               {
                 PropertyNameCaseInsensitive = true
@@ -595,7 +604,9 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
       }
       else
       {
-        methodArgs[i] = Activator.CreateInstance(param.ParameterType);
+        methodArgs[i] = param.ParameterType.IsValueType || param.ParameterType.GetConstructor(Type.EmptyTypes) is not null
+          ? Activator.CreateInstance(param.ParameterType)
+          : null;
       }
     }
 

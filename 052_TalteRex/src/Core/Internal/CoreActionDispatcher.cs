@@ -670,14 +670,14 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
                     }
                     else
                     {
-                        // A Dictionary<string, object> is round-tripped through JSON into the
-                        // parameter type, matching names ignoring case, and a JsonElement is read
-                        // into it the same way. Anything else goes to
+                        // A Dictionary<string, object> or <string, string> is round-tripped through
+                        // JSON into the parameter type, matching names ignoring case, and a
+                        // JsonElement is read into it the same way. Anything else goes to
                         // Convert.ChangeType, which needs IConvertible data; for example, the
                         // string "42" becomes 42 for an int parameter.
-                        if (action.Data is Dictionary<string, object> objDict)
+                        if (action.Data is Dictionary<string, object> or Dictionary<string, string>)
                         {
-                            var json = JsonSerializer.Serialize(objDict);
+                            var json = JsonSerializer.Serialize(action.Data);
                             args[i] = JsonSerializer.Deserialize(json, param.ParameterType, 
                                 new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                         }
@@ -697,19 +697,20 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
                 {
                     Console.WriteLine($"[Parameter {i}] Conversion FAILED: {ex.Message}");
                     Console.WriteLine($"[Parameter {i}] Creating default instance of {param.ParameterType.Name}");
-                    // This fallback runs inside the catch, so a type without a parameterless
-                    // constructor, such as string, throws again here, and the whole call ends as
-                    // INVOKE_ERROR.
-                    args[i] = Activator.CreateInstance(param.ParameterType);
+                    // A type without a parameterless constructor, such as string, gets null.
+                    args[i] = DefaultArgument(param.ParameterType);
                 }
             }
             else
             {
                 // No action.Data provided; create a default instance of the expected type
-                args[i] = Activator.CreateInstance(param.ParameterType);
+                args[i] = DefaultArgument(param.ParameterType);
             }
         }
 
         return args;
     }
+
+    private static object? DefaultArgument(Type type) =>
+        type.IsValueType || type.GetConstructor(Type.EmptyTypes) is not null ? Activator.CreateInstance(type) : null;
 }
