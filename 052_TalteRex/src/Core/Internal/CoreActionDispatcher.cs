@@ -183,7 +183,7 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
             }
 
         // Phase 3: Main action
-        var targetActionResult = await InvokeRunAction(actionCallerContext, request, null);
+        var targetActionResult = await InvokeRunAction(actionCallerContext, request, previousActionResult);
 
         // Phase 4: POST_SUCCESS or POST_FAILURE interceptors
         if (targetActionResult.Success)
@@ -473,7 +473,16 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
             if (permissionError != null) return permissionError;
         }
 
-        return await InvokeRunFormAction(action, previousActionResult);
+        var previousCaller = ActionCallerContextAccessor.CurrentContext;
+        ActionCallerContextAccessor.SetCurrent(actionCallerContext);
+        try
+        {
+            return await InvokeRunFormAction(action, previousActionResult);
+        }
+        finally
+        {
+            ActionCallerContextAccessor.SetCurrent(previousCaller);
+        }
     }
 
     /// <summary>
@@ -563,6 +572,9 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
 
                 if (p.ParameterType == typeof(TalteRexComponentFormActionRequest))
                     return action;
+
+                if (p.ParameterType == typeof(ActionCallerContext))
+                    return ActionCallerContextAccessor.CurrentContext;
 
                 // Inject IFormFile directly from the FormAction's FormFile
                 if (typeof(Microsoft.AspNetCore.Http.IFormFile).IsAssignableFrom(p.ParameterType))
