@@ -585,7 +585,7 @@ namespace TalteRex.Core.Internal
                 if (!outcome.Result.Success)
                     return outcome.Result;
 
-                session.TrackAutoInstalled(providerCode, ComponentType.Provider);
+                // The provider was already installed before this upgrade, so it is not tracked for rollback.
             }
 
             return SuccessCodes.Get().Core().DEPENDENCIES_VALIDATED.GetAPIResult();
@@ -1294,6 +1294,20 @@ namespace TalteRex.Core.Internal
                         return providerResult;
                 }
 
+                if (componentTypeEnum == ComponentType.Provider)
+                {
+                    var (registryProviderPackage, providerFetchError) = await FetchPackageFromRegistry(url);
+                    if (providerFetchError != null)
+                        return providerFetchError;
+
+                    if (registryProviderPackage == null)
+                        return ErrorCodes.Get().Core().ERROR_DESERIALIZING_PACKAGE_FILE.GetAPIResult();
+
+                    var providerCompatResult = await ValidatePluginCompatibilityForProviderUpdate(registryProviderPackage, version);
+                    if (!providerCompatResult.Success)
+                        return providerCompatResult;
+                }
+
                 var download = await DownloadUpdate(url, componentDir, code);
                 if (!download.Success) return download;
 
@@ -1761,8 +1775,11 @@ namespace TalteRex.Core.Internal
 
             public void RollbackAutoInstalled()
             {
+                var registry = _services.GetRequiredService<IComponentRegistry>();
                 foreach (var (code, type) in _autoInstalled.AsEnumerable().Reverse())
                 {
+                    if (registry.GetComponent(code) != null)
+                        registry.UnregisterComponent(code);
                     RemoveComponentFolder(code, type);
                     RemoveComponentSecretsAndConfigs(code);
                     RemoveComponentVersion(code, _services);

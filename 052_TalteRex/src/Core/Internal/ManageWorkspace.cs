@@ -796,9 +796,8 @@ internal sealed class ManageWorkspace : IManageWorkspace
                     return outcome.Result;
                 }
 
-                // Tracked, so a later failure in this install removes the upgraded provider's
-                // folder, settings files and version record as well.
-                session.TrackAutoInstalled(providerCode, Core.Enums.ComponentType.Provider);
+                // Not tracked: the provider was installed before this upgrade, so a later failure
+                // must not remove it.
                 continue;
             }
 
@@ -1634,10 +1633,13 @@ internal sealed class ManageWorkspace : IManageWorkspace
         /// with their folders, secrets, configs and recorded versions.
         public void RollbackAutoInstalled()
         {
-            // Removes entries newest first: for a list [Q, X], X goes before Q. Only folders,
-            // settings files and version records are removed.
+            // Removes entries newest first: for a list [Q, X], X goes before Q: each is
+            // unregistered, then its folder, settings files and version record are removed.
+            var registry = _services.GetRequiredService<IComponentRegistry>();
             foreach (var (code, type) in ((IEnumerable<(string, Core.Enums.ComponentType)>)_autoInstalled).Reverse())
             {
+                if (registry.GetComponent(code) != null)
+                    registry.UnregisterComponent(code);
                 RemoveComponentFolder(code, type);
                 RemoveComponentSecretsAndConfigs(code);
                 RemoveComponentVersion(code, _services);
@@ -1715,16 +1717,20 @@ internal sealed class ManageWorkspace : IManageWorkspace
             var url =
                 $"{RegistryEndpoint.BaseUrl(_talteRexContext.ApiBaseUrl, "UpdateInternal")}/api/v1/packages/dorravel/{code}/versions/{version}/download?channel={_componentContext.Environment.ChannelOverride}";
 
-            if (componentTypeEnum == Core.Enums.ComponentType.Plugin)
+            if (componentTypeEnum == Core.Enums.ComponentType.Plugin || componentTypeEnum == Core.Enums.ComponentType.Provider)
             {
-                // Fetches the new package without touching disk, so an incompatible provider
-                // refuses the update before any file changes. The zip is downloaded again below
-                // for extraction.
+                // Fetches the new package without touching disk, so an incompatible provider, or
+                // for a provider update an incompatible plugin, refuses the update before any file
+                // changes. The zip is downloaded again below for extraction.
                 var (registryPackage, error) = await FetchPackageFromRegistry(url);
                 if (error != null) return error;
                 if (registryPackage == null) return CoreErrorCodeExtension.Core(ErrorCodes.Get()!).ERROR_DESERIALIZING_PACKAGE_FILE.GetAPIResult();
 
-                var compatibilityResult = await EnsureProviderCompatibilityForUpdate(registryPackage, updateSession);
+                // Provider updates check every plugin of this provider against the requested
+                // version string, not the package's own Version field.
+                var compatibilityResult = componentTypeEnum == Core.Enums.ComponentType.Plugin
+                    ? await EnsureProviderCompatibilityForUpdate(registryPackage, updateSession)
+                    : await ValidatePluginCompatibilityForProviderUpdate(registryPackage, version);
                 if (!compatibilityResult.Success) return compatibilityResult;
             }
 
@@ -1747,14 +1753,6 @@ internal sealed class ManageWorkspace : IManageWorkspace
 
                 ComponentStore.Refresh();
                 return CoreSuccessCodeExtension.Core(SuccessCodes.Get()!).COMPONENT_UPDATED.GetAPIResult(code, package.Version ?? version);
-            }
-
-            // Provider updates check every plugin of this provider against the requested version
-            // string, not the package's own Version field.
-            if (componentTypeEnum == Core.Enums.ComponentType.Provider)
-            {
-                var pluginValidation = await ValidatePluginCompatibilityForProviderUpdate(package, version);
-                if (!pluginValidation.Success) return pluginValidation;
             }
 
             // Swap in memory only when the new package needs no restart and the loaded component can be
