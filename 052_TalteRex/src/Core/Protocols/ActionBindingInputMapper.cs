@@ -36,6 +36,7 @@ internal static class ActionBindingInputMapper
         {
             if (httpContext.Request.HasFormContentType)
             {
+                httpContext.Request.EnableBuffering();
                 foreach (var f in httpContext.Request.Form)
                 {
                     inputData[f.Key] = f.Value.ToString();
@@ -53,10 +54,18 @@ internal static class ActionBindingInputMapper
                 {
                     // Values come back as JsonElement, not CLR primitives, so consumers must
                     // unwrap them.
-                    var parsed = JsonSerializer.Deserialize<Dictionary<string, object?>>(
-                        bodyContent,
-                        new JsonSerializerOptions { PropertyNameCaseInsensitive = true }
-                    );
+                    Dictionary<string, object?>? parsed = null;
+                    try
+                    {
+                        parsed = JsonSerializer.Deserialize<Dictionary<string, object?>>(
+                            bodyContent,
+                            new JsonSerializerOptions { PropertyNameCaseInsensitive = true }
+                        );
+                    }
+                    catch (JsonException)
+                    {
+                        // A body that is not a JSON object contributes no fields.
+                    }
 
                     if (parsed != null)
                     {
@@ -106,6 +115,7 @@ internal static class ActionBindingInputMapper
                 if (HttpMethods.IsPost(httpContext.Request.Method) || HttpMethods.IsPut(httpContext.Request.Method))
                 {
                     httpContext.Request.EnableBuffering();
+                    httpContext.Request.Body.Position = 0;
                     using var bodyReader = new StreamReader(httpContext.Request.Body, leaveOpen: true);
                     var rawBody = bodyReader.ReadToEndAsync().GetAwaiter().GetResult();
                     httpContext.Request.Body.Position = 0;
