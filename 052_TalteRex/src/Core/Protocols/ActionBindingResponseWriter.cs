@@ -187,8 +187,8 @@ internal sealed class ActionBindingResponseWriter
             }
 
             // With an expiry the redirect is a temporary 302 carrying the cache headers from
-            // WriteRedirectExpiry. Without one it is sent as a permanent 301, which browsers may
-            // cache.
+            // WriteRedirectExpiry. Without one it is sent as a temporary 302 without those cache
+            // headers.
             if (expiresAt is { } expiry)
             {
                 // The SPA must never cache past this instant.
@@ -198,7 +198,7 @@ internal sealed class ActionBindingResponseWriter
             }
             else
             {
-                httpContext.Response.Redirect(target, permanent: true);
+                httpContext.Response.Redirect(target, permanent: false);
             }
 
             return;
@@ -245,7 +245,7 @@ internal sealed class ActionBindingResponseWriter
     {
         expiresAt = default;
         // A relative URL cannot carry the signing parameters, so it yields false and leads to the
-        // permanent-redirect branch.
+        // redirect without cache headers.
         if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
         {
             return false;
