@@ -51,16 +51,29 @@ internal sealed class WebhookDispatcher
             };
         }
 
-        // Only the first handler's InputMapping shapes the data. Later handlers get the same base
-        // data plus the reserved keys, whatever their own mapping says.
+        // Each handler's own InputMapping shapes the data it receives. The data is rebuilt per
+        // handler, in list order, with the reserved keys added back.
         Dictionary<string, object?> baseData = BuildActionData(httpContext, handlers[0].InputMapping);
+        int handlerIndex = 0;
 
         return await FanOutAsync(
             hookName,
             handlers,
             baseData,
             async (TalteRexComponentActionRequest request, APIResult previousResult) =>
-                await userContext.RunAction(request));
+            {
+                Dictionary<string, object?> handlerData = BuildActionData(httpContext, handlers[handlerIndex++].InputMapping);
+                if (previousResult != null)
+                {
+                    handlerData["PreviousResult"] = previousResult;
+                }
+                handlerData["HookName"] = hookName;
+                return await userContext.RunAction(new TalteRexComponentActionRequest
+                {
+                    Action = request.Action,
+                    Data = handlerData
+                });
+            });
     }
 
     // Dispatch path for callers that already hold an action dispatcher and caller context.
@@ -77,8 +90,7 @@ internal sealed class WebhookDispatcher
             return WebhookNotFound(hookName);
         }
 
-        // As on the HTTP path, the first handler's InputMapping applies to every handler in the
-        // list.
+        // The first handler's InputMapping applies to every handler in the list.
         Dictionary<string, object?> baseData = BuildActionDataFromPayload(payload, handlers[0].InputMapping);
 
         return await FanOutAsync(

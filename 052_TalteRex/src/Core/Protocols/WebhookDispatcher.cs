@@ -1,8 +1,8 @@
 /*
  * Turns an inbound HTTP call or an in-process call into a chain of component actions. Both entry
- * points look up the hook's handlers and build one base data dictionary from the first handler's
- * InputMapping. They then pass it to FanOutAsync, which runs the handlers in list order, copies
- * the base data for each step and adds HookName and the previous step's result. The HTTP path
+ * points look up the hook's handlers and pass FanOutAsync a builder of each handler's data from
+ * its own InputMapping. FanOutAsync runs the handlers in list order, builds the data for each
+ * step and adds HookName and the previous step's result. The HTTP path
  * draws data from route values, query string, headers and raw body, while the in-process path
  * re-keys an in-memory payload. The chain stops at the first failure and returns a summary of
  * every step run so far.
@@ -64,13 +64,10 @@ namespace TalteRex.Core.Protocols
                 };
             }
 
-            // Only the first handler's InputMapping shapes the data, so later handlers in the
-            // chain get the same keys whatever mapping they declare.
-            var baseData = BuildActionData(httpContext, handlers[0].InputMapping);
-
+            // Each handler's own InputMapping shapes the data it receives.
             // The previousResult argument is unused on this path; handlers see the earlier result
             // only through the PreviousResult data key.
-            var apiResult = await FanOutAsync(hookName, handlers, baseData, async (request, previousResult) =>
+            var apiResult = await FanOutAsync(hookName, handlers, h => BuildActionData(httpContext, h.InputMapping), async (request, previousResult) =>
             {
                 return await userContext.RunAction(request);
             });
@@ -99,9 +96,7 @@ namespace TalteRex.Core.Protocols
                 return WebhookNotFound(hookName);
             }
 
-            var baseData = BuildActionDataFromPayload(payload, handlers[0].InputMapping);
-
-            var apiResult = await FanOutAsync(hookName, handlers, baseData, async (request, previousResult) =>
+            var apiResult = await FanOutAsync(hookName, handlers, h => BuildActionDataFromPayload(payload, h.InputMapping), async (request, previousResult) =>
             {
                 // The previous result reaches the dispatcher twice: as this argument and under the
                 // PreviousResult data key.
@@ -126,14 +121,14 @@ namespace TalteRex.Core.Protocols
 
         /// <summary>
         /// Awaits each handler before starting the next. Example: with A (order 1) and B (order 2),
-        /// A gets the base data plus HookName, and B gets the same plus PreviousResult set to A's
-        /// result. If B fails, Results holds entries for A and B and FailedAt names B. A null
+        /// A gets its data plus HookName, and B gets its own data plus HookName and PreviousResult
+        /// set to A's result. If B fails, Results holds entries for A and B and FailedAt names B. A null
         /// result from runAction would throw at the Success read.
         /// </summary>
         private static async Task<APIResult> FanOutAsync(
             string hookName,
             IReadOnlyList<TalteRexComponentWebhook> handlers,
-            Dictionary<string, object> baseData,
+            System.Func<TalteRexComponentWebhook, Dictionary<string, object>> buildData,
             System.Func<TalteRexComponentActionRequest, APIResult, Task<APIResult>> runAction)
         {
             APIResult previousResult = null;
@@ -141,9 +136,9 @@ namespace TalteRex.Core.Protocols
 
             foreach (var handler in handlers)
             {
-                // A fresh case-insensitive copy per step, so keys added for one handler never
-                // reach baseData or the next handler's dictionary.
-                var data = new Dictionary<string, object>(baseData, StringComparer.OrdinalIgnoreCase);
+                // A fresh case-insensitive dictionary per step, so keys added for one handler never
+                // reach the next handler's dictionary.
+                var data = new Dictionary<string, object>(buildData(handler), StringComparer.OrdinalIgnoreCase);
                 if (previousResult != null)
                 {
                     data["PreviousResult"] = previousResult;
