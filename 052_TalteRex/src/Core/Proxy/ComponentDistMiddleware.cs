@@ -49,7 +49,10 @@ public sealed class ComponentDistMiddleware
             componentName,
             "dist"));
 
-        if (!requestedPath.StartsWith(distRoot, StringComparison.OrdinalIgnoreCase) ||
+        var componentsRoot = Path.GetFullPath(Path.Combine(TalteRexPaths.GetRootPath(), "components"));
+
+        if (!distRoot.StartsWith(componentsRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
+            !requestedPath.StartsWith(distRoot, StringComparison.OrdinalIgnoreCase) ||
             !File.Exists(requestedPath))
         {
             await _next(context);
