@@ -31,6 +31,8 @@ internal class ComponentConfigStore
     /// code here is never reloaded from the database.
     /// </summary>
     private readonly HashSet<string> _hydratedFromDatabase = new(StringComparer.OrdinalIgnoreCase);
+    // Loads still running, keyed by code or "*", so concurrent callers can wait for them.
+    private readonly Dictionary<string, Task> _hydrating = new(StringComparer.OrdinalIgnoreCase);
     private readonly IServiceProvider? _services;
 
     public ComponentConfigStore(IServiceProvider? services = null)
@@ -103,12 +105,12 @@ internal class ComponentConfigStore
         await EnsureHydrated(code).ConfigureAwait(false);
         lock (_lock)
         {
-            // This copy uses the default ordinal comparer, unlike the temp-store branch, so
-            // lookups on the result are case-sensitive.
+            // This copy compares keys case-insensitively, like the temp-store branch.
             return _configs.TryGetValue(code, out var codeConfigs)
                 ? codeConfigs.ToDictionary(
                     x => x.Key,
-                    x => NormalizeJsonElement(x.Value) ?? string.Empty
+                    x => NormalizeJsonElement(x.Value) ?? string.Empty,
+                    StringComparer.OrdinalIgnoreCase
                 )
                 : new Dictionary<string, object>();
         }
@@ -296,20 +298,39 @@ internal class ComponentConfigStore
             return;
         }
 
+        Task? pending;
+        TaskCompletionSource<bool>? loaded = null;
         lock (_lock)
         {
+            // A load still running for this code or for "*" is awaited rather than skipped.
+            pending = _hydrating.GetValueOrDefault(mark) ?? _hydrating.GetValueOrDefault("*");
             // A full load covers every code, but a per-code load does not cover "*".
             if (
-                _hydratedFromDatabase.Contains(mark)
-                || (!string.IsNullOrWhiteSpace(code) && _hydratedFromDatabase.Contains(code))
+                pending is null
+                && (
+                    _hydratedFromDatabase.Contains(mark)
+                    || _hydratedFromDatabase.Contains("*")
+                    || (!string.IsNullOrWhiteSpace(code) && _hydratedFromDatabase.Contains(code))
+                )
             )
             {
                 return;
             }
             // The mark is set before loading so concurrent callers don't start a second load. It
-            // is kept even if the load fails or finds no dispatcher, so a failed load is not
-            // retried.
-            _hydratedFromDatabase.Add(mark);
+            // is kept if the load finds no dispatcher or gets a failed result; a load that throws
+            // clears it so a later read retries.
+            if (pending is null)
+            {
+                _hydratedFromDatabase.Add(mark);
+                loaded = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                _hydrating[mark] = loaded.Task;
+            }
+        }
+
+        if (pending is not null)
+        {
+            await pending.ConfigureAwait(false);
+            return;
         }
 
         Console.WriteLine("[ConfigStore] Hydrate start code=" + mark);
@@ -333,6 +354,11 @@ internal class ComponentConfigStore
         finally
         {
             HydrateDepth.Value--;
+            lock (_lock)
+            {
+                _hydrating.Remove(mark);
+            }
+            loaded!.TrySetResult(true);
         }
         Console.WriteLine("[ConfigStore] Hydrate end code=" + mark);
     }
@@ -440,6 +466,10 @@ internal class ComponentConfigStore
         catch (Exception ex)
         {
             Console.WriteLine($"[ConfigStore] Hydrate failed: {ex}");
+            lock (_lock)
+            {
+                _hydratedFromDatabase.Remove(string.IsNullOrWhiteSpace(code) ? "*" : code!);
+            }
         }
     }
 
@@ -456,7 +486,7 @@ internal class ComponentConfigStore
         var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
 
         // Deleting first stops duplicate rows for the same code and key, since the insert below
-        // always adds a row. A failed delete is only logged, and the insert still runs.
+        // always adds a row. A failed delete throws, and the insert is skipped.
         if (deleteFirst)
         {
             var deleteReq = new TalteRexComponentActionRequest
@@ -488,6 +518,12 @@ internal class ComponentConfigStore
             Console.WriteLine($"[ConfigStore] Persist delete {code}.{key}…");
             var deleteResult = await dispatcher.RunAction(caller, deleteReq).ConfigureAwait(false);
             Console.WriteLine($"[ConfigStore] Persist delete done success={deleteResult.Success} code={deleteResult.ErrorCode}");
+            if (!deleteResult.Success)
+            {
+                throw new InvalidOperationException(
+                    $"Failed to clear config {code}.{key}: {deleteResult.ErrorCode} {deleteResult.Message} {deleteResult.AdditionalErrorInformation}"
+                );
+            }
         }
 
         var action = new TalteRexComponentActionRequest

@@ -624,9 +624,11 @@ internal class ComponentConfigStore
             };
 
             Console.WriteLine($"[ConfigStore] Persist delete {code}.{key}…");
-            // The delete result is only logged, so a failed delete does not stop the insert.
+            // A failed delete throws, so the insert cannot add a second row.
             var del = await dispatcher.RunAction(caller, deleteRequest).ConfigureAwait(false);
             Console.WriteLine($"[ConfigStore] Persist delete done success={del.Success} code={del.ErrorCode}");
+            if (!del.Success)
+                throw new InvalidOperationException($"[ConfigStore] Delete {code}.{key}: {del.ErrorCode} {del.Message}");
         }
 
         var insertRequest = new TalteRexComponentActionRequest
