@@ -119,7 +119,8 @@ internal class ComponentConfigStore
             if (_configs.TryGetValue(code, out var section))
                 return section.ToDictionary(
                     x => x.Key,
-                    x => NormalizeJsonElement(x.Value) ?? string.Empty);
+                    x => NormalizeJsonElement(x.Value) ?? string.Empty,
+                    StringComparer.OrdinalIgnoreCase);
 
             return new Dictionary<string, object?>();
         }
