@@ -76,8 +76,8 @@ internal static class InstalledComponentsStore
 
         var dispatcher = RequireDispatcher(services);
         var caller = new ActionCallerContext(CallerType.FRAMEWORK, "OBROVIK_CORE");
-        // Clears every row before inserting; a clear failure is only logged, so the insert may
-        // then add rows beside old ones.
+        // Clears every row before inserting; a clear failure throws, so no rows are added beside
+        // old ones.
         ClearCollection(dispatcher, caller, "OBROVIK_CORE_INSTALLED_COMPONENTS");
 
         var rows = new List<Dictionary<string, object>>(entries.Count);
@@ -216,6 +216,8 @@ internal static class InstalledComponentsStore
         if (!result.Success)
         {
             Console.WriteLine($"[InstalledComponentsStore] Clear {collection}: {result.ErrorCode} {result.Message} {result.AdditionalErrorInformation}");
+            throw new InvalidOperationException(
+                $"Failed to clear {collection}: {result.ErrorCode} {result.Message} {result.AdditionalErrorInformation}");
         }
     }
 
