@@ -33,8 +33,8 @@ internal static class InstalledComponentsStore
 
         var dispatcher = RequireDispatcher(services);
         var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
-        // Deleting first keeps at most one row per code; a failed delete is only logged, and the
-        // insert still runs.
+        // Deleting first keeps at most one row per code; a failed delete throws, and the
+        // insert is then skipped.
         DeleteByComponentCode(dispatcher, caller, code);
 
         var record = new TalteRexComponentActionRequest
@@ -73,7 +73,7 @@ internal static class InstalledComponentsStore
 
         var dispatcher = RequireDispatcher(services);
         var caller = new ActionCallerContext(CallerType.Component, "OBROVIK_CORE");
-        // Cleared before the rows are built; a failed clear is only logged, like a failed delete.
+        // Cleared before the rows are built; a failed clear throws, like a failed delete.
         ClearCollection(dispatcher, caller, CorePersistenceCollections.InstalledComponents);
 
         var rows = new List<Dictionary<string, object?>>(entries.Count);
@@ -117,8 +117,8 @@ internal static class InstalledComponentsStore
     }
 
     /// <summary>
-    /// Only deletes rows; unlike the write paths it does not touch actors, and a failed delete is
-    /// logged rather than thrown.
+    /// Only deletes rows; unlike the write paths it does not touch actors, and a failed delete
+    /// throws.
     /// </summary>
     public static void Remove(IServiceProvider? services, string code)
     {
@@ -198,7 +198,7 @@ internal static class InstalledComponentsStore
         var result = dispatcher.RunAction(caller, request).GetAwaiter().GetResult();
         if (!result.Success)
         {
-            Console.WriteLine($"[InstalledComponentsStore] Delete {code}: {result.ErrorCode} {result.Message} {result.AdditionalErrorInformation}");
+            throw new InvalidOperationException($"[InstalledComponentsStore] Delete {code}: {result.ErrorCode} {result.Message} {result.AdditionalErrorInformation}");
         }
     }
 
@@ -220,7 +220,7 @@ internal static class InstalledComponentsStore
         var result = dispatcher.RunAction(caller, request).GetAwaiter().GetResult();
         if (!result.Success)
         {
-            Console.WriteLine($"[InstalledComponentsStore] Clear {collection}: {result.ErrorCode} {result.Message} {result.AdditionalErrorInformation}");
+            throw new InvalidOperationException($"[InstalledComponentsStore] Clear {collection}: {result.ErrorCode} {result.Message} {result.AdditionalErrorInformation}");
         }
     }
 
