@@ -22,7 +22,7 @@ internal static class PendingUpdateScriptsStore
         await Gate.WaitAsync().ConfigureAwait(false);
         try
         {
-            var map = await ReadAsync(config).ConfigureAwait(false);
+            var map = await ReadOrThrowAsync(config).ConfigureAwait(false);
             // TryAdd keeps the first recorded version: adding abc from 1.0 and later from 1.2
             // leaves ABC → 1.0.
             map.TryAdd(code.Trim().ToUpperInvariant(), fromVersion);
@@ -60,17 +60,22 @@ internal static class PendingUpdateScriptsStore
     {
         try
         {
-            var raw = (await config!.GetConfig("OBROVIK_CORE", Key).ConfigureAwait(false))?.ToString();
-            return string.IsNullOrWhiteSpace(raw)
-                ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
-                : new Dictionary<string, string>(
-                    JsonSerializer.Deserialize<Dictionary<string, string>>(raw) ?? new Dictionary<string, string>(),
-                    StringComparer.OrdinalIgnoreCase);
+            return await ReadOrThrowAsync(config).ConfigureAwait(false);
         }
         catch
         {
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
+    }
+
+    private static async Task<Dictionary<string, string>> ReadOrThrowAsync(IComponentConfigContext? config)
+    {
+        var raw = (await config!.GetConfig("OBROVIK_CORE", Key).ConfigureAwait(false))?.ToString();
+        return string.IsNullOrWhiteSpace(raw)
+            ? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+            : new Dictionary<string, string>(
+                JsonSerializer.Deserialize<Dictionary<string, string>>(raw) ?? new Dictionary<string, string>(),
+                StringComparer.OrdinalIgnoreCase);
     }
 
     private static readonly SemaphoreSlim Gate = new(1, 1);
