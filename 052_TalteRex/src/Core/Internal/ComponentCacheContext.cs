@@ -245,21 +245,8 @@ internal sealed class ComponentCacheContext : IComponentCacheContext
 				if (result.Success && result.Data is not null)
 				{
 					T taken = CachePayloadShape.Deserialize<T>(result.Data.ToString());
-					if (this._isProviderAvailable(TalteRexProviderType.L1_Cache))
-					{
-						try
-						{
-							await this._actions.RunAction(new TalteRexComponentActionRequest
-							{
-								Action = Abstractions.Core.Actions.Get().Provider().L1Cache().Remove,
-								Data = new RemoveL1CacheModel { Key = namespacedKey },
-							});
-						}
-						catch (Exception l1Ex)
-						{
-							this._logger.LogWarning(l1Ex, "L1 remove failed for {Key}", namespacedKey);
-						}
-					}
+					// The L1 copy goes too, so a second take cannot find the value there.
+					await this.RemoveAsync(key, scope);
 					return taken;
 				}
 			}
