@@ -89,11 +89,12 @@ internal static class SystemAccessLogStore
             // restarts at 11:05.
             Repeats.AddOrUpdate(
                 $"{component}|{reason}",
-                _ => { record = true; return (now, 0); },
+                _ => { record = true; skipped = 0; return (now, 0); },
                 (_, seen) =>
                 {
                     if (now - seen.Seen < RepeatWindow)
                     {
+                        record = false;
                         return (seen.Seen, seen.Skipped + 1);
                     }
 
