@@ -103,8 +103,11 @@ public sealed class HostFixture : IAsyncLifetime
         RootCookie = await Login(RootEmail, RootPassword);
     }
 
-    /// <summary>Stops the host and starts it again on the same data root and database.</summary>
-    public async Task RestartAsync()
+    /// <summary>
+    /// Stops the host and starts it again on the same data root and database; out of standalone
+    /// mode it returns once the host answers.
+    /// </summary>
+    public async Task RestartAsync(bool standalone = true)
     {
         _host.Kill(entireProcessTree: true);
         await _host.WaitForExitAsync();
@@ -112,17 +115,17 @@ public sealed class HostFixture : IAsyncLifetime
         // Connections to the stopped process are dead; a new client opens fresh ones.
         Client.Dispose();
         Client = new HttpClient(new HttpClientHandler { UseCookies = false }) { BaseAddress = BaseAddress, Timeout = TimeSpan.FromMinutes(5) };
-        await StartHostAsync();
+        await StartHostAsync(standalone);
 
         // The host answers while its boot jobs (reconcile, update scripts, components' OnAppReady)
         // still run; root can act once they are done.
-        for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromMinutes(2); await Task.Delay(500))
+        for (var waited = Stopwatch.StartNew(); standalone && waited.Elapsed < TimeSpan.FromMinutes(2); await Task.Delay(500))
         {
             if ((await RunAsRoot("OBROVIK_CORE_GET_HOME")).GetProperty("Success").GetBoolean()) break;
         }
     }
 
-    private async Task StartHostAsync()
+    private async Task StartHostAsync(bool standalone = true)
     {
         string hostDirectory = Path.Combine(RepositoryRoot, "052_TalteRex");
         string hostDll = Directory.GetFiles(Path.Combine(hostDirectory, "bin"), "TalteRex.Core.dll", SearchOption.AllDirectories)
@@ -135,7 +138,7 @@ public sealed class HostFixture : IAsyncLifetime
             RedirectStandardError = true,
         };
         start.Environment["OBROVIK_DATA_ROOT"] = DataRoot;
-        start.Environment["OBROVIK_STANDALONE"] = "true";
+        start.Environment["OBROVIK_STANDALONE"] = standalone ? "true" : "false";
         start.Environment["OBROVIK_INSTANCE_PLATFORM_CONNECTION_STRING"] = ConnectionString;
         start.Environment["OBROVIK_PLUGIN_L2_CACHE_HMS_CONNECTION_STRING"] = $"localhost:6379,defaultDatabase={RedisDatabase}";
         foreach (var (key, value) in StandIns) start.Environment[key] = value;

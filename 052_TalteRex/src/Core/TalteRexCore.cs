@@ -2097,6 +2097,10 @@ namespace TalteRex.Core
                 // An instance that is already initialized is refused.
                 if (initializedResult.Success)
                     return ErrorCodes.Get().Core().OBROVIK_ALREADY_INITIALIZED.GetAPIResult("");
+                // Any answer other than a plain not-initialized, such as an unreadable store, is
+                // returned as it is instead of running the install path.
+                if (initializedResult.ErrorCode != ErrorCodes.Get().Core().OBROVIK_NOT_INITIALIZED.GetAPIResult("").ErrorCode)
+                    return initializedResult;
 
                 // Managed and standalone instances run the settings pass here with an empty
                 // payload.

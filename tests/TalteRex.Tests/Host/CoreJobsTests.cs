@@ -34,6 +34,32 @@ public class CoreJobsTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Setup_is_refused_while_the_stored_status_cannot_be_read()
+    {
+        async Task Sql(string sql)
+        {
+            await using var connection = new NpgsqlConnection(host.ConnectionString);
+            await connection.OpenAsync();
+            await using var command = new NpgsqlCommand(sql, connection);
+            await command.ExecuteNonQueryAsync();
+        }
+        await Sql("REVOKE SELECT ON system.\"OBROVIK_CORE_CONFIGS\" FROM CURRENT_USER");
+        try
+        {
+            await host.RestartAsync(standalone: false);
+            var again = await host.RunAction("OBROVIK_CORE_INITIALIZE", new { Username = "root", Fullname = "Root User", Email = HostFixture.RootEmail, Password = HostFixture.RootPassword });
+
+            Assert.Equal("GENERIC", again.GetProperty("ErrorCode").GetString());
+            Assert.DoesNotContain("InstallComponents started", host.Log);
+        }
+        finally
+        {
+            await Sql("GRANT SELECT ON system.\"OBROVIK_CORE_CONFIGS\" TO CURRENT_USER");
+            await host.RestartAsync();
+        }
+    }
+
+    [Fact]
     public async Task Core_configuration_given_at_setup_is_saved_and_tested_by_root_only()
     {
         var defaults = (await host.RunAction("OBROVIK_CORE_GET_THEME_DEFAULTS")).GetProperty("Data");
