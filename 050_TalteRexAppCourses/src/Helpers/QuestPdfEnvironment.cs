@@ -143,7 +143,7 @@ internal static class QuestPdfEnvironment
 
         if (OperatingSystem.IsMacOS())
         {
-            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Library", "Application Support", "Dorravel Workspace");
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support", "Dorravel Workspace");
         }
 
         return "/var/lib/obrovik";

@@ -26,7 +26,7 @@ public static class TalteRexPaths
             // macOS maps CommonApplicationData to /Library, which is not writable
             // without elevated privileges. Use the per-user Application Support
             // directory instead.
-            string home = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             return Path.Combine(home, "Library", "Application Support", "Dorravel Workspace");
         }
 

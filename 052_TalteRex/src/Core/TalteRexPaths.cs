@@ -26,9 +26,9 @@ public static class TalteRexPaths
         // Any OS that is neither Windows nor macOS gets the fixed path in the else branch.
         if (OperatingSystem.IsMacOS())
         {
-            var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            var home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             return Path.Combine(
-                documents,
+                home,
                 "Library",
                 "Application Support",
                 "Dorravel Workspace");
