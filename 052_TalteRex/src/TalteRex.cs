@@ -282,7 +282,16 @@ public static class TalteRexHost
 
     if (pluginType != null && plugin != null)
     {
-      LoadDependencies(services, plugin, loadedPlugins, loadedProviders, mvcBuilder);
+      // Held as loaded while its dependencies load, so a dependency cycle ends here.
+      loadedPlugins.Add(plugin.Code);
+      try
+      {
+        LoadDependencies(services, plugin, loadedPlugins, loadedProviders, mvcBuilder);
+      }
+      finally
+      {
+        loadedPlugins.Remove(plugin.Code);
+      }
 
       // Add controllers if present
       if (pluginAssembly != null && ComponentAssemblyHelper.AssemblyHasControllers(pluginAssembly))
@@ -325,6 +334,11 @@ public static class TalteRexHost
             entitlements,
             workspaceContext);
 
+        if (componentInfo.ComponentInstance != null && componentInfo.ComponentInstance is not ITalteRexPlugin)
+        {
+          throw new InvalidCastException($"Plugin {plugin!.Code} does not implement ITalteRexPlugin");
+        }
+
         // The info is registered before the null check, so the registry records the component even
         // when no instance was created.
         registry.RegisterComponent(componentInfo);
@@ -334,7 +348,7 @@ public static class TalteRexHost
           throw new SecurityException($"Failed to create plugin instance for plugin {plugin!.Code}");
         }
 
-        return componentInfo.ComponentInstance as ITalteRexPlugin;
+        return (ITalteRexPlugin)componentInfo.ComponentInstance;
       });
 
       // The plugin is marked only after every step above succeeded. An exception leaves the code
