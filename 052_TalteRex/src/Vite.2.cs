@@ -66,6 +66,8 @@ public class Vite
         };
 
         _viteProcess = Process.Start(startInfo);
+        _viteProcess?.BeginOutputReadLine();
+        _viteProcess?.BeginErrorReadLine();
     }
 
     public static void StopViteDevelopmentServer()
@@ -99,6 +101,7 @@ public class Vite
             }
 
             _viteProcess.Dispose();
+            _viteProcess = null;
             Console.WriteLine("Vite process stopped.");
         }
     }
