@@ -32,7 +32,7 @@ namespace TalteRex
                     CreateNoWindow = true
                 };
 
-                var line = Process.Start(startInfo)!;
+                using var line = Process.Start(startInfo)!;
                 line.WaitForExit();
                 return line.ExitCode == 0; // Check if command succeeded
             }
@@ -69,6 +69,8 @@ namespace TalteRex
             };
 
             _viteProcess = Process.Start(startInfo)!;
+            _viteProcess.BeginOutputReadLine();
+            _viteProcess.BeginErrorReadLine();
 
         }
 
@@ -80,7 +82,7 @@ namespace TalteRex
 
                 if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
-                    _viteProcess.Kill(); // Windows: Force kill
+                    _viteProcess.Kill(true); // Windows: Force kill
                 }
                 else
                 {
@@ -106,6 +108,7 @@ namespace TalteRex
 
                 // The process is disposed whether it was stopped by SIGINT or by Kill.
                 _viteProcess.Dispose();
+                _viteProcess = null!;
                 Console.WriteLine("Vite process stopped.");
             }
         }
