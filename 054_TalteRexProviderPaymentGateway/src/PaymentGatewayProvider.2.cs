@@ -111,7 +111,7 @@ namespace TalteRex.Provider.Payment.Gateway
             {
                 var root = ex.InnerException ?? ex;
                 _logger.LogError(ex, "Payment gateway plugin call failed");
-                return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult($"Plugin call failed: {root.Message}");
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult($"Plugin call failed: {root.Message}");
             }
         }
 

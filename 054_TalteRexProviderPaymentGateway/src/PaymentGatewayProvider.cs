@@ -62,7 +62,7 @@ public class PaymentGatewayProvider : TalteRexProviderBase, IPaymentGatewayProvi
         {
             var innerEx = ex.InnerException ?? ex;
             _logger.LogError(ex, "Payment gateway plugin call failed");
-            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult("Plugin call failed: " + innerEx.Message);
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Plugin call failed: " + innerEx.Message);
         }
     }
 
