@@ -73,9 +73,14 @@ public class PaymentGatewayProvider : TalteRexProviderBase, IPaymentGatewayProvi
         {
             requestData.LineItems = NormalizeCreatePaymentLineItems(requestData.LineItems, obj);
         }
-        return await CallPlugin(requestData?.Plugin, async (plugin) =>
+        if (requestData == null)
         {
-            return await plugin.CreatePayment(requestData!);
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Invalid request.");
+        }
+
+        return await CallPlugin(requestData.Plugin, async (plugin) =>
+        {
+            return await plugin.CreatePayment(requestData);
         });
     }
 
