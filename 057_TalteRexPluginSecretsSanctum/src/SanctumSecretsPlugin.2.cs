@@ -220,8 +220,7 @@ namespace TalteRex.Plugin.Secrets.Sanctum
                     }
                 }
 
-                // Reached only if the entry went away after hydration, e.g. when a concurrent
-                // DeleteSecret emptied the map.
+                // Not reached in practice: a hydrated component always keeps a cached map.
                 return SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult(
                     new Dictionary<string, string>());
             }
@@ -333,18 +332,10 @@ namespace TalteRex.Plugin.Secrets.Sanctum
 
                 lock (_lock)
                 {
-                    // After a path delete the component leaves both collections, so the next read
-                    // goes to the vault, gets a 404 and caches an empty map.
-                    if (current.Count == 0)
-                    {
-                        _cache.Remove(componentCode);
-                        _hydrated.Remove(componentCode);
-                    }
-                    else
-                    {
-                        _cache[componentCode] = new Dictionary<string, string>(current, StringComparer.OrdinalIgnoreCase);
-                        _hydrated.Add(componentCode);
-                    }
+                    // After a path delete the component stays hydrated with an empty map, so a
+                    // read that started earlier cannot store the old map over it.
+                    _cache[componentCode] = new Dictionary<string, string>(current, StringComparer.OrdinalIgnoreCase);
+                    _hydrated.Add(componentCode);
                 }
 
                 return SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult();
@@ -383,9 +374,10 @@ namespace TalteRex.Plugin.Secrets.Sanctum
             var data = await ReadMapAsync(componentCode).ConfigureAwait(false);
             lock (_lock)
             {
-                // Replaces any existing entry outright with the freshly read map.
-                _cache[componentCode] = data;
-                _hydrated.Add(componentCode);
+                // Stores the freshly read map only if no write or delete hydrated the component
+                // meanwhile; otherwise the newer cache state is kept.
+                if (_hydrated.Add(componentCode))
+                    _cache[componentCode] = data;
             }
 
             return SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult();
