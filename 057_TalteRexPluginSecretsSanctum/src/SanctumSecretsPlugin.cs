@@ -54,8 +54,8 @@ public class SanctumSecretsPlugin : TalteRexPluginBase, ISecretsProviderPlugin
     private readonly Dictionary<string, Dictionary<string, string>> _cache = new(StringComparer.OrdinalIgnoreCase);
     /// <summary>
     /// Codes whose map has been loaded at least once, including codes with no stored secrets, which
-    /// are kept as an empty map. EnsureHydratedAsync skips the network for these, and only
-    /// DeleteSecret emptying a map removes a code again.
+    /// are kept as an empty map. EnsureHydratedAsync skips the network for these, and no call
+    /// removes a code again.
     /// </summary>
     private readonly HashSet<string> _hydrated = new(StringComparer.OrdinalIgnoreCase);
 
@@ -354,17 +354,10 @@ public class SanctumSecretsPlugin : TalteRexPluginBase, ISecretsProviderPlugin
 
             lock (_lock)
             {
-                // Removing both the entry and the hydrated flag makes the next read fetch the path
-                // again, which now returns 404 and an empty map.
-                if (current.Count == 0) {
-                    _cache.Remove(componentCode);
-                    _hydrated.Remove(componentCode);
-                }
-                else
-                {
-                    _cache[componentCode] = new Dictionary<string, string>(current, StringComparer.OrdinalIgnoreCase);
-                    _hydrated.Add(componentCode);
-                }
+                // After a path delete the code stays hydrated with an empty map, so a read that
+                // started earlier cannot store the old map over it.
+                _cache[componentCode] = new Dictionary<string, string>(current, StringComparer.OrdinalIgnoreCase);
+                _hydrated.Add(componentCode);
             }
 
             return SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult();
@@ -393,7 +386,7 @@ public class SanctumSecretsPlugin : TalteRexPluginBase, ISecretsProviderPlugin
     /// <summary>
     /// Returns success whenever it returns at all, because read failures propagate as exceptions
     /// from ReadMapAsync. The read runs between two lock sections, so concurrent first calls for
-    /// one code may each read, and the last to finish sets the map.
+    /// one code may each read, but only a read finishing before the code is hydrated sets the map.
     /// </summary>
     private async Task<APIResult> EnsureHydratedAsync(string componentCode)
     {
@@ -406,8 +399,9 @@ public class SanctumSecretsPlugin : TalteRexPluginBase, ISecretsProviderPlugin
         var map = await ReadMapAsync(componentCode).ConfigureAwait(false);
         lock (_lock)
         {
-            _cache[componentCode] = map;
-            _hydrated.Add(componentCode);
+            if (_hydrated.Add(componentCode)) {
+                _cache[componentCode] = map;
+            }
         }
 
         return SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult();
