@@ -125,6 +125,8 @@ public class HourglassApp : TalteRexAppBase, IHourglassApp
         PROJECT_COLLECTION_CODE
     ];
 
+    private static readonly SemaphoreSlim WorkItemIndexLock = new(1, 1);
+
     private readonly IHttpContextAccessor? _contextAccessor;
     private readonly IComponentContext _componentContext;
     private readonly ILogger<HourglassApp> _logger;
@@ -594,6 +596,20 @@ public class HourglassApp : TalteRexAppBase, IHourglassApp
 
     public Task<APIResult> GetLookup(object obj)
     {
+        if (!this.IsCurrentUserRoot())
+        {
+            string? lookupCollection = ActionHelper.DeserializeSingleValue<GetLookupModel>(obj)?.Collection;
+            if (lookupCollection == TIMESHEET_COLLECTION_CODE)
+            {
+                return this.GetTimesheets(obj);
+            }
+
+            if (lookupCollection == USER_PROJECT_COLLECTION_CODE)
+            {
+                return this.GetUserProjects(obj);
+            }
+        }
+
         return this.GetCollectionRecords(obj);
     }
 
@@ -650,9 +666,23 @@ public class HourglassApp : TalteRexAppBase, IHourglassApp
                 return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(message: "A work item cannot be linked to itself");
             }
 
+            if (collection == USER_PROJECT_COLLECTION_CODE && !this.IsCurrentUserRoot()
+                && (!TryGetRecordGuid(data, "User", out Guid assignedUserId) || assignedUserId != userId))
+            {
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(message: "You can only assign projects to yourself");
+            }
+
             if (collection == WORK_ITEM_COLLECTION_CODE && TryGetRecordGuid(data, "Project", out Guid projectId))
             {
-                data["Index"] = await this.AllocateNextWorkItemIndex(projectId, userId);
+                await WorkItemIndexLock.WaitAsync();
+                try
+                {
+                    data["Index"] = await this.AllocateNextWorkItemIndex(projectId, userId);
+                }
+                finally
+                {
+                    WorkItemIndexLock.Release();
+                }
             }
 
             TalteRexComponentActionRequest actionRequest = new()
@@ -696,6 +726,15 @@ public class HourglassApp : TalteRexAppBase, IHourglassApp
 
         try
         {
+            Guid userId = await this.GetUserId();
+            if (!await this.CanModifyRecord(collection, id, userId)
+                || (collection == USER_PROJECT_COLLECTION_CODE && !this.IsCurrentUserRoot()
+                    && requestData?.Data != null && requestData.Data.TryGetValue("User", out object? newUser)
+                    && !(Guid.TryParse(newUser?.ToString(), out Guid newUserId) && newUserId == userId)))
+            {
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(message: "You do not have permission to modify this record");
+            }
+
             TalteRexComponentActionRequest actionRequest = new()
             {
                 Action = Actions.Get().Provider().Database().UpdateRecordById,
@@ -737,6 +776,11 @@ public class HourglassApp : TalteRexAppBase, IHourglassApp
 
         try
         {
+            if (!await this.CanModifyRecord(collection, id, await this.GetUserId()))
+            {
+                return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(message: "You do not have permission to modify this record");
+            }
+
             TalteRexComponentActionRequest actionRequest = new()
             {
                 Action = Actions.Get().Provider().Database().DeleteRecordsByIds,
@@ -973,6 +1017,33 @@ public class HourglassApp : TalteRexAppBase, IHourglassApp
     private static bool IsAppCollection(string collection)
     {
         return Collections.Contains(collection);
+    }
+
+    private async Task<bool> CanModifyRecord(string collection, Guid id, Guid userId)
+    {
+        string ownerField = collection == USER_PROJECT_COLLECTION_CODE
+            ? "User"
+            : collection == TIMESHEET_COLLECTION_CODE ? "CreatedBy" : string.Empty;
+        if (ownerField.Length == 0 || this.IsCurrentUserRoot())
+        {
+            return true;
+        }
+
+        APIResult result = await this.FetchCollectionRecords(
+            collection,
+            [
+                new DatabaseQuerySearchItem
+                {
+                    Name = "Id",
+                    Condition = AttributeCondition.EqualTo,
+                    CaseSensitive = false,
+                    Value = id
+                }
+            ]
+        );
+
+        Dictionary<string, object>? record = result.Success ? EnumerateRecords(result.Data).FirstOrDefault() : null;
+        return record != null && TryGetRecordGuid(record, ownerField, out Guid ownerId) && ownerId == userId;
     }
 
     private static bool IsEmptyRecords(APIResult result)
