@@ -536,9 +536,13 @@ public partial class HourglassApp : TalteRexAppBase, IHourglassApp
             var highest = 0;
             Dictionary<string, object> ownCounter = null;
 
-            // Both collections are read in full and filtered in memory. A failed fetch counts as
-            // empty rather than aborting.
+            // Both collections are read in full and filtered in memory. A failed fetch aborts the
+            // allocation.
             var counters = await FetchCollectionRecords("OBROVIK_APP_HOURGLASS_WORK_ITEM_INDEX", null, null);
+            if (!counters.Success)
+            {
+                throw new InvalidOperationException("Failed to read work item index counters");
+            }
             foreach (var counter in EnumerateRecords(counters.Success ? counters.Data : null))
             {
                 if (TryGetRecordGuid(counter, "Project", out var counterProject) && organizationProjects.Contains(counterProject))
@@ -554,6 +558,10 @@ public partial class HourglassApp : TalteRexAppBase, IHourglassApp
             // Work items are scanned too, so a new number is never below an index already stored
             // on a work item, even one that no counter recorded.
             var workItems = await FetchCollectionRecords("OBROVIK_APP_HOURGLASS_WORK_ITEMS", null, null);
+            if (!workItems.Success)
+            {
+                throw new InvalidOperationException("Failed to read work items for index allocation");
+            }
             foreach (var workItem in EnumerateRecords(workItems.Success ? workItems.Data : null))
             {
                 if (TryGetRecordGuid(workItem, "Project", out var workItemProject) && organizationProjects.Contains(workItemProject))
