@@ -692,7 +692,7 @@ public partial class HourglassApp : TalteRexAppBase, IHourglassApp
                 Data   = new Abstractions.Providers.Database.InsertRecordModel
                 {
                     Collection = collection,
-                    Data       = record,
+                    Data       = new Dictionary<string, object?>(record),
                     UserId     = userId
                 }
             };

@@ -1773,7 +1773,7 @@ namespace TalteRex.App.Hourglass
                             Data = new InsertRecordModel
                             {
                                 Collection = collection,
-                                Data = record,
+                                Data = new Dictionary<string, object>(record),
                                 UserId = userId
                             }
                         };
