@@ -432,6 +432,7 @@ public static class OAuth2JWTHelper
             var claims = GetClaimsFromToken(token);
             var userIdClaim = claims.FirstOrDefault(c => 
                 string.Equals(c.Type, "sub", StringComparison.OrdinalIgnoreCase) || 
+                string.Equals(c.Type, JWTClaimTypes.Id.ToString(), StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(c.Type, "UserId", StringComparison.OrdinalIgnoreCase) ||
                 string.Equals(c.Type, "http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier", StringComparison.OrdinalIgnoreCase))?.Value;
             
