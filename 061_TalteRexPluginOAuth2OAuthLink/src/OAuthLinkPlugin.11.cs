@@ -83,7 +83,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
         if (scheme.Equals("http", StringComparison.OrdinalIgnoreCase) &&
             (request.IsHttps
-            || request.Headers.ContainsKey("X-Forwarded-Ssl")
+            || request.Headers["X-Forwarded-Ssl"].ToString().Equals("on", StringComparison.OrdinalIgnoreCase)
             || request.Headers["Front-End-Https"].ToString().Equals("on", StringComparison.OrdinalIgnoreCase)
             || request.Headers["X-Forwarded-Port"].ToString() == "443"))
         {
@@ -97,9 +97,10 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     private static string GenerateCode(int length = 64)
     {
         var code = GenerateRandomString(length);
-        var aes = System.Security.Cryptography.Aes.Create();
+        using var aes = System.Security.Cryptography.Aes.Create();
         var codeBytes = System.Text.Encoding.UTF8.GetBytes(code);
-        return Convert.ToBase64String(aes.CreateEncryptor().TransformFinalBlock(codeBytes, 0, codeBytes.Length));
+        using var encryptor = aes.CreateEncryptor();
+        return Convert.ToBase64String(encryptor.TransformFinalBlock(codeBytes, 0, codeBytes.Length));
 
     }
 
