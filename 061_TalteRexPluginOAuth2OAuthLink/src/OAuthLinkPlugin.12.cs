@@ -134,11 +134,11 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                 {
                     claims.Add(new Claim("name", users[0]["Fullname"].ToString()!));
                 }
-                if (scope.Contains("address"))
+                if (scope.Contains("address") && users[0]["Address"] != null)
                 {
                     claims.Add(new Claim("address", users[0]["Address"].ToString()!));
                 }
-                if (scope.Contains("phone"))
+                if (scope.Contains("phone") && users[0]["Phone"] != null)
                 {
                     claims.Add(new Claim("phone", users[0]["Phone"].ToString()!));
                 }
