@@ -263,7 +263,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                             {
                                 bool inCatalog = scopesBySlug.ContainsKey(requestedScope);
                                 var isAllowed = allowedScopesList.Contains(requestedScope);
-                                string title = requestedScope;
+                                string title = System.Net.WebUtility.HtmlEncode(requestedScope);
                                 if (scopesBySlug.TryGetValue(requestedScope, out var scopeRecord))
                                     title = scopeRecord.GetValueOrDefault("Title")?.ToString()
                                             ?? scopeRecord.GetValueOrDefault("Slug")?.ToString()
@@ -373,17 +373,17 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                     }
                 }
                 return OAuth2ErrorCodeExtension.OAuth2(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult
-                    (parameters.redirect_uri + "?error=access_denied");
+                    (parameters.redirect_uri + (parameters.redirect_uri?.Contains('?') == true ? "&" : "?") + "error=access_denied");
             }
             catch (TalteRexException e)
             {
                 return OAuth2ErrorCodeExtension.OAuth2(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult
-                    (parameters.redirect_uri + "?error=" + e.Message);
+                    (parameters.redirect_uri + (parameters.redirect_uri?.Contains('?') == true ? "&" : "?") + "error=" + Uri.EscapeDataString(e.Message ?? ""));
             }
             catch (Exception ex)
             {
                 return OAuth2ErrorCodeExtension.OAuth2(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult
-                    (parameters.redirect_uri + "?error=" + ex.Message);
+                    (parameters.redirect_uri + (parameters.redirect_uri?.Contains('?') == true ? "&" : "?") + "error=" + Uri.EscapeDataString(ex.Message ?? ""));
             }
         }
         
