@@ -375,13 +375,13 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                 catch (TalteRexException ex)
                 {
                     // Any failure while resolving the user or generating the token yields
-                    // DATA_NOT_VALID. Its data is the client's redirect_uri with "?error=" and the
-                    // exception message appended.
-                    return ErrorCodes.Get().OAuth2().DATA_NOT_VALID.GetAPIResult(parameters.redirect_uri + "?error=" + ex.Message);
+                    // DATA_NOT_VALID. Its data is the client's redirect_uri with the escaped exception
+                    // message as its "error" parameter, joined by "&" when the URI has a query.
+                    return ErrorCodes.Get().OAuth2().DATA_NOT_VALID.GetAPIResult(parameters.redirect_uri + ((parameters.redirect_uri ?? "").Contains('?') ? "&" : "?") + "error=" + Uri.EscapeDataString(ex.Message ?? ""));
                 }
                 catch (Exception ex)
                 {
-                    return ErrorCodes.Get().OAuth2().DATA_NOT_VALID.GetAPIResult(parameters.redirect_uri + "?error=" + ex.Message);
+                    return ErrorCodes.Get().OAuth2().DATA_NOT_VALID.GetAPIResult(parameters.redirect_uri + ((parameters.redirect_uri ?? "").Contains('?') ? "&" : "?") + "error=" + Uri.EscapeDataString(ex.Message ?? ""));
                 }
             }
             // Default path for requests with no usable cookie.
