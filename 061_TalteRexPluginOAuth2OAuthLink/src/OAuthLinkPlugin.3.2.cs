@@ -48,7 +48,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                 if ((clientsData?.Count ?? 0) == 0)
                 {
                     string message = OAuth2Error.QueryError(parameters, "invalid_client_id", "No service with the provided client Id was found");
-                    return ErrorCodes.Get().OAuth2().PARAMS_NOT_VALID.GetAPIResult("");
+                    return ErrorCodes.Get().OAuth2().PARAMS_NOT_VALID.GetAPIResult(message);
                 }
 
                 // Validate if redirect url has been provided
@@ -85,7 +85,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             if (string.IsNullOrWhiteSpace(parameters.scope))
             {
                 string message = OAuth2Error.QueryError(parameters, "missing_scope", "Scope not provided!");
-                return ErrorCodes.Get().OAuth2().PARAMS_NOT_VALID.GetAPIResult("");
+                return ErrorCodes.Get().OAuth2().PARAMS_NOT_VALID.GetAPIResult(message);
             }
 
             var requestedScopes = parameters.scope.ToLower().Split(' ').ToList();
