@@ -358,7 +358,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
     private async Task<string> GetErrorRedirectUrlAsync(OAuth2AuthorizationRequest parameters, string error)
     {
-        string errorQuery = "?error=" + Uri.EscapeDataString(error ?? "");
+        string errorQuery = "error=" + Uri.EscapeDataString(error ?? "");
         try
         {
             Dictionary<string, object?>? client = await GetClientRecordAsync(parameters?.client_id);
@@ -368,13 +368,14 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             if (parameters is not null && !string.IsNullOrEmpty(parameters.redirect_uri)
                 && IsRedirectUriAllowed(parameters.redirect_uri, redirectUrlsList))
             {
-                return parameters.redirect_uri + errorQuery;
+                return parameters.redirect_uri + (parameters.redirect_uri.Contains('?', StringComparison.Ordinal) ? "&" : "?") + errorQuery
+                    + (string.IsNullOrWhiteSpace(parameters.state) ? "" : "&state=" + Uri.EscapeDataString(parameters.state));
             }
         }
         catch (Exception)
         {
         }
-        return errorQuery;
+        return "?" + errorQuery;
     }
     #endregion
 
