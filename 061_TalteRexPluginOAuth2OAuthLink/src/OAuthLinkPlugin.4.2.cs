@@ -10,6 +10,7 @@ using TalteRex.Abstractions.Providers.OAuth2;
 using TalteRex.Abstractions.Providers.Cache;
 using TalteRex.Abstractions.Providers.Authentication;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Linq;
 using System.Security.Claims;
@@ -27,6 +28,8 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 {
     public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     {
+        private static readonly ConcurrentDictionary<string, byte> _authorizationCodesInUse = new ConcurrentDictionary<string, byte>();
+
         //2. SCOPES
 
         public async Task<APIResult> GetScopes(object obj)
@@ -302,6 +305,12 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 
             // Look up the code in the cache, URL-decoded first
             OAuth2CodeConfig? codeConfig = null;
+            string consumeKey = WebUtility.UrlDecode(parameters.code.ToString());
+            if (!_authorizationCodesInUse.TryAdd(consumeKey, 0))
+            {
+                var data = new OAuth2Error { error = "invalid_grant" };
+                return SuccessCodes.Get().OAuth2().DATA_LOADED_SUCCESSFULLY.GetAPIResult(data);
+            }
 
             TalteRexComponentActionRequest getCacheActionRequest = new()
             {
@@ -334,21 +343,20 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 
             if (codeConfig == null)
             {
+                _authorizationCodesInUse.TryRemove(consumeKey, out _);
                 var data = new OAuth2Error {
                     error = "code_not_found"
                 };
                 return SuccessCodes.Get().OAuth2().DATA_LOADED_SUCCESSFULLY.GetAPIResult(data);
             }
 
-            // Generate token response
-            var response = await GenerateResponseDictionary(parameters, codeConfig);
-
-            // Consume and remove the authorization code from cache.
+            // Consume and remove the authorization code from cache before issuing tokens.
             // We first try the URL-decoded value and then the raw value.
             try
             {
                 string? rawKey = parameters.code?.ToString();
                 string? decodedKey = rawKey != null ? WebUtility.UrlDecode(rawKey) : null;
+                bool removed = false;
 
                 foreach (var key in new[] { decodedKey, rawKey }.Where(k => !string.IsNullOrWhiteSpace(k)))
                 {
@@ -358,13 +366,27 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                         Data = new SetCacheModel { Key = key! }
                     };
 
-                    await _componentContext.Actions.RunAction(removeCacheActionRequest);
+                    removed |= (await _componentContext.Actions.RunAction(removeCacheActionRequest)).Success;
+                }
+
+                if (!removed)
+                {
+                    throw new InvalidOperationException("Authorization code cache key could not be removed.");
                 }
             }
             catch (Exception removeEx)
             {
                 _logger.LogWarning(removeEx, "[OAuth2][Token] Failed to consume authorization code cache key.");
+                var data = new OAuth2Error { error = "invalid_grant" };
+                return SuccessCodes.Get().OAuth2().DATA_LOADED_SUCCESSFULLY.GetAPIResult(data);
             }
+            finally
+            {
+                _authorizationCodesInUse.TryRemove(consumeKey, out _);
+            }
+
+            // Generate token response
+            var response = await GenerateResponseDictionary(parameters, codeConfig);
 
             return SuccessCodes.Get().OAuth2().DATA_LOADED_SUCCESSFULLY.GetAPIResult(response);
         }
