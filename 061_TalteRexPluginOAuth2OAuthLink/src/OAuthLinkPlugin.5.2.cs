@@ -418,7 +418,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         if (!string.IsNullOrWhiteSpace(authHeader) && authHeader.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
         {
             var bearerToken = authHeader["Bearer ".Length..].Trim();
-            if (OAuth2JWTHelper.LooksLikeJwt(bearerToken))
+            if (OAuth2JWTHelper.LooksLikeJwt(bearerToken) && OAuth2JWTHelper.IsJWTValid(bearerToken, _componentContext))
             {
                 var userIdFromBearer = OAuth2JWTHelper.GetUserIdFromToken(bearerToken);
                 var sidFromBearer = OAuth2JWTHelper.GetSidFromToken(bearerToken);
@@ -552,7 +552,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
         if (parameters.response_type.ToLower().Contains("code")) responseUrl = responseUrl + (responseUrl.Contains("?") ? "&" : "?") + $"code={WebUtility.UrlEncode(code)}";
 
-        if (parameters.response_type.Contains("token"))
+        if (parameters.response_type.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains("token"))
         {
             var sid = await IssueAccessTokenSession(userId, parameters.client_id, allowedScopes);
             var token = OAuth2JWTHelper.GenerateAccessToken(userId, allowedScopes, sid, _componentContext);

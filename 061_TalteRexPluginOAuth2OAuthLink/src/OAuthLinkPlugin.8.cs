@@ -36,9 +36,10 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         if (!string.IsNullOrWhiteSpace(auth) && auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase))
         {
             // The range slice drops the seven-character prefix matched case-insensitively above;
-            // Trim removes extra spaces before the JWT check.
+            // Trim removes extra spaces before the JWT check. A token whose signature does not
+            // verify is ignored.
             string token = auth["Bearer ".Length..].Trim();
-            if (OAuth2JWTHelper.LooksLikeJwt(token))
+            if (OAuth2JWTHelper.LooksLikeJwt(token) && OAuth2JWTHelper.IsJWTValid(token, _componentContext))
             {
                 Guid tokenUserId = OAuth2JWTHelper.GetUserIdFromToken(token);
                 if (userId == Guid.Empty && tokenUserId != Guid.Empty)
