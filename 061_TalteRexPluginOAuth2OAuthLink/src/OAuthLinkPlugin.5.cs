@@ -319,9 +319,11 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             // The user-scope result is read as a space-separated string; any other Data type gives
             // no allowed scopes and so nothing is granted.
             var allowed = ((userRes.Data as string) ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
-            // granted is the requested scopes the user is allowed, kept in request order; the
-            // ticked list is used only for the check above.
-            var granted = requested.Where(s => allowed.Contains(s, StringComparer.OrdinalIgnoreCase)).ToList();
+            // granted is the requested scopes that were ticked and that the user is allowed, kept
+            // in request order; openid is never listed for ticking, so it stays when requested.
+            var granted = requested.Where(s => (ticked.Contains(s, StringComparer.OrdinalIgnoreCase)
+                                                || string.Equals(s, "openid", StringComparison.OrdinalIgnoreCase))
+                                               && allowed.Contains(s, StringComparer.OrdinalIgnoreCase)).ToList();
 
             var partial = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             // Scope records are loaded only when an action selection was posted.
