@@ -198,7 +198,8 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             {
                 // Specific action
                 var targetAction = allActions.FirstOrDefault(a =>
-                    string.Equals(a.Name, actionOrWildcard, StringComparison.OrdinalIgnoreCase));
+                    string.Equals(a.Name, actionOrWildcard, StringComparison.OrdinalIgnoreCase) &&
+                    string.Equals(a.Authorization?.ResourceName, resourceName, StringComparison.OrdinalIgnoreCase));
 
                 if (targetAction?.Authorization == null ||
                     string.IsNullOrWhiteSpace(targetAction.Authorization.ResourceType) ||
@@ -379,25 +380,25 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 
                 if ((results?.Count ?? 0) > 0)
                 {
-                    if (scope.Contains("email"))
+                    if (HasScope(scope, "email"))
                     {
                         claims.Add(new Claim(JwtRegisteredClaimNames.Email, results[0]["Email"].ToString()));
                         claims.Add(new Claim("email_verified", results[0]["EmailVerified"].ToString()));
                     }
 
-                    if (scope.Contains("profile") || scope.Contains("name"))
+                    if (HasScope(scope, "profile") || HasScope(scope, "name"))
                     {
                         claims.Add(new Claim(JwtRegisteredClaimNames.Name, results[0]["Fullname"].ToString()));
                     }
 
                     if (scope.Contains("address"))
                     {
-                        claims.Add(new Claim("address", results[0]["Address"].ToString()));
+                        claims.Add(new Claim("address", results[0]["Address"]?.ToString() ?? string.Empty));
                     }
 
                     if (scope.Contains("phone"))
                     {
-                        claims.Add(new Claim("phone", results[0]["Phone"].ToString()));
+                        claims.Add(new Claim("phone", results[0]["Phone"]?.ToString() ?? string.Empty));
                     }
 
                     if (scope.Contains("roles"))
