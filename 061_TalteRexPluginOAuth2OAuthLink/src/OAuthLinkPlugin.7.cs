@@ -326,7 +326,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         {
             // openid is detected as a case-insensitive substring of the scopes, the same way
             // GenerateRefreshTokenResponse does it.
-            if (codeConfig.Scopes.ToLower().Contains("openid"))
+            if ((codeConfig.Scopes ?? "").ToLower().Contains("openid"))
             {
                 response.Add(JWTTokenTypes.access_token.ToString(), access_token);
                 response.Add(JWTTokenTypes.id_token.ToString(), id_token);
