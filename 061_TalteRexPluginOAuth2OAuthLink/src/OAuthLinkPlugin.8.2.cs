@@ -132,9 +132,9 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
         }
         private static string GenerateCode(int length = 64) {
             string randomString = GenerateRandomString(length);
-            Aes aes = Aes.Create();
+            using Aes aes = Aes.Create();
             byte[] inputBytes = Encoding.UTF8.GetBytes(randomString);
-            ICryptoTransform encryptor = aes.CreateEncryptor();
+            using ICryptoTransform encryptor = aes.CreateEncryptor();
             byte[] inputEncryptedBytes = encryptor.TransformFinalBlock(inputBytes, 0, inputBytes.Length);
             return Convert.ToBase64String(inputEncryptedBytes);
         }
