@@ -273,14 +273,14 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         // "/cb?client_id=c1&response_type=code&state=s".
         responseUrl = GenerateQueryUrl(parameters, responseUrl);
         // The code test lowercases response_type, but the token and id_token tests are
-        // case-sensitive; "id_token" also contains "token", so it triggers both token branches.
+        // case-sensitive; the token test matches only a whole space-separated "token" value.
         if (parameters.response_type.ToLower().Contains("code"))
         {
             // Once any parameter has been echoed the URL already holds '?', so '&' is used; the
             // code is URL-encoded, while the token values below are appended as they are.
             responseUrl = responseUrl + (responseUrl.Contains('?') ? "&" : "?") + "code=" + System.Net.WebUtility.UrlEncode(OAuthLinkCode);
         }
-        if (parameters.response_type.Contains("token"))
+        if (parameters.response_type.Split(' ', StringSplitOptions.RemoveEmptyEntries).Contains("token"))
         {
             // The access token is stamped with the id of the session issued for this grant.
             Guid sid = await IssueAccessTokenSession(userId, parameters.client_id, allowedScopes);
@@ -365,8 +365,8 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                     List<string> actionNames = ActionListOf(scope);
                     if (actionNames.Count > 0)
                     {
-                        bool multiActionAllowed = TryParseComponentScope(scopeSlug, out _, out _)
-                            && await AreActionsAllowedAsync(actionNames);
+                        bool multiActionAllowed = TryParseComponentScope(scopeSlug, out string scopeComponent, out _)
+                            && await AreActionsAllowedAsync(scopeComponent, actionNames);
                         Console.WriteLine($"[OAuth2][GetUserScopes] {(multiActionAllowed ? "ALLOW" : "DENY")} '{scopeSlug}' (multi-action, {actionNames.Count} actions)");
                         if (multiActionAllowed)
                         {
@@ -461,7 +461,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                 return false;
             }
 
-            bool allAllowed = await AreActionsAllowedAsync(requiredActions);
+            bool allAllowed = await AreActionsAllowedAsync(componentCode, requiredActions);
             Console.WriteLine($"[OAuth2][GetUserScopes] PBAC wildcard '{scopeName}' actions={requiredActions.Count} allowed={allAllowed}");
             return allAllowed;
         }
@@ -493,6 +493,11 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
 
     private async Task<bool> AreActionsAllowedAsync(IEnumerable<string> actionNames)
     {
+        return await AreActionsAllowedAsync(null, actionNames);
+    }
+
+    private async Task<bool> AreActionsAllowedAsync(string? componentCode, IEnumerable<string> actionNames)
+    {
         APIResult batch = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
             Action = TalteRex.Abstractions.Core.Actions.Get().Provider().Authorization().GetAllowedActions,
@@ -512,10 +517,11 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             return true;
         }
 
-        // Names from all components are merged, so an action allowed in one component satisfies
-        // the same name requested for another.
-        HashSet<string> allowedNames = allowedByComponent.Values
-            .SelectMany(names => names)
+        // When a component code is given, only names allowed in that component count; otherwise
+        // names from all components are merged.
+        HashSet<string> allowedNames = allowedByComponent
+            .Where(entry => componentCode == null || string.Equals(entry.Key, componentCode, StringComparison.OrdinalIgnoreCase))
+            .SelectMany(entry => entry.Value)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
 
         return actionNames.All(allowedNames.Contains);
