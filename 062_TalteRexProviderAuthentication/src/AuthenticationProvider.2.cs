@@ -163,9 +163,13 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                         Data = rootIdentityData
                     }
                 };
-                // The result of this insert is not inspected, so only an exception leads to the
-                // warning below.
-                await componentContext.Actions.RunAction(rootIdentityAction);
+                // A failed result is logged as a warning here; an exception leads to the warning
+                // below.
+                var rootIdentityResult = await componentContext.Actions.RunAction(rootIdentityAction);
+                if (!rootIdentityResult.Success)
+                {
+                    _logger.LogWarning("Failed to record root user's local identity: {Code} {Message}", rootIdentityResult.ErrorCode, rootIdentityResult.Message);
+                }
             }
             catch (Exception idEx)
             {
