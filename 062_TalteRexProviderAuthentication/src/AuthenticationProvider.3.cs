@@ -5,8 +5,8 @@
  * configuration value and wraps a boolean flag in a success result. DeclareIsolationAsync asks the
  * database provider to set an isolation level on each declared collection and only logs failures.
  * MigrateToOrganizationRolesAsync adds columns, ensures organization roles, reads the
- * organizations, roles, user roles and members, queues missing role assignments, rewrites Admin
- * members to Member, and finally inserts the queued assignments in one batch.
+ * organizations, roles, user roles and members, queues missing role assignments, inserts the
+ * queued assignments in one batch, and finally rewrites Admin members to Member.
  */
 using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers;
@@ -264,6 +264,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
             // in this run, so each pair is written at most once.
             var held = userRoles.Select(ur => (User: IdOrEmpty(ur, "User"), Role: IdOrEmpty(ur, "Role"))).ToHashSet();
             var newAssignments = new List<Dictionary<string, object?>>();
+            var adminMemberIds = new List<Guid>();
 
             // This rejects unknown role ids, including Guid.Empty, because roleById never holds an
             // empty key. It also rejects pairs already held, and it marks new pairs as held at
@@ -333,25 +334,12 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 }
 
                 // Only Admin, not Owner, is rewritten to Member once the Organization Admin role
-                // has been queued. These updates are written one at a time as members are visited,
-                // while the role assignments are written only at the end, so a failure here
-                // returns after earlier members were already rewritten.
+                // has been queued. These updates are written one at a time only after the role
+                // assignments have been inserted, so a failure leaves the remaining members as
+                // Admin for a rerun.
                 if (memberRole == "Admin")
                 {
-                    var normalized = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
-                    {
-                        Action = Actions.Get().Provider().Database().UpdateRecordById,
-                        Data = new UpdateRecordByIdModel
-                        {
-                            Collection = "OBROVIK_PROVIDER_AUTHENTICATION_ORGANIZATION_MEMBERS",
-                            Id = IdOrEmpty(member, "Id"),
-                            Data = new Dictionary<string, object?> { { "Role", "Member" } }
-                        }
-                    });
-                    if (!normalized.Success)
-                    {
-                        return normalized;
-                    }
+                    adminMemberIds.Add(IdOrEmpty(member, "Id"));
                 }
             }
 
@@ -371,6 +359,24 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 if (!inserted.Success)
                 {
                     return inserted;
+                }
+            }
+
+            foreach (var adminMemberId in adminMemberIds)
+            {
+                var normalized = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                {
+                    Action = Actions.Get().Provider().Database().UpdateRecordById,
+                    Data = new UpdateRecordByIdModel
+                    {
+                        Collection = "OBROVIK_PROVIDER_AUTHENTICATION_ORGANIZATION_MEMBERS",
+                        Id = adminMemberId,
+                        Data = new Dictionary<string, object?> { { "Role", "Member" } }
+                    }
+                });
+                if (!normalized.Success)
+                {
+                    return normalized;
                 }
             }
 
