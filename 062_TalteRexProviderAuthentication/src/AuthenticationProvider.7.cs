@@ -315,6 +315,7 @@ namespace TalteRex.Provider.Authentication
                             UserId = userId
                         }
                     });
+                    if (!userprofileResponse.Success) return userprofileResponse;
 
                     return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
                 }

@@ -388,9 +388,8 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 };
 
                 // The profile is linked to the resolved user Id, which is Guid.Empty when none
-                // could be resolved. This call's result is not inspected, so the phase carries on
-                // either way.
-                await componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
+                // could be resolved. A failed insert ends the phase with that result.
+                var profileResult = await componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
                     Action = Actions.Get().Provider().Database().InsertRecord,
                     Data = new InsertRecordModel
@@ -400,6 +399,11 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                         UserId = userId
                     }
                 }, null);
+
+                if (profileResult.Success == false)
+                {
+                    return profileResult;
+                }
 
                 // The default organization is ensured before the organization roles, and either
                 // failure ends the phase with that result.
