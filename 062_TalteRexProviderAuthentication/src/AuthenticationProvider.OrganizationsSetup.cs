@@ -459,7 +459,8 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
 
     /// <summary>
     /// Reads every record of a table as case-insensitive dictionaries;
-    /// an empty list when the read fails or returns no rows.
+    /// an empty list when the table has no rows. Any other read failure
+    /// throws an InvalidOperationException.
     /// </summary>
     private static async Task<List<Dictionary<string, object?>>> ReadAllAsync(
         IComponentContext componentContext,
@@ -474,6 +475,11 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                     Collection = collection
                 }
             });
+
+        if (!result.Success && result.ErrorCode != ErrorCodes.Get().Database().NO_DATA_FOUND.Code)
+        {
+            throw new InvalidOperationException("Reading " + collection + " failed: " + result.ErrorCode);
+        }
 
         // A string is an IEnumerable of chars, so it is ruled out explicitly; otherwise a string
         // payload would be looped over one character at a time.
@@ -515,8 +521,16 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
                 .GetAPIResult("");
         }
 
-        List<Dictionary<string, object?>> organizations =
-            await ReadAllAsync(_componentContext, "OBROVIK_PROVIDER_AUTHENTICATION_ORGANIZATIONS");
+        List<Dictionary<string, object?>> organizations;
+        try
+        {
+            organizations =
+                await ReadAllAsync(_componentContext, "OBROVIK_PROVIDER_AUTHENTICATION_ORGANIZATIONS");
+        }
+        catch (InvalidOperationException exception)
+        {
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(exception.Message);
+        }
         if (!organizations.Any(o => SameId(o, "Id", organizationId)))
         {
             return ErrorCodes.Get().Authentication().ORGANIZATION_NOT_FOUND
