@@ -158,7 +158,8 @@ public sealed class ManagedPostgresqlCredentialsClient : IManagedPostgresqlCrede
                 Database = database,
                 Username = username,
                 Password = password,
-                UseSsl = connectionUrl.Contains("sslmode=", StringComparison.OrdinalIgnoreCase) ||
+                UseSsl = (connectionUrl.Contains("sslmode=", StringComparison.OrdinalIgnoreCase) &&
+                          !connectionUrl.Contains("sslmode=disable", StringComparison.OrdinalIgnoreCase)) ||
                          connectionUrl.Contains("ssl=true", StringComparison.OrdinalIgnoreCase)
             };
         }
