@@ -118,8 +118,10 @@ internal static class PlatformConnectionString
 
     /// <summary>
     /// `postgres://` / `postgresql://` → Npgsql keyword/value form. Percent
-    /// escapes in the user-info are decoded and `sslmode`/`ssl=true` query
-    /// flags map onto `SslMode.Require` with `TrustServerCertificate`.
+    /// escapes in the user-info are decoded, `sslmode=verify-full`/`verify-ca`
+    /// map onto the matching verifying modes, `sslmode=disable` keeps SSL off, and
+    /// other `sslmode`/`ssl=true` query flags map onto `SslMode.Require` with
+    /// `TrustServerCertificate`.
     /// </summary>
     private static string Normalize(string raw)
     {
@@ -173,9 +175,19 @@ internal static class PlatformConnectionString
         };
 
         var query = uri.Query.TrimStart('?');
-        // This is a substring test on the raw query, so any sslmode= parameter, whatever its
-        // value, and ssl=true both select Require. Other query parameters are dropped.
-        if (query.Contains("sslmode=", StringComparison.OrdinalIgnoreCase) ||
+        // This is a substring test on the raw query. sslmode=verify-full and sslmode=verify-ca
+        // select the matching verifying modes; sslmode=disable leaves SSL off; any other sslmode=
+        // value and ssl=true both select Require. Other query parameters are dropped.
+        if (query.Contains("sslmode=verify-full", StringComparison.OrdinalIgnoreCase))
+        {
+            npgsqlBuilder.SslMode = SslMode.VerifyFull;
+        }
+        else if (query.Contains("sslmode=verify-ca", StringComparison.OrdinalIgnoreCase))
+        {
+            npgsqlBuilder.SslMode = SslMode.VerifyCA;
+        }
+        else if ((query.Contains("sslmode=", StringComparison.OrdinalIgnoreCase) &&
+                  !query.Contains("sslmode=disable", StringComparison.OrdinalIgnoreCase)) ||
             query.Contains("ssl=true", StringComparison.OrdinalIgnoreCase))
         {
             npgsqlBuilder.SslMode = SslMode.Require;
