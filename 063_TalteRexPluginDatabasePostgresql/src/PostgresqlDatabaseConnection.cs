@@ -34,6 +34,7 @@ namespace TalteRex.Plugin.Database.Postgresql
 
         public string? ConnectionString { get; set; }
         private string? _runtimeConnectionString;
+        private SslMode _sslMode;
         public string? Name { get; set; }
 
         /// <summary>
@@ -161,6 +162,7 @@ namespace TalteRex.Plugin.Database.Postgresql
 
             string? previousConnectionString = ConnectionString;
             ConnectionString = null;
+            _runtimeConnectionString = null;
 
             if (passwordChanged && !string.IsNullOrWhiteSpace(previousConnectionString))
             {
@@ -201,6 +203,7 @@ namespace TalteRex.Plugin.Database.Postgresql
             Port = builder.Port is > 0 ? builder.Port.ToString() : "5432";
             bool sslRequired = builder.SslMode is SslMode.Require or SslMode.VerifyCA or SslMode.VerifyFull;
             UseSSL = sslRequired;
+            _sslMode = builder.SslMode;
             RootCertPath = builder.RootCertificate;
             RootCertText = null;
             ConnectionString = null;
@@ -230,7 +233,8 @@ namespace TalteRex.Plugin.Database.Postgresql
 
                 // When SSL is enabled, require SSL. A certificate from RootCertText
                 // overrides RootCertPath when both are set, and a configured root
-                // certificate is used to verify the server certificate.
+                // certificate or a verifying mode from the connection string is used
+                // to verify the server certificate.
                 if (UseSSL)
                 {
                     builder.SslMode = SslMode.Require;
@@ -264,7 +268,11 @@ namespace TalteRex.Plugin.Database.Postgresql
 
                     if (!string.IsNullOrWhiteSpace(builder.RootCertificate))
                     {
-                        builder.SslMode = SslMode.VerifyCA;
+                        builder.SslMode = _sslMode == SslMode.VerifyFull ? SslMode.VerifyFull : SslMode.VerifyCA;
+                    }
+                    else if (_sslMode is SslMode.VerifyCA or SslMode.VerifyFull)
+                    {
+                        builder.SslMode = _sslMode;
                     }
                     else
                     {
