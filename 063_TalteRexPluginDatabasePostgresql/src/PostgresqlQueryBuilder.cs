@@ -121,7 +121,7 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
         }
 
         var sql = string.Format(tabLevel + "CREATE TABLE IF NOT EXISTS " + QTable(query.SchemaName, query.CollectionName) + " (\n" + prolevel +
-            QIdent("Id") + " UUID PRIMARY KEY NOT NULL, \n" + prolevel + "{0}\n" + tabLevel + "); ", attributeDefinitions);
+            QIdent("Id") + " UUID PRIMARY KEY NOT NULL" + (attributeDefinitions.Length > 0 ? ", \n" + prolevel + "{0}" : "") + "\n" + tabLevel + "); ", attributeDefinitions);
         var parameters = new Dictionary<string, object?>
         {
             { "Schema", query.SchemaName },
@@ -260,7 +260,10 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
         var query = designer.GetQuery();
         PostgresqlCreatedVia.Apply(query);
 
-        string values = $"({string.Join(", ", query.Records.First().Select(x => "@" + x.Key))})";
+        string values = "(" + string.Join(", ", query.Records.First().Select(x =>
+            query.AttributeDefinitions?.Any(y => y.Name == x.Key && y.Datatype == AttributeDataType.Json) == true ? "CAST(@" + x.Key + " AS jsonb)"
+            : query.AttributeDefinitions?.Any(y => y.Name == x.Key && y.Datatype == AttributeDataType.JsonArray) == true ? "CAST(@" + x.Key + " AS jsonb[])"
+            : "@" + x.Key)) + ")";
         var sql = string.Format(tabLevel + "INSERT INTO " + QTable(query.SchemaName, query.CollectionName) +
             $" ({string.Join(", ", query.Records.First().Select(x => QIdent(x.Key)))}) VALUES \n {values} RETURNING {QIdent("Id")};");
 
@@ -497,20 +500,20 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
                 if (x.Value != null)
                 {
                     return
-                        $"{QIdent(x.Name)} {GetConditionString(x.Condition, isNumber, x.CaseSensitive, isGuid, isBool, isDateTime)} (@{x.Name}{cond})";
+                        $"{QIdent(query.CollectionName + level)}.{QIdent(x.Name)} {GetConditionString(x.Condition, isNumber, x.CaseSensitive, isGuid, isBool, isDateTime)} (@{x.Name}{cond})";
                 }
                 else
                 {
-                    return $"{QIdent(x.Name)} IS NULL";
+                    return $"{QIdent(query.CollectionName + level)}.{QIdent(x.Name)} IS NULL";
                 }
             }));
 
             query.Parameters ??= new();
+            conditionAttributes.Clear();
             query.Conditions.ForEach(condition =>
             {
-                int cond = 0;
-                if (query.Parameters.Count > 0 && query.Parameters.Any(param => param.Key.Contains(condition.Name)))
-                    cond = query.Parameters.Where(param => param.Key.Contains(condition.Name)).ToList().Count;
+                int cond = conditionAttributes.Count(c => c == condition.Name);
+                conditionAttributes.Add(condition.Name);
 
                 query.Parameters.Add(condition.Name + cond, condition.Value);
             });
@@ -615,11 +618,11 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
             }));
 
             query.Parameters ??= new();
+            conditionAttributes.Clear();
             query.Conditions.ForEach(condition =>
             {
-                int cond = 0;
-                if (query.Parameters.Count > 0 && query.Parameters.Any(param => param.Key.Contains(condition.Name)))
-                    cond = query.Parameters.Where(param => param.Key.Contains(condition.Name)).ToList().Count;
+                int cond = conditionAttributes.Count(c => c == condition.Name);
+                conditionAttributes.Add(condition.Name);
                 query.Parameters.Add(condition.Name + cond, condition.Value);
             });
         }
@@ -684,11 +687,12 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
             {
                 query.Parameters.Add(condition.Name + level, condition.Value);
             });
+        }
 
-            foreach (var key in query.Records.First().Keys)
-            {
-                query.Parameters.Add(key + "Value", query.Records.First()[key]);
-            }
+        query.Parameters ??= new();
+        foreach (var key in query.Records.First().Keys)
+        {
+            query.Parameters.Add(key + "Value", query.Records.First()[key]);
         }
 
         query.Parameters.Add("Schema", query.SchemaName);
@@ -718,7 +722,7 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
         }
 
 
-        var parameters = query.Conditions!.ToDictionary(x => x.Name, x =>
+        var parameters = query.Conditions?.ToDictionary(x => x.Name, x =>
         {
             return DataType.DeserializeValue(query.AttributeDefinitions!.Find(c => c.Name.ToLower().Equals(x.Name.ToString().ToLower()))!.Datatype, x.Value);
         });

@@ -28,6 +28,7 @@ public class DatabaseProviderTests(HostFixture host)
             Attributes = new object[]
             {
                 new { Name = "Title", Datatype = "ShortText", IsRequired = true },
+                new { Name = "SubTitle", Datatype = "ShortText" },
                 new { Name = "Pages", Datatype = "Integer" },
                 new { Name = "Meta", Datatype = "Json" },
                 new { Name = "CreatedOn", Datatype = "DateTime" },
@@ -103,7 +104,7 @@ public class DatabaseProviderTests(HostFixture host)
     public async Task Records_are_inserted_read_with_conditions_and_pages_counted_updated_and_deleted()
     {
         string name = await CreateBooks();
-        var inserted = await Run("INSERT_RECORD", new { Collection = name, Binding = "default", Data = new { Title = "Dune", Pages = 412, Meta = new { Lang = "en" } } });
+        var inserted = await Run("INSERT_RECORD", new { Collection = name, Binding = "default", Data = new { Title = "Dune", SubTitle = "Arrakis", Pages = 412, Meta = new { Lang = "en" } } });
         Assert.Equal("RECORDS_INSERTED", Code(inserted));
         string dune = inserted.GetProperty("Data").GetString();
         var many = await Run("INSERT_MULTIPLE_RECORDS", new
@@ -123,6 +124,10 @@ public class DatabaseProviderTests(HostFixture host)
         Assert.Equal(new[] { "Dune", "Ulysses" }, longOnes.GetProperty("Data").EnumerateArray().Select(r => r.GetProperty("Title").GetString()).Order());
         var count = await Run("GET_COUNT_BY_CONDITIONS", new { Collection = name, Binding = "default", Parameters = new[] { new { Name = "Pages", Value = 350, Condition = 1 } } });
         Assert.Equal(2, count.GetProperty("Data").GetInt32());
+        // A condition name inside an earlier one (Title in SubTitle) still binds its own value.
+        var nested = new[] { new { Name = "SubTitle", Value = "Arrakis", Condition = 0 }, new { Name = "Title", Value = "Dune", Condition = 0 } };
+        Assert.Single((await Run("GET_RECORDS", new { Collection = name, Binding = "default", Parameters = nested })).GetProperty("Data").EnumerateArray());
+        Assert.Equal(1, (await Run("GET_COUNT_BY_CONDITIONS", new { Collection = name, Binding = "default", Parameters = nested })).GetProperty("Data").GetInt32());
 
         Assert.Equal("RECORDS_UPDATED", Code(await Run("UPDATE_RECORD_BY_ID", new { Collection = name, Binding = "default", Id = dune, Data = new { Pages = 500 } })));
         Assert.Equal("RECORDS_UPDATED", Code(await Run("UPDATE_RECORDS_BY_CONDITIONS", new { Collection = name, Binding = "default", Data = new { Pages = 1 }, Parameters = new[] { new { Name = "Title", Value = "Emma", Condition = 0 } } })));
