@@ -45,7 +45,15 @@ public class PostgresqlQueryExecutor : IQueryExecutor
             PostgresqlCreatedVia.EnsureOnce(() =>
             {
                 var c = OpenOwner();
-                PostgresqlAppRole.EnsureMembershipAsync(c).GetAwaiter().GetResult();
+                try
+                {
+                    PostgresqlAppRole.EnsureMembershipAsync(c).GetAwaiter().GetResult();
+                }
+                catch
+                {
+                    c.Dispose();
+                    throw;
+                }
                 return c;
             });
         }
@@ -210,8 +218,8 @@ public class PostgresqlQueryExecutor : IQueryExecutor
 
     public async Task<IEnumerable<object>> QueryModelAsync(System.Type type, DatabaseQueryBuilderOutput queryBuilderOutput)
     {
-        // Checks Connection directly instead of calling EnsureReady, so only this null check runs
-        // before the work starts.
+        // Calls EnsureReady like the other methods, then checks Connection before the work starts.
+        EnsureReady(queryBuilderOutput);
         if (Connection == null)
         {
             throw new TalteRexException(ErrorCodes.Get().Database().NOT_CONNECTED);
