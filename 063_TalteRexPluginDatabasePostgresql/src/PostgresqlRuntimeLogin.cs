@@ -53,26 +53,26 @@ namespace TalteRex.Plugin.Database.Postgresql
         /// </summary>
         public static int EnsureGrants(Func<DbConnection> openOwner, string runtimeUser)
         {
-            // The lock covers only this check, and Grant runs outside it. A successful grant that
+            // The lock covers this check and Grant, so concurrent callers grant once. A successful grant that
             // leaves every table usable also returns 0.
             lock (GrantLock)
             {
                 if (_grantedFor == runtimeUser || DateTime.UtcNow < _retryAfter) return 0;
-            }
 
-            try
-            {
-                return Grant(openOwner, runtimeUser);
-            }
-            catch (Exception e)
-            {
-                // A failure retries after a minute, through whatever entry point happens next.
-                Console.WriteLine($"[PostgresqlPlugin] Runtime login grants failed (retried in a minute): {e.Message}");
-                // Only failures that escape Grant arm the back-off, because per-schema failures
-                // are caught inside it. _grantedFor stays unchanged, so the first call after a
-                // minute grants again.
-                lock (GrantLock) _retryAfter = DateTime.UtcNow.AddMinutes(1);
-                return -1;
+                try
+                {
+                    return Grant(openOwner, runtimeUser);
+                }
+                catch (Exception e)
+                {
+                    // A failure retries after a minute, through whatever entry point happens next.
+                    Console.WriteLine($"[PostgresqlPlugin] Runtime login grants failed (retried in a minute): {e.Message}");
+                    // Only failures that escape Grant arm the back-off, because per-schema failures
+                    // are caught inside it. _grantedFor stays unchanged, so the first call after a
+                    // minute grants again.
+                    lock (GrantLock) _retryAfter = DateTime.UtcNow.AddMinutes(1);
+                    return -1;
+                }
             }
         }
 
@@ -148,7 +148,7 @@ namespace TalteRex.Plugin.Database.Postgresql
                 """
                 SELECT count(*)::int FROM pg_class c JOIN pg_namespace n ON n.oid = c.relnamespace
                 WHERE c.relkind IN ('r', 'p', 'v') AND n.nspname = ANY(@Schemas)
-                  AND NOT (has_table_privilege(@Role, c.oid, 'SELECT') AND (c.relkind = 'v' OR has_table_privilege(@Role, c.oid, 'INSERT, UPDATE, DELETE')))
+                  AND NOT (has_table_privilege(@Role, c.oid, 'SELECT') AND (c.relkind = 'v' OR (has_table_privilege(@Role, c.oid, 'INSERT') AND has_table_privilege(@Role, c.oid, 'UPDATE') AND has_table_privilege(@Role, c.oid, 'DELETE'))))
                 """, new { Schemas = schemas.ToArray(), Role = runtimeUser });
             // With no schemas found the count is 0, since ANY over an empty array matches nothing.
             Console.WriteLine($"[PostgresqlPlugin] Runtime login {runtimeUser}: grants on {granted} schema(s); tables it cannot use: {uncoverable}");
