@@ -24,7 +24,7 @@ namespace TalteRex.Abstractions.Core
             return new APIResult
             {
                 ErrorCode = errorCode.Code,
-                AdditionalErrorInformation = additionalInformation,
+                AdditionalErrorInformation = string.IsNullOrEmpty(additionalInformation) ? errorCode.AdditionalErrorInformation ?? additionalInformation : additionalInformation,
                 Message = errorCode.Message,
                 Success = false
             };
