@@ -73,13 +73,13 @@ namespace TalteRex.Abstractions.Core
     /// <summary>
     /// Convert.ToChar turns each uint into one char and throws OverflowException above 0xFFFF. The
     /// chars are joined in order and passed to btoa, so {72, 105} gives "SGk=". An empty array
-    /// makes the unseeded Aggregate throw InvalidOperationException.
+    /// gives an empty string.
     /// </summary>
     public static string UintArrayToBase64(uint[] uintArr)
     {
       System.Collections.Generic.List<System.String> charArr = System.Linq.Enumerable.Select(uintArr, x => Convert.ToChar(x).ToString()).ToList();
 
-      string data = System.Linq.Enumerable.Aggregate(charArr, (string data, string b) => data + b);
+      string data = System.Linq.Enumerable.Aggregate(charArr, "", (string data, string b) => data + b);
 
       return btoa(data);
     }

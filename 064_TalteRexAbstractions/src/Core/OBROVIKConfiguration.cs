@@ -48,7 +48,7 @@ namespace TalteRex.Abstractions.Core
             return DataHelper.btoa(uintArr.Select(x =>
             {
                 return Convert.ToChar(x).ToString();
-            }).ToList().Aggregate((data, b) =>
+            }).ToList().Aggregate("", (data, b) =>
             {
                 return data + b;
             }));
