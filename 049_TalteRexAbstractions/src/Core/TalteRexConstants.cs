@@ -167,9 +167,8 @@ namespace TalteRex.Abstractions.Core
     }
 
     /// <summary>
-    /// Properties come from the type argument through its parameterless GetProperties, not from
-    /// each item's runtime type. That means public instance and static properties, inherited ones
-    /// included. Each item yields one dictionary, in source order.
+    /// Properties come from the type argument through GetProperties with bindingAttr, not from
+    /// each item's runtime type. Each item yields one dictionary, in source order.
     /// </summary>
     public static System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> AsDictionaryList(
         this System.Collections.Generic.List<object> source,
@@ -181,7 +180,7 @@ namespace TalteRex.Abstractions.Core
       System.Collections.Generic.List<System.Collections.Generic.Dictionary<string, object>> list = [];
       foreach (object? data in source)
       {
-        System.Reflection.PropertyInfo[] properties = type.GetProperties();
+        System.Reflection.PropertyInfo[] properties = type.GetProperties(bindingAttr);
         list.Add(properties.ToDictionary
         (
             propInfo => propInfo.Name,

@@ -43,7 +43,7 @@ public static class ObjectExtensions
         List<Dictionary<string, object>> list = [];
         foreach (object? data in source)
         {
-            PropertyInfo[] properties = type.GetProperties();
+            PropertyInfo[] properties = type.GetProperties(bindingAttr);
             Dictionary<string, object> d = properties.ToDictionary
             (
                 propInfo => propInfo.Name,
