@@ -51,7 +51,7 @@ public static class SuccessCodesExtensions
     {
         return new APIResult
         {
-            AdditionalSuccessInformation = additionalInformation,
+            AdditionalSuccessInformation = string.IsNullOrEmpty(additionalInformation) ? successCode.AdditionalSuccessInformation ?? additionalInformation : additionalInformation,
             Data = data,
             SuccessCode = successCode.Code,
             Message = successCode.Message,
