@@ -364,7 +364,7 @@ namespace TalteRex.Abstractions.Providers.Database
                 Message = "OBROVIK_PROVIDER_DATABASE_FAILED_TO_FETCH_COUNT", AdditionalErrorInformation = null,Type="Database"};         
 
             public readonly ErrorCode DEFAULT_VALUE_TYPE_MISMATCH = new ErrorCode{
-                Code = "DB723",
+                Code = "DB722",
                 Message = "OBROVIK_PROVIDER_DATABASE_DEFAULT_VALUE_TYPE_MISMATCH", 
                 AdditionalErrorInformation = null,
                 Type="Database"};   
