@@ -3,6 +3,7 @@
  * one to its short claim key through JsonPropertyName. ToJson turns the filled object back into an
  * anonymous object keyed by those same claim names.
  */
+using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -35,9 +36,11 @@ public class OAuth2IdTokenClaims {
 	public string? AtHash { get; set; }
 
 	[JsonPropertyName("iat")]
+	[JsonConverter(typeof(NumberOrStringConverter))]
 	public string? IssuedAt { get; set; }
 
 	[JsonPropertyName("exp")]
+	[JsonConverter(typeof(NumberOrStringConverter))]
 	public string? ExpiresIn { get; set; }
 
 	[JsonPropertyName("alg")]
@@ -69,6 +72,21 @@ public class OAuth2IdTokenClaims {
 			kid=PublicKeyId,
 			typ=TokenType,
 		};
+	}
+
+	private sealed class NumberOrStringConverter : JsonConverter<string?> {
+		public override string? Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options){
+			if(reader.TokenType == JsonTokenType.Number){
+				return reader.TryGetInt64(out var l)
+					? l.ToString(CultureInfo.InvariantCulture)
+					: reader.GetDecimal().ToString(CultureInfo.InvariantCulture);
+			}
+			return reader.GetString();
+		}
+
+		public override void Write(Utf8JsonWriter writer, string? value, JsonSerializerOptions options){
+			writer.WriteStringValue(value);
+		}
 	}
 
 }
