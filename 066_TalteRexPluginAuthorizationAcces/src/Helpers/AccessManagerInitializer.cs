@@ -63,18 +63,30 @@ namespace TalteRex.Plugin.Authorization.AccessManager.Helpers
                 cache.Clear();
                 cache.AddRange(data);
             }
+            else if (result?.ErrorCode != ErrorCodes.Get().Database().NO_DATA_FOUND.Code)
+            {
+                throw new InvalidOperationException($"Unable to load records for collection '{collectionName}'.");
+            }
         }
 
         public static void ClearCache()
         {
-            PolicyStore.PolicyAttributeTypes.Clear();
-            PolicyStore.PolicyAttributes.Clear();
-            PolicyStore.PolicyComponentTypes.Clear();
-            PolicyStore.PolicyComponents.Clear();
-            PolicyStore.Policies.Clear();
-            PolicyStore.Roles.Clear();
-            PolicyIndexStore.ClearIndexes();
-            _initialized = false;
+            _lock.Wait();
+            try
+            {
+                PolicyStore.PolicyAttributeTypes.Clear();
+                PolicyStore.PolicyAttributes.Clear();
+                PolicyStore.PolicyComponentTypes.Clear();
+                PolicyStore.PolicyComponents.Clear();
+                PolicyStore.Policies.Clear();
+                PolicyStore.Roles.Clear();
+                PolicyIndexStore.ClearIndexes();
+                _initialized = false;
+            }
+            finally
+            {
+                _lock.Release();
+            }
         }
     }
 }
