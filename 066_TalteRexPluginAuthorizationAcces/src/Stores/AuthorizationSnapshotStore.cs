@@ -23,7 +23,7 @@ public static class AuthorizationSnapshotStore
                 if (_snapshot.ContainsKey(kv.Key))
                 {
                     // Merge lists, removing duplicates
-                    var merged = _snapshot[kv.Key];
+                    var merged = new List<string>(_snapshot[kv.Key]);
                     merged.AddRange(kv.Value);
                     _snapshot[kv.Key] = merged.Distinct().ToList();
                 }
