@@ -20,18 +20,18 @@ public static class SubjectPolicyStore
                         && (s?.ToString() == "*" || s?.ToString() == subjectKey))
             .Select(p => new Policy
             {
-                Name = p["Name"].ToString() ?? "",
+                Name = p.ContainsKey("Name") ? p["Name"]?.ToString() ?? "" : "",
                 Subject = p["Subject"]?.ToString() ?? "",
-                Effect = p.ContainsKey("Effect") ? p["Effect"].ToString() ?? "Allow" : "Allow",
-                Resources = !p.ContainsKey("Resource") ? [ "*" ] : (p["Resource"].ToString() ?? "")
+                Effect = p.ContainsKey("Effect") ? p["Effect"]?.ToString() ?? "Allow" : "Allow",
+                Resources = !p.ContainsKey("Resource") ? [ "*" ] : (p["Resource"]?.ToString() ?? "")
                                 .Split(',')
                                 .Select(r => r.Trim())
                                 .ToList(),
-                Actions = !p.ContainsKey("Action") ? [ "*" ] : (p["Action"].ToString() ?? "")
+                Actions = !p.ContainsKey("Action") ? [ "*" ] : (p["Action"]?.ToString() ?? "")
                                 .Split(',')
                                 .Select(a => a.Trim())
                                 .ToList(),
-                Conditions =  p.ContainsKey("Conditions") ? JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(p["Conditions"]?.ToString()) : null,
+                Conditions =  p.ContainsKey("Conditions") && p["Conditions"] != null ? JsonConvert.DeserializeObject<List<Dictionary<string, object>>>(p["Conditions"]?.ToString()) : null,
 
             })
             .ToList();

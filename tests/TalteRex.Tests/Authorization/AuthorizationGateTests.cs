@@ -44,14 +44,14 @@ public class AuthorizationGateTests(HostFixture host)
         return Data(inserted).GetString();
     }
 
-    private Task<JsonElement> SetPolicyAsync(string id, string subject, string resource, string action)
-        => host.RunAsRoot(Plugin + "_UPDATE_POLICY_RECORD", new { Collection = Policies, Id = id, Data = new { Subject = subject, Resource = resource, Action = action } });
+    private Task<JsonElement> SetPolicyAsync(string id, string subject, string resource, string action, string conditions = "[]")
+        => host.RunAsRoot(Plugin + "_UPDATE_POLICY_RECORD", new { Collection = Policies, Id = id, Data = new { Subject = subject, Resource = resource, Action = action, Conditions = conditions } });
 
     /// <summary>
     /// Standalone holds no entitlement for new policies, so the grant narrows the seeded RootUser
     /// policy (updates are not capped) to let the user run the access manager, and puts it back.
     /// </summary>
-    private async Task WithAccessManagerGrantAsync(string username, Func<Task> checks)
+    private async Task WithAccessManagerGrantAsync(string username, Func<Task> checks, string conditions = "[]")
     {
         var policies = await host.RunAsRoot(Plugin + "_GET_POLICY_DATA", new { Collection = Policies });
         string rootPolicy = Data(policies).GetProperty(Policies).GetProperty("collection").EnumerateArray()
@@ -59,7 +59,7 @@ public class AuthorizationGateTests(HostFixture host)
         string subject = await InsertComponentAsync(username, SubjectType, null, "Username", username);
         string resource = await InsertComponentAsync("Access manager", ResourceType, PluginResourceType, "ResourceName", Plugin);
         string action = await InsertComponentAsync("Run", ActionType, null, "Execute", "true");
-        Assert.Equal("RECORDS_UPDATED", Code(await SetPolicyAsync(rootPolicy, subject, resource, action)));
+        Assert.Equal("RECORDS_UPDATED", Code(await SetPolicyAsync(rootPolicy, subject, resource, action, conditions)));
         try
         {
             await checks();
@@ -101,6 +101,9 @@ public class AuthorizationGateTests(HostFixture host)
             Assert.Equal("DATA_LOADED", Code(await host.RunAction(Plugin + "_GET_RESOURCE_NAMES", new { ResourceType = "Plugin" }, cookie)));
             Assert.Equal("UNAUTHORIZED_ACCESS", Code(await host.RunAction(Provider + "_GET_ALLOWED_ACTIONS", new { }, cookie)));
         });
+        // A granting policy stored with no conditions grants all the same.
+        await WithAccessManagerGrantAsync("authzrunner", async () =>
+            Assert.Equal("DATA_LOADED", Code(await host.RunAction(Plugin + "_GET_RESOURCE_NAMES", new { ResourceType = "Plugin" }, cookie))), conditions: null);
     }
 
     [Fact]
