@@ -125,6 +125,40 @@ public partial class CoursesPlugin : TalteRexPluginBase
             if (requestData == null || requestData.Ids == null || !requestData.Ids.Any())
                 return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Ids");
 
+            Guid userId = await GetCurrentUserId();
+
+            if (userId == Guid.Empty)
+            {
+                return ErrorCodes.Get().Authentication().USER_NOT_FOUND
+                .GetAPIResult();
+            }
+
+            // Only allow removal of wishlist records owned by the current user; root may remove any
+            APIResult ownedResult = await GetFilteredRecords("OBROVIK_PLUGIN_COURSES_WISHLISTS",
+                new SelectSettings { Page = -1, PageSize = -1 }, "",
+                new List<DatabaseQuerySearchItem>
+                {
+                    new DatabaseQuerySearchItem
+                    {
+                        Name = "CreatedBy",
+                        Condition = AttributeCondition.Equal,
+                        Value = userId
+                    }
+                });
+
+            var ownedIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            if (ownedResult.Success && ownedResult.Data is IEnumerable<object> ownedRecords)
+            {
+                foreach (var record in ownedRecords.OfType<Dictionary<string, object>>())
+                {
+                    var recordId = record.GetValueOrDefault("Id")?.ToString();
+                    if (!string.IsNullOrEmpty(recordId))
+                        ownedIds.Add(recordId);
+                }
+            }
+
+            if (!_componentContext.Environment.IsRoot(userId) && requestData.Ids.Any(id => !ownedIds.Contains(id.ToString())))
+                return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Ids");
 
             // Delete records from wishlist collection
             TalteRexComponentActionRequest actionRequest = new TalteRexComponentActionRequest

@@ -78,4 +78,28 @@ public class CoursesPluginTests(HostFixture host)
         Assert.Equal("USER_NOT_FOUND", Code(await Run("UPDATE_USER_ENROLLMENT", new { Id = enrollment, User = unknown })));
         Assert.Equal("COURSE_NOT_FOUND", Code(await Run("CREATE_USER_ENROLLMENT", new { User = host.RootUserId, Course = unknown })));
     }
+
+    [Fact]
+    public async Task A_wishlist_entry_is_removed_by_its_owner_and_not_by_another_user()
+    {
+        string key = Guid.NewGuid().ToString("N")[..8];
+        string course = Id(await Run("CREATE_COURSE", new
+        {
+            Title = "Spelt", CourseCode = "S" + key, Country = "France", Slug = "spelt-" + key, MetaTitle = "Spelt", ThumbnailId = Guid.NewGuid(), Currency = "EUR",
+            CanonicalURL = "https://example.org/spelt", DifficultyLevel = "beginner", DurationUnit = "hours", CourseStatus = "draft", CourseType = Id(await Run("CREATE_COURSE_TYPE", new { Name = "Bake " + key })),
+        }));
+        // Another user may not remove root's wishlist entry; the seeded RootUser policy lets that user in meanwhile.
+        const string Access = "OBROVIK_PLUGIN_AUTHORIZATION_ACCESS_MANAGER", Policies = Access + "_POLICIES";
+        string name = "wl" + key, entry = Id(await Run("ADD_COURSE_TO_WISHLIST", new { Course = course }));
+        await host.RunAction("OBROVIK_PROVIDER_AUTHENTICATION_SIGNUP", new { Username = name, Email = name + "@example.com", Password = "Member#Pass123", Fullname = name });
+        string cookie = await host.Login(name + "@example.com", "Member#Pass123"), subject = Id(await host.RunAsRoot(Access + "_INSERT_POLICY_RECORD", new { Collection = Access + "_COMPONENTS",
+            Data = new { Name = name, PolicyAttributeType = "7d3bc24c-5968-4eed-8d47-fb494a6e1dc8", Values = JsonSerializer.Serialize(new[] { new { attribute = "Username", @operator = "=", value = name } }) } }));
+        string rootPolicy = (await host.RunAsRoot(Access + "_GET_POLICY_DATA", new { Collection = Policies })).GetProperty("Data").GetProperty(Policies).GetProperty("collection")
+            .EnumerateArray().Single(p => p.GetProperty("Name").GetString() == "RootUser").GetProperty("Id").GetString();
+        Task<JsonElement> Grant(string who) => host.RunAsRoot(Access + "_UPDATE_POLICY_RECORD", new { Collection = Policies, Id = rootPolicy, Data = new { Subject = who, Resource = "*", Action = "*" } });
+        await Grant(subject);
+        try { Assert.Equal("DATA_NOT_VALID", Code(await host.RunAction(Plugin + "REMOVE_COURSES_FROM_WISHLISTS", new { Ids = new[] { entry } }, cookie))); }
+        finally { await Grant("2566fc73-d532-4aee-91fa-53d846ea5460"); }
+        Assert.Equal("COURSE_REMOVED_FROM_WISHLIST", Code(await Run("REMOVE_COURSES_FROM_WISHLISTS", new { Ids = new[] { entry } })));
+    }
 }
