@@ -27,7 +27,7 @@ namespace TalteRex.Plugin.Courses
                 if (string.IsNullOrWhiteSpace(requestData.Title)) return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Title");
                 if (string.IsNullOrWhiteSpace(requestData.CourseCode)) return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("CourseCode");
                 if (string.IsNullOrWhiteSpace(requestData.Country)) return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Country");
-                if (string.IsNullOrWhiteSpace(requestData.CourseStatus)) return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("CourseStatus");
+                if (string.IsNullOrWhiteSpace(requestData.CourseStatus)) requestData.CourseStatus = "draft";
                 if (string.IsNullOrWhiteSpace(requestData.Slug)) return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Slug");
 
                 // Get user ID
@@ -66,6 +66,7 @@ namespace TalteRex.Plugin.Courses
 
                 // Sanitize the slug (remove any symbols / trailing dash)
                 string finalSlug = Regex.Replace(requestData.Slug.ToLower().Trim(), @"[^a-z0-9]+", "-").Trim('-');
+                if (string.IsNullOrWhiteSpace(finalSlug)) return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Slug");
 
                     // Normalize enums using CourseEnums.NormalizeEnum
                 string normalizedStatus;

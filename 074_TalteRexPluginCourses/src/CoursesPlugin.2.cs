@@ -38,6 +38,7 @@ namespace TalteRex.Plugin.Courses
 
                     // Optional cleanup: remove leading/trailing hyphens
                     slug = slug.Trim('-');
+                    if (slug.Length == 0) return CoursesPluginErrorCodeExtension.CoursesPlugin(ErrorCodes.Get()).DATA_NOT_VALID.GetAPIResult("Slug");
 
                     courseData["Slug"] = slug;
                 }

@@ -35,6 +35,7 @@ public class CoursesPluginTests(HostFixture host)
             CourseStatus = "draft", Categories = category, Tags = tag, CourseType = type,
         };
         Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_COURSE", course with { Country = "" })));
+        Id(await Run("CREATE_COURSE", course with { CourseCode = "D" + key, Slug = "dough-" + key, CourseStatus = "" }));
         string id = Id(await Run("CREATE_COURSE", course));
         string section = Id(await Run("CREATE_SECTION", new { Course = id, Title = "Dough", ContentStatus = "published" }));
         string lesson = Id(await Run("CREATE_LESSON", new { Section = section, Title = "Mixing", LessonType = "article", ContentStatus = "published" }));
