@@ -36,6 +36,10 @@ public partial class CoursesPlugin : TalteRexPluginBase
             }
 
             string slug = System.Text.RegularExpressions.Regex.Replace(model.Slug.ToLower().Trim(), @"[^a-z0-9]+", "-").Trim('-');
+            if(string.IsNullOrEmpty(slug))
+            {
+                return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Slug");
+            }
 
             Dictionary<string, object> data = new Dictionary<string, object>
             {

@@ -202,6 +202,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
             if (!string.IsNullOrWhiteSpace(requestData.Slug))
             {
                 categoryData["Slug"] = Regex.Replace(requestData.Slug.ToLower().Trim(), "[^a-z0-9]+", "-").Trim('-');
+                if (categoryData["Slug"] is "") return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Slug");
             }
             if (requestData.ParentId.HasValue)
             {
