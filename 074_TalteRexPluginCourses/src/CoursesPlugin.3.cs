@@ -374,6 +374,10 @@ public partial class CoursesPlugin : TalteRexPluginBase
             }
 
             string slug = Regex.Replace(requestData.Slug.ToLower().Trim(), "[^a-z0-9]+", "-").Trim('-');
+            if (string.IsNullOrEmpty(slug))
+            {
+                return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Slug");
+            }
 
             Dictionary<string, object?> tagData = new()
             {

@@ -192,6 +192,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
         Dictionary<string, object?> data = new();
         if (!string.IsNullOrWhiteSpace(r?.Name)) data["Name"] = r.Name;
         if (!string.IsNullOrWhiteSpace(r?.Slug)) data["Slug"] = Regex.Replace(r.Slug.ToLower().Trim(), "[^a-z0-9]+", "-").Trim('-');
+        if (data.GetValueOrDefault("Slug") is "") return ErrorCodes.Get().CoursesPlugin().DATA_NOT_VALID.GetAPIResult("Slug");
         return await UpdateRecordAction("TAGS", r?.Id ?? Guid.Empty, data, SuccessCodes.Get().CoursesPlugin().COURSE_TAG_UPDATED);
     });
 

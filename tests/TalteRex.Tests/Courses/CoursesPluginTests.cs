@@ -24,6 +24,7 @@ public class CoursesPluginTests(HostFixture host)
         string key = Guid.NewGuid().ToString("N")[..8];
         string category = Id(await Run("CREATE_COURSE_CATEGORY", new { Name = "Cooking", Slug = "Cooking " + key }));
         string tag = Id(await Run("CREATE_COURSE_TAG", new { Name = "Baking", Slug = "baking-" + key }));
+        Assert.Equal("DATA_NOT_VALID", Code(await Run("CREATE_COURSE_TAG", new { Name = "Baking", Slug = "!!!" })));
         string type = Id(await Run("CREATE_COURSE_TYPE", new { Name = "Workshop " + key }));
         Assert.Equal("RECORDS_INSERTED", Code(await Run("CREATE_COURSE_SKILL", new { Name = "Kneading", Category = category })));
         Assert.Equal("COURSE_TAG_UPDATED", Code(await Run("UPDATE_COURSE_TAG", new { Id = tag, Name = "Bread baking" })));
