@@ -64,7 +64,7 @@ namespace TalteRex.Plugin.Courses
 
                 // Get questions and correct answers
                 var questionsJson = quiz.ContainsKey("QuizQuestions") ? quiz["QuizQuestions"]?.ToString() : null;
-                var answersJson = quiz["QuizAnswers"]?.ToString();
+                var answersJson = quiz.ContainsKey("QuizAnswers") ? quiz["QuizAnswers"]?.ToString() : null;
 
                 if (string.IsNullOrEmpty(questionsJson))
                 {
