@@ -109,7 +109,7 @@ namespace TalteRex.Plugin.Email.Dorravel
 
             if (DorravelEmailPluginHelper.CountRecipients(request) > cfg.MaxRecipients)
             {
-                return EmailErrorCodeExtension.Email(ErrorCodes.Get()).IDENTITY_NOT_APPROVED.GetAPIResult(
+                return GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC.GetAPIResult(
                     $"HES accepts at most {cfg.MaxRecipients} recipients across To, Cc and Bcc (HES_TOO_MANY_RECIPIENTS).");
             }
 

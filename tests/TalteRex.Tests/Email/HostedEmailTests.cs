@@ -39,7 +39,7 @@ public class HostedEmailTests(HostedEmailFixture host) : IClassFixture<HostedEma
         var request = new { EmailRequest = new { Receivers = new[] { "a@example.org", "b@example.org", "c@example.org" }, Bcc = new[] { "d@example.org", "e@example.org", "f@example.org" }, Subject = "s", Body = "b" } };
 
         var valid = await host.RunAsRoot("OBROVIK_PROVIDER_EMAIL_ARE_PARAMETERS_VALID", request);
-        Assert.Equal("IDENTITY_NOT_APPROVED", valid.GetProperty("ErrorCode").GetString());
+        Assert.Equal("GENERIC", valid.GetProperty("ErrorCode").GetString());
         Assert.Contains("HES_TOO_MANY_RECIPIENTS", valid.GetProperty("AdditionalErrorInformation").GetString());
 
         var sent = await host.RunAsRoot("OBROVIK_PROVIDER_EMAIL_SEND_EMAIL_ASYNC", request);
