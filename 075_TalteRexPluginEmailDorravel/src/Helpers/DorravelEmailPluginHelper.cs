@@ -62,6 +62,11 @@ namespace TalteRex.Plugin.Email.Dorravel.Helpers
                 using var document = JsonDocument.Parse(json);
                 var root = document.RootElement;
 
+                if (root.ValueKind != JsonValueKind.Object)
+                {
+                    return parsed;
+                }
+
                 if (root.TryGetProperty("Success", out var success) && (success.ValueKind == JsonValueKind.True || success.ValueKind == JsonValueKind.False))
                 {
                     parsed.Success = success.GetBoolean();
