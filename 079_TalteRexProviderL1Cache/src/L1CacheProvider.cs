@@ -83,7 +83,7 @@ public class L1CacheProvider : TalteRexProviderBase, IL1CacheProvider
         catch (Exception ex)
         {
             // Plugin missing / failed - surface a consistent API result
-            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult("Plugin call failed: " + ex.Message);
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Plugin call failed: " + ex.Message);
         }
     }
 

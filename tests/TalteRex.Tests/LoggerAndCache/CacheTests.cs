@@ -42,6 +42,9 @@ public class CacheTests(HostFixture host)
         Assert.Equal(2, removed.GetProperty("Data").GetInt32());
         var gone = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_GET", new { Key = prefix + "b" });
         Assert.Equal("CACHE_MISS", gone.GetProperty("ErrorCode").GetString());
+
+        var failed = await host.RunAsRoot("OBROVIK_PROVIDER_L1_CACHE_SET", new { Key = prefix + "zero", Entry = "x", Expiration = new { Type = Absolute, Duration = TimeSpan.Zero } });
+        Assert.Equal("GENERIC", failed.GetProperty("ErrorCode").GetString());
     }
 
     [Fact]
