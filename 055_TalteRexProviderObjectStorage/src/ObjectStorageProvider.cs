@@ -128,11 +128,10 @@ public class ObjectStorageProvider : TalteRexProviderBase, IObjectStorageProvide
         }
         catch (Exception ex)
         {
-            // Any exception lands here and is reported as PLUGIN_NOT_FOUND rather than as the
-            // plugin's own error, whether it came from selection or was thrown inside func by the
-            // plugin.
+            // Any exception lands here and is reported as a generic error carrying its message,
+            // whether it came from selection or was thrown inside func by the plugin.
             Console.WriteLine($"[Error] {ex}");
-            return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult("Plugin call failed: " + ex.Message);
         }
     }
 
