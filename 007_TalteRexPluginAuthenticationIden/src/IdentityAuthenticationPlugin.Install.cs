@@ -158,12 +158,12 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
     {
         try
         {
-            var getRolesModelModel = ActionHelper.DeserializeSingleValue<GetRolesModel>(obj);
+            var getRolesModel = ActionHelper.DeserializeSingleValue<GetRolesModel>(obj);
 
             // A missing model or missing paging values default to -1, which GetRoles uses for its
             // unpaged request.
-            var PageSize = getRolesModelModel?.PageSize ?? -1;
-            var Page = getRolesModelModel?.Page ?? -1;
+            var PageSize = getRolesModel?.PageSize ?? -1;
+            var Page = getRolesModel?.Page ?? -1;
 
             // Roles are scoped to the caller's organization when one is known.
             var httpContext = _contextAccessor.HttpContext;

@@ -102,8 +102,8 @@ namespace TalteRex.Plugin.Authentication.Identity
         {
             // Role ids are checked against this organization's roles before anything is deleted.
             // An id from another organization fails the whole call with no change made.
-            var roly = await RolesOfOrganizationAsync(organizationId);
-            var valid = roly.Select(r => IdOf(r, "Id")).ToHashSet();
+            var organizationRoles = await RolesOfOrganizationAsync(organizationId);
+            var valid = organizationRoles.Select(r => IdOf(r, "Id")).ToHashSet();
             // Duplicate ids collapse here. An empty list passes validation and removes every
             // assignment the user holds in the organization.
             var wanted = roleIds.Distinct().ToList();

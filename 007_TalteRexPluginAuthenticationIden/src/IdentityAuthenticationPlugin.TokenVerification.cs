@@ -78,14 +78,14 @@ namespace TalteRex.Plugin.Authentication.Identity
                 // chain yields null and falls back to an empty string, so ${Url} becomes just the
                 // sessions path.
                 var host = httpContext?.Request?.Headers["Origin"].ToString() ?? "";
-                var appone = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
+                var brandSettingsResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                 {
                     Action = Actions.Get().Provider().Branding().GetBrandSettings
                 });
                 // The default name and the empty logo stay unless the brand action returns a
                 // dictionary. The logo is fetched only when the setting parses as a Guid, so any
                 // other value leaves it empty.
-                if (appone?.Data is Dictionary<string, object> brandValues)
+                if (brandSettingsResult?.Data is Dictionary<string, object> brandValues)
                 {
                     if (brandValues.TryGetValue("OBROVIK_BRANDING_NAME", out var n) && n != null)
                         brandingName = n.ToString() ?? brandingName;
