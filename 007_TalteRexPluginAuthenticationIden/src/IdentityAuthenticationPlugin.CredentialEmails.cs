@@ -243,7 +243,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                         { "Token", sid },
                         { "TokenExpireOn", expiryDate }
                     };
-                    Guid applicationUserId = (Guid)(object)GetUserId(httpContext?.User ?? new ClaimsPrincipal()).Data!;
+                    Guid applicationUserId = (Guid)GetUserId(httpContext?.User ?? new ClaimsPrincipal()).Data!;
                     if(applicationUserId == Guid.Empty){
                         applicationUserId = userId;
                     }
@@ -277,7 +277,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 return ErrorCodes.Get().Authentication().EMAIL_NOT_VALID.GetAPIResult("Email");
             }
 
-            Guid currentUserId = (Guid)(object)GetUserId(context?.User ?? new ClaimsPrincipal()).Data!;
+            Guid currentUserId = (Guid)GetUserId(context?.User ?? new ClaimsPrincipal()).Data!;
             if (currentUserId == Guid.Empty)
             {
                 return ErrorCodes.Get().Authentication().SESSION_EXPIRED.GetAPIResult("");

@@ -218,8 +218,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 {
                     var jwtUserId = token.Claims.First(c => c.Type.Contains(JWTClaimTypes.UserId.ToString())).Value;
                     // A blank claim value maps to Guid.Empty, which callers treat as invalid.
-                    var jwtUserIdGuid = string.IsNullOrWhiteSpace(jwtUserId) ? Guid.Empty : Guid.Parse(jwtUserId);
-                    return jwtUserIdGuid;
+                    return string.IsNullOrWhiteSpace(jwtUserId) ? Guid.Empty : Guid.Parse(jwtUserId);
                 }
             }
         }

@@ -450,8 +450,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 };
                 // The caller's id is passed with the insert, and the insert result is returned to
                 // the client unchanged.
-                var instRes = await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", instRow, new Guid(callerUserId.ToString()));
-                return instRes;
+                return await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", instRow, callerUserId);
             }
 
             // An organization role requires the caller to belong to an organization; without one,
@@ -491,8 +490,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                 ["IsStandard"] = false
             };
             // The new role row is tied to the caller's organization by its Organization column.
-            var result = await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", roleCreateData, new Guid(callerUserId.ToString()));
-            return result;
+            return await InsertRecordActionResult("OBROVIK_PROVIDER_AUTHENTICATION_ROLES", roleCreateData, callerUserId);
         }
 
         /// <summary>

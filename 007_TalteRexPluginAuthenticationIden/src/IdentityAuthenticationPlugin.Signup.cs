@@ -133,12 +133,6 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 return ErrorCodes.Get().Authentication().DEFAULT_ROLE_SIGNUP_NOT_CONFIGURED.GetAPIResult();
             }
 
-            var databaseGetUserClassifiactionRequest = new TalteRexComponentActionRequest
-            {
-                Action = DatabaseProviderActionsExtension.Database(ProviderActionsExtension.Provider(Actions.Get()))
-                        .GetUserClassification,
-            };
-
             bool isBreachedPassword = !isExternalAuth && await BreachedPasswordChecker.IsBreachedAsync(user.Password);
 
             if (isBreachedPassword)
