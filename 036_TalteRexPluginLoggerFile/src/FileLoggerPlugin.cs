@@ -287,8 +287,7 @@ public class FileLoggerPlugin(IComponentContext? componentContext) : TalteRexPlu
                 return ErrorCodes.Get().FileLogger().DATA_NOT_FOUND.GetAPIResult();
             }
 
-            var result = files;
-            return SuccessCodes.Get().FileLogger().DATA_LOADED_SUCCESSFULLY.GetAPIResult(result);
+            return SuccessCodes.Get().FileLogger().DATA_LOADED_SUCCESSFULLY.GetAPIResult(files);
         }
         catch (Exception e)
         {
