@@ -375,8 +375,7 @@ public class GoogleExternalAuthPlugin : TalteRexPluginBase, IExternalAuthProvide
                     }
                 };
 
-                var signupResponse = await _componentContext.Actions.RunAction(signupRequest);
-                return signupResponse;
+                return await _componentContext.Actions.RunAction(signupRequest);
             }
 
         }
