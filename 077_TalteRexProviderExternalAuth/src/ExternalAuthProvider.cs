@@ -161,7 +161,7 @@ namespace TalteRex.Provider.External.Auth
                 var plugins = _componentContext.GetProviderPlugins()
                     .OfType<IExternalAuthProviderPlugin>().ToList();
 
-                var defaultPluginCode = (_componentContext.GetProviderDefaultPlugin() as ITalteRexComponent)?.GetCode();
+                var defaultPluginCode = _componentContext.GetProviderDefaultPlugin()?.GetCode();
 
                 var data = plugins.Select(plugin =>
                 {
