@@ -90,8 +90,6 @@ namespace TalteRex.Plugin.Logger.Database
                 // from installation storage; the uninstall list uses the bare collection name.
                 List<string> collections = ["OBROVIK_PLUGIN_LOGGER_DATABASE_LOGS.json"];
 
-                string pluginCode = this.GetCode();
-
                 if (phase == OBROVIKInstallationPhase.PreInstall)
                 {
                     return SuccessCodes.Get().TalteRex().PRE_INSTALLED.GetAPIResult();
