@@ -14,10 +14,10 @@ using System.Text.Json;
 namespace TalteRex.Core.Installation;
 
 /// <summary>
-/// The boot half of the B.4 desired-state header: asks the control plane what this
+/// The boot half of the desired-state sync: asks the control plane what this
 /// instance should be running (GET /api/v1/instance/bundle, authenticated by the
 /// manifest's embedded OBROVIK_INSTANCE_JWT) and downloads the bundle items as zips for
-/// Phase 3's installer path. Fail-safe: an unreachable registry or a 401/403 must
+/// the installer path. Fail-safe: an unreachable registry or a 401/403 must
 /// never block boot or tear down what is already installed — it is just logged, and
 /// the instance boots without the plan.
 /// </summary>
@@ -53,7 +53,7 @@ internal sealed class InstanceBundleClient
             return null;
         }
 
-        // Phase 4: the registry endpoint the provider-offline rule forbids.
+        // The registry endpoint; standalone mode blocks it with the provider-offline rule.
         var url = RegistryEndpoint.BaseUrl(_apiBaseUrl) + "/api/v1/instance/bundle";
 
         // The endpoint guard ran above this try, so its StandaloneRegistryCallException is not

@@ -14,7 +14,7 @@ using System.Text.Json;
 namespace TalteRex.Core.Installation;
 
 /// <summary>
-/// Pure decisions behind the Phase 3 desired-state sync, kept apart from the HTTP and
+/// Pure decisions behind the desired-state sync, kept apart from the HTTP and
 /// installer glue so they are unit-testable (the "installed, so skip" and "never
 /// remove implicitly" behaviours are the parts most worth pinning down).
 /// </summary>

@@ -19,7 +19,7 @@ internal static class RegistryDownload
 {
     public static HttpRequestMessage CreateRequest(string url, string apiBaseUrl, string? instanceJwt)
     {
-        // Phase 4: builds the registry download request the provider-offline rule forbids.
+        // Standalone mode forbids registry downloads under the provider-offline rule.
         RegistryEndpoint.EnsureAllowed();
 
         var request = new HttpRequestMessage(HttpMethod.Get, url);
