@@ -87,12 +87,12 @@ public class InternationalizationProvider : TalteRexProviderBase, IInternational
         }
         _componentContext.Config.SetConfig(GetCode(), key, string.IsNullOrWhiteSpace(value) ? _componentContext.GetProviderPlugins().First().GetCode() : value).ConfigureAwait(false).GetAwaiter().GetResult();
 
-        var key2 = OBROVIKConfiguration.Get().Provider().Internationalization().InternationalizationProviderDefaultLocale;
-        var value2 = configs.GetValueOrDefault(key2)?.ToString();
+        var localeKey = OBROVIKConfiguration.Get().Provider().Internationalization().InternationalizationProviderDefaultLocale;
+        var localeValue = configs.GetValueOrDefault(localeKey)?.ToString();
 
         // Unlike the plugin value, the locale is trimmed, and a missing locale is stored as an
         // empty string; for example, " en-US " is saved as "en-US".
-        _componentContext.Config.SetConfig(GetCode(), key2, value2?.Trim() ?? "").ConfigureAwait(false).GetAwaiter().GetResult();
+        _componentContext.Config.SetConfig(GetCode(), localeKey, localeValue?.Trim() ?? "").ConfigureAwait(false).GetAwaiter().GetResult();
 
         return SuccessCodesExtensions.GetAPIResult(
             SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY
