@@ -1688,10 +1688,10 @@ namespace TalteRex.Core
 
                     // Progress after the item uses index/total, so the last item of a type lands
                     // exactly at the next band's base.
-                    int percentage2 = basePercentage + (int)((index / (double)total) * 30);
+                    int donePercentage = basePercentage + (int)((index / (double)total) * 30);
 
                     await InstallSse.Step(_eventChannel, sessionId, type, component,
-                        InstallationStepStatus.Success, "Downloaded " + component, percentage2);
+                        InstallationStepStatus.Success, "Downloaded " + component, donePercentage);
                     continue;
                 }
                 catch (Exception ex)

@@ -27,7 +27,7 @@ internal sealed class ComponentContext : IComponentContext
     /// Config keys this component may read, compared ignoring case, so FOO and foo name the same
     /// key.
     /// </summary>
-    private readonly HashSet<string> _allowedParamters;
+    private readonly HashSet<string> _allowedConfigKeys;
     private readonly IServiceProvider _componentServiceProvider;
     private readonly ComponentConfigStore _configStore;
     private readonly TalteRexComponentPermissions _permissions;
@@ -75,7 +75,7 @@ internal sealed class ComponentContext : IComponentContext
     )
     {
         ComponentCode = componentCode;
-        _allowedParamters = allowedConfigKeys.ToHashSet(StringComparer.OrdinalIgnoreCase);
+        _allowedConfigKeys = allowedConfigKeys.ToHashSet(StringComparer.OrdinalIgnoreCase);
         _componentServiceProvider = componentServiceProvider;
         _globalServiceProvider = globalServiceProvider;
         _permissions = permissions;
@@ -102,7 +102,7 @@ internal sealed class ComponentContext : IComponentContext
         var secretStore = globalServiceProvider.GetRequiredService<ComponentSecretStore>();
         // Receives the case-insensitive allowed-key set together with both the config and secret
         // stores.
-        Config = new ComponentConfigContext(componentCode, _allowedParamters, _configStore, secretStore, VerifyContext);
+        Config = new ComponentConfigContext(componentCode, _allowedConfigKeys, _configStore, secretStore, VerifyContext);
         Storage = new ComponentStorageContext(componentCode, permissions, obrovikEntitlements, VerifyContext);
 
         var webhookDispatcher = globalServiceProvider.GetRequiredService<WebhookDispatcher>();
@@ -287,10 +287,10 @@ internal sealed class ComponentContext : IComponentContext
             }
 
             var jsonString = await response.Content.ReadAsStringAsync();
-            var magazineContainer = JsonSerializer.Deserialize<PackageVersionsResponse>(jsonString, jsonOptions);
+            var versionsResponse = JsonSerializer.Deserialize<PackageVersionsResponse>(jsonString, jsonOptions);
 
             // A null body or missing Data is treated as an empty page, which also ends the loop.
-            var page = magazineContainer?.Data ?? new List<PackageVersion>();
+            var page = versionsResponse?.Data ?? new List<PackageVersion>();
             versions.AddRange(page);
 
             // A short page marks the end. With 237 versions, the offsets are 0, 100 and 200, and
