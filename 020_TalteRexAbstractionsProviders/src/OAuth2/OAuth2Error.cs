@@ -26,7 +26,6 @@ public class OAuth2Error
     /// </summary>
     public static string QueryError(OAuth2AuthorizationRequest parameters, string error, string error_description)
     {
-        string outputwithredirecturi = parameters.redirect_uri + (parameters.redirect_uri.Contains("?") ? '&' : '?') + "error=" + Uri.EscapeDataString(error) + "&error_description=" + Uri.EscapeDataString(error_description);
-        return outputwithredirecturi;
+        return parameters.redirect_uri + (parameters.redirect_uri.Contains("?") ? '&' : '?') + "error=" + Uri.EscapeDataString(error) + "&error_description=" + Uri.EscapeDataString(error_description);
     }
 }

@@ -2193,8 +2193,7 @@ namespace TalteRex.Core
             Console.WriteLine("[ManagedFlow] ConfigureComponents with empty config");
             // With an empty payload no config or secret bags are written; only the status becomes
             // CONFIGURE_COMPONENTS.
-            var configured = ConfigureComponents(model);
-            return configured;
+            return ConfigureComponents(model);
         }
 
         private async Task<APIResult> InstallComponents(Dictionary<string, object> user)
@@ -2536,8 +2535,7 @@ namespace TalteRex.Core
             if (service is not ITalteRexComponent component)
                 throw new TalteRexException(ErrorCodes.Get().Core().INVALID_COMPONENT_TYPE);
 
-            APIResult installResult = await component.Install(phase, _componentContext, user);
-            return installResult;
+            return await component.Install(phase, _componentContext, user);
         }
 
         public APIResult GetInstalledPlugins()

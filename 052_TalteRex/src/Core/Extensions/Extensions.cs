@@ -8,8 +8,7 @@ namespace TalteRex.Core.Extensions {
         /// </summary>
         public static String ToString(this IEnumerable<string> list, string separator)
         {
-            string result = string.Join(separator, list);
-            return result;
+            return string.Join(separator, list);
         }
     }
 }

@@ -406,14 +406,12 @@ internal class CoreActionDispatcher : ICoreActionDispatcher
                 var resultProperty = task.GetType().GetProperty("Result");
 
                 var apiResult = (APIResult?)resultProperty!.GetValue(task);
-                APIResult finalResult = (APIResult)apiResult!;
 
-                return finalResult;
+                return apiResult!;
             }
             else
             {
-                var apiResult = (APIResult)result!;
-                return apiResult;
+                return (APIResult)result!;
             }
         }
         catch (TalteRexException ex)

@@ -56,8 +56,7 @@ internal sealed class ActionBindingInvoker
             Action = registered.ActionName,
             Data = actionData,
         };
-        var actionResult = await userContext.RunAction(actionRequest);
-        return actionResult;
+        return await userContext.RunAction(actionRequest);
     }
 
     /// <summary>

@@ -107,8 +107,7 @@ internal class ComponentSecretStore
             return true;
         }
 
-        var persisted = await PersistToProvider(code, key, value).ConfigureAwait(false);
-        return persisted;
+        return await PersistToProvider(code, key, value).ConfigureAwait(false);
     }
 
     /// <summary>
