@@ -15,7 +15,7 @@ namespace TalteRex.App.Digital.Wallet
 {
     public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
     {
-#if false // repeat: the build takes ReadPlanCatalogueAsync from DigitalWalletApp.12.cs
+#if false // repeat: the build takes ReadPlanCatalogueAsync from DigitalWalletApp.Listings.cs
         private async Task<PlanCatalogue> ReadPlanCatalogueAsync()
         {
             string entitlementCode = GetCode().Trim().ToUpperInvariant();

@@ -119,7 +119,7 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         }
     }
 
-#if false // repeat: CreateWalletItemPaymentGateway (DigitalWalletApp.WalletItemPaymentGateways.cs) inserts a mapping; the build takes UpsertWalletItemPaymentGateway from DigitalWalletApp.14.cs
+#if false // repeat: CreateWalletItemPaymentGateway (DigitalWalletApp.WalletItemPaymentGateways.cs) inserts a mapping; the build takes UpsertWalletItemPaymentGateway from DigitalWalletApp.ItemUpserts.cs
     public async Task<APIResult> UpsertWalletItemPaymentGateway(object obj)
     {
         var model = ActionHelper.DeserializeSingleValue<UpsertWalletItemPaymentGatewayModel>(obj);

@@ -20,7 +20,7 @@ namespace TalteRex.App.Digital.Wallet;
 
 public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
 {
-#if false // repeat: the build takes BridgePurchaseContext from DigitalWalletApp.10.cs
+#if false // repeat: the build takes BridgePurchaseContext from DigitalWalletApp.ManagedCredits.cs
     /// <summary>
     /// Holds the resolved purchase data. AllowedPriceIds compares ordinally, so price IDs match
     /// case-sensitively even though the mapping lookup itself ignores case.

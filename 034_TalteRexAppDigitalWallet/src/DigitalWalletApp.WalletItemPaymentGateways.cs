@@ -203,7 +203,7 @@ public partial class DigitalWalletApp
         });
     }
 
-#if false // repeat: ListGifts is built from DigitalWalletApp.11.cs, which reads the gift rows that CreateGift and UpdateGift write (Wallet, CreditAmount, Trigger)
+#if false // repeat: ListGifts is built from DigitalWalletApp.Deletions.cs, which reads the gift rows that CreateGift and UpdateGift write (Wallet, CreditAmount, Trigger)
     public async Task<APIResult> ListGifts(object? obj)
     {
         // When the flag is set, gifts stored with IsActive false are dropped. A gift with no
