@@ -285,10 +285,9 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         // Compare-and-swap against the value read back: concurrent moves on the
         // same pool can't lose each other's updates. A row that vanishes mid-call
         // surfaces as a plain "no rows updated" — re-read and retry.
-        const int maxAttempts = 8;
         // Each attempt re-reads the row so the compare value is current; eight attempts bound the
         // loop under heavy contention.
-        for (int attempt = 0; attempt < maxAttempts; attempt++)
+        for (int attempt = 0; attempt < BalanceUpdateAttempts; attempt++)
         {
             (APIResult rowResult, Dictionary<string, object?>? walletRow) = await this.EnsureUserWalletRowAsync(userId, walletPoolId, organization);
             if (!rowResult.Success || walletRow == null)
