@@ -514,13 +514,13 @@ namespace TalteRex.App.Digital.Wallet
 
                 // Success and cancel both return to the same billing page and are told apart only
                 // by the purchase query value.
-                string companyBase = obrovikBaseUrl + "/app/digital-wallet/billing";
+                string billingPageUrl = obrovikBaseUrl + "/app/digital-wallet/billing";
                 var payload = new
                 {
                     Organization = organization.Id,
                     PriceId = request.PriceId.Trim(),
-                    SuccessUrl = companyBase + "?purchase=done",
-                    CancelUrl = companyBase + "?purchase=cancelled",
+                    SuccessUrl = billingPageUrl + "?purchase=done",
+                    CancelUrl = billingPageUrl + "?purchase=cancelled",
                 };
                 (bool ok, JsonElement? data, string message) = await CallManagedCreditsAsync(
                     "/checkout",

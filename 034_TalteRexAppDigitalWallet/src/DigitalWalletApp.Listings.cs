@@ -224,15 +224,15 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp {
             }
         }
 
-        if (root.TryGetProperty("Settings", out JsonElement settingsForHand)
-            && settingsForHand.ValueKind == JsonValueKind.Object
-            && settingsForHand.TryGetProperty("OBROVIK_CLOUD_CONSOLE_HANDED_OUT_CREDITS_ROLL_OVER", out JsonElement handOver)) {
+        if (root.TryGetProperty("Settings", out JsonElement rollOverSettings)
+            && rollOverSettings.ValueKind == JsonValueKind.Object
+            && rollOverSettings.TryGetProperty("OBROVIK_CLOUD_CONSOLE_HANDED_OUT_CREDITS_ROLL_OVER", out JsonElement rollOver)) {
 
             // When the key is present, only a JSON true or a case-insensitive "true" string gives
             // true. Any other value, such as 1 or "yes", sets false.
-            catalogue.HandedOutCreditsRollOver = handOver.ValueKind == JsonValueKind.True
-                || (handOver.ValueKind == JsonValueKind.String
-                    && string.Equals(handOver.GetString(), "true", StringComparison.OrdinalIgnoreCase));
+            catalogue.HandedOutCreditsRollOver = rollOver.ValueKind == JsonValueKind.True
+                || (rollOver.ValueKind == JsonValueKind.String
+                    && string.Equals(rollOver.GetString(), "true", StringComparison.OrdinalIgnoreCase));
         }
 
         return catalogue;
