@@ -642,15 +642,15 @@ namespace TalteRex.App.Notes
                 // property name; a non-array payload makes EnumerateArray throw, which the generic
                 // catch reports.
                 var items = System.Text.Json.JsonSerializer.SerializeToElement(channels.Data);
-                foreach (var c in items.EnumerateArray())
+                foreach (var channel in items.EnumerateArray())
                 {
                     // IsMember and IsArchived are read with GetBoolean, which throws if either is
                     // present but not a boolean, while OwnersOnlyPost and Role are checked by
                     // value kind and tolerate other types.
-                    bool isMember = c.TryGetProperty("IsMember", out var im) && im.GetBoolean();
-                    bool archived = c.TryGetProperty("IsArchived", out var ar) && ar.GetBoolean();
-                    bool ownersOnly = c.TryGetProperty("OwnersOnlyPost", out var op) && op.ValueKind == System.Text.Json.JsonValueKind.True;
-                    string role = c.TryGetProperty("Role", out var rl) && rl.ValueKind == System.Text.Json.JsonValueKind.String ? rl.GetString() ?? "" : "";
+                    bool isMember = channel.TryGetProperty("IsMember", out var memberElement) && memberElement.GetBoolean();
+                    bool archived = channel.TryGetProperty("IsArchived", out var archivedElement) && archivedElement.GetBoolean();
+                    bool ownersOnly = channel.TryGetProperty("OwnersOnlyPost", out var ownersOnlyElement) && ownersOnlyElement.ValueKind == System.Text.Json.JsonValueKind.True;
+                    string role = channel.TryGetProperty("Role", out var roleElement) && roleElement.ValueKind == System.Text.Json.JsonValueKind.String ? roleElement.GetString() ?? "" : "";
                     // Only conversations the caller belongs to and that are not archived are kept,
                     // and owner-only conversations are kept only when the caller's Role is exactly
                     // "owner".
@@ -659,18 +659,18 @@ namespace TalteRex.App.Notes
 
                     // A missing Kind defaults to "channel", so such an entry is named with a
                     // leading "#".
-                    string kind = c.TryGetProperty("Kind", out var kd) ? kd.GetString() ?? "channel" : "channel";
-                    string name = c.GetProperty("Name").GetString() ?? "";
-                    if (kind == "dm" && c.TryGetProperty("Participants", out var ps) && ps.ValueKind == System.Text.Json.JsonValueKind.Array)
+                    string kind = channel.TryGetProperty("Kind", out var kindElement) ? kindElement.GetString() ?? "channel" : "channel";
+                    string name = channel.GetProperty("Name").GetString() ?? "";
+                    if (kind == "dm" && channel.TryGetProperty("Participants", out var participantsElement) && participantsElement.ValueKind == System.Text.Json.JsonValueKind.Array)
                     {
                         // A DM is named after its other participants. Example: participants with
                         // user ids me and u2, where u2 has a blank DisplayName and Username "x",
                         // give the name "x". If nobody else is left, as in a DM with oneself, all
                         // participants are named instead.
-                        var others = ps.EnumerateArray().Where(p => p.GetProperty("UserId").ToString() != meId).ToList();
-                        name = string.Join(", ", (others.Count > 0 ? others : ps.EnumerateArray().ToList())
-                            .Select(p => p.TryGetProperty("DisplayName", out var dn) && !string.IsNullOrWhiteSpace(dn.GetString())
-                                ? dn.GetString() : p.GetProperty("Username").GetString()));
+                        var others = participantsElement.EnumerateArray().Where(p => p.GetProperty("UserId").ToString() != meId).ToList();
+                        name = string.Join(", ", (others.Count > 0 ? others : participantsElement.EnumerateArray().ToList())
+                            .Select(p => p.TryGetProperty("DisplayName", out var displayNameElement) && !string.IsNullOrWhiteSpace(displayNameElement.GetString())
+                                ? displayNameElement.GetString() : p.GetProperty("Username").GetString()));
                     }
                     else
                     {
@@ -678,7 +678,7 @@ namespace TalteRex.App.Notes
                     }
                     // Id must be a GUID string, since GetGuid throws otherwise, and that exception
                     // is turned into an error result.
-                    targets.Add(new NexusShareTarget { Id = c.GetProperty("Id").GetGuid(), Name = name, Kind = kind });
+                    targets.Add(new NexusShareTarget { Id = channel.GetProperty("Id").GetGuid(), Name = name, Kind = kind });
                 }
 
                 return new APIResult
