@@ -349,36 +349,36 @@ namespace TalteRex.App.WorkspaceManager
 
         // The core package is added last and is always marked allowed, whatever the authorization
         // result says.
-        var pkg2 = collections.Core;
-        if (pkg2 != null)
+        var corePackage = collections.Core;
+        if (corePackage != null)
         {
-          string compCode = pkg2?.Code ?? "";
+          string compCode = corePackage?.Code ?? "";
           // A blank version falls back to "0.0.1", so the derived URL always has a version
           // segment.
-          string compVersion = !string.IsNullOrWhiteSpace(pkg2?.Version) ? pkg2.Version : "0.0.1";
+          string compVersion = !string.IsNullOrWhiteSpace(corePackage?.Version) ? corePackage.Version : "0.0.1";
           // Unlike the other components, the core URL comes from a fixed content host plus code
           // and version, not from the request Origin.
-          string remoteUrl = pkg2?.Frontend?.RemoteUrlOverride ?? $"https://cdn.components.example/workspace/components/core/{compCode}/{compVersion}/dist/remoteEntry.js";
+          string remoteUrl = corePackage?.Frontend?.RemoteUrlOverride ?? $"https://cdn.components.example/workspace/components/core/{compCode}/{compVersion}/dist/remoteEntry.js";
 
           // This entry has no Provider field and omits nothing else, so clients must not expect
           // Provider on the core package.
           componentList.Add(
               new
               {
-                pkg2.Info.Media,
-                pkg2.Info.Icon,
-                pkg2.Info.Label,
-                pkg2.IsProtected,
-                pkg2.Info.RouteSlug,
-                pkg2.Info.I18n,
-                pkg2.Info.Type,
-                pkg2.Info.Tags,
-                Actions = pkg2?.Backend?.Actions,
-                Parameters = pkg2?.Parameters,
-                Dependencies = pkg2?.Dependencies,
-                Frontend = pkg2?.Frontend,
-                pkg2?.Code,
-                pkg2?.Version,
+                corePackage.Info.Media,
+                corePackage.Info.Icon,
+                corePackage.Info.Label,
+                corePackage.IsProtected,
+                corePackage.Info.RouteSlug,
+                corePackage.Info.I18n,
+                corePackage.Info.Type,
+                corePackage.Info.Tags,
+                Actions = corePackage?.Backend?.Actions,
+                Parameters = corePackage?.Parameters,
+                Dependencies = corePackage?.Dependencies,
+                Frontend = corePackage?.Frontend,
+                corePackage?.Code,
+                corePackage?.Version,
                 Allowed = true,
                 RemoteUrl = remoteUrl
               }
@@ -1150,19 +1150,19 @@ namespace TalteRex.App.WorkspaceManager
           return "host=  port=  database=  user=";
         }
 
-        var u0 = "";
+        var userName = "";
         if (!string.IsNullOrWhiteSpace(u.UserInfo))
         {
           // Only the part before the first colon of the user info is kept, which drops the
           // password; example: user info "svc:pw" gives user "svc".
-          u0 = Uri.UnescapeDataString(u.UserInfo.Split(':')[0]);
+          userName = Uri.UnescapeDataString(u.UserInfo.Split(':')[0]);
         }
 
         // Port is not positive when the URL names none, so 5432 is reported instead.
         var port = u.Port > 0 ? u.Port : 5432;
         // The path without its slashes is the database name; example: path /appdb gives appdb.
         var db = u.AbsolutePath.Trim('/');
-        return $"host={u.Host}  port={port}  database={db}  user={u0}";
+        return $"host={u.Host}  port={port}  database={db}  user={userName}";
       }
 
       // Keys compare case-insensitively, and a later duplicate key overwrites an earlier one.
