@@ -254,10 +254,10 @@ namespace TalteRex.Provider.Background.Jobs
                         }
                     };
 
-                    APIResult response2 = await componentContext.Actions.RunAction(insertCollectionInformationRequest, null);
-                    if (!response2.Success)
+                    APIResult response = await componentContext.Actions.RunAction(insertCollectionInformationRequest, null);
+                    if (!response.Success)
                     {
-                        return response2;
+                        return response;
                     }
 
                     return SuccessCodes.Get().TalteRex().DATA_PHASE_COMPLETED.GetAPIResult();
