@@ -323,9 +323,7 @@ namespace TalteRex.App.Notes
                 }
             };
 
-            var actionResult = await componentContext.Actions.RunAction(actionRequest);
-
-            return actionResult;
+            return await componentContext.Actions.RunAction(actionRequest);
         }
 
         public NotesApp(IComponentContext componentContext, IHttpContextAccessor contextAccessor, ILogger<NotesApp> logger)
@@ -386,9 +384,7 @@ namespace TalteRex.App.Notes
                     }
                 };
 
-                var actionResult = await _componentContext.Actions.RunAction(actionRequest);
-
-                return actionResult;
+                return await _componentContext.Actions.RunAction(actionRequest);
             }
             catch (TalteRexException ex)
             {
@@ -441,8 +437,7 @@ namespace TalteRex.App.Notes
                     }
                 };
 
-                var actionResult = await _componentContext.Actions.RunAction(actionRequest);
-                return actionResult;
+                return await _componentContext.Actions.RunAction(actionRequest);
             }
             catch (TalteRexException ex)
             {
