@@ -741,8 +741,7 @@ public partial class PortalApp : TalteRexAppBase, IPortalApp
                     }
                 };
 
-                var updateResult = await _componentContext.Actions.RunAction(updateStatusActionRequest);
-                return updateResult;
+                return await _componentContext.Actions.RunAction(updateStatusActionRequest);
             }
 
             var insertStatusActionRequest = new TalteRexComponentActionRequest()
@@ -756,8 +755,7 @@ public partial class PortalApp : TalteRexAppBase, IPortalApp
                 }
             };
 
-            var insertResult = await _componentContext.Actions.RunAction(insertStatusActionRequest);
-            return insertResult;
+            return await _componentContext.Actions.RunAction(insertStatusActionRequest);
         }
         catch (TalteRexException ex)
         {
