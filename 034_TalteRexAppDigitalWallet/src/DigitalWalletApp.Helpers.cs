@@ -14,7 +14,7 @@ using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Database;
 using Microsoft.AspNetCore.Http;
 using TalteRex.App.Digital.Wallet.Extensions;
-using globalization = System.Globalization;
+using Globalization = System.Globalization;
 
 namespace TalteRex.App.Digital.Wallet
 {
@@ -386,7 +386,7 @@ namespace TalteRex.App.Digital.Wallet
             if (value is int int32) return int32;
             // The cast truncates toward zero, so 12.9m reads as 12.
             if (value is decimal dec) return (long)dec;
-            return long.TryParse(value.ToString(), globalization.NumberStyles.Integer, globalization.CultureInfo.InvariantCulture, out long parsed) ? parsed : null;
+            return long.TryParse(value.ToString(), Globalization.NumberStyles.Integer, Globalization.CultureInfo.InvariantCulture, out long parsed) ? parsed : null;
         }
 
         /// <summary>
@@ -423,7 +423,7 @@ namespace TalteRex.App.Digital.Wallet
             if (value is float floatValue) return (decimal)floatValue;
             if (value is int intValue) return intValue;
             if (value is long longValue) return longValue;
-            return decimal.TryParse(value.ToString(), globalization.NumberStyles.Number, globalization.CultureInfo.InvariantCulture, out decimal parsed) ? parsed : 0m;
+            return decimal.TryParse(value.ToString(), Globalization.NumberStyles.Number, Globalization.CultureInfo.InvariantCulture, out decimal parsed) ? parsed : 0m;
         }
 
         /// <summary>
