@@ -21,7 +21,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
 {
     public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     {
-#if false // repeat: the build takes the members above GenerateIDToken from OAuthLinkPlugin.8.cs and .9.cs
+#if false // repeat: the build takes the members above GenerateIDToken from OAuthLinkPlugin.UserScopes.cs and OAuthLinkPlugin.Helpers.cs
         /// <summary>
         /// Returns scopes allowed for the authenticated user (PBAC filtering for OAuth).
         /// Client requests scope list via Get-OAuth-Authorization; we filter by action authorization.
@@ -433,7 +433,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
             return OAuth2JWTHelper.GenerateToken(claims, tokenExpiryDate, componentContext);
         }
 
-#if false // repeat: the build takes GetUserRoleNames and IsLegacyDefaultLogo from OAuthLinkPlugin.9.cs
+#if false // repeat: the build takes GetUserRoleNames and IsLegacyDefaultLogo from OAuthLinkPlugin.Helpers.cs
         private async Task<List<string>> GetUserRoleNames(Guid userId)
         {
             if (_componentContext.Environment.IsRoot(userId))

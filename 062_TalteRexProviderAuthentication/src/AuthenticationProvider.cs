@@ -27,7 +27,7 @@ namespace TalteRex.Provider.Authentication;
 
 public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticationProvider
 {
-#if false // repeat: the build takes these fields from AuthenticationProvider.2.cs
+#if false // repeat: the build takes these fields from AuthenticationProvider.Login.cs
     /// <summary>
     /// Install and UnInstall use this field only to read definition files from the installation;
     /// every database action runs through the componentContext passed to the call.
@@ -105,7 +105,7 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
         }
     }
 
-#if false // repeat: the build takes TestConfiguration from AuthenticationProvider.6.cs
+#if false // repeat: the build takes TestConfiguration from AuthenticationProvider.OrganizationBilling.cs
     /// <summary>
     /// Always returns a new APIResult; the configs argument is never inspected.
     /// </summary>
