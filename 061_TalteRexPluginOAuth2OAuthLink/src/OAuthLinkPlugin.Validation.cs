@@ -184,8 +184,8 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
                 // records.
                 if (!OAuthLinkPlugin.IsRedirectUriAllowed(parameters.redirect_uri, allowedRedirectUris))
                 {
-                    var error1 = OAuth2Error.QueryError(parameters, "invalid_url", "The provided URL is not valid");
-                    return ErrorCodes.Get().OAuth2().PARAMS_NOT_VALID.GetAPIResult(error1);
+                    var error = OAuth2Error.QueryError(parameters, "invalid_url", "The provided URL is not valid");
+                    return ErrorCodes.Get().OAuth2().PARAMS_NOT_VALID.GetAPIResult(error);
                 }
             }
             else
@@ -255,7 +255,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         // The value is lowercased and split on single spaces before each entry is checked against
         // the three defined types.
         var types = parameters.response_type.ToLower().Split(' ').ToList();
-        var definedForeach = new List<string>();
+        var seenResponseTypes = new List<string>();
         string err = "";
 
         // Every entry is checked, and err keeps only the last problem found. For example, "code
@@ -269,13 +269,13 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             }
             else
             {
-                if (definedForeach.Contains(incomingResponseType))
+                if (seenResponseTypes.Contains(incomingResponseType))
                 {
                     err = $"Response type '{incomingResponseType}' is already defined";
                 }
                 else
                 {
-                    definedForeach.Add(incomingResponseType);
+                    seenResponseTypes.Add(incomingResponseType);
                 }
             }
         });

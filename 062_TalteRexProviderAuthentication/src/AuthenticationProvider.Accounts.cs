@@ -156,11 +156,11 @@ public partial class AuthenticationProvider : TalteRexProviderBase, IAuthenticat
         // The raw value is parsed through its string form: "true" or "True" gives true, while
         // null, "false", "1" or "yes" all give false, so signup stays enabled unless the setting
         // is explicitly true.
-        bool disableSjSignup = rawValue != null && bool.TryParse(rawValue.ToString(), out var parsedValue) && parsedValue;
+        bool signupDisabled = rawValue != null && bool.TryParse(rawValue.ToString(), out var parsedValue) && parsedValue;
         // The response key is a fixed name, independent of the configuration key looked up above.
         var data = new Dictionary<string, object?>
         {
-            { "OBROVIK_PROVIDER_AUTHENTICATION_DISABLE_SIGNUP", disableSjSignup}
+            { "OBROVIK_PROVIDER_AUTHENTICATION_DISABLE_SIGNUP", signupDisabled}
         };
 
         return Task.FromResult(SuccessCodes.Get().Authentication().SETTINGS_LOADED.GetAPIResult(data));

@@ -273,7 +273,7 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
         for (int i = 0; i < query.Records.Count; i++)
         {
             var record = query.Records[i];
-            string values2 = string.Join(", ", record.Select(x =>
+            string recordValues = string.Join(", ", record.Select(x =>
             {
                 if (query.AttributeDefinitions?.Count > 0 && query.AttributeDefinitions.Any(y => y.Name == x.Key && y.Datatype == AttributeDataType.Json))
                     return string.Format("CAST(@{0} AS jsonb)", x.Key);
@@ -281,7 +281,7 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
                     return string.Format("CAST(@{0} AS jsonb[])", x.Key);
                 return string.Format("@{0}", x.Key);
             }));
-            valuesList.Add(string.Format("({0})", values2));
+            valuesList.Add(string.Format("({0})", recordValues));
 
             var recordToAdd = record.ToDictionary(x => x.Key, x => x.Value);
             parameters = parameters.Concat(recordToAdd).ToDictionary(x => x.Key, x => x.Value);
@@ -744,12 +744,12 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
         var query = designer.GetQuery();
 
         var sql = tabLevel + $"DELETE FROM {QTable(query.SchemaName, query.CollectionName)} WHERE {QIdent("Id")} = ANY(@Ids::uuid[]);";
-        var parameters2 = new Dictionary<string, object?>
+        var parameters = new Dictionary<string, object?>
         {
             { "Ids", ids.ToArray() }
         };
 
-        return new(sql, parameters2, query.AttributeDefinitions);
+        return new(sql, parameters, query.AttributeDefinitions);
     }
 
     public DatabaseQueryBuilderOutput BuildCustomQuery(QueryDesigner designer, int level = 0)

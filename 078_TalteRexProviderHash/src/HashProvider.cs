@@ -26,14 +26,14 @@ public class HashProvider : TalteRexProviderBase, IHashProvider
 
     public override void Load()
     {
-        bool ret = true;
+        bool hasPlugins = true;
 
         if (!_componentContext.GetProviderPlugins().Any())
         {
-            ret = false;
+            hasPlugins = false;
         }
 
-        this.Status = ret ? (
+        this.Status = hasPlugins ? (
                     SuccessCodes.Get()
                     .TalteRex()
                     .COMPONENT_LOADED)
