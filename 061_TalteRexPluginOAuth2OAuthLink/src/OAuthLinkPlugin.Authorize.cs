@@ -351,7 +351,7 @@ namespace TalteRex.Plugin.OAuth2.OAuthLink
                             return SuccessCodes.Get().OAuth2().DATA_LOADED_SUCCESSFULLY.GetAPIResult(frontendPage);
                         }
 
-                        var requestToken = OAuth2JWTHelper.GenerateRequestToken((Guid)userId, this._componentContext);
+                        var requestToken = OAuth2JWTHelper.GenerateRequestToken(userId, this._componentContext);
                         // Any incoming request_token is removed first, so the consent URL carries
                         // only the freshly generated token. The separator depends on whether a '?'
                         // remains: if stripping leaves "?client_id=a", the result ends

@@ -124,8 +124,6 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
     /// </summary>
     public async Task<APIResult> ParamsValidation(OAuth2AuthorizationRequest parameters)
     {
-        var _httpContext = _httpContextAccessor.HttpContext;
-
         if (string.IsNullOrWhiteSpace(parameters.client_id))
         {
             var error = OAuth2Error.QueryError(parameters, "invalid_client", "Client ID not provided!");

@@ -727,12 +727,6 @@ public class PostgresqlQueryBuilder : PostgresqlQueryHelper, IQueryBuilder
             return DataType.DeserializeValue(query.AttributeDefinitions!.Find(c => c.Name.ToLower().Equals(x.Name.ToString().ToLower()))!.Datatype, x.Value);
         });
 
-        Dictionary<string, object?> parameters2 = new()
-        {
-            { "Schema", query.SchemaName },
-            { "Collection", query.CollectionName }
-        };
-
         return new(sql, parameters, query.AttributeDefinitions);
     }
     public DatabaseQueryBuilderOutput BuildDeleteMultipleRecordsByIds(QueryDesigner designer, List<Guid> ids, int level = 0)

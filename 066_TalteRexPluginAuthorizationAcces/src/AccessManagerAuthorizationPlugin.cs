@@ -616,8 +616,7 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
                 Collection = requestData?.Collection ?? ""
             }
         };
-        var actionResult = await _componentContext.Actions.RunAction(actionRequest);
-        return actionResult;
+        return await _componentContext.Actions.RunAction(actionRequest);
     }
 
     public async Task<APIResult> GetCollectionRecords(object obj)
@@ -632,8 +631,7 @@ public class AccessManagerAuthorizationPlugin : TalteRexPluginBase, IAuthorizati
                 Collection = requestData?.Collection ?? ""
             }
         };
-        var actionResult = await _componentContext.Actions.RunAction(actionRequest);
-        return actionResult;
+        return await _componentContext.Actions.RunAction(actionRequest);
     }
 
     public APIResult GetResourceNames(object obj)
