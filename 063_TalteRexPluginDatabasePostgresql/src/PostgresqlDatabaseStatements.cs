@@ -1624,11 +1624,10 @@ ORDER BY 1, 2, 3";
 
     private static string IndexName(string collection)
     {
-      const int maxIdentifierLength = 63;   // NAMEDATALEN - 1
       // Example: Orders gives ix_Orders_Organization, 22 bytes, which is kept. The fixed parts add
       // 16 bytes, so collections of up to 47 bytes fit unchanged.
       string name = "ix_" + collection + "_" + OrganizationColumn;
-      if (Encoding.UTF8.GetByteCount(name) <= maxIdentifierLength) return name;
+      if (Encoding.UTF8.GetByteCount(name) <= MaxIdentifierLength) return name;
       // The hash covers only the collection, since the column part of the name never changes.
       string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(collection))).Substring(0, 8).ToLowerInvariant();
       // Example: a 60-byte ASCII collection becomes 3 + 40 + 1 + 8 + 4 = 56 bytes. This form ends
