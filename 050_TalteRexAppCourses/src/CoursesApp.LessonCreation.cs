@@ -287,7 +287,7 @@ namespace TalteRex.App.Courses
         #endregion
 
 
-#if false // repeat: CoursesApp.8.cs builds CreateUserEnrollment
+#if false // repeat: CoursesApp.EnrollmentCreation.cs builds CreateUserEnrollment
         public Task<APIResult> CreateUserEnrollment(TalteRexComponentActionRequest request, APIResult? _ = null)
         {
             CreateUserEnrollmentModel? createModel = ActionHelper.DeserializeSingleValue<CreateUserEnrollmentModel>(request.Data);

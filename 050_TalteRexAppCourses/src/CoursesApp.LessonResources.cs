@@ -86,7 +86,7 @@ namespace TalteRex.App.Courses
             }
         }
 
-#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.8.cs, CoursesApp.11.cs, CoursesApp.CourseCertificate.cs)
+#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.EnrollmentCreation.cs, CoursesApp.EnrollmentUpdate.cs, CoursesApp.CourseCertificate.cs)
         public async Task<APIResult> UpdateLessonResource(object obj)
         {
             try
@@ -194,7 +194,7 @@ namespace TalteRex.App.Courses
 
         #region User Enrollments
 
-#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.8.cs, CoursesApp.11.cs, CoursesApp.CourseCertificate.cs)
+#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.EnrollmentCreation.cs, CoursesApp.EnrollmentUpdate.cs, CoursesApp.CourseCertificate.cs)
         public async Task<APIResult> GetUserEnrollments(object obj)
         {
             try
@@ -420,7 +420,7 @@ namespace TalteRex.App.Courses
 
         #region User Lesson Progress
 
-#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.8.cs, CoursesApp.11.cs, CoursesApp.CourseCertificate.cs)
+#if false // repeat: the build takes it from CoursesApp.cs (enrollments and progress after the models: CoursesApp.EnrollmentCreation.cs, CoursesApp.EnrollmentUpdate.cs, CoursesApp.CourseCertificate.cs)
         /// <summary>
         /// Paged or filtered listing of progress records, using the same defaults as the resource
         /// listing above.

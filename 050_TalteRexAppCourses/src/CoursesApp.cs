@@ -280,7 +280,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
         }
     }
 
-#if false // repeat: CoursesApp.8.cs builds CreateUserEnrollment, CoursesApp.11.cs UpdateUserEnrollment (the model's fields, the checks)
+#if false // repeat: CoursesApp.EnrollmentCreation.cs builds CreateUserEnrollment, CoursesApp.EnrollmentUpdate.cs UpdateUserEnrollment (the model's fields, the checks)
     /// <summary>
     /// Creates an enrollment for a user in a course. Both ids are required and must be non-empty.
     /// </summary>

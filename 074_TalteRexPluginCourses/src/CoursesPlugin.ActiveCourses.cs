@@ -139,7 +139,7 @@ namespace TalteRex.Plugin.Courses
 
         #region LESSON
 
-#if false // repeat: CoursesPlugin.16.cs builds UpdateLesson (the fields UpdateLessonModel carries)
+#if false // repeat: CoursesPlugin.Updates.cs builds UpdateLesson (the fields UpdateLessonModel carries)
         public async Task<APIResult> UpdateLesson(object obj)
         {
             try
