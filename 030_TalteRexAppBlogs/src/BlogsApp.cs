@@ -1257,8 +1257,7 @@ namespace TalteRex.App.Blogs
                     }
                 };
 
-                APIResult result = await _componentContext.Actions.RunAction(request);
-                return result;
+                return await _componentContext.Actions.RunAction(request);
             }
             catch (Exception ex)
             {
@@ -1289,8 +1288,7 @@ namespace TalteRex.App.Blogs
                     }
                 };
 
-                APIResult result = await _componentContext.Actions.RunAction(request);
-                return result;
+                return await _componentContext.Actions.RunAction(request);
             }
             catch (Exception ex)
             {
@@ -1661,8 +1659,7 @@ namespace TalteRex.App.Blogs
                     }
                 };
 
-                APIResult result = await _componentContext.Actions.RunAction(request);
-                return result;
+                return await _componentContext.Actions.RunAction(request);
             }
             catch (Exception ex)
             {
@@ -1693,8 +1690,7 @@ namespace TalteRex.App.Blogs
                     }
                 };
 
-                APIResult result = await _componentContext.Actions.RunAction(request);
-                return result;
+                return await _componentContext.Actions.RunAction(request);
             }
             catch (Exception ex)
             {
