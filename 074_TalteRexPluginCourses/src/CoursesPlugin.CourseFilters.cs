@@ -82,8 +82,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
         }
         catch (Exception e)
         {
-            APIResult result = ErrorCodes.Get().Generic().GENERIC.GetAPIResult(e.Message);
-            return result;
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(e.Message);
         }
     }
 

@@ -376,8 +376,7 @@ public partial class CoursesPlugin : TalteRexPluginBase
                 }
             };
 
-            var result = await _componentContext.Actions.RunAction(actionRequest);
-            return result;
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
         catch (Exception e)
         {
