@@ -229,7 +229,7 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
             // as SECTION_NOT_FOUND and the lesson is not updated.
             if (payload.Section != null && payload.Section != Guid.Empty)
             {
-                var checkRequestCls = new TalteRexComponentActionRequest
+                var sectionCheckRequest = new TalteRexComponentActionRequest
                 {
                     Action = Actions.Get().Provider().Database().GetRecordById,
                     Data = new GetRecordByIdModel
@@ -238,8 +238,8 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                         Id = payload.Section ?? Guid.Empty
                     }
                 };
-                var checkResultCls = await _componentContext.Actions.RunAction(checkRequestCls);
-                if (!checkResultCls.Success || checkResultCls.Data is not Dictionary<string, object>)
+                var sectionCheckResult = await _componentContext.Actions.RunAction(sectionCheckRequest);
+                if (!sectionCheckResult.Success || sectionCheckResult.Data is not Dictionary<string, object>)
                 {
                     return ErrorCodes.Get().CoursesApp().SECTION_NOT_FOUND.GetAPIResult("");
                 }

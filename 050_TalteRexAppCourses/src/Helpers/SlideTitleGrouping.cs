@@ -177,11 +177,11 @@ namespace TalteRex.App.Courses.Helpers
             var weights = new List<double>(blockWords.Count);
             foreach (string word in blockWords)
             {
-                int carriedby = slideWords.Count(title => title.Any(other => IsSameWord(word, other)));
+                int carriedBy = slideWords.Count(title => title.Any(other => IsSameWord(word, other)));
                 // 1/log2(2+n): a word on no slide weighs 1, a word on 2 slides weighs 0.5, a word
                 // on 14 slides weighs 0.25. It never reaches zero, and the +2 keeps the log above
                 // zero.
-                weights.Add(1 / Math.Log2(2 + carriedby));
+                weights.Add(1 / Math.Log2(2 + carriedBy));
             }
             return weights;
         }
