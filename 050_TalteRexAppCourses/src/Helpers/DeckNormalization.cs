@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using TalteRex.App.Courses;
+using TalteRex.App.Courses.Constants;
 
 namespace TalteRex.App.Courses.Helpers;
 
@@ -345,7 +346,7 @@ public static class DeckNormalization
 
             // The deck holds at most 300 slides across all replies. Once that limit is reached,
             // later lessons are dropped.
-            if (deck.Slides.Count + slides.Count >= 300)
+            if (deck.Slides.Count + slides.Count >= CourseImportConstants.MaxConvertedSlides)
             {
                 break;
             }
@@ -430,7 +431,7 @@ public static class DeckNormalization
         foreach (var item in element.EnumerateArray())
         {
             // The deck holds at most 200 questions across all replies.
-            if (deck.Questions.Count >= 200)
+            if (deck.Questions.Count >= CourseImportConstants.MaxConvertedQuestions)
             {
                 break;
             }
