@@ -113,7 +113,7 @@ namespace TalteRex.Plugin.Courses
                     string userValue = userAnswer?.Answer ?? "";
 
                     // Determine question type
-                    var choices = ((dynamic)q).Choices;
+                    var choices = q.Choices;
                     bool isMCQ = choices != null && choices.Count > 0;
 
                     bool isCorrect;
