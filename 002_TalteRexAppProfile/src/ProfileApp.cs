@@ -418,8 +418,7 @@ public class ProfileApp(IComponentContext componentContext, IHttpContextAccessor
                 ["Fullname"] = fullname
             };
 
-            APIResult result = await UpdateCurrentAccount(fieldData);
-            return result;
+            return await UpdateCurrentAccount(fieldData);
         }
         catch (TalteRexException ex)
         {
@@ -454,8 +453,7 @@ public class ProfileApp(IComponentContext componentContext, IHttpContextAccessor
             ["Photo"] = photoObj
         };
 
-        APIResult result = await UpdateCurrentAccount(data);
-        return result;
+        return await UpdateCurrentAccount(data);
     }
 
     public async Task<APIResult> RemoveProfilePicture()
@@ -465,8 +463,7 @@ public class ProfileApp(IComponentContext componentContext, IHttpContextAccessor
             ["Photo"] = null
         };
 
-        APIResult result = await UpdateCurrentAccount(data);
-        return result;
+        return await UpdateCurrentAccount(data);
     }
 
 

@@ -517,8 +517,7 @@ namespace TalteRex.Plugin.Internationalization.i18n
                     UserId = userId
                 }
             };
-            APIResult response = await _componentContext.Actions.RunAction(actionRequest);
-            return response;
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
 
         /// <summary>

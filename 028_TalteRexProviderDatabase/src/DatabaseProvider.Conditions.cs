@@ -203,8 +203,7 @@ namespace TalteRex.Provider.Database
                 };
                 object pagination = new { Pagination = countPagination };
 
-                var filteredResult = SuccessCodes.Get().Database().RECORDS_FETCHED.GetAPIResult(filteredRecords, pagination);
-                return filteredResult;
+                return SuccessCodes.Get().Database().RECORDS_FETCHED.GetAPIResult(filteredRecords, pagination);
             }
             return EmptyRecordsResult();
         }

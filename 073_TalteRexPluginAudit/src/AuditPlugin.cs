@@ -475,8 +475,7 @@ namespace TalteRex.Plugin.Audit
                 }
             };
 
-            APIResult result = await _componentContext.Actions.RunAction(actionRequest);
-            return result;
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
 
         public async Task<APIResult> DeleteAuditLogsByIds(object obj)
@@ -494,8 +493,7 @@ namespace TalteRex.Plugin.Audit
                 }
             };
 
-            APIResult result = await _componentContext.Actions.RunAction(actionRequest);
-            return result;
+            return await _componentContext.Actions.RunAction(actionRequest);
         }
 
         private async Task<AuditTierLevel> GetAuditTier()
