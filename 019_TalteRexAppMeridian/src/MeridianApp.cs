@@ -689,7 +689,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
             var others = (await Query("OBROVIK_APP_MERIDIAN_ITEMS", userId))
                 .Where(i => RowId(i) != noteId)
                 .OrderByDescending(i => MeridianJson.ToDate(MeridianJson.Get(i, "LastActivityAt")) ?? DateTime.MinValue)
-                .Take(60)
+                .Take(AiLimits.CandidateItems)
                 .ToList();
             var byId = others.ToDictionary(RowId);
 
@@ -713,7 +713,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
             prompt.AppendLine("Note text:");
             prompt.AppendLine("\"\"\"");
             // The note body is cut to 6000 characters before it goes into the prompt.
-            prompt.AppendLine(body.Length > 6000 ? body[..6000] : body);
+            prompt.AppendLine(body.Length > AiLimits.NoteChars ? body[..AiLimits.NoteChars] : body);
             prompt.AppendLine("\"\"\"");
             prompt.AppendLine();
             prompt.AppendLine("Already written as checkboxes (do not repeat these as ActionItems):");
@@ -1308,7 +1308,7 @@ public class MeridianApp : TalteRexAppBase, IMeridianApp
                 {
                     SystemPrompt = systemPrompt,
                     Messages = [new LLMChatMessageModel { Role = "user", Content = prompt }],
-                    MaxTokens = 900,
+                    MaxTokens = AiLimits.MaxTokens,
                     Temperature = 0.3,
                 },
             });

@@ -21,6 +21,7 @@ using TalteRex.Abstractions.Core;
 using TalteRex.Abstractions.Providers.Authentication;
 using TalteRex.Abstractions.Providers.Authorization;
 using TalteRex.Abstractions.Providers.LLM;
+using TalteRex.Plugin.LLM.Dorravel.Constants;
 using TalteRex.Plugin.LLM.Dorravel.Extensions;
 using TalteRex.Plugin.LLM.Dorravel.Models;
 using Microsoft.AspNetCore.Http;
@@ -274,7 +275,7 @@ public class DorravelLLMPlugin : TalteRexPluginBase, ILLMProviderPlugin
         var maxTokensRaw = configs.GetValueOrDefault(maxTokensKey)?.ToString();
 
         _componentContext.Config.SetConfig(this.GetCode(), maxTokensKey,
-            string.IsNullOrWhiteSpace(maxTokensRaw) ? 400.ToString() : maxTokensRaw);
+            string.IsNullOrWhiteSpace(maxTokensRaw) ? DorravelLLMPluginConstants.DefaultMaxTokens.ToString() : maxTokensRaw);
 
         return SuccessCodes.Get().Core().CONFIGURATION_SET_SUCCESSFULLY.GetAPIResult();
     }
@@ -582,7 +583,7 @@ public class DorravelLLMPlugin : TalteRexPluginBase, ILLMProviderPlugin
             // Fall back to the default below.
         }
 
-        return 400;
+        return DorravelLLMPluginConstants.DefaultMaxTokens;
     }
 
     /// <summary>
