@@ -167,7 +167,7 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider 
   // collection and every registration under a component's prefix is checked
   // against the owner declared in Collection Information; a mismatch is
   // recorded and logged, and in enforce mode it is refused.
-#if false // repeat: the build takes OwnershipFinding from DatabaseProvider.10.cs
+#if false // repeat: the build takes OwnershipFinding from DatabaseProvider.SharedState.cs
   private sealed record OwnershipFinding(string Caller, string Collection, string Owner, bool HasSystemBinding, bool Refused, long Count, DateTime FirstSeen, DateTime LastSeen);
 #endif
 
