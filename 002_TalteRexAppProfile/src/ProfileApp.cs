@@ -167,10 +167,10 @@ public class ProfileApp(IComponentContext componentContext, IHttpContextAccessor
     public async Task<APIResult> AppendToSession(APIResult result)
     {
 
-        Dictionary<string, object?>? rdata = result.Data as Dictionary<string, object?>;
+        Dictionary<string, object?>? resultData = result.Data as Dictionary<string, object?>;
         // The user id comes from an Id entry in the result data when it parses as a Guid;
         // otherwise uid stays null and GetUserProfile looks up the current request's user.
-        Guid? uid = rdata != null && rdata.ContainsKey("Id") && Guid.TryParse(rdata["Id"]?.ToString(), out Guid id) ? id : null;
+        Guid? uid = resultData != null && resultData.ContainsKey("Id") && Guid.TryParse(resultData["Id"]?.ToString(), out Guid id) ? id : null;
 
         APIResult UserProfile = await GetUserProfile(uid);
 
@@ -255,10 +255,10 @@ public class ProfileApp(IComponentContext componentContext, IHttpContextAccessor
                     User = user
                 }
             };
-            APIResult tempResult = await _componentContext.Actions.RunAction(getUserIdRequest);
+            APIResult userIdResult = await _componentContext.Actions.RunAction(getUserIdRequest);
 
-            if (tempResult.Success && tempResult.Data != null)
-                userId = (Guid)tempResult.Data;
+            if (userIdResult.Success && userIdResult.Data != null)
+                userId = (Guid)userIdResult.Data;
 
             return userId;
         }
@@ -441,9 +441,9 @@ public class ProfileApp(IComponentContext componentContext, IHttpContextAccessor
     public async Task<APIResult> UpdateProfilePicture(object obj)
     {
         UpdateProfilePictureModel? model = ActionHelper.DeserializeSingleValue<UpdateProfilePictureModel>(obj);
-        Dictionary<string, object?> rdata = model?.Data ?? [];
+        Dictionary<string, object?> requestData = model?.Data ?? [];
 
-        if (!rdata.TryGetValue("Photo", out object? photoObj))
+        if (!requestData.TryGetValue("Photo", out object? photoObj))
             return ErrorCodes.Get().ProfileApp().DATA_CANNOT_BE_NULL.GetAPIResult("Photo");
 
         // Only the Photo entry is forwarded and other payload keys are dropped. A Photo key with a

@@ -581,13 +581,13 @@ namespace TalteRex.Plugin.Internationalization.i18n
                         User = httpContext.User
                     }
                 };
-                APIResult res = await _componentContext.Actions.RunAction(userIdRequest);
+                APIResult userIdResult = await _componentContext.Actions.RunAction(userIdRequest);
 
-                if (res.Success && res.Data != null)
+                if (userIdResult.Success && userIdResult.Data != null)
                 {
                     // A payload that is not a Guid throws InvalidCastException here, which the
                     // generic catch reports.
-                    userId = (Guid)res.Data;
+                    userId = (Guid)userIdResult.Data;
                 }
 
                 // All new translations go in one InsertMultipleRecords call, skipped when there

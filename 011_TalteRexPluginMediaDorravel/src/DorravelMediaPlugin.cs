@@ -131,19 +131,19 @@ namespace TalteRex.Plugin.Media.Dorravel
                     };
                     // A failed action result is returned unchanged, so the caller sees the storage
                     // plugin's own error code.
-                    var u = await _componentContext.Actions.RunAction(putReq, null);
-                    if (!u.Success)
+                    var putResult = await _componentContext.Actions.RunAction(putReq, null);
+                    if (!putResult.Success)
                     {
-                        return u;
+                        return putResult;
                     }
 
                     // The key that was sent is the default. If the result data, serialized to
                     // JSON, has a non-blank string ObjectId, that value wins and is what gets
                     // stored in URL.
                     string resolvedObjectId = existingObjectId;
-                    if (u.Data != null)
+                    if (putResult.Data != null)
                     {
-                        using var uploadResult = JsonDocument.Parse(JsonSerializer.Serialize(u.Data));
+                        using var uploadResult = JsonDocument.Parse(JsonSerializer.Serialize(putResult.Data));
                         if (uploadResult.RootElement.TryGetProperty("ObjectId", out var objectIdProp)
                             && objectIdProp.ValueKind == JsonValueKind.String
                             && !string.IsNullOrWhiteSpace(objectIdProp.GetString()))
@@ -239,8 +239,8 @@ namespace TalteRex.Plugin.Media.Dorravel
                         ObjectKey = objectIdStr
                     }
                 };
-                var s = await _componentContext.Actions.RunAction(deleteReq, null);
-                return s.Success;
+                var deleteResult = await _componentContext.Actions.RunAction(deleteReq, null);
+                return deleteResult.Success;
             }
             catch
             {

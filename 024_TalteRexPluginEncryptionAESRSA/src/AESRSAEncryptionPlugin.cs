@@ -273,7 +273,7 @@ namespace TalteRex.Plugin.Encryption.AESRSA
                 return ErrorCodesExtensions.GetAPIResult(GenericErrorCodesExtension.Generic(ErrorCodes.Get()).GENERIC, ex.Message);
             }
         }
-        public async Task<APIResult> Decrypt(string encrptedText, string keyName)
+        public async Task<APIResult> Decrypt(string encryptedText, string keyName)
         {
             try
             {
@@ -303,7 +303,7 @@ namespace TalteRex.Plugin.Encryption.AESRSA
                     rsa.ImportPkcs8PrivateKey(privateBytes, out _);
                     aesKeyBytes = rsa.Decrypt(wrappedAesKey, RSAEncryptionPadding.OaepSHA256);
                 }
-                byte[] encryptedBytes = Convert.FromBase64String(encrptedText);
+                byte[] encryptedBytes = Convert.FromBase64String(encryptedText);
 
                 using var aes = Aes.Create();
                 aes.Key = aesKeyBytes;
