@@ -267,7 +267,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
 
     #region Conversions API
 
-#if false // repeat: the build takes the conversion event from ReadJSONAsync in AdsManagerApp.19.cs
+#if false // repeat: the build takes the conversion event from ReadJSONAsync in AdsManagerApp.ConversionEvents.cs
     /// <summary>
     /// Emit one server-side conversion event to the project's pixel dataset. Personal identifiers are SHA256-hashed
     /// before they are sent, so no cleartext identifier leaves the server.

@@ -80,7 +80,7 @@ public partial class AdsManagerApp
                 .VIDEO_STUDIO_RENDERS_LOADED.GetAPIResult(new { Available = true, Renders = renders });
         });
 
-#if false // repeat: the build takes ImportVideoStudioRender from AdsManagerApp.18.cs
+#if false // repeat: the build takes ImportVideoStudioRender from AdsManagerApp.VideoStudioImport.cs
     public Task<APIResult> ImportVideoStudioRender(object obj) =>
         Run(nameof(ImportVideoStudioRender), async () =>
         {
