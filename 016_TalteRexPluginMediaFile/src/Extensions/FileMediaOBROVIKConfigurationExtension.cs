@@ -11,7 +11,7 @@ namespace TalteRex.Plugin.Media.File.Extensions
     }
     public static class FileMediaOBROVIKConfigurationExtension
     {
-        public static FileMediaOBROVIKConfiguration FileMedia(this PluginOBROVIKConfiguration phwsc)
+        public static FileMediaOBROVIKConfiguration FileMedia(this PluginOBROVIKConfiguration _)
         {
             return new FileMediaOBROVIKConfiguration();
         }

@@ -13,7 +13,7 @@ namespace TalteRex.Plugin.Media.Database.Extensions
 
     public static class DatabaseMediaOBROVIKConfigurationExtension
     {
-        public static DatabaseMediaOBROVIKConfiguration DatabaseMedia(this PluginOBROVIKConfiguration ev)
+        public static DatabaseMediaOBROVIKConfiguration DatabaseMedia(this PluginOBROVIKConfiguration _)
         {
             return new DatabaseMediaOBROVIKConfiguration();
         }
