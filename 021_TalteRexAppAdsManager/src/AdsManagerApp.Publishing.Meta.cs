@@ -187,12 +187,12 @@ public partial class AdsManagerApp
 			{
 				// The publishing limit is checked only before a new container
 				// is created.
-				var qpp = await InstagramQuota(client, ig);
+				var quota = await InstagramQuota(client, ig);
 				// A Remaining of zero or less stops the target before anything is created; a
 				// Remaining that is not an int lets it proceed.
-				if (qpp["Remaining"] is int left && left <= 0)
+				if (quota["Remaining"] is int left && left <= 0)
 					throw Fail(AdsManagerAppErrorCodeExtension.AdsManagerApp(ErrorCodes.Get()).IG_QUOTA_EXHAUSTED,
-						$"{qpp["Used"]}/{qpp["Total"]} in the last 24 hours");
+						$"{quota["Used"]}/{quota["Total"]} in the last 24 hours");
 				if (postType == PostTypes.Carousel)
 				{
 					// Child containers resume like Page carousel photos, starting after the ids
