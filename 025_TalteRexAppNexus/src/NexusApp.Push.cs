@@ -248,8 +248,8 @@ public partial class NexusApp
     private static byte[] EncryptPush(byte[] plaintext, byte[] userAgentKey, byte[] authSecret)
     {
         using ECDiffieHellman local = ECDiffieHellman.Create(ECCurve.NamedCurves.nistP256);
-        ECParameters lp = local.ExportParameters(false);
-        byte[] localPublic = [0x04, .. lp.Q.X!, .. lp.Q.Y!];
+        ECParameters localParameters = local.ExportParameters(false);
+        byte[] localPublic = [0x04, .. localParameters.Q.X!, .. localParameters.Q.Y!];
         using ECDiffieHellman remote = ECDiffieHellman.Create(new ECParameters
         {
             Curve = ECCurve.NamedCurves.nistP256,

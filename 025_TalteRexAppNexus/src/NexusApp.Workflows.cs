@@ -115,23 +115,23 @@ namespace TalteRex.App.Nexus
             // NextRunAt is recomputed from the current UTC time on every save of a schedule
             // workflow.
             if (trigger == "schedule") props["NextRunAt"] = NextScheduledRun(config, DateTime.UtcNow);
-            Guid id2;
+            Guid workflowId;
             // Channel and RunCount are written only on insert, so updates keep them. Only creation
             // is audited.
             if (existing == null)
             {
                 props["Channel"] = channel.Id;
                 props["RunCount"] = 0;
-                id2 = await _store.Insert("OBROVIK_APP_NEXUS_WORKFLOWS", props, userId);
+                workflowId = await _store.Insert("OBROVIK_APP_NEXUS_WORKFLOWS", props, userId);
                 await Audit(userId, "workflow.created", channel, null, new Dictionary<string, string> { ["Name"] = name, ["Trigger"] = trigger });
             }
             else
             {
-                id2 = existing.Id;
-                await _store.Update("OBROVIK_APP_NEXUS_WORKFLOWS", id2, props);
+                workflowId = existing.Id;
+                await _store.Update("OBROVIK_APP_NEXUS_WORKFLOWS", workflowId, props);
             }
             // The record is read back so the returned DTO shows the stored values.
-            NexusRecord saved = await _store.GetById("OBROVIK_APP_NEXUS_WORKFLOWS", id2) ?? throw Fail(Errors.WORKFLOW_NOT_FOUND);
+            NexusRecord saved = await _store.GetById("OBROVIK_APP_NEXUS_WORKFLOWS", workflowId) ?? throw Fail(Errors.WORKFLOW_NOT_FOUND);
             return Success.WORKFLOW_SAVED.GetAPIResult(ToWorkflowDto(saved));
         }
 
