@@ -118,7 +118,7 @@ public partial class AdsManagerApp : TalteRexAppBase, Interfaces.IAdsManagerApp
 
         // Only a null name counts as missing. The limit counts UTF-16 characters.
         if (draft.Name is null) { problems.Add("Give the campaign a name"); }
-        else if (draft.Name.Length > 200) { problems.Add("The name is longer than 200 characters"); }
+        else if (draft.Name.Length > CampaignRules.NameMax) { problems.Add("The name is longer than 200 characters"); }
 
         if (!CampaignObjectives.All.Contains(objective)) { problems.Add("Choose what the campaign is for"); }
 
@@ -184,7 +184,7 @@ public partial class AdsManagerApp : TalteRexAppBase, Interfaces.IAdsManagerApp
         // A null list is treated as empty, so it gets the "at least one" message.
         List<string> countries = draft.Countries ?? new List<string>();
         if (countries.Count == 0) { problems.Add("Choose at least one country"); }
-        if (countries.Count > 25) { problems.Add("Choose at most 25 countries"); }
+        if (countries.Count > CampaignRules.MaxCountries) { problems.Add("Choose at most 25 countries"); }
         // Each code must be exactly two uppercase ASCII letters, so "pk" or "PAK" is refused.
         if (countries.Any(country => country.Length != 2 || !country.All(char.IsAsciiLetterUpper)))
         {
@@ -194,7 +194,7 @@ public partial class AdsManagerApp : TalteRexAppBase, Interfaces.IAdsManagerApp
         // Missing ages default to the full range, so a draft without ages passes.
         int ageMin = draft.AgeMin ?? 18;
         int ageMax = draft.AgeMax ?? 65;
-        if (ageMin < 18 || ageMax > 65 || ageMin > ageMax)
+        if (ageMin < CampaignRules.MinAge || ageMax > CampaignRules.MaxAge || ageMin > ageMax)
         {
             problems.Add("Ages run from 18 to 65, youngest first");
         }
@@ -210,7 +210,7 @@ public partial class AdsManagerApp : TalteRexAppBase, Interfaces.IAdsManagerApp
 
         List<CampaignDraftAd> ads = draft.Ads ?? new List<CampaignDraftAd>();
         if (ads.Count == 0) { problems.Add("Add at least one ad"); }
-        if (ads.Count > 5) { problems.Add("A campaign has at most 5 ads"); }
+        if (ads.Count > CampaignRules.MaxAds) { problems.Add("A campaign has at most 5 ads"); }
 
         for (int index = 0; index < ads.Count; index++)
         {
@@ -228,11 +228,11 @@ public partial class AdsManagerApp : TalteRexAppBase, Interfaces.IAdsManagerApp
             // Only a null primary text is missing. The headline and description below are
             // optional.
             if (ad.PrimaryText is null) { problems.Add($"{where}: write the primary text"); }
-            else if (ad.PrimaryText.Length > 2200) { problems.Add($"{where}: the primary text is longer than 2200 characters"); }
+            else if (ad.PrimaryText.Length > CampaignRules.PrimaryTextMax) { problems.Add($"{where}: the primary text is longer than 2200 characters"); }
 
             // A null headline passes, because a null length compared with 255 is false.
-            if (ad.Headline?.Length > 255) { problems.Add($"{where}: the headline is longer than 255 characters"); }
-            if (ad.Description?.Length > 255) { problems.Add($"{where}: the description is longer than 255 characters"); }
+            if (ad.Headline?.Length > CampaignRules.HeadlineMax) { problems.Add($"{where}: the headline is longer than 255 characters"); }
+            if (ad.Description?.Length > CampaignRules.DescriptionMax) { problems.Add($"{where}: the description is longer than 255 characters"); }
             if (!CampaignRules.CallsToAction.Contains(ad.CallToAction ?? "")) { problems.Add($"{where}: choose a button"); }
 
             // Only an absolute https address passes. An http or relative link fails, and so does a

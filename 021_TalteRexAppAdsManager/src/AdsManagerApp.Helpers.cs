@@ -80,7 +80,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
         {
             Action = TalteRex.Abstractions.Core.Actions.Get().Provider().ObjectStorage().GetPresignedUrl,
-            Data = new GetPresignedUrlRequestModel { Bucket = "obrovik-app-ads-manager", ObjectKey = objectKey, Expiry = 3600 }
+            Data = new GetPresignedUrlRequestModel { Bucket = "obrovik-app-ads-manager", ObjectKey = objectKey, Expiry = PostRules.MediaUrlSeconds }
         });
         if (!result.Success)
         {
@@ -242,7 +242,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
             }
             // The limit is 8 × 1024 × 1024 = 8,388,608 bytes; a file of exactly that size still
             // passes.
-            if (size > 8 * 1024 * 1024)
+            if (size > PostRules.InstagramImageMaxBytes)
             {
                 issues.Add("Instagram images must be 8 MB or less");
             }
@@ -261,7 +261,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
         }
         // Page images face only a size limit of 10 × 1024 × 1024 = 10,485,760 bytes, with no
         // format or ratio rule.
-        if (target == "PAGE" && kind == "IMAGE" && size > 10 * 1024 * 1024)
+        if (target == "PAGE" && kind == "IMAGE" && size > PostRules.FacebookImageMaxBytes)
         {
             issues.Add("Facebook images must be 10 MB or less");
         }

@@ -103,7 +103,7 @@ public partial class AdsManagerApp
                 }
                 break;
             case "CAROUSEL":
-                if (media.Count is < 2 or > 10)
+                if (media.Count is < PostRules.CarouselMin or > PostRules.CarouselMax)
                 {
                     check.General.Add("A carousel needs 2 to 10 media files");
                 }
@@ -143,15 +143,15 @@ public partial class AdsManagerApp
                 {
                     problems.Add("Media: Instagram publishes single videos as reels; use REEL");
                 }
-                if ((message ?? "").Length > 2200)
+                if ((message ?? "").Length > PostRules.InstagramCaptionMax)
                 {
                     problems.Add("Instagram captions are at most 2200 characters");
                 }
-                if ((message ?? "").Count(c => c == '#') > 30)
+                if ((message ?? "").Count(c => c == '#') > PostRules.InstagramHashtagsMax)
                 {
                     problems.Add("Instagram allows at most 30 hashtags");
                 }
-                if (Regex.Matches(message ?? "", @"(?<![\w@])@[\w.]+").Count > 20)
+                if (Regex.Matches(message ?? "", @"(?<![\w@])@[\w.]+").Count > PostRules.InstagramMentionsMax)
                 {
                     problems.Add("Instagram allows at most 20 @mentions");
                 }
@@ -162,7 +162,7 @@ public partial class AdsManagerApp
             }
             else
             {
-                if ((message ?? "").Length > 63206)
+                if ((message ?? "").Length > PostRules.FacebookMessageMax)
                 {
                     problems.Add("Facebook posts are at most 63206 characters");
                 }

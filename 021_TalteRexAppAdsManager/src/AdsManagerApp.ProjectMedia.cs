@@ -320,7 +320,7 @@ public partial class AdsManagerApp
     {
         string projectFolder = string.IsNullOrWhiteSpace(project.Name)
             ? project.Id.ToString() : project.Name.Trim();
-        if (projectFolder.Length > 100) projectFolder = projectFolder[..100].Trim();
+        if (projectFolder.Length > Constants.AdsManagerMedia.MaxFolderNameLength) projectFolder = projectFolder[..Constants.AdsManagerMedia.MaxFolderNameLength].Trim();
 
         // The component may serve several requests at once, so the check-then-create
         // has to be one step at a time.
