@@ -149,7 +149,7 @@ namespace TalteRex.App.MetaAds
             APIResult result = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
             {
                 Action = TalteRex.Abstractions.Providers.Object.Storage.ObjectStorageProviderActionsExtension.ObjectStorage(TalteRex.Abstractions.Core.ProviderActionsExtension.Provider(TalteRex.Abstractions.Core.Actions.Get())).GetPresignedUrl,
-                Data = new GetPresignedUrlRequestModel { Bucket = MediaBucket, ObjectKey = objectKey, Expiry = 3600 }
+                Data = new GetPresignedUrlRequestModel { Bucket = MediaBucket, ObjectKey = objectKey, Expiry = PostRules.MediaUrlSeconds }
             });
             if (!result.Success)
             {
@@ -256,7 +256,7 @@ namespace TalteRex.App.MetaAds
                     issues.Add("Instagram images must be JPEG");
                 }
                 // 8388608 bytes is 8 × 1024 × 1024, so an image of 8,388,609 bytes already fails.
-                if (size > 8388608L)
+                if (size > PostRules.InstagramImageMaxBytes)
                 {
                     issues.Add("Instagram images must be 8 MB or less");
                 }
@@ -268,7 +268,7 @@ namespace TalteRex.App.MetaAds
                     // The 0.005 tolerance widens the range to 0.795–1.915: 1080x1350 gives 0.8 and
                     // passes, 1080x1080 gives 1.0 and passes, and 1000x1300 gives about 0.769 and
                     // fails.
-                    if (ratio < 0.8 - 0.005 || ratio > 1.91 + 0.005)
+                    if (ratio < PostRules.InstagramMinAspect - 0.005 || ratio > PostRules.InstagramMaxAspect + 0.005)
                     {
                         issues.Add($"Instagram images must be between 4:5 and 1.91:1 (this one is {width}x{height})");
                     }
@@ -276,7 +276,7 @@ namespace TalteRex.App.MetaAds
             }
             // Facebook only limits image size, at 10 × 1024 × 1024 bytes, and non-image kinds get
             // no per-file checks for either target.
-            if (target == "PAGE" && kind == "IMAGE" && size > 10485760L)
+            if (target == "PAGE" && kind == "IMAGE" && size > PostRules.FacebookImageMaxBytes)
             {
                 issues.Add("Facebook images must be 10 MB or less");
             }
@@ -590,7 +590,7 @@ namespace TalteRex.App.MetaAds
                     break;
                 case "CAROUSEL":
                     // Both bounds are inclusive: 1 or 11 files fail, while 2 and 10 pass.
-                    if (media.Count < 2 || media.Count > 10)
+                    if (media.Count < PostRules.CarouselMin || media.Count > PostRules.CarouselMax)
                     {
                         check.General.Add("A carousel needs 2 to 10 media files");
                     }
@@ -633,12 +633,12 @@ namespace TalteRex.App.MetaAds
                     {
                         issues.Add("Media: Instagram publishes single videos as reels; use REEL");
                     }
-                    if ((message ?? "").Length > 2200)
+                    if ((message ?? "").Length > PostRules.InstagramCaptionMax)
                     {
                         issues.Add("Instagram captions are at most 2200 characters");
                     }
                     // Hashtags are counted as '#' characters, so "##tag" counts as two.
-                    if ((message ?? "").Count(c => c == '#') > 30)
+                    if ((message ?? "").Count(c => c == '#') > PostRules.InstagramHashtagsMax)
                     {
                         issues.Add("Instagram allows at most 30 hashtags");
                     }
@@ -649,7 +649,7 @@ namespace TalteRex.App.MetaAds
                 }
                 else
                 {
-                    if ((message ?? "").Length > 63206)
+                    if ((message ?? "").Length > PostRules.FacebookMessageMax)
                     {
                         issues.Add("Facebook posts are at most 63206 characters");
                     }
