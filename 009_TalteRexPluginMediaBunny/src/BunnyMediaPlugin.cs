@@ -97,8 +97,8 @@ namespace TalteRex.Plugin.Media.Bunny
                     // The extension is whatever follows the last dot. For "report.v2.pdf" it is
                     // "pdf". A name with no dot, such as "README", gives a key ending in base64 of
                     // "README" plus ".README".
-                    var fileNameTypes = request.FileName.Split('.');
-                    var fileType = fileNameTypes.Last();
+                    var fileNameParts = request.FileName.Split('.');
+                    var fileType = fileNameParts.Last();
                     encodedFileName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(request.FileName)) + "." + fileType;
                 }
 
