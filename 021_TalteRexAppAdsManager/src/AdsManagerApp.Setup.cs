@@ -333,7 +333,7 @@ public partial class AdsManagerApp : TalteRexAppBase, IAdsManagerApp
 
     #endregion
 
-    #region Install-component-v2 / background jobs
+    #region Component setup / background jobs
 
     /// <summary>
     /// This code is also the prefix of the three job action names registered below.
