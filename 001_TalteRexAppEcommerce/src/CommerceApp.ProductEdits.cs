@@ -10,7 +10,7 @@ namespace TalteRex.App.Ecommerce;
 
 public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 {
-#if false // repeat: the build takes GetProducts, SpecificationValues and SaveProduct from CommerceApp.3.cs (its SaveProduct also links age groups and tracks slug redirects)
+#if false // repeat: the build takes GetProducts, SpecificationValues and SaveProduct from CommerceApp.Products.cs (its SaveProduct also links age groups and tracks slug redirects)
     /// <summary>
     /// GetProducts
     /// </summary>

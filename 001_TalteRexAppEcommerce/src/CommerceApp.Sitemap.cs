@@ -24,7 +24,7 @@ namespace TalteRex.App.Ecommerce;
 
 public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 {
-#if false // repeat: the build takes FeatureSchemas from CommerceApp.2.2.cs
+#if false // repeat: the build takes FeatureSchemas from CommerceApp.SchemaDefinitions.cs
     /// <summary>
     /// An iterator, so settings are read only when the result is enumerated; definitions come in
     /// the fixed order Fitment, Nutrition, Addons, SizeChart, and a feature not reported by
@@ -272,7 +272,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         });
     });
 
-#if false // repeat: the build takes GetProductSeo from CommerceApp.11.cs
+#if false // repeat: the build takes GetProductSeo from CommerceApp.ProductSeo.cs
     public Task<APIResult> GetProductSeo(object? obj) => Run(nameof(GetProductSeo), async () =>
     {
         // The product key comes from nameParam and is matched against the query results by
