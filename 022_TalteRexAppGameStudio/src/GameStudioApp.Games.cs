@@ -436,7 +436,7 @@ public partial class GameStudioApp : TalteRexAppBase
         return dataScope is null ? await work() : await dataScope.RunInOrganization(organization, work);
     }
 
-#if false // repeat: client keys are resolved by ResolveClientKey (GameStudioApp.15.cs)
+#if false // repeat: client keys are resolved by ResolveClientKey (GameStudioApp.ClientKeys.cs)
     private async Task<ClientKeyInfo?> RequireClientKey(string? presented)
     {
         var raw = Secrets.NormalizeClientKey(presented);
