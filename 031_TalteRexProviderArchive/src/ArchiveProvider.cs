@@ -55,15 +55,15 @@ namespace TalteRex.Provider.Archive
             if (configs is null) configs = new Dictionary<string, object>();
             // The key name comes from the Archive extension, so reads and writes of this setting
             // share one name.
-            var archiveProviderDefaultPluginkey = OBROVIKConfiguration.Get().Provider().Archive().ArchiveProviderDefaultPlugin;
-            var defaultPlugin = configs.GetValueOrDefault(archiveProviderDefaultPluginkey)?.ToString();
+            var archiveProviderDefaultPluginKey = OBROVIKConfiguration.Get().Provider().Archive().ArchiveProviderDefaultPlugin;
+            var defaultPlugin = configs.GetValueOrDefault(archiveProviderDefaultPluginKey)?.ToString();
             // Example: null configs, or the key mapped to "  ", stores the first provider plugin's
             // code; PLUGIN_NOT_FOUND is returned when none are registered.
             if (string.IsNullOrWhiteSpace(defaultPlugin) && !_componentContext.GetProviderPlugins().Any())
                 return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
             _componentContext.Config.SetConfig(
               GetCode(),
-              archiveProviderDefaultPluginkey,
+              archiveProviderDefaultPluginKey,
               string.IsNullOrWhiteSpace(defaultPlugin) ? this._componentContext.GetProviderPlugins().First().GetCode() : defaultPlugin
             ).ConfigureAwait(false).GetAwaiter().GetResult(); // beware of dead lock, config will not be saved if using with wait or result
 

@@ -298,7 +298,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
         GroupBy = requestData?.GroupBy
       };
       string filterText = requestData?.FilterText ?? "";
-      var paramteres = requestData?.Paramteres ?? new List<DatabaseQuerySearchItem>();
+      var parameters = requestData?.Paramteres ?? new List<DatabaseQuerySearchItem>();
 
       if (!string.IsNullOrWhiteSpace(filterText))
       {
@@ -367,7 +367,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
           {
             SelectSettings = selectSettings,
             Collection = collection,
-            Parameters = paramteres
+            Parameters = parameters
           }
         };
         var result = await _componentContext.Actions.RunAction(getRecordsActionRequest);
@@ -390,7 +390,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
     {
       var requestData = ActionHelper.DeserializeSingleValue<GetFilterDataAppModel>(obj);
       string collection = requestData?.Collection ?? "";
-      var paramteres = requestData?.Paramteres ?? new List<DatabaseQuerySearchItem>();
+      var parameters = requestData?.Paramteres ?? new List<DatabaseQuerySearchItem>();
       var selectSettings = new SelectSettings()
       {
         PageSize = requestData?.PageSize ?? -1,
@@ -406,7 +406,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
         Data = new GetRecordsModel()
         {
           Collection = collection,
-          Parameters = paramteres,
+          Parameters = parameters,
           SelectSettings = selectSettings
         }
       };

@@ -229,12 +229,12 @@ public class ZipArchivePlugin : TalteRexPluginBase, IArchiveProviderPlugin
             Dictionary<string, object>? policyConditions = policyConditionsObj as Dictionary<string, object>;
             if (policyConditions != null && policyConditions?.Count > 0)
             {
-                foreach (var condtion in policyConditions)
+                foreach (var condition in policyConditions)
                 {
                     parameters.Add(new()
                     {
-                        Name = condtion.Key,
-                        Value = condtion.Value,
+                        Name = condition.Key,
+                        Value = condition.Value,
                         Condition = AttributeCondition.Equal,
                         CaseSensitive = false
                     });
