@@ -129,8 +129,7 @@ public class EncryptionProvider : TalteRexProviderBase, IEncryptionProvider
 		var keyName = requestData?.KeyName ?? "";
 		if (string.IsNullOrWhiteSpace(keyName))
 		{
-			var userId = await GetUserId();
-			keyName = userId;
+			keyName = await GetUserId();
 		}
 
 		return await CallPlugin(async (plugin) => await plugin.Encrypt(requestData?.Text ?? "", keyName, requestData?.Options ?? new Dictionary<string, object?>(), requestData?.CreateIfNotExist ?? false), requestData?.Plugin);
@@ -143,8 +142,7 @@ public class EncryptionProvider : TalteRexProviderBase, IEncryptionProvider
 		var keyName = requestData?.KeyName ?? "";
 		if (string.IsNullOrWhiteSpace(keyName))
 		{
-			var userId = await GetUserId();
-			keyName = userId;
+			keyName = await GetUserId();
 		}
 
 		return await CallPlugin(async (plugin) => await plugin.Decrypt(requestData?.EncryptedText ?? "", keyName), requestData?.Plugin);
@@ -177,8 +175,7 @@ public class EncryptionProvider : TalteRexProviderBase, IEncryptionProvider
 		var keyName = requestData?.KeyName ?? "";
 		if (string.IsNullOrWhiteSpace(keyName))
 		{
-			var userId = await GetUserId();
-			keyName = userId;
+			keyName = await GetUserId();
 		}
 
 		return await CallPlugin(async (plugin) => await plugin.RotateKey(keyName));
