@@ -104,7 +104,7 @@ namespace TalteRex.Provider.Archive
                     return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
                 // The configured default wins only when it is an archive plugin; otherwise the
                 // first archive plugin in list order is used.
-                var chosen = (_componentContext.GetProviderDefaultPlugin() as IArchiveProviderPlugin) ?? plugins.First() as IArchiveProviderPlugin;
+                var chosen = (_componentContext.GetProviderDefaultPlugin() as IArchiveProviderPlugin) ?? plugins.First();
                 if (chosen is null)
                     return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
                 return await func(chosen);
