@@ -33,14 +33,14 @@ namespace TalteRex.Provider.Archive
 
         public override void Load()
         {
-            // get settings plugin to check if the plugins are loaded properly
+            // get the provider plugins to check if the plugins are loaded properly
             // and set the status of the provider
             bool setSuccess = true;
 
             // Any provider plugin counts here, even a non-archive one, so a loaded status does not
             // promise CallPlugin an archive plugin.
-            var settingsPlugin = _componentContext.GetProviderPlugins();
-            if (!settingsPlugin.Any())
+            var providerPlugins = _componentContext.GetProviderPlugins();
+            if (!providerPlugins.Any())
             {
                 setSuccess = false;
             }
