@@ -12,8 +12,8 @@ public class L1CacheProvider : TalteRexProviderBase, IL1CacheProvider
 
     public override void Load()
     {
-        bool pluginCount = _componentContext.GetProviderPlugins().Any();
-        Status = pluginCount ? SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult() : ErrorCodes.Get().TalteRex().COMPONENT_NOT_LOADED.GetAPIResult();
+        bool hasPlugins = _componentContext.GetProviderPlugins().Any();
+        Status = hasPlugins ? SuccessCodes.Get().TalteRex().COMPONENT_LOADED.GetAPIResult() : ErrorCodes.Get().TalteRex().COMPONENT_NOT_LOADED.GetAPIResult();
     }
     public override APIResult SaveConfiguration(Dictionary<string, object?>? configs)
     {
