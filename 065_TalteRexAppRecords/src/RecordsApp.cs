@@ -263,7 +263,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
             ExcludeAttributesInGet = info.ExcludeAttributesInGet,
             Component = info.Component,
             CollectionName = collectionName,
-            CollectionAttributes = (object)collectionAttributeResult?.Data,
+            CollectionAttributes = collectionAttributeResult?.Data,
             Permissions = permissionList
           };
         }

@@ -37,7 +37,7 @@ public class LLMProvider : TalteRexProviderBase, ILLMProvider
 
 		if (string.IsNullOrWhiteSpace(defaultPluginValue) && !_componentContext.GetProviderPlugins().Any()) return ErrorCodes.Get().TalteRex().PLUGIN_NOT_FOUND.GetAPIResult();
 		_componentContext.Config.SetConfig(this.GetCode(), defaultPluginKey,
-			(object)(string.IsNullOrWhiteSpace(defaultPluginValue)
+			(string.IsNullOrWhiteSpace(defaultPluginValue)
 				? _componentContext.GetProviderPlugins().First().GetCode()
 				: defaultPluginValue)!);
 
