@@ -281,8 +281,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 			properties[name] = property;
 		}
 
-		JsonObject schema = CommerceSchemaText.Root("VariantOptions", null, properties, Array.Empty<string>(), true);
-		return schema;
+		return CommerceSchemaText.Root("VariantOptions", null, properties, Array.Empty<string>(), true);
 	}
 
 	private static IEnumerable<SchemaDefinition> FeatureSchemas(StoreSettings settings)

@@ -350,8 +350,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
               Result = result
             }
           };
-          var filteredResult = await _componentContext.Actions.RunAction(applySettingsActionRequest);
-          return filteredResult;
+          return await _componentContext.Actions.RunAction(applySettingsActionRequest);
         }
         else
         {
@@ -411,8 +410,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
         }
       };
 
-      var result = await _componentContext.Actions.RunAction(actionRequest);
-      return result;
+      return await _componentContext.Actions.RunAction(actionRequest);
     }
     catch (TalteRexException e)
     {
@@ -440,8 +438,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.Actions.RunAction(actionRequest);
-    return result;
+    return await _componentContext.Actions.RunAction(actionRequest);
   }
 
   public async Task<APIResult> InsertRecord(object obj)
@@ -483,8 +480,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
     
-    var result = await _componentContext.Actions.RunAction(insertRecordActionRequest);
-    return result;
+    return await _componentContext.Actions.RunAction(insertRecordActionRequest);
   }
 
   public async Task<APIResult> UpdateRecord(object obj)
@@ -505,8 +501,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.Actions.RunAction(actionRequest);
-    return result;
+    return await _componentContext.Actions.RunAction(actionRequest);
   }
 
   public async Task<APIResult> DeleteRecord(object obj)
@@ -525,8 +520,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.Actions.RunAction(actionRequest);
-    return result;
+    return await _componentContext.Actions.RunAction(actionRequest);
   }
 
   public async Task<APIResult> DeleteRecordsByIds(object obj)
@@ -545,8 +539,7 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
       }
     };
 
-    var result = await _componentContext.Actions.RunAction(actionRequest);
-    return result;
+    return await _componentContext.Actions.RunAction(actionRequest);
   }
 
   // Helper methods
