@@ -276,7 +276,7 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
 
     private static string EscapeAttr(object? value) => System.Net.WebUtility.HtmlEncode(value?.ToString() ?? "");
 
-    private static string Ne(string? value) => EscapeAttr(value);
+    private static string EscapeText(string? value) => EscapeAttr(value);
 
     /// <summary>Orders mixed column values: nulls first, then numbers, dates, booleans and text (ignoring case).</summary>
     private sealed class SortComparer : IComparer<object?>
