@@ -1,6 +1,6 @@
 namespace TalteRex.Abstractions.Providers.Database;
 
-public class DatabaseConstants1
+public class DatabaseConstants
 {
     public const int MaxPoolSize = 2;
 }
