@@ -279,9 +279,8 @@ public partial class CommerceApp : TalteRexAppBase, ICommerceApp
         // LoadRecord.
         string id = nameParam(obj);
 
-        // The query applies the text filter for Slug with Name as the other field, then LoadRecord
-        // picks the record for the id.
-        var products = await Query(CommerceSchema.Products, [CommerceSearch.TextFilter("Slug", ["Name"])]);
+        // The query looks the product up by the id, then LoadRecord picks the record for it.
+        var products = await Query(CommerceSchema.Products, [Eq("Id", id)]);
         var product =  LoadRecord(products,id);
       
         // A missing product ends the call with NotFoundException instead of an empty result.

@@ -341,7 +341,7 @@ namespace TalteRex.Plugin.Authentication.Identity
           }
         }
 
-        string origin = _contextAccessor.HttpContext?.Request?.Headers["Origin"].ToString() ?? "";
+        string origin = AllowedOrigin(_contextAccessor.HttpContext);
         string appUrl = "";
         if (Uri.TryCreate(origin, UriKind.Absolute, out Uri? originUri) &&
             (originUri.Scheme == Uri.UriSchemeHttp || originUri.Scheme == Uri.UriSchemeHttps))

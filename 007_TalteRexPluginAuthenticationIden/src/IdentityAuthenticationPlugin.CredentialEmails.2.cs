@@ -95,7 +95,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                         string html = resetPasswordTemplate["Body"]?.ToString() ?? "";
                         string brandingName = "";
                         string brandingLogo = "";
-                        var host = _context?.Request?.Headers?["Origin"].ToString() ?? "";
+                        var host = AllowedOrigin(_context);
 
                         var brandSettingsResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
                         {
@@ -354,7 +354,7 @@ namespace TalteRex.Plugin.Authentication.Identity
             string html = resetEmailTemplate["Body"]?.ToString() ?? "";
             string brandingName = "";
             string brandingLogo = "";
-            var host = _context?.Request?.Headers?["Origin"].ToString() ?? "";
+            var host = AllowedOrigin(_context);
 
             var brandSettingsResult = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest()
             {

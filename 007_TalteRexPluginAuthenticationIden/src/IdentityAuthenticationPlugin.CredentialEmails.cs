@@ -13,6 +13,19 @@ namespace TalteRex.Plugin.Authentication.Identity
 {
     public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthenticationProviderPlugin
     {
+        /// <summary>
+        /// The base of an emailed link: the request's Origin when the host lists it in
+        /// OBROVIK_CORS_ALLOWED_ORIGINS, else the first listed origin, so a caller-chosen Origin
+        /// never receives a token meant for another user.
+        /// </summary>
+        private static string AllowedOrigin(HttpContext? httpContext)
+        {
+            var allowed = (Environment.GetEnvironmentVariable("OBROVIK_CORS_ALLOWED_ORIGINS") ?? "")
+                .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+            var origin = httpContext?.Request?.Headers["Origin"].ToString();
+            return allowed.FirstOrDefault(a => string.Equals(a, origin, StringComparison.OrdinalIgnoreCase)) ?? allowed.FirstOrDefault() ?? "";
+        }
+
         public async Task<APIResult> ForgotPassword(string email)
         {
             try
@@ -99,7 +112,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                         string brandingName = "";
                         string brandingLogo = "";
 
-                        string host = context?.Request.Headers.Origin.ToString() ?? "";
+                        string host = AllowedOrigin(context);
 
                         TalteRexComponentActionRequest brandingSettingsAction = new()
                         {
@@ -396,7 +409,7 @@ namespace TalteRex.Plugin.Authentication.Identity
             string brandingName = "";
             string brandingLogo = "";
 
-            string host = context?.Request.Headers["Origin"].ToString() ?? "";
+            string host = AllowedOrigin(context);
 
             TalteRexComponentActionRequest brandingSettingsAction = new()
             {

@@ -189,9 +189,15 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 return ErrorCodes.Get().IdentityAuthentication().USER_NOT_FOUND.GetAPIResult($"User ID: {parsedUserId}");
             }
 
+            string hashedPassword = await HashTextAsync(plainPassword);
+            if (hashedPassword == "")
+            {
+                return ErrorCodes.Get().IdentityAuthentication().FAILED_TO_CHANGE_PASSWORD.GetAPIResult("The password could not be hashed.");
+            }
+
             Dictionary<string, object?> updateData = new()
             {
-                { passwordColumn, plainPassword}
+                { passwordColumn, hashedPassword}
             };
 
             APIResult updateResult = await _componentContext.Database.UpdateRecordByColumn(

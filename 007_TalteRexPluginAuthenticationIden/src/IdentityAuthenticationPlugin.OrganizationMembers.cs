@@ -372,8 +372,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 return create;
             }
 
-            var origin = _contextAccessor.HttpContext?.Request?.Headers["Origin"]
-                .ToString() ?? "";
+            var origin = AllowedOrigin(_contextAccessor.HttpContext);
             var link = origin + "/auth/invitation?token=" + Uri.EscapeDataString(token);
             var emailSent = await SendTemplatedEmailAsync(
                 email,

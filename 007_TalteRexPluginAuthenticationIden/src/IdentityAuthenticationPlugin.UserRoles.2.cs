@@ -155,7 +155,7 @@ namespace TalteRex.Plugin.Authentication.Identity
                     string? html = emailVerificationTemplate["Body"].ToString() ?? "";
                     string? brandingName = "";
                     string? brandingLogo = "";
-                    var host = httpContext?.Request?.Headers["Origin"].ToString() ?? "";
+                    var host = AllowedOrigin(httpContext);
                     var brandSettingsRequest = new TalteRexComponentActionRequest
                     {
                         Action = BrandingProviderActionsExtension.Branding(ProviderActionsExtension.Provider(Actions.Get())).GetBrandSettings

@@ -220,7 +220,7 @@ public partial class IdentityAuthenticationPlugin : TalteRexPluginBase, IAuthent
                 string? brandingName = "";
 
                 string? brandingLogo = "";
-                string? host = httpContext?.Request?.Headers["Origin"].ToString() ?? "";
+                string? host = AllowedOrigin(httpContext);
 
                 var brandSettings = (await _componentContext.Actions.RunAction(
                     new TalteRexComponentActionRequest

@@ -62,10 +62,11 @@ public class DorravelMediaPlugin(IComponentContext componentContext)
                 }
 
                 var existingObjectId = updated.ContainsKey("URL") ? updated["URL"]?.ToString() : null;
-                if (string.IsNullOrWhiteSpace(existingObjectId) || !Guid.TryParse(existingObjectId, out _))
+                if (string.IsNullOrWhiteSpace(existingObjectId) || !Guid.TryParse(existingObjectId, out var parsedObjectId))
                 {
-                    existingObjectId = Guid.NewGuid().ToString();
+                    parsedObjectId = Guid.NewGuid();
                 }
+                existingObjectId = parsedObjectId.ToString();
 
                 var storeRequest = new TalteRexComponentActionRequest
                 {

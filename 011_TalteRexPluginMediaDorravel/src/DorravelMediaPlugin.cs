@@ -103,16 +103,16 @@ namespace TalteRex.Plugin.Media.Dorravel
                         return ErrorCodes.Get().Media().NO_FILE_PROVIDED.GetAPIResult();
                     }
 
-                    // If the record's URL already parses as a GUID, that text is kept as it
-                    // stands, so a re-upload writes to the same key. A missing, blank or non-GUID
-                    // value gets a fresh GUID instead; for example, a URL of "report.pdf" fails
-                    // TryParse and is replaced.
+                    // If the record's URL already parses as a GUID, its normalized form is kept,
+                    // so a re-upload writes to the same key that download and delete use. A
+                    // missing, blank or non-GUID value gets a fresh GUID instead; for example, a
+                    // URL of "report.pdf" fails TryParse and is replaced.
                     var existingObjectId = updated.ContainsKey("URL") ? updated["URL"]?.ToString() : null;
                     if (string.IsNullOrWhiteSpace(existingObjectId) || !Guid.TryParse(existingObjectId, out var parsedObjectId))
                     {
                         parsedObjectId = Guid.NewGuid();
-                        existingObjectId = parsedObjectId.ToString();
                     }
+                    existingObjectId = parsedObjectId.ToString();
 
                     // Only one source is sent: the buffered stream for a form file, otherwise the
                     // local path. ContentType is set only for form uploads.

@@ -274,19 +274,18 @@ public partial class AdsManagerApp
     // ---- Emails ------------------------------------------------------
 
     /// <summary>
-    /// Link into the Ads Manager app for an email. Anchored to the address the
-    /// request came in on (Origin in preference to the client-announced host): the
-    /// approvers follow it from their own phone, and a host-relative link only means
-    /// something on a server that happens to front this app.
+    /// Link into the Ads Manager app for an email. Anchored to the request's Origin when
+    /// the host lists it in OBROVIK_CORS_ALLOWED_ORIGINS, else to the first listed origin:
+    /// the approvers follow it from their own phone, so it never points at a site the
+    /// requester chose, and a host-relative link only means something on a server that
+    /// happens to front this app.
     /// </summary>
     private string? AppLink(string path)
     {
-        var request = _contextAccessor?.HttpContext?.Request;
-        var home = request?.Headers.Origin.FirstOrDefault();
-        if (string.IsNullOrWhiteSpace(home) && request is { Host.HasValue: true })
-        {
-            home = $"{request.Scheme}://{request.Host}";
-        }
+        var allowed = (Environment.GetEnvironmentVariable("OBROVIK_CORS_ALLOWED_ORIGINS") ?? "")
+            .Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        var origin = _contextAccessor?.HttpContext?.Request?.Headers.Origin.FirstOrDefault();
+        var home = allowed.FirstOrDefault(a => string.Equals(a, origin, StringComparison.OrdinalIgnoreCase)) ?? allowed.FirstOrDefault();
 
         return string.IsNullOrWhiteSpace(home) ? null : $"{home.TrimEnd('/')}/app/ads-manager/{path}";
     }

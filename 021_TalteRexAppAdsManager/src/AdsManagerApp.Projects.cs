@@ -68,7 +68,10 @@ public partial class AdsManagerApp : IAdsManagerApp
     /// <summary>When projectId is blank there must be exactly one active project.</summary>
     async Task<ProjectScope?> ResolveProject(string? projectId)
     {
-        var projects = await ActiveProjects();
+        // Only the caller's organization's projects are candidates.
+        var organization = await CurrentOrganizationRecords.GetOrganizationId(_componentContext.Actions);
+        var own = (await Query("OBROVIK_APP_ADS_MANAGER_PROJECTS", [Eq("Organization", organization)])).Select(RowId).ToHashSet();
+        var projects = (await ActiveProjects()).Where(project => own.Contains(project.Id)).ToList();
         // A supplied id must name an active project: inactive and unknown ids both give NOT_FOUND.
         // Unparseable text gives DATA_NOT_VALID, unlike the REQUIRED_FIELD_MISSING used by
         // RequireProject.
@@ -241,7 +244,8 @@ public partial class AdsManagerApp : IAdsManagerApp
             else
             {
                 // Organization is not part of the update, so an edit keeps the project's
-                // organization.
+                // organization. A project of another organization is refused before the write.
+                await RequireProject(input.Id!.Value.ToString());
                 await Update(AdsManagerCollections.Projects, input.Id!.Value, new Dictionary<string, object?>
                 {
                     [AdsManagerProjectFields.Name] = input.Name!.Trim(),

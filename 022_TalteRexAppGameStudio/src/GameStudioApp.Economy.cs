@@ -480,11 +480,14 @@ public partial class GameStudioApp : TalteRexAppBase
             result["Powerups"] = moved;
 
             // ---- Unlocks (skin kinds the games hold) ----
+            // Like the powerups, skins are capped by what the justified gems left could have
+            // bought, in the order they are listed.
             var unlocks = (GsJson.Get(call.Input, "Unlocks") as IEnumerable<object> ?? Array.Empty<object>())
                 .Select(u => GsJson.ToText(u))
                 .Where(s => s != null && rules.Price("skin", s).HasValue)
                 .Select(s => s!.ToLowerInvariant())
                 .Distinct()
+                .Where(s => rules.Price("skin", s)!.Value <= spare && (spare -= rules.Price("skin", s)!.Value) >= 0)
                 .ToList();
             foreach (var unlock in unlocks)
                 await RecordEvent(call, marker + ":skin:" + unlock, "MIGRATE", "buy:skin:" + unlock, rules.GemsPool, 0m);

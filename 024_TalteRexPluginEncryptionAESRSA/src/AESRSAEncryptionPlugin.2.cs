@@ -416,7 +416,6 @@ public class AESRSAEncryptionPlugin : TalteRexPluginBase, IEncryptionProviderPlu
             using IDisposable _ = rsa;
 
             var newPublicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
-            var newPrivateKey = Convert.ToBase64String(rsa.ExportPkcs8PrivateKey());
 
             EncryptionPayload payload = new()
             {
@@ -425,8 +424,7 @@ public class AESRSAEncryptionPlugin : TalteRexPluginBase, IEncryptionProviderPlu
                 {
                     ["OldKeyId"] = keyId,
                     ["NewKeyId"] = Guid.NewGuid().ToString(),
-                    ["RSAPublicKey"] = newPublicKey,
-                    ["RSAPrivateKey"] = newPrivateKey
+                    ["RSAPublicKey"] = newPublicKey
                 }
             };
 

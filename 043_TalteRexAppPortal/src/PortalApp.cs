@@ -1658,7 +1658,12 @@ public partial class PortalApp : TalteRexAppBase, IPortalApp
     }
 
     private async Task<Guid> RequireOrganizationAdminAsync()
-        => (await ActiveOrganizationAsync()).Id;
+    {
+        var organization = await ActiveOrganizationAsync();
+        return OrganizationRoles.CanManageMembers(organization.Role)
+            ? organization.Id
+            : throw new TalteRexException(ErrorCodes.Get().Authentication().ORGANIZATION_PERMISSION_DENIED, null);
+    }
 
     private async Task RequireInstanceAccessAsync(string actionName)
     {

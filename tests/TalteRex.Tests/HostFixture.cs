@@ -21,6 +21,8 @@ public sealed class HostFixture : IAsyncLifetime
 
     public const string RootEmail = "root@example.com";
     public const string RootPassword = "Root#Password1";
+    /// <summary>The front end the host lists as its allowed origin; emailed links point at it.</summary>
+    public const string FrontEndOrigin = "https://app.example.org";
 
     /// <summary>The settings the workspace setup gives the components (ConfigureComponents), by parameter name.</summary>
     public static readonly Dictionary<string, object> SetupConfigs = new()
@@ -141,6 +143,7 @@ public sealed class HostFixture : IAsyncLifetime
         start.Environment["OBROVIK_STANDALONE"] = standalone ? "true" : "false";
         start.Environment["OBROVIK_INSTANCE_PLATFORM_CONNECTION_STRING"] = ConnectionString;
         start.Environment["OBROVIK_PLUGIN_L2_CACHE_HMS_CONNECTION_STRING"] = $"localhost:6379,defaultDatabase={RedisDatabase}";
+        start.Environment["OBROVIK_CORS_ALLOWED_ORIGINS"] = FrontEndOrigin;
         foreach (var (key, value) in StandIns) start.Environment[key] = value;
         start.Environment["ASPNETCORE_ENVIRONMENT"] = "Production";
         start.Environment["Kestrel__Endpoints__Http__Url"] = BaseAddress.ToString().TrimEnd('/');

@@ -181,6 +181,7 @@ namespace TalteRex.App.Meridian.Helpers
                 case Guid guid:          return guid;
                 case string text:        return Guid.TryParse(text, out var parsed) ? parsed : (Guid?)null;
                 case JsonElement json:   return InsertedId(ToClr(json));
+                case IDictionary<string, object> row: return InsertedId(Get(row, "Id"));
             }
 
             // A list/array of rows -- take the first identifier in it.

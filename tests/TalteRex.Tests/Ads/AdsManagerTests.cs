@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net.Http.Json;
 using System.IO.Compression;
 using System.Text.Json;
 
@@ -39,6 +40,26 @@ public class AdsManagerTests(AdsFixture host)
 
         await host.Expect(App + "DELETE_PROJECT", new { Id = id });
         Assert.Equal("NOT_FOUND", await host.Refusal(App + "GET_PROJECT", new { ProjectId = id }));
+    }
+
+    [Fact]
+    public async Task A_project_of_another_organization_is_neither_saved_nor_resolved_there()
+    {
+        string id = (await Project("Home", Credentials(Key()))).GetProperty("Id").GetString();
+        string other = (await host.Expect("OBROVIK_PROVIDER_AUTHENTICATION_CREATE_ORGANIZATION", new { Name = "Rival " + id })).GetProperty("Id").GetString();
+        Task<HttpResponseMessage> Post(string action, object data, string cookie) => host.Client.SendAsync(new HttpRequestMessage(HttpMethod.Post, "core/RunAction")
+        {
+            Content = JsonContent.Create(new { Action = action, Data = data }),
+            Headers = { { "Cookie", cookie } },
+        });
+        using var switched = await Post("OBROVIK_PROVIDER_AUTHENTICATION_SWITCH_ORGANIZATION", new { OrganizationId = other }, host.RootCookie);
+        string rival = switched.Headers.GetValues("Set-Cookie").Select(v => v.Split(';')[0]).First(v => v.StartsWith("AccessToken="));
+        async Task<string> Refusal(string action, object data) =>
+            (await (await Post(App + action, data, rival)).Content.ReadFromJsonAsync<JsonElement>()).GetProperty("ErrorCode").GetString();
+
+        Assert.Equal("NOT_FOUND", await Refusal("SAVE_PROJECT", new { Id = id, Name = "Taken" }));
+        Assert.StartsWith("Home ", (await host.Expect(App + "GET_PROJECT", new { ProjectId = id })).GetProperty("Name").GetString());
+        Assert.Equal("NOT_FOUND", await Refusal("SEND_CONVERSION_EVENT", new { ProjectId = id, EventName = "Lead", EventId = "l-2" }));
     }
 
     [Fact]

@@ -30,7 +30,7 @@ public class AuthorizationGateTests(HostFixture host)
         return (Data(signup).GetProperty("Id").GetString(), await host.Login(name + "@example.com", "Member#Pass123"));
     }
 
-    private async Task<string> InsertComponentAsync(string name, string attributeType, string componentType, string attribute, string value)
+    private static async Task<string> InsertComponentAsync(HostFixture host, string name, string attributeType, string componentType, string attribute, string value)
     {
         var record = new Dictionary<string, object>
         {
@@ -44,29 +44,30 @@ public class AuthorizationGateTests(HostFixture host)
         return Data(inserted).GetString();
     }
 
-    private Task<JsonElement> SetPolicyAsync(string id, string subject, string resource, string action, string conditions = "[]")
+    private static Task<JsonElement> SetPolicyAsync(HostFixture host, string id, string subject, string resource, string action, string conditions = "[]")
         => host.RunAsRoot(Plugin + "_UPDATE_POLICY_RECORD", new { Collection = Policies, Id = id, Data = new { Subject = subject, Resource = resource, Action = action, Conditions = conditions } });
 
     /// <summary>
     /// Standalone holds no entitlement for new policies, so the grant narrows the seeded RootUser
-    /// policy (updates are not capped) to let the user run the access manager, and puts it back.
+    /// policy (updates are not capped) to let the user run the access manager, or every action,
+    /// and puts it back.
     /// </summary>
-    private async Task WithAccessManagerGrantAsync(string username, Func<Task> checks, string conditions = "[]")
+    internal static async Task WithGrantAsync(HostFixture host, string username, Func<Task> checks, string conditions = "[]", bool everything = false)
     {
         var policies = await host.RunAsRoot(Plugin + "_GET_POLICY_DATA", new { Collection = Policies });
         string rootPolicy = Data(policies).GetProperty(Policies).GetProperty("collection").EnumerateArray()
             .Single(p => p.GetProperty("Name").GetString() == "RootUser").GetProperty("Id").GetString();
-        string subject = await InsertComponentAsync(username, SubjectType, null, "Username", username);
-        string resource = await InsertComponentAsync("Access manager", ResourceType, PluginResourceType, "ResourceName", Plugin);
-        string action = await InsertComponentAsync("Run", ActionType, null, "Execute", "true");
-        Assert.Equal("RECORDS_UPDATED", Code(await SetPolicyAsync(rootPolicy, subject, resource, action, conditions)));
+        string subject = await InsertComponentAsync(host, username, SubjectType, null, "Username", username);
+        string resource = everything ? "*" : await InsertComponentAsync(host, "Access manager", ResourceType, PluginResourceType, "ResourceName", Plugin);
+        string action = everything ? "*" : await InsertComponentAsync(host, "Run", ActionType, null, "Execute", "true");
+        Assert.Equal("RECORDS_UPDATED", Code(await SetPolicyAsync(host, rootPolicy, subject, resource, action, conditions)));
         try
         {
             await checks();
         }
         finally
         {
-            Assert.Equal("RECORDS_UPDATED", Code(await SetPolicyAsync(rootPolicy, RootOnlySubject, "*", "*")));
+            Assert.Equal("RECORDS_UPDATED", Code(await SetPolicyAsync(host, rootPolicy, RootOnlySubject, "*", "*")));
         }
     }
 
@@ -96,13 +97,13 @@ public class AuthorizationGateTests(HostFixture host)
         var (_, cookie) = await SignupAsync("authzrunner");
         Assert.Equal("UNAUTHORIZED_ACCESS", Code(await host.RunAction(Plugin + "_GET_RESOURCE_NAMES", new { ResourceType = "Plugin" }, cookie)));
 
-        await WithAccessManagerGrantAsync("authzrunner", async () =>
+        await WithGrantAsync(host, "authzrunner", async () =>
         {
             Assert.Equal("DATA_LOADED", Code(await host.RunAction(Plugin + "_GET_RESOURCE_NAMES", new { ResourceType = "Plugin" }, cookie)));
             Assert.Equal("UNAUTHORIZED_ACCESS", Code(await host.RunAction(Provider + "_GET_ALLOWED_ACTIONS", new { }, cookie)));
         });
         // A granting policy stored with no conditions grants all the same.
-        await WithAccessManagerGrantAsync("authzrunner", async () =>
+        await WithGrantAsync(host, "authzrunner", async () =>
             Assert.Equal("DATA_LOADED", Code(await host.RunAction(Plugin + "_GET_RESOURCE_NAMES", new { ResourceType = "Plugin" }, cookie))), conditions: null);
     }
 
@@ -113,7 +114,7 @@ public class AuthorizationGateTests(HostFixture host)
         var none = await host.RunAsRoot(Provider + "_GET_ALLOWED_ACTIONS_FOR_USER", new { UserId = Guid.Empty });
         Assert.Empty(Data(none).EnumerateObject());
 
-        await WithAccessManagerGrantAsync("authzlister", async () =>
+        await WithGrantAsync(host, "authzlister", async () =>
         {
             var allowed = await host.RunAsRoot(Provider + "_GET_ALLOWED_ACTIONS_FOR_USER", new { UserId = userId, Username = "authzlister" });
             Assert.Contains(Data(allowed).GetProperty(Plugin).EnumerateArray(), a => a.GetString() == Plugin + "_GET_POLICY_DATA");
@@ -131,7 +132,7 @@ public class AuthorizationGateTests(HostFixture host)
         Assert.Equal("ENTITLEMENT_INSUFICENT", Code(capped));
         Assert.Equal("INVALID_POLICY_COLLECTION_NAME", Code(await host.RunAsRoot(Plugin + "_INSERT_POLICY_RECORD", new { Collection = "OBROVIK_CORE_CONFIGS", Data = new { } })));
 
-        string id = await InsertComponentAsync("Crud subject", SubjectType, null, "Email", "crud@example.com");
+        string id = await InsertComponentAsync(host, "Crud subject", SubjectType, null, "Email", "crud@example.com");
         var update = await host.RunAsRoot(Plugin + "_UPDATE_POLICY_RECORD", new { Collection = Components, Id = id, Data = new { Description = "changed" } });
         Assert.Equal("RECORDS_UPDATED", Code(update));
         var read = await host.RunAsRoot(Plugin + "_GET_POLICY_DATA", new { Collection = Components });

@@ -203,6 +203,9 @@ public class GameStudioTests(HostFixture host)
         var wallet = Data(await Client("CLIENT_GET_WALLET", new { }, key, token, host.RootCookie));
         Assert.Equal("45", Text(wallet, "Gems"));
         Assert.Contains("sunset", wallet.GetProperty("Owned").EnumerateArray().Select(o => o.GetString()));
+        // A local wallet's skins move only as far as the account's history could have paid for them.
+        var migrated = Data(await Client("CLIENT_MIGRATE_LOCAL_WALLET", new { Gems = 0, Unlocks = new[] { "ocean" } }, key, token, host.RootCookie));
+        Assert.Empty(migrated.GetProperty("Unlocks").EnumerateArray());
 
         // Without a signed-in caller the wallet has no organization to keep the pool in.
         Assert.Equal("ORGANIZATION_REQUIRED", Code(await Client("CLIENT_GET_WALLET", new { }, key, token)));

@@ -30,6 +30,26 @@ public class PortalTests(HostFixture host)
     }
 
     [Fact]
+    public async Task A_plain_member_records_their_own_check_in_but_may_not_approve_it_or_read_everyone_s_leaves()
+    {
+        string name = "portalmember" + _suffix;
+        var signup = await host.RunAction("OBROVIK_PROVIDER_AUTHENTICATION_SIGNUP", new { Username = name, Email = name + "@example.com", Password = "Member#Pass123", Fullname = name });
+        string organization = (await host.RunAsRoot("OBROVIK_PROVIDER_AUTHENTICATION_GET_ACTIVE_ORGANIZATION")).GetProperty("Data").GetProperty("Id").GetString();
+        await host.RunAsRoot("OBROVIK_PROVIDER_AUTHENTICATION_IMPORT_ORGANIZATION_MEMBER", new { OrganizationId = organization, UserId = signup.GetProperty("Data").GetProperty("Id").GetString(), Role = "Member" });
+        string member = await host.Login(name + "@example.com", "Member#Pass123");
+
+        await Authorization.AuthorizationGateTests.WithGrantAsync(host, name, async () =>
+        {
+            var checkIn = await host.RunAction(Prefix + "INSERT_CHECK_IN", new { Data = new { CheckIn = "2026-03-03T08:30:00Z", Note = name } }, member);
+            Assert.True(checkIn.GetProperty("Success").GetBoolean(), checkIn.ToString());
+            foreach (var (action, data) in new (string, object)[] { ("APPROVE_CHECK_IN", new { Id = checkIn.GetProperty("Data").GetString(), IsApproved = true }), ("GET_ALL_LEAVES", new { }) })
+            {
+                Assert.Equal("ORGANIZATION_PERMISSION_DENIED", (await host.RunAction(Prefix + action, data, member)).GetProperty("ErrorCode").GetString());
+            }
+        }, everything: true);
+    }
+
+    [Fact]
     public async Task Approving_an_unknown_or_unnamed_record_is_refused()
     {
         var unknown = await host.RunAsRoot(Prefix + "APPROVE_CHECK_OUT", new { Id = Guid.NewGuid(), IsApproved = true });

@@ -44,8 +44,8 @@ public static class WebhookEndpointExtensions
             }
             catch (Exception exception)
             {
-                // Any other exception becomes the generic error with the exception message, which
-                // is usually answered with 500.
+                // Any other exception becomes the generic error, which is usually answered with
+                // 500; its message stays out of the body.
                 await WriteJsonAsync(
                     httpContext,
                     ErrorCodes.Get().Generic().GENERIC.GetAPIResult(exception.Message));
@@ -63,7 +63,12 @@ public static class WebhookEndpointExtensions
         // starts.
         httpContext.Response.StatusCode = ResolveStatusCode(result);
         httpContext.Response.ContentType = "application/json";
-        await httpContext.Response.WriteAsync(JsonSerializer.Serialize(result, JsonOptions));
+        // The body stays generic: the caller is anonymous, so handler internals are never echoed.
+        await httpContext.Response.WriteAsync(JsonSerializer.Serialize(new
+        {
+            result.Success,
+            Message = result.Success ? "Webhook accepted." : "Webhook rejected."
+        }, JsonOptions));
     }
 
     // Maps internal ErrorCode strings to HTTP status codes. Request and
@@ -90,7 +95,7 @@ public static class WebhookEndpointExtensions
     }
 
     /// <summary>
-    /// A null naming policy keeps the C# property names, e.g. "Success" and "ErrorCode", in the
+    /// A null naming policy keeps the C# property names, e.g. "Success" and "Message", in the
     /// JSON.
     /// </summary>
     private static readonly JsonSerializerOptions JsonOptions = new()
