@@ -91,13 +91,17 @@ public abstract class InstanceApiHostFixture : IAsyncLifetime
     }
 
     /// <summary>POST /core/RunAction as root.</summary>
-    public async Task<JsonElement> RunAsRoot(string action, object data)
+    public Task<JsonElement> RunAsRoot(string action, object data) => RunAsRoot(action, data, null);
+
+    /// <summary>POST /core/RunAction as root, with the Origin header a browser would send.</summary>
+    public async Task<JsonElement> RunAsRoot(string action, object data, string origin)
     {
         using var request = new HttpRequestMessage(HttpMethod.Post, "core/RunAction")
         {
             Content = JsonContent.Create(new { Action = action, Data = data }, options: new JsonSerializerOptions()),
         };
         if (RootCookie != null) request.Headers.Add("Cookie", RootCookie);
+        if (origin != null) request.Headers.Add("Origin", origin);
         using var response = await Client.SendAsync(request);
         return await response.Content.ReadFromJsonAsync<JsonElement>();
     }

@@ -45,6 +45,7 @@ public sealed class AdsFixture : InstanceApiHostFixture, IAsyncLifetime
         ["OBROVIK_PLUGIN_LLM_DORRAVEL_API_URL"] = stubUrl,
         ["OBROVIK_APP_ADS_MANAGER_GRAPH_URL"] = GraphUrl,
         ["OBROVIK_APP_META_ADS_GRAPH_URL"] = GraphUrl,
+        ["OBROVIK_CORS_ALLOWED_ORIGINS"] = HostFixture.FrontEndOrigin,
     };
 
     async Task IAsyncLifetime.InitializeAsync()

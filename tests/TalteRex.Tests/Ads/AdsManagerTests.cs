@@ -106,12 +106,17 @@ public class AdsManagerTests(AdsFixture host)
     [Fact]
     public async Task Post_is_approved_against_its_content_and_published_to_the_Page_with_its_token()
     {
-        string id = (await Project("Posting", Credentials(Key()))).GetProperty("Id").GetString();
+        string approver = "approver" + Key() + "@example.com";
+        string id = (await Project("Posting", Credentials(Key(), ["ApproverEmails"], [approver]))).GetProperty("Id").GetString();
         string media = (await host.Expect(App + "UPLOAD_MEDIA", new { ProjectId = id, FileName = "red.png", ContentBase64 = Convert.ToBase64String(Png()) }))
             .GetProperty("Id").GetString();
         string post = (await host.Expect(App + "CREATE_POST_DRAFT", new { ProjectId = id, Targets = new[] { "fb" }, Message = "Spring sale", Link = "https://example.com/sale", MediaIds = new[] { media } }))
             .GetProperty("Id").GetString();
-        string hash = (await host.Expect(App + "REQUEST_APPROVAL", new { ProjectId = id, PostId = post })).GetProperty("ContentHash").GetString();
+        string hash = (await host.RunAsRoot(App + "REQUEST_APPROVAL", new { ProjectId = id, PostId = post }, "https://elsewhere.example")).GetProperty("Data").GetProperty("ContentHash").GetString();
+        // The approvers' link leads to the allowed front end, not to the origin the requester named.
+        string notice = Directory.GetFiles(host.Outbox).Select(File.ReadAllText).Single(mail => mail.Contains(approver));
+        Assert.Contains(HostFixture.FrontEndOrigin + "/app/ads-manager/approvals", notice);
+        Assert.DoesNotContain("elsewhere.example", notice);
 
         // The requester may not approve their own post until the project allows it.
         Assert.Equal("SELF_APPROVAL_NOT_ALLOWED", await host.Refusal(App + "APPROVE_POST", new { ProjectId = id, PostId = post, ContentHash = hash }));
