@@ -24,8 +24,8 @@ public class ProfileAppErrorCode : ErrorCodeBase
     {
     }
 
-    public ErrorCode UNABLE_TO_CREATE_RECORD { get; }
-    public ErrorCode UNABLE_TO_UPDATE_RECORD { get; }
+    public ErrorCode UNABLE_TO_CREATE_RECORD { get; } = new(5002);
+    public ErrorCode UNABLE_TO_UPDATE_RECORD { get; } = new(5003);
 }
 
 public static class ProfileAppErrorCodeExtension

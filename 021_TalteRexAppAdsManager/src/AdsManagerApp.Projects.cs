@@ -258,7 +258,7 @@ public partial class AdsManagerApp : IAdsManagerApp
             // Settings are saved only after the row exists, so a new project already has an id to
             // key them by.
             await SaveProjectSettings(projectId, creating, input);
-            var project = await RequireProject(projectId.ToString(), true);
+            var project = await RequireProject(projectId.ToString());
             // The response is built from a fresh query, so it reflects the values just stored.
             return SuccessCodes.Get().AdsManagerApp().PROJECT_SAVED.GetAPIResult(ToScope(
                 (await Query(AdsManagerCollections.Projects, [Eq(AdsManagerProjectFields.Id, projectId)])).First(), visitor));

@@ -92,13 +92,13 @@ namespace TalteRex.App.GameStudio
             }
             var conditions = new List<DatabaseQuerySearchItem> { Eq("Id", RowId(entry)) };
             // With LATEST every post overwrites the row. Otherwise the update carries an extra
-            // Score condition, Greater or Less depending on HigherIsBetter. A row that fails this
-            // condition is left wholly unchanged, including its SubmittedAt, DisplayName, Hidden
-            // and Look.
+            // Score condition that the stored score is worse than the new one (Less when
+            // HigherIsBetter, else Greater). A row that fails this condition is left wholly
+            // unchanged, including its SubmittedAt, DisplayName, Hidden and Look.
             if (board.SubmitPolicy != "LATEST")
             {
                 conditions.Add(Cmp("Score",
-                    board.HigherIsBetter ? AttributeCondition.GreaterThan : AttributeCondition.LessThan, score));
+                    board.HigherIsBetter ? AttributeCondition.LessThan : AttributeCondition.GreaterThan, score));
             }
             await UpdateWhere("OBROVIK_APP_GAME_STUDIO_LEAGUE_ENTRIES", conditions, data);
         }

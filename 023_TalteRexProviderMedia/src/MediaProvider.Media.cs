@@ -39,7 +39,7 @@ public partial class MediaProvider
             // This branch counts in memory: it loads every record in the folder scope and applies
             // the type and text filters via FilterMedia. A missing filter text is passed as "",
             // which FilterMedia treats as matching everything.
-            if (mediaType != null || mediaType != Guid.Empty || !string.IsNullOrWhiteSpace(filterText))
+            if ((mediaType != null && mediaType != Guid.Empty) || !string.IsNullOrWhiteSpace(filterText))
             {
                 var filteredMedia = await FilterMedia(mediaType, filterText ?? "", folderScope)
                     ?? new List<Dictionary<string, object>>();

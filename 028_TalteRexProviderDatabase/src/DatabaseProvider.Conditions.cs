@@ -88,12 +88,12 @@ namespace TalteRex.Provider.Database
                         if (recordValue is DateTime || DateTime.TryParse(recordValue?.ToString(), out _))
                         {
                             // Any record value whose text parses as a date takes this branch, and
-                            // the parameter is parsed with DateTime.Parse as well, both using the
-                            // current culture; equality is to the minute, so values differing only
-                            // in seconds or fractions match.
+                            // the parameter is parsed as well, both using the current culture; a
+                            // parameter that is null or no date does not match. Equality is to the
+                            // minute, so values differing only in seconds or fractions match.
                             DateTime recordDate = DateTime.Parse(recordValue.ToString());
-                            DateTime paramDate = DateTime.Parse(parameter.Value.ToString());
-                            conditionResult = recordDate.Year == paramDate.Year &&
+                            conditionResult = DateTime.TryParse(parameter.Value?.ToString(), out DateTime paramDate) &&
+                                             recordDate.Year == paramDate.Year &&
                                              recordDate.Month == paramDate.Month &&
                                              recordDate.Day == paramDate.Day &&
                                              recordDate.Hour == paramDate.Hour &&
@@ -125,12 +125,13 @@ namespace TalteRex.Provider.Database
                         else if (recordValue is DateTime || parameter.Value is DateTime)
                         {
                             // Reached when either side is a DateTime and the pair is not numeric;
-                            // the other side is parsed from its text.
-                            DateTime recordDate = DateTime.Parse(recordValue.ToString());
-                            DateTime paramDate = DateTime.Parse(parameter.Value.ToString());
-                            conditionResult = parameter.Condition == AttributeCondition.GreaterThan
-                                ? recordDate > paramDate
-                                : recordDate < paramDate;
+                            // the other side is parsed from its text, and a side that is null or
+                            // no date rejects the record.
+                            conditionResult = DateTime.TryParse(recordValue?.ToString(), out DateTime recordDate)
+                                && DateTime.TryParse(parameter.Value?.ToString(), out DateTime paramDate)
+                                && (parameter.Condition == AttributeCondition.GreaterThan
+                                    ? recordDate > paramDate
+                                    : recordDate < paramDate);
                         }
                         // Handle string comparison with case sensitivity
                         else if (recordValue is string && parameter.Value is string)

@@ -164,7 +164,8 @@ namespace TalteRex.App.Blogs
                 {
                     "OBROVIK_APP_BLOGS_POSTS",
                     "OBROVIK_APP_BLOGS_TAGS",
-                    "OBROVIK_APP_BLOGS_CATEGORIES"
+                    "OBROVIK_APP_BLOGS_CATEGORIES",
+                    "OBROVIK_APP_BLOGS_SETTINGS"
                 };
                 string code = GetCode();
 
@@ -620,7 +621,7 @@ namespace TalteRex.App.Blogs
                             {
                                 Name = "Slug",
                                 Condition = AttributeCondition.Equal,
-                                Value = requestData.Slug
+                                Value = Regex.Replace(requestData.Slug.ToLower().Trim(), @"[^a-z0-9]+", "-").Trim('-')
                             }
                         }
                     }
@@ -946,7 +947,7 @@ namespace TalteRex.App.Blogs
                             {
                                 Name = "Slug",
                                 Condition = AttributeCondition.Equal,
-                                Value = requestData?.Slug ?? ""
+                                Value = blogData.GetValueOrDefault("Slug") ?? ""
                             }
                         }
                     }

@@ -144,6 +144,9 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
         var gatewayName = string.IsNullOrWhiteSpace(model.GatewayName) ? "Stripe" : model.GatewayName.Trim();
         var productId = model.ExternalProductId.Trim();
         var platforms = NormalizePlatforms(model.AllowedPlatforms);
+        // A mapping already stored for the same product id is updated in place.
+        var existing = (await ListGatewayMappingRecordsAsync(model.WalletItemId.Value, false)).FirstOrDefault(row =>
+            string.Equals(ReadStringFromRecord(row, "ExternalProductId"), productId, StringComparison.OrdinalIgnoreCase));
 
         // Platforms and the price mapping are stored as JSON strings; a missing mapping becomes an
         // empty object, and IsActive defaults to true.
@@ -165,7 +168,9 @@ public partial class DigitalWalletApp : TalteRexAppBase, IDigitalWalletApp
             }
         };
 
-        var insertResult = await _componentContext.Actions.RunAction(request, null);
+        var insertResult = existing != null && Guid.TryParse(ReadStringFromRecord(existing, "Id"), out var existingId)
+            ? await UpdateRecordByIdAsync("OBROVIK_APP_DIGITAL_WALLET_WALLET_ITEM_PAYMENT_GATEWAYS", existingId, ((InsertRecordModel)request.Data).Data)
+            : await _componentContext.Actions.RunAction(request, null);
         if (!insertResult.Success)
         {
             return insertResult;

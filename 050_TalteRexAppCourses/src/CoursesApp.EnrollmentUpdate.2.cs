@@ -68,6 +68,17 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
 
             if ((requestData.User is not null && requestData.User != Guid.Empty) || (requestData.Course is not null && requestData.Course != Guid.Empty))
             {
+                // A field the update leaves out keeps the enrollment's stored value, and the
+                // enrollment itself is no duplicate while the pair stays as stored.
+                var stored = (await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                {
+                    Action = Actions.Get().Provider().Database().GetRecordById,
+                    Data = new GetRecordByIdModel { Collection = "OBROVIK_APP_COURSES_USER_ENROLLMENTS", Id = requestData.Id }
+                })).Data as Dictionary<string, object>;
+                Guid.TryParse(stored?.GetValueOrDefault("User")?.ToString(), out Guid storedUser);
+                Guid.TryParse(stored?.GetValueOrDefault("Course")?.ToString(), out Guid storedCourse);
+                Guid targetUser = requestData.User is not null && requestData.User != Guid.Empty ? requestData.User.Value : storedUser;
+                Guid targetCourse = requestData.Course is not null && requestData.Course != Guid.Empty ? requestData.Course.Value : storedCourse;
                 TalteRexComponentActionRequest request = new TalteRexComponentActionRequest
                 {
                     Action = Actions.Get().Provider().Database().GetRecords,
@@ -76,13 +87,13 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
                         Collection = "OBROVIK_APP_COURSES_USER_ENROLLMENTS",
                         Parameters = new List<DatabaseQuerySearchItem>
                         {
-                            new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.Equals, Value = requestData.User ?? Guid.Empty },
-                            new DatabaseQuerySearchItem { Name = "Course", Condition = AttributeCondition.Equals, Value = requestData.Course ?? Guid.Empty},
+                            new DatabaseQuerySearchItem { Name = "User", Condition = AttributeCondition.Equal, Value = targetUser },
+                            new DatabaseQuerySearchItem { Name = "Course", Condition = AttributeCondition.Equal, Value = targetCourse },
                         }
                     }
                 };
                 var result = await _componentContext.Actions.RunAction(request);
-                if (result.Success && result.Data is IEnumerable<object> data && data.Any())
+                if (result.Success && (targetUser != storedUser || targetCourse != storedCourse) && result.Data is IEnumerable<object> data && data.Any())
                 {
                     return ErrorCodes.Get().CoursesApp().USER_ALREADY_ENROLLED.GetAPIResult();
                 }

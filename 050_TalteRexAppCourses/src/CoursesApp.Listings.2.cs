@@ -219,6 +219,11 @@ public partial class CoursesApp : TalteRexAppBase, ICoursesApp
         string filterText = "",
         List<DatabaseQuerySearchItem>? parameters = null)
     {
+        // Search text matches titles that contain it, without regard to case, in the query and
+        // the count alike.
+        if (!string.IsNullOrWhiteSpace(filterText))
+            parameters = [.. parameters ?? [], new DatabaseQuerySearchItem { Name = "Title", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = $"%{filterText.Trim()}%" }];
+
         TalteRexComponentActionRequest request = new()
         {
             Action = Actions.Get().Provider().Database().GetRecords,

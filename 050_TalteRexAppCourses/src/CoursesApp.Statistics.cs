@@ -434,15 +434,15 @@ namespace TalteRex.App.Courses
         }
 
         /// <summary>
-        /// Chooses one of three paths: non-empty parameters use a paged query and ignore
-        /// filterText, a non-blank filterText filters in memory, and otherwise the collection is
-        /// paged unfiltered.
+        /// Chooses one of three paths: a non-blank filterText filters the records that match the
+        /// parameters in memory, otherwise non-empty parameters use a paged query, and otherwise
+        /// the collection is paged unfiltered.
         /// </summary>
         private async Task<APIResult> GetFilteredRecords(string collection, SelectSettings selectSettings, string filterText, List<DatabaseQuerySearchItem>? parameters = null)
         {
             try
             {
-                if (parameters != null && parameters.Any())
+                if (parameters != null && parameters.Any() && string.IsNullOrWhiteSpace(filterText))
                 {
                     return await GetPagedRecords(
                         collection: collection,
@@ -452,14 +452,15 @@ namespace TalteRex.App.Courses
 
                 if (!string.IsNullOrWhiteSpace(filterText))
                 {
-                    // Loads the whole collection with no conditions, because the text filter is
-                    // applied here rather than in the database.
+                    // Loads every record that matches the conditions, unpaged, because the text
+                    // filter is applied here rather than in the database.
                     var allRecordsRequest = new TalteRexComponentActionRequest
                     {
                         Action = Actions.Get().Provider().Database().GetRecords,
                         Data = new GetRecordsModel
                         {
-                            Collection = collection
+                            Collection = collection,
+                            Parameters = parameters
                         }
                     };
 

@@ -104,7 +104,10 @@ public static class ApplicationBuilderExtensions
     }
     public static Type? GetComponentTypeFromAssembly(string path, string mainfile)
     {
-        var assembly = ComponentAssemblyHelper.GetComponentAssembly(path, mainfile);
+        var components = TalteRexComponentsHelper.GetComponentsCollection();
+        var code = components.Plugins.Concat(components.Providers).Concat(components.Apps)
+            .FirstOrDefault(c => c.AssemblyName == path && c.MainFile == mainfile)?.Code ?? mainfile;
+        var assembly = ComponentAssemblyHelper.GetComponentAssembly(path, code);
         Type? componentType = assembly?.GetType(mainfile);
         if (componentType != null)
         {

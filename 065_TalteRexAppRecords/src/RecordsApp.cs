@@ -307,7 +307,8 @@ public class RecordsApp : TalteRexAppBase, IRecordsApp
           Action = Actions.Get().Provider().Database().GetRecords,
           Data = new GetRecordsModel()
           {
-            Collection = collection
+            Collection = collection,
+            Parameters = parameters
           }
         };
 

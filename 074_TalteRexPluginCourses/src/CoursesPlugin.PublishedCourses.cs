@@ -108,11 +108,15 @@ namespace TalteRex.Plugin.Courses
             try
             {
                 var requestData = ActionHelper.DeserializeSingleValue<GetPublishedCoursesModel>(obj);
+                // The search, category, type and tag filters run in memory, so with any of them
+                // every published course is read and the page is cut after filtering.
+                bool filtersInMemory = !string.IsNullOrWhiteSpace(requestData?.SearchText) || !string.IsNullOrWhiteSpace(requestData?.Category)
+                    || !string.IsNullOrWhiteSpace(requestData?.Type) || !string.IsNullOrWhiteSpace(requestData?.Tag);
 
                 var selectSettings = new SelectSettings
                 {
-                    PageSize = requestData?.PageSize ?? -1,
-                    Page = requestData?.Page ?? -1,
+                    PageSize = filtersInMemory ? -1 : requestData?.PageSize ?? -1,
+                    Page = filtersInMemory ? -1 : requestData?.Page ?? -1,
                     OrderBy = requestData?.OrderBy,
                     OrderDescendingBy = requestData?.OrderDescendingBy
                 };
@@ -175,6 +179,21 @@ namespace TalteRex.Plugin.Courses
                         .Split(',', StringSplitOptions.RemoveEmptyEntries)
                         .Select(x => x.Trim())
                         .Contains(requestData.Tag, StringComparer.OrdinalIgnoreCase));
+                }
+
+                if (filtersInMemory)
+                {
+                    var paged = await _componentContext.Actions.RunAction(new TalteRexComponentActionRequest
+                    {
+                        Action = Actions.Get().Provider().Database().ApplySettings,
+                        Data = new ApplySettingsModel
+                        {
+                            SelectSettings = new SelectSettings { PageSize = requestData?.PageSize ?? -1, Page = requestData?.Page ?? -1 },
+                            Result = SuccessCodes.Get().CoursesPlugin().COURSES_LOADED.GetAPIResult(filtered.ToList())
+                        }
+                    });
+                    filtered = paged.Data as List<Dictionary<string, object>> ?? [];
+                    result.Meta = paged.Meta;
                 }
 
                 var finalData = await MapToPublishedCourses(

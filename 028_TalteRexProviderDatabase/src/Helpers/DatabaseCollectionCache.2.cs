@@ -157,7 +157,7 @@ namespace TalteRex.Provider.Database.Helpers
         internal async Task<string> ReadOrMintCollectionVersionAsync(string collection)
         {
             var versionKey = CollectionCacheKeys.CollectionVersionKey(collection);
-            if (LocalVersionTokens.TryGetValue(versionKey, out var local) && !string.IsNullOrWhiteSpace(local))
+            if (!UseL2 && LocalVersionTokens.TryGetValue(versionKey, out var local) && !string.IsNullOrWhiteSpace(local))
             {
                 return local;
             }
@@ -196,13 +196,13 @@ namespace TalteRex.Provider.Database.Helpers
         }
 
         /// <summary>
-        /// Read the metadata-schema version token (local, then L1/L2), minting one on demand
-        /// if it doesn't exist yet.
+        /// Read the metadata-schema version token (local only when L2 is unavailable, then L1/L2),
+        /// minting one on demand if it doesn't exist yet.
         /// </summary>
         internal async Task<string> ReadOrMintSchemaVersionAsync()
         {
             var versionKey = CollectionCacheKeys.MetaSchemaVersionKey();
-            if (LocalVersionTokens.TryGetValue(versionKey, out var local) && !string.IsNullOrWhiteSpace(local))
+            if (!UseL2 && LocalVersionTokens.TryGetValue(versionKey, out var local) && !string.IsNullOrWhiteSpace(local))
             {
                 return local;
             }

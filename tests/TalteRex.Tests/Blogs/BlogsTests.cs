@@ -43,6 +43,8 @@ public class BlogsTests(HostFixture host)
 
         var dup = await host.RunAsRoot(Prefix + "CREATE_BLOG_POST", new { Title = "Other " + key, Slug = "open-" + key, Category = category });
         Assert.Equal("BLOG_SLUG_ALREADY_EXISTS", dup.GetProperty("ErrorCode").GetString());
+        var sameOnceNormalized = await host.RunAsRoot(Prefix + "CREATE_BLOG_POST", new { Title = "Another " + key, Slug = "OPEN " + key, Category = category });
+        Assert.Equal("BLOG_SLUG_ALREADY_EXISTS", sameOnceNormalized.GetProperty("ErrorCode").GetString());
         var inUse = await host.RunAsRoot(Prefix + "DELETE_BLOG_TAGS", new { Ids = new[] { tag } });
         Assert.Equal("BLOG_TAGS_IN_USE_BY_BLOG_POSTS", inUse.GetProperty("ErrorCode").GetString());
     }

@@ -51,6 +51,9 @@ public class CoursesPluginTests(HostFixture host)
         Assert.Contains(id, (await Run("GET_PUBLISHED_COURSES")).GetProperty("Data").EnumerateArray().Select(c => c.GetProperty("Id").GetString()));
         Assert.Equal([id], (await Run("GET_COURSES_BY_CATEGORY", new { Category = "cooking-" + key })).GetProperty("Data").EnumerateArray().Select(c => c.GetProperty("Id").GetString()));
         Assert.Equal([id], (await Run("GET_COURSES_BY_COURSE_TYPE", new { CourseType = "Workshop " + key })).GetProperty("Data").EnumerateArray().Select(c => c.GetProperty("Id").GetString()));
+        Id(await Run("CREATE_COURSE", course with { Title = "Apple pie", CourseCode = "A" + key, Slug = "apple-" + key, CourseStatus = "published" }));
+        var searched = await Run("GET_PUBLISHED_COURSES", new { PageSize = 1, Page = 1, OrderBy = "Title", SearchText = "Bread 101" });
+        Assert.Equal([id], searched.GetProperty("Data").EnumerateArray().Select(c => c.GetProperty("Id").GetString()));
 
         string quiz = (await Run("GET_LESSON_QUIZZES_BY_LESSON_ID", new { LessonId = lesson })).GetProperty("Data")[0].GetProperty("Id").GetString();
         var graded = (await Run("SUMBIT_LESSON_QUIZ", new { Id = quiz, Answers = new object[] { new { Id = 1, Answer = "yes" } } })).GetProperty("Data");

@@ -71,6 +71,7 @@ public class CoursesTests(HostFixture host)
         Assert.Equal("COURSE_NOT_READY_TO_PUBLISH", Code(await Run("UPDATE_COURSE", new { Id = draft, CourseStatus = "published" })));
 
         var (published, _, _) = await PublishedCourse(course);
+        Assert.Equal([published], Ids(await Run("GET_COURSES", new { FilterText = course.Slug, CourseType = type })));
         Assert.Equal("DATA_NOT_VALID", Code(await Run("CHANGE_LEAD_INSTRUCTOR", new { Course = published, Instructor = Guid.NewGuid() })));
         Assert.Equal("DATA_NOT_VALID", Code(await Run("GET_COURSE_INSTRUCTORS", new { })));
         string tagSlug = (await Run("GET_COURSE_TAG_BY_ID", new { Id = tag })).GetProperty("Data").GetProperty("Slug").GetString();

@@ -258,8 +258,11 @@ public class GameStudioTests(HostFixture host)
         var (_, runnerUpToken) = await Register(key, "RunnerUp");
         Data(await Client("CLIENT_SUBMIT_SCORE", Run("weekly", 3000, 256), key, winnerToken));
         Data(await Client("CLIENT_SUBMIT_SCORE", Run("weekly", 2000, 256), key, runnerUpToken));
+        // A better score later in the week replaces the entry's score; the board keeps the best.
+        Data(await Client("CLIENT_SUBMIT_SCORE", Run("weekly", 4000, 256), key, winnerToken));
         var live = Data(await Client("CLIENT_GET_LEAGUE", new { leagueCode = "gold" }, key, winnerToken)).GetProperty("Group");
         Assert.Equal("25", Text(live.GetProperty("Me"), "Points"));
+        Assert.Equal("4000", Text(live.GetProperty("Me"), "Score"));
 
         // The week's entries are moved back one week, so the job finds them in a closed period.
         string lastWeek = Text(Data(await Client("CLIENT_GET_LEAGUE", new { leagueCode = "gold", period = "previous" }, key, winnerToken)), "PeriodKey");

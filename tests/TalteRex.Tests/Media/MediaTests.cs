@@ -41,6 +41,7 @@ public class MediaTests(HostFixture host)
         var inFolder = new { FolderId = folder, ScopeToFolder = true };
         Assert.Equal(new[] { notes, report }.Order(), Ids(await Expect(Media + "GET_MEDIA", inFolder)).Order());
         Assert.Equal(2, (await Expect(Media + "GET_MEDIA_COUNT", inFolder)).GetProperty("Data").GetInt32());
+        Assert.Equal(2, (await Expect(Media + "GET_MEDIA_COUNT", new { FolderId = folder, ScopeToFolder = true, MediaType = Guid.Empty })).GetProperty("Data").GetInt32());
         Assert.Equal([notes], Ids(await Expect(Media + "GET_MEDIA", new { FolderId = folder, ScopeToFolder = true, FilterText = "NOTES" })));
 
         await Expect(Media + "UPDATE_MEDIA_DETAILS", new { MediaId = report, Title = " Q3 ", Caption = "third quarter" });

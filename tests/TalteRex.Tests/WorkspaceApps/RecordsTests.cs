@@ -26,6 +26,8 @@ public class RecordsTests(HostFixture host)
         var page = await Ok("GET_RECORDS_DATA", new { Collection = Holidays, FilterText = _suffix, PageSize = 2, Page = 1 });
         Assert.Equal(2, page.GetProperty("Data").GetArrayLength());
         Assert.Equal(3, page.GetProperty("Meta").GetProperty("Pagination").GetProperty("Total").GetInt32());
+        var first = await Ok("GET_RECORDS_DATA", new { Collection = Holidays, FilterText = _suffix, Paramteres = new[] { new { Name = "Id", Value = ids[0], Condition = 0 } } });
+        Assert.Equal(ids[0], Assert.Single(first.GetProperty("Data").EnumerateArray()).GetProperty("Id").GetString());
 
         var filtered = await Ok("GET_FILTER_DATA", new { Collection = Holidays, Paramteres = new[] { new { Name = "Id", Value = ids[0], Condition = 0 } } });
         Assert.Equal($"Day {_suffix} 2030-01-01", Assert.Single(filtered.GetProperty("Data").EnumerateArray()).GetProperty("Holiday").GetString());

@@ -79,6 +79,13 @@ public class WorkspaceManagerTests(HostFixture host)
         await Ok("UNINSTALL_COMPONENT", new { Code = Studio, Type = "app" });
         Assert.Equal("ACTION_NOT_FOUND", (await host.RunAsRoot(Studio + "_LIST_CONNECTION_STRINGS", new { })).GetProperty("ErrorCode").GetString());
 
+        // An app's uninstall removes every collection its install made, so installing it again finds none in the way.
+        byte[] blogs = ZipOf(Path.Combine(host.DataRoot, "components", "apps", "OBROVIK_APP_BLOGS"));
+        await Ok("UNINSTALL_COMPONENT", new { Code = "OBROVIK_APP_BLOGS", Type = "app" });
+        var collections = (await Ok("GET_COLLECTIONS_INFORMATION", new { }, prefix: "OBROVIK_APP_RECORDS_")).GetProperty("Data");
+        Assert.DoesNotContain(collections.EnumerateObject(), c => c.Name.StartsWith("OBROVIK_APP_BLOGS_"));
+        Assert.True((await Form("INSTALL_FROM_ZIP", blogs)).GetProperty("Success").GetBoolean());
+
         var inspected = (await Form("INSPECT_ZIP_PACKAGES", zip)).GetProperty("Data");
         Assert.True(inspected.GetProperty("CanInstall").GetBoolean(), inspected.ToString());
         Assert.Equal("NEW", Assert.Single(inspected.GetProperty("Packages").EnumerateArray()).GetProperty("Change").GetString());
@@ -90,6 +97,7 @@ public class WorkspaceManagerTests(HostFixture host)
         // The queued package installs when the workspace starts again.
         await host.RestartAsync();
         await Ok(Studio + "_LIST_CONNECTION_STRINGS", new { }, prefix: "");
+        await Ok("OBROVIK_APP_BLOGS_GET_BLOG_POSTS", new { }, prefix: "");
     }
 
     [Fact]

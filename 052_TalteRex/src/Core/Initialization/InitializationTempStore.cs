@@ -235,6 +235,19 @@ internal static class InitializationTempStore
         }
     }
 
+    public static Dictionary<string, string> GetSecretsByCode(string code)
+    {
+        lock (Sync)
+        {
+            if (!IsActive() || !ReadSecretMap().TryGetValue(code, out var component))
+            {
+                return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            }
+
+            return component.ToDictionary(kv => kv.Key, kv => kv.Value ?? "", StringComparer.OrdinalIgnoreCase);
+        }
+    }
+
     public static Dictionary<string, object?> GetFlatPayload()
     {
         lock (Sync)

@@ -256,7 +256,19 @@ internal class ComponentConfigStore
             return;
         }
 
-        // Only inserts; rows already in the database are not deleted first.
+        // A full replace first deletes every stored row, so settings left out of the new set do
+        // not come back at the next load. A failed delete throws before anything is inserted.
+        var dispatcher = _services?.GetService<ICoreActionDispatcher>();
+        if (dispatcher != null)
+        {
+            var cleared = await dispatcher.RunAction(new ActionCallerContext(CallerType.Component, "OBROVIK_CORE"), new TalteRexComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().DeleteRecordsByConditions,
+                Data = new DeleteRecordsByConditionsModel { Collection = CorePersistenceCollections.Configs, Parameters = new List<DatabaseQuerySearchItem>() }
+            }).ConfigureAwait(false);
+            if (!cleared.Success)
+                throw new InvalidOperationException($"Failed to clear configs: {cleared.ErrorCode} {cleared.Message} {cleared.AdditionalErrorInformation}");
+        }
         await InsertManyNow(entries).ConfigureAwait(false);
         Console.WriteLine("[ConfigStore] ReplaceAll done");
     }

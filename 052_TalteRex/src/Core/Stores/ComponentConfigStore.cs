@@ -235,8 +235,8 @@ internal class ComponentConfigStore
     }
 
     /// <summary>
-    /// Replaces all in-memory configs with the provided set and, if requested,
-    /// inserts them into the database in one persist step.
+    /// Replaces all in-memory configs with the provided set and, if requested, replaces the
+    /// stored rows with it too.
     /// </summary>
     public async Task ReplaceAll(IReadOnlyList<(string Code, string Key, object? Value)> entries, bool persistToDatabase = true)
     {
@@ -278,8 +278,20 @@ internal class ComponentConfigStore
             return;
         }
 
-        // Persisting only inserts rows and never deletes existing ones. An InsertManyNow failure
-        // propagates after memory has already been replaced.
+        // A full replace first deletes every stored row, so settings left out of the new set do
+        // not come back at the next load. A failed delete throws before anything is inserted.
+        var dispatcher = _services?.GetService<ICoreActionDispatcher>();
+        if (dispatcher != null)
+        {
+            var cleared = await dispatcher.RunAction(new ActionCallerContext(CallerType.Component, "OBROVIK_CORE"), new TalteRexComponentActionRequest
+            {
+                Action = Actions.Get().Provider().Database().DeleteRecordsByConditions,
+                Data = new DeleteRecordsByConditionsModel { Collection = "OBROVIK_CORE_CONFIGS", Parameters = new List<DatabaseQuerySearchItem>() }
+            }).ConfigureAwait(false);
+            if (!cleared.Success)
+                throw new InvalidOperationException($"Failed to clear configs: {cleared.ErrorCode} {cleared.Message} {cleared.AdditionalErrorInformation}");
+        }
+        // An InsertManyNow failure propagates after memory has already been replaced.
         await InsertManyNow(entries).ConfigureAwait(false);
         Console.WriteLine("[ConfigStore] ReplaceAll done");
     }

@@ -55,9 +55,8 @@ internal class ComponentSecretStore
     {
         if (InitializationTempStore.IsActive())
         {
-            // During initialization this is always empty, even for secrets already set in the temp
-            // store.
-            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            // During initialization the secrets come from the temp store, where SetSecret put them.
+            return InitializationTempStore.GetSecretsByCode(code);
         }
 
         try

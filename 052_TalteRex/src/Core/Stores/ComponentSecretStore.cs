@@ -1,8 +1,8 @@
 /*
  * Routes component secret reads, writes and deletes either to an in-memory initialization store or
  * to a secrets provider found through the service container. While InitializationTempStore reports
- * active, GetSecret and SetSecret use that store and GetSecretsByCode returns an empty map, but
- * DeleteSecret still goes to the provider. Otherwise each call resolves the provider again,
+ * active, GetSecret, SetSecret and GetSecretsByCode use that store, but DeleteSecret still goes
+ * to the provider. Otherwise each call resolves the provider again,
  * preferring a direct ISecretsProvider registration over the registry component under
  * ProviderCode. Failures never escape: they are written to the console and turned into an empty
  * string, an empty map or false.
@@ -66,13 +66,14 @@ internal class ComponentSecretStore
 
     /// <summary>
     /// Loads all secrets of a component from the Secrets provider in one shot.
-    /// Returns an empty dictionary on failure or while initialization is active.
+    /// Returns an empty dictionary on failure; while initialization is active, the secrets set in
+    /// the initialization store.
     /// </summary>
     public async Task<Dictionary<string, string>> GetSecretsByCode(string code)
     {
         if (InitializationTempStore.IsActive())
         {
-            return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            return InitializationTempStore.GetSecretsByCode(code);
         }
 
         try
