@@ -261,10 +261,10 @@ public partial class MediaProvider
             },
         };
 
-        var records = (List<Dictionary<string, object>>?)(
+        var records = (
             await _componentContext.Actions.RunAction(action)
-        ).Data;
-        var media = records.FirstOrDefault();
+        ).Data as List<Dictionary<string, object>>;
+        var media = records?.FirstOrDefault();
 
         // A missing record and a record the caller may not read give the same MEDIA_NOT_FOUND, so
         // the result does not reveal whether an id exists.

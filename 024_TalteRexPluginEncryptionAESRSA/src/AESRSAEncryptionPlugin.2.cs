@@ -409,26 +409,20 @@ public class AESRSAEncryptionPlugin : TalteRexPluginBase, IEncryptionProviderPlu
     {
         try
         {
-            dynamic _rsaKeySize = 2048;
-
-            dynamic rsa = RSA.Create(_rsaKeySize);
-
-            using IDisposable _ = rsa;
-
-            var newPublicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
-
-            EncryptionPayload payload = new()
+            (AESRSAPayloadModel? payload, APIResult? keyStoreError) = await GetKeyFromKeyStore(keyId);
+            if (keyStoreError != null)
             {
-                Type = "AES_RSA",
-                Data = new Dictionary<string, string>
-                {
-                    ["OldKeyId"] = keyId,
-                    ["NewKeyId"] = Guid.NewGuid().ToString(),
-                    ["RSAPublicKey"] = newPublicKey
-                }
-            };
+                return keyStoreError;
+            }
 
-            return SuccessCodes.Get().Encryption().DATA_ENCRYPTED.GetAPIResult(payload);
+            if (payload == null)
+            {
+                return ErrorCodes.Get().Encryption().KEY_NOT_FOUND.GetAPIResult("Key '" + keyId + "' not found.");
+            }
+
+            // The new key replaces the one kept under the same name.
+            APIResult createResult = await CreateKey(keyId);
+            return createResult.Success ? SuccessCodes.Get().Encryption().KEY_CREATED.GetAPIResult(keyId) : createResult;
         }
         catch (Exception ex)
         {

@@ -135,37 +135,44 @@ public partial class DatabaseProvider : TalteRexProviderBase, IDatabaseProvider
         }
     }
 
-    /// <summary>
-    /// Unlike the other public methods, this one has no try block, so a deserialization or guard
-    /// exception reaches the caller instead of becoming an APIResult.
-    /// </summary>
     public async Task<APIResult> DeleteRecordById(object obj)
     {
-        var requestData = obj.DeserializeSingleValue<DeleteRecordByIdModel>();
-        var collection = requestData.Collection;
-        // DeleteRecordsByConditions runs the same guard again on the model built below.
-        var guard = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: true);
-        if (guard != null) return guard;
-        var id = requestData.Id;
-
-        var httpContext = _httpContextAccessor.HttpContext;
-
-        // One case-insensitive equals condition on "Id" turns a delete by id into a condition
-        // delete.
-        List<DatabaseQuerySearchItem> parameters =
-        [
-            new DatabaseQuerySearchItem() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = id }
-        ];
-        // Connection and Binding are handed on, so the schema lookup downstream gets both.
-        var deleteModel = new DeleteRecordsByConditionsModel()
+        try
         {
-            Collection = collection,
-            Parameters = parameters,
-            Connection = requestData.Connection,
-            Binding = requestData.Binding,
-        };
+            var requestData = obj.DeserializeSingleValue<DeleteRecordByIdModel>();
+            var collection = requestData.Collection;
+            // DeleteRecordsByConditions runs the same guard again on the model built below.
+            var guard = await GuardCollectionRegistryWriteAsync(collection, insertOrDelete: true);
+            if (guard != null) return guard;
+            var id = requestData.Id;
 
-        return await DeleteRecordsByConditions(deleteModel);
+            var httpContext = _httpContextAccessor.HttpContext;
+
+            // One case-insensitive equals condition on "Id" turns a delete by id into a condition
+            // delete.
+            List<DatabaseQuerySearchItem> parameters =
+            [
+                new DatabaseQuerySearchItem() { Name = "Id", CaseSensitive = false, Condition = AttributeCondition.Equal, Value = id }
+            ];
+            // Connection and Binding are handed on, so the schema lookup downstream gets both.
+            var deleteModel = new DeleteRecordsByConditionsModel()
+            {
+                Collection = collection,
+                Parameters = parameters,
+                Connection = requestData.Connection,
+                Binding = requestData.Binding,
+            };
+
+            return await DeleteRecordsByConditions(deleteModel);
+        }
+        catch (TalteRexException ex)
+        {
+            return ex.GetAPIResult();
+        }
+        catch (Exception ex)
+        {
+            return ErrorCodes.Get().Generic().GENERIC.GetAPIResult(ex.Message);
+        }
     }
 
     public async Task<APIResult> DeleteRecordsByConditions(object obj)

@@ -1855,8 +1855,8 @@ namespace TalteRex.App.Blogs
             {
                 DeleteBlogTagsModel? requestData = obj.DeserializeSingleValue<DeleteBlogTagsModel>();
 
-                // Tag ids are sent below as a JSON array of strings inside an In condition on the
-                // posts' Tags column.
+                // Every post is read, and its comma-separated Tags are matched against the tag ids
+                // in memory, as GetBlogPostsByTags does.
                 List<Guid> recordsToDelete = requestData?.Ids ?? new List<Guid>();
 
                 // Check if tags are used in any blog posts
@@ -1865,22 +1865,14 @@ namespace TalteRex.App.Blogs
                     Action = Actions.Get().Provider().Database().GetRecords,
                     Data = new GetRecordsModel
                     {
-                        Collection = "OBROVIK_APP_BLOGS_POSTS",
-                        Parameters = new List<DatabaseQuerySearchItem>
-                        {
-                            new DatabaseQuerySearchItem
-                            {
-                                Name = "Tags",
-                                Condition = AttributeCondition.Includes,
-                                Value = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(recordsToDelete.Select(id => id.ToString()).ToList()))
-                            }
-                        }
+                        Collection = "OBROVIK_APP_BLOGS_POSTS"
                     }
                 };
 
                 APIResult postsCheck = await _componentContext.Actions.RunAction(postsRequest);
-                List<Dictionary<string, object>>? posts = postsCheck.Data as List<Dictionary<string, object>> 
-                    ?? new List<Dictionary<string, object>>();
+                List<Dictionary<string, object>>? posts = (postsCheck.Data as IEnumerable<object>)?.OfType<Dictionary<string, object>>()
+                    .Where(post => (post.GetValueOrDefault("Tags") as string ?? "").Split(',').Any(tag => Guid.TryParse(tag.Trim(), out Guid id) && recordsToDelete.Contains(id)))
+                    .ToList() ?? new List<Dictionary<string, object>>();
                 
                 // Any post returned refuses the whole delete, so no tag in the batch is removed
                 // while one of them is in use.

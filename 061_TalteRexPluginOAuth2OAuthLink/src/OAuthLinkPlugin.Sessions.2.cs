@@ -556,7 +556,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
         {
             var sid = await IssueAccessTokenSession(userId, parameters.client_id, allowedScopes);
             var token = OAuth2JWTHelper.GenerateAccessToken(userId, allowedScopes, sid, _componentContext);
-            responseUrl = responseUrl + (responseUrl.Contains("?") ? "&" : "?") + "token=" + token;
+            responseUrl = responseUrl + (responseUrl.Contains("?") ? "&" : "?") + "access_token=" + token;
         }
 
         if (parameters.response_type.Contains("id_token"))

@@ -287,7 +287,7 @@ public partial class OAuthLinkPlugin : TalteRexPluginBase, IOAuth2ProviderPlugin
             // Token scopes come from TokenScopesAsync over the filtered scopes and the action
             // selection, and the organization chosen at consent is embedded in the token.
             string Token = OAuth2JWTHelper.GenerateAccessToken(userId, await TokenScopesAsync(allowedScopes, actionSelection), sid, _componentContext, organizationId);
-            responseUrl = responseUrl + (responseUrl.Contains('?') ? "&" : "?") + "token=" + Token;
+            responseUrl = responseUrl + (responseUrl.Contains('?') ? "&" : "?") + "access_token=" + Token;
         }
         if (parameters.response_type.Contains("id_token"))
         {

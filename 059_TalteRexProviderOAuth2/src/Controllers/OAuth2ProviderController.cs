@@ -131,9 +131,9 @@ public class OAuth2ProviderController : ControllerBase
     {
         try
         {
-            if (HttpContext.Request.Cookies != null && HttpContext.Request.Cookies.Keys.Contains("refreshToken"))
+            if (HttpContext.Request.Cookies != null && HttpContext.Request.Cookies.Keys.Contains("RefreshToken"))
             {
-                string? refreshToken = HttpContext.Request.Cookies["refreshToken"];
+                string? refreshToken = HttpContext.Request.Cookies["RefreshToken"];
                 HttpContext.Response.Cookies.Delete("RefreshToken");
                 HttpContext.Response.Cookies.Delete("AccessToken");
 

@@ -21,7 +21,8 @@ public class BlogsTests(HostFixture host)
         var (category, tag) = await CategoryAndTag(key);
         await Succeeds("CREATE_BLOG_POST", new { Title = "Open " + key, Slug = "Open " + key + "!", Category = category, Tags = tag, Status = "Published",
             Content = new[] { new { Node = "Paragraph", Data = new { Text = "Hello" } } } });
-        await Succeeds("CREATE_BLOG_POST", new { Title = "Draft " + key, Slug = "draft-" + key, Category = category, Tags = tag });
+        string other = (await Succeeds("CREATE_BLOG_TAG", new { Name = "other" + key })).GetProperty("Data").GetString();
+        await Succeeds("CREATE_BLOG_POST", new { Title = "Draft " + key, Slug = "draft-" + key, Category = category, Tags = tag + "," + other });
 
         var bySlug = await Public("GET_PUBLISHED_BLOG_POST_BY_SLUG", new { Slug = "open-" + key });
         var post = Assert.Single(bySlug.EnumerateArray());
@@ -45,7 +46,7 @@ public class BlogsTests(HostFixture host)
         Assert.Equal("BLOG_SLUG_ALREADY_EXISTS", dup.GetProperty("ErrorCode").GetString());
         var sameOnceNormalized = await host.RunAsRoot(Prefix + "CREATE_BLOG_POST", new { Title = "Another " + key, Slug = "OPEN " + key, Category = category });
         Assert.Equal("BLOG_SLUG_ALREADY_EXISTS", sameOnceNormalized.GetProperty("ErrorCode").GetString());
-        var inUse = await host.RunAsRoot(Prefix + "DELETE_BLOG_TAGS", new { Ids = new[] { tag } });
+        var inUse = await host.RunAsRoot(Prefix + "DELETE_BLOG_TAGS", new { Ids = new[] { other } });
         Assert.Equal("BLOG_TAGS_IN_USE_BY_BLOG_POSTS", inUse.GetProperty("ErrorCode").GetString());
     }
 

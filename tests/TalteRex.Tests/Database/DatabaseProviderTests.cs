@@ -137,6 +137,7 @@ public class DatabaseProviderTests(HostFixture host)
         Assert.Equal(1, await Scalar($"SELECT \"Pages\" FROM \"default\".\"{name}\" WHERE \"Title\" = 'Emma'"));
 
         Assert.Equal("RECORDS_DELETED", Code(await Run("DELETE_RECORD_BY_ID", new { Collection = name, Binding = "default", Id = dune })));
+        Assert.Equal("GENERIC", Code(await Run("DELETE_RECORD_BY_ID", new { Collection = name, Binding = "default", Id = "not-an-id" })));
         Assert.Equal("RECORDS_DELETED", Code(await Run("DELETE_RECORDS_BY_IDS", new { Collection = name, Binding = "default", Ids = ids.Take(2) })));
         Assert.Equal("RECORDS_DELETED", Code(await Run("DELETE_RECORDS_BY_CONDITIONS", new { Collection = name, Binding = "default", Parameters = new[] { new { Name = "Title", Value = "Beowulf", Condition = 0 } } })));
         Assert.Equal(0L, await Scalar($"SELECT count(*) FROM \"default\".\"{name}\""));

@@ -235,6 +235,19 @@ internal static class InitializationTempStore
         }
     }
 
+    public static void DeleteSecret(string code, string key)
+    {
+        lock (Sync)
+        {
+            var secrets = ReadSecretMap();
+            if (IsActive() && secrets.TryGetValue(code, out var component) && component.Remove(key))
+            {
+                WriteSecretMap(secrets);
+                Console.WriteLine($"[Initialization] DeleteSecret {code}.{key}");
+            }
+        }
+    }
+
     public static Dictionary<string, string> GetSecretsByCode(string code)
     {
         lock (Sync)
@@ -404,7 +417,9 @@ internal static class InitializationTempStore
             }
             catch (Exception ex)
             {
+                // The failure reaches the caller, which then keeps the temp folder for another try.
                 Console.WriteLine($"[Initialization] Failed config commit: {ex}");
+                throw;
             }
         }
         else

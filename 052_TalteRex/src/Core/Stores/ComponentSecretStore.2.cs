@@ -102,7 +102,12 @@ internal class ComponentSecretStore
 
     public async Task<bool> DeleteSecret(string code, string key)
     {
-        // Has no temp-store branch, so it goes to the provider even during initialization.
+        if (InitializationTempStore.IsActive())
+        {
+            InitializationTempStore.DeleteSecret(code, key);
+            return true;
+        }
+
         try
         {
             var provider = ResolveSecretsProvider()

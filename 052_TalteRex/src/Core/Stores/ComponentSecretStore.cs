@@ -1,8 +1,8 @@
 /*
  * Routes component secret reads, writes and deletes either to an in-memory initialization store or
  * to a secrets provider found through the service container. While InitializationTempStore reports
- * active, GetSecret, SetSecret and GetSecretsByCode use that store, but DeleteSecret still goes
- * to the provider. Otherwise each call resolves the provider again,
+ * active, GetSecret, SetSecret, GetSecretsByCode and DeleteSecret use that store. Otherwise each
+ * call resolves the provider again,
  * preferring a direct ISecretsProvider registration over the registry component under
  * ProviderCode. Failures never escape: they are written to the console and turned into an empty
  * string, an empty map or false.
@@ -118,11 +118,17 @@ internal class ComponentSecretStore
         => PersistToProvider(code, key, value);
 
     /// <summary>
-    /// Always goes to the provider, even while initialization is active, so entries seeded in the
-    /// temp store are not removed here.
+    /// While initialization is active, removes the entry seeded in the temp store, like SetSecret;
+    /// otherwise returns the provider's success flag.
     /// </summary>
     public async Task<bool> DeleteSecret(string code, string key)
     {
+        if (InitializationTempStore.IsActive())
+        {
+            InitializationTempStore.DeleteSecret(code, key);
+            return true;
+        }
+
         try
         {
             var provider = ResolveSecretsProvider() ?? throw new InvalidOperationException("Secrets provider is not available.");
